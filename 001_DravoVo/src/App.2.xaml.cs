@@ -1,0 +1,136 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using DravoVo.Properties;
+using DravoVo.Utils;
+namespace DravoVo
+{
+    public partial class App : Application, INotifyPropertyChanged
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool CheckInRemagoMode()
+        {
+            string processName = Process.GetCurrentProcess().ProcessName;
+            // Any process name other than "SMART", compared ignoring case, counts as partner mode;
+            // a null name gives false.
+            bool inRemagoMode = processName != null && !processName.Equals("SMART", StringComparison.OrdinalIgnoreCase);
+            InRemagoMode = inRemagoMode;
+            return InRemagoMode;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void ResetLauncherProperty()
+        {
+            // The launcher counts as available only for license version types numbered 2 or
+            // higher.
+            IsLauncherAvailable = (int)CurrentAppLicense.VersionType >= 2;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ExitApplication()
+        {
+            // Each token source is cancelled before it is disposed, so listeners see cancellation
+            // first.
+            CancellationTokenSource cancellationTokenSource = screencastCTS;
+            bool flag = cancellationTokenSource != null;
+            if (flag)
+            {
+                cancellationTokenSource.TryCancel();
+            }
+            CancellationTokenSource cancellationTokenSource2 = screencastCTS;
+            bool flag2 = cancellationTokenSource2 != null;
+            if (flag2)
+            {
+                cancellationTokenSource2.Dispose();
+            }
+            CancellationTokenSource cancellationTokenSource3 = applicationCTS;
+            bool flag3 = cancellationTokenSource3 != null;
+            if (flag3)
+            {
+                cancellationTokenSource3.TryCancel();
+            }
+            CancellationTokenSource cancellationTokenSource4 = applicationCTS;
+            bool flag4 = cancellationTokenSource4 != null;
+            if (flag4)
+            {
+                cancellationTokenSource4.Dispose();
+            }
+            // Background work is cancelled before the helper process tree is ended and the network
+            // drives are unmapped.
+            Utils.Utils.EndProcessTree("USonic.exe");
+            MapNetFolderWindow.RemoveAllMappedDrive();
+            // Restoring shell visibility may throw; failures are swallowed so shutdown still runs.
+            try
+            {
+                WindowsUtils.SetDesktopIconsVisibility(true);
+                WindowsUtils.SetTaskbarVisibility(true, false);
+            }
+            catch
+            {
+            }
+            try
+            {
+                // Fixed two-second pause before Shutdown, after the drives are unmapped and the
+                // shell is restored; removing it changes how long those steps have before the
+                // application ends.
+                Thread.Sleep(2000);
+            }
+            catch
+            {
+            }
+            try
+            {
+                base.Shutdown();
+            }
+            catch
+            {
+            }
+        }
+
+        /// <summary>
+        /// Register start application commands
+        /// </summary>
+        /// <param name="token">Token</param>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void RegisterStartApplicationCommands(CancellationToken token)
+        {
+            Messenger.Default.RegisterAction(this, "JoinToMeeting", new Func<ServerConnection, bool, Action<ActionResult<Meeting>>, CancellationToken, bool, Task>(TryJoinToMeetingAsync));
+            Messenger.Default.RegisterAction(this, "AppJoinPlannedMeeting", new Func<PlannedMeeting, bool, Action<ActionResult<Meeting>>, CancellationToken, bool, Task>(delegate (PlannedMeeting pm, bool s, Action<ActionResult<Meeting>> oc, CancellationToken t, bool isPin)
+            {
+                List<ServerConnectionCredential> scr = ServerConnectionCredentialDAO.LoadServerConnectionCredential();
+                // Only a meeting that is current or has oral-attendance data may be joined;
+                // anything else falls through to the "too early" message and a failed result.
+                bool flag = pm.IsCurrent || pm.HasDataForOralAttendance;
+                if (flag)
+                {
+                    ServerConnection serverConnection = GetConnection(pm, scr);
+                    bool flag2 = serverConnection == null;
+                    if (flag2)
+                    {
+                        serverConnection = new ServerConnection(pm);
+                        scr.Add(serverConnection.GetCredential());
+                        XmlSerializeHelper.WriteLocalUserData<List<ServerConnectionCredential>>("ServerConnectionCredential.xml", "CurrentUser", scr);
+                    }
+                    // The caller's isPin argument is not passed on; this path always joins with
+                    // false.
+                    return TryJoinToMeetingAsync(serverConnection, s, oc, t, false);
+                }
+                Messenger.Default.SendWithInvoke(Properties.Resources.MsgPlanedMeeting_ModifyAfterCurrent, "AppShowMessage");
+                Action<ActionResult<Meeting>> onComplete;
+                bool flag3 = (onComplete = oc) != null;
+                if (flag3)
+                {
+                    onComplete.InvokeIfNotCancel<Action<ActionResult<Meeting>>>(ActionResult<Meeting>.Fail(new ServerException("CanNotJoinPlannedMeetingCauseOfEarlierThanStartTime")));
+                }
+                // The rejection path completes synchronously; callers learn the outcome through
+                // the onComplete callback, not the task.
+                return Task.CompletedTask;
+            }));
+        }
+    }
+}

@@ -1,0 +1,162 @@
+using Newtonsoft.Json;
+
+using Remago.SOLRITRA.Connectors.Entities;
+using Remago.SOLRITRA.Connectors.EWS.Model;
+using Remago.SOLRITRA.Connectors.EWS.WebDav;
+
+using DravoVo.License;
+using DravoVo.Network;
+using DravoVo.Utils;
+using DravoVo.Whiteboard;
+
+using System;
+using System.Collections.Concurrent;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Globalization;
+using System.Net.Http;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Principal;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace DravoVo {
+    /// <summary>
+    /// Interaktionslogik für App.xaml
+    /// </summary>
+    public partial class App : Application, INotifyPropertyChanged {
+
+        /// <summary>
+        /// Startup order matters: the single-instance check runs before base.OnStartup, so a second
+        /// copy shuts down without starting services or windows. When that copy holds a pending
+        /// server connection, it is sent to the running copy first.
+        /// </summary>
+        protected async override void OnStartup( StartupEventArgs e ) {
+
+            // initialize service locator
+            ServiceLocator.Default.Resolve<ILogger>();
+
+            this.ReadCommandLineArgs();
+
+            // create mutex name
+            var entryAssembly = Assembly.GetExecutingAssembly();
+            var assemblyName = entryAssembly.GetName();
+            // The name comes from the assembly's type GUID and assembly name. The "Local\" prefix
+            // limits the single-instance check to the current session. Doubled braces emit literal
+            // braces around each part.
+            var mutex_name = string.Format(CultureInfo.InvariantCulture, @"Local\{{{0}}}{{{1}}}", entryAssembly.GetType().GUID, assemblyName.Name );
+
+            // create mutex and check if it's already owned elsewhere
+            App.mutex = new Mutex( true, mutex_name, out var is_first_instance );
+
+            // Only the copy that created the mutex gets is_first_instance as true. Every later
+            // copy exits here.
+            if( !is_first_instance ) {
+                if( this.startServerConnection != null ) {
+                    // The pipe name is this process name plus "PipeServer", so it only matches a
+                    // running copy with the same executable name.
+                    await SendPipeCommandAsync( ".", Process.GetCurrentProcess().ProcessName + "PipeServer", "connectToServer:" + JsonConvert.SerializeObject( this.startServerConnection ) );
+                }
+                Application.Current.Shutdown();
+                return;
+            }
+
+            base.OnStartup( e );
+
+            if( this.startDelay > 0 ) {
+                // startDelay is in seconds. Zero or less skips the wait.
+                await Task.Delay( TimeSpan.FromSeconds( this.startDelay ) );
+            }
+
+            this.AddKnowTypes();
+
+            this.StartApplication();
+        }
+
+        private EventHandler CreateApplicationStartedHandler( string value ) {
+            EventHandler applicationStarted = null;
+            applicationStarted = ( sender, ex ) => {
+                // The handler removes itself before doing any work, so the element is added at
+                // most once per handler.
+                this.ApplicationStartCompleted -= applicationStarted;
+                if ( !ServerMeetingManager.Default.IsRunning ) {
+                    Messenger.Default.Notify( "AppWhiteboardAddElementFromPath", new object[] { value, null } );
+                    return;
+                }
+                // While a server meeting runs, adding waits until the local client is
+                // synchronized.
+                ServerMeetingManager.Default.WhenLocalClientIsSyncronizedRunAction( () =>
+                {
+                    Messenger.Default.Notify( "AppWhiteboardAddElementFromPath", new object[] { value, null } );
+                });
+            };
+            return applicationStarted;
+        }
+
+        private async Task<bool> ConnectToServer(bool forceConnection, ServerConnection connection, CancellationToken token) {
+            if (!await this.StartAppServiceAsync(true, token))
+                return false;
+
+            if (forceConnection || connection != null) {
+                Messenger.Default.Notify("AppCloseAllToolsWindow");
+
+                var itemWindow = new ConnectToMeetingWindow(connection);
+                // Cancelling the token closes the dialog on its own dispatcher thread.
+                token.Register(() => itemWindow.Dispatcher.Invoke(() => itemWindow.Close()));
+
+                // A cancelled dialog exits the app only for a forced connection. Otherwise it
+                // still returns true without starting the app windows.
+                if (itemWindow.ShowDialog() != true)
+                {
+                    if (forceConnection)
+                        this.ExitApplication();
+                    return true;
+                }
+
+                if (forceConnection) {
+                    // For a forced connection, the app closes when the current meeting is
+                    // disposed.
+                    ApplicationManager.Default.CurrentMeeting.Disposed += (sx, ex) =>
+                    {
+                        App.Current.Dispatcher.Invoke(() =>
+                        {
+                            this.ExitApplication();
+                        }
+                        );
+                    };
+                }
+            }
+
+            await this.StartAppWindowsAsync(token);
+
+            return true;
+        }
+
+        private void HandleLicensedVersion(ILogger logger)
+        {
+            if (LicenseTerms.Default.VersionType != default(VersionType))
+            {
+                if (logger != null)
+                {
+                    logger.Trace($"License version {LicenseTerms.Default.VersionType}");
+                }
+            }
+
+            this.ResetLauncherProperty();
+        }
+
+        private void ExitIfLicenseInactive(object sender, RoutedEventArgs ex)
+        {
+            // Any status other than Active closes the application.
+            if (LicenseTerms.Default.Status != LicenseStatus.Active)
+            {
+                this.ExitApplication();
+            }
+        }
+    }
+}

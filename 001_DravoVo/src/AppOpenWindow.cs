@@ -1,0 +1,239 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Threading;
+using DravoVo.Utils;
+
+namespace DravoVo
+{
+    public partial class App
+    {
+        /// <summary>
+        /// Only window types in singleWindowsType are shown; any other window passed in is silently
+        /// ignored. Windows in alwaysActiveWindows are handed to ShowSingleWindow along with that
+        /// list.
+        /// </summary>
+        private void OpenWindow(Window win)
+        {
+            var singleWindowsType = new[] {
+                typeof(DocumentsWindow),
+                typeof(VoiceCommandsWindow),
+                typeof(TextNoteWindow),
+                typeof(TutorialWindow),
+                typeof(ContributorsAppWindow),
+                typeof(CaptureWindow),
+                typeof(RecapWindow),
+                typeof(ConnectToMeetingWindow),
+                typeof(EndMeetingWindow),
+            };
+            var alwaysActiveWindows = new[] {
+                typeof(RoundMenuWindow),
+                typeof(LateralMenuWindow),
+                typeof(LoggerWindow),
+            };
+            if (!singleWindowsType.Contains(win.GetType()))
+                return;
+
+            // Invoke blocks the caller until the window has been shown on the UI thread.
+            Application.Current.Dispatcher.Invoke(() => ShowSingleWindow(win, singleWindowsType, alwaysActiveWindows), DispatcherPriority.Send);
+        }
+
+        private void OpenSettings(System.Windows.Forms.MenuItem settingItem)
+        {
+            OpenWindowAsync<SettingWindow>(settingItem, DispatcherPriority.Input).Forget(true);
+        }
+
+        private void OpenVoiceCommands(System.Windows.Forms.MenuItem voiceCommandsItem)
+        {
+            OpenWindowAsync<VoiceCommandsWindow>(voiceCommandsItem, DispatcherPriority.Input).Forget(true);
+        }
+
+        private void OpenNoteWindow()
+        {
+            OpenWindowAsync<TextNoteWindow>(null, DispatcherPriority.Input).Forget(true);
+        }
+
+        private void CloseNoteWindow()
+        {
+            CloseWindowAsync<TextNoteWindow>(DispatcherPriority.Input, null).Forget(true);
+        }
+
+        private void OpenMeetingShareWindow()
+        {
+            OpenWindowAsync<ShareMeetingWindow>(null, DispatcherPriority.Input).Forget(true);
+        }
+
+        private void OpenDocumentWindow()
+        {
+            OpenWindowAsync<DocumentsWindow>(null, DispatcherPriority.Input).Forget(true);
+        }
+
+        private void OpenFileExplorerWindow(string filePath)
+        {
+            // InvokeAsync returns at once, without waiting for the explorer to open.
+            Application.Current.Dispatcher.InvokeAsync(() => OpenFileExplorer(filePath), DispatcherPriority.Send);
+        }
+
+        private void OpenSnipping()
+        {
+            OpenWindowAsync<SnippingWindow>(null, DispatcherPriority.Input).Forget(true);
+        }
+
+        private void DeactivateWhiteboard()
+        {
+            // Runs at Normal priority, so it is queued behind pending Send-priority work such as
+            // CloseWhiteboard.
+            Application.Current.Dispatcher.InvokeAsync(() => { IsWhiteboardActive = false; }, DispatcherPriority.Normal);
+        }
+
+        private void ApplyState(bool value)
+        {
+            Application.Current.Dispatcher.InvokeAsync(() => ApplyStateValue(value), DispatcherPriority.Send);
+        }
+
+        private void ChangeDesktopMenu(DesktopMenuType value)
+        {
+            Application.Current.Dispatcher.InvokeAsync(() => ApplyDesktopMenu(value), DispatcherPriority.Send);
+        }
+
+        private void ActivateWhiteboard()
+        {
+            Application.Current.Dispatcher.InvokeAsync(() => { IsWhiteboardActive = true; }, DispatcherPriority.Send);
+        }
+
+        /// <summary>
+        /// When the whiteboard is off, this turns it on instead of adding a page. A new page is
+        /// only requested while it is already active.
+        /// </summary>
+        private void AddWhiteboardPage()
+        {
+            Application.Current.Dispatcher.InvokeAsync(() =>
+            {
+                if (IsWhiteboardActive)
+                    Messenger.Default.Notify("AppNewPage");
+                else
+                    IsWhiteboardActive = true;
+            }, DispatcherPriority.Send);
+        }
+
+        private void CloseWhiteboard()
+        {
+            Application.Current.Dispatcher.InvokeAsync(() => { IsWhiteboardActive = false; }, DispatcherPriority.Send);
+        }
+
+        private Task StartScreenCaptureAsync()
+        {
+            return ScreenCaptureAsync(true);
+        }
+
+        private Task StartPrintScreenAsync()
+        {
+            return PrintScreenAsync();
+        }
+
+        private void OpenLauncherWindow()
+        {
+            OpenWindowAsync<LauncherWindow>(null, DispatcherPriority.Input).Forget(true);
+        }
+
+        /// <summary>
+        /// Invoke is synchronous, so the windows have been closed by the time this returns. Windows
+        /// in excludeWindows are left open.
+        /// </summary>
+        private void CloseWindows(List<Window> excludeWindows)
+        {
+            Application.Current.Dispatcher.Invoke(() =>
+            {
+                CloseAllWindow(excludeWindows);
+            }, DispatcherPriority.Send);
+        }
+
+        /// <summary>
+        /// Reacts only to ApplicationManager's DrawingMode changing to Off; every other module,
+        /// property or mode is ignored.
+        /// </summary>
+        private void OnPropertyChangedEventForPointer(object module, string propertyName, object propertyValue)
+        {
+            if (module is ApplicationManager)
+            {
+                if (propertyName == nameof(ApplicationManager.DrawingMode))
+                {
+                    if ((DrawingMode)propertyValue != DrawingMode.Off)
+                        return;
+                    Application.Current.Dispatcher.InvokeAsync(() => { IsWhiteboardActive = false; }, DispatcherPriority.Send);
+                }
+            }
+        }
+
+        private void PressEscape(LauncherItem item)
+        {
+            // This runs synchronously, so the whiteboard is already off before the keystrokes are
+            // sent.
+            Application.Current.Dispatcher.Invoke(delegate
+            {
+                IsWhiteboardActive = false;
+                return false;
+            });
+            // Presses Ctrl, then Esc, then releases both; flag 2 is the key-up event. Ctrl+Esc is
+            // the standard Windows shortcut for opening the Start menu.
+            SystemUtils.keybd_event(0x11, 0, 0, UIntPtr.Zero);
+            SystemUtils.keybd_event(0x1B, 0, 0, UIntPtr.Zero);
+            SystemUtils.keybd_event(0x11, 0, 2, UIntPtr.Zero);
+            SystemUtils.keybd_event(0x1B, 0, 2, UIntPtr.Zero);
+        }
+
+        /// <summary>
+        /// A null or empty value does nothing. The whiteboard is switched off synchronously before
+        /// the tile is launched.
+        /// </summary>
+        private void LaunchTile(string value, string parameter)
+        {
+            try
+            {
+                if (!string.IsNullOrEmpty(value))
+                {
+                    Application.Current.Dispatcher.Invoke(delegate
+                    {
+                        IsWhiteboardActive = false;
+                        return false;
+                    });
+                    MetroManager.Default.LaunchAppAsync(value, null).Forget(true);
+                }
+            }
+            catch(Exception exception)
+            {
+                // Only exceptions thrown before the launch call returns are logged here. The
+                // launch task itself is handed to Forget.
+                ServiceLocator.Default.Resolve<ILogger>()?.Error(exception);
+            }
+        }
+
+        /// <summary>
+        /// A null or empty value does nothing. Otherwise the whiteboard is turned off and the
+        /// process is started with parameter as its arguments.
+        /// </summary>
+        private void AppLaunch(string value, string parameter)
+        {
+            try
+            {
+                if (!string.IsNullOrEmpty(value))
+                {
+                    Application.Current.Dispatcher.Invoke(delegate
+                    {
+                        IsWhiteboardActive = false;
+                        return false;
+                    });
+                    System.Diagnostics.Process.Start(value, parameter);
+                }
+            }
+            catch(Exception exception)
+            {
+                // Errors from Process.Start, such as a missing file, are logged rather than
+                // rethrown.
+                ServiceLocator.Default.Resolve<ILogger>()?.Error(exception);
+            }
+        }
+    }
+}

@@ -1,0 +1,97 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Markup;
+using System.Windows.Interactivity;
+using System.Threading.Tasks;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.Http.Formatting;
+using System.Windows.Media.Animation;
+using System.Windows.Threading;
+using System.Windows.Controls.Primitives;
+using System.Web;
+using System.Collections.Concurrent;
+using System.Runtime.Serialization.Json;
+using System.Linq.Expressions;
+using System.IO.Compression;
+using System.Runtime.CompilerServices;
+using ZXing;
+using System.Windows.Media.Effects;
+using DravoVo.Utils;
+
+namespace DravoVo {
+    /// <summary>
+    /// CalendarControl
+    /// </summary>
+    public partial class CalendarControl : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector {
+
+        /// <summary>
+        /// async void: an exception thrown after an await is not returned to the caller.
+        /// </summary>
+        protected override async void OnInitialized(EventArgs e) {
+            // Misc startup stuff
+            isClosed = false;
+            this.UpdateLayout();
+            RefreshWhiteboardButtonDataAndVisibility();
+
+            ((App)App.Current).PropertyChanged += Application_PropertyChanged;
+            ApplicationManager.Default.PropertyChanged += ApplicationManager_PropertyChanged;
+
+            // Centres a 400-unit-wide column: with ActualWidth 1000 the margin is (1000 / 2) - 200
+            // = 300 on each side. It relies on the UpdateLayout call above having given
+            // ActualWidth a value.
+            var margin = ((this.ActualWidth / 2) - 200);
+            this.CalendarList.FindRecursiveChildByName<Panel>("PART_Panel", 1000).Margin = new Thickness(margin, 40, margin, 40);
+
+            IsBusy = true;
+
+            // The timer is only created and given its Tick handler here. Nothing in this method
+            // starts it.
+            autoUpdateCalendarMeetingTimer = new DispatcherTimer(DispatcherPriority.ContextIdle)
+            {
+                Interval = TimeSpan.FromSeconds(5)
+            };
+            autoUpdateCalendarMeetingTimer.Tick += (sx, ex) => UpdateCalendarAsync();
+            Func<Task> startCalendarUpdateAsync = () => UpdateCalendarAsync();
+
+            // Gives the control a short pause before the first load. If it was closed during the
+            // pause, the load is skipped.
+            await Task.Delay(200);
+
+            if (isClosed)
+            {
+                return;
+            }
+
+            await startCalendarUpdateAsync();
+
+            // The control may have closed while the first load ran. Returning here keeps the
+            // messenger actions, the manipulation handler and the reload button from being set up
+            // on a closed control.
+            if (isClosed)
+            {
+                return;
+            }
+
+            Messenger.Default.RegisterAction(this, "AppCalendarServiceUpdated", new Action(() => startCalendarUpdateAsync()));
+            Messenger.Default.RegisterAction(this, "AppMeetingDisposed", new Action(() => startCalendarUpdateAsync()));
+
+            var parentManipulatorElement = this.FindRecursiveParent<FrameworkElement>((el) => el.IsManipulationEnabled, 1000);
+            if (parentManipulatorElement != null)
+            {
+                var startingManipulation = new EventHandler<System.Windows.Input.ManipulationStartingEventArgs>((sx, ex) =>
+                {
+                });
+                parentManipulatorElement.InsertRouteEventHandler("ManipulationStarting", startingManipulation);
+                this.Unloaded += (sx, ex) => parentManipulatorElement.ManipulationStarting -= startingManipulation;
+            }
+
+            // IsBusy stays true until the first load and the wiring are done, or stays set if the
+            // control closes part way.
+            IsBusy = false;
+
+            CalendarReloadButton.Click += (sx, ex) => startCalendarUpdateAsync();
+        }
+    }
+}

@@ -1,0 +1,93 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using DravoVo.Utils;
+
+
+namespace DravoVo
+{
+    /// <summary>
+    /// Interaction logic for Connect to meeting window
+    /// </summary>
+    public partial class ConnectToMeetingWindow
+    {
+        private async void OnCameraDeviceClick(object sender, RoutedEventArgs e)
+        {
+            var clickedButton = sender as FrameworkElement;
+            try
+            {
+                var qrControl = CamContainer.FindRecursiveChild<QrWebCamControl>(null, 1000, false);
+                // Blocks repeat clicks for the 500 ms delay; the finally block restores the button
+                // even on error.
+                clickedButton.IsHitTestVisible = false;
+                await Task.Delay(500);
+                // The window may have started closing during the delay.
+                if (!this.isClosing)
+                {
+                    // Wraps to the first camera after maxCameraIndex, so clicks cycle through all
+                    // cameras.
+                    this.cameraIndex = this.cameraIndex == this.maxCameraIndex ? 0 : this.cameraIndex + 1;
+                    if (qrControl != null)
+                        qrControl.SetCameraIndex(this.cameraIndex);
+                }
+            }
+            catch
+            {
+            }
+            finally
+            {
+                clickedButton.IsHitTestVisible = true;
+            }
+        }
+
+        /// <summary>
+        /// Probes whether the hub accepts a TCP connection within 100 ms, or sooner if the caller's
+        /// token is cancelled. Any failure, including timeout, gives false rather than an
+        /// exception.
+        /// </summary>
+        private static async Task<bool> WaitHubDiscovery(CancellationToken token, IPAddress hubIP, int hubPort)
+        {
+            if (token.IsCancellationRequested)
+                return false;
+
+            TcpClient socket = null;
+            var cts = new CancellationTokenSource();
+            try
+            {
+                socket = new TcpClient(AddressFamily.InterNetwork);
+                cts.CancelAfter(TimeSpan.FromMilliseconds(100));
+                // The callback reads cts through the captured variable, so once the finally block
+                // sets it to null, a late cancellation does nothing.
+                token.Register(() => cts?.TryCancel());
+                await socket.ConnectAsync(hubIP, hubPort)
+                    .WithCancellation(cts.Token);
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+            finally
+            {
+                cts?.TryCancel();
+                cts?.Dispose();
+                cts = null;
+                socket?.Dispose();
+                socket = null;
+            }
+        }
+    }
+    public class ServerConnection
+    {
+        /// <summary>
+        /// Gets or sets the base URL of the server.
+        /// </summary>
+        public string ServerUrl { get; set; }
+        public string MeetingId { get; set; }
+        public string PIN { get; set; }
+        public string ModeratorPIN { get; set; }
+    }
+}

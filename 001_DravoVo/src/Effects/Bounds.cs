@@ -1,0 +1,5 @@
+namespace DravoVo.Effects
+{
+    using System.Windows;
+    using System.Windows.Media.Media3D;
+}

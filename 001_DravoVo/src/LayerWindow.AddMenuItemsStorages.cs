@@ -1,0 +1,10 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace DravoVo
+{
+	public partial class LayerWindow : BaseWindow
+	{
+	}
+
+}

@@ -1,0 +1,6 @@
+namespace DravoVo
+{
+  public partial class LayerWindow : BaseWindow
+  {
+  }
+}

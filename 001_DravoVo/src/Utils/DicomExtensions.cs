@@ -1,0 +1,4 @@
+namespace DravoVo.Utils
+{
+    using System.Windows;
+}

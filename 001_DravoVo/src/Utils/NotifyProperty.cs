@@ -1,0 +1,5 @@
+namespace DravoVo.Utils
+{
+    using System.Runtime.CompilerServices;
+    using System.Windows.Threading;
+}

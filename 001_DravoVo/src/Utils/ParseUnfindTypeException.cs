@@ -1,0 +1,9 @@
+using System;
+
+namespace DravoVo.Utils
+{
+    [Serializable]
+    public partial class ParseUnfindTypeException : ParseException
+    {
+    }
+}

@@ -1,0 +1,34 @@
+namespace DravoVo.Utils
+{
+    using System.Net.Http;
+    using System.Net.Http.Headers;
+
+    /// <summary>
+    /// Supported conferencing services; Others covers anything not listed.
+    /// </summary>
+    public enum MeetingProvider
+    {
+        DefaultMeeting,
+        Webex,
+        Meet,
+        GoToMeeting,
+        ConX,
+        JoinMe,
+        LifeSize,
+        Teams,
+        SmartShell,
+        Skype,
+        Zoom,
+        Others
+    }
+
+    /// <summary>
+    /// Where a meeting is hosted.
+    /// </summary>
+    public enum MeetingType
+    {
+        Local,
+        Remote,
+        Server
+    }
+}

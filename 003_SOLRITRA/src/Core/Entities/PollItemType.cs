@@ -1,0 +1,11 @@
+namespace SOLRITRA.Core.Entities
+{
+    public enum PollItemType
+    {
+        ShortAnswer, 
+        TrueFalse, 
+        MultipleChoice, 
+        MultipleAnswer, 
+        Opinion 
+    }
+}

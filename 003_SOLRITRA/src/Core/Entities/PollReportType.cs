@@ -1,0 +1,8 @@
+namespace SOLRITRA.Core.Entities
+{
+    public enum PollReportType
+    {
+        AggregateResponse,      
+        DetailsResponse
+    }
+}

@@ -1,0 +1,10 @@
+namespace SOLRITRA.Core.Entities
+{
+    public enum PollReportTypeRequest
+    {
+        None,        
+        Aggregate, 
+        Details,
+        All
+    }
+}
