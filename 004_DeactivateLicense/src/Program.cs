@@ -6,6 +6,10 @@ using System.Net;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
 using DeactivateLicense.Utils;
+using DravoVo.License;
+using Galvitia.SOLRITRA.Connectors;
+using SOLRITRA.Core.Common;
+using UHWID;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
