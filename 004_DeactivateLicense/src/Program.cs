@@ -8,6 +8,7 @@ using System.Runtime.CompilerServices;
 using DeactivateLicense.Utils;
 using DravoVo.License;
 using Galvitia.SOLRITRA.Connectors;
+using SOLRITRA.Core;
 using SOLRITRA.Core.Common;
 using UHWID;
 using Newtonsoft.Json;
@@ -118,7 +119,7 @@ namespace DeactivateLicense
                     {
                         Seat = new ActivationSeat
                         {
-                            DeviceName = GetMachineComputerDescriptionOrName(),
+                            DeviceName = NetworkUtils.GetMachineComputerDescriptionOrName(),
                             DeviceUUID = deviceId,
                             Active = false,
                             InstalledVersion = null
@@ -198,41 +199,6 @@ namespace DeactivateLicense
             }
 
             return succeeded;
-        }
-
-        // This function gets the machine computer description or return the machine computer name
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        static string GetMachineComputerDescriptionOrName()
-        {
-            string computerDescription = null;
-
-            try
-            {
-                using (var mc = new ManagementClass("Win32_OperatingSystem"))
-                using (var moc = mc.GetInstances())
-                using (var enumerator = moc.GetEnumerator())
-                    while (enumerator.MoveNext())
-                    {
-                        var properties = (ManagementObject)enumerator.Current;
-
-                        // Takes the first OS instance that exposes Description; a null Value would
-                        // throw and be swallowed by the empty catch below.
-                        if (properties.Properties["Description"] != null)
-                        {
-                            computerDescription = properties.Properties["Description"].Value.ToString();
-                            break;
-                        }
-                    }
-            }
-            catch
-            {
-            }
-
-            // Falls back to the machine name when WMI fails or the description is blank.
-            if (string.IsNullOrEmpty(computerDescription))
-                return Environment.MachineName;
-
-            return computerDescription;
         }
     }
 }

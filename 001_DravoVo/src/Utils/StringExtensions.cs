@@ -43,29 +43,10 @@ namespace DravoVo.Utils
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static string RightToFirst(this string value, string find, bool includeFind = true, StringComparison comparison = StringComparison.OrdinalIgnoreCase)
-        {
-            // A null or empty value or marker returns the value unchanged instead of throwing.
-            if (!string.IsNullOrEmpty(value) && !string.IsNullOrEmpty(find))
-            {
-                int index = value.IndexOf(find, comparison);
-                if (index >= 0)
-                {
-                    // With includeFind false the result starts just after the marker; a marker at
-                    // the very end yields an empty string.
-                    return value.Substring(includeFind ? index : index + find.Length);
-                }
-            }
-            return value;
-        }
+            => SOLRITRA.Core.Extensions.StringExtensions.RightToFirst(value, find, includeFind, comparison);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static string GetShortGuid()
-        {
-            var guid = Guid.NewGuid();
-            // Dropping '/', '+' and '=' from the 24-character Base64 form leaves at most 22
-            // characters, and fewer when the random bytes produce '/' or '+'.
-            return Regex.Replace(Convert.ToBase64String(guid.ToByteArray()), "[/+=]", "");
-        }
+        public static string GetShortGuid() => SOLRITRA.Core.Extensions.StringExtensions.GetShortGuid();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static string GeneratePassword(int length, bool onlyNumber = false)
@@ -82,20 +63,7 @@ namespace DravoVo.Utils
                letters = new string[] { "A", "B", "C", "D", "E", "F", "G", "H", "L", "M", "N", "P", "R", "S", "T", "U", "V", "W", "X", "Y", "Z", "2", "3", "4", "5", "6", "7", "8", "9" };
             }
             
-            string str = string.Empty;
-            using (var rng = RandomNumberGenerator.Create())
-            {
-                byte[] buffer = new byte[4];
-                for (int i = 0; i < length; i++)
-                {
-                    rng.GetBytes(buffer);
-                    // Each symbol comes from 4 random bytes taken modulo the set size; a length of
-                    // zero or less returns an empty string.
-                    str += letters[BitConverter.ToUInt32(buffer, 0) % (uint)letters.Length];
-                }
-            }
-
-            return str.ToString();
+            return SOLRITRA.Core.Extensions.StringExtensions.GenerateRandomKey(length, letters);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -116,34 +84,11 @@ namespace DravoVo.Utils
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static string LeftToFirst(this string value, string find, bool includeFind = true, StringComparison comparison = StringComparison.OrdinalIgnoreCase)
-        {
-            if (!string.IsNullOrEmpty(value) && !string.IsNullOrEmpty(find))
-            {
-                int index = value.IndexOf(find, comparison);
-                if (index >= 0)
-                {
-                    // With includeFind true the marker stays at the end of the returned prefix.
-                    return value.Substring(0, includeFind ? index + find.Length : index);
-                }
-            }
-            return value;
-        }
+            => SOLRITRA.Core.Extensions.StringExtensions.LeftToFirst(value, find, includeFind, comparison);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static string LeftToLast(this string value, string find, bool includeFind = true, StringComparison comparison = StringComparison.OrdinalIgnoreCase)
-        {
-            if (!string.IsNullOrEmpty(value) && !string.IsNullOrEmpty(find))
-            {
-                int index = value.LastIndexOf(find, comparison);
-                if (index >= 0)
-                {
-                    // Everything up to the last occurrence is kept, with the marker included or
-                    // not as includeFind says.
-                    return value.Substring(0, includeFind ? index + find.Length : index);
-                }
-            }
-            return value;
-        }
+            => SOLRITRA.Core.Extensions.StringExtensions.LeftToLast(value, find, includeFind, comparison);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static T[] SplitTo<T>(this string value, string delimiter, bool trim = false)
@@ -256,12 +201,6 @@ namespace DravoVo.Utils
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static int ExtractNumber(this string value)
-        {
-            if (string.IsNullOrEmpty(value)) return 0;
-            // Every non-digit is removed and the remaining digits are joined, so "a1b2" gives 12
-            // and digits from separate groups merge.
-            return Converter.ToInteger(String.Join(null, System.Text.RegularExpressions.Regex.Split(value, "[^\\d]")));
-        }
+        public static int ExtractNumber(this string value) => SOLRITRA.Core.Extensions.StringExtensions.ExtractNumber(value);
     }
 }

@@ -8,8 +8,6 @@ using System.Windows.Controls;
 using System.Web.Http.Routing;
 using System.Net;
 using System.Net.Sockets;
-using SOLRITRA.Core.DomainToDatabase;
-using SOLRITRA.Core.Common.Caching;
 
 namespace SOLRITRA.Core.Common
 {

@@ -11,7 +11,7 @@ namespace SOLRITRA.Core.Common
     /// notification runs every delegate registered under that name with the notification's
     /// arguments (missing trailing arguments are passed as their type's default).
     /// </summary>
-    public class Messenger
+    public class Messenger : IDisposable
     {
         private class Registration
         {
@@ -92,6 +92,15 @@ namespace SOLRITRA.Core.Common
                 else
                     registration.Context.Send(_ => Invoke(registration.Action, new object[] { value }), null);
             }
+        }
+
+        /// <summary>
+        /// Drops every registration, so later notifications reach no one.
+        /// </summary>
+        public void Dispose()
+        {
+            lock (registrations)
+                registrations.Clear();
         }
 
         private Registration[] Find(string name)

@@ -12,7 +12,7 @@ namespace SOLRITRA.Core.Common
 
     public class NSiteLogger : ISiteLogger
     {
-        private readonly Logger logger;
+        private readonly NLog.Logger logger;
  
         public NSiteLogger(string loggerName)
         {

@@ -22,6 +22,51 @@ namespace SOLRITRA.Core.Common
         public static TypeResolver Default => defaultInstance.Value;
 
         /// <summary>
+        /// Starts with the C# names of the types that JsonObject carries between client and server.
+        /// </summary>
+        public TypeResolver()
+        {
+            locker = new object();
+            knowTypes = new Dictionary<string, Type>()
+            {
+                { "string", typeof(string) },
+                { "int", typeof(int) },
+                { "short", typeof(Int16) },
+                { "long", typeof(Int64) },
+                { "timespan", typeof(TimeSpan) },
+                { "ushort", typeof(UInt16) },
+                { "uint", typeof(UInt32) },
+                { "ulong", typeof(UInt64) },
+                { "decimal", typeof(decimal) },
+                { "double", typeof(double) },
+                { "float", typeof(float) },
+                { "bool", typeof(bool) },
+                { "datetime", typeof(DateTime) },
+                { "datetimeoffset", typeof(DateTimeOffset) },
+                { "char", typeof(Char) },
+                { "byte", typeof(byte) },
+                { "sbyte", typeof(sbyte) },
+                { "object", typeof(object) },
+                { "guid", typeof(Guid) },
+                { "uri", typeof(Uri) },
+                { "jarray", typeof(Newtonsoft.Json.Linq.JArray) }
+            };
+        }
+
+        /// <summary>
+        /// Names a type (kept lower-cased, as lookups try it), or points a known name at another type.
+        /// </summary>
+        public bool AddOrUpdateKnowTypes(string typeName, Type type)
+        {
+            if (String.IsNullOrWhiteSpace(typeName) || type == null)
+                return false;
+
+            lock (locker)
+                knowTypes[typeName.ToLower().Trim()] = type;
+            return true;
+        }
+
+        /// <summary>
         /// Resolve a Type from its string name
         /// </summary>
         /// <param name="typeName">type in string format: PLUItems[], PluItems[]</param>

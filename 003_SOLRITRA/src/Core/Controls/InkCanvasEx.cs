@@ -53,7 +53,7 @@ namespace SOLRITRA.Core.Controls
                 // Incoming points are scaled to this canvas's current RenderSize before use.
                 data.Resize(RenderSize);
 
-                if (data.Mode == StrokeMode.Ink)
+                if (data.Mode == StrokeMode.Draw)
                 {
                     if (data.State == StrokeState.Down || data.State == StrokeState.Move)
                     {

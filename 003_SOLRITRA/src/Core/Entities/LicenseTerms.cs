@@ -1,4 +1,3 @@
-using Microsoft.AspNet.SignalR.Protocol;
 using Newtonsoft.Json;
 using SOLRITRA.Core.Common;
 using System;

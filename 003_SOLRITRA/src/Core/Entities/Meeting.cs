@@ -777,8 +777,8 @@ namespace SOLRITRA.Core.Entities
         /// <summary>
         /// Salva i dati di avanzamento meeting con un delay o direttamente qualora la chiamata risulti bloccata.
         /// </summary>
-        /// <param name="millisecondsDelay">Millisecondi di attesa prima di effettuare il salvataggio.</param>
-        public void SaveData(int millisecondsDelay = 5000) //Salvo il progetto dopo il delay impostato ...
+        /// <param name="throttleInMS">Millisecondi di attesa prima di effettuare il salvataggio.</param>
+        public void SaveData(int throttleInMS = 5000) //Salvo il progetto dopo il delay impostato ...
         {
             var liveToken = this.liveToken;
 
@@ -799,7 +799,7 @@ namespace SOLRITRA.Core.Entities
             IsPageSizeInitialized = true;
 
             // Zero or a negative delay saves now, on the calling thread.
-            if (millisecondsDelay <= 0)
+            if (throttleInMS <= 0)
             {
                 SaveDataInternal();
                 return;
@@ -807,7 +807,7 @@ namespace SOLRITRA.Core.Entities
             saveCTS = new CancellationTokenSource();
             var saveToken = saveCTS.Token;
             // OnlyOnRanToCompletion: a delay canceled by a newer call or by Dispose never saves.
-            Task.Delay(millisecondsDelay, saveToken)
+            Task.Delay(throttleInMS, saveToken)
                 .ContinueWith(task => SaveDataInternal(), TaskContinuationOptions.OnlyOnRanToCompletion);
         }
 

@@ -21,6 +21,38 @@ namespace SOLRITRA.Core.Entities
         public const string AppVersionClaimType = "AppVersion";
         public const string ApiVersionClaimType = "ApiVersion";
 
+        /// <summary>
+        /// The identity a meeting token carries: the user's nickname as its name, and the meeting,
+        /// the device, the user's ids and versions and each role as claims.
+        /// </summary>
+        public MeetingConnectionIdentity(MeetingConnection connection)
+            : base(connection.User?.UserNickname ?? string.Empty, "Bearer")
+        {
+            var user = connection.User ?? new MeetingUser();
+            AddClaim(MeetingIdClaimType, connection.MeetingId.ToString());
+            AddClaim(NameIdentifierClaimType, user.DeviceUniqueId);
+            AddClaim(UserIdClaimType, user.UserId);
+            AddClaim(DeviceOsClaimType, user.DeviceOs);
+            AddClaim(AppVersionClaimType, user.AppVersion);
+            AddClaim(ApiVersionClaimType, user.ApiVersion);
+            user.Roles?.ForEach(role => AddClaim(RoleClaimType, role));
+        }
+
+        /// <summary>
+        /// Rebuilds the identity from the claims a resolved token holds.
+        /// </summary>
+        public MeetingConnectionIdentity(ClaimsIdentity identity)
+            : base(identity.Name ?? string.Empty, identity.AuthenticationType ?? "Bearer")
+        {
+            AddClaims(identity.Claims.Where(c => c.Type != identity.NameClaimType));
+        }
+
+        private void AddClaim(string type, string value)
+        {
+            if (value != null)
+                AddClaim(new Claim(type, value));
+        }
+
         public Guid MeetingId
         {
             get

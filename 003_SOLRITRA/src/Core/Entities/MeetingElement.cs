@@ -8,6 +8,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Ink;
 
 namespace SOLRITRA.Core.Entities
@@ -162,6 +163,32 @@ namespace SOLRITRA.Core.Entities
         [JsonIgnore]
         public InkCanvasEx InkCanvas => inkCanvas;
 
+        /// <summary>
+        /// Json.NET builds elements through this constructor too, so each element draws on its own
+        /// canvas in the meeting container and reports file changes to its meeting's messenger.
+        /// </summary>
+        [JsonConstructor]
+        public MeetingElement(Guid meetingId)
+        {
+            liveCTS = new CancellationTokenSource();
+            liveToken = liveCTS.Token;
+            MeetingId = meetingId;
+            _BaseStrokes = new Dictionary<int, List<SimpleStroke>>();
+
+            messenger = ServiceLocator.Default.ResolveKey<Messenger>(string.Format("MeetingMessenger[{0}]", meetingId));
+            var container = ServiceLocator.Default.ResolveKey<Canvas>(string.Format("MeetingContainer[{0}]", meetingId));
+
+            InkCanvasEx newInkCanvas = null;
+            container?.TryDispatcherInvoke(() =>
+            {
+                newInkCanvas = new InkCanvasEx(Size);
+                container.Children.Add(newInkCanvas);
+            });
+            // Dispose cancels the live token, which takes the canvas out of the container.
+            liveToken.Register(() => container?.TryDispatcherInvoke(() => container.Children.Remove(newInkCanvas)));
+            inkCanvas = newInkCanvas;
+        }
+
         public void Dispose()
         {
             // Repeated calls return early once cancellation is requested, so the source is
@@ -238,7 +265,7 @@ namespace SOLRITRA.Core.Entities
             inkCanvas?.TryDispatcherInvoke(() => inkCanvas.OnStrokeData(data));
             hasPendingStrokesData = true;
             //every normal stroke means an element change
-            if (data.State == StrokeState.Normal)
+            if (data.State == StrokeState.Up)
             {
                 EnsureStrokesUpdated();
             }

@@ -313,7 +313,7 @@ namespace SOLRITRA.Core.Entities
 
             // A stroke that is still in progress only marks the page stale; a stroke in the
             // default state is synced into Strokes at once.
-            if (data.State != default(StrokeDataState))
+            if (data.State != default(StrokeState))
                 hasPendingStrokesData = true;
             else
                 EnsureStrokesUpdated();

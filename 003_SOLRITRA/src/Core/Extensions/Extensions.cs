@@ -1,7 +1,6 @@
 using System;
 using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
-using SOLRITRA.Core.Common.Utility;
 using System.Reflection;
 using System.ComponentModel;
 

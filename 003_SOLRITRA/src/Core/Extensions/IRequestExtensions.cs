@@ -6,6 +6,7 @@ using SOLRITRA.Core.Common;
 using SOLRITRA.Core.Http;
 using System;
 using System.Collections.Generic;
+using System.Net.Http;
 
 namespace SOLRITRA.Core.Extensions
 {
@@ -37,6 +38,21 @@ namespace SOLRITRA.Core.Extensions
         /// </summary>
         /// <param name="request"></param>
         public static void IncreaseIpErrors(this IRequest request) => IPBlocker.IncreaseErrors(request.GetClientIpAddress());
+
+        /// <summary>
+        /// Returns the Web API request's IP Address, from the OWIN environment that an OWIN host
+        /// keeps among the request's properties; empty when there is none.
+        /// </summary>
+        public static string GetClientIpAddress(this HttpRequestMessage request)
+        {
+            object environment = null, clientIp = null;
+            request?.Properties.TryGetValue("MS_OwinEnvironment", out environment);
+            return (environment as IDictionary<string, object>)?.TryGetValue("server.RemoteIpAddress", out clientIp) == true ? Converter.ToString(clientIp, string.Empty) : string.Empty;
+        }
+
+        public static bool HasIpExceededErrors(this HttpRequestMessage request) => IPBlocker.HasExceededErrors(request.GetClientIpAddress());
+
+        public static void IncreaseIpErrors(this HttpRequestMessage request) => IPBlocker.IncreaseErrors(request.GetClientIpAddress());
 
         /// <summary>
         /// Returns the <see cref="HostContext"/> from transport.

@@ -26,16 +26,20 @@ namespace SOLRITRA.Core.Extensions
             // Later calls in this class read these options; with none set, those calls throw a
             // null reference error instead of the explicit message.
             CurrentServerOptions = options;
-            app.Use(typeof(MeetingAuthorizationServerMiddleware), app, options);
+            app.Use(typeof(OAuthAuthorizationServerMiddleware), app, options);
         }
 
-        public static OAuthAuthorizationServerOptions CurrentServerOptions;
+        public static OAuthAuthorizationServerOptions CurrentServerOptions
+        {
+            get => MeetingOAuthExtensions.CurrentServerOptions;
+            set => MeetingOAuthExtensions.CurrentServerOptions = value;
+        }
 
         /// <summary>
         /// Builds a signed token whose expiry is issue time plus AccessTokenExpireTimeSpan, e.g.
         /// 10:00 plus 30 minutes gives 10:30.
         /// </summary>
-        public async static Task<MeetingAuthToken> CreateMeetingTokenAsync(this MeetingConnection meetingConnection)
+        public async static Task<MeetingAuthToken> CreateMeetingTokenAsync(MeetingConnection meetingConnection)
         {
             string accessToken;
 
@@ -72,7 +76,7 @@ namespace SOLRITRA.Core.Extensions
             // The meeting service is resolved per call and disposed straight after the lookup.
             using (IBalanceMeetingService meetingService = ServiceLocator.Default.Resolve<IBalanceMeetingService>())
             {
-                serverUrl = await meetingService.GetMeetingServerUrlAsync(meetingConnection.MeetingId);
+                serverUrl = await meetingService.GetMeetingServerAsync(meetingConnection.MeetingId);
             }
 
             MeetingAuthToken meetingToken = new MeetingAuthToken()
@@ -90,7 +94,7 @@ namespace SOLRITRA.Core.Extensions
         /// Unprotects a token and rejects it once its expiry has passed; a ticket with no expiry is
         /// never rejected here.
         /// </summary>
-        public static MeetingConnectionIdentity ResolveMeetingToken(this string token)
+        public static MeetingConnectionIdentity ResolveMeetingToken(string token)
         {
             DateTimeOffset currentUtc;
             AuthenticationTicket ticket;

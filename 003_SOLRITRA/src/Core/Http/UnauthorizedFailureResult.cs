@@ -9,8 +9,7 @@ using Newtonsoft.Json;
 namespace SOLRITRA.Core.Http
 {
     /// <summary>
-    /// Properties have private setters and no constructor sets them, so Request, ErrorCode and
-    /// ErrorMessage stay null unless assigned inside this class.
+    /// Properties have private setters; the constructor sets Request, ErrorCode and ErrorMessage.
     /// </summary>
     public class UnauthorizedFailureResult : IHttpActionResult
     {
@@ -25,6 +24,13 @@ namespace SOLRITRA.Core.Http
         #endregion
 
         #region Constructor/Destructor
+
+        public UnauthorizedFailureResult(HttpRequestMessage request, string errorCode, string errorMessage)
+        {
+            Request = request;
+            ErrorCode = errorCode;
+            ErrorMessage = errorMessage;
+        }
 
         #endregion
 

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using SOLRITRA.Core.Common;
 using SOLRITRA.Core.Entities;
-using SOLRITRA.Core.Managers;
 using SOLRITRA.Core.Providers;
 
 namespace SOLRITRA.Core.Services

@@ -6,13 +6,23 @@ using System.Threading.Tasks;
 
 namespace SOLRITRA.Core.Services
 {
-    public abstract class StorageBase
+    public abstract partial class StorageBase
     {
         protected const string globalChatFolder = "GlobalChatFiles";
 
         protected IMeetingFileServerInfo meetingFileServerInfo;
         protected IGlobalChatFileServerInfo globalChatFileServerInfo;
         protected IPollFileServerInfo pollFileServerInfo;
+
+        /// <summary>
+        /// The file infos are the ones the program registers in the service locator.
+        /// </summary>
+        protected StorageBase()
+        {
+            meetingFileServerInfo = ServiceLocator.Default.Resolve<IMeetingFileServerInfo>();
+            globalChatFileServerInfo = ServiceLocator.Default.Resolve<IGlobalChatFileServerInfo>();
+            pollFileServerInfo = ServiceLocator.Default.Resolve<IPollFileServerInfo>();
+        }
 
         /// <summary>
         /// Checks the total meeting quota first, so code 600 wins over 601 when both limits are

@@ -2,7 +2,6 @@ using Microsoft.Azure.Storage;
 using Microsoft.Azure.Storage.File;
 using SOLRITRA.Core.Common;
 using System.IO;
-using SOLRITRA.Core.Classes;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
