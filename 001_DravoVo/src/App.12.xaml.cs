@@ -12,16 +12,11 @@ using System.IO.Pipes;
 using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Media;
-using DravoVo.Classes;
-using DravoVo.Controls;
 using System.Runtime.CompilerServices;
-using DravoVo.Communication;
 using System.Web;
-using DravoVo.Network;
 using static System.Net.WebRequestMethods;
 using System.Net.NetworkInformation;
 using System.Windows.Shell;
-using DravoVo.Utils.Ultrasonic;
 using System.Windows.Threading;
 
 namespace DravoVo {

@@ -2,8 +2,6 @@ using Camera_NET;
 using CefSharp;
 using NLog;
 using DravoVo.Utils;
-using DravoVo.Utils.Localization;
-using DravoVo.Windows;
 using System;
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;

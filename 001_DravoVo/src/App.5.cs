@@ -1,13 +1,7 @@
 using MediaCaptureWPF;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using Newtonsoft.Json;
-using DravoVo.Collections;
-using DravoVo.Custom;
-using DravoVo.Drawing;
-using DravoVo.Logging;
-using DravoVo.ScreenCapture;
 using DravoVo.Utils;
-using DravoVo.Windows;
 using System;
 using System.IO.Compression;
 using System.Linq;

@@ -14,11 +14,6 @@ using System.Windows.Threading;
 
 using SMART.Meeting;
 
-using DravoVo.BLL;
-using DravoVo.BLL.Models;
-using DravoVo.BLL.Settings;
-using DravoVo.DAL;
-using DravoVo.ViewModel;
 using DravoVo.Utils;
 
 using Newtonsoft.Json;

@@ -5,9 +5,7 @@ using Remago.SOLRITRA.Connectors.EWS.Model;
 using Remago.SOLRITRA.Connectors.EWS.WebDav;
 
 using DravoVo.License;
-using DravoVo.Network;
 using DravoVo.Utils;
-using DravoVo.Whiteboard;
 
 using System;
 using System.Collections.Concurrent;

@@ -5,7 +5,6 @@ using System.Windows.Interactivity;
 using DravoVo.Utils;
 using System.Timers;
 using System.Windows.Controls;
-using DravoVo.ViewModels;
 using System.Net.Http;
 using System.ComponentModel;
 using System.Threading.Tasks;

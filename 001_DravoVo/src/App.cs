@@ -1,7 +1,6 @@
 namespace DravoVo
 {
     using Microsoft.WindowsAPICodePack.Shell;
-    using DravoVo.LocationManager;
     using DravoVo;
     using DravoVo.TouchUtils;
     using DravoVo.Utils;

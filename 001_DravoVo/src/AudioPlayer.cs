@@ -1,4 +1,3 @@
-using Remago.SOLRITRA.Connectors.Entities.Enums;
 using DravoVo.Utils;
 using System;
 using System.IO;

@@ -10,7 +10,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using SharpVectors.Converters;
-using Remago.SOLRITRA.EWS;
 using System.Drawing.Imaging;
 
 

@@ -1,5 +1,4 @@
 using DravoVo.Utils;
-using DravoVo.Authentication.Permissions;
 using System;
 using System.Collections;
 using System.Collections.Generic;

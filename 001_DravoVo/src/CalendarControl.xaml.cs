@@ -15,7 +15,6 @@ namespace DravoVo
   using System.Windows.Documents;
   using System.Windows.Input;
   using System.Windows.Threading;
-  using DravoVo.AccessControl;
   using DravoVo.Utils;
 
   public partial class CalendarControl

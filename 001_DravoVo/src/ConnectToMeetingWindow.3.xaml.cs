@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using DravoVo.Utils;
 using WPFExtensions.Controls;
 using NLog;
-using DravoVo.CameraUWP;
 using System.Threading.Tasks;
 
 namespace DravoVo

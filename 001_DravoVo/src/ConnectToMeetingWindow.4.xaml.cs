@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using DravoVo.Utils;
-using DravoVo.Utils.Entities;
 
 namespace DravoVo
 {

@@ -4,7 +4,6 @@ using System.Linq;
 using iTextSharp.text.pdf;
 using DravoVo.Utils;
 using System.Threading.Tasks;
-using DravoVo.Language;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Controls;
@@ -14,8 +13,6 @@ using System.Windows.Ink;
 using System.Windows.Threading;
 using Artefact.Animation;
 using iTextSharp.text;
-using Artefact.Controls;
-using DravoVo.Components;
 
 namespace DravoVo
 {

@@ -1,7 +1,4 @@
 using Artefact.Animation;
-using DravoVo.Camera;
-using DravoVo.Communication;
-using DravoVo.MeetingDialogs;
 using DravoVo.Utils;
 using System;
 using System.Collections.Generic;

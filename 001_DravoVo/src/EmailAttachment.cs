@@ -1,8 +1,5 @@
 using Microsoft.Exchange.WebServices.Data;
 using Microsoft.Win32;
-using Remago.SOLRITRA.Connectors.Entities.Communication.Outlook;
-using Remago.SOLRITRA.EWS;
-using Remago.SOLRITRA.EWS.Utilities;
 using System.Net.Mail;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,6 +1,4 @@
 using Newtonsoft.Json;
-using DravoVo.API;
-using DravoVo.Models;
 using DravoVo.Utils;
 using NLog;
 using System;

@@ -7,7 +7,6 @@ namespace DravoVo
     using System.Text;
     using System.Runtime.CompilerServices;
     using System.Runtime.InteropServices;
-    using Application;
     using System.Linq;
     using System.Threading;
     using System.Threading.Tasks;

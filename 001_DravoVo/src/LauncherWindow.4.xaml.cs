@@ -16,7 +16,6 @@ using Artefact.Log;
 using Artefact.Network;
 using Newtonsoft.Json;
 using DravoVo.Utils;
-using DravoVo.Utils.Extensions;
 using File = DravoVo.Utils.File;
 using Color = System.Windows.Media.Color;
 using System.Windows.Controls.Primitives;

@@ -15,26 +15,12 @@ using System.Windows.Media.Imaging;
 using System.Web.UI;
 using System.ComponentModel;
 using System.IO;
-using DravoVo.Camera.Models;
-using DravoVo.Camera;
-using DravoVo.Controls;
-using DravoVo.DragDrop;
-using DravoVo.Storage;
 using Artefact.Animation;
-using DravoVo.Controls.Prompt;
-using DravoVo.Interfaces;
-using DravoVo.ControlObjects;
 using System.Windows.Interop;
 using DravoVo.Utils;
 using System.Net.Http;
 using System.Web;
 using DravoVo.TouchUtils;
-using DravoVo.Maintenance;
-using DravoVo.Api.Model.Storage;
-using DravoVo.UITypeEditor;
-using DravoVo.SignalRHubs;
-using DravoVo.Api.Model.Plugin;
-using DravoVo.Api.Model.User;
 using System.Windows.Media.Effects;
 
 namespace DravoVo

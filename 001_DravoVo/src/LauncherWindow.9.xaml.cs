@@ -1,10 +1,7 @@
 using CefSharp;
 using CefSharp.Wpf;
 using Gma.QrCodeNet.Encoding.Windows.Render;
-using DravoVo.Models;
-using DravoVo.Services;
 using DravoVo.Utils;
-using DravoVo.ViewModels;
 using System;
 using System.Diagnostics;
 using System.Threading.Tasks;

@@ -1,4 +1,3 @@
-using DravoVo.API;
 using DravoVo.Utils;
 using System;
 using System.Threading;

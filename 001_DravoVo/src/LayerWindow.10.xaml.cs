@@ -5,8 +5,6 @@ using Newtonsoft.Json;
 using Remago.SOLRITRA.EWS;
 using Remago.SOLRITRA.EWS.Exceptions;
 using Remago.SOLRITRA.EWS.Mail;
-using DravoVo.Network;
-using DravoVo.Network.RealTime;
 using DravoVo.Utils;
 using System;
 using System.Linq;

@@ -1,4 +1,3 @@
-using DravoVo.Views.Controls;
 using System.Runtime.CompilerServices;
 
 namespace DravoVo

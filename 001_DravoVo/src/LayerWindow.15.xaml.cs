@@ -1,12 +1,7 @@
 using Gma.QrCodeNet.Encoding;
 using Microsoft.AspNet.SignalR.Client;
 using Newtonsoft.Json;
-using DravoVo.Mago;
-using DravoVo.Modals;
-using DravoVo.MVC;
-using DravoVo.PDFViewer;
 using DravoVo.Utils;
-using DravoVo.Visual;
 using System;
 using System.Drawing;
 using System.IO.Packaging;

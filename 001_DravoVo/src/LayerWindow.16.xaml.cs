@@ -1,8 +1,5 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using DravoVo.Auxiliary;
-using DravoVo.Libraries;
-using DravoVo.Pages;
 using DravoVo.Utils;
 using System;
 using System.Collections.Concurrent;

@@ -13,8 +13,6 @@ using DravoVo.Utils;
 using Artefact.Animation;
 using Artefact.Logging;
 using DravoVo.Properties;
-using DravoVo.Recordings;
-using DravoVo.Interaction.Pointer;
 
 namespace DravoVo
 {

@@ -11,15 +11,11 @@ using MessageBox = DravoVo.Utils.MessageBox;
 using System.Windows.Threading;
 using Newtonsoft.Json;
 using SharedXDelta;
-using DravoVo.Shapes;
 using DravoVo.Utils;
 using System.Web.Services.Description;
-using DravoVo.Controls;
 using Newtonsoft.Json.Linq;
 using System.Threading.Channels;
-using DravoVo.Utils.Extensions;
 using System.DirectoryServices;
-using DravoVo.Utils.Drive;
 
 namespace DravoVo
 {

@@ -9,26 +9,13 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Interop;
 using NLog;
-using DravoVo.Modules.Technologies;
-using DravoVo.Modules.Common;
-using DravoVo.Modules.Technologies.FeatureFilters.DocumentHandling;
-using DravoVo.Modules.Technologies.FeatureFilters.RichMedia;
-using DravoVo.Modules.Technologies.FeatureFilters.WebBoard;
 using App = System.Windows.Application;
 using Cursors = System.Windows.Input.Cursors;
 using Size = System.Windows.Size;
-using DravoVo.CanvasSettings;
 using System.Threading.Tasks;
-using DravoVo.Modules.Application;
-using DravoVo.Modules.Application.Models;
-using DravoVo.Extensions;
-using DravoVo.Modules.Widgets;
 using DravoVo.Utils;
 using System.Windows.Forms;
-using DravoVo.CustomControls;
-using DravoVo.BrowserCEF;
 using Microsoft.Identity.Client;
-using DravoVo.NLogAppenders;
 
 namespace DravoVo
 {

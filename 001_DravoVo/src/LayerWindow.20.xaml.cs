@@ -1,7 +1,4 @@
 using SharpVectors.Converters;
-using DravoVo.CefBrowserControl;
-using DravoVo.HTMLInkParsing;
-using DravoVo.Pages;
 using DravoVo.Properties;
 using DravoVo.Utils;
 using System;

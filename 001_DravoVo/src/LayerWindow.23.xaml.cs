@@ -1,10 +1,6 @@
 using NLog;
 using Remago.SOLRITRA.Connectors.Entities;
 using Remago.SOLRITRA.EWS;
-using DravoVo.Basic;
-using DravoVo.Connector;
-using DravoVo.Controls;
-using DravoVo.Core;
 using DravoVo.Utils;
 using System;
 using System.Collections.Concurrent;

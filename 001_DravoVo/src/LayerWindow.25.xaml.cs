@@ -1,6 +1,3 @@
-using DravoVo.Config;
-using DravoVo.Screens;
-using DravoVo.Services;
 using DravoVo.Utils;
 using System;
 using System.Threading;

@@ -6,8 +6,6 @@ using System.Web;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using DravoVo.Extensions;
-using DravoVo.NLogAppenders;
 using DravoVo.Utils;
 
 namespace DravoVo

@@ -1,9 +1,4 @@
 using Artefact.Animation;
-using DravoVo.CustomVisuals;
-using DravoVo.InkStore;
-using DravoVo.InkTools;
-using DravoVo.Sync;
-using DravoVo.Sync.Logic;
 using DravoVo.Utils;
 using System;
 using System.IO;

@@ -9,8 +9,6 @@ using DravoVo.Utils;
 using System.Windows.Media;
 using System.Windows.Threading;
 using System.Runtime.Remoting.Contexts;
-using DravoVo.Connectors.Entities;
-using DravoVo.Connectors.Entities.Sessions;
 
 namespace DravoVo
 {

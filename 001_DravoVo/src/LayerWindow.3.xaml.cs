@@ -19,8 +19,6 @@ using static DravoVo.Utils.WindowsUtils;
 using static DravoVo.Utils.ControlExtensions;
 using static DravoVo.Utils.Utils;
 using static DravoVo.Utils.WebCommunicationManager;
-using DravoVo.Utils.Minimizer;
-using DravoVo.Utils.Theme;
 
 namespace DravoVo
 {

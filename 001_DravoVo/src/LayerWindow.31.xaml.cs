@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using DravoVo.Model;
 using DravoVo.Utils;
 using static DravoVo.Utils.Helper;
 using SWF = System.Windows.Forms;

@@ -1,7 +1,5 @@
 using SMARTMeetingClient;
 using SMARTMeetingClient.Model;
-using DravoVo.Model;
-using DravoVo.Model.FileManager;
 using DravoVo.Utils;
 using System;
 using System.Threading;

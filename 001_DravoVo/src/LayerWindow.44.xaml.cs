@@ -14,7 +14,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Ink;
 using DravoVo.Utils;
-using DravoVo.Utils.ActionHistory;
 using Brush = System.Windows.Media.Brush;
 using Size = System.Windows.Size;
 using SharpVectors.Renderers.Wpf;

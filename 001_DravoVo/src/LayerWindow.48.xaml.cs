@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using DravoVo.Controls;
 using DravoVo.UserControls;
 using DravoVo.Utils;
 

@@ -11,9 +11,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using DravoVo.Utils;
 using ParallelExtensionsExtras;
-using DravoVo.Controls;
-using DravoVo.Shapes;
-using DravoVo.Utils.Extensions;
 
 namespace DravoVo
 {

@@ -9,7 +9,6 @@ using Artefact.Animation;
 using Newtonsoft.Json;
 using Remago.SOLRITRA.Connectors.Entities.Entities;
 
-using DravoVo.Shared;
 using DravoVo.Utils;
 
 namespace DravoVo

@@ -15,7 +15,6 @@ using System.Windows.Threading;
 
 using Artefact;
 
-using DravoVo.Controls;
 using DravoVo.Utils;
 
 using WP = System.Windows.Point;

@@ -30,7 +30,6 @@ using Camera.WPF;
 using System.Runtime.CompilerServices;
 using Artefact.Animation;
 using System.Windows.Media.Animation;
-using DravoVo.IPC;
 using DravoVo;
 
 namespace DravoVo

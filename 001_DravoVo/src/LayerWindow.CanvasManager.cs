@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using DravoVo.Utils;
-using DravoVo.Utils.AppState;
 
 namespace DravoVo
 {

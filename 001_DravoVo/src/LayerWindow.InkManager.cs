@@ -1,8 +1,4 @@
-using DravoVo.Data;
-using DravoVo.Data.Services;
-using DravoVo.ImageEditor;
 using DravoVo.Utils;
-using DravoVo.Views.Controls;
 using System.Collections;
 using System.Runtime.CompilerServices;
 

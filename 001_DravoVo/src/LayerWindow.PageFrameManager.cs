@@ -1,7 +1,5 @@
 using System.Runtime.CompilerServices;
-using DravoVo.Data;
 using DravoVo.Utils;
-using DravoVo.Views.Controls;
 
 namespace DravoVo
 {

@@ -1,14 +1,9 @@
-using DravoVo.Data;
 using DravoVo.Utils;
-using DravoVo.Utils.AppState;
-using DravoVo.ViewModels;
-using DravoVo.Views.Controls;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Windows;
-using DravoVo.Utils.Validators;
 using System.Runtime.CompilerServices;
 
 namespace DravoVo

@@ -8,7 +8,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using Artefact.Surface.Base;
 using Artefact.Animation;
 using DravoVo.Utils;
 

@@ -7,9 +7,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using CefSharp.Wpf;
-using DravoVo.PDF;
-using DravoVo.RestAPI;
-using DravoVo.Utilities;
 using DravoVo.Utils;
 
 namespace DravoVo

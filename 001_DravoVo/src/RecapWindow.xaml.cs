@@ -7,11 +7,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using DravoVo.CefHelpers;
-using DravoVo.EmailSender;
-using DravoVo.Messaging;
-using DravoVo.Messaging.Events;
-using DravoVo.Sharing;
 using DravoVo.TouchUtils;
 using DravoVo.Utils;
 

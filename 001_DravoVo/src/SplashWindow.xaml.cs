@@ -1,6 +1,4 @@
 using System;
-using DravoVo.OEM;
-using DravoVo.Services;
 using DravoVo.Utils;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,4 +1,3 @@
-using DravoVo.Localization.Resources;
 using Newtonsoft.Json;
 using DravoVo.Utils;
 using System;

@@ -1,9 +1,6 @@
 using Artefact.Shared.Messaging;
 using NLog;
 using Remago.SOLRITRA.EWS;
-using DravoVo.Main;
-using DravoVo.Models;
-using DravoVo.Models.MemEntity;
 using DravoVo.Properties;
 using DravoVo.Utils;
 using System;

@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using Remago.SOLRITRA.Connectors.Entities.Enums;
 using DravoVo.Utils;
-using DravoVo.ViewModels;
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;

@@ -24,39 +24,6 @@ namespace DravoVo.Utils
         Teams = 4,
     }
 
-    public class ADManagerItem
-    {
-        public System.Windows.Media.Imaging.BitmapSource Icon { get; set; }
-        public string Id { get; set; }
-        public string Name { get; set; }
-        public string FullName { get; set; }
-        public string WebUrl { get; set; }
-        public string MimeType { get; set; }
-        public string DriveId { get; set; }
-        public ADManagerItem Parent { get; set; }
-        public virtual ADItemType Type { get; } = ADItemType.None;
-    }
-
-    public class ADManagerTeams : ADManagerItem
-    {
-        public override ADItemType Type { get; } = ADItemType.Teams;
-    }
-
-    public class ADManagerDrive : ADManagerItem
-    {
-        public override ADItemType Type { get; } = ADItemType.Drive;
-    }
-
-    public class ADManagerFile : ADManagerItem
-    {
-        public override ADItemType Type { get; } = ADItemType.File;
-    }
-
-    public class ADManagerFolder : ADManagerItem
-    {
-        public override ADItemType Type { get; } = ADItemType.Folder;
-    }
-
     public class ADDriveManager : ObservableObject
     {       
         private System.Threading.CancellationTokenSource loadCTS;

@@ -8,7 +8,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 
-using Windows.Storage;
 
 
 namespace DravoVo.Utils
@@ -373,42 +372,6 @@ namespace DravoVo.Utils
 
                 _showCameraCapture = value;
                 OnPropertyChanged(nameof(ShowCameraCapture));
-            }
-        }
-
-        public string MeetingRoomName
-        {
-            get
-            {
-                return _meetingRoomName;
-            }
-            set
-            {
-                // Once initialized, every assignment raises a change notice, even when the value
-                // is unchanged.
-                if(isInitialized)
-                    OnPropertyChanged(nameof(MeetingRoomName));
-                if (_meetingRoomName == value)
-                    return;
-
-                string oldValue = _meetingRoomName;
-                _meetingRoomName = value;
-                // If setting the PC description faults, the previous name is restored and the
-                // change is announced again; on success nothing is undone, so the new name stands.
-                TryChangePCDescriptionAsync(value).ContinueWith(delegate
-                {
-                    _meetingRoomName = oldValue;
-                    OnPropertyChanged(nameof(MeetingRoomName));
-                }, TaskContinuationOptions.OnlyOnFaulted);
-
-                OnPropertyChanged(nameof(MeetingRoomName));
-
-                // An empty or null name is never kept: it falls back to the value saved in local
-                // settings, then to the registry "hostname" value, by assigning the property
-                // again. If both fallbacks are null, the recursive call sees no change and stops.
-                if (string.IsNullOrEmpty(_meetingRoomName))
-                    MeetingRoomName = (string)ApplicationData.Current.LocalSettings.Values[nameof(MeetingRoomName)] ?? (string)Registry.GetValue(Api_PendingMeetings.meetingsSerchRoomsPath, "hostname", default);
-
             }
         }
 

@@ -10,14 +10,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using Newtonsoft.Json;
 using NLog;
-using OAuth;
-using Remago.SOLRITRA.EWS;
-using DravoVo.Data;
-using DravoVo.Driver;
 using DravoVo.License;
-using DravoVo.Utils.Cef;
-using DravoVo.ViewModels;
-using DravoVo.Windows;
 using Timer = System.Timers.Timer;
 
 namespace DravoVo.Utils

@@ -6,15 +6,8 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NLog;
-using Remago.SOLRITRA.Client;
-using Remago.SOLRITRA.Data.Entities;
-using DravoVo.Data;
-using DravoVo.Dctm;
-using DravoVo.Graph;
-using DravoVo.Legacy;
 using DravoVo.License;
 using DravoVo.Properties;
-using DravoVo.SignalR;
 using DravoVo.Utils;
 using ExchangeVersion = Microsoft.Exchange.WebServices.Data.ExchangeVersion;
 

@@ -14,7 +14,7 @@ namespace DravoVo.Utils
         /// registration is swallowed, so later registrations are skipped silently if an earlier one
         /// throws.
         /// </summary>
-        public ApplicationManager()
+        private void RegisterMessengerHandlers()
         {
             try
             {
@@ -34,7 +34,7 @@ namespace DravoVo.Utils
                     {
                         CurrentCulture = (CultureInfo)propertyValue;
                     }
-                }, "DataManagerPropertyChanged");
+                }, "AppModulePropertyChanged");
 
                 Messenger.Default.Register(this, () => RunInContextAsync(() =>
                 {
@@ -118,7 +118,7 @@ namespace DravoVo.Utils
                             Messenger.Default.Notify("AppSpeechRecognizerRestart");
                         }
                     }
-                }, "DataManagerPropertyChanged");
+                }, "AppModulePropertyChanged");
 
                 Messenger.Default.Register(this, () =>
                 {

@@ -183,6 +183,7 @@ namespace DravoVo.Utils
             // DesktopMenuType as it stands at this point.
             ActivateVoiceCommands();
             ActivateApplicationCommands();
+            RegisterMessengerHandlers();
             // The room name comes from the last value saved in AppSettings. Assigning it through
             // the property also triggers a desktop refresh through the broadcast handlers.
             this.MeetingRoomName = (string)AppSettings.LastMeetingRoomName;

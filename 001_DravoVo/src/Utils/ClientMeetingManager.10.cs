@@ -8,14 +8,9 @@ using Microsoft.AspNet.SignalR.Client;
 using Microsoft.AspNet.SignalR.Client.Transports;
 using Newtonsoft.Json.Linq;
 using System.IO;
-using DravoVo.Classes;
-using DravoVo.Classes.MeetingTools;
-using WindowsInput;
-using DravoVo.Pages;
 using System.Windows.Threading;
 using System.Net.Http.Headers;
 using System.Net.Http;
-using DravoVo.Controls;
 using System.Windows.Ink;
 using System.Windows.Input;
 using System.Media;
@@ -23,14 +18,12 @@ using System.Drawing;
 using static DravoVo.MainWindow;
 using System.Xml.Linq;
 using static DravoVo.SharedMeetings;
-using DravoVo.Data;
 using NLog;
 using System.Windows.Shapes;
 using Image = System.Windows.Controls.Image;
 using Point = System.Windows.Point;
 using Rectangle = System.Windows.Shapes.Rectangle;
 using Path = System.Windows.Shapes.Path;
-using DravoVo.Messages;
 
 namespace DravoVo.Utils
 {

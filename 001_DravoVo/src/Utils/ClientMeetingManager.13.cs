@@ -1,15 +1,10 @@
 using System;
 
-using SMARTUtils;
 using System.Threading.Tasks;
 using System.Threading;
 using Newtonsoft.Json;
-using DravoVo.Controls;
 using System.Windows.Controls;
-using DravoVo.Utils.MeetingStuct;
-using SMARTEWSHelper;
 using Microsoft.AspNet.SignalR.Client;
-using DravoVo.Utils.MeetingData;
 
 namespace DravoVo.Utils
 {

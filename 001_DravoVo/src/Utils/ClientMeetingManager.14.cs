@@ -8,8 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Artefact;
 using Newtonsoft.Json;
-using Remago.SOLRITRA.WorkServer.Actions;
-using Remago.SOLRITRA.WorkServer.User;
 
 // ReSharper disable once CheckNamespace
 namespace DravoVo.Utils

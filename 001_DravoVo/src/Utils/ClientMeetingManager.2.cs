@@ -1,11 +1,5 @@
-using Artefact.Data;
 using Microsoft.AspNet.SignalR.Client;
 using Newtonsoft.Json;
-using Remago.SOLRITRA.EWS;
-using Remago.SOLRITRA.Exchange;
-using DravoVo.Exchange.ExchangeFileTransfer;
-using DravoVo.Objects;
-using DravoVo.Utils.ExchangeHelpers;
 using System;
 using System.Collections.Generic;
 using System.IO;

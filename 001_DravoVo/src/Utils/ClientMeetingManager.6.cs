@@ -1,9 +1,5 @@
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using Remago.SOLRITRA.EWS;
-using DravoVo.Classes;
-using DravoVo.Controls;
-using DravoVo.Utils.Hook;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,7 +10,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using WPFClient;
 
 namespace DravoVo.Utils
 {

@@ -4,8 +4,6 @@ using Newtonsoft.Json;
 using System;
 using System.Threading.Tasks;
 using System.IO;
-using DravoVo.Meeting;
-using DravoVo.Model;
 
 namespace DravoVo.Utils
 {

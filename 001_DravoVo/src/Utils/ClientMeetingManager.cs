@@ -1,14 +1,8 @@
 using CefSharp.Wpf;
-using MediaCaptureWPF.Models;
 using Microsoft.AspNet.SignalR.Client;
 using Microsoft.Exchange.WebServices.Data;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using Remago.SOLRITRA.EWS;
-using Remago.SOLRITRA.EWS.Connectors;
-using DravoVo.Common;
-using DravoVo.Corporate;
-using DravoVo.Hubs;
 using DravoVo.UserControls;
 using System;
 using System.Collections.ObjectModel;

@@ -549,20 +549,5 @@ namespace DravoVo.Utils
             return 1;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static string FullName(this MethodBase method)
-        {
-            if (method != null)
-            {
-                // Looks up a "FullName" property on the runtime MethodBase subtype by reflection.
-                // If that subtype has no such property, the result is null.
-                var fullNameProperty = method.GetType().GetProperty("FullName", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.IgnoreCase | BindingFlags.Instance);
-
-                if (fullNameProperty != null)
-                    return (string)fullNameProperty.GetValue(method, null);
-            }
-
-            return null;
-        }
     }
 }

@@ -10,27 +10,6 @@ namespace DravoVo.Utils
   public static partial class ControlExtensions
   {
     /// <summary>
-    /// Gets all input devices that are over an element: its touch devices, then the mouse
-    /// when it is over the element with the left button pressed.
-    /// </summary>
-    /// <param name="element">The element to iterate all input devices over.</param>
-    /// <returns>An enumerable containing all the input devices that are over the element.</returns>
-    public static IEnumerable<InputDevice> GetInputDevicesOver(DependencyObject element)
-    {
-      foreach (var touch in GetTouchesOver(element))
-      {
-        yield return touch;
-      }
-
-      // The mouse counts only while its left button is held, so it is yielded after all touch
-      // devices and at most once.
-      if (IsMouseOver(element) && Mouse.LeftButton == MouseButtonState.Pressed)
-      {
-        yield return Mouse.PrimaryDevice;
-      }
-    }
-
-    /// <summary>
     /// Lets the user move the window by dragging it with the mouse.
     /// </summary>
     /// <param name="window">The window being dragged.</param>

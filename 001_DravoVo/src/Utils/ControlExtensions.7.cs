@@ -1,4 +1,3 @@
-using DravoVo.Controls;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,4 @@
 using Artefact.Animation;
-using DravoVo.Class;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -46,14 +45,6 @@ namespace DravoVo.Utils
             {
                 c.BringIntoView(); //this gets the item coordinates and scrolls so it's visible    
             }
-        }
-
-        /// <summary>
-        /// 주어진 Item을 호출전에 강제로 생성시킨다.
-        /// </summary>
-        public static void ForceItemGeneration(this ItemsControl control, int index)
-        {
-            control.ItemContainerGenerator.ContainerFromIndex(index);    //calling the item container in Advance to generate it    
         }
 
         /// <summary>

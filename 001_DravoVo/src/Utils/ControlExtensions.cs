@@ -13,7 +13,7 @@ using System.Windows.Input;
 
 namespace DravoVo.Utils
 {
-    public static class ControlExtensions
+    public static partial class ControlExtensions
     {
         /// <summary>
         /// IgnoreCase lets member lookups by name match regardless of case. Instance and Static

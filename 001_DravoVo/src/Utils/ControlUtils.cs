@@ -4,7 +4,6 @@ using System.Media;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
-using DravoVo.Controls.Wpf.SmartCameraControl;
 
 namespace DravoVo.Utils
 {

@@ -7,8 +7,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using System.Dynamic;
 using System.Text.RegularExpressions;
-using Remago.SOLRITRA.Connectors.Entities;
-using DravoVo.WindowsHook;
 
 namespace DravoVo.Utils
 {

@@ -3,24 +3,6 @@ using System.Windows;
 
 namespace DravoVo.Utils
 {
-    public class ParamEventArgs<T> : EventArgs, IParameter
-    {
-        private readonly T _param;
-
-        public ParamEventArgs(T param)
-        {
-            _param = param;
-        }
-
-        public T Parameter => _param;
-
-        /// <summary>
-        /// Explicit implementation lets code that knows only IParameter read the value as object;
-        /// value types are boxed on each read.
-        /// </summary>
-        object IParameter.Parameter => _param;
-    }
-
     public class ParamRoutedEventArgs<T> : RoutedEventArgs, IParameter
     {
         private readonly T _param;
@@ -49,17 +31,5 @@ namespace DravoVo.Utils
         public T Parameter => _param;
 
         object IParameter.Parameter => _param;
-    }
-
-    public class CancelParamEventArgs<T> : ParamEventArgs<T>, ICancel
-    {
-        public CancelParamEventArgs(T param) : base(param)
-        {
-        }
-
-        /// <summary>
-        /// Starts false; a handler sets it to stop the pending action.
-        /// </summary>
-        public bool Cancel { get; set; }
     }
 }

@@ -1,5 +1,3 @@
-using Remago.SOLRITRA.Connectors.Entities;
-using Remago.SOLRITRA.EWS;
 using System;
 using System.Collections.Generic;
 using System.Linq;

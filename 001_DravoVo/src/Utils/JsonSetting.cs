@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Windows.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using DravoVo.Services;
 
 
 namespace DravoVo.Utils

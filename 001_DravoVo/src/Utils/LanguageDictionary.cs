@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using DravoVo.Dtos;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

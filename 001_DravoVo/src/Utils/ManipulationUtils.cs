@@ -1,5 +1,4 @@
 using Artefact.Animation;
-using DravoVo.UI;
 using System;
 using System.Collections.Concurrent;
 using System.Linq;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Remago.SOLRITRA.EWS;
 using System.Threading;
 
 namespace DravoVo.Utils

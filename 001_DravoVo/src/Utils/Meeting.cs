@@ -14,7 +14,8 @@ namespace DravoVo.Utils
     {
         Local  = 0,
         Shared = 1,
-        Remote = 2
+        Remote = 2,
+        Server = 3
     }
 
     /// <summary>

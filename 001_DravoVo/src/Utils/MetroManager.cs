@@ -8,7 +8,6 @@ using System.Security.Principal;
 using System.Text;
 using System.Threading.Tasks;
 using Microsoft.Win32;
-using DravoVo.Logs;
 using Windows.ApplicationModel;
 using Windows.Management.Deployment;
 

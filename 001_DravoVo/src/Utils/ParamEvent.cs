@@ -39,65 +39,6 @@ namespace DravoVo.Utils
         object IParameter.Parameter => Parameter;
     }
 
-    /// <summary>
-    /// Event args that pass their handler to a routing strategy instead of calling it directly.
-    /// </summary>
-    public class ParamRoutedEventArgs<T> : ParamEventArgs<T>
-    {
-        private readonly Action<Delegate, ParamRoutedEventArgs<T>, object> eventInvoker;
-        private readonly ParamEventHandler<T> directHandler;
-
-        /// <summary>
-        /// Maintain the returned param value and Handled flag.
-        /// Support for a routed event.
-        /// </summary>
-        /// <param name="routingStrategy">The event invoker.</param>
-        /// <param name="handler">The handler delegate.</param>
-        /// <param name="param">The returned parameter.</param>
-        public ParamRoutedEventArgs(
-            Action<Delegate, ParamRoutedEventArgs<T>, object> routingStrategy,
-            Delegate handler,
-            T param) : base(param)
-        {
-            // Both delegates are checked up front, so DispatchToHandlers never receives nulls from
-            // this constructor.
-            if (routingStrategy == null)
-            {
-                throw new ArgumentNullException("routingStrategy");
-            }
-            if (handler == null)
-            {
-                throw new ArgumentNullException("handler");
-            }
-            // Only ParamEventHandler<T> is accepted; any other delegate type, even one with a
-            // compatible signature, throws ArgumentException.
-            ParamEventHandler<T> typedHandler = handler as ParamEventHandler<T>;
-            if (typedHandler == null)
-            {
-                throw new ArgumentException("The method signature is not supported by this class.", "handler");
-            }
-            directHandler = typedHandler;
-            eventInvoker = routingStrategy;
-        }
-
-        /// <summary>
-        /// The routing strategy receives the typed handler, these args and the sender, and decides
-        /// whether and how to call the handler.
-        /// </summary>
-        internal void DispatchToHandlers(object sender)
-        {
-            if (eventInvoker != null)
-            {
-                eventInvoker(directHandler, this, sender);
-            }
-            else if (directHandler != null)
-            {
-                // call the strongly-typed handler directly
-                directHandler(sender, this);
-            }
-        }
-    }
-
     public delegate void ParamEventHandler<T>(object sender, ParamEventArgs<T> e);
     public delegate void ParamRoutedEventHandler<T>(object sender, ParamRoutedEventArgs<T> e);
 }

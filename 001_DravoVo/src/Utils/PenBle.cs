@@ -1,5 +1,4 @@
 using eBeam;
-using SynoVo;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

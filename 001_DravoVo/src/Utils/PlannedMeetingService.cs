@@ -21,14 +21,4 @@ namespace DravoVo.Utils
         Zoom,
         Others
     }
-
-    /// <summary>
-    /// Where a meeting is hosted.
-    /// </summary>
-    public enum MeetingType
-    {
-        Local,
-        Remote,
-        Server
-    }
 }

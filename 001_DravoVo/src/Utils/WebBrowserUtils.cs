@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using CefSharp;
-using DravoVo.Repositories;
 
 namespace DravoVo.Utils
 {

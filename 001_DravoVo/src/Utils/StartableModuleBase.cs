@@ -1,0 +1,189 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Win32;
+using Newtonsoft.Json;
+
+namespace DravoVo.Utils
+{
+    /// <summary>
+    /// A settings module that runs one long job, Start, on a thread of its own. After its settings
+    /// load it starts by itself when AutoStart is set and it is available; the job reports through
+    /// moduleStarted when it is up, and runs until its token is cancelled or it ends by itself.
+    /// Its property changes are broadcast as "AppModulePropertyChanged" (module, name, value).
+    /// </summary>
+    public abstract class StartableModuleBase : JsonSetting
+    {
+        protected CancellationTokenSource processCancellationToken;
+        protected bool isDisposed;
+        private Task runTask = Task.CompletedTask;
+        private Task<bool> startupTask = Task.FromResult(false);
+        private bool autoStart;
+        private bool isRunning;
+        private bool isStarted;
+
+        protected StartableModuleBase() : base(true)
+        {
+            SystemEvents.PowerModeChanged += OnPowerModeChanged;
+        }
+
+        [JsonIgnore]
+        public abstract bool IsAvailable { get; }
+
+        public virtual bool AutoStart
+        {
+            get => autoStart;
+            set
+            {
+                if (autoStart == value) return;
+                autoStart = value;
+                OnPropertyChanged(nameof(AutoStart));
+            }
+        }
+
+        /// <summary>
+        /// True from StartAsync until the job returns.
+        /// </summary>
+        [JsonIgnore]
+        public bool IsRunning
+        {
+            get => isRunning;
+            private set
+            {
+                if (isRunning == value) return;
+                isRunning = value;
+                OnPropertyChanged(nameof(IsRunning));
+            }
+        }
+
+        /// <summary>
+        /// True once the running job has set moduleStarted.
+        /// </summary>
+        [JsonIgnore]
+        public bool IsStarted
+        {
+            get => isStarted;
+            private set
+            {
+                if (isStarted == value) return;
+                isStarted = value;
+                OnPropertyChanged(nameof(IsStarted));
+            }
+        }
+
+        protected abstract void Start(CancellationToken token, Observable<bool> moduleStarted);
+
+        /// <summary>
+        /// Stops a running job, then starts the job again; completes with true when the job has
+        /// set moduleStarted, false when it ended first or the module isn't available.
+        /// </summary>
+        public async Task<bool> StartAsync()
+        {
+            await StopAsync().ConfigureAwait(false);
+
+            if (isDisposed || !IsAvailable)
+                return false;
+
+            var cts = processCancellationToken = new CancellationTokenSource();
+            var started = new TaskCompletionSource<bool>();
+            var moduleStarted = new Observable<bool>();
+            moduleStarted.Register(value =>
+            {
+                IsStarted = value;
+                if (value)
+                    started.TrySetResult(true);
+            });
+
+            var ended = new TaskCompletionSource<bool>();
+            IsRunning = true;
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                    Start(cts.Token, moduleStarted);
+                }
+                catch (Exception ex)
+                {
+                    ServiceLocator.Default.Resolve<ILogger>()?.Error(ex);
+                }
+                finally
+                {
+                    started.TrySetResult(false);
+                    if (processCancellationToken == cts)
+                    {
+                        IsStarted = false;
+                        IsRunning = false;
+                    }
+                    ended.TrySetResult(true);
+                }
+            });
+            thread.IsBackground = true;
+            thread.Name = GetType().Name;
+            thread.SetApartmentState(ApartmentState.STA);
+            runTask = ended.Task;
+            startupTask = started.Task;
+            thread.Start();
+
+            return await startupTask.ConfigureAwait(false);
+        }
+
+        /// <summary>
+        /// Cancels the running job and completes when it has returned.
+        /// </summary>
+        public async Task StopAsync()
+        {
+            var running = runTask;
+            Stop();
+            await running.ConfigureAwait(false);
+        }
+
+        protected virtual void Stop()
+        {
+            processCancellationToken?.TryCancel();
+        }
+
+        /// <summary>
+        /// Completes when the start that the settings load began (or the last StartAsync) is up or
+        /// has ended.
+        /// </summary>
+        public Task WaitStartup() => startupTask;
+
+        protected override Task OnInitialized(bool populated)
+        {
+            if (AutoStart && IsAvailable)
+                startupTask = StartAsync();
+
+            return Task.CompletedTask;
+        }
+
+        protected virtual void OnPowerModeChanged(object sender, PowerModeChangedEventArgs e)
+        {
+        }
+
+        public override void OnPropertyChanged(string propertyName)
+        {
+            base.OnPropertyChanged(propertyName);
+            var property = GetType().GetProperty(propertyName);
+            Messenger.Default.Notify("AppModulePropertyChanged", this, propertyName, property?.GetValue(this));
+        }
+
+        /// <summary>
+        /// Writes a module's message to the program's log. An empty message (which a module uses
+        /// to clear what it showed under the same id) writes nothing.
+        /// </summary>
+        public Task AddLogDataAsync(string message, LogType type = LogType.None, Guid? id = null)
+        {
+            return Task.Run(() =>
+            {
+                if (string.IsNullOrEmpty(message))
+                    return;
+
+                var logger = ServiceLocator.Default.Resolve<ILogger>();
+                if (type == LogType.Error)
+                    logger?.Warn(message);
+                else
+                    logger?.Info(message);
+            });
+        }
+    }
+}
