@@ -58,7 +58,7 @@ namespace DravoVo.Utils
                     // SolritraEnterpriseCalendarService's constructor in count and order.
                     ServiceLocator.Default.Register<ICalendarService>(typeof(SolritraEnterpriseCalendarService), new object[] { SOLRITRACalendarServerUrl, SOLRITRACalendarUser, SOLRITRACalendarUserPassword }, true);
                     break;
-                case CalendarServiceType.Exchange:
+                case CalendarServiceType.Microsoft_Exchange:
                     // The seven arguments must match ExchangeCalendarService's constructor in this
                     // exact order.
                     ServiceLocator.Default.Register<ICalendarService>(typeof(ExchangeCalendarService), new object[] { ExchangeCalendarServerUrl, ExchangeDomainName, ExchangeUserName, ExchangeCalendarUser, ExchangeCalendarUserPassword, ExchangeVersion, ExchangeConnectionMode }, true);

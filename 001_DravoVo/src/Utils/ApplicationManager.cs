@@ -374,12 +374,12 @@ namespace DravoVo.Utils
                }
            }));
             Messenger.Default.RegisterAction((object)this, "IconsDesktopShow", (Delegate)new Action(() => this.DesktopMenuType = DesktopMenuType.IconMenu));
-            Messenger.Default.RegisterAction((object)this, "IconsDesktopHide", (Delegate)new Action(() => this.DesktopMenuType = DesktopMenuType.NotVisible));
+            Messenger.Default.RegisterAction((object)this, "IconsDesktopHide", (Delegate)new Action(() => this.DesktopMenuType = DesktopMenuType.None));
             // The menu type is read once, at registration, before any commands have run. MenuShow
             // always restores this value, not whatever type was active before a later MenuHide.
             DesktopMenuType lastDesktopMenuType = this.DesktopMenuType;
             Messenger.Default.RegisterAction((object)this, "MenuShow", (Delegate)new Action(() => this.DesktopMenuType = lastDesktopMenuType));
-            Messenger.Default.RegisterAction((object)this, "MenuHide", (Delegate)new Action(() => this.DesktopMenuType = DesktopMenuType.NotVisible));
+            Messenger.Default.RegisterAction((object)this, "MenuHide", (Delegate)new Action(() => this.DesktopMenuType = DesktopMenuType.None));
             Messenger.Default.RegisterAction((object)this, "CreateRecap", (Delegate)new Action(() => CreateRecap()));
         }
 

@@ -23,7 +23,8 @@ namespace DravoVo.Utils
         None,
         RoundMenu,
         LeftMenu,
-        RightMenu
+        RightMenu,
+        IconMenu
     }
 
     public enum DetectetionStatus
