@@ -9,6 +9,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using Newtonsoft.Json;
 using DravoVo.Utils;
+using UHWID;
 using Point = System.Windows.Point;
 
 namespace DravoVo

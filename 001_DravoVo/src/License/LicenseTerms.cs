@@ -1,6 +1,8 @@
 using Newtonsoft.Json;
 using Galvitia.SOLRITRA.Connectors;
 using DravoVo.Utils;
+using UHWID;
+using Crypto = SOLRITRA.Core.Common.Crypto;
 using System;
 using System.IO;
 using System.Net.Http;

@@ -200,7 +200,7 @@ namespace DravoVo.Utils
 
                 // The hook lives only for the export call. Disposing it stops the handlers once
                 // the export returns or throws.
-                using (WindowsHook.WindowsHook hook = new WindowsHook.WindowsHook()) {
+                using (WindowsHook hook = new WindowsHook()) {
                     hook.WindowCreated += (sender, e) => {
                         // Only the first window created by the Office process after the hook is
                         // installed is captured. It is assumed to be the export progress window.
@@ -297,7 +297,7 @@ namespace DravoVo.Utils
                     }
                 });
 
-                using (WindowsHook.WindowsHook hook = new WindowsHook.WindowsHook()) {
+                using (WindowsHook hook = new WindowsHook()) {
                     hook.WindowCreated += (sender, e) => {
                         if (progressWindow != IntPtr.Zero) {
                             return;
@@ -380,7 +380,7 @@ namespace DravoVo.Utils
                     }
                 });
 
-                using (WindowsHook.WindowsHook hook = new WindowsHook.WindowsHook()) {
+                using (WindowsHook hook = new WindowsHook()) {
                     hook.WindowCreated += (sender, e) => {
                         if (progressWindow != IntPtr.Zero) {
                             return;
