@@ -17,6 +17,18 @@ namespace SOLRITRA.Core.Entities
         private string destinationId;
         private bool isGroup;
 
+        public ChatFileServerInfo()
+        {
+        }
+
+        /// <summary>
+        /// The info of a file known so far only by its name.
+        /// </summary>
+        public ChatFileServerInfo(string name)
+        {
+            Name = name;
+        }
+
         /// <summary>
         /// Gets or sets the user identifier.
         /// </summary>
@@ -65,6 +77,19 @@ namespace SOLRITRA.Core.Entities
         /// Stored with its offset, so the original time zone is kept alongside the instant.
         /// </summary>
         private DateTimeOffset creationDate;
+
+        public PollFileServerInfo()
+        {
+        }
+
+        /// <summary>
+        /// The info of a file known so far only by its name.
+        /// </summary>
+        public PollFileServerInfo(string name)
+        {
+            Name = name;
+        }
+
         public Guid PollId
         {
             get { return pollId; }

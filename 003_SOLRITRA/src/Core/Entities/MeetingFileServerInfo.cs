@@ -5,6 +5,18 @@ namespace SOLRITRA.Core.Entities
     /// </summary>
     public class MeetingFileServerInfo : FileServerInfoBase
     {
+        public MeetingFileServerInfo()
+        {
+        }
+
+        /// <summary>
+        /// The info of a file known so far only by its name.
+        /// </summary>
+        public MeetingFileServerInfo(string name)
+        {
+            Name = name;
+        }
+
         /// <summary>
         /// Gets or sets the device unique id that created this file.
         /// </summary>
