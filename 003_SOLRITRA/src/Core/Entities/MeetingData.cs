@@ -11,6 +11,8 @@ using Newtonsoft.Json;
 using SOLRITRA.Core.Common;
 using SOLRITRA.Core.Extensions;
 using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Ink;
 
 namespace SOLRITRA.Core.Entities
 {
@@ -132,7 +134,7 @@ namespace SOLRITRA.Core.Entities
 
                         // Only a completed stroke triggers a save; in-progress stroke updates
                         // change memory and are forwarded but not saved on their own.
-                        if (ex.Data.State == StrokeState.Completed)
+                        if (ex.Data.State == StrokeState.Up)
                             Meeting.SaveData(throttleInMS: 5000);
 
                         // The timestamp is taken inside the lock so its order matches the order in
@@ -910,6 +912,466 @@ namespace SOLRITRA.Core.Entities
                     MeetingHub.InternalSetKey(context.Clients, ID, ex.DeviceUniqueId, ex.Key, ex.IsDown, (MeetingUser)ex.CallerUser);
                 } catch { }
             };
+        }
+
+        /// <summary>
+        /// The folder that the documents the server adds, uploads and poll reports, go into.
+        /// </summary>
+        private const string DocumentsFolderName = "Documents";
+
+        /// <summary>
+        /// The time of the last change. A snapshot of the meeting carries it, so a client can order
+        /// the snapshot against the change events it receives.
+        /// </summary>
+        public DateTimeOffset LastChangeDateTime { get; private set; } = DateTimeOffset.Now;
+
+        /// <summary>
+        /// Each connection id with the user it belongs to.
+        /// </summary>
+        public Dictionary<HubConnectionId, MeetingUserInfo> Connections => UserInfos.Values
+            .SelectMany(userInfo => userInfo.ConnectionIds.Select(connectionId => new { connectionId, userInfo }))
+            .ToDictionary(connection => connection.connectionId, connection => connection.userInfo);
+
+        public MeetingUserInfo GetUser(HubConnectionId connectionId)
+        {
+            return UserInfos.Values.FirstOrDefault(userInfo => userInfo.ConnectionIds.Contains(connectionId));
+        }
+
+        public DateTimeOffset Changed()
+        {
+            return LastChangeDateTime = DateTimeOffset.Now;
+        }
+
+        private DateTimeOffset Saved()
+        {
+            Meeting.SaveData(throttleInMS: 5000);
+            return Changed();
+        }
+
+        /// <summary>
+        /// A file that the hub node is told of must be there first: it is uploaded, and the change
+        /// then names the id the node gave it. The caller does not wait for the upload.
+        /// </summary>
+        private void SyncToHubNode(Guid fileId, Action<Guid> sendChange)
+        {
+            HubNodeClient?.TrySyncLocalFileAsync(fileId).ContinueWith(task =>
+            {
+                if (task.Result != null)
+                    sendChange(task.Result.FileId);
+            }, TaskContinuationOptions.OnlyOnRanToCompletion);
+        }
+
+        public bool IsUserInMeeting(MeetingUserDeviceUniqueId deviceUniqueId)
+        {
+            Lock.EnterReadLock();
+            try
+            {
+                return FindUserInfo(deviceUniqueId) != null;
+            }
+            finally
+            {
+                Lock.ExitReadLock();
+            }
+        }
+
+        /// <summary>
+        /// Adds a device with its first connection. A device that joins through a hub device is
+        /// listed on that hub device's entry, and the hub node, if any, learns of the user.
+        /// </summary>
+        public void SetUserConnected(MeetingUser user, MeetingUserDeviceUniqueId hubDeviceUniqueId, HubConnectionId connectionId, string ipAddress)
+        {
+            Lock.EnterWriteLock();
+            try
+            {
+                UserInfos[user.DeviceUniqueId.ToLower()] = new MeetingUserInfo(user) { ConnectionIds = { connectionId }, HubDeviceUniqueId = hubDeviceUniqueId };
+
+                if (!string.IsNullOrEmpty(hubDeviceUniqueId))
+                    FindUserInfo(hubDeviceUniqueId)?.ConnectedDevicesUniqueIds.Add(user.DeviceUniqueId.ToLower());
+
+                Changed();
+            }
+            finally
+            {
+                Lock.ExitWriteLock();
+            }
+
+            HubNodeClient?.AddUserHub(user, connectionId, ipAddress);
+        }
+
+        /// <summary>
+        /// Adds another connection, such as a second tab, to a device already in the meeting.
+        /// </summary>
+        public void AddConnection(MeetingUserDeviceUniqueId deviceUniqueId, HubConnectionId connectionId, string ipAddress)
+        {
+            MeetingUserInfo userInfo;
+
+            Lock.EnterWriteLock();
+            try
+            {
+                userInfo = FindUserInfo(deviceUniqueId);
+                if (userInfo != null && !userInfo.ConnectionIds.Contains(connectionId))
+                    userInfo.ConnectionIds.Add(connectionId);
+            }
+            finally
+            {
+                Lock.ExitWriteLock();
+            }
+
+            if (userInfo != null)
+                HubNodeClient?.AddUserHub(userInfo, connectionId, ipAddress);
+        }
+
+        public bool Initialize(Size size)
+        {
+            Lock.EnterWriteLock();
+            try
+            {
+                Meeting.InitializePagesSize(size);
+                return Meeting.IsPageSizeInitialized;
+            }
+            finally
+            {
+                Lock.ExitWriteLock();
+            }
+        }
+
+        // The changes below run under the write lock that the hub takes for the caller's role
+        // check. Each goes to the hub node first, then to the local meeting, which is saved.
+
+        public void PageDraw(string pageKey, StrokeData data)
+        {
+            HubNodeClient?.PageDraw(pageKey, data);
+            Meeting.GetOrAddPage(pageKey).AddStroke(data);
+
+            // Only a completed stroke is saved; a stroke in progress changes the page in memory.
+            if (data.State == StrokeState.Up)
+                Meeting.SaveData(throttleInMS: 5000);
+
+            Changed();
+        }
+
+        /// <summary>
+        /// A short stroke carries all its points at once: each becomes a stroke point of the page,
+        /// and the last one takes the stroke's state.
+        /// </summary>
+        public void PageDraw(string pageKey, ShortStrokeData data)
+        {
+            HubNodeClient?.ShortPageDraw(pageKey, data);
+
+            var page = Meeting.GetOrAddPage(pageKey);
+            var isHighlighter = data.Mode == 20;
+            for (int i = 0; i < data.Points.Count; i++)
+            {
+                page.AddStroke(new StrokeData
+                {
+                    UID = data.UID,
+                    Point = new Point(data.Points[i].X, data.Points[i].Y),
+                    PressureFactor = data.Points[i].PressureFactor,
+                    Size = data.Rect,
+                    State = i == data.Points.Count - 1 ? (StrokeState)data.State : StrokeState.Move,
+                    Mode = isHighlighter ? StrokeMode.Draw : data.Mode.ToEnum(StrokeMode.Draw),
+                    DrawingAttributes = new DrawingAttributes { IsHighlighter = isHighlighter, Width = data.DrawSize.Width, Height = data.DrawSize.Height, Color = data.DrawColor },
+                    Tag = data.Tag
+                });
+            }
+
+            if (data.State == (short)StrokeState.Up)
+                Meeting.SaveData(throttleInMS: 5000);
+
+            Changed();
+        }
+
+        public void PageBackgroundColor(string pageKey, string hexColor)
+        {
+            HubNodeClient?.SetPageBackground(pageKey, hexColor);
+            Meeting.GetOrAddPage(pageKey).Background = hexColor;
+            Saved();
+        }
+
+        public void SetPageThumb(string pageKey, Guid fileId)
+        {
+            SyncToHubNode(fileId, remoteFileId => HubNodeClient?.SetPageThumb(pageKey, remoteFileId));
+            Meeting.GetOrAddPage(pageKey).ThumbFileId = fileId;
+            Saved();
+        }
+
+        public void SetPageBackgroundFile(string pageKey, Guid fileId)
+        {
+            SyncToHubNode(fileId, remoteFileId => HubNodeClient?.SetPageBackgroundFile(pageKey, remoteFileId));
+            Meeting.GetOrAddPage(pageKey).BackgroundFileId = fileId;
+            Saved();
+        }
+
+        public void SetWebConferenceStatus(bool isActive)
+        {
+            HubNodeClient?.SetWebConferenceStatus(isActive);
+            Meeting.WebConferenceActive = isActive;
+            Saved();
+        }
+
+        public void SetPageGridType(string pageKey, GridType gridType)
+        {
+            HubNodeClient?.SetPageGridType(pageKey, gridType);
+            Meeting.GetOrAddPage(pageKey).GridType = gridType;
+            Saved();
+        }
+
+        public void SelectPage(string pageKey)
+        {
+            HubNodeClient?.SelectPage(pageKey);
+            Meeting.SelectedPageKey = pageKey;
+            Saved();
+        }
+
+        public void DeletePage(string pageKey)
+        {
+            HubNodeClient?.DeletePage(pageKey);
+            Meeting.DeletePage(pageKey);
+            Saved();
+        }
+
+        public void ClonePage(string pageKey, string newPageKey, out DateTimeOffset serverTimestamp)
+        {
+            HubNodeClient?.ClonePage(pageKey, newPageKey);
+            Meeting.ClonePage(pageKey, newPageKey);
+            serverTimestamp = Saved();
+        }
+
+        public void ClearPage(string pageKey, out DateTimeOffset serverTimestamp)
+        {
+            HubNodeClient?.ClearPage(pageKey);
+            Meeting.ClearPage(pageKey);
+            serverTimestamp = Saved();
+        }
+
+        public void RunAction(string pageKey, JsonObject action, out DateTimeOffset serverTimestamp)
+        {
+            HubNodeClient?.RunAction(pageKey, action);
+            Meeting.GetOrAddPage(pageKey).RunAction(action);
+            serverTimestamp = Saved();
+        }
+
+        public void AddElementToPage(string pageKey, ElementInfo element, out DateTimeOffset serverTimestamp)
+        {
+            HubNodeClient?.AddElementToPage(pageKey, element);
+            Meeting.GetOrAddPage(pageKey).AddElement(element);
+            serverTimestamp = Saved();
+        }
+
+        public void DeleteElementFromPage(string pageKey, string elementKey, out DateTimeOffset serverTimestamp)
+        {
+            HubNodeClient?.DeleteElementFromPage(pageKey, elementKey);
+            Meeting.GetOrAddPage(pageKey).DeleteElement(elementKey);
+            serverTimestamp = Saved();
+        }
+
+        public void UpdatePageElement(string pageKey, string elementKey, ElementState state, out DateTimeOffset serverTimestamp)
+        {
+            HubNodeClient?.UpdatePageElement(pageKey, elementKey, state);
+            Meeting.GetOrAddPage(pageKey).UpdateElement(elementKey, state);
+            serverTimestamp = Saved();
+        }
+
+        public void SetPageElementFiles(string pageKey, string elementKey, Guid fileId, Guid pdfFileId, out DateTimeOffset serverTimestamp)
+        {
+            // An element without a PDF file goes to the hub node with Guid.Empty in its place.
+            SyncToHubNode(fileId, remoteFileId =>
+            {
+                if (pdfFileId.IsEmpty())
+                    HubNodeClient?.SetPageElementFiles(pageKey, elementKey, remoteFileId, Guid.Empty);
+                else
+                    SyncToHubNode(pdfFileId, remotePdfFileId => HubNodeClient?.SetPageElementFiles(pageKey, elementKey, remoteFileId, remotePdfFileId));
+            });
+            Meeting.GetOrAddPage(pageKey).SetElementFiles(elementKey, fileId, pdfFileId);
+            serverTimestamp = Saved();
+        }
+
+        public void AddDocument(string name, string folderName, MeetingUser user, out DateTimeOffset serverTimestamp)
+        {
+            HubNodeClient?.AddDocument(name, folderName);
+            Meeting.GetOrAddDocument(name, folderName, user.DeviceUniqueId);
+            serverTimestamp = Saved();
+        }
+
+        public void SetFileName(string name, string folderName, Guid fileId, out DateTimeOffset serverTimestamp)
+        {
+            SyncToHubNode(fileId, remoteFileId => HubNodeClient?.SetDocumentFile(name, folderName, remoteFileId));
+            Meeting.SetDocumentFiles(name, folderName, fileId);
+            serverTimestamp = Saved();
+        }
+
+        public void RemoveFileName(string name, string folderName, out DateTimeOffset serverTimestamp)
+        {
+            HubNodeClient?.DeleteDocument(name, folderName);
+            Meeting.DeleteDocument(name, folderName);
+            serverTimestamp = Saved();
+        }
+
+        /// <summary>
+        /// Forwards webinar settings to the hub node, then gathers connection ids of the listed
+        /// devices known to the local meeting.
+        /// </summary>
+        public void SetWebinarSettings(List<string> devicesUniqueIds, WebinarSettingsInfo settings, out List<HubConnectionId> localConnectionsIds, out DateTimeOffset serverTimestamp)
+        {
+            localConnectionsIds = new List<string>();
+
+            // The hub node client may be absent; the local lookup still runs.
+            HubNodeClient?.SetWebinarOptions(devicesUniqueIds, settings);
+
+            if (devicesUniqueIds != null)
+            {
+                foreach (string uniqueId in devicesUniqueIds)
+                {
+                    MeetingUserInfo userInfo;
+
+                    if (string.IsNullOrEmpty(uniqueId))
+                    {
+                        continue;
+                    }
+
+                    // User keys are matched in lower case, so ids differing only by case find
+                    // the same user; unknown ids are skipped.
+                    if (!UserInfos.TryGetValue(uniqueId.ToLower(), out userInfo))
+                    {
+                        continue;
+                    }
+
+                    localConnectionsIds.AddRange(userInfo.ConnectionIds);
+                }
+            }
+
+            serverTimestamp = DateTimeOffset.Now;
+        }
+
+        // The server's own changes, the documents it adds and removes, take the lock themselves.
+
+        public void AddDocuments(List<MeetingFileServerInfo> files, out DateTimeOffset serverTimestamp, out bool hasUsers)
+        {
+            Lock.EnterWriteLock();
+            try
+            {
+                foreach (var file in files)
+                {
+                    HubNodeClient?.AddDocument(file.Name, DocumentsFolderName);
+                    SyncToHubNode(file.FileId, remoteFileId => HubNodeClient?.SetDocumentFile(file.Name, DocumentsFolderName, remoteFileId));
+                    Meeting.GetOrAddDocument(file.Name, DocumentsFolderName, file.DeviceUniqueId);
+                    Meeting.SetDocumentFiles(file.Name, DocumentsFolderName, file.FileId);
+                }
+
+                serverTimestamp = Saved();
+                hasUsers = UserInfos.Any();
+            }
+            finally
+            {
+                Lock.ExitWriteLock();
+            }
+        }
+
+        public bool DeleteDocument(string fileName, out DateTimeOffset serverTimestamp, out bool hasUsers)
+        {
+            Lock.EnterWriteLock();
+            try
+            {
+                HubNodeClient?.DeleteDocument(fileName, DocumentsFolderName);
+                var result = Meeting.DeleteDocument(fileName, DocumentsFolderName);
+
+                serverTimestamp = Saved();
+                hasUsers = UserInfos.Any();
+                return result;
+            }
+            finally
+            {
+                Lock.ExitWriteLock();
+            }
+        }
+
+        /// <summary>
+        /// A poll starts when none runs, or replaces the one that the same device started. Earlier
+        /// responses are cleared first, and the poll is stored only when that succeeds.
+        /// </summary>
+        public void TryAddPoll(PollInfo poll, out bool started, out DateTimeOffset serverTimestamp)
+        {
+            MeetingUser creatorUser;
+
+            Lock.EnterWriteLock();
+            try
+            {
+                started = CurrentPoll == null || string.Equals(CurrentPoll.CreatedByDeviceUniqueId, poll.CreatedByDeviceUniqueId, StringComparison.OrdinalIgnoreCase);
+                if (started)
+                    CurrentPoll = poll;
+
+                creatorUser = FindUserInfo(poll.CreatedByDeviceUniqueId);
+                serverTimestamp = Changed();
+            }
+            finally
+            {
+                Lock.ExitWriteLock();
+            }
+
+            if (!started)
+                return;
+
+            using (var pollService = ServiceLocator.Default.Resolve<IMeetingPollService>())
+            {
+                if (pollService.DeleteAllPollResponsesAsync(ID).Result)
+                    pollService.SetPollAsync(ID, creatorUser, poll).Wait();
+            }
+        }
+
+        public void TryStopPoll(Guid pollId, out bool stopped, out DateTimeOffset serverTimestamp)
+        {
+            Lock.EnterWriteLock();
+            try
+            {
+                stopped = CurrentPoll?.PollId == pollId;
+                if (stopped)
+                    CurrentPoll = null;
+
+                serverTimestamp = Changed();
+            }
+            finally
+            {
+                Lock.ExitWriteLock();
+            }
+        }
+
+        /// <summary>
+        /// Stores a user's answer to the running poll and gives the device that started the poll,
+        /// the one that hears of the answer. With no poll running nothing is stored.
+        /// </summary>
+        public void SetPollItem(UserPollItemResponse itemResponse, MeetingUser user, out MeetingUserInfo creatorUser, out DateTimeOffset serverTimestamp)
+        {
+            Lock.EnterReadLock();
+            try
+            {
+                creatorUser = CurrentPoll == null ? null : FindUserInfo(CurrentPoll.CreatedByDeviceUniqueId);
+                serverTimestamp = DateTimeOffset.Now;
+            }
+            finally
+            {
+                Lock.ExitReadLock();
+            }
+
+            if (creatorUser == null)
+                return;
+
+            using (var pollService = ServiceLocator.Default.Resolve<IMeetingPollService>())
+                pollService.SetPollResponseAsync(ID, user, itemResponse).Wait();
+        }
+
+        /// <summary>
+        /// Fills in the running poll with the user's own answers to it.
+        /// </summary>
+        public void GetPollItems(UserPollResponseInfo result, MeetingUser user, out DateTimeOffset serverTimestamp)
+        {
+            result.Poll = CurrentPoll;
+            serverTimestamp = LastChangeDateTime;
+
+            if (result.Poll == null)
+                return;
+
+            using (var pollService = ServiceLocator.Default.Resolve<IMeetingPollService>())
+                result.UserResponses = pollService.GetPollResponsesAsync(ID, user).Result;
         }
 
         /// <summary>

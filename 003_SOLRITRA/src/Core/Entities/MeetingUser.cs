@@ -44,6 +44,11 @@ namespace SOLRITRA.Core.Entities
             device = DeviceUniqueId?.ToLower()
         }.GetHashCode();
 
+        /// <summary>
+        /// Records when an action of this user last arrived.
+        /// </summary>
+        public void ActionReceived(System.DateTimeOffset time) => UpdateDate = time;
+
         public MeetingUser()
         {
             UpdateDate = System.DateTimeOffset.Now;

@@ -21,6 +21,12 @@ namespace SOLRITRA.Core.Entities
         [JsonIgnore]
         public List<string> ConnectedDevicesUniqueIds => this.connectedDevicesUniqueIds;
 
+        /// <summary>
+        /// The connections the device holds, one per open client.
+        /// </summary>
+        [JsonIgnore]
+        public int DevicesCount => this.connectionIds.Count;
+
         [JsonIgnore]
         public string HubDeviceUniqueId
         {

@@ -12,61 +12,16 @@ using Newtonsoft.Json.Linq;
 using NLog;
 using SOLRITRA.Core.Common;
 using SOLRITRA.Core.Entities;
-using SOLRITRA.Core.Enums;
-using SOLRITRA.Core.Managers;
-using SOLRITRA.Core.MeetingServer;
-using SOLRITRA.Core.Service;
-using SOLRITRA.Core.ServiceLogics;
 
 namespace SOLRITRA.Core.Hubs
 {
     public partial class MeetingHub : Hub<IMeetingClient>, IMeetingHub
     {
         /// <summary>
-        /// Forwards webinar settings to the hub node, then gathers connection ids of the listed
-        /// devices known to the local meeting.
-        /// </summary>
-        public void SetWebinarOptions(List<string> devicesUniqueIds, WebinarSettingsInfo settings)
-        {
-            DateTimeOffset serverTimestamp = DateTimeOffset.Now;
-            List<String> localConnectionsIds = new List<string>();
-
-            ExecuteMeetingAction(LocalServerSettings.LocalMeetingId, (meetingData) =>
-            {
-                // The hub node client may be absent; the local lookup still runs.
-                meetingData.HubNodeClient?.SetWebinarOptions(devicesUniqueIds, settings);
-
-                if (devicesUniqueIds != null)
-                {
-                    foreach (string uniqueId in devicesUniqueIds)
-                    {
-                        MeetingUserInfo userInfo;
-
-                        if (string.IsNullOrEmpty(uniqueId))
-                        {
-                            continue;
-                        }
-
-                        // User keys are matched in lower case, so ids differing only by case find
-                        // the same user; unknown ids are skipped.
-                        if (!meetingData.UserInfos.TryGetValue(uniqueId.ToLower(), out userInfo))
-                        {
-                            continue;
-                        }
-
-                        localConnectionsIds.AddRange(userInfo.ConnectionIds);
-                    }
-                }
-
-                serverTimestamp = DateTimeOffset.Now;
-            });
-        }
-
-        /// <summary>
         /// Returns a snapshot from the live meeting if one is produced, else from the stored
         /// meeting file; the meeting is null when neither yields one.
         /// </summary>
-        private static async Task<Tuple<ServerMeeting, DateTimeOffset>> GetServerMeetingAsync(Guid meetingId)
+        public static async Task<Tuple<ServerMeeting, DateTimeOffset>> GetServerMeetingAsync(Guid meetingId)
         {
             ServerMeeting serverMeeting = null;
             DateTimeOffset serverTimestamp = new DateTimeOffset();
@@ -129,7 +84,7 @@ namespace SOLRITRA.Core.Hubs
             return new Tuple<ServerMeeting, DateTimeOffset>(serverMeeting, serverTimestamp);
         }
 
-        public async Task<Tuple<ServerMeeting, DateTimeOffset>> GetServerMeeting(Guid meetingId)
+        public static async Task<Tuple<ServerMeeting, DateTimeOffset>> GetServerMeetingShortAsync(Guid meetingId)
         {
             Tuple<ServerMeeting, DateTimeOffset> serverMeetingData = await MeetingHub.GetServerMeetingAsync(meetingId);
 

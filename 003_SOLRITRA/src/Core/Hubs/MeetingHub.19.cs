@@ -13,12 +13,8 @@ using Microsoft.AspNet.SignalR;
 using Microsoft.AspNet.SignalR.Hubs;
 using Microsoft.AspNet.SignalR.Infrastructure;
 using NLog;
-using SOLRITRA.Core.Exceptions;
 using SOLRITRA.Core.Extensions;
 using SOLRITRA.Core.HubsNode;
-using SOLRITRA.Core.Properties;
-using SOLRITRA.Core.Threading;
-using SOLRITRA.Core.Threading.Tasks;
 using SOLRITRA.Core.Entities;
 using static System.Math;
 
@@ -26,7 +22,7 @@ namespace SOLRITRA.Core.Hubs
 {
     public partial class MeetingHub : Hub<IMeetingClient>, IMeetingHub
     {
-        private static async Task<Tuple<ServerMeetingPage, DateTimeOffset>> GetServerMeetingPageAsync(Guid meetingId, string pageKey)
+        public static async Task<Tuple<ServerMeetingPage, DateTimeOffset>> GetServerMeetingPageAsync(Guid meetingId, string pageKey)
         {
             var serverMeeting = await GetServerMeetingAsync(meetingId);
             ServerMeetingPage page = null;
@@ -37,7 +33,7 @@ namespace SOLRITRA.Core.Hubs
             return null;
         }
 
-        private static async Task<Tuple<List<ServerMeetingDocument>, DateTimeOffset>> GetServerMeetingDocumentsAsync(Guid meetingId)
+        public static async Task<Tuple<List<ServerMeetingDocument>, DateTimeOffset>> GetServerMeetingDocumentsAsync(Guid meetingId)
         {
             var serverMeeting = await GetServerMeetingAsync(meetingId);
             // A meeting without documents yields an empty list rather than null, but serverMeeting

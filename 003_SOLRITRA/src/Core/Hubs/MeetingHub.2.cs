@@ -109,12 +109,12 @@ namespace SOLRITRA.Core.Hubs
                                         connectionIds = new string[] { connectionId, this.Context.ConnectionId };
                                     }
 
-                                    this.Clients.Group(meetingData.ID.ToString().ToLower(), connectionIds).OnUserLeft(deviceUniqueId, DateTimeOffset.Now);
+                                    this.Clients.Group(meetingData.ID.ToString().ToLower(), connectionIds).OnUserDisconnect(deviceUniqueId, DateTimeOffset.Now);
 
                                     // If the departing device ran the current poll, the poll is
                                     // stopped for everyone else and cleared, so a new poll can
                                     // start.
-                                    if (string.Equals(meetingData.CurrentPoll?.DeviceUniqueId, deviceUniqueId, StringComparison.OrdinalIgnoreCase))
+                                    if (string.Equals(meetingData.CurrentPoll?.CreatedByDeviceUniqueId, deviceUniqueId, StringComparison.OrdinalIgnoreCase))
                                     {
                                         this.Clients.Group(meetingData.ID.ToString().ToLower(), connectionIds).OnStopPoll(meetingData.CurrentPoll.PollId, removedUserInfo, DateTimeOffset.Now);
                                         meetingData.CurrentPoll = null;
@@ -142,14 +142,14 @@ namespace SOLRITRA.Core.Hubs
                     // never joined.
                     if (!connectionRemoved) { continue; }
 
-                    if (meetingData.MediaNodeClient != null)
+                    if (meetingData.HubNodeClient != null)
                     {
-                        meetingData.MediaNodeClient.RemoveUserHub(connectionId);
+                        meetingData.HubNodeClient.RemoveUserHub(connectionId);
                     }
 
-                    MeetingHub.EndActiveMeetingsByConnectionId(connectionId).Forget();
+                    this.EndMeeting(connectionId).Forget();
 
-                    this.AddTelemetryDataAsync(TelemetryKeys.CON_END,
+                    this.Telemetry(TelemetryKeys.CON_END,
                         new List<KeyValuePair<string, object>>
                         {
                             new KeyValuePair<string, object>("MeetingId", meetingId),
@@ -215,7 +215,7 @@ namespace SOLRITRA.Core.Hubs
                     meetingData.Dispose();
                 }
 
-                MeetingHub.EndAllActiveMeetings().Forget();
+                MeetingHub.TrackClearAllConnectionsAsync().Forget();
             }
             finally
             {
@@ -303,8 +303,8 @@ namespace SOLRITRA.Core.Hubs
                     // owner is found.
                     if (meetingUser.Value != null)
                     {
-                        userToCall = meetingUser.Value.User;
-                        userIsAlreadyConfirmed = meetingData.InputRightsConfirmedUserIds.Contains(meetingUser.Key);
+                        userToCall = meetingUser.Value;
+                        userIsAlreadyConfirmed = string.Equals(meetingUser.Value.UserInputRights, callerUser.DeviceUniqueId, StringComparison.OrdinalIgnoreCase);
                     }
                 },
                 false);

@@ -95,7 +95,7 @@ namespace SOLRITRA.Core.Hubs
 				{
 					// Telemetry follows the same pattern: the service is disposed after the work
 					// completes, and errors never reach the client.
-					await Task.Run(() => telemetryService.TrackTelemetry(typeKey, dataValue));
+					await Task.Run(() => telemetryService.AddTelemetryDataAsync(typeKey, dataValue, DateTimeOffset.Now));
 				}
 			}
 			catch (Exception ex)

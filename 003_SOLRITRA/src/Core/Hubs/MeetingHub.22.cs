@@ -3,10 +3,8 @@ using System.Threading.Tasks;
 using Microsoft.AspNet.SignalR;
 using Microsoft.AspNet.SignalR.Hubs;
 using SOLRITRA.Core.Common;
-using SOLRITRA.Core.WebApi.Config;
 
 namespace SOLRITRA.Core.Hubs {
-    [MeetingAuthorize]
     public partial class MeetingHub: Hub<IMeetingClient>, IMeetingHub {
         #region Fields
 

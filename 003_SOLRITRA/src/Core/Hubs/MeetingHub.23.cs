@@ -3,7 +3,6 @@ using SOLRITRA.Core.Entities;
 
 namespace SOLRITRA.Core.Hubs
 {
-    [MeetingAuthorize]
     public partial class MeetingHub : Hub<IMeetingClient>, IMeetingHub
     {
     }

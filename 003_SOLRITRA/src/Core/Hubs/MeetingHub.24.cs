@@ -1,10 +1,7 @@
 using Microsoft.AspNet.SignalR;
 using Microsoft.AspNet.SignalR.Hubs;
-using SOLRITRA.Core.Abstracts;
 using SOLRITRA.Core.Common;
-using SOLRITRA.Core.Common.QueueMessages;
 using SOLRITRA.Core.Entities;
-using SOLRITRA.Core.SignalR;
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -54,7 +51,7 @@ namespace SOLRITRA.Core.Hubs
                         }
                         break;
                     case PollReportTypeRequest.Details:
-                        detailResult = await GeneratePollDetailedReportAsync(pollId, meetingConnection.MeetingId,
+                        detailResult = await GenerateReports(meetingConnection.MeetingId, pollId,
                             meetingConnection.User, addToMeetingDocuments);
 
                         if (!Converter.IsEmpty(detailResult.Item1))
@@ -78,7 +75,7 @@ namespace SOLRITRA.Core.Hubs
                                 meetingConnection.User,
                                 addToMeetingDocuments)),
                             Task.Run(async () => detailResult =
-                                await GeneratePollDetailedReportAsync(pollId, meetingConnection.MeetingId,
+                                await GenerateReports(meetingConnection.MeetingId, pollId,
                                     meetingConnection.User,
                                     addToMeetingDocuments))
                         };

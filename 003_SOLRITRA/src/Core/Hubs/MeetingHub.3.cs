@@ -44,7 +44,7 @@ namespace SOLRITRA.Core.Hubs {
             var result = false;
             ExecuteMeetingAction(meetingId, (meeting) => {
                 result = true;
-            }, doReadLock: false);
+            }, createIfNotExists: false);
 
             return result;
         }
@@ -92,7 +92,7 @@ namespace SOLRITRA.Core.Hubs {
             var result = false;
             ExecuteMeetingAction(meetingId, (meeting) => {
                 result = true;
-            }, doReadLock: false);
+            }, createIfNotExists: false);
 
             return result;
         }
@@ -148,7 +148,7 @@ namespace SOLRITRA.Core.Hubs {
             var result = false;
             ExecuteMeetingAction(meetingId, (meeting) => {
                 result = true;
-            }, doReadLock: false);
+            }, createIfNotExists: false);
             return result;
         }
 
@@ -210,7 +210,7 @@ namespace SOLRITRA.Core.Hubs {
             var result = false;
             ExecuteMeetingAction(meetingId, (meeting) => {
                 result = true;
-            }, doReadLock: false);
+            }, createIfNotExists: false);
 
             return result;
         }
@@ -236,8 +236,8 @@ namespace SOLRITRA.Core.Hubs {
             Tuple<List<MeetingUserInfo>, DateTimeOffset> result = new Tuple<List<MeetingUserInfo>, DateTimeOffset>(null, DateTimeOffset.Now);
             try {
                 ExecuteMeetingAction(((Context.User.Identity as MeetingConnectionIdentity).MeetingId), (meeting) => {
-                    result = new Tuple<List<MeetingUserInfo>, DateTimeOffset>(meeting.Users.Values.Select(x => x.User).ToList(), meeting.Timestamp);
-                }, doReadLock: false);
+                    result = new Tuple<List<MeetingUserInfo>, DateTimeOffset>(meeting.UserInfos.Values.ToList(), meeting.LastChangeDateTime);
+                }, createIfNotExists: false);
             } catch (Exception ex) {
                 ServiceLocator.Default.Resolve<ISiteLogger>()?.Error(ex);
             }
@@ -259,9 +259,9 @@ namespace SOLRITRA.Core.Hubs {
                 ExecuteUserReadAction(meetingConnection, (meeting) => {
                     foreach (var connectionForUser in meeting.Connections) {
                         var user = meeting.GetUser(connectionForUser.Key);
-                        if (user == null || string.Equals(user.User.DeviceUniqueId, meetingConnection.User.DeviceUniqueId)) continue;
+                        if (user == null || string.Equals(user.DeviceUniqueId, meetingConnection.User.DeviceUniqueId)) continue;
 
-                        if (!devicesUniqueIds.Any(x => x.Equals(user.User.DeviceUniqueId, SOLRITRA.Core.Common.Helper.StringComparisonType))) continue;
+                        if (!devicesUniqueIds.Any(x => x.Equals(user.DeviceUniqueId, StringComparison.OrdinalIgnoreCase))) continue;
 
                         localConnectionsIds.Add(connectionForUser.Key);
                     }
@@ -296,27 +296,24 @@ namespace SOLRITRA.Core.Hubs {
 
                 var callerIdentity = (Context.User.Identity as MeetingConnectionIdentity);
                 ExecuteUserWriteAction(callerIdentity, (meeting) => {
-                    var ownerMeeting = meeting.Connections[meeting.OwnerConnectionId];
-                    foreach (var connectionForUser in meeting.Connections) {
-                        var user = meeting.GetUser(connectionForUser.Key);
-                        if (user == null || string.Equals(user.User.DeviceUniqueId, callerIdentity.User.DeviceUniqueId)) continue;
+                    foreach (var user in meeting.UserInfos.Values) {
+                        if (string.Equals(user.DeviceUniqueId, callerIdentity.User.DeviceUniqueId, StringComparison.OrdinalIgnoreCase)) continue;
 
-                        if (!devicesUniqueIds.Any(x => x.Equals(user.User.DeviceUniqueId, SOLRITRA.Core.Common.Helper.StringComparisonType))) continue;
+                        if (!devicesUniqueIds.Any(x => x.Equals(user.DeviceUniqueId, StringComparison.OrdinalIgnoreCase))) continue;
 
-                        if (checkWriters && (user.ClientFlags &
-                                             (ClientFlags.CanSetMouse | ClientFlags.CanSetKeyboard)) !=
-                            (ClientFlags.CanSetMouse | ClientFlags.CanSetKeyboard)) continue;
+                        // A meeting has at most MaxWriters writers.
+                        if (checkWriters && meeting.UserInfos.Values.Count(x => x.IsWriter) >= meeting.Meeting.MaxWriters) continue;
 
-                        if (!user.GrantedPermissions.Any(x => string.Equals(x.Role, roleName)))
-                            user.GrantedPermissions.Add(new GrantedPermission(ownerMeeting?.User, roleName));
+                        if (user.Roles == null) user.Roles = new List<string>();
+                        if (!user.Roles.Contains(roleName, StringComparer.OrdinalIgnoreCase))
+                            user.Roles.Add(roleName);
 
-                        addedConnections.Add(connectionForUser.Key);
+                        addedConnections.Add(user.DeviceUniqueId);
                     }
 
                     if (addedConnections.Count <= 0) return;
 
-                    meeting.Timestamp++;
-                    serverTimestamp = meeting.Timestamp;
+                    serverTimestamp = meeting.Changed();
                 }, "Moderator");
 
                 if (addedConnections.Count > 0)
@@ -342,21 +339,19 @@ namespace SOLRITRA.Core.Hubs {
                 var serverTimestamp = default(DateTimeOffset);
                 var callerIdentity = (Context.User.Identity as MeetingConnectionIdentity);
                 ExecuteUserWriteAction(callerIdentity, (meeting) => {
-                    foreach (var connectionForUser in meeting.Connections) {
-                        var user = meeting.GetUser(connectionForUser.Key);
-                        if (user == null || string.Equals(user.User.DeviceUniqueId, callerIdentity.User.DeviceUniqueId)) continue;
+                    foreach (var user in meeting.UserInfos.Values) {
+                        if (string.Equals(user.DeviceUniqueId, callerIdentity.User.DeviceUniqueId, StringComparison.OrdinalIgnoreCase)) continue;
 
-                        if (!devicesUniqueIds.Any(x => x.Equals(user.User.DeviceUniqueId, SOLRITRA.Core.Common.Helper.StringComparisonType))) continue;
+                        if (!devicesUniqueIds.Any(x => x.Equals(user.DeviceUniqueId, StringComparison.OrdinalIgnoreCase))) continue;
 
-                        user.GrantedPermissions.RemoveAll(x => string.Equals(x.Role, roleName));
+                        user.Roles?.RemoveAll(x => string.Equals(x, roleName, StringComparison.OrdinalIgnoreCase));
 
-                        removedConnections.Add(connectionForUser.Key);
+                        removedConnections.Add(user.DeviceUniqueId);
                     }
 
                     if (removedConnections.Count <= 0) return;
 
-                    meeting.Timestamp++;
-                    serverTimestamp = meeting.Timestamp;
+                    serverTimestamp = meeting.Changed();
                 }, "Moderator");
 
                 if (removedConnections.Count > 0)

@@ -1,10 +1,8 @@
 using System;
 using Microsoft.AspNet.SignalR;
 using Microsoft.AspNet.SignalR.Hubs;
-using SOLRITRA.Business;
 using SOLRITRA.Core.Common;
 using SOLRITRA.Core.Entities;
-using SOLRITRA.Core.Infrastructure;
 
 namespace SOLRITRA.Core.Hubs {
     public partial class MeetingHub : Hub<IMeetingClient>, IMeetingHub {
@@ -55,7 +53,7 @@ namespace SOLRITRA.Core.Hubs {
 
                 ExecuteUserWriteAction(identity, (meetingData) => meetingData.PageDraw(pageKey, data), new[] { "Writer", "Moderator" });
                 Clients.Group(identity.MeetingId.ToString().ToLower(), Context.ConnectionId)
-                    .OnPageDraw(pageKey, data, identity.User, serverTimestamp);
+                    .OnShortPageDraw(pageKey, data, identity.User, serverTimestamp);
                 return true;
             } catch (UnauthorizedAccessException) {
             } catch (Exception ex) {
@@ -143,7 +141,7 @@ namespace SOLRITRA.Core.Hubs {
 
                 // The conference status is stored before the others are told about it.
                 ExecuteUserWriteAction(identity, (meetingData) => meetingData.SetWebConferenceStatus(isActive), new[] { "Writer", "Moderator" });
-                Clients.Group(identity.MeetingId.ToString().ToLower(), Context.ConnectionId).OnWebConferenceStatus(isActive, identity.User, serverTimestamp);
+                Clients.Group(identity.MeetingId.ToString().ToLower(), Context.ConnectionId).OnSetWebConferenceStatus(isActive, identity.User, serverTimestamp);
                 return true;
             } catch (UnauthorizedAccessException) {
             } catch (Exception ex) {

@@ -39,7 +39,7 @@ namespace SOLRITRA.Core.Hubs
                     // The group name is the meeting id lowercased, so it must match how
                     // connections were added to the group. The caller's own connection is excluded
                     // because it already made the change locally.
-                    Clients.Group(connection.MeetingId.ToString().ToLower(), this.Context.ConnectionId).OnPageCloned(pageKey, newPageKey, connection.User, serverTimestamp);
+                    Clients.Group(connection.MeetingId.ToString().ToLower(), this.Context.ConnectionId).OnClonePage(pageKey, newPageKey, connection.User, serverTimestamp);
 
                     result = true;
                 }

@@ -3,15 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.AspNet.SignalR;
-using SOLRITRA.BusinessLogic.Classes;
 using SOLRITRA.Core.Common;
 using SOLRITRA.Core.Entities;
-using SOLRITRA.Core.Enums;
 using SOLRITRA.Core.Extensions;
-using SOLRITRA.Core.Helpers;
-using SOLRITRA.Core.Managers;
-using SOLRITRA.Core.Managers.Interfaces;
-using SOLRITRA.Service;
 
 namespace SOLRITRA.Core.Hubs
 {
@@ -83,8 +77,8 @@ namespace SOLRITRA.Core.Hubs
                         Task.Run(
                             async() =>
                             {
-                                return await chatManager.StoreMessageAsync(message, fileId, meetingConnection.MeetingId,
-                                    meetingConnection.User.UserId, null);
+                                return await chatManager.CreateChatMessageAsync(meetingConnection.MeetingId,
+                                    meetingConnection.User, message, fileId);
                             }).Result;
                 }
 
@@ -110,12 +104,12 @@ namespace SOLRITRA.Core.Hubs
                 var connectionIds = new List<string>();
                 ExecuteMeetingAction(meetingConnection.MeetingId, data =>
                 {
-                    var connectionsByDeviceUniqueId = data.Connections.Where(p => p.User.DeviceUniqueId.Equals(deviceUniqueId)).ToList();
+                    var connectionsByDeviceUniqueId = data.Connections.Where(p => p.Value.DeviceUniqueId.Equals(deviceUniqueId)).ToList();
 
-                    var connectionsByUserId = connectionsByDeviceUniqueId.Where(p => p.User.UserId.Equals(Guid.Empty)).ToList();
-                    connectionIds = connectionsByUserId.SafeAny()
-                        ? connectionsByUserId.Select(p => p.ConnectionId).ToList()
-                        : connectionsByDeviceUniqueId.Select(p => p.ConnectionId).ToList();
+                    var connectionsByUserId = connectionsByDeviceUniqueId.Where(p => p.Value.UserId.Equals(Guid.Empty)).ToList();
+                    connectionIds = connectionsByUserId.Any()
+                        ? connectionsByUserId.Select(p => p.Key).ToList()
+                        : connectionsByDeviceUniqueId.Select(p => p.Key).ToList();
                 });
 
                 if (connectionIds.Count > 0)
@@ -126,8 +120,8 @@ namespace SOLRITRA.Core.Hubs
                             Task.Run(
                                 async() =>
                                 {
-                                    return await chatManager.StoreMessageAsync(message, fileId, meetingConnection.MeetingId,
-                                        meetingConnection.User.UserId, deviceUniqueId);
+                                    return await chatManager.CreateChatUserMessageAsync(meetingConnection.MeetingId,
+                                        meetingConnection.User, deviceUniqueId, message, fileId);
                                 }).Result;
                     }
 
@@ -152,7 +146,7 @@ namespace SOLRITRA.Core.Hubs
                 {
                     deleted = Task.Run(async () =>
                     {
-                        return await chatManager.DeleteMessageAsync(messageId, meetingConnection.MeetingId);
+                        return await chatManager.DeleteChatMessageAsync(meetingConnection.MeetingId, messageId, meetingConnection.User);
                     }).Result;
                 }
 
@@ -178,12 +172,12 @@ namespace SOLRITRA.Core.Hubs
                 var connectionIds = new List<string>();
                 ExecuteMeetingAction(meetingConnection.MeetingId, data =>
                 {
-                    var connectionsByDeviceUniqueId = data.Connections.Where(p => p.User.DeviceUniqueId.Equals(deviceUniqueId)).ToList();
+                    var connectionsByDeviceUniqueId = data.Connections.Where(p => p.Value.DeviceUniqueId.Equals(deviceUniqueId)).ToList();
 
-                    var connectionsByUserId = connectionsByDeviceUniqueId.Where(p => p.User.UserId.Equals(Guid.Empty)).ToList();
-                    connectionIds = connectionsByUserId.SafeAny()
-                        ? connectionsByUserId.Select(p => p.ConnectionId).ToList()
-                        : connectionsByDeviceUniqueId.Select(p => p.ConnectionId).ToList();
+                    var connectionsByUserId = connectionsByDeviceUniqueId.Where(p => p.Value.UserId.Equals(Guid.Empty)).ToList();
+                    connectionIds = connectionsByUserId.Any()
+                        ? connectionsByUserId.Select(p => p.Key).ToList()
+                        : connectionsByDeviceUniqueId.Select(p => p.Key).ToList();
                 });
 
                 if (connectionIds.Count > 0)
@@ -192,7 +186,7 @@ namespace SOLRITRA.Core.Hubs
                     {
                         deleted = Task.Run(async () =>
                         {
-                            return await chatManager.DeleteMessageAsync(messageId, meetingConnection.MeetingId);
+                            return await chatManager.DeleteChatUserMessageAsync(meetingConnection.MeetingId, messageId, meetingConnection.User, deviceUniqueId);
                         }).Result;
                     }
 
@@ -215,12 +209,12 @@ namespace SOLRITRA.Core.Hubs
                     return false;
 
                 var meetingConnection = Context.User.Identity as MeetingConnectionIdentity;
-                MeetingConnectionData creatorUser = null;
+                MeetingUserInfo creatorUser = null;
                 var serverTimestamp = default(DateTimeOffset);
                 ExecuteMeetingAction(meetingConnection.MeetingId,
-                    data => { data.SetPollItem(itemResponse, out creatorUser, out serverTimestamp); });
+                    data => { data.SetPollItem(itemResponse, meetingConnection.User, out creatorUser, out serverTimestamp); });
                 if (creatorUser != null)
-                    Clients.Clients(creatorUser.ConnectionIds).OnSetPollItem(itemResponse, meetingConnection.User,
+                    Clients.Clients(creatorUser.ConnectionIds).OnSetPollItemResponse(itemResponse, meetingConnection.User,
                         serverTimestamp);
                 return true;
             }
@@ -241,7 +235,7 @@ namespace SOLRITRA.Core.Hubs
                 var meetingConnection = Context.User.Identity as MeetingConnectionIdentity;
                 var result = new UserPollResponseInfo();
                 var serverTimestamp = default(DateTimeOffset);
-                ExecuteMeetingAction(meetingConnection.MeetingId, data => { data.GetPollItems(result, out serverTimestamp); });
+                ExecuteMeetingAction(meetingConnection.MeetingId, data => { data.GetPollItems(result, meetingConnection.User, out serverTimestamp); });
                 return new Tuple<UserPollResponseInfo, DateTimeOffset>(result, serverTimestamp);
             }
             catch (UnauthorizedAccessException e)
@@ -264,7 +258,7 @@ namespace SOLRITRA.Core.Hubs
                 var serverTimestamp = default(DateTimeOffset);
 
                 ExecuteMeetingAction(meetingConnection.MeetingId,
-                    data => { data.PollHandler.TryAddPoll(poll, out started, out serverTimestamp); });
+                    data => { data.TryAddPoll(poll, out started, out serverTimestamp); });
                 if (started)
                 {
                     Clients.Group(meetingConnection.MeetingId.ToString().ToLower(), Context.ConnectionId)
@@ -289,14 +283,14 @@ namespace SOLRITRA.Core.Hubs
             {
                 var meetingConnection = Context.User.Identity as MeetingConnectionIdentity;
                 var serverTimestamp = default(DateTimeOffset);
-                ExecuteMeetingAction(meetingConnection.GetMeetingFirstSession(),
-                    data => { data.PollHandler.TryStopPoll(pollId, out stopped, out serverTimestamp); });
+                ExecuteMeetingAction(meetingConnection.MeetingId,
+                    data => { data.TryStopPoll(pollId, out stopped, out serverTimestamp); });
                 if (stopped)
                 {
-                    Clients.Group(meetingConnection.GetMeetingFirstSession().ToString().ToLower(), Context.ConnectionId)
+                    Clients.Group(meetingConnection.MeetingId.ToString().ToLower(), Context.ConnectionId)
                         .OnStopPoll(pollId, meetingConnection.User, serverTimestamp);
 
-                    GenerateReportAsync(pollId, reportTypeRequest, addToMeetingDocuments).Forget();
+                    StartPollReportGenerationAsync(pollId, reportTypeRequest, addToMeetingDocuments).Forget();
                 }
             }
             catch (UnauthorizedAccessException e)
@@ -312,7 +306,7 @@ namespace SOLRITRA.Core.Hubs
         public static void DisconnectAllUsersFromMeeting(Guid meetingId)
         {
             var meetingGroupId = meetingId.ToString().ToLower();
-            GetHubContext().Clients.Group(meetingGroupId).OnDisconnectCurrentUser();
+            GetHubContext().Clients.Group(meetingGroupId).Disconnect();
         }
 
         public bool SetWebinarOptions(List<string> devicesUniqueIds, WebinarSettingsInfo settings)

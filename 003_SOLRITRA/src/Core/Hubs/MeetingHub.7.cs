@@ -67,38 +67,6 @@ namespace SOLRITRA.Core.Hubs
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static async Task<Tuple<ServerMeeting, DateTimeOffset>> GetServerMeetingShortAsync(Guid meetingId)
-        {
-            try
-            {
-                var response = await GetResponseAsync<ServerMeeting, ServerMeeting>("/SOLRITRA/Meetings/file/{FileId}", FileId => new { FileId = true });
-                // Gives null when the response or its payload is missing, so callers only need one
-                // null check.
-                return response?.Item1 != null ? new Tuple<ServerMeeting, DateTimeOffset>(response.Item1, response.Item2) : null;
-            }
-            finally { DisposeMeetingIfWithoutUsers(meetingId); }
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static async Task<Tuple<ServerMeeting, DateTimeOffset>> GetServerMeetingAsync(Guid meetingId)
-        {
-            try
-            {
-                var response = await GetResponseAsync<ServerMeeting, ServerMeeting>("/SOLRITRA/Meetings/pages", page => new { Pages = new { Elements = new { page.Strokes, page.TextContent }, page.Strokes } }, (meeting, meetingResponse) =>
-                {
-                    var result = default(bool);
-                    // The page keys returned by the server are handed to the meeting data so they
-                    // can be preloaded. This call may create the meeting entry, since the default
-                    // for ExecuteMeetingAction is used here.
-                    ExecuteMeetingAction(meetingId, data => result = data.PreloadPages(meeting.Pages.Keys.ToList()));
-                    return result;
-                });
-                return response?.Item1 != null ? new Tuple<ServerMeeting, DateTimeOffset>(response.Item1, response.Item2) : null;
-            }
-            finally { DisposeMeetingIfWithoutUsers(meetingId); }
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void ShrinkServerMeeting(ServerMeeting meeting)
         {
             try
@@ -193,29 +161,7 @@ namespace SOLRITRA.Core.Hubs
                     }
                 }
             }
-            catch (Exception ex) { ServiceLocator.Resolve<ISiteLogger>()?.Error(ex); }
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static async Task<Tuple<ServerMeetingPage, DateTimeOffset>> GetServerMeetingPageAsync(Guid meetingId, string pageKey)
-        {
-            try
-            {
-                var response = await GetResponseAsync<ServerMeetingPage, ServerMeetingPage>($"/SOLRITRA/Meetings/pages/{pageKey}", page => page);
-                return response?.Item1 != null ? new Tuple<ServerMeetingPage, DateTimeOffset>(response.Item1, response.Item2) : null;
-            }
-            finally { DisposeMeetingIfWithoutUsers(meetingId); }
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static async Task<Tuple<List<ServerMeetingDocument>, DateTimeOffset>> GetServerMeetingDocumentsAsync(Guid meetingId)
-        {
-            try
-            {
-                var response = await GetResponseAsync<List<ServerMeetingDocument>, ServerMeetingDocument>("/SOLRITRA/Meetings/documents", document => new { document.Thumbnails });
-                return response?.Item1 != null ? new Tuple<List<ServerMeetingDocument>, DateTimeOffset>(response.Item1, response.Item2) : null;
-            }
-            finally { DisposeMeetingIfWithoutUsers(meetingId); }
+            catch (Exception ex) { ServiceLocator.Default.Resolve<ISiteLogger>()?.Error(ex); }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -225,7 +171,7 @@ namespace SOLRITRA.Core.Hubs
             var serverTimestamp = default(DateTimeOffset);
             // If the meeting is not loaded, users stays null and the timestamp stays at its
             // default value.
-            ExecuteMeetingAction(meetingId, meeting => meeting.GetUsers(out users, out serverTimestamp), createIfNotExists: false);
+            ExecuteMeetingAction(meetingId, meeting => (users, serverTimestamp) = ReadMeetingUsers(meeting), createIfNotExists: false);
             return new Tuple<List<MeetingUserInfo>, DateTimeOffset>(users, serverTimestamp);
         }
 
@@ -237,10 +183,10 @@ namespace SOLRITRA.Core.Hubs
                 var serverTimestamp = default(DateTimeOffset);
                 var hasUsers = false;
                 var pageKey = string.Empty;
-                var element = default(KeyValuePair<string, ServerMeetingElement>?);
+                var element = default(ElementInfo);
                 // The meeting is created on demand, because adding content must work even before
                 // anyone has joined.
-                ExecuteMeetingAction(meetingId, meeting => meeting.AddElementToPage(file, out serverTimestamp, out hasUsers, out pageKey, out element), createIfNotExists: true);
+                ExecuteMeetingAction(meetingId, meeting => (pageKey, element, hasUsers, serverTimestamp) = AddFileElementToSelectedPage(meeting, file), createIfNotExists: true);
                 // Clients are only notified when the meeting has connected users. The two messages
                 // are sent in order: the element is added first, then its file is attached.
                 if (hasUsers)
@@ -248,9 +194,7 @@ namespace SOLRITRA.Core.Hubs
                     var hubContext = GetHubContext();
                     var groupName = meetingId.ToString().ToLower();
                     hubContext.Clients.Group(groupName).OnAddElementToPage(pageKey, element, user, serverTimestamp);
-                    // element is assumed to have a value whenever hasUsers is true; a null here
-                    // would throw on .Value.
-                    hubContext.Clients.Group(groupName).OnSetPageElementFiles(pageKey, element.Value.Key, file.Item1.FileId, Guid.Empty, user, serverTimestamp);
+                    hubContext.Clients.Group(groupName).OnSetPageElementFiles(pageKey, element.Key, file.Item1.FileId, Guid.Empty, user, serverTimestamp);
                 }
             }
             finally { DisposeMeetingIfWithoutUsers(meetingId); }
@@ -306,9 +250,10 @@ namespace SOLRITRA.Core.Hubs
         }
 
         /// <summary>
-        /// A user write action only runs if the connection belongs to a user in the meeting, that
-        /// user can write, and the user is in at least one of the required groups. If no groups are
-        /// given, any user who can write passes. Otherwise the call is dropped without any message.
+        /// A user write action only runs if the caller's device is in the meeting and holds at
+        /// least one of the required groups as a role. If no groups are given, any user in the
+        /// meeting passes. Otherwise UnauthorizedAccessException is thrown, which the hub methods
+        /// catch and answer with false or an empty result.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void ExecuteUserWriteAction(MeetingConnectionIdentity meetingConnection, Action<MeetingData> action, params string[] requiredGroupName)
@@ -318,25 +263,21 @@ namespace SOLRITRA.Core.Hubs
 
             ExecuteMeetingAction(meetingConnection.MeetingId, meeting =>
             {
-                // The permission check and the action run under the users write lock, so the
+                // The permission check and the action run under the meeting's write lock, so the
                 // user's rights cannot change halfway through.
-                meeting.Users.SynchronizedWrite(() =>
+                meeting.Lock.EnterWriteLock();
+                try
                 {
-                    if (meeting.Users.TryGetValue(meetingConnection.ConnectionId, out var meetingUser))
-                    {
-                        if (meetingUser.CanWrite)
-                        {
-                            if (requiredGroupName?.Any() != true || requiredGroupName.Any(groupName => meetingUser.ContainsGroup(groupName)))
-                                action.Invoke(meeting);
-                        }
-                    }
-                });
+                    CheckUserRoles(meeting, meetingConnection, requiredGroupName);
+                    action.Invoke(meeting);
+                }
+                finally { meeting.Lock.ExitWriteLock(); }
             });
         }
 
         /// <summary>
-        /// This is the same as the write check, but needs read rights and holds only the users read
-        /// lock, so the action must not change the users collection.
+        /// This is the same as the write check, but holds only the meeting's read lock, so the
+        /// action must not change the meeting.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void ExecuteUserReadAction(MeetingConnectionIdentity meetingConnection, Action<MeetingData> action, params string[] requiredGroupName)
@@ -346,18 +287,21 @@ namespace SOLRITRA.Core.Hubs
 
             ExecuteMeetingAction(meetingConnection.MeetingId, meeting =>
             {
-                meeting.Users.SynchronizedRead(() =>
+                meeting.Lock.EnterReadLock();
+                try
                 {
-                    if (meeting.Users.TryGetValue(meetingConnection.ConnectionId, out var meetingUser))
-                    {
-                        if (meetingUser.CanRead)
-                        {
-                            if (requiredGroupName?.Any() != true || requiredGroupName.Any(groupName => meetingUser.ContainsGroup(groupName)))
-                                action.Invoke(meeting);
-                        }
-                    }
-                });
+                    CheckUserRoles(meeting, meetingConnection, requiredGroupName);
+                    action.Invoke(meeting);
+                }
+                finally { meeting.Lock.ExitReadLock(); }
             });
+        }
+
+        private static void CheckUserRoles(MeetingData meeting, MeetingConnectionIdentity meetingConnection, string[] requiredGroupName)
+        {
+            var meetingUser = meeting.FindUserInfo(meetingConnection.User.DeviceUniqueId);
+            if (meetingUser == null || requiredGroupName?.Any() == true && !requiredGroupName.Any(groupName => meetingUser.Roles?.Contains(groupName, StringComparer.OrdinalIgnoreCase) == true))
+                throw new UnauthorizedAccessException();
         }
 
         /// <summary>

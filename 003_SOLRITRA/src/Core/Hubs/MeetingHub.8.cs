@@ -1,13 +1,10 @@
 using Microsoft.AspNet.SignalR;
 using Microsoft.AspNet.SignalR.Infrastructure;
 using Newtonsoft.Json;
-using SOLRITRA.Core.Auth;
 using SOLRITRA.Core.Common;
 using SOLRITRA.Core.Entities;
 using SOLRITRA.Core.Extensions;
 using SOLRITRA.Core.HubsNode;
-using SOLRITRA.Core.Properties;
-using SOLRITRA.SiteLogger;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -54,7 +51,7 @@ namespace SOLRITRA.Core.Hubs
             // meeting. In that case MeetingData receives both values as null, and a missing
             // IHubNodeManager gives the same result.
             IHubContext<IMeetingClient> hubContext = null;
-            var definedHubNode = ServiceLocator.Default.Resolve<IHubNodeManager>()?.GetConnection(meetingId.ToString());
+            var definedHubNode = ServiceLocator.Default.Resolve<IHubNodeManager>()?.GetHubNodeConnection();
 
             if (definedHubNode != null)
             {
@@ -307,7 +304,8 @@ namespace SOLRITRA.Core.Hubs
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static async Task TrackClearAllConnectionsAsync()
         {
-            await Task.Yield();
+            using (var service = ServiceLocator.Default.Resolve<IMeetingTrackerService>())
+                await service.ClearAllConnectionsAsync();
         }
 
         /// <summary>
@@ -348,22 +346,6 @@ namespace SOLRITRA.Core.Hubs
         private async Task<Tuple<Guid, string>> GeneratePollDetailedReportAsync(Guid pollId, Guid meetingId, MeetingUser user, bool addToMeetingDocuments)
         {
             // The task always completes with null, so callers receive no report id or name.
-            await Task.Yield();
-
-            return null;
-        }
-
-        /// <summary>
-        /// Generuje raport <c>AllQuestionsForAllPlayers</c> and asynchronous.
-        /// </summary>
-        /// <param name="pollId">Id głosowania.</param>
-        /// <param name="meetingId">Id spotkania.</param>
-        /// <param name="user">Obiekt użytkownika klienta wykonującego generowanie.</param>
-        /// <param name="addToMeetingDocuments">Czy umieścić wygenerowany raports w dokumentach klienta.</param>
-        /// <returns>Zwraca wykonywane zadanie.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        private async Task<Tuple<Guid, string>> GeneratePollAggregateReportAsync(Guid pollId, Guid meetingId, MeetingUser user, bool addToMeetingDocuments)
-        {
             await Task.Yield();
 
             return null;

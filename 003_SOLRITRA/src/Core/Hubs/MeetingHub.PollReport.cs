@@ -39,21 +39,22 @@ namespace SOLRITRA.Core.Hubs
             // missing date becomes an empty string.
             pollDetailed.ForEach(d => detailedEntities.Add(new ReportDetailedEntity 
             {
-                MeetingName = d.MeetingName,
-                PollName = d.PollName,
                 Name = d.Name,
-                Description = d.Description,
-                Question = d.Question,
-                Response = d.Response,
                 ItemId = d.ItemId,
+                ItemOrder = d.ItemOrder,
+                ItemType = d.ItemType,
+                ItemTypeDescription = d.ItemTypeDescription,
+                Question = d.Question,
                 ResponseId = d.ResponseId,
-                DeviceSerial = d.DeviceSerial,
-                DeviceName = d.DeviceName,
-                UserName = d.UserName,
-                UserFullName = d.UserFullName,
-                Comment = d.Comment,
-                CreationDate = d.CreationDate!=null ? ((DateTimeOffset)d.CreationDate).ToLocalTime().DateTime.ToString("yyyy-MM-ddTHH:mm:ss"):"",
-                LastUpdateDate = d.LastUpdateDate != null ? ((DateTimeOffset)d.LastUpdateDate).ToLocalTime().DateTime.ToString("yyyy-MM-ddTHH:mm:ss"):""
+                Response = d.Response,
+                IsTrue = d.IsTrue,
+                IsCorrect = d.IsCorrect,
+                MustBeVerified = d.MustBeVerified,
+                DeviceUniqueId = d.DeviceUniqueId,
+                UserNickName = d.UserNickName,
+                UserResponse = d.UserResponse,
+                UserResponseId = d.UserResponseId,
+                UserResponseResponse = d.UserResponseResponse
             }));
 
             var reportDetailedPath = FileUtils.GetAbsolutePath("{AppFolder}/Reports/PollReportDetailed.rdlc");

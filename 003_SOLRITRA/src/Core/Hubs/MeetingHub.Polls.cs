@@ -48,7 +48,7 @@ namespace SOLRITRA.Core.Hubs
         PollReporting reporting = new PollReporting();
 
         aggregates.ForEach(e =>
-          aggregateEntities.Add(new ReportAggregateEntity() { Name = e.Name, Color = e.Color, Count = e.Count }));
+          aggregateEntities.Add(new ReportAggregateEntity() { Name = e.Name, Description = e.Description, Question = e.Question, Response = e.Response, ItemId = e.ItemId, ResponseId = e.ResponseId, CountByItemId = e.CountByItemId, CountByResponseId = e.CountByResponseId, Percentage = e.Percentage }));
         string reportPath = string.Empty;
         reportPath = FileUtils.GetAbsolutePath("{AppFolder}/Reports/PollReportAggregate.rdlc");
         // Collapses doubled backslashes that the resolved path may contain before the report
@@ -127,7 +127,7 @@ namespace SOLRITRA.Core.Hubs
       /// <param name="addToMeetingDocuments">Whether the reports are added to the meeting documents.</param>
       async Task<Tuple<Guid, string, Guid, string>> GeneratePollReportsAsync(Guid pollId, bool addToMeetingDocuments)
       {
-        var meetingConnection = GetRoomInfo(Context.ConnectionId);
+        var meetingConnection = Context.User.Identity as MeetingConnectionIdentity;
         var serverTimestamp = DateTimeOffset.Now;
         Tuple<Guid, string> aggregateResult = null;
         Tuple<Guid, string> detailResult = null;
@@ -135,7 +135,7 @@ namespace SOLRITRA.Core.Hubs
         // beforehand so both use the same values.
         await Task.WhenAll(
           Task.Run(async () => aggregateResult = await GeneratePollAggregateReportAsync(pollId, meetingConnection.MeetingId, meetingConnection.User, addToMeetingDocuments)),
-          Task.Run(async () => detailResult = await GeneratePollDetailReportAsync(pollId, meetingConnection.MeetingId, meetingConnection.User, serverTimestamp, addToMeetingDocuments)));
+          Task.Run(async () => detailResult = await GenerateReports(meetingConnection.MeetingId, pollId, meetingConnection.User, addToMeetingDocuments)));
         return new Tuple<Guid, string, Guid, string>(aggregateResult.Item1, aggregateResult.Item2, detailResult.Item1, detailResult.Item2);
       }
     }

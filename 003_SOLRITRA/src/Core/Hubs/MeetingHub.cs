@@ -8,6 +8,7 @@ using SOLRITRA.Core.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Http;
@@ -70,6 +71,23 @@ namespace SOLRITRA.Core.Hubs
             }
 		}
 
+		/// <summary>
+		/// Closes the hub's connections whose transport is no longer alive. Once the hub has no
+		/// connection left, the timer stops and every meeting is released.
+		/// </summary>
+		static void CheckConnectionsAlive()
+		{
+			var connections = transportHeartbeat.GetConnectionsInHub("MeetingHub").ToList();
+			if (connections.Any())
+			{
+				connections.Where(connection => !connection.IsAlive).ForEach(connection => connection.Disconnect().Forget());
+				return;
+			}
+
+			EnsureStopAliveTimer();
+			RemoveAllMeetingData();
+		}
+
 		static void EnsureStopAliveTimer()
 		{
 			lock (timerLocker)
@@ -122,8 +140,10 @@ namespace SOLRITRA.Core.Hubs
 			// identity ends the connect call with an exception.
 			if(identity == null)
 				throw new Exception($"AddCurrentConnectionToMeeting MeetingConnection is null in context");
-			string ipAddress = Context.Request?.GetRemoteIpAddress();
+			string ipAddress = Context.Request?.GetClientIpAddress();
 			AddConnectionToMeeting(identity.MeetingId, identity.User, Context.ConnectionId, ipAddress);
+			// Every broadcast of the meeting goes to this group, so each connection joins it.
+			Groups.Add(Context.ConnectionId, identity.MeetingId.ToString().ToLower());
 		}
 
 		private Tuple<bool, DateTimeOffset> AddConnectionToMeeting(Guid meetingId, MeetingUser meetingUser,
@@ -135,21 +155,20 @@ namespace SOLRITRA.Core.Hubs
 			ExecuteMeetingAction(meetingId,
 				(meeting) =>
 				{
-					if (!meeting.IsUserInMeeting(meetingUser.UserId))
+					if (!meeting.IsUserInMeeting(meetingUser.DeviceUniqueId))
 					{
 						meeting.SetUserConnected
 						(
 							meetingUser,
 							hubDeviceUniqueId,
 							connectionId,
-							ipAddress,
-							Clients
+							ipAddress
 						);
 						userAdded = true;
 					}
 					else
 					{
-						meeting.AddConnection(meetingUser.UserId, connectionId, ipAddress, hubDeviceUniqueId);
+						meeting.AddConnection(meetingUser.DeviceUniqueId, connectionId, ipAddress);
 					}
 				}, true);
 

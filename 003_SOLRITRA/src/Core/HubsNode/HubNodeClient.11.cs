@@ -3,7 +3,6 @@ using Microsoft.AspNet.SignalR.Client.Transports;
 using Newtonsoft.Json;
 using SOLRITRA.Core.Entities;
 using SOLRITRA.Core.Extensions;
-using SOLRITRA.Core.HubsAnchor;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -2,6 +2,7 @@ using Microsoft.AspNet.SignalR.Client;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
+using SOLRITRA.Core.Common;
 using SOLRITRA.Core.Entities;
 using System;
 using System.Collections.Generic;
@@ -106,15 +107,14 @@ namespace SOLRITRA.Core.HubsNode
 
         public async Task<MeetingFileServerInfo> TrySyncLocalFileAsync(Guid fileId)
         {
-            // The file's bytes travel inside the returned info's ByteArray. Only its Name and
-            // bytes are sent onward, so the remote side assigns its own info, which is what gets
-            // returned, not the local one.
-            var result = await hubProxy.Invoke<MeetingFileServerInfo>("GetFile", fileId).ConfigureAwait(false);
+            // Only the local file's Name and bytes are sent onward, so the remote side assigns its
+            // own info, which is what gets returned, not the local one.
+            var result = await TryGetLocalFileAsync(fileId).ConfigureAwait(false);
 
             if (result != null)
             {
-                var localMeetingFileServerInfo = result;
-                var localByteArray = result.ByteArray;
+                var localMeetingFileServerInfo = result.Item1;
+                var localByteArray = result.Item2;
 
                 // A null from the remote write is passed straight through as null, so the caller
                 // cannot tell a missing local file from a failed upload.
@@ -129,13 +129,12 @@ namespace SOLRITRA.Core.HubsNode
         }
 
         /// <summary>
-        /// 서버 회의를 가져온다.
+        /// A local file is one that this server's meeting file server holds for the meeting.
         /// </summary>
-        /// <returns></returns>
-        public async Task<ServerMeeting> GetMeetingAsync()
+        public async Task<Tuple<MeetingFileServerInfo, byte[]>> TryGetLocalFileAsync(Guid fileId)
         {
-            var serverMeeting = await hubProxy.Invoke<ServerMeeting>("GetMeeting").ConfigureAwait(false);
-            return serverMeeting;
+            using (var meetingFileServer = ServiceLocator.Default.Resolve<IMeetingFileServer>())
+                return await meetingFileServer.GetMeetingFileAsync(fileId, ID).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -149,77 +148,31 @@ namespace SOLRITRA.Core.HubsNode
         }
 
         /// <summary>
-        /// 회의에 연관된 모든 파일들을 로컬에 동기화 시킵니다.
+        /// Registers a user connected to this server with the hub node, under its connection id
+        /// here, which RemoveUserHub later names.
         /// </summary>
-        /// <param name="serverMeeting"></param>
-        /// <returns></returns>
-        public async Task TrySyncAllRemoteFilesAsync(ServerMeeting serverMeeting)
+        public bool AddUserHub(MeetingUser user, string connectionId, string ipAddress)
         {
-            // Runs the whole walk on a thread-pool thread. Each TrySyncRemoteFileAsync call inside
-            // is started and not awaited, so this task completes once every request has been
-            // started, not when the files are synced. Failures in those calls are not observed
-            // here.
-            await Task.Run(() =>
+            try
             {
-                // A null serverMeeting makes SharedDatas evaluate to null, and foreach over null
-                // throws NullReferenceException inside Task.Run, so the returned task faults. The
-                // ?. protects only the member access, not the loop.
-                foreach (var sharedData in serverMeeting?.SharedDatas)
-                {
-                    if (sharedData is SharedPageData)
-                    {
-                        var sharedPageData = sharedData as SharedPageData;
-                        foreach (ElementInfo elementInfo in sharedPageData.Page.ElementInfos)
-                        {
-                            if (elementInfo is ImageElementInfo)
-                            {
-                                var imageElementInfo = elementInfo as ImageElementInfo;
-                                // If imageElementInfo were null, the ?. yields a null Guid?, which
-                                // is not equal to Guid.Empty, so the next line would dereference
-                                // null. The same holds for the video and document checks below.
-                                if (imageElementInfo?.FileId != Guid.Empty)
-                                    TrySyncRemoteFileAsync(imageElementInfo.FileId);
-                            }
-
-                            if (elementInfo is VideoElementInfo)
-                            {
-                                var videoElementInfo = elementInfo as VideoElementInfo;
-                                if (videoElementInfo?.FileId != Guid.Empty)
-                                    TrySyncRemoteFileAsync(videoElementInfo.FileId);
-                            }
-
-                            if (elementInfo is DocumentElementInfo)
-                            {
-                                var documentElementInfo = elementInfo as DocumentElementInfo;
-                                if (documentElementInfo?.FileId != Guid.Empty)
-                                    TrySyncRemoteFileAsync(documentElementInfo.FileId);
-                                // A document element may need two files, its own FileId and
-                                // PdfFileId. Each is requested separately, so one can be synced
-                                // while the other is skipped as empty.
-                                if (documentElementInfo?.PdfFileId != Guid.Empty)
-                                    TrySyncRemoteFileAsync(documentElementInfo.PdfFileId);
-                            }
-                        }
-                        var sharedPageDataBitmap = sharedPageData?.Page?.Bitmap;
-                        if (sharedPageDataBitmap != null && sharedPageDataBitmap.FileId != Guid.Empty)
-                            TrySyncRemoteFileAsync(sharedPageDataBitmap.FileId);
-                    }
-                    if (sharedData is SharedDocumentData)
-                    {
-                        var sharedDocumentData = sharedData as SharedDocumentData;
-                        var sharedDocument = sharedDocumentData?.Document;
-                        // A null Document or Pages collection makes this foreach throw, which
-                        // faults the whole sync for the meeting.
-                        foreach (var sharedDocumentPage in sharedDocument?.Pages)
-                        {
-                            var sharedDocumentPageBitmap = sharedDocumentPage?.Bitmap;
-                            if (sharedDocumentPageBitmap != null && sharedDocumentPageBitmap.FileId != Guid.Empty)
-                                TrySyncRemoteFileAsync(sharedDocumentPageBitmap.FileId);
-                        }
-                    }
-                }
-            }).ConfigureAwait(false);
+                hubProxy?.Invoke<bool>("AddUserHub", user, connectionId, ipAddress).ConfigureAwait(false);
+                return true;
+            }
+            catch { }
+            return false;
         }
+
+        public bool RemoveUserHub(string connectionId)
+        {
+            try
+            {
+                hubProxy?.Invoke<bool>("RemoveUserHub", connectionId).ConfigureAwait(false);
+                return true;
+            }
+            catch { }
+            return false;
+        }
+
 
         /// <summary>
         /// 유저를 해당 회의 리스트에서 out 시킵니다.

@@ -4,9 +4,12 @@ using Newtonsoft.Json.Linq;
 using SOLRITRA.Core.Common;
 using SOLRITRA.Core.Entities;
 using SOLRITRA.Core.Extensions;
+using SOLRITRA.Core.Http;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Text;
@@ -68,112 +71,52 @@ namespace SOLRITRA.Core.HubsNode
         }
 
         /// <summary>
-        /// The pause between attempts is 10 s when retry is set and 1 s otherwise. The delay
-        /// argument is applied before every attempt, not only the first. The loop ends only when
-        /// liveToken is cancelled.
-        /// </summary>
-        public async Task<bool> TryConnectAsync(int delay = 0, bool retry = false)
-        {
-            // This value is both the wait after a null token and the wait after each attempt. With
-            // retry set, a failed attempt therefore waits 10 s + 10 s.
-            int milliseconds = retry ? 10 * 1000 : 1000;
-
-            do
-            {
-                if (delay > 0)
-                    await Task.Delay(delay, liveToken);
-
-                if (liveToken.IsCancellationRequested)
-                    return false;
-
-                Util.Try(() =>
-                {
-                    MeetingToken meetingToken = null;
-
-                    // This blocks the calling thread until the token task finishes. Wait throws if
-                    // liveToken is cancelled first.
-                    GetAccessTokenAsync(liveToken).ContinueWith(t =>
-                        meetingToken = t.Result
-                    ).Wait(liveToken);
-
-                    if (liveToken.IsCancellationRequested)
-                        return;
-
-                    // A null token means the token fetch was cancelled, so sleep and try again.
-                    if (meetingToken == null)
-                        Thread.Sleep(milliseconds);
-                    else
-                    {
-                        // The server reads these query-string keys by name, so their spelling must
-                        // match. IsOwner is sent as "True" or "False", the result of
-                        // bool.ToString.
-                        var qs = new Dictionary<string, string>
-                        {
-                            ["MeetingId"] = _connection.Id.ToString(),
-                            ["UserId"] = meetingToken.UserActor.Id.ToString(),
-                            ["IsOwner"] = (meetingToken.UserActor.Role == UserRole.Owner).ToString(),
-                            ["AccessToken"] = Encoding.UTF8.GetString(meetingToken.Data)
-                        };
-                        hubProxy = _connection.CreateProxy("MeetingHub", qs);
-                        return;
-                    }
-                });
-
-                await Task.Delay(TimeSpan.FromMilliseconds(milliseconds));
-            } while (!liveToken.IsCancellationRequested);
-
-            return true;
-        }
-
-        /// <summary>
-        /// Returns null when cancel fires. Callers treat null as "try again", not as an error.
+        /// Logs in at the hub node's api/Auth with its moderator PIN, as a moderator whose nickname
+        /// starts with HUB_, which the server answers with a token that holds the Hub role.
         /// </summary>
         private async Task<MeetingToken> GetAccessTokenAsync(CancellationToken cancel)
         {
-            ulong hash;
-
-            // If cancel fires while the hash is being fetched, BreakRequested is set on the store
-            // so that GetUserHashAsync can stop early.
-            using (var store = new UserStore())
-            using (new DisposingTaskCancel(cancel, token =>
-            {
-                if (token.IsCancellationRequested)
-                    store.BreakRequested = true;
-            }))
-                hash = await store.GetUserHashAsync();
-
-            // The token is not built once cancellation is requested, even when a hash has arrived.
-            if (cancel.IsCancellationRequested)
-                return null;
-
             // The token is bound to this process's device user id, so every client in the process
             // presents the same device identity.
-            var serverUser = new ServerUser(_deviceUserId);
-            var token = serverUser.CreateTokenFromHash(hash);
+            var authData = new MeetingAuthData
+            {
+                MeetingId = _connection.MeetingId,
+                MeetingPin = _connection.MeetingPin,
+                Nickname = "HUB_" + NetworkUtils.GetMachineComputerDescriptionOrName(),
+                DeviceUniqueId = _deviceUserId,
+                ApiVersion = Assembly.GetEntryAssembly()?.GetName().Version.ToString()
+            };
 
-            return token;
+            // The request is signed with the key the server's MeetingAuthFilter checks.
+            using (var authDelegatingHandler = new MeetingAuthDelegatingHandler())
+            using (var authClient = HttpClientFactory.Create(authDelegatingHandler))
+            {
+                var response = await authClient.PostAsJsonAsync(_connection.ServerUrl.TrimEnd('/') + "/api/Auth", authData, cancel);
+                response.EnsureSuccessStatusCode();
+                return await response.Content.ReadAsAsync<MeetingToken>();
+            }
         }
 
         /// <summary>
-        /// Each handler only records the sender's action time. Cancelling the token unsubscribes
-        /// every handler registered here.
+        /// Each handler records the sender's action time and raises the event of the same name.
+        /// Cancelling the token unsubscribes every handler registered here.
         /// </summary>
         private void AddAddonEvents(IHubProxy hubProxy, CancellationToken cancel)
         {
             var onSetHubInput = hubProxy.On<string, int, Point, bool, MeetingUser, DateTimeOffset>("OnSetHubInput",
-                               (pageId, id, point, isDown, user, time) => user.ActionReceived(time));
+                               (pageId, id, point, isDown, user, time) => { user.ActionReceived(time); OnSetHubInput?.Invoke(this, new OnSetHubInputEventArgs(pageId, id, point, isDown, user, time)); });
 
             var onAskUserHubInputRights = hubProxy.On<string, MeetingUser, DateTimeOffset>("OnAskUserHubInputRights",
-                               (userToken, user, time) => user.ActionReceived(time));
+                               (userToken, user, time) => { user.ActionReceived(time); OnAskUserHubInputRights?.Invoke(this, new OnAskUserHubInputRightsEventArgs(userToken, user, time)); });
 
             var onGiveUserHubInputRights = hubProxy.On<string, MeetingUser, DateTimeOffset>("OnGiveUserHubInputRights",
-                               (userToken, user, time) => user.ActionReceived(time));
+                               (userToken, user, time) => { user.ActionReceived(time); OnGiveUserHubInputRights?.Invoke(this, new OnGiveUserHubInputRightsEventArgs(userToken, user, time)); });
 
             var onRemoveUserHubInputRights = hubProxy.On<string, MeetingUser, DateTimeOffset>("OnRemoveUserHubInputRights",
-                               (userToken, user, time) => user.ActionReceived(time));
+                               (userToken, user, time) => { user.ActionReceived(time); OnRemoveUserHubInputRights?.Invoke(this, new OnRemoveUserHubInputRightsEventArgs { DeviceUniqueId = userToken, CallerUser = user, ServerTimestamp = time }); });
 
             var onSetHubKey = hubProxy.On<string, string, bool, MeetingUser, DateTimeOffset>("OnSetHubKey",
-                               (pageId, key, isDown, user, time) => user.ActionReceived(time));
+                               (pageId, key, isDown, user, time) => { user.ActionReceived(time); OnSetHubKey?.Invoke(this, new OnSetHubKeyEventArgs(pageId, key, isDown, user, time)); });
 
             // This unsubscribes everything when the token is cancelled. If the token is already
             // cancelled, Register runs the callback at once, so the handlers are removed
@@ -191,43 +134,43 @@ namespace SOLRITRA.Core.HubsNode
         private void AddPagesEvents(IHubProxy hubProxy, CancellationToken cancel)
         {
             var onDeletePages = hubProxy.On<string, MeetingUser, DateTimeOffset>("OnDeletePage",
-                                    (pageId, user, time) => user.ActionReceived(time));
+                                    (pageId, user, time) => { user.ActionReceived(time); OnDeletePage?.Invoke(this, new OnDeletePageEventArgs(pageId, user, time)); });
 
             var onSelectPage = hubProxy.On<string, MeetingUser, DateTimeOffset>("OnSelectPage",
-                                    (clientPageId, user, time) => user.ActionReceived(time));
+                                    (clientPageId, user, time) => { user.ActionReceived(time); OnSelectPage?.Invoke(this, new OnSelectPageEventArgs(clientPageId, user, time)); });
 
             var onPageDraw = hubProxy.On<string, StrokeData, MeetingUser, DateTimeOffset>("OnPageDraw",
-                                    (pageId, drawData, user, time) => user.ActionReceived(time));
+                                    (pageId, drawData, user, time) => { user.ActionReceived(time); OnPageDraw?.Invoke(this, new OnPageDrawEventArgs(pageId, drawData, user, time)); });
 
             var onClearPage = hubProxy.On<string, MeetingUser, DateTimeOffset>("OnClearPage",
-                                    (pageId, user, time) => user.ActionReceived(time));
+                                    (pageId, user, time) => { user.ActionReceived(time); OnClearPage?.Invoke(this, new OnClearPageEventArgs(pageId, user, time)); });
 
             var onClonePage = hubProxy.On<string, string, MeetingUser, DateTimeOffset>("OnClonePage",
-                                    (pageId, newPageId, user, time) => user.ActionReceived(time));
+                                    (pageId, newPageId, user, time) => { user.ActionReceived(time); OnClonePage?.Invoke(this, new OnClonePageEventArgs(pageId, newPageId, user, time)); });
 
             var onUpdatePageElement = hubProxy.On<string, string, ElementState, MeetingUser, DateTimeOffset>("OnUpdatePageElement",
-                                    (pageId, elementId, elState, user, time) => user.ActionReceived(time));
+                                    (pageId, elementId, elState, user, time) => { user.ActionReceived(time); OnUpdatePageElement?.Invoke(this, new OnUpdatePageElementEventArgs(pageId, elementId, elState, user, time)); });
 
             var onAddElementToPage = hubProxy.On<string, ElementInfo, MeetingUser, DateTimeOffset>("OnAddElementToPage",
-                                    (pageId, elementInfo, user, time) => user.ActionReceived(time));
+                                    (pageId, elementInfo, user, time) => { user.ActionReceived(time); OnAddElementToPage?.Invoke(this, new OnAddElementToPageEventArgs(pageId, elementInfo, user, time)); });
 
             var onDeleteElementFromPage = hubProxy.On<string, string, MeetingUser, DateTimeOffset>("OnDeleteElementFromPage",
-                                    (pageId, elementId, user, time) => user.ActionReceived(time));
+                                    (pageId, elementId, user, time) => { user.ActionReceived(time); OnDeleteElementFromPage?.Invoke(this, new OnDeleteElementFromPageEventArgs(pageId, elementId, user, time)); });
 
             var onRunAction = hubProxy.On<string, JsonObject, MeetingUser, DateTimeOffset>("OnRunAction",
-                                    (pageId, json, user, time) => user.ActionReceived(time));
+                                    (pageId, json, user, time) => { user.ActionReceived(time); OnRunAction?.Invoke(this, new OnRunActionEventArgs(pageId, json, user, time)); });
 
             var onSetPageBackgroundFile = hubProxy.On<string, Guid, MeetingUser, DateTimeOffset>("OnSetPageBackgroundFile",
-                                    (pageId, fileId, user, time) => user.ActionReceived(time));
+                                    (pageId, fileId, user, time) => { user.ActionReceived(time); OnSetPageBackgroundFile?.Invoke(this, new OnSetPageBackgroundFileEventArgs(pageId, fileId, user, time)); });
 
             var onSetPageBackground = hubProxy.On<string, string, MeetingUser, DateTimeOffset>("OnSetPageBackground",
-                                    (pageId, background, user, time) => user.ActionReceived(time));
+                                    (pageId, background, user, time) => { user.ActionReceived(time); OnSetPageBackground?.Invoke(this, new OnSetPageBackgroundEventArgs(pageId, background, user, time)); });
 
             var onSetPageThumb = hubProxy.On<string, Guid, MeetingUser, DateTimeOffset>("OnSetPageThumb",
-                                    (pageId, fileId, user, time) => user.ActionReceived(time));
+                                    (pageId, fileId, user, time) => { user.ActionReceived(time); OnSetPageThumb?.Invoke(this, new OnSetPageThumbEventArgs(pageId, fileId, user, time)); });
 
             var onSetPageGridType = hubProxy.On<string, int, MeetingUser, DateTimeOffset>("OnSetPageGridType",
-                                    (pageId, gridType, user, time) => user.ActionReceived(time));
+                                    (pageId, gridType, user, time) => { user.ActionReceived(time); OnSetPageGridType?.Invoke(this, new OnSetPageGridTypeEventArgs(pageId, (GridType)gridType, user, time)); });
 
             // The empty handler keeps the Disconnect call from the server from going unhandled by
             // this proxy.
@@ -235,10 +178,10 @@ namespace SOLRITRA.Core.HubsNode
 
 
             var onSetPageElementFiles = hubProxy.On<string, string, Guid, Guid, MeetingUser, DateTimeOffset>("OnSetPageElementFiles",
-                                    (pageId, elId, fileId, imgId, user, time) => user.ActionReceived(time));
+                                    (pageId, elId, fileId, imgId, user, time) => { user.ActionReceived(time); OnSetPageElementFiles?.Invoke(this, new OnSetPageElementFilesEventArgs(pageId, elId, fileId, imgId, user, time)); });
 
             var onSetWebConferenceStatus = hubProxy.On<bool, MeetingUser, DateTimeOffset>("OnSetWebConferenceStatus",
-                                    (isActive, user, time) => user.ActionReceived(time));
+                                    (isActive, user, time) => { user.ActionReceived(time); OnSetWebConferenceStatus?.Invoke(this, new OnSetWebConferenceStatusEventArgs(isActive, user, time)); });
 
             cancel.Register(() =>
             {
@@ -264,15 +207,15 @@ namespace SOLRITRA.Core.HubsNode
         private void AddDocumentsEvents(IHubProxy hubProxy, CancellationToken cancel)
         {
             var onAddDocument = hubProxy.On<string, string, MeetingUser, DateTimeOffset>("OnAddDocument",
-                                    (pageId, documentId, user, time) => user.ActionReceived(time));
+                                    (pageId, documentId, user, time) => { user.ActionReceived(time); OnAddDocument?.Invoke(this, new OnAddDocumentEventArgs(pageId, documentId, user, time)); });
 
             var onDeleteDocument = hubProxy.On<string, string, MeetingUser, DateTimeOffset>("OnDeleteDocument",
-                                    (pageId, documentId, user, time) => user.ActionReceived(time));
+                                    (pageId, documentId, user, time) => { user.ActionReceived(time); OnDeleteDocument?.Invoke(this, new OnDeleteDocumentEventArgs(pageId, documentId, user, time)); });
 
             // The server event name is "OnSetDocumentFile", singular, while the variable name is
             // plural.
             var onSetDocumentFiles = hubProxy.On<string, string, Guid, MeetingUser, DateTimeOffset>("OnSetDocumentFile",
-                                    (pageId, documentId, fileId, user, time) => user.ActionReceived(time));
+                                    (pageId, documentId, fileId, user, time) => { user.ActionReceived(time); OnSetDocumentFile?.Invoke(this, new OnSetDocumentFileEventArgs(pageId, documentId, fileId, user, time)); });
 
             cancel.Register(() =>
             {
@@ -280,84 +223,6 @@ namespace SOLRITRA.Core.HubsNode
                 onDeleteDocument.Dispose();
                 onSetDocumentFiles.Dispose();
             });
-        }
-
-        private async Task AddUsersEventsAsync(IHubProxy hubProxy, CancellationToken cancel)
-        {
-            var onGetAllClientsInfo = hubProxy.On<List<MeetingUser>, DateTimeOffset>("OnGetAllClientsInfo",
-                                              (list, timeMeeting) =>
-                                              {
-                                                  // Actor ids are formatted with "N" so they match the
-                                                  // property keys.
-                                                  var livingActors = MeetingItem.Actors.Select(a => a.Id.ToString("N"));
-
-                                                  // The meeting properties are trimmed against the
-                                                  // live actor list whenever the server sends the full
-                                                  // client list.
-                                                  var leftProperties = _connection.MeetingItem.Properties.Except(p => livingActors.Contains(p.Key));
-                                                  _connection.MeetingItem.Properties.RemoveRange(leftProperties);
-                                              });
-
-            var onSetMeetingProperty = hubProxy.On<string, string, string, DateTimeOffset>("OnSetMeetingProperty",
-                                              (senderUserId, propName, propValue, time) =>
-                                              {
-                                                  // The last value received wins. Messages are applied
-                                                  // in arrival order, not by their timestamp.
-                                                  _connection.MeetingItem.Properties.Update(propName, propValue);
-                                              });
-
-            var onDeleteMeetingProperty = hubProxy.On<string, string, DateTimeOffset>("OnDeleteMeetingProperty",
-                                              (senderUserId, propName, time) =>
-                                              {
-                                                  _connection.MeetingItem.Properties.Remove(propName);
-                                              });
-
-            // This lock serializes refreshes, so only one metadata update runs at a time.
-            var metadataLock = new AwaitableLock();
-
-            // Each trigger waits 1 s inside the lock before refreshing. A burst of N events
-            // therefore produces N refreshes, spaced at least 1 s apart.
-            async Task DoEventOnce()
-            {
-                await metadataLock.WaitAsync();
-                try
-                {
-                    using (new DisposingTaskCancel(cancel))
-                    using (new DisposingTaskCancel(liveCTS.Token))
-                    {
-                        // If cancel fires during this delay, Task.Delay throws, and the finally
-                        // block still releases the lock.
-                        await Task.Delay(1000, cancel);
-                        if (cancel.IsCancellationRequested)
-                            return;
-
-                        await _connection.MeetingItem.UpdateClientsMetadataAsync();
-                    }
-                }
-                finally
-                {
-                    metadataLock.Release();
-                }
-            }
-
-            // The refresh is fire-and-forget so the hub's receive callback is not blocked for the
-            // 1 s delay.
-            var onUpdateMetadata = hubProxy.On<string,DateTimeOffset>("OnUpdateMetadata",
-                                                (senderUserId, time) => DoEventOnce().Forget()
-                                               );
-
-            cancel.Register(() =>
-            {
-                onGetAllClientsInfo.Dispose();
-                onSetMeetingProperty.Dispose();
-                onDeleteMeetingProperty.Dispose();
-                onUpdateMetadata.Dispose();
-            });
-            // Asks the server for the full client list right after the handlers are registered, so
-            // the reply is not missed.
-            await hubProxy.Invoke("RequestAllClientsInfo");
-            // Starts an initial metadata refresh without waiting for any OnUpdateMetadata event.
-            DoEventOnce().Forget();
         }
     }
 }

@@ -79,22 +79,5 @@ namespace SOLRITRA.Core.HubsNode
             }
         }
 
-        public async Task DownloadMeetingFiles(ServerMeeting serverMeeting)
-        {
-            // Files are fetched one at a time, in page order. Unlike the getters, this method has
-            // no catch, so a failed download reaches the caller.
-            foreach (var serverMeetingPage in serverMeeting.Pages)
-            {
-                foreach (var serverMeetingElement in serverMeetingPage.Value.Elements)
-                {
-                    var lo = await GetMeetingFile(meetingToken, serverMeeting.Id, serverMeeting.CurrentPageIndex, serverMeetingElement.Key);
-                }
-                foreach (var serverMeetingDocument in serverMeetingPage.Value.Documents)
-                {
-                    var lo = await GetMeetingFile(meetingToken, serverMeeting.Id, serverMeeting.CurrentPageIndex, serverMeetingDocument.Token);
-                }
-            }
-        }
-
     }
 }

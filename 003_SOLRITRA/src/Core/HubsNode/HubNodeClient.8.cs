@@ -6,8 +6,6 @@ using SOLRITRA.Core.Common;
 using SOLRITRA.Core.Entities;
 using SOLRITRA.Core.Extensions;
 using Microsoft.AspNet.SignalR.Client;
-using SOLRITRA.Core.ServerSettings;
-using SOLRITRA.Core.ServerSideClientHubs;
 
 namespace SOLRITRA.Core.HubsNode
 {
@@ -17,6 +15,8 @@ namespace SOLRITRA.Core.HubsNode
     public partial class HubNodeClient : IHubNodeClient, IDisposable
     {
         #region Method 
+
+        public bool IsClosing { get; private set; }
 
         private void StateChange(StateChange state, CancellationToken connectionToken)
         {
@@ -72,7 +72,7 @@ namespace SOLRITRA.Core.HubsNode
                     catch
                     {
                         if (!liveToken.IsCancellationRequested)
-                            liveTokenSource.Cancel();
+                            liveCTS.Cancel();
                     }
                     IsClosing = false;
                 }).Forget();
@@ -84,11 +84,11 @@ namespace SOLRITRA.Core.HubsNode
         /// Any exception ends the whole sync silently. Files already synced keep the events they
         /// raised.
         /// </summary>
-        private async Task SyncMeetingFilesAsync(ServerMeeting serverMeeting)
+        public async Task TrySyncAllRemoteFilesAsync(ServerMeeting serverMeeting)
         {
             try
             {
-                var orderedPageList = serverMeeting.Pages.OrderBy(x => x.Value.CreateTime).ToList();
+                var orderedPageList = serverMeeting.Pages.OrderBy(x => x.Value.CreationDate).ToList();
                 var selectedPageKey = serverMeeting.SelectedPageKey;
 
                 // Sync Pages, Thumbs and Element Files.

@@ -14,7 +14,7 @@ namespace SOLRITRA.Core.HubsNode
     /// Returns true only when the whole sequence completes. When retry is set, a failure schedules
     /// another attempt 5000 ms later, but this call still returns false.
     /// </summary>
-    public async Task<bool> TryConnectAsync(int delay, bool retry = false)
+    public async Task<bool> TryConnectAsync(int delay = 0, bool retry = false)
     {
       bool result = false;
 
@@ -42,7 +42,7 @@ namespace SOLRITRA.Core.HubsNode
         if (delay > 0)
           await Task.Delay(delay, connectionToken);
 
-        MeetingToken meetingToken = await GetAccessTokenAsync(connectionToken);
+        meetingToken = await GetAccessTokenAsync(connectionToken);
 
         hubConnection = new HubConnection(meetingToken.MeetingServerUrl) { TraceLevel = TraceLevels.None };
 
@@ -57,7 +57,7 @@ namespace SOLRITRA.Core.HubsNode
 
         IsConnected = true;
 
-        var stateChange = new Action<StateChange>(StateChange);
+        var stateChange = new Action<StateChange>(state => StateChange(state, connectionToken));
         hubConnection.StateChanged += stateChange;
 
         // The handler is removed when this attempt's token is cancelled by the next call.
@@ -66,7 +66,7 @@ namespace SOLRITRA.Core.HubsNode
         AddPagesEvents(hubProxy, connectionToken);
         AddDocumentsEvents(hubProxy, connectionToken);
 
-        await AddUsersEventsAsync(hubProxy, connectionToken);
+        await InitHubNodeAsync(hubProxy, connectionToken);
 
         AddAddonEvents(hubProxy, connectionToken);
 

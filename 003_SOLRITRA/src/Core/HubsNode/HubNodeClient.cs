@@ -4,10 +4,7 @@ using Microsoft.AspNet.SignalR.Client.Transports;
 using Microsoft.AspNet.SignalR.Hosting;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SOLRITRA.Core.Cache;
 using SOLRITRA.Core.Entities;
-using SOLRITRA.Core.EventArg;
-using SOLRITRA.Core.EventArg.Doc;
 using System;
 using System.IO.MemoryMappedFiles;
 using System.Runtime.CompilerServices;
@@ -185,6 +182,23 @@ namespace SOLRITRA.Core.HubsNode
         /// 페이지를 모두 지우기 할 경우
         /// </summary>
         public event EventHandler<OnClearPageEventArgs> OnClearPage;
+
+        public event EventHandler<OnClonePageEventArgs> OnClonePage;
+        public event EventHandler<OnAddElementToPageEventArgs> OnAddElementToPage;
+        public event EventHandler<OnDeleteElementFromPageEventArgs> OnDeleteElementFromPage;
+        public event EventHandler<OnUpdatePageElementEventArgs> OnUpdatePageElement;
+        public event EventHandler<OnSetPageElementFilesEventArgs> OnSetPageElementFiles;
+        public event EventHandler<OnAddDocumentEventArgs> OnAddDocument;
+        public event EventHandler<OnSetDocumentFileEventArgs> OnSetDocumentFile;
+        public event EventHandler<OnDeleteDocumentEventArgs> OnDeleteDocument;
+        public event EventHandler<OnRunActionEventArgs> OnRunAction;
+        public event EventHandler<OnAskUserHubInputRightsEventArgs> OnAskUserHubInputRights;
+        public event EventHandler<OnGiveUserHubInputRightsEventArgs> OnGiveUserHubInputRights;
+        public event EventHandler<OnRemoveUserHubInputRightsEventArgs> OnRemoveUserHubInputRights;
+        public event EventHandler<OnSetHubInputEventArgs> OnSetHubInput;
+        public event EventHandler<OnSetHubKeyEventArgs> OnSetHubKey;
+        public event EventHandler<OnSetWebConferenceStatusEventArgs> OnSetWebConferenceStatus;
+        public event EventHandler<OnDisconnectUsersHubEventArgs> OnDisconnectUsersHub;
 
 
 

@@ -12,6 +12,14 @@ namespace SOLRITRA.Core.HubsNode
         private readonly Entities.MeetingUser user;
         private readonly DateTimeOffset serverTimestamp;
 
+        public OnAddDocumentEventArgs(string name, string folderName, Entities.MeetingUser user, DateTimeOffset serverTimestamp)
+        {
+            this.name = name;
+            this.folderName = folderName;
+            this.user = user;
+            this.serverTimestamp = serverTimestamp;
+        }
+
         public string Name => name;
 
         public string FolderName => folderName;

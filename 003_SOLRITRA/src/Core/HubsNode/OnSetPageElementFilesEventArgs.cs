@@ -15,6 +15,16 @@ namespace SOLRITRA.Core.HubsNode
         private readonly Entities.MeetingUser user;
         private readonly DateTimeOffset serverTimestamp;
 
+        public OnSetPageElementFilesEventArgs(string pageKey, string elementKey, Guid fileId, Guid pdfFileId, Entities.MeetingUser user, DateTimeOffset serverTimestamp)
+        {
+            this.pageKey = pageKey;
+            this.elementKey = elementKey;
+            this.fileId = fileId;
+            this.pdfFileId = pdfFileId;
+            this.user = user;
+            this.serverTimestamp = serverTimestamp;
+        }
+
         public string PageKey => pageKey;
 
         public string ElementKey => elementKey;
