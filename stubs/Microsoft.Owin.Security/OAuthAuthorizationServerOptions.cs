@@ -24,5 +24,10 @@ namespace Microsoft.Owin.Security.OAuth
         public TimeSpan AccessTokenExpireTimeSpan { get; set; }
 
         public ISystemClock SystemClock { get; set; }
+
+        /// <summary>
+        /// Whether tokens may be requested over plain http.
+        /// </summary>
+        public bool AllowInsecureHttp { get; set; }
     }
 }

@@ -45,9 +45,8 @@ namespace SOLRITRA.Core.Extensions
         /// </summary>
         public static string GetClientIpAddress(this HttpRequestMessage request)
         {
-            object environment = null, clientIp = null;
-            request?.Properties.TryGetValue("MS_OwinEnvironment", out environment);
-            return (environment as IDictionary<string, object>)?.TryGetValue("server.RemoteIpAddress", out clientIp) == true ? Converter.ToString(clientIp, string.Empty) : string.Empty;
+            object clientIp = null;
+            return request?.GetOwinEnvironment()?.TryGetValue("server.RemoteIpAddress", out clientIp) == true ? Converter.ToString(clientIp, string.Empty) : string.Empty;
         }
 
         public static bool HasIpExceededErrors(this HttpRequestMessage request) => IPBlocker.HasExceededErrors(request.GetClientIpAddress());
