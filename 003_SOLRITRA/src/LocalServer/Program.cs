@@ -54,17 +54,19 @@ namespace SOLRITRA.LocalServer
 
                 //----------------------------------------
                 Console.WriteLine("Initialize services");
-                ServiceLocator.Default.Register<Core.IBalanceMeetingService>();
-                ServiceLocator.Default.Register<Core.IMeetingFileServer>();
-                ServiceLocator.Default.Register<Core.IPollFileServer>();
-                ServiceLocator.Default.Register<Core.IMeetingTrackerService>();
-                ServiceLocator.Default.Register<Core.ISettingsService>();
-                ServiceLocator.Default.Register<Core.IMeetingChatService>();
-                ServiceLocator.Default.Register<Core.IMeetingService>();
-                ServiceLocator.Default.Register<Core.ITelemetryService>();
-                ServiceLocator.Default.Register<Core.IMeetingFileServerInfo>();
-                ServiceLocator.Default.Register<Core.IMeetingPollService>();
-                ServiceLocator.Default.Register<Core.IPollFileServerInfo>();
+                ServiceLocator.Default.Register<Core.IBalanceMeetingService>(typeof(BalanceMeetingService));
+                ServiceLocator.Default.Register<Core.IMeetingFileServer>(typeof(Core.Services.FileServerFolder));
+                ServiceLocator.Default.Register<Core.IPollFileServer>(typeof(Core.Services.FileServerFolder));
+                ServiceLocator.Default.Register<Core.IMeetingTrackerService>(typeof(MeetingTrackerService));
+                ServiceLocator.Default.Register<Core.ISettingsService>(typeof(SettingsService));
+                ServiceLocator.Default.Register<Core.IMeetingChatService>(typeof(MeetingChatService));
+                ServiceLocator.Default.Register<Core.IMeetingService>(typeof(MeetingService));
+                ServiceLocator.Default.Register<Core.ITelemetryService>(typeof(TelemetryService));
+                ServiceLocator.Default.Register<Core.IMeetingFileServerInfo>(typeof(MeetingFileServerInfoService));
+                ServiceLocator.Default.Register<Core.IMeetingPollService>(typeof(MeetingPollService));
+                ServiceLocator.Default.Register<Core.IPollFileServerInfo>(typeof(PollFileServerInfoService));
+                ServiceLocator.Default.Register<Core.IFileServer>(typeof(FileServerFolder));
+                ServiceLocator.Default.Register<Core.ISubscriptionManager>(typeof(SubscriptionManager));
                 // The logger is registered here so it can be resolved below.
                 ServiceLocator.Default.Register<Core.ISiteLogger>(new NSiteLogger("SolritraLog"));
                 localService = LocalService.Default;

@@ -1,4 +1,5 @@
 using System.Data.Entity;
+using System.Data.SQLite;
 
 namespace SOLRITRA.LocalServer.Entities
 {
@@ -18,6 +19,13 @@ namespace SOLRITRA.LocalServer.Entities
 
         #endregion
 
+        /// <summary>
+        /// Opens the SQLite database file at path (created when missing).
+        /// </summary>
+        public LocalServerDbContext(string path)
+            : base(new SQLiteConnection(new SQLiteConnectionStringBuilder { DataSource = path }.ConnectionString), true)
+        {
+        }
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {

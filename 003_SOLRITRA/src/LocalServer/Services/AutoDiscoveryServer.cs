@@ -8,10 +8,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using NLog;
-using SOLRITRA.Core.Config;
 using System.Net.NetworkInformation;
-using SOLRITRA.Core.Utility;
-using SOLRITRA.LocalServer.Model;
 using SOLRITRA.Core.Extensions;
 
 /*****************************************************************************

@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 using NLog;
 using SOLRITRA.Core;
 using SOLRITRA.Core.Common;
-using SOLRITRA.Core.Utility;
 using System;
 using System.Collections.Concurrent;
 using System.Data.SQLite;
@@ -15,8 +14,6 @@ using System.Timers;
 using System.Web.Http;
 using System.Windows;
 using System.Windows.Threading;
-using SOLRITRA.LocalServer.Model;
-using SOLRITRA.LocalServer.Utility;
 using SOLRITRA.LocalServer.Services;
 
 /*****************************************************************************

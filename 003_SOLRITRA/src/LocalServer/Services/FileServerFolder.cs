@@ -8,7 +8,7 @@ using Newtonsoft.Json;
 using SOLRITRA.Core;
 using SOLRITRA.Core.Common;
 using SOLRITRA.Core.Entities;
-using SOLRITRA.LocalServer.Providers;
+using SOLRITRA.Core.Providers;
 
 namespace SOLRITRA.LocalServer.Services
 {

@@ -11,10 +11,6 @@ using System.Threading.Tasks;
 using System.Timers;
 using System.Web.Http;
 using SOLRITRA.Core.Common;
-using SOLRITRA.Core.Model;
-using SOLRITRA.Core.Utility;
-using SOLRITRA.LocalServer.Utility;
-using SOLRITRA.LocalServer.Authentication;
 using Microsoft.AspNet.SignalR.Client.Http;
 
 /*****************************************************************************
