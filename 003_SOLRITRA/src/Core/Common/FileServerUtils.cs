@@ -1,3 +1,5 @@
+using SOLRITRA.Core.Services;
+
 namespace SOLRITRA.Core.Common
 {
     public class FileServerUtils

@@ -13,6 +13,10 @@ namespace SOLRITRA.Core.Entities
         /// </summary>
         public Guid FileId { get; set; }
         /// <summary>
+        /// Gets or sets the unique id of the poll the file belongs to.
+        /// </summary>
+        public Guid PollId { get; set; }
+        /// <summary>
         /// Gets or sets the file name.
         /// </summary>
         public string Name { get; set; }

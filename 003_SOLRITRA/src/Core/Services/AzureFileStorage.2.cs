@@ -100,5 +100,10 @@ namespace SOLRITRA.Core.Services
 
             return files;
         }
+
+        /// <summary>
+        /// The interface's upload of a multipart request is this fuller version.
+        /// </summary>
+        System.Threading.Tasks.Task<List<MeetingFileServerInfo>> IMeetingFileServer.SetMeetingFilesAsync(System.Guid meetingId, string deviceUniqueId, HttpRequestMessage request, CancellationToken cancel) => FileContainerAsync(request, meetingId, deviceUniqueId, cancel);
     }
 }

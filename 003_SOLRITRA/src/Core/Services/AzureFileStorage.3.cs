@@ -91,5 +91,11 @@ namespace SOLRITRA.Core.Services
 
 			return result;
 		}
+
+		/// <summary>
+		/// The interface's store and delete of meeting files are the fuller versions above.
+		/// </summary>
+		Task IMeetingFileServer.SetMeetingFileAsync(MeetingFileServerInfo fileServerInfo, Guid meetingId, byte[] data, CancellationToken cancel) => SaveFileAsync(meetingId, fileServerInfo, data, cancel);
+		Task<bool> IMeetingFileServer.DeleteMeetingFilesAsync(Guid meetingId, IEnumerable<Guid> filesIds, CancellationToken cancel) => RemoveMeetingFilesAsync(meetingId, filesIds, cancel);
 	}
 }

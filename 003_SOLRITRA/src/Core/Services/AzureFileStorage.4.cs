@@ -9,13 +9,10 @@ using Microsoft.Azure.Storage;
 using Microsoft.Azure.Storage.File;
 using SOLRITRA.Core.Common;
 using SOLRITRA.Core.Entities;
-using SOLRITRA.Core.EntityBase;
-using SOLRITRA.Core.InterfaceFacade;
-using SOLRITRA.Core.InterfaceServices;
 
 namespace SOLRITRA.Core.Services
 {
-    public class AzureFileStorage : StorageBase, IMeetingFileServer, IDisposable, IGlobalChatFileServer, IPollFileServer
+    public partial class AzureFileStorage : StorageBase, IMeetingFileServer, IDisposable, IGlobalChatFileServer, IPollFileServer
     {
         #region Implementation of IMeetingFileServer
 
@@ -71,23 +68,7 @@ namespace SOLRITRA.Core.Services
             return deleted;
         }
 
-        #endregion
-
-        #region Implementation of IGlobalChatFileServer
-
-        public async Task<Tuple<ChatFileServerInfo, byte[]>> TryGetChatFileServerInfoAndFileAsync(Guid fileId, CancellationToken cancel)
-        {
-            var directory = await GetChatFileDirectoryAsync(cancel);
-
-            // The metadata XML sits in a "<compact id>.Meta" subfolder and is read before the file
-            // content.
-            var file = await directory.GetFileReferenceAsync((fileId.ToCompactId() + ".Meta").AppendPath(ChatFileServerInfo.CreateXmlFileName(fileId)));
-            var chatFileServerInfo = ChatFileServerInfo.FromXml(await file.ReadAllTextAsync(Encoding.UTF8, cancel));
-
-            file = await GetFileReferenceAsync(fileId, cancel);
-
-            return new Tuple<ChatFileServerInfo, byte[]>(chatFileServerInfo, await file.ReadAllBytesAsync(cancel));
-        }
+        Task<bool> IMeetingFileServer.DeleteAllMeetingFilesAsync(Guid meetingId, IEnumerable<Guid> excludeIds, CancellationToken cancel) => TryDeleteAllMeetingFileAsync(meetingId, excludeIds, cancel);
 
         #endregion
     }

@@ -1,9 +1,6 @@
 using Microsoft.Azure.Storage;
 using Microsoft.Azure.Storage.File;
 using SOLRITRA.Core.Entities;
-using SOLRITRA.Core.Helpers;
-using SOLRITRA.Core.Security;
-using SOLRITRA.Core.Servers;
 using System;
 using System.Data.Entity;
 using System.Net.Http;

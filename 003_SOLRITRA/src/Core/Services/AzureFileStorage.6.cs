@@ -2,7 +2,6 @@ using Microsoft.Azure.Storage.File;
 using Microsoft.Azure.Storage;
 using SOLRITRA.Core.Common;
 using SOLRITRA.Core.Entities;
-using SOLRITRA.Core.Entities.MeetingFile.GetMeetingFileInfo;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -110,6 +109,11 @@ namespace SOLRITRA.Core.Services
 
 
         }
+
+        /// <summary>
+        /// The interface's upload of a multipart request is this fuller version.
+        /// </summary>
+        Task<List<ChatFileServerInfo>> IGlobalChatFileServer.SetGlobalChatFilesAsync(string userId, string destinationId, bool isGroup, HttpRequestMessage request, CancellationToken cancel) => SaveGlobalChatFile(request, cancel, userId, destinationId, isGroup);
 
     }
 }

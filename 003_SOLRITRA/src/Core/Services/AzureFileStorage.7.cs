@@ -9,7 +9,6 @@ using Microsoft.Azure.Storage;
 using Microsoft.Azure.Storage.File;
 using SOLRITRA.Core.Common;
 using SOLRITRA.Core.Entities;
-using SOLRITRA.Core.Repository;
 using System.Net.Http;
 
 namespace SOLRITRA.Core.Services {
@@ -94,5 +93,10 @@ namespace SOLRITRA.Core.Services {
 
 			return result;
 		}
+
+		/// <summary>
+		/// The interface's upload of a multipart request is this fuller version.
+		/// </summary>
+		Task<List<PollFileServerInfo>> IPollFileServer.SetPollFilesAsync(Guid pollId, HttpRequestMessage request, CancellationToken cancel) => UploadPollFilesAsync(request, pollId, cancel);
 	}
 }

@@ -1,7 +1,6 @@
 using Microsoft.Azure.Storage;
 using Microsoft.Azure.Storage.File;
 using SOLRITRA.Core.Common;
-using SOLRITRA.Core.DataAccess;
 using SOLRITRA.Core.Entities;
 using System;
 using System.Net.Http;
@@ -47,5 +46,11 @@ namespace SOLRITRA.Core.Services
             info.Lenght = array.Length;
             return new Tuple<PollFileServerInfo, byte[]>(info, array);
         }
+
+        /// <summary>
+        /// The interface's store and read of a poll file are the fuller versions above.
+        /// </summary>
+        Task<bool> IPollFileServer.SetPollFileAsync(PollFileServerInfo fileServerInfo, Guid pollId, byte[] data, CancellationToken cancel) => PollFileSave(pollId, fileServerInfo, data, cancel);
+        Task<Tuple<PollFileServerInfo, byte[]>> IPollFileServer.GetPollFileAsync(Guid fileId, Guid pollId, CancellationToken cancel) => PollFileGet(pollId, fileId, cancel);
     }
 }

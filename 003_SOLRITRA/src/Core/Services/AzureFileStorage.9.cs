@@ -1,6 +1,7 @@
 using Microsoft.Azure.Storage;
 using Microsoft.Azure.Storage.File;
 using SOLRITRA.Core.Common;
+using SOLRITRA.Core.Entities;
 using System;
 using System.Security.AccessControl;
 using System.Threading;
@@ -59,6 +60,8 @@ namespace SOLRITRA.Core.Services
 
             return result;
         }
+
+        Task<bool> IPollFileServer.DeleteAllPollFilesAsync(Guid pollId, CancellationToken cancel) => ClearPollFolderAsync(pollId, cancel);
 
         /// <summary>
         /// Finds the file whose name before the first dot parses to info.FileId and deletes only
@@ -134,7 +137,7 @@ namespace SOLRITRA.Core.Services
         /// Poll folders sit directly under the share root, named by the poll Guid, the same naming
         /// scheme as meeting folders.
         /// </summary>
-        public async Task<CloudFileDirectory> GetOrCreatePollFolderAsync(Guid pollId, CancellationToken cancel)
+        public async Task<CloudFileDirectory> GetOrCreatePollFolderAsync(Guid pollId, CancellationToken cancel = default)
         {
             var rootDirectory = await GetRootDirectoryAsync(cancel);
             if (rootDirectory == null) throw new Exception($"Cannot find root directory {azureShare}");

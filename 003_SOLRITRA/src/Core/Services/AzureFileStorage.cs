@@ -3,8 +3,6 @@ using Microsoft.Azure.Storage;
 using Microsoft.Azure.Storage.File;
 using SOLRITRA.Core.Common;
 using SOLRITRA.Core.Entities;
-using SOLRITRA.Core.Models;
-using SOLRITRA.Core.MyVB;
 using SOLRITRA.Core.Services;
 using System;
 using System.Collections.Generic;
@@ -21,7 +19,7 @@ namespace SOLRITRA.Core.Services
     /// after the meeting or poll id; global chat files sit directly in the share root. Each stored
     /// file is named after its info record's Id, never the uploaded file name.
     /// </summary>
-    public class AzureFileStorage : StorageBase, IMeetingFileServer, IDisposable, IGlobalChatFileServer, IPollFileServer
+    public partial class AzureFileStorage : StorageBase, IMeetingFileServer, IDisposable, IGlobalChatFileServer, IPollFileServer
     {
         /// <summary>
         /// Both values are read once at construction. An empty setting is kept as is and only fails
@@ -101,7 +99,7 @@ namespace SOLRITRA.Core.Services
             List<MeetingFileServerInfo> files = new List<MeetingFileServerInfo>();
             foreach (var file in await FilesExtractor.ExtractFiles(request))
             {
-                await SetMeetingFileAsync(new MeetingFileServerInfo(file.fileName) { UploaderDeviceUniqueId = deviceUniqueId }, meetingId, file.bytes, cancel);
+                await SetMeetingFileAsync(new MeetingFileServerInfo(file.fileName) { DeviceUniqueId = deviceUniqueId }, meetingId, file.bytes, cancel);
                 files.Add(new MeetingFileServerInfo(file.fileName) { Lenght = file.bytes.Length, Name = file.fileName });
 
             }
@@ -115,11 +113,11 @@ namespace SOLRITRA.Core.Services
         public async Task SetMeetingFileAsync(MeetingFileServerInfo meetingFileInfo, Guid meetingId, byte[] data, CancellationToken cancel = default(CancellationToken))
         {
             if (meetingFileServerInfo != null)
-                await meetingFileServerInfo.SetMeetingFileInfoAsync(meetingFileInfo, meetingId, cancel);
+                await meetingFileServerInfo.TrySaveMeetingFileInfoAsync(meetingId, meetingFileInfo, cancel);
             var directory = await GetMeetingDirectoryAsync(meetingId, cancel);
             if (directory != null)
             {
-                var file = directory.GetFileReference(meetingFileInfo.Id.ToString());
+                var file = directory.GetFileReference(meetingFileInfo.FileId.ToString());
 
                 // The meeting folder is not created here; the upload relies on it already
                 // existing.
@@ -153,7 +151,7 @@ namespace SOLRITRA.Core.Services
                         foreach (var fileId in filesIds)
                         {
                             if (meetingFileServerInfo != null)
-                                await meetingFileServerInfo.DeleteMeetingFileAsync(meetingId, fileId);
+                                await meetingFileServerInfo.TryDeleteMeetingFileInfoAsync(meetingId, new MeetingFileServerInfo { FileId = fileId });
                             var file = directory.GetFileReference(fileId.ToString());
                             // DeleteAsync throws if the file is missing. Because metadata was
                             // removed just before, a failure partway leaves the two stores out of
@@ -166,7 +164,7 @@ namespace SOLRITRA.Core.Services
                     else
                     {
                         if (meetingFileServerInfo != null)
-                            await meetingFileServerInfo.DeleteAllMeetingFileAsync(meetingId);
+                            await meetingFileServerInfo.TryDeleteAllMeetingFileInfoAsync(meetingId);
                         // Deleting a share directory fails while it still holds files, so this
                         // branch only succeeds on an empty folder.
                         await directory.DeleteAsync(cancel);
@@ -197,7 +195,7 @@ namespace SOLRITRA.Core.Services
                 {
                     // Only one listing segment is read, so a folder with more entries than one
                     // segment returns keeps the rest.
-                    var files = await directory.ListFilesAndDirectoriesSegmentedAsync("");
+                    var files = await directory.ListFilesAndDirectoriesSegmentedAsync(null);
                     if (files != null)
                     {
                         foreach (var fileObj in files.Results)
@@ -210,7 +208,7 @@ namespace SOLRITRA.Core.Services
                             if (file != null && (excludeIds == null || excludeIds.All(x => x != Guid.Parse(file.Name))))
                             {
                                 if (meetingFileServerInfo != null)
-                                    await meetingFileServerInfo.DeleteMeetingFileAsync(meetingId, Guid.Parse(file.Name));
+                                    await meetingFileServerInfo.TryDeleteMeetingFileInfoAsync(meetingId, new MeetingFileServerInfo { FileId = Guid.Parse(file.Name) });
                                 await file.DeleteAsync(cancel);
                             }
                         }
@@ -282,7 +280,7 @@ namespace SOLRITRA.Core.Services
             List<ChatFileServerInfo> files = new List<ChatFileServerInfo>();
             foreach (var file in await FilesExtractor.ExtractFiles(request))
             {
-                await SetGlobalChatFileAsync(new ChatFileServerInfo(file.fileName) { UploaderUserId = userId }, destinationId, isGroup, file.bytes, cancel);
+                await SetGlobalChatFileAsync(new ChatFileServerInfo(file.fileName) { UserId = userId }, destinationId, isGroup, file.bytes, cancel);
                 files.Add(new ChatFileServerInfo(file.fileName) { Lenght = file.bytes.Length, Name = file.fileName });
 
             }
@@ -295,12 +293,13 @@ namespace SOLRITRA.Core.Services
         /// </summary>
         public async Task SetGlobalChatFileAsync(ChatFileServerInfo chatFileInfo, string destinationId, bool isGroup, byte[] data, CancellationToken cancel = default(CancellationToken))
         {
+            chatFileInfo.DestinationId = destinationId; chatFileInfo.IsGroup = isGroup;
             if (globalChatFileServerInfo != null)
-                await globalChatFileServerInfo.SetGlobalChatFileInfoAsync(chatFileInfo, destinationId, isGroup, cancel);
+                await globalChatFileServerInfo.TrySaveGlobalChatFileInfoAsync(chatFileInfo, cancel);
             var directory = await GetRootDirectoryAsync(cancel);
             if (directory != null)
             {
-                var file = directory.GetFileReference(chatFileInfo.Id.ToString());
+                var file = directory.GetFileReference(chatFileInfo.FileId.ToString());
 
                 await file.UploadFromByteArrayAsync(data, 0, data.Length, cancel);
 
@@ -310,36 +309,6 @@ namespace SOLRITRA.Core.Services
             {
                 throw new Exception("Cannot find directory " + destinationId);
             }
-        }
-
-        /// <summary>
-        /// An empty or null id list deletes nothing yet still returns true.
-        /// </summary>
-        public async Task<bool> DeleteGlobalChatFilesAsync(IEnumerable<Guid> filesIds, CancellationToken cancel = default(CancellationToken))
-        {
-            var directory = (CloudFileDirectory)await GetRootDirectoryAsync();
-
-            if (directory != null)
-            {
-
-                if (filesIds != null && filesIds.Any())
-                {
-                    foreach (var fileId in filesIds)
-                    {
-                        if (globalChatFileServerInfo != null)
-                            await globalChatFileServerInfo.DeleteChatFileAsync(fileId);
-                        var file = directory.GetFileReference(fileId.ToString());
-                        await file.DeleteAsync(cancel);
-                    }
-
-
-                }
-                return true;
-
-            }
-            return false;
-
-
         }
 
 
@@ -355,8 +324,6 @@ namespace SOLRITRA.Core.Services
             {
                 PollFileServerInfo fileServerInfo = new PollFileServerInfo(file.fileName)
                 {
-                    UploaderProviderUniqueId = "",
-                    FilePath = "",
                     Lenght = file.bytes.Length
                 };
                 await SetPollFileAsync(fileServerInfo, pollId, file.bytes, cancel);
@@ -369,7 +336,7 @@ namespace SOLRITRA.Core.Services
         public async Task<bool> SetPollFileAsync(PollFileServerInfo fileServerInfo, Guid pollId, byte[] data, CancellationToken cancel = default(CancellationToken))
         {
             var pollFolder = await GetOrCreatePollFolderAsync(pollId);
-            var file = pollFolder.GetFileReference(fileServerInfo.Id.ToString());
+            var file = pollFolder.GetFileReference(fileServerInfo.FileId.ToString());
             // The cancellation token is not passed on, so this upload cannot be cancelled.
             await file.UploadFromByteArrayAsync(data, 0, data.Length);
             return true;
@@ -413,21 +380,6 @@ namespace SOLRITRA.Core.Services
 
         }
 
-        /// <summary>
-        /// Despite the name, nothing is created here: the returned reference may point to a folder
-        /// that does not exist. Every caller then works against that reference directly, so a
-        /// missing folder shows up as a storage exception, not as null.
-        /// </summary>
-        private async Task<CloudFileDirectory> GetOrCreatePollFolderAsync(Guid pollId, CancellationToken cancel = default(CancellationToken))
-        {
-            CloudFileDirectory pollFolder = null;
-            var rootDir = await GetRootDirectoryAsync(cancel);
-            if (rootDir != null)
-            {
-                pollFolder = (CloudFileDirectory)rootDir.GetDirectoryReference(pollId.ToString());
-            }
-            return pollFolder;
-        }
 
 
         /// <summary>
@@ -476,8 +428,6 @@ namespace SOLRITRA.Core.Services
             else { return null; }
 
         }
-        private string azureShare;
-
         private string azureConnection;
     }
 

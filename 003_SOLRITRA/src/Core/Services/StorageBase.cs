@@ -11,6 +11,22 @@ namespace SOLRITRA.Core.Services
 	abstract public partial class StorageBase
 	{
         /// <summary>
+        /// The name of the cloud file share, set by the storage that derives from this class.
+        /// </summary>
+        protected string azureShare;
+
+        /// <summary>
+        /// The StorageConnection setting, read through the registered settings service.
+        /// </summary>
+        protected string getAzureStorageConnectionString()
+        {
+            using (var settings = ServiceLocator.Default.Resolve<ISettingsService>())
+            {
+                return settings.TryGetValue("StorageConnection", "");
+            }
+        }
+
+        /// <summary>
         /// Returns null rather than creating the share when it does not exist.
         /// </summary>
         protected async Task<CloudFileShare> GetRootShareAsync(CancellationToken cancel)
@@ -143,9 +159,7 @@ namespace SOLRITRA.Core.Services
                 await docFile.UploadFromFileAsync(documentFullPath);
             }
 
-            // The returned path uses Consts.DocFolderName, while the upload went to
-            // Consts.DocumentTemplateFolder.
-            return new Tuple<string, string>($"{azureShareName}/{Consts.DocFolderName}", documentFile);
+            return new Tuple<string, string>($"{azureShareName}/{Consts.DocumentTemplateFolder}", documentFile);
         }
     }
 }
