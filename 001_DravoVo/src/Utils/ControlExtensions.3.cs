@@ -80,7 +80,7 @@ namespace DravoVo.Utils
                     }
                     catch (Exception ex)
                     {
-                        Debug.LogError(ex);
+                        ex.LogError();
                     }
                     if (fields == null || fields.Length == 0) continue;
                     foreach (var item in fields)
