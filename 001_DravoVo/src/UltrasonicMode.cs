@@ -9,6 +9,7 @@ namespace DravoVo
   public enum UltrasonicMode
   {
     None,
+    NotConfigured,
     Listening,
     Sending,
   }

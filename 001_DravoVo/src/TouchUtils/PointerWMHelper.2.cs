@@ -41,6 +41,8 @@ namespace DravoVo.TouchUtils
 	public enum TouchDeviceType
 	{
 		Standard,
+		Default = Standard,
+		Unknown = -1,
 		Smart6000,
 		Smart7000,
 		SmartMX

@@ -55,7 +55,7 @@ namespace DravoVo.Utils
             get
             {
                 // Pro edition or higher and an installed receiver are both required.
-                if (LicenseTerms.Default.VersionType >= VersionType.Pro)
+                if (LicenseTerms.Default.VersionType >= VersionType.ROOM)
                 {
                      return AirServerUtils.GetIsInstalled();
                 }

@@ -6,7 +6,8 @@ namespace DravoVo.Utils
     public enum BoundingMode
     {
         FullyContains,
-        FullyInside
+        FullyInside,
+        PartiallyInside
     }
 
     public delegate void BoundsChangedEventHandler(object sender, BoundsChangedEventArgs e);

@@ -602,7 +602,7 @@ namespace DravoVo.Utils
                         return;
                     }
 
-                    if (buttonType == ILButtonType.TouchButton)
+                    if (buttonType == ILButtonType.NewPage)
                     {
                         Messenger.Default.Notify("AppNewPage");
                     }

@@ -16,6 +16,8 @@ namespace DravoVo.Utils
     {
         protected CancellationTokenSource processCancellationToken;
         protected bool isDisposed;
+        protected ApartmentState threadApartmentState = ApartmentState.STA;
+        protected ThreadPriority threadPriority = ThreadPriority.Normal;
         private Task runTask = Task.CompletedTask;
         private Task<bool> startupTask = Task.FromResult(false);
         private bool autoStart;
@@ -119,12 +121,20 @@ namespace DravoVo.Utils
             });
             thread.IsBackground = true;
             thread.Name = GetType().Name;
-            thread.SetApartmentState(ApartmentState.STA);
+            thread.SetApartmentState(threadApartmentState);
+            thread.Priority = threadPriority;
             runTask = ended.Task;
             startupTask = started.Task;
             thread.Start();
 
             return await startupTask.ConfigureAwait(false);
+        }
+
+        public async Task<bool> StartAsync(TimeSpan delay)
+        {
+            if (delay > TimeSpan.Zero)
+                await Task.Delay(delay).ConfigureAwait(false);
+            return await StartAsync().ConfigureAwait(false);
         }
 
         /// <summary>
@@ -135,6 +145,16 @@ namespace DravoVo.Utils
             var running = runTask;
             Stop();
             await running.ConfigureAwait(false);
+        }
+
+        /// <summary>
+        /// A setting that the running job read at its start has changed: a running module starts
+        /// again so that it takes effect.
+        /// </summary>
+        protected void SetRestartRequiredIfStarted()
+        {
+            if (isInitialized && IsRunning)
+                StartAsync().Forget(true);
         }
 
         protected virtual void Stop()
