@@ -24,6 +24,14 @@ namespace DravoVo.TouchUtils
         private readonly Window window;
         private readonly bool isPrimary = false;
 
+        /// <summary>
+        /// The mouse contact takes a device id that no pointer (0 and up) uses.
+        /// </summary>
+        private MousePointerDevice(Window window) : base(-1)
+        {
+            this.window = window;
+        }
+
         #region Public Properties
 
         /// <inheritdoc />

@@ -21,6 +21,17 @@ namespace DravoVo.TouchUtils
         private readonly PointerType PointerType_backingfield;
         private Size _PointerSize;
         private float _PressureFactor;
+
+        private NativePointerDevice(PointerEventArgs e) : base(e.PointerID)
+        {
+            IsPrimary_backingfield = e.IsPrimary;
+            RawData_backingfield = e.RawData;
+            IsEraser_backingfield = e.IsEraser;
+            PointerType_backingfield = e.PointerType;
+            _PointerSize = e.Size;
+            _PressureFactor = e.PressureFactor;
+        }
+
         public override bool IsPrimary
         {
             get { return IsPrimary_backingfield; }

@@ -9,7 +9,7 @@ namespace DravoVo.TouchUtils
   public struct POINTER_INFO
   {
     public POINTER_INPUT_TYPE pointerType;
-    public uint PointerID;
+    public int PointerID;
     public uint FrameID;
     public POINTER_FLAGS PointerFlags;
     public IntPtr SourceDevice;

@@ -335,6 +335,12 @@ namespace DravoVo.Utils
         private readonly int _lParam;
         private readonly int _wParam;
 
+        public WindowMessageEventArgs(int lParam, int wParam)
+        {
+            _lParam = lParam;
+            _wParam = wParam;
+        }
+
         public int LParam => _lParam;
         public int WParam => _wParam;
     }
