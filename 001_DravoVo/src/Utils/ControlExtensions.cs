@@ -579,7 +579,7 @@ namespace DravoVo.Utils
         /// <param name="transition">Method of interpolation</param>
         /// <param name="delay">How long we delay the animation</param>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static EaseObject ScrollVerticalTo(this ScrollViewer element, double value, double time, PercentHandler transition, double delay)
+        public static EaseObject ScrollVerticalTo(this ScrollViewer element, double value, double time, PercentHandler transition, double delay = 0)
         {
             if (element == null) return null;
             // Any running ease on the same property is stopped first, so two animations do not
@@ -597,7 +597,7 @@ namespace DravoVo.Utils
         /// <param name="transition">Method of interpolation</param>
         /// <param name="delay">How long we delay the animation</param>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static EaseObject ScrollHorizontalTo(this ScrollViewer element, double value, double time, PercentHandler transition, double delay)
+        public static EaseObject ScrollHorizontalTo(this ScrollViewer element, double value, double time, PercentHandler transition, double delay = 0)
         {
             if (element == null) return null;
             // Any running ease on the same property is stopped first, so two animations do not

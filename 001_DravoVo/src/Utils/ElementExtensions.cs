@@ -22,6 +22,8 @@ namespace DravoVo.Utils
 
         public static Size GetRenderSize(this UIElement element) => element.RenderSize;
 
+        public static double GetSize(this Vector vector) => vector.Length;
+
         public static Point GetWindowPosition(this MouseEventArgs e, Window window) => e.GetPosition(window);
 
         /// <summary>

@@ -18,6 +18,8 @@ namespace DravoVo.Utils
         protected bool isDisposed;
         protected ApartmentState threadApartmentState = ApartmentState.STA;
         protected ThreadPriority threadPriority = ThreadPriority.Normal;
+        protected PowerModes powerMode = PowerModes.Resume;
+        protected bool startOnResume;
         private Task runTask = Task.CompletedTask;
         private Task<bool> startupTask = Task.FromResult(false);
         private bool autoStart;
@@ -42,6 +44,13 @@ namespace DravoVo.Utils
                 OnPropertyChanged(nameof(AutoStart));
             }
         }
+
+        /// <summary>
+        /// The module is switched on: it starts by itself and comes back after it is stopped for
+        /// another module or for a suspend.
+        /// </summary>
+        [JsonIgnore]
+        public bool IsActive => AutoStart && IsAvailable;
 
         /// <summary>
         /// True from StartAsync until the job returns.
@@ -176,8 +185,17 @@ namespace DravoVo.Utils
             return Task.CompletedTask;
         }
 
+        /// <summary>
+        /// Keeps the power mode; a start put off while the system was suspended runs on resume.
+        /// </summary>
         protected virtual void OnPowerModeChanged(object sender, PowerModeChangedEventArgs e)
         {
+            powerMode = e.Mode;
+            if (e.Mode == PowerModes.Resume && startOnResume)
+            {
+                startOnResume = false;
+                StartAsync().Forget(true);
+            }
         }
 
         public override void OnPropertyChanged(string propertyName)
