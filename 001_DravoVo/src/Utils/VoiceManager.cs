@@ -416,6 +416,109 @@ namespace DravoVo.Utils
 
         #region Recognition and synthesis
 
+        /// <summary>
+        /// The recognizer's job: loads the languages and the dictionary, listens continuously for
+        /// the dictionary's phrases (one constraint per command, tagged with the command) until the
+        /// module stops, and starts the session again when the commands are reset. While it runs,
+        /// a detected command's response is spoken when the feedback is speech, and the listen
+        /// window follows Listen.
+        /// </summary>
+        protected override void Start(CancellationToken token, Observable<bool> moduleStarted)
+        {
+            if (token.IsCancellationRequested) return;
+
+            var reset = new AutoResetEvent(false);
+            var updateDictionary = true;
+            token.Register(() => reset.Set());
+            PropertyChangedEventHandler listenChanged = (s, e) =>
+            {
+                if (e.PropertyName == nameof(Listen))
+                    RunInContext(() => OpenCloseListenWindow(Listen));
+            };
+
+            try
+            {
+                this.internalLock.Wait(token);
+
+                Messenger.Default.Notify("AppSpeechRecognizerInitialized", this);
+
+                internalResetCommands = update =>
+                {
+                    updateDictionary |= update;
+                    reset.Set();
+                };
+                internalPhraseDetected = command => Speak(command.Response);
+                PropertyChanged += listenChanged;
+
+                var language = UpdateLanguages();
+
+                while (!token.IsCancellationRequested)
+                {
+                    if (updateDictionary)
+                    {
+                        updateDictionary = false;
+                        var culture = UpdateDictionary(language);
+                        this.Dictionary.Sort(el => el.Index, ListSortDirection.Ascending);
+                        RunInContext(() => { CurrentCulture = culture; });
+                    }
+
+                    Messenger.Default.NotifyAsync("AppSpeechRecognizerStarting", this).Wait(token);
+
+                    using (var recognizer = new SpeechRecognizer(language))
+                    {
+                        foreach (var command in Dictionary.Snapshot.Where(item => !item.IsVariable && !item.IsPaused).GroupBy(item => item.Command))
+                            recognizer.Constraints.Add(new SpeechRecognitionListConstraint(command.Select(item => item.Phrase).Distinct().ToList(), command.Key));
+
+                        recognizer.CompileConstraintsAsync().WaitResult(token);
+                        recognizer.ContinuousRecognitionSession.ResultGenerated += RecognitionResultGenerated;
+                        recognizer.StartContinuousRecognitionSession(token);
+
+                        moduleStarted.Value = true;
+
+                        reset.WaitOne();
+
+                        recognizer.ContinuousRecognitionSession.ResultGenerated -= RecognitionResultGenerated;
+                        recognizer.CancelContinuousRecognitionSession();
+                    }
+                }
+            }
+            finally
+            {
+                PropertyChanged -= listenChanged;
+                internalResetCommands = null;
+                internalPhraseDetected = null;
+                RunInContextAsync(() => { Listen = false; }).Forget(true);
+                Messenger.Default.Notify("AppSpeechRecognizerDisposed", this);
+                this.internalLock.TryRelease();
+            }
+        }
+
+        /// <summary>
+        /// Says a command's response, in the current culture, when the feedback is speech.
+        /// </summary>
+        private void Speak(string text)
+        {
+            if (CommandFeedback != CommandFeedback.Speech || string.IsNullOrWhiteSpace(text)) return;
+
+            try
+            {
+                using (var synthesizer = new SpeechSynthesizer())
+                {
+                    var voice = SpeechSynthesizer.AllVoices.FirstOrDefault(v => v.Language == CurrentCulture?.Name);
+                    if (voice != null)
+                        synthesizer.Voice = voice;
+
+                    using (var stream = synthesizer.SynthesizeTextToStreamAsync(text).WaitResult())
+                    using (var player = new SoundPlayer(new MemoryStream(stream.ToArray())))
+                        player.Play();
+                }
+            }
+            catch (Exception exc)
+            {
+                ServiceLocator.Default.Resolve<ILogger>()?.Error(exc);
+            }
+        }
+
         protected override void Stop()
         {
             try
