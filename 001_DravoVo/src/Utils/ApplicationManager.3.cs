@@ -84,6 +84,22 @@ namespace DravoVo.Utils
         }
 
         /// <summary>
+        /// The colour the pen draws with: CurrentDrawingColor, chosen by setting it to one of the
+        /// six stored colours.
+        /// </summary>
+        [JsonIgnore]
+        public DrawingColor DrawingColor
+        {
+            get => CurrentDrawingColor;
+            set
+            {
+                var index = Array.IndexOf(new[] { DrawingColor1, DrawingColor2, DrawingColor3, DrawingColor4, DrawingColor5, DrawingColor6 }, value);
+                if (index >= 0)
+                    ColorIndex = index;
+            }
+        }
+
+        /// <summary>
         /// Order 1 writes the culture before the colours, which follows the order in which the
         /// colour names are set from the culture.
         /// </summary>

@@ -186,7 +186,7 @@ namespace DravoVo.Utils
             RegisterMessengerHandlers();
             // The room name comes from the last value saved in AppSettings. Assigning it through
             // the property also triggers a desktop refresh through the broadcast handlers.
-            this.MeetingRoomName = (string)AppSettings.LastMeetingRoomName;
+            this.MeetingRoomName = Utils.GetAppSettingsKey<string>("LastMeetingRoomName");
             // The user name lookup is started without waiting for it, so the constructor returns
             // before Username is filled.
             ControlExtensions.Forget(TryGetUserNameAsync(), true);
@@ -290,6 +290,13 @@ namespace DravoVo.Utils
         newValue
             });
         }
+
+        /// <summary>
+        /// The settings of what the desktop shows have changed: its screens rebuild their items.
+        /// </summary>
+        private void RefreshDesktopItems() => Messenger.Default.Notify("AppRefreshDesktopItems");
+
+        private void CreateRecap() => Messenger.Default.NotifyAsync("AppShowRecapDialog", 1).Forget(true);
 
         private void ActivateVoiceCommands()
         {
