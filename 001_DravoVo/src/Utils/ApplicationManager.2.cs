@@ -146,6 +146,26 @@ namespace DravoVo.Utils
             return Task.Run(() => DeleteOldMeetingFolders());
         }
 
+        /// <summary>
+        /// Deletes the folders that earlier meetings left under the temporary folder, all but the
+        /// current meeting's.
+        /// </summary>
+        private void DeleteOldMeetingFolders()
+        {
+            var root = Path.Combine(Path.GetTempPath(), App.Current.OwnerCustomizations.AppName);
+            if (!Directory.Exists(root))
+                return;
+
+            var current = CurrentMeeting?.SharedFolder == null ? null : Path.GetDirectoryName(CurrentMeeting.SharedFolder);
+            foreach (var folder in Directory.GetDirectories(root))
+            {
+                if (!string.Equals(folder, current, StringComparison.OrdinalIgnoreCase))
+                    FileUtils.TryDelete(folder, 2000, false);
+            }
+        }
+
+        private Task SetScreenSettingsAsync(bool populated) => Task.Run(() => SetScreenSettings());
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetScreenSettings()
         {

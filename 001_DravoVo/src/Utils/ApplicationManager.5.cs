@@ -92,6 +92,24 @@ namespace DravoVo.Utils
         [JsonIgnore]
         public string Username => _Username;
 
+        /// <summary>
+        /// The display name of the signed-in user in the domain; null when the computer is not in
+        /// a domain or the domain can't be reached.
+        /// </summary>
+        private static Task<string> GetActiveDomainUsernameAsync() => Task.Run(() =>
+        {
+            try
+            {
+                if (string.Equals(Environment.UserDomainName, Environment.MachineName, StringComparison.OrdinalIgnoreCase))
+                    return null;
+                return System.DirectoryServices.AccountManagement.UserPrincipal.Current?.DisplayName;
+            }
+            catch
+            {
+                return null;
+            }
+        });
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async Task TryGetUserNameAsync()
         {
@@ -207,12 +225,6 @@ namespace DravoVo.Utils
                 this._launcerAlwaysVisible = value;
 
                 OnPropertyChanged(nameof(LauncerAlwaysVisible));
-
-                // Entering a whiteboard session depends on this flag, so the command's CanExecute
-                // must be re-evaluated; the cast is guarded because only ReceiverCommand exposes
-                // RaiseCanExecuteChanged.
-                if (EnterWhiteboardSessionCommand is ReceiverCommand<string>)
-                    ((ReceiverCommand<string>)EnterWhiteboardSessionCommand).RaiseCanExecuteChanged();
 
                 // Broadcast for views that listen through the messenger instead of binding to this
                 // property.

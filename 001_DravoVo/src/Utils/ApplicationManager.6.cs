@@ -159,31 +159,10 @@ namespace DravoVo.Utils
             // the request is pending.
             ClearSolritraAccountVerified();
 
-            try
-            {
-                var response = await SolritraApiClient.DefaultApiClient.GetSysUser().ConfigureAwait(false);
+            // The account is checked against the calendar server, as CheckSolritraLicenseAsync does.
+            await CheckSolritraLicenseAsync(cancel).ConfigureAwait(false);
 
-                // Success drives the tri-state result; LastSolritraErrorMessage takes response.Info
-                // even when the call succeeds.
-                IsSolritraAccountVerified = response.Success;
-                LastSolritraErrorMessage = response.Info;
-                if (!IsSolritraAccountVerified.Value)
-                {
-                    Logger.Warn($"TryVerifySolritraAccount/ApiClient.GetSysUserProfile ExeptionMessage [{response.Info}]");
-                }
-            }
-            catch (Exception ex)
-            {
-                // Any exception, including a failed connection, counts as not verified rather than
-                // unknown; the method itself never throws from the request.
-                IsSolritraAccountVerified = false;
-                LastSolritraErrorMessage = ex.Message;
-                Logger.Warn($"TryVerifySolritraAccount/ApiClient.GetSysUserProfile ExeptionMessage [{ex.Message}]");
-            }
-
-            // The subscription name is reset to the default whatever the outcome.
-            SolritraAccountSubscriptionName = defaultSolritraAccountSubscriptionName;
-            // Always true here, since both the try and catch paths assign a value; notifications
+            // Always true here, since the check assigns a value; notifications
             // are raised again because values changed after ClearSolritraAccountVerified.
             if (IsSolritraAccountVerified.HasValue)
             {
@@ -206,7 +185,7 @@ namespace DravoVo.Utils
             // Requires a password in every case. Beyond that, the licence problem must not be "no
             // full licences left", and either the licence is a ROOM version or both server URL and
             // user are filled in.
-            var hasSolritraAccount = Settings.Default.UserLicenseProblem != UserLicenseProblems.UserApp_FullLicense_None_Licenses_Left && (((LicenseTerms)ApplicationManager.Default.LicenseTerms).VersionType == VersionType.ROOM || !string.IsNullOrEmpty(SOLRITRACalendarServerUrl) && !string.IsNullOrEmpty(SOLRITRACalendarUser)) && !string.IsNullOrEmpty(SOLRITRACalendarUserPassword);
+            var hasSolritraAccount = Settings.Default.UserLicenseProblem != UserLicenseProblems.UserApp_FullLicense_None_Licenses_Left && (LicenseTerms.Default.VersionType == VersionType.ROOM || !string.IsNullOrEmpty(SOLRITRACalendarServerUrl) && !string.IsNullOrEmpty(SOLRITRACalendarUser)) && !string.IsNullOrEmpty(SOLRITRACalendarUserPassword);
 
             if (HasSolritraAccount != hasSolritraAccount)
             {
@@ -239,7 +218,7 @@ namespace DravoVo.Utils
             // SOLRITRA_Enterprise needs server URL, user and password. Exchange AutoDiscover needs only
             // calendar user and password; any other connection mode also needs domain name and
             // user name.
-            var hasCalendar = CalendarServiceType == CalendarServiceType.SOLRITRA_Enterprise ? !String.IsNullOrEmpty(SOLRITRACalendarServerUrl) && !String.IsNullOrEmpty(SOLRITRACalendarUser) && !String.IsNullOrEmpty(SOLRITRACalendarUserPassword) : ExchangeConnectionMode == ExchangeConnectionMode.AutoDiscover ? !String.IsNullOrEmpty(ExchangeCalendarUser) && !String.IsNullOrEmpty(ExchangeCalendarUserPassword) : !String.IsNullOrEmpty(ExchangeCalendarUser) && !String.IsNullOrEmpty(ExchangeCalendarUserPassword) && !(string.IsNullOrEmpty(ExchangeDomainName)) && !String.IsNullOrEmpty(ExchangeUserName);
+            var hasCalendar = CalendarServiceType == CalendarServiceType.SOLRITRA_Enterprise ? !String.IsNullOrEmpty(SOLRITRACalendarServerUrl) && !String.IsNullOrEmpty(SOLRITRACalendarUser) && !String.IsNullOrEmpty(SOLRITRACalendarUserPassword) : ExchangeConnectionMode == ExchangeConnectionMode.OnLine ? !String.IsNullOrEmpty(ExchangeCalendarUser) && !String.IsNullOrEmpty(ExchangeCalendarUserPassword) : !String.IsNullOrEmpty(ExchangeCalendarUser) && !String.IsNullOrEmpty(ExchangeCalendarUserPassword) && !(string.IsNullOrEmpty(ExchangeDomainName)) && !String.IsNullOrEmpty(ExchangeUserName);
 
             // Cancels any pending delayed notification from an earlier call, so rapid setting
             // changes (e.g. typing a user name) leave only the newest timer running.

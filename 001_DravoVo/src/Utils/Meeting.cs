@@ -237,6 +237,11 @@ namespace DravoVo.Utils
         }
 
         /// <summary>
+        /// The name of the user who holds the meeting on this device.
+        /// </summary>
+        public string Username { get; set; }
+
+        /// <summary>
         /// Screenshots folder path
         /// </summary>
         public string ScreenshotsFolder
