@@ -587,7 +587,7 @@ namespace DravoVo
                                     // The keyboard call runs on a task started through
                                     // Task.Factory.StartNew, so the calling thread is not blocked
                                     // while the keyboard is shown.
-                                    OnscreenKeyboardUtility.ShowOnscreenKeyboard();
+                                    TabTip.Open();
                                 });
 
         /// <summary>
