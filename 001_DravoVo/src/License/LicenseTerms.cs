@@ -9,6 +9,7 @@ using System.Net.Http;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Runtime.CompilerServices;
 
 namespace DravoVo.License
 {
@@ -35,7 +36,7 @@ namespace DravoVo.License
             get 
             {
                 // The server path depends on whether the app runs in Galvitia mode.
-                if (((App) App.Current).InGalvitiaMode)
+                if (((App) App.Current).InRemagoMode)
                     return "https://licensing.example/rest/V1/smart/";
                 else
                     return "https://licensing.example/rest/V1/oem/";
@@ -210,7 +211,7 @@ namespace DravoVo.License
         /// cancels the save still waiting, so a burst of changes within its delay collapses into
         /// one write.
         /// </summary>
-        public override void OnPropertyChanged(string propertyName)
+        public override void OnPropertyChanged([CallerMemberName] string propertyName = null)
         {
             base.OnPropertyChanged(propertyName);
 
@@ -597,6 +598,24 @@ namespace DravoVo.License
         }
 
         /// <summary>
+        /// The trial type code the server gives each edition (the trial codes TypeCodeToVersion reads).
+        /// </summary>
+        private string VersionToTypeCode(VersionType version)
+        {
+            switch (version)
+            {
+                case VersionType.CONNECTED:
+                    return "TC";
+                case VersionType.ROOM:
+                    return "TR";
+                case VersionType.PERSONAL:
+                    return "TP";
+                default:
+                    return null;
+            }
+        }
+
+        /// <summary>
         /// activate true asks for a seat and false releases it. Null sends no Active value, which
         /// UpdateLicenseAsync uses to refresh. Non-OK responses throw a ServiceException whose code
         /// falls back to the HTTP status.
@@ -618,7 +637,7 @@ namespace DravoVo.License
                             DeviceName = SystemUtils.GetMachineComputerDescriptionOrName(),
                             DeviceUUID = UHWIDEngine.UID,
                             Active = activate,
-                            InstalledVersion = App.Current.InGalvitiaMode ? Assembly.GetEntryAssembly().GetName().Version.ToString() : null
+                            InstalledVersion = App.Current.InRemagoMode ? Assembly.GetEntryAssembly().GetName().Version.ToString() : null
                         }
                     };
 

@@ -20,7 +20,7 @@ namespace DravoVo.Utils
         private PropertyChangedEventHandler propertyChanged;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public virtual void OnPropertyChanged(string propertyName)
+        public virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)
         {
             // Copying to a local means a concurrent removal cannot set the field to null between
             // the check and the call.
