@@ -1,3 +1,4 @@
+using Remago.SOLRITRA.EWS;
 using System;
 using System.Collections.Generic;
 using System.Linq;
