@@ -194,12 +194,12 @@ namespace DravoVo
                             using (var fs = new FileStream(pdfFilePath, FileMode.Create))
                             using (var wr = PdfWriter.GetInstance(doc, fs))
                             {
-                                wr.SetPdfVersion(PdfWriter.PDF_VERSION_1_6);
+                                wr.SetPdfVersion(PdfWriter.VERSION_1_6);
                                 doc.Open();
                                 doc.NewPage();
                                 var pdfContentByte = wr.DirectContent;
 
-                                inkCanvas = inkPageElement.GetInkCanvas();
+                                inkCanvas = inkPageElement.GetInkCanvas(0);
                                 if (inkCanvas != null)
                                 {
                                     // The ink canvas belongs to the UI thread, while CreatePdf

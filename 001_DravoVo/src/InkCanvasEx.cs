@@ -60,6 +60,15 @@ namespace DravoVo
 			AddChild(inkPresenter);
 		}
 
+		/// <summary>
+		///     A canvas of the given size.
+		/// </summary>
+		public InkCanvasEx(Size size) : this()
+		{
+			Width = size.Width;
+			Height = size.Height;
+		}
+
 		#region Strokes property control
 
 		/// <summary>

@@ -83,6 +83,17 @@ namespace DravoVo
         private Dictionary<int, InkCanvasEx>? inkCanvasDictionary;
         private readonly string? storageFolder;
 
+        /// <summary>
+        /// An element of a page: its key, its name and the folder that holds its file.
+        /// </summary>
+        public InkPageElement(string? key, string? name, string? storageFolder)
+        {
+            Key = key;
+            Name = name;
+            this.storageFolder = storageFolder;
+            inkCanvasDictionary = new Dictionary<int, InkCanvasEx>();
+        }
+
         public string? Key { get; private set; }
         public string? Extension
         {

@@ -461,7 +461,7 @@ namespace DravoVo
 							}
 						}
 					}
-					else if (this.DragDirection == DragDirection.Horizontal)
+					else if (this.DragDirection == DragDirection.LeftRight)
 					{
 						// In horizontal mode the vertical check only applies when the scroller can
 						// actually scroll vertically. This reads multimediaScroller directly, so a

@@ -218,13 +218,13 @@ namespace DravoVo
                     using (var stream = new FileStream(filePath, FileMode.Create))
                     {
                         var writer = iTextSharp.text.pdf.PdfWriter.GetInstance(document, stream);
-                        writer.SetPdfVersion(iTextSharp.text.pdf.PdfWriter.PDF_VERSION_1_6);
+                        writer.SetPdfVersion(iTextSharp.text.pdf.PdfWriter.VERSION_1_6);
 
                         document.Open();
                         document.NewPage();
 
                         var foreground = GetBackgroundFromJson(inkPageElement.State);
-                        var color = new iTextSharp.text.Color(foreground.Color.R, foreground.Color.G, foreground.Color.B);
+                        var color = new iTextSharp.text.BaseColor(foreground.Color.R, foreground.Color.G, foreground.Color.B);
 
                         // The background colour is filled first so the ink image is drawn over it.
                         var cb = writer.DirectContent;

@@ -202,16 +202,16 @@ namespace DravoVo
                 // Handlers are inserted into the parent's routes through InsertRouteEventHandler,
                 // and detachActions removes them again with the same delegate instances kept in
                 // these locals.
-                parentManipulatorElement.InsertRouteEventHandler("ManipulationStarting", startingManipulation, false);
+                parentManipulatorElement.InsertRouteEventHandler("ManipulationStarting", startingManipulation);
 
                 deltaManipulation = new EventHandler<ManipulationDeltaEventArgs>(OnManipulationDelta);
-                parentManipulatorElement.InsertRouteEventHandler("ManipulationDelta", deltaManipulation, false);
+                parentManipulatorElement.InsertRouteEventHandler("ManipulationDelta", deltaManipulation);
 
                 inertiaStartingManipulation = new EventHandler<ManipulationInertiaStartingEventArgs>(OnManipulationInertiaStarting);
-                parentManipulatorElement.InsertRouteEventHandler("ManipulationInertiaStarting", inertiaStartingManipulation, false);
+                parentManipulatorElement.InsertRouteEventHandler("ManipulationInertiaStarting", inertiaStartingManipulation);
 
                 completeManipulation = new EventHandler<ManipulationCompletedEventArgs>(OnManipulationComplete);
-                parentManipulatorElement.InsertRouteEventHandler("ManipulationCompleted", completeManipulation, false);
+                parentManipulatorElement.InsertRouteEventHandler("ManipulationCompleted", completeManipulation);
                 
                 detachActions = () =>
                 {

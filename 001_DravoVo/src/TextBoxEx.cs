@@ -281,7 +281,7 @@ namespace DravoVo
             {
                 // Clipboard commands are blocked in password mode so the masked Text cannot be
                 // copied out and a paste cannot bypass the character-by-character Password update.
-                if (e.Command == ApplicationCommands.Copy || e.Command == ApplicationCommands.Cut || e.Command == ApplicationCommands.Paste)
+                if (e.Command == System.Windows.Input.ApplicationCommands.Copy || e.Command == System.Windows.Input.ApplicationCommands.Cut || e.Command == System.Windows.Input.ApplicationCommands.Paste)
                     e.Handled = true;
             }
         }

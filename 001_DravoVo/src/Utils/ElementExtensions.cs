@@ -18,6 +18,19 @@ namespace DravoVo.Utils
         public static readonly DependencyProperty IsTaskbarLockProperty =
             DependencyProperty.RegisterAttached("IsTaskbarLock", typeof(bool), typeof(ElementExtensions), new PropertyMetadata(false));
 
+        private static readonly DependencyProperty StorageProperty =
+            DependencyProperty.RegisterAttached("Storage", typeof(System.Collections.Concurrent.ConcurrentDictionary<string, object>), typeof(ElementExtensions));
+
+        /// <summary>
+        /// Values kept on the element under a name, such as the action that undoes what was hooked to it.
+        /// </summary>
+        public static System.Collections.Concurrent.ConcurrentDictionary<string, object> GetStorage(this DependencyObject element)
+        {
+            if (!(element.GetValue(StorageProperty) is System.Collections.Concurrent.ConcurrentDictionary<string, object> storage))
+                element.SetValue(StorageProperty, storage = new System.Collections.Concurrent.ConcurrentDictionary<string, object>());
+            return storage;
+        }
+
         public static Window GetWindow(this DependencyObject element) => element == null ? null : Window.GetWindow(element);
 
         public static Size GetRenderSize(this UIElement element) => element.RenderSize;
