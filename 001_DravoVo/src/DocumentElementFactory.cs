@@ -291,7 +291,7 @@ namespace DravoVo
 						using (var stream = new FileStream(renderPath, FileMode.Create))
 						{
 							PdfWriter writer = PdfWriter.GetInstance(newFile, stream);
-							writer.SetPdfVersion(PdfWriter.VERSION_1_6);
+							writer.SetPdfVersion(PdfWriter.PdfVersion16);
 							newFile.Open();
 							for (var i = 1; i <= oldFile.NumberOfPages; i++)
 							{

@@ -767,6 +767,13 @@ namespace DravoVo
 		}
 
 		private DateTime startManipulationDate;
+
+		private void ControlManipulationComplete(object sender, ManipulationCompletedEventArgs e)
+		{
+			// Ends what the start of the manipulation began: the scroller stops dragging on touch.
+			if (Scroller != null)
+				Scroller.ForceDrag = false;
+		}
 		private void ControlManipulationDelta(object sender, ManipulationDeltaEventArgs e)
 		{
 			if ((Scroller?.IsDragging ?? false) == false)

@@ -612,7 +612,7 @@ namespace DravoVo
             public static bool TrySearchDelete(
                 string folderPath,
                 string searchPattern,
-                SearchOption searchOption,
+                SearchOption searchOption = SearchOption.TopDirectoryOnly,
                 Func<string, bool> itemFind = null,
                 int maxWaitForAccess = 2000,
                 CancellationToken cancel = default)

@@ -194,7 +194,7 @@ namespace DravoVo
                             using (var fs = new FileStream(pdfFilePath, FileMode.Create))
                             using (var wr = PdfWriter.GetInstance(doc, fs))
                             {
-                                wr.SetPdfVersion(PdfWriter.VERSION_1_6);
+                                wr.SetPdfVersion(PdfWriter.PdfVersion16);
                                 doc.Open();
                                 doc.NewPage();
                                 var pdfContentByte = wr.DirectContent;

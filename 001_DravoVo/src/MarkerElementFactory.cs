@@ -218,7 +218,7 @@ namespace DravoVo
                     using (var stream = new FileStream(filePath, FileMode.Create))
                     {
                         var writer = iTextSharp.text.pdf.PdfWriter.GetInstance(document, stream);
-                        writer.SetPdfVersion(iTextSharp.text.pdf.PdfWriter.VERSION_1_6);
+                        writer.SetPdfVersion(iTextSharp.text.pdf.PdfWriter.PdfVersion16);
 
                         document.Open();
                         document.NewPage();

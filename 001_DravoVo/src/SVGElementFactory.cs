@@ -173,7 +173,7 @@ namespace DravoVo
                 using (FileStream fs = new FileStream(path, FileMode.Create))
                 {
                     PdfWriter writer = PdfWriter.GetInstance(document, fs);
-                    writer.SetPdfVersion(PdfWriter.VERSION_1_6);
+                    writer.SetPdfVersion(PdfWriter.PdfVersion16);
                     document.Open();
 
                     document.NewPage();

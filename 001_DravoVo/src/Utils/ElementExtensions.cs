@@ -31,6 +31,12 @@ namespace DravoVo.Utils
             return storage;
         }
 
+        /// <summary>
+        /// InsertRouteEventHandler for a handler written as a lambda of the routed event's form.
+        /// </summary>
+        public static bool InsertRouteEventHandler(this FrameworkElement control, string eventName, RoutedEventHandler action, int position = 0) =>
+            ControlExtensions.InsertRouteEventHandler(control, eventName, (Delegate)action, position);
+
         public static Window GetWindow(this DependencyObject element) => element == null ? null : Window.GetWindow(element);
 
         public static Size GetRenderSize(this UIElement element) => element.RenderSize;
