@@ -16,6 +16,10 @@ namespace DravoVo.Utils
     {
         protected CancellationTokenSource processCancellationToken;
         protected bool isDisposed;
+        protected ApartmentState threadApartmentState = ApartmentState.STA;
+        protected ThreadPriority threadPriority = ThreadPriority.Normal;
+        protected PowerModes powerMode = PowerModes.Resume;
+        protected bool startOnResume;
         private Task runTask = Task.CompletedTask;
         private Task<bool> startupTask = Task.FromResult(false);
         private bool autoStart;
@@ -40,6 +44,13 @@ namespace DravoVo.Utils
                 OnPropertyChanged(nameof(AutoStart));
             }
         }
+
+        /// <summary>
+        /// The module is switched on: it starts by itself and comes back after it is stopped for
+        /// another module or for a suspend.
+        /// </summary>
+        [JsonIgnore]
+        public bool IsActive => AutoStart && IsAvailable;
 
         /// <summary>
         /// True from StartAsync until the job returns.
@@ -119,12 +130,20 @@ namespace DravoVo.Utils
             });
             thread.IsBackground = true;
             thread.Name = GetType().Name;
-            thread.SetApartmentState(ApartmentState.STA);
+            thread.SetApartmentState(threadApartmentState);
+            thread.Priority = threadPriority;
             runTask = ended.Task;
             startupTask = started.Task;
             thread.Start();
 
             return await startupTask.ConfigureAwait(false);
+        }
+
+        public async Task<bool> StartAsync(TimeSpan delay)
+        {
+            if (delay > TimeSpan.Zero)
+                await Task.Delay(delay).ConfigureAwait(false);
+            return await StartAsync().ConfigureAwait(false);
         }
 
         /// <summary>
@@ -135,6 +154,16 @@ namespace DravoVo.Utils
             var running = runTask;
             Stop();
             await running.ConfigureAwait(false);
+        }
+
+        /// <summary>
+        /// A setting that the running job read at its start has changed: a running module starts
+        /// again so that it takes effect.
+        /// </summary>
+        protected void SetRestartRequiredIfStarted()
+        {
+            if (isInitialized && IsRunning)
+                StartAsync().Forget(true);
         }
 
         protected virtual void Stop()
@@ -156,8 +185,17 @@ namespace DravoVo.Utils
             return Task.CompletedTask;
         }
 
+        /// <summary>
+        /// Keeps the power mode; a start put off while the system was suspended runs on resume.
+        /// </summary>
         protected virtual void OnPowerModeChanged(object sender, PowerModeChangedEventArgs e)
         {
+            powerMode = e.Mode;
+            if (e.Mode == PowerModes.Resume && startOnResume)
+            {
+                startOnResume = false;
+                StartAsync().Forget(true);
+            }
         }
 
         public override void OnPropertyChanged(string propertyName)
