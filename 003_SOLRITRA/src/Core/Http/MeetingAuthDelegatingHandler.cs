@@ -18,7 +18,7 @@ namespace SOLRITRA.Core.Http
             var timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             var nonce = Guid.NewGuid().ToString("N");
 
-            var signature = await HMacAuthUtils.CalculateRequestSignatureAsync(request, "HMAC_SECRET_PLACEHOLDER", nonce, timestamp);
+            var signature = await HMacAuthUtils.CalculateRequestSignatureAsync(request, HMacAuthUtils.SharedKey, nonce, timestamp);
 
             // Header value is "nonce:timestamp:signature" under the SOLRITRA scheme, e.g. a
             // 32-hex-digit nonce, Unix seconds, then the signature.

@@ -62,7 +62,7 @@ namespace SOLRITRA.Core.Http
                     throw new CodedException("A06", "Maximum exceeded errors for your IP");
 
                 var meetingAuthRequest = new MeetingAuthRequest(request);
-                var token = await meetingAuthRequest.ValidateSignatureAsync("SIGNATURE_KEY_PLACEHOLDER");
+                var token = await meetingAuthRequest.ValidateSignatureAsync(HMacAuthUtils.SharedKey);
 
                 if (!token)
                 {

@@ -117,6 +117,12 @@ namespace SOLRITRA.Core.Http
     /// </summary>
     public class HMacAuthUtils
     {
+        /// <summary>
+        /// The one key that MeetingAuthDelegatingHandler signs requests with and that
+        /// MeetingAuthFilterAttribute checks them against.
+        /// </summary>
+        public const string SharedKey = "HMAC_SECRET_PLACEHOLDER";
+
         public static async Task<string> CalculateRequestSignatureAsync(HttpRequestMessage request, string sharedKey, string nonce, long timeStamp)
         {
             string content = string.Empty;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using SOLRITRA.Core.Common;
 using SOLRITRA.Core.Entities;
+using SOLRITRA.Core.Extensions;
 using Core.Reporting;
 using Core.Reporting.Entities;
 
@@ -35,27 +36,14 @@ namespace SOLRITRA.Core.Hubs
 
             var pollReporting = new PollReporting();
 
-            // Dates are turned into local-time text without offset, e.g. "2024-03-05T14:07:09"; a
-            // missing date becomes an empty string.
-            pollDetailed.ForEach(d => detailedEntities.Add(new ReportDetailedEntity 
+            // Each row goes into the reporting library's own entity type, whose properties have the
+            // same names; the RDLC template binds to it.
+            pollDetailed.ForEach(d =>
             {
-                Name = d.Name,
-                ItemId = d.ItemId,
-                ItemOrder = d.ItemOrder,
-                ItemType = d.ItemType,
-                ItemTypeDescription = d.ItemTypeDescription,
-                Question = d.Question,
-                ResponseId = d.ResponseId,
-                Response = d.Response,
-                IsTrue = d.IsTrue,
-                IsCorrect = d.IsCorrect,
-                MustBeVerified = d.MustBeVerified,
-                DeviceUniqueId = d.DeviceUniqueId,
-                UserNickName = d.UserNickName,
-                UserResponse = d.UserResponse,
-                UserResponseId = d.UserResponseId,
-                UserResponseResponse = d.UserResponseResponse
-            }));
+                var entity = new ReportDetailedEntity();
+                entity.CopyPropertiesFrom(d);
+                detailedEntities.Add(entity);
+            });
 
             var reportDetailedPath = FileUtils.GetAbsolutePath("{AppFolder}/Reports/PollReportDetailed.rdlc");
             reportDetailedPath = reportDetailedPath.Replace(@"\\", @"\");

@@ -93,7 +93,13 @@ namespace SOLRITRA.Core.HubsNode
             {
                 var response = await authClient.PostAsJsonAsync(_connection.ServerUrl.TrimEnd('/') + "/api/Auth", authData, cancel);
                 response.EnsureSuccessStatusCode();
-                return await response.Content.ReadAsAsync<MeetingToken>();
+                var token = await response.Content.ReadAsAsync<MeetingToken>();
+
+                // A server that names no meeting address is reached where the node logged in.
+                if (string.IsNullOrEmpty(token.MeetingServerUrl))
+                    token.MeetingServerUrl = _connection.ServerUrl;
+
+                return token;
             }
         }
 
