@@ -13,12 +13,13 @@ using Xunit;
 
 namespace Program.Tests
 {
+    [Collection("Meeting tokens")]
     public class MeetingTokenTests
     {
         const string ServerUrl = "http://127.0.0.1:8033/";
 
         // The address a token names comes from the balancing service the program registers.
-        class BalanceMeetingService : IBalanceMeetingService
+        internal class BalanceMeetingService : IBalanceMeetingService
         {
             public Task<string> GetMeetingServerAsync(Guid meetingId, CancellationToken cancel = default) => Task.FromResult(ServerUrl);
             public Task ClearMeetingServerAsync(Guid meetingId, CancellationToken cancel = default) => Task.CompletedTask;

@@ -40,7 +40,7 @@ namespace SOLRITRA.Core.Controllers
 
             using (var fileServer = ServiceLocator.Default.Resolve<IFileServer>())
             {
-              await fileServer.CheckIsInQuotaAsync(identity.MeetingId, identity.User.UserUniqueId, fileSize, cancel);
+              await fileServer.CheckIsInQuotaAsync(identity.MeetingId, identity.User.DeviceUniqueId, fileSize, cancel);
               return this.Ok();
             }
           }
@@ -123,7 +123,7 @@ namespace SOLRITRA.Core.Controllers
 
                 using (var fileServer = ServiceLocator.Default.Resolve<IFileServer>())
                 {
-                  List<MeetingFileInfo> result = await fileServer.SetFilesAsync(identity.MeetingId, identity.User.UserUniqueId, this.Request.Content, cancel);
+                  List<MeetingFileInfo> result = await fileServer.SetFilesAsync(identity.MeetingId, identity.User.DeviceUniqueId, this.Request.Content, cancel);
                   return this.Ok(result);
                 }
             }
@@ -157,7 +157,7 @@ namespace SOLRITRA.Core.Controllers
 
                     if (file != null)
                     {
-                        await fileServer.DeleteFileAsync(id);
+                        await fileServer.DeleteFilesAsync(identity.MeetingId, new[] { id }, cancel);
                     }
                 }
                 catch (Exception exception)

@@ -12,6 +12,8 @@ namespace SOLRITRA.Core.Controllers
 {
     public partial class MeetingController : ApiController
 	{
+		[Route("api/Meeting/GetShortMeeting")]
+		[HttpGet]
 		public async Task<IHttpActionResult> Get()
 		{
 			try
@@ -33,24 +35,8 @@ namespace SOLRITRA.Core.Controllers
 			}
 		}
 
-		public async Task<IHttpActionResult> Page(string id)
-		{
-			try
-			{
-				var identity = (User as IPrincipal)?.Identity as MeetingConnectionIdentity;
-				var result = await MeetingHub.GetServerMeetingPageAsync(identity.MeetingId, id);
-				return Json(result, Meeting.JsonSettings);
-			}
-			catch (CodedException ce)
-			{
-				return new BadRequestFailureResult(Request, ce.ErrorCode, ce.Message);
-			}
-			catch (Exception e)
-			{
-				return InternalServerError();
-			}
-		}
-
+		[Route("api/Meeting/GetDocuments")]
+		[HttpGet]
 		public async Task<IHttpActionResult> Documents()
 		{
 			try
@@ -70,6 +56,8 @@ namespace SOLRITRA.Core.Controllers
 			}
 		}
 
+		[Route("api/Meeting/GetDocumentsCount")]
+		[HttpGet]
 		public async Task<IHttpActionResult> DocumentsCount()
 		{
 			try

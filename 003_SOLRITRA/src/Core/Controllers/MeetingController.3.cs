@@ -10,13 +10,9 @@ using System.Web.Http;
 using SOLRITRA.Core.Common;
 using SOLRITRA.Core.Entities;
 using SOLRITRA.Core.Http;
-using SOLRITRA.Core.Message;
-using SOLRITRA.Core.Utility;
-using static SOLRITRA.Core.Message.MeetingComm;
 
 namespace SOLRITRA.Core.Controllers
 {
-    [MeetingTokenFilter]
     public partial class MeetingController : ApiController
     {
         /// <summary>
@@ -25,9 +21,10 @@ namespace SOLRITRA.Core.Controllers
         /// <param name="startMessageId"></param>
         /// <param name="cancel"></param>
         /// <returns></returns>
+        [Route("api/Meeting/GetChatHistory")]
         [HttpGet]
         public async Task<IHttpActionResult> GetChatHistory(
-            Guid? startMessageId, int? length, CancellationToken cancel)
+            Guid? startMessageId = null, int? length = null, CancellationToken cancel = default(CancellationToken))
         {
             try
             {
@@ -59,6 +56,7 @@ namespace SOLRITRA.Core.Controllers
             }
         }
 
+        [Route("api/Meeting/GetUserAvatar/{userId}")]
         [HttpGet]
         public async Task<HttpResponseMessage> GetChatUserAvatar(
             string userId, CancellationToken cancel)
@@ -114,7 +112,8 @@ namespace SOLRITRA.Core.Controllers
         /// fileSize is an int, so sizes above Int32.MaxValue bytes cannot be checked through this
         /// action.
         /// </summary>
-        [HttpPost]
+        [Route("api/Meeting/Files/CanPostFile/{fileSize}")]
+        [HttpGet]
         public async Task<IHttpActionResult> Quota(int fileSize, CancellationToken cancel)
         {
             try

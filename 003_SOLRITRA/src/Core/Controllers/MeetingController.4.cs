@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Http;
 using SOLRITRA.Core.Common;
-using SOLRITRA.Core.Common.ApiServices;
 using SOLRITRA.Core.Entities;
 using SOLRITRA.Core.Extensions;
 using SOLRITRA.Core.Http;
@@ -23,6 +22,9 @@ namespace SOLRITRA.Core.Controllers
         /// Returns the PNG of one page of a meeting file. CodedException becomes a
         /// BadResponseMessage with its code; any other exception is logged and becomes a 500.
         /// </summary>
+        [Route("api/Meeting/GetPdfPageAsImage/{id}/{pageNumber}")]
+        [Route("api/GetPdfPageAsImage/{id}/{pageNumber}")]
+        [HttpGet]
         public async Task<HttpResponseMessage> Get(Guid id, int pageNumber, CancellationToken cancel)
         {
             try
@@ -105,7 +107,7 @@ namespace SOLRITRA.Core.Controllers
 
                     // Forget() lets the telemetry run without being awaited, so a telemetry
                     // failure does not affect the response.
-                    AddTelemetryDataAsync(TelemetryKeys.MeetingGetFile, new List<KeyValuePair<string, object>>
+                    AddTelemetry(TelemetryKeys.MeetingGetFile, new List<KeyValuePair<string, object>>
                     {
                         new KeyValuePair<string, object>("ServerUrl", serverUrl),
                         new KeyValuePair<string, object>("FileId", id),

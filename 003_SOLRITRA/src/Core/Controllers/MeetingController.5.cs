@@ -14,7 +14,6 @@ using SOLRITRA.Core.Http;
 
 namespace SOLRITRA.Core.Controllers
 {
-    [MeetingTokenFilter]
     public partial class MeetingController : ApiController
     {
         /// <summary>
@@ -22,6 +21,8 @@ namespace SOLRITRA.Core.Controllers
         /// content headers. CodedException becomes a coded failure response and any other exception
         /// a 500.
         /// </summary>
+        [Route("api/Meeting/Files/{id}")]
+        [HttpGet]
         public async Task<HttpResponseMessage> Get(Guid id, CancellationToken cancel)
         {
             var identity = User.Identity as MeetingConnectionIdentity;
@@ -55,7 +56,7 @@ namespace SOLRITRA.Core.Controllers
 
                 // Not awaited, so recording usage never delays the response. Elapsed is measured
                 // before the response body is sent.
-                MeetingController.AddTelemetryDataAsync(TelemetryKeys.REQUEST_FILE, new List<KeyValuePair<string, object>>
+                AddTelemetry(TelemetryKeys.REQUEST_FILE, new List<KeyValuePair<string, object>>
                 {
                     new KeyValuePair<string, object>("ServerUrl", serverUrl),
                     new KeyValuePair<string, object>("FileId", id),
@@ -86,6 +87,8 @@ namespace SOLRITRA.Core.Controllers
         /// Takes a multipart upload into the caller's meeting, tagged with the caller's device id,
         /// and returns the added files.
         /// </summary>
+        [Route("api/Meeting/Files")]
+        [HttpPost]
         public async Task<IHttpActionResult> Post(CancellationToken cancel)
         {
             var identity = User.Identity as MeetingConnectionIdentity;
@@ -109,7 +112,7 @@ namespace SOLRITRA.Core.Controllers
 				
                 // Records all file ids and the summed length in one entry. It is not awaited, so
                 // the Ok result does not wait on it.
-                MeetingController.AddTelemetryDataAsync(TelemetryKeys.ADD_FILE, new List<KeyValuePair<string, object>>
+                AddTelemetry(TelemetryKeys.ADD_FILE, new List<KeyValuePair<string, object>>
                 {
                     new KeyValuePair<string, object>("ServerUrl", serverUrl),
                     new KeyValuePair<string, object>("FileId", addedFiles.Select(f => f.FileId)),

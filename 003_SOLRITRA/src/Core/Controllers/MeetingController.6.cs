@@ -3,7 +3,6 @@ using Microsoft.AspNet.SignalR.Client;
 using NLog;
 using SOLRITRA.Core.Entities;
 using SOLRITRA.Core.Http;
-using SOLRITRA.Core.Service.Communication.RegularMeetingMessage;
 using System;
 using System.Collections.Concurrent;
 using System.Security.Principal;
@@ -13,14 +12,12 @@ using System.Web.Http;
 using Microsoft.AspNet.SignalR.Client.Transports;
 using System.Windows;
 using System.Collections.Generic;
-using System.Data.SQLite;
 using SOLRITRA.Core.Extensions;
 using Newtonsoft.Json;
 using SOLRITRA.Core.Common;
 
 namespace SOLRITRA.Core.Controllers
 {
-    using IO.Swagger.Attributes;
     using System.Runtime.Caching;
 
     /// <seealso cref="System.Web.Http.ApiController" />
@@ -30,6 +27,8 @@ namespace SOLRITRA.Core.Controllers
         /// Returns the caller's meeting webinar info, cached for ten seconds per meeting; any
         /// failure is logged and answered as NotFound.
         /// </summary>
+        [Route("api/Meeting/GetMeetingWebinarInfo")]
+        [HttpGet]
         public async Task<IHttpActionResult> MeetingInfo(CancellationToken cancel)
         {
             var identifier = User.Identity as MeetingConnectionIdentity;

@@ -11,12 +11,10 @@ using DevExpress.Pdf;
 using SOLRITRA.Core.Common;
 using SOLRITRA.Core.Entities;
 using SOLRITRA.Core.Http;
-using SOLRITRA.Core.Projections;
 using SOLRITRA.Core.Services;
 
 namespace SOLRITRA.Core.Controllers
 {
-    [MeetingTokenFilter]
     public partial class MeetingController : ApiController
     {
         [HttpGet, Route("api/meetings/getpdfimage/{id}/{pageNumber}"), ResponseType(typeof(IHttpActionResult))]

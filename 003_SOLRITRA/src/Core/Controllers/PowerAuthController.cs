@@ -7,12 +7,7 @@ using System.Web;
 using System.Web.Http;
 using SOLRITRA.Core.Common;
 using SOLRITRA.Core.Entities;
-using SOLRITRA.Core.Enums;
-using SOLRITRA.Core.Exceptions;
-using SOLRITRA.Core.Exceptions.Meetings;
 using SOLRITRA.Core.Http;
-using SOLRITRA.Core.Managers;
-using SOLRITRA.Core.Security;
 
 namespace SOLRITRA.Core.Controllers
 {

@@ -65,5 +65,17 @@ namespace SOLRITRA.Core.Extensions
             // Keeps the display name up to its first ")", the part holding the UTC offset.
             return timeZone.DisplayName.LeftToFirst(")");
         }
+
+        /// <summary>
+        /// The bitmap encoded as a PNG file.
+        /// </summary>
+        public static byte[] BitmapToPngBytes(this System.Drawing.Bitmap bitmap)
+        {
+            using (var stream = new System.IO.MemoryStream())
+            {
+                bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+                return stream.ToArray();
+            }
+        }
     }
 }

@@ -54,6 +54,11 @@ namespace SOLRITRA.Core.Extensions
         public static void IncreaseIpErrors(this HttpRequestMessage request) => IPBlocker.IncreaseErrors(request.GetClientIpAddress());
 
         /// <summary>
+        /// Forgets the errors counted for the request IP.
+        /// </summary>
+        public static void ClearErrors(this HttpRequestMessage request) => IPBlocker.ClearErrors(request.GetClientIpAddress());
+
+        /// <summary>
         /// Returns the <see cref="HostContext"/> from transport.
         /// </summary>
         /// <param name="transport"></param>
