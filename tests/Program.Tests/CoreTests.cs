@@ -13,6 +13,7 @@ using Xunit;
 
 namespace Program.Tests
 {
+    [Collection("MeetingTokens")]
     public class MeetingTokenTests
     {
         const string ServerUrl = "http://127.0.0.1:8033/";
