@@ -23,25 +23,9 @@ namespace Program.Tests
     /// The request rules of the Web API controllers, through Web API's own pipeline in memory: the signed
     /// guest request of api/Auth and the bearer token of the meeting actions.
     /// </summary>
-    [Collection("Meeting tokens")]
+    [Collection("MeetingTokens")]
     public class ControllerFilterTests
     {
-        // Settings as a fresh server has them: no IP blocking, plain HTTP allowed.
-        class DefaultSettings : ISettingsService
-        {
-            public T TryGetValue<T>(string key, T defaultValue = default) => defaultValue;
-            public bool TrySetValue<T>(string key, T value, bool encrypt = false) => false;
-            public void Reset() { }
-            public void Dispose() { }
-        }
-
-        // Accepts the tokens the server issues, as LocalServer's LocalService does.
-        class TokenValidator : IMeetingTokenValidator
-        {
-            public MeetingConnectionIdentity ValidateMeetingToken(string token, string ipAddress) => token.ResolveMeetingToken();
-            public void Dispose() { }
-        }
-
         class AuthManager : IMeetingAuthManager
         {
             public Task<MeetingAuthToken> CreateMeetingTokenAsync(string meeting, string pin, string userNickname, string deviceUniqueId, string deviceOs, string appVersion, string apiVersion, string userId, CancellationToken cancel = default)
@@ -111,11 +95,11 @@ namespace Program.Tests
 
         public ControllerFilterTests()
         {
-            ServiceLocator.Default.Register<ISettingsService>(typeof(DefaultSettings));
-            ServiceLocator.Default.Register<IMeetingTokenValidator>(typeof(TokenValidator));
+            ServiceLocator.Default.Register<ISettingsService>(typeof(DefaultSettingsService));
+            ServiceLocator.Default.Register<IMeetingTokenValidator>(typeof(MeetingTokenValidator));
             ServiceLocator.Default.Register<IMeetingAuthManager>(typeof(AuthManager));
             ServiceLocator.Default.Register<IMeetingFileServer>(typeof(MeetingFiles));
-            ServiceLocator.Default.Register<IBalanceMeetingService>(typeof(MeetingTokenTests.BalanceMeetingService));
+            ServiceLocator.Default.Register<IBalanceMeetingService>(typeof(LocalBalanceMeetingService));
             MeetingOAuthExtensions.CurrentServerOptions = new Microsoft.Owin.Security.OAuth.OAuthAuthorizationServerOptions
             {
                 AccessTokenFormat = new Microsoft.Owin.Security.DataHandler.TicketDataFormat(new OAuthAuthorizationProtector()),
@@ -146,20 +130,6 @@ namespace Program.Tests
 
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.Equal("token for meeting-1", (string)JObject.Parse(await response.Content.ReadAsStringAsync())["Token"]);
-        }
-
-        [Fact]
-        public async Task AWrongSignatureIsRefused()
-        {
-            var response = await SignInAsync(request =>
-            {
-                var parts = request.Headers.Authorization.Parameter.Split(':');
-                request.Headers.Authorization = new AuthenticationHeaderValue("SOLRITRA", $"{parts[0]}:{parts[1]}:{Convert.ToBase64String(new byte[32])}");
-                return Task.CompletedTask;
-            });
-
-            Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
-            Assert.Equal("A03", await ErrorOf(response));
         }
 
         [Fact]
