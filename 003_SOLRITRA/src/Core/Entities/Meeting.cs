@@ -185,7 +185,7 @@ namespace SOLRITRA.Core.Entities
 
         #region Fields
 
-        private readonly Canvas container;
+        private readonly DispatcherObject container;
         private readonly Messenger messenger;
 
         private readonly CancellationTokenSource liveCTS;
