@@ -32,7 +32,7 @@ namespace DravoVo.Utils
             {
                 // Requires a running WPF Application; without one Application.Current is null and
                 // construction throws.
-                context = new DispatcherSynchronizationContext(System.Windows.Application.Current.Dispatcher);
+                context = ApplicationContext();
                 SynchronizationContext.SetSynchronizationContext(context);
             }
 
@@ -43,6 +43,12 @@ namespace DravoVo.Utils
         }
 
         protected readonly SynchronizationContext context;
+
+        /// <summary>
+        /// The WPF application's dispatcher context, read apart from the constructor so that a
+        /// setting made where a context is already set (a test host) needs no WPF.
+        /// </summary>
+        private static SynchronizationContext ApplicationContext() => new DispatcherSynchronizationContext(System.Windows.Application.Current.Dispatcher);
 
         public Task RunInContextAsync(Action action, CancellationToken token = default)
         {
