@@ -45,14 +45,18 @@ namespace SOLRITRA.Core.Extensions
         /// </summary>
         public static string GetClientIpAddress(this HttpRequestMessage request)
         {
-            object environment = null, clientIp = null;
-            request?.Properties.TryGetValue("MS_OwinEnvironment", out environment);
-            return (environment as IDictionary<string, object>)?.TryGetValue("server.RemoteIpAddress", out clientIp) == true ? Converter.ToString(clientIp, string.Empty) : string.Empty;
+            object clientIp = null;
+            return request?.GetOwinEnvironment()?.TryGetValue("server.RemoteIpAddress", out clientIp) == true ? Converter.ToString(clientIp, string.Empty) : string.Empty;
         }
 
         public static bool HasIpExceededErrors(this HttpRequestMessage request) => IPBlocker.HasExceededErrors(request.GetClientIpAddress());
 
         public static void IncreaseIpErrors(this HttpRequestMessage request) => IPBlocker.IncreaseErrors(request.GetClientIpAddress());
+
+        /// <summary>
+        /// Forgets the errors counted for the request IP.
+        /// </summary>
+        public static void ClearErrors(this HttpRequestMessage request) => IPBlocker.ClearErrors(request.GetClientIpAddress());
 
         /// <summary>
         /// Returns the <see cref="HostContext"/> from transport.

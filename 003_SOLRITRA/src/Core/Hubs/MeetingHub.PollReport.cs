@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using SOLRITRA.Core.Common;
 using SOLRITRA.Core.Entities;
+using SOLRITRA.Core.Extensions;
 using Core.Reporting;
 using Core.Reporting.Entities;
 
@@ -35,26 +36,14 @@ namespace SOLRITRA.Core.Hubs
 
             var pollReporting = new PollReporting();
 
-            // Dates are turned into local-time text without offset, e.g. "2024-03-05T14:07:09"; a
-            // missing date becomes an empty string.
-            pollDetailed.ForEach(d => detailedEntities.Add(new ReportDetailedEntity 
+            // Each row goes into the reporting library's own entity type, whose properties have the
+            // same names; the RDLC template binds to it.
+            pollDetailed.ForEach(d =>
             {
-                MeetingName = d.MeetingName,
-                PollName = d.PollName,
-                Name = d.Name,
-                Description = d.Description,
-                Question = d.Question,
-                Response = d.Response,
-                ItemId = d.ItemId,
-                ResponseId = d.ResponseId,
-                DeviceSerial = d.DeviceSerial,
-                DeviceName = d.DeviceName,
-                UserName = d.UserName,
-                UserFullName = d.UserFullName,
-                Comment = d.Comment,
-                CreationDate = d.CreationDate!=null ? ((DateTimeOffset)d.CreationDate).ToLocalTime().DateTime.ToString("yyyy-MM-ddTHH:mm:ss"):"",
-                LastUpdateDate = d.LastUpdateDate != null ? ((DateTimeOffset)d.LastUpdateDate).ToLocalTime().DateTime.ToString("yyyy-MM-ddTHH:mm:ss"):""
-            }));
+                var entity = new ReportDetailedEntity();
+                entity.CopyPropertiesFrom(d);
+                detailedEntities.Add(entity);
+            });
 
             var reportDetailedPath = FileUtils.GetAbsolutePath("{AppFolder}/Reports/PollReportDetailed.rdlc");
             reportDetailedPath = reportDetailedPath.Replace(@"\\", @"\");
