@@ -39,7 +39,7 @@ namespace SOLRITRA.LocalServer
             });
 
             // SignalR at /signalr: the hubs carry their own authorization attributes and use GlobalHost
-            // statically. Mono has no DPAPI, so SignalR protects its connection tokens itself.
+            // statically; connection tokens are protected by SignalR's own DefaultProtectedData.
             var disposing = app.Properties.TryGetValue("host.OnAppDisposing", out var token) ? (CancellationToken)token : CancellationToken.None;
             var protectedData = new DefaultProtectedData();
             GlobalHost.DependencyResolver.Register(typeof(IProtectedData), () => protectedData);
