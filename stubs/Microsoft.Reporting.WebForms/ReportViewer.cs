@@ -1,8 +1,9 @@
 // Stand-in for Microsoft.Reporting.WebForms (the report viewer, not served): a report renderer is
-// not rebuilt here. LocalReport takes its report path and data sources, and Render refuses, so the
-// callers report the failure as they do for any rendering error.
+// not rebuilt here. LocalReport takes its report path and data sources, and Render refuses (a missing template
+// is named as missing), so the callers report the failure as they do for any rendering error.
 using System;
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Security;
 
 namespace Microsoft.Reporting.WebForms
@@ -33,6 +34,8 @@ namespace Microsoft.Reporting.WebForms
         public byte[] Render(string format, string deviceInfo, out string mimeType, out string encoding,
             out string fileNameExtension, out string[] streams, out Warning[] warnings)
         {
+            if (!File.Exists(ReportPath))
+                throw new FileNotFoundException($"The report template {ReportPath} is missing.", ReportPath);
             throw new NotSupportedException($"Rendering the report {ReportPath} as {format} needs the report viewer, which is not available here.");
         }
     }

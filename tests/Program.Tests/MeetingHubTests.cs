@@ -21,10 +21,11 @@ using Xunit;
 namespace Program.Tests
 {
     // The services the program registers, as the hub's authorization reads them: settings left at their
-    // defaults, and tokens validated as the local server validates them.
+    // defaults (the storage folder written with '/', the folder LocalServer.exe finds under MONO_IOMAP=all), and
+    // tokens validated as the local server validates them.
     class DefaultSettingsService : ISettingsService
     {
-        public T TryGetValue<T>(string key, T defaultValue = default) => defaultValue;
+        public T TryGetValue<T>(string key, T defaultValue = default) => key == "StorageFolder" ? (T)(object)"{Temp}/SolritraServer/" : defaultValue;
         public bool TrySetValue<T>(string key, T value, bool encrypt = false) => false;
         public void Reset() { }
         public void Dispose() { }

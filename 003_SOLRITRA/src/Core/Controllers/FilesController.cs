@@ -158,6 +158,7 @@ namespace SOLRITRA.Core.Controllers
                     if (file != null)
                     {
                         await fileServer.DeleteFilesAsync(identity.MeetingId, new[] { id }, cancel);
+                        return this.Request.CreateResponse(HttpStatusCode.OK);
                     }
                 }
                 catch (Exception exception)

@@ -250,9 +250,9 @@ namespace SOLRITRA.Core.Controllers
 
             ServiceLocator.Default.Resolve<ISiteLogger>()?.Trace($"Enter ");
 
-            // The template path is resolved from the application root, so the .rdlc file must be
+            // The template path is resolved from the program's folder, so the .rdlc file must be
             // deployed under Reports.
-            string reportPath = System.IO.Path.Combine(HttpRuntime.AppDomainAppPath, "Reports/PollReportDetailed.rdlc");
+            string reportPath = FileUtils.GetAbsolutePath("{AppFolder}/Reports/PollReportDetailed.rdlc");
 
             var resultRDLC = pollReporting.GetDetailedReport(detailedEntities, reportPath);
 

@@ -1,5 +1,9 @@
+using System.Data.Common;
 using System.Data.Entity;
+using System.Data.Entity.Core.Common;
+using System.Data.Entity.Infrastructure;
 using System.Data.SQLite;
+using System.Data.SQLite.EF6;
 
 namespace SOLRITRA.LocalServer.Entities
 {
@@ -34,5 +38,26 @@ namespace SOLRITRA.LocalServer.Entities
             Database.SetInitializer<LocalServerDbContext>(new LocalServerDbContextInitializer());
         }
 
+    }
+
+    /// <summary>
+    /// Registers System.Data.SQLite with Entity Framework: its ADO.NET factory and its EF6 provider services.
+    /// Entity Framework finds this configuration beside the context, so no config file section is needed.
+    /// </summary>
+    public class LocalServerDbConfiguration : DbConfiguration, IDbProviderFactoryResolver
+    {
+        public LocalServerDbConfiguration()
+        {
+            SetProviderFactory("System.Data.SQLite", SQLiteFactory.Instance);
+            SetProviderFactory("System.Data.SQLite.EF6", SQLiteProviderFactory.Instance);
+            SetProviderServices("System.Data.SQLite", (DbProviderServices)SQLiteProviderFactory.Instance.GetService(typeof(DbProviderServices)));
+            SetProviderFactoryResolver(this);
+        }
+
+        /// <summary>
+        /// The netstandard build of SQLiteConnection doesn't name its factory, so SQLite's is given here; other
+        /// connections (Entity Framework's own) name theirs.
+        /// </summary>
+        public DbProviderFactory ResolveProviderFactory(DbConnection connection) => connection is SQLiteConnection ? SQLiteFactory.Instance : DbProviderFactories.GetFactory(connection);
     }
 }

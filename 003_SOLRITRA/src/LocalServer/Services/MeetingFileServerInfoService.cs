@@ -132,6 +132,7 @@ namespace SOLRITRA.LocalServer.Services
                         Name = meetingFileInfo.Name,
                         DeviceUniqueId = meetingFileInfo.DeviceUniqueId,
                         Lenght = meetingFileInfo.Lenght,
+                        FileType = meetingFileInfo.FileType.ToInteger(),
                         CreationDate = DateTimeOffset.Now.LocalDateTime.ToString("yyyy-MM-dd HH:mm:ss.fffffff"),
                         CustomData = meetingFileInfo.CustomData,
                     };
