@@ -143,7 +143,7 @@ namespace Program.Tests
         }
 
         /// <summary>LocalServer.exe under Mono on a free port, started as the README starts it.</summary>
-        sealed class LocalServerProcess : IDisposable
+        internal sealed class LocalServerProcess : IDisposable
         {
             readonly BlockingCollection<string> lines = new BlockingCollection<string>();
             public readonly Process Process;
@@ -194,15 +194,15 @@ namespace Program.Tests
             }
 
             /// <summary>POST api/Auth signed by MeetingAuthDelegatingHandler, as the clients sign in.</summary>
-            public Task<HttpResponseMessage> PostAuthAsync(string meeting, string pin, string apiVersion)
+            public Task<HttpResponseMessage> PostAuthAsync(string meeting, string pin, string apiVersion, string nickname = "Tester")
             {
                 var client = HttpClientFactory.Create(new MeetingAuthDelegatingHandler());
-                return client.PostAsJsonAsync(new Uri(Client.BaseAddress, "api/Auth"), new MeetingAuthData { MeetingId = meeting, MeetingPin = pin, Nickname = "Tester", DeviceUniqueId = "device-1", DeviceOs = "Linux", AppVersion = "3.3", ApiVersion = apiVersion });
+                return client.PostAsJsonAsync(new Uri(Client.BaseAddress, "api/Auth"), new MeetingAuthData { MeetingId = meeting, MeetingPin = pin, Nickname = nickname, DeviceUniqueId = "device-1", DeviceOs = "Linux", AppVersion = "3.3", ApiVersion = apiVersion });
             }
 
-            public async Task<MeetingAuthToken> AuthAsync(string meeting, string pin)
+            public async Task<MeetingAuthToken> AuthAsync(string meeting, string pin, string nickname = "Tester")
             {
-                var response = await PostAuthAsync(meeting, pin, "3.3");
+                var response = await PostAuthAsync(meeting, pin, "3.3", nickname);
                 Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
                 return await response.Content.ReadAsAsync<MeetingAuthToken>();
             }

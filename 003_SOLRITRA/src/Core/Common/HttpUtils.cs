@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Web.Http.Routing;
 using System.Net;
 using System.Net.Sockets;
+using System.Configuration;
 
 namespace SOLRITRA.Core.Common
 {
@@ -43,8 +44,8 @@ namespace SOLRITRA.Core.Common
             using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.IP))
             {
                 // A UDP connect sends no packet; it only makes the OS pick the local address
-                // routed toward that host.
-                socket.Connect("8.8.8.8", 65530);
+                // routed toward that host, the LocalIpLookupAddress setting (8.8.8.8 when absent).
+                socket.Connect(ConfigurationManager.AppSettings["LocalIpLookupAddress"] ?? "8.8.8.8", 65530);
                 IPEndPoint endPoint = socket.LocalEndPoint as IPEndPoint;
                 address = endPoint.Address.ToString();
             }

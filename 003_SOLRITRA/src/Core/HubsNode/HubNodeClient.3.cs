@@ -27,13 +27,13 @@ namespace SOLRITRA.Core.HubsNode
         private async Task<Tuple<MeetingFileServerInfo, byte[]>> TryGetRemoteFileAsync(Guid fileId)
         {
             byte[] fileBytes = null;
-            // The bytes alone are not enough. A second hub call must name the representative
-            // server, and both results must be non-null before a pair is returned. A null from
-            // either call gives null.
-            var result = await hubProxy.Invoke<byte[]>("TryGetRemoteFile", fileId).ConfigureAwait(false);
+            // The file is read from the hub node's api/files. The bytes alone are not enough: its
+            // info must be there too before a pair is returned; a missing file gives null.
+            var remote = await GetFileContentAsync(fileId).ConfigureAwait(false);
+            var result = remote?.Item2;
             if (result != null)
             {
-                var server = await hubProxy.Invoke<MeetingFileServerInfo>("GetRepresentServer").ConfigureAwait(false);
+                var server = remote.Item1;
                 if (server != null)
                 {
                     fileBytes = result;
@@ -52,7 +52,7 @@ namespace SOLRITRA.Core.HubsNode
         /// <returns></returns>
         private async Task<bool> TrySetLocalFileAsync(MeetingFileServerInfo fileInfo, byte[] byteArray)
         {
-            var result = await hubProxy.Invoke<bool>("TrySetLocalFile", fileInfo, byteArray).ConfigureAwait(false);
+            var result = await UploadFileAsync(fileInfo, byteArray).ConfigureAwait(false);
             if (result)
             {
                 return true;
@@ -69,7 +69,7 @@ namespace SOLRITRA.Core.HubsNode
         /// <returns></returns>
         private async Task<MeetingFileServerInfo> TrySetRemoteFileAsync(string fileName, byte[] byteArray)
         {
-            var fileInfo = await hubProxy.Invoke<MeetingFileServerInfo>("TrySetRemoteFile", fileName, byteArray).ConfigureAwait(false);
+            var fileInfo = await UploadFileAsync(fileName, byteArray).ConfigureAwait(false);
             if (fileInfo != null)
             {
                 return fileInfo;

@@ -104,6 +104,14 @@ namespace SOLRITRA.Core.HubsNode
         }
 
         /// <summary>
+        /// A token the hub node refuses is renewed by logging in again.
+        /// </summary>
+        private async Task EnsureInstanceActiveAsync()
+        {
+            meetingToken = await GetAccessTokenAsync(liveToken);
+        }
+
+        /// <summary>
         /// Each handler records the sender's action time and raises the event of the same name.
         /// Cancelling the token unsubscribes every handler registered here.
         /// </summary>

@@ -2,7 +2,6 @@ using Microsoft.AspNet.SignalR.Client;
 using Microsoft.AspNet.SignalR.Client.Transports;
 using SOLRITRA.Core.Common;
 using SOLRITRA.Core.Entities;
-using SOLRITRA.Core.Entities.Settings;
 using System;
 using System.Linq;
 using System.Net;
@@ -114,7 +113,7 @@ namespace SOLRITRA.Core.HubsNode
                     {
                         FileId = Guid.Parse(id),
                         Name = response.Content.Headers.ContentDisposition.FileName,
-                        DeviceUniqueId = hubClient.ID
+                        DeviceUniqueId = hubClient.DeviceUniqueId
                     };
                 }
             }
@@ -157,9 +156,9 @@ namespace SOLRITRA.Core.HubsNode
 
                         // When the header is absent, values is a default pair whose null Value
                         // makes the next line throw, and the catch turns that into null.
-                        var values = response.Headers.Where(c => c.Key.Equals("x-document-id", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
-                        // The x-document-id value is stored as DeviceUniqueId, not as the file id,
-                        // which comes from the fileId argument.
+                        var values = response.Headers.Where(c => c.Key.Equals("UserUniqueId", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+                        // api/files names the device that stored the file in UserUniqueId; the
+                        // file id comes from the fileId argument.
                         string deviceUniqueId = values.Value.FirstOrDefault();
 
                         var content = await response.Content.ReadAsByteArrayAsync();
