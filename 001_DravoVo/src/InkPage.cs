@@ -11,6 +11,7 @@ using System.Windows;
 using System.Windows.Ink;
 using System.Windows.Input;
 using System.Windows.Media;
+using JsonObject = SOLRITRA.Core.Entities.JsonObject;
 
 namespace DravoVo
 {

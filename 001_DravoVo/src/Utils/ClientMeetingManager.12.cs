@@ -4,6 +4,7 @@ using System.Collections.Concurrent;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
+using JsonObject = SOLRITRA.Core.Entities.JsonObject;
 
 namespace DravoVo.Utils
 {

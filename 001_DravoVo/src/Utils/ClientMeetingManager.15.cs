@@ -1,5 +1,4 @@
 using CefSharp;
-using CefSharp.Wpf;
 using Microsoft.AspNet.SignalR.Client;
 using Microsoft.AspNet.SignalR.Client.Transports;
 using Microsoft.Win32.SafeHandles;
@@ -31,6 +30,7 @@ using ZXing.PDF417;
 using ZXing.QrCode;
 using File = System.IO.File;     
 using Size = System.Drawing.Size;
+using JsonObject = SOLRITRA.Core.Entities.JsonObject;
 
 namespace DravoVo.Utils
 {

@@ -16,6 +16,7 @@ using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Ink;
 using ZXing.PDF417.Internal;
+using JsonObject = SOLRITRA.Core.Entities.JsonObject;
 
 namespace DravoVo.Utils
 {

@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using Microsoft.AspNet.SignalR.Client;
 using Windows.Data.Json;
+using JsonObject = SOLRITRA.Core.Entities.JsonObject;
 
 namespace DravoVo.Utils
 {

@@ -1,4 +1,3 @@
-using CefSharp.Wpf;
 using Microsoft.AspNet.SignalR.Client;
 using Microsoft.Exchange.WebServices.Data;
 using Microsoft.Win32;

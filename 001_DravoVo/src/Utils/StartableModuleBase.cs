@@ -31,8 +31,11 @@ namespace DravoVo.Utils
             SystemEvents.PowerModeChanged += OnPowerModeChanged;
         }
 
+        /// <summary>
+        /// Whether the module can run on this device and licence; a module that needs nothing is.
+        /// </summary>
         [JsonIgnore]
-        public abstract bool IsAvailable { get; }
+        public virtual bool IsAvailable => true;
 
         public virtual bool AutoStart
         {
