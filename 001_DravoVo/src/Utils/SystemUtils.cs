@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows;
 using System.Windows.Input;
-using Microsoft.Win32;
 
 namespace DravoVo.Utils
 {
@@ -348,13 +347,9 @@ namespace DravoVo.Utils
         }
 
         /// <summary>
-        /// The computer's description (as set in its system properties) or, without one, its name.
+        /// The computer's description or, without one, its name, as SOLRITRA Core reads it.
         /// </summary>
-        public static string GetMachineComputerDescriptionOrName()
-        {
-            var description = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters", "srvcomment", null) as string;
-            return string.IsNullOrWhiteSpace(description) ? Environment.MachineName : description;
-        }
+        public static string GetMachineComputerDescriptionOrName() => SOLRITRA.Core.NetworkUtils.GetMachineComputerDescriptionOrName();
 
         /// <summary>
         /// A copy of a rectangle of the screen, in pixels.
