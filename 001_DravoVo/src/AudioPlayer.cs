@@ -57,7 +57,7 @@ namespace DravoVo
             }
             catch (Exception ex)
             {
-                LogManager.Default.AudioLog.Error(ex);
+                ServiceLocator.Default.Resolve<ILogger>()?.Error(ex);
             }
         }
 
@@ -92,7 +92,7 @@ namespace DravoVo
             }
             catch (Exception ex)
             {
-                LogManager.Default.AudioLog.ErrorFormat("HRAT-SDK-001-001:=> Speech engine failed to play the text,\nWhat Text:=> ({0})\n stackTrace:{1}", text, ex.ToString());
+                ServiceLocator.Default.Resolve<ILogger>()?.Error(ex, new System.Collections.Generic.KeyValuePair<string, object>("Text", text));
                 return;
             }
         }

@@ -192,6 +192,13 @@ namespace DravoVo {
             LoadRootFolders();
         }
 
+        /// <summary>
+        /// Signing in or out of the directory drive adds or removes its root folder.
+        /// </summary>
+        private void ADDriveManager_IsAutenticatedChanged(object sender, EventArgs e) {
+            LoadRootFolders();
+        }
+
         private void ApplicationManager_OnPropertyChanged(object sender, PropertyChangedEventArgs e) {
             switch (e.PropertyName) {
                 case "ShowAllStorageDevicesInFileManager":

@@ -608,6 +608,13 @@ namespace DravoVo
                 }
             }
 
+            /// <summary>
+            /// The file's name without its folder, with every character other than letters, digits,
+            /// '_', '.' and '-' made '_', so that it can name the file in a command (an MCI alias).
+            /// </summary>
+            public static string GetSafeFileName(string path) =>
+                System.Text.RegularExpressions.Regex.Replace(Path.GetFileName(path ?? string.Empty), @"[^A-Za-z0-9_.\-]", "_");
+
             [MethodImpl(MethodImplOptions.NoInlining)]
             public static bool TrySearchDelete(
                 string folderPath,

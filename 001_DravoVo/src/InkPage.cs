@@ -385,9 +385,9 @@ namespace DravoVo
                 // re-attached after the copy.
                 el.Updated -= Element_Updated;
 
-                el.SetManipulationData(elementInfo.ManipulationData, updateModifiedTime: false, flushStatePropertyChanged: true);
+                el.SetManipulationData(elementInfo.ManipulationData, raiseUpdateEvent: false, raiseManipulationChangedEvent: true);
 
-                el.SetZIndex(elementInfo.ZIndex, updateModifiedTime: false, flushStatePropertyChanged: true);
+                el.SetZIndex(elementInfo.ZIndex, raiseUpdateEvent: false, raiseZIndexChangedEvent: true);
 
                 el.CopyPropertiesFrom(elementInfo);
 
@@ -460,18 +460,18 @@ namespace DravoVo
 
                     state.ContainerSize = Size;
 
-                    el.SetManipulationData(state.ManipulationData, updateModifiedTime: false, flushStatePropertyChanged: true);
+                    el.SetManipulationData(state.ManipulationData, raiseUpdateEvent: false, raiseManipulationChangedEvent: true);
 
-                    el.SetZIndex(state.ZIndex, updateModifiedTime: false, flushStatePropertyChanged: true);
+                    el.SetZIndex(state.ZIndex, raiseUpdateEvent: false, raiseZIndexChangedEvent: true);
                 }
 
                 el.SetSize(state.Size, false);
 
-                el.SetState(state.State, updateModifiedTime: false, flushStatePropertyChanged: true);
+                el.SetState(state.State, raiseUpdateEvent: false, raiseStateChangedEvent: true);
 
-                el.SetCurrentIndex(state.CurrentIndex, updateModifiedTime: false, flushStatePropertyChanged: true);
+                el.SetCurrentIndex(state.CurrentIndex, raiseUpdateEvent: false, raiseCurrentIndexChangedEvent: true);
 
-                el.SetInFullscreen(state.InFullscreen, updateModifiedTime: false, flushStatePropertyChanged: true);
+                el.SetInFullscreen(state.InFullscreen, raiseUpdateEvent: false, raiseInFullscreenChanged: true);
 
                 break;
             }
@@ -542,7 +542,7 @@ namespace DravoVo
 
             foreach (var element in ElementsList)
             {
-                var newElement = await element.CloneAsync(element.Key, Path.Combine(newPage.ElementsFolder));
+                var newElement = await element.CloneAsync(Path.Combine(newPage.ElementsFolder));
                 newElement.CopyPropertiesFrom(element);
 
                 newPage.AddElement(newElement);

@@ -673,6 +673,49 @@ namespace DravoVo
             return Task.Factory.StartNew(() => DisposeSpeech(), CancellationToken.None, TaskCreationOptions.PreferFairness, PriorityScheduler.Highest);
         }
 
+        /// <summary>
+        /// The dictation job: listens in the voice commands' language (else the system's) until
+        /// the token is cancelled; hypotheses and results go to the text box through the handlers
+        /// below, and other recognizers stop while it listens.
+        /// </summary>
+        private void SpeechThread(object state)
+        {
+            var token = (CancellationToken)state;
+            try
+            {
+                Messenger.Default.Notify("AppSpeechRecognizerInitialized", this);
+
+                var language = SpeechRecognizer.SupportedTopicLanguages.FirstOrDefault(l => l.DisplayName == currentSelectedLanguage) ?? SpeechRecognizer.SystemSpeechLanguage;
+                using (var recognizer = new SpeechRecognizer(language))
+                {
+                    recognizer.Constraints.Add(new SpeechRecognitionTopicConstraint(SpeechRecognitionScenario.Dictation, "dictation"));
+                    recognizer.CompileConstraintsAsync().WaitResult(token);
+                    recognizer.HypothesisGenerated += RecognitionHypothesisGenerated;
+                    recognizer.ContinuousRecognitionSession.ResultGenerated += RecognitionResultGenerated;
+                    recognizer.ContinuousRecognitionSession.Completed += RecognitionCompleted;
+                    recognizer.StartContinuousRecognitionSession(token);
+
+                    Extensions.UiThreadRun(this, () => { SpeechStatus = LanguageDictionary.Default.GetValue("SpeechListening"); });
+
+                    token.WaitHandle.WaitOne();
+
+                    recognizer.HypothesisGenerated -= RecognitionHypothesisGenerated;
+                    recognizer.ContinuousRecognitionSession.ResultGenerated -= RecognitionResultGenerated;
+                    recognizer.ContinuousRecognitionSession.Completed -= RecognitionCompleted;
+                    recognizer.CancelContinuousRecognitionSession();
+                }
+            }
+            catch (Exception ex)
+            {
+                ServiceLocator.Default.Resolve<ILogger>()?.Error(ex);
+                Extensions.UiThreadRun(this, () => { SpeechStatus = LanguageDictionary.Default.GetValue("SpeechError") + ex.Message; });
+            }
+            finally
+            {
+                Messenger.Default.Notify("AppSpeechRecognizerDisposed", this);
+            }
+        }
+
         private void RecognitionCompleted(SpeechContinuousRecognitionSession sender, SpeechContinuousRecognitionCompletedEventArgs args)
         {
             string status = args.Status != SpeechRecognitionResultStatus.Success ?
