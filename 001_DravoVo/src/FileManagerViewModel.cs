@@ -327,6 +327,33 @@ namespace DravoVo {
             } catch { }
         }
 
+        /// <summary>
+        /// Brings the drives among the root folders up to date: unplugged drives go, and new drives
+        /// that can be read and written come (all drives, or the external ones only, as the
+        /// setting says), named like "Backup (E:\)".
+        /// </summary>
+        private void RefreshStorageDevices(CancellationToken cancel) {
+            var drives = ApplicationManager.Default.ShowAllStorageDevicesInFileManager ? DriveInfo.GetDrives() : Utils.Utils.GetExternalDrives();
+            System.Windows.Application.Current?.Dispatcher.Invoke(() => {
+                var roots = RootFolders;
+                if (cancel.IsCancellationRequested || roots == null) return;
+
+                foreach (var unplugged in roots.Where(f => f.FolderType == FolderType.Drive && !drives.Any(d => f.FullPath == d.RootDirectory.FullName)).ToList())
+                    roots.Remove(unplugged);
+
+                foreach (var drive in drives) {
+                    if (roots.Any(f => f.FullPath == drive.RootDirectory.FullName) || !FileUtils.HasReadWritePermission(drive.RootDirectory.FullName))
+                        continue;
+
+                    roots.Add(new FileManagerFolder(cancel) {
+                        FullPath = drive.RootDirectory.FullName,
+                        Name = string.IsNullOrEmpty(drive.VolumeLabel) ? drive.Name : drive.VolumeLabel + " (" + drive.Name + ")",
+                        FolderType = FolderType.Drive
+                    });
+                }
+            });
+        }
+
         async Task<bool> LoadFolderItemsAsync(CancellationToken folderToken) {
             if (liveCTS.IsCancellationRequested || folderToken.IsCancellationRequested || !_initialized) return false;
 
