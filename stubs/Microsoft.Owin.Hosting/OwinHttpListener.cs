@@ -1,11 +1,14 @@
 // Stand-in for Microsoft.Owin.Host.HttpListener (not served): serves an OWIN application on
 // System.Net.HttpListener. Each request gets the OWIN environment keys that SignalR and Web API read
 // (owin.*, server.RemoteIpAddress/Port, server.LocalIpAddress/Port, server.IsLocal, server.OnSendingHeaders).
-// Mono's HttpListener has no server WebSockets, so none are offered: SignalR falls back to its other transports.
+// WebSocket requests are accepted through HttpListener and handed to the application's websocket.Accept
+// callback as a WebSocketContext, where the platform offers them (Windows 8 and later); Mono's HttpListener
+// has no server WebSockets, so none are offered there and SignalR falls back to its other transports.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.WebSockets;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -18,6 +21,15 @@ namespace Microsoft.Owin.Hosting
         private readonly HttpListener listener = new HttpListener();
         private readonly AppFunc app;
         private readonly CancellationTokenSource disposing;
+
+        /// <summary>The server.Capabilities that the host offers: websocket.Version where HttpListener accepts WebSockets.</summary>
+        public static readonly IDictionary<string, object> Capabilities = new Dictionary<string, object>();
+
+        static OwinHttpListener()
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version >= new Version(6, 2))
+                Capabilities["websocket.Version"] = "1.0";
+        }
 
         public OwinHttpListener(string url, AppFunc app, CancellationTokenSource disposing)
         {
@@ -48,6 +60,7 @@ namespace Microsoft.Owin.Hosting
             foreach (string name in request.Headers)
                 requestHeaders[name] = request.Headers.GetValues(name);
             var sendingHeaders = new List<Tuple<Action<object>, object>>();
+            Func<IDictionary<string, object>, Task> webSocketCallback = null;
 
             using (var cancel = CancellationTokenSource.CreateLinkedTokenSource(disposing.Token))
             {
@@ -71,13 +84,27 @@ namespace Microsoft.Owin.Hosting
                     ["server.LocalPort"] = request.LocalEndPoint?.Port.ToString(),
                     ["server.IsLocal"] = request.IsLocal,
                     ["server.OnSendingHeaders"] = new Action<Action<object>, object>((callback, state) => sendingHeaders.Add(Tuple.Create(callback, state))),
+                    ["server.Capabilities"] = Capabilities,
                 };
+                if (request.IsWebSocketRequest)
+                    environment["websocket.Accept"] = new Action<IDictionary<string, object>, Func<IDictionary<string, object>, Task>>((options, callback) => webSocketCallback = callback);
                 var body = new ResponseStream(context.Response, environment, sendingHeaders);
                 environment["owin.ResponseBody"] = body;
 
                 try
                 {
                     await app(environment).ConfigureAwait(false);
+                    if (webSocketCallback != null && !body.HeadersSent)
+                    {
+                        var webSocketContext = await context.AcceptWebSocketAsync(null).ConfigureAwait(false);
+                        await webSocketCallback(new Dictionary<string, object>
+                        {
+                            [typeof(WebSocketContext).FullName] = webSocketContext,
+                            ["websocket.CallCancelled"] = cancel.Token,
+                            ["websocket.Version"] = "1.0",
+                        }).ConfigureAwait(false);
+                        return;
+                    }
                     body.SendHeaders();
                 }
                 catch (Exception)

@@ -24,6 +24,7 @@ namespace Microsoft.Owin.Hosting
             builder.Properties["host.AppName"] = typeof(TStartup).FullName;
             builder.Properties["host.OnAppDisposing"] = disposing.Token;
             builder.Properties["host.Addresses"] = new List<IDictionary<string, object>>();
+            builder.Properties["server.Capabilities"] = OwinHttpListener.Capabilities;
 
             var startup = Activator.CreateInstance(typeof(TStartup));
             typeof(TStartup).GetMethod("Configuration", new[] { typeof(IAppBuilder) }).Invoke(startup, new object[] { builder });
