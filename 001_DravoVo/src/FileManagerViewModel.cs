@@ -192,6 +192,13 @@ namespace DravoVo {
             LoadRootFolders();
         }
 
+        /// <summary>
+        /// Signing in or out of the directory drive adds or removes its root folder.
+        /// </summary>
+        private void ADDriveManager_IsAutenticatedChanged(object sender, EventArgs e) {
+            LoadRootFolders();
+        }
+
         private void ApplicationManager_OnPropertyChanged(object sender, PropertyChangedEventArgs e) {
             switch (e.PropertyName) {
                 case "ShowAllStorageDevicesInFileManager":
@@ -318,6 +325,33 @@ namespace DravoVo {
 
                 RootFolderLoaded?.Invoke(this, EventArgs.Empty);
             } catch { }
+        }
+
+        /// <summary>
+        /// Brings the drives among the root folders up to date: unplugged drives go, and new drives
+        /// that can be read and written come (all drives, or the external ones only, as the
+        /// setting says), named like "Backup (E:\)".
+        /// </summary>
+        private void RefreshStorageDevices(CancellationToken cancel) {
+            var drives = ApplicationManager.Default.ShowAllStorageDevicesInFileManager ? DriveInfo.GetDrives() : Utils.Utils.GetExternalDrives();
+            System.Windows.Application.Current?.Dispatcher.Invoke(() => {
+                var roots = RootFolders;
+                if (cancel.IsCancellationRequested || roots == null) return;
+
+                foreach (var unplugged in roots.Where(f => f.FolderType == FolderType.Drive && !drives.Any(d => f.FullPath == d.RootDirectory.FullName)).ToList())
+                    roots.Remove(unplugged);
+
+                foreach (var drive in drives) {
+                    if (roots.Any(f => f.FullPath == drive.RootDirectory.FullName) || !FileUtils.HasReadWritePermission(drive.RootDirectory.FullName))
+                        continue;
+
+                    roots.Add(new FileManagerFolder(cancel) {
+                        FullPath = drive.RootDirectory.FullName,
+                        Name = string.IsNullOrEmpty(drive.VolumeLabel) ? drive.Name : drive.VolumeLabel + " (" + drive.Name + ")",
+                        FolderType = FolderType.Drive
+                    });
+                }
+            });
         }
 
         async Task<bool> LoadFolderItemsAsync(CancellationToken folderToken) {
