@@ -61,7 +61,7 @@ namespace DravoVo
 			if (startForceReMago || CheckInRemagoMode())
 			{
 				InRemagoMode = true;
-				OwnerCustomizations = OwnerCustomizations.GetRemagoCustomizations();
+				OwnerCustomizations = OwnerCustomizations.GetGalvitiaCustomizations();
 				logger?.Trace("In REMAGO Mode");
 			}
 			else
@@ -89,9 +89,9 @@ namespace DravoVo
 				LicenseUpgradable = OwnerCustomizations.DemoVersionType != default(VersionType);
 			}
 
-			await LoadInterfaceLanguage();
+			await InitializeLanguageAsync();
 
-			ControlExtensions.Forget(RunPipeServerAsync(), true);
+			ControlExtensions.Forget(StartServicePipeMonitoring(), true);
 			TryKillFFmpegProcess();
 
 			// Registered after the pipe server starts, so cancellation also reaches
@@ -102,19 +102,16 @@ namespace DravoVo
 
 			EventHandler versionChanged = (_, _) =>
 			{
-				License_VersionChanged();
+				HandleLicensedVersion(logger);
 			};
 			LicenseTerms.Default.VersionChanged += versionChanged;
 
 			ResetLauncherProperty();
 
-			Func<bool, ServerConnection?, Task<bool>> startApp = (_, startServerConnection) =>
+			// Starts the services, settings and windows; forceConnection asks for a meeting to join first.
+			Func<bool, ServerConnection?, Task<bool>> startApp = (forceConnection, startServerConnection) =>
 			{
-				if ((LicenseTerms.Default.Status == LicenseStatus.Active) && startServerConnection is not null)
-				{
-					ControlExtensions.Forget(RunPipeServerAsync(), true);
-				}
-				return Task.FromResult(true);
+				return ConnectToServer(forceConnection, startServerConnection, token);
 			};
 
 			logger?.Trace("License status " + LicenseTerms.Default.Status);
@@ -154,6 +151,8 @@ namespace DravoVo
 					else
 					{
 						LicenseTerms.Default.VersionChanged -= versionChanged;
+						// Activated in the window: the program starts.
+						ControlExtensions.Forget(startApp(false, startServerConnection), true);
 					}
 				};
 
@@ -180,6 +179,39 @@ namespace DravoVo
 					window.Close();
 				}));
 			}
+		}
+
+		/// <summary>
+		/// Checks again, after delaySeconds, whether the board service runs in driver mode; while it
+		/// doesn't, retry is called with one attempt less, until no attempt is left.
+		/// </summary>
+		private async void CheckDriverMode(int attempts, int delaySeconds, Action<int, int> retry)
+		{
+			await Task.Delay(TimeSpan.FromSeconds(delaySeconds));
+			SmartInDriverMode = CheckSMARTServiceInDriverMode();
+			if (!SmartInDriverMode && attempts > 1)
+			{
+				retry(attempts - 1, delaySeconds);
+			}
+		}
+
+		/// <summary>
+		/// Ends a screen recorder (ffmpeg) left running by an earlier run.
+		/// </summary>
+		private void TryKillFFmpegProcess()
+		{
+			Utils.Utils.EndProcessTree("ffmpeg.exe");
+		}
+
+		/// <summary>
+		/// The application's operations are cancelled (it is exiting): the modules the start
+		/// started are stopped, so that their processes end with it.
+		/// </summary>
+		private void OnApplicationCancelled()
+		{
+			ServiceLocator.Default.Resolve<ILogger>()?.Trace("Application cancelled");
+			AirServerManager.Default.StopAsync().Forget(true);
+			VoiceManager.Default.StopAsync().Forget(true);
 		}
 	}
 }

@@ -6,6 +6,7 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using DravoVo.License;
 using DravoVo.Properties;
 using DravoVo.Utils;
 namespace DravoVo
@@ -28,7 +29,7 @@ namespace DravoVo
         {
             // The launcher counts as available only for license version types numbered 2 or
             // higher.
-            IsLauncherAvailable = (int)CurrentAppLicense.VersionType >= 2;
+            IsLauncherAvailable = (int)LicenseTerms.Default.VersionType >= 2;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -99,6 +100,7 @@ namespace DravoVo
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void RegisterStartApplicationCommands(CancellationToken token)
         {
+#if MEETING_CLIENT // the meeting join, which waits for the meeting client (README)
             Messenger.Default.RegisterAction(this, "JoinToMeeting", new Func<ServerConnection, bool, Action<ActionResult<Meeting>>, CancellationToken, bool, Task>(TryJoinToMeetingAsync));
             Messenger.Default.RegisterAction(this, "AppJoinPlannedMeeting", new Func<PlannedMeeting, bool, Action<ActionResult<Meeting>>, CancellationToken, bool, Task>(delegate (PlannedMeeting pm, bool s, Action<ActionResult<Meeting>> oc, CancellationToken t, bool isPin)
             {
@@ -131,6 +133,7 @@ namespace DravoVo
                 // the onComplete callback, not the task.
                 return Task.CompletedTask;
             }));
+#endif
         }
     }
 }

@@ -9,11 +9,8 @@ using System.Net.Http;
 using System.Windows.Threading;
 using System.Threading.Tasks;
 using System.ComponentModel;
-using OAuth;
-using Remago.SOLRITRA.Connectors.Entities;
 using System.Windows.Controls;
 using System.IO.Compression;
-using CefSharp.Web;
 using Microsoft.Exchange.WebServices.Data;
 using System.Net.Http.Headers;
 using Microsoft.Identity.Client;
@@ -34,7 +31,7 @@ namespace DravoVo
 		/// the splash text before each step. Returns true only when the splash loaded, every step
 		/// finished and no cancellation was seen at a checkpoint.
 		/// </summary>
-		async System.Threading.Tasks.Task<bool> RegisterStartApplicationServicesAsync(CancellationToken token)
+		async System.Threading.Tasks.Task<bool> StartAppServiceAsync(bool checkSolritraAccount, CancellationToken token)
 		{
 			if (token.IsCancellationRequested)
 			{
@@ -93,13 +90,15 @@ namespace DravoVo
 					// Default is set up before its settings file is loaded.
 					VoiceManager.Revitalize();
 
+#if MEETING_CLIENT // the meeting client and server (README)
 					ClientMeetingManager.Revitalize();
 
 					ServerMeetingManager.Revitalize();
+#endif
 
 					splashWindow?.SetMessage(LanguageDictionary.Default.GetValue("AppInitApplication"));
 
-					MetroManager.Default.Revitalize();
+					MetroManager.Default.Initialize();
 
 					if (token.IsCancellationRequested)
 					{
@@ -130,6 +129,7 @@ namespace DravoVo
 						return false;
 					}
 
+#if MARKER_MANAGER // the pen module, not in the build yet (README)
 					splashWindow?.SetMessage(LanguageDictionary.Default.GetValue("AppInitMarker"));
 
 					await MarkerManager.Default.InitializeAsync(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + @"\" + OwnerCustomizations.AppName + @"\pen_setting.data");
@@ -140,7 +140,9 @@ namespace DravoVo
 					{
 						return false;
 					}
+#endif
 
+#if MEETING_CLIENT
 					splashWindow?.SetMessage(LanguageDictionary.Default.GetValue("AppInitConnector"));
 
 					await ClientMeetingManager.Default.InitializeAsync(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + @"\" + OwnerCustomizations.AppName + @"\client_meeting.data");
@@ -151,6 +153,7 @@ namespace DravoVo
 					{
 						return false;
 					}
+#endif
 
 					splashWindow?.SetMessage(LanguageDictionary.Default.GetValue("AppInitPreferences"));
 
@@ -161,6 +164,7 @@ namespace DravoVo
 						return false;
 					}
 
+#if MEETING_CLIENT
 					splashWindow?.SetMessage(LanguageDictionary.Default.GetValue("AppInitServer"));
 
 					await ServerMeetingManager.Default.InitializeAsync(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + @"\" + OwnerCustomizations.AppName + @"\server_meeting.data");
@@ -171,6 +175,7 @@ namespace DravoVo
 					{
 						return false;
 					}
+#endif
 
 					splashWindow?.SetMessage(LanguageDictionary.Default.GetValue("AppInitSpeech"));
 
@@ -186,7 +191,7 @@ namespace DravoVo
 					// The account is checked only when startup asked for it and the loaded
 					// application settings also enable it. This is why the step follows
 					// ApplicationManager initialization.
-					if (checkSolritraAccount && ApplicationManager.Default.IsVerifySolritraAccount)
+					if (checkSolritraAccount && ApplicationManager.Default.HasSolritraAccount)
 					{
 						splashWindow?.SetMessage(LanguageDictionary.Default.GetValue("AppInitSOLRITRA"));
 

@@ -5,6 +5,7 @@ using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.IO.Pipes;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading.Tasks;
@@ -34,6 +35,7 @@ namespace DravoVo
             CultureInfo.CurrentCulture = value;
         }
 
+#if OTHER_VERSION // another version's member, resting on what exists nowhere; nothing calls it (README)
         /// <summary>
         /// Update ultrasonic sending or receiving.
         /// </summary>
@@ -145,6 +147,7 @@ namespace DravoVo
                 }, TaskCreationOptions.LongRunning).Forget(true);
             }
         }
+#endif
 
         private const int PIPE_RETRY_DELAY = 100;
         private const int PIPE_TIMEOUT = 500;
@@ -157,14 +160,15 @@ namespace DravoVo
                     try
                     {
                         client.Connect(PIPE_TIMEOUT);
-
+                    }
+                    catch (TimeoutException)
+                    {
                         var info = new ProcessStartInfo();
                         info.FileName = AppDomain.CurrentDomain.BaseDirectory + @"/USonic/USonic.exe";
                         info.CreateNoWindow = true;
 
                         Process myProcess = Process.Start(info);
                     }
-                    catch (TimeoutException) { }
                     catch (IOException e)
                     {
                         if (e.Message != "All pipe instances are busy.") throw;
@@ -204,6 +208,7 @@ namespace DravoVo
             }
         }
 
+#if OTHER_VERSION
         private Task ToggleWindow<T>(WinFormsMenuItem menuItem = null, DispatcherPriority priority = DispatcherPriority.Input)
             where T : Window
         {
@@ -226,6 +231,7 @@ namespace DravoVo
                     }
                 }, priority).Task;
         }
+#endif
 
         public async Task<T> OpenWindowAsync<T>(WinFormsMenuItem menuItem = null, DispatcherPriority priority = DispatcherPriority.Input)
             where T : Window
@@ -235,6 +241,11 @@ namespace DravoVo
                     return InternalOpenWindow<T>(menuItem);
                 }, priority).Task;
         }
+
+        /// <summary>
+        /// Raised when a window that OpenWindowAsync opened is loaded, and when it is unloaded.
+        /// </summary>
+        public event EventHandler Loaded, Unloaded;
 
         private T InternalOpenWindow<T>(WinFormsMenuItem menuItem = null)
             where T : Window
@@ -285,7 +296,7 @@ namespace DravoVo
         {
             var action = WpfApplication.Current.Dispatcher.InvokeAsync(() =>
             {
-                var window = Propellant.ServiceLocator.Current.GetInstance<T>();
+                var window = Windows.OfType<T>().FirstOrDefault();
                 if (window != null)
                 {
                     var property = this.GetType().GetProperty($"Is{typeof(T).Name.Replace("Window", "Active")}");
@@ -316,7 +327,7 @@ namespace DravoVo
         {
             var action = WpfApplication.Current.Dispatcher.InvokeAsync(() =>
             {
-                var window = Propellant.ServiceLocator.Current.GetInstance<T>();
+                var window = Windows.OfType<T>().FirstOrDefault();
                 return window != null;
             }, priority);
             await action.Task;
@@ -324,6 +335,7 @@ namespace DravoVo
             return (bool)action.Result;
         }
 
+#if OTHER_VERSION
         public static Bitmap GetBitmapScreenshot(DrawingRectangle bounds, bool showFeedback = true)
         {
             Bitmap screenshot = null;
@@ -384,6 +396,7 @@ namespace DravoVo
                 Messenger.Default.Notify("AppScreencaptureEnded");
             }
         }
+#endif
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private Task RunPipeServerAsync()

@@ -1,9 +1,5 @@
 using Newtonsoft.Json;
 
-using Remago.SOLRITRA.Connectors.Entities;
-using Remago.SOLRITRA.Connectors.EWS.Model;
-using Remago.SOLRITRA.Connectors.EWS.WebDav;
-
 using DravoVo.License;
 using DravoVo.Utils;
 
@@ -12,6 +8,7 @@ using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
+using System.Linq;
 using System.Net.Http;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -76,6 +73,7 @@ namespace DravoVo {
             this.StartApplication();
         }
 
+#if MEETING_CLIENT // the meeting server (README)
         private EventHandler CreateApplicationStartedHandler( string value ) {
             EventHandler applicationStarted = null;
             applicationStarted = ( sender, ex ) => {
@@ -95,12 +93,75 @@ namespace DravoVo {
             };
             return applicationStarted;
         }
+#endif
+
+        /// <summary>
+        /// Reads the start arguments, written as the pipe's commands are ("name:value"):
+        /// "connectToServer:" and a server connection as JSON (the meeting to join),
+        /// "addFileToWhiteboard:" and a file to put on the whiteboard once the start is done,
+        /// "startDelay:" and the seconds to wait before starting, and "forceReMago".
+        /// </summary>
+        private void ReadCommandLineArgs() {
+            foreach( var arg in Environment.GetCommandLineArgs().Skip( 1 ) ) {
+                try {
+                    if( arg.StartsWith( "connectToServer:", StringComparison.OrdinalIgnoreCase ) )
+                        this.startServerConnection = JsonConvert.DeserializeObject<ServerConnection>( arg.Substring( 16 ).Trim() );
+#if MEETING_CLIENT
+                    else if( arg.StartsWith( "addFileToWhiteboard:", StringComparison.OrdinalIgnoreCase ) )
+                        this.ApplicationStartCompleted += this.CreateApplicationStartedHandler( arg.Substring( 20 ) );
+#endif
+                    else if( arg.StartsWith( "startDelay:", StringComparison.OrdinalIgnoreCase ) )
+                        this.startDelay = Converter.ToInteger( arg.Substring( 11 ).Trim() );
+                    else if( arg.Equals( "forceReMago", StringComparison.OrdinalIgnoreCase ) )
+                        this.startForceReMago = true;
+                }
+                catch {
+                }
+            }
+        }
+
+        /// <summary>
+        /// Names the program's own types that meetings send as JsonObject (the whiteboard's
+        /// InkAction) as the meeting server names them, so that they are read back as that type.
+        /// </summary>
+        private void AddKnowTypes() {
+            global::SOLRITRA.Core.Common.TypeResolver.Default.AddOrUpdateKnowTypes( "InkAction", typeof( InkAction ) );
+        }
+
+        /// <summary>
+        /// Runs the start: branding, language, the licence check, then the services, settings and
+        /// windows (Application_Startup).
+        /// </summary>
+        private void StartApplication() {
+            this.Application_Startup( this, null );
+        }
+
+        /// <summary>
+        /// Opens the program's windows: the LayerWindow overlay, the desktop menu that the settings
+        /// choose, and the launcher when the licence or the settings keep it visible. Each window
+        /// waits for its screen to come into the build (README).
+        /// </summary>
+        private async Task StartAppWindowsAsync( CancellationToken token ) {
+            if( token.IsCancellationRequested )
+                return;
+#if LAYER_WINDOW
+            await this.OpenWindowAsync<LayerWindow>();
+#endif
+#if DESKTOP_MENUS
+            this.SwitchMenu( ApplicationManager.Default.DesktopMenuType );
+#endif
+#if LAUNCHER_WINDOW
+            if( this.IsLauncherAvailable || ApplicationManager.Default.LauncerAlwaysVisible )
+                await this.OpenWindowAsync<LauncherWindow>();
+#endif
+        }
 
         private async Task<bool> ConnectToServer(bool forceConnection, ServerConnection connection, CancellationToken token) {
             if (!await this.StartAppServiceAsync(true, token))
                 return false;
 
             if (forceConnection || connection != null) {
+#if CONNECT_WINDOW // the meeting dialog, not in the build yet (README)
                 Messenger.Default.Notify("AppCloseAllToolsWindow");
 
                 var itemWindow = new ConnectToMeetingWindow(connection);
@@ -128,9 +189,17 @@ namespace DravoVo {
                         );
                     };
                 }
+#else
+                // Without the dialog no meeting is joined: as when it is cancelled.
+                if (forceConnection)
+                    this.ExitApplication();
+                return true;
+#endif
             }
 
             await this.StartAppWindowsAsync(token);
+
+            this.ApplicationStartCompleted?.Invoke(this, EventArgs.Empty);
 
             return true;
         }

@@ -2,7 +2,6 @@ using CefSharp;
 using Microsoft.Win32;
 using DravoVo.TouchUtils;
 using DravoVo.Utils;
-using DravoVoSDK;
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -67,7 +66,7 @@ namespace DravoVo
             {
                 result = false;
             }
-            this.Log()?.Trace("SmartInk is {0}", result ? "INSTALLED" : "NOT Installed");
+            this.Log()?.Trace(string.Format("SmartInk is {0}", result ? "INSTALLED" : "NOT Installed"));
             return result;
         }
 
@@ -241,7 +240,7 @@ namespace DravoVo
                             // called.
                             if (resetDrawingType)
                             {
-                                ApplicationManager.Default.SetDrawingType(DrawingType.OnlyPens);
+                                ApplicationManager.Default.DrawingType = Utils.DrawingType.OnlyPens;
                             }
                             ApplicationManager.Default.SetSmartDeviceConnected(true);
                             break;

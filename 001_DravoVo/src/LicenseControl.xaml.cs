@@ -3,9 +3,10 @@ namespace DravoVo
     using Artefact.Animation;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
-    using Remago.SOLRITRA.Connectors.Entities;
     using DravoVo.License;
     using DravoVo.Utils;
+    using UHWID;
+    using Crypto = SOLRITRA.Core.Common.Crypto;
     using System;
     using System.Diagnostics;
     using System.IO;
@@ -274,7 +275,7 @@ namespace DravoVo
             {
                 if (LicenseTerms.Default.Status == LicenseStatus.Active)
                 {
-                    if (LicenseTerms.Default.VersionType >= LicenseType.Corporate && !LicenseTerms.Default.IsTrial)
+                    if (LicenseTerms.Default.VersionType >= VersionType.ROOM && !LicenseTerms.Default.IsTrial)
                     {
                         // Is AirServer installed and not yet activated on this client?
                         if (AirServerUtils.GetIsInstalled() && !AirServerUtils.GetIsAlreadyActivated())

@@ -34,7 +34,7 @@ namespace DravoVo
             VersionNumber.Text = LanguageDictionary.Default.GetValue("GlobalVersion") + Assembly.GetEntryAssembly().GetName().Version.ToString();
             // Demo text and the stored-serial activation run only while the status is Inactive and
             // the license server answers; offline, the trial link keeps an empty text.
-            if (LicenseTerms.Default.Status == LicenseStatus.Inactive)
+            if (LicenseTerms.Default.Status == LicenseStatus.Invalid)
             {
                 if (NetworkUtils.TryCheckInternetAvailability(LicenseTerms.Default.ServerUrl, true))
                 {

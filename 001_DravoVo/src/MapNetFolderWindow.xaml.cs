@@ -181,6 +181,28 @@ namespace DravoVo
             catch { }
         }
 
+        /// <summary>
+        /// Records ("Add") or drops ("Remove") a mapped drive in the list that RemoveAllMappedDrive
+        /// reads.
+        /// </summary>
+        private static void UpdateMappedDriveList(string action, string drive)
+        {
+            try
+            {
+                string appDataPath = string.Concat(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "\\", (App.Current as App).OwnerCustomizations.AppName, "\\mappedDrives.json");
+
+                List<string> mappingDrives = (File.Exists(appDataPath) ? JsonConvert.DeserializeObject<List<string>>(FileUtils.ReadAllText(appDataPath)) : null) ?? new List<string>();
+                mappingDrives.Remove(drive);
+                if (action == "Add")
+                {
+                    mappingDrives.Add(drive);
+                }
+
+                FileUtils.WriteAllText(appDataPath, JsonConvert.SerializeObject(mappingDrives));
+            }
+            catch { }
+        }
+
         private string GetFirstAvailableDrive()
         {
             string driveLetters = "CDEFGHIJKLMNOPQRSTUVWXYZ";

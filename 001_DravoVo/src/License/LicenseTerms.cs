@@ -4,6 +4,7 @@ using DravoVo.Utils;
 using UHWID;
 using Crypto = SOLRITRA.Core.Common.Crypto;
 using System;
+using System.Configuration;
 using System.IO;
 using System.Net.Http;
 using System.Reflection;
@@ -30,17 +31,22 @@ namespace DravoVo.License
 
         private static readonly Lazy<LicenseTerms> defaultInstance;
 
+        /// <summary>
+        /// The licensing host, unless a setting points the requests at another server (such as one
+        /// on this machine): the LICENSE_SERVER_URL environment variable, else the LicenseServerUrl
+        /// app setting.
+        /// </summary>
         [JsonIgnore]
-        public string ServerUrl
+        public string ServerUrl => Environment.GetEnvironmentVariable("LICENSE_SERVER_URL") ?? ConfigurationManager.AppSettings["LicenseServerUrl"] ?? LicensingHostUrl();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static string LicensingHostUrl()
         {
-            get 
-            {
-                // The server path depends on whether the app runs in Galvitia mode.
-                if (((App) App.Current).InRemagoMode)
-                    return "https://licensing.example/rest/V1/smart/";
-                else
-                    return "https://licensing.example/rest/V1/oem/";
-            }
+            // The server path depends on whether the app runs in Galvitia mode.
+            if (((App) App.Current).InRemagoMode)
+                return "https://licensing.example/rest/V1/smart/";
+            else
+                return "https://licensing.example/rest/V1/oem/";
         }
 
         public static LicenseTerms Default => defaultInstance.Value;
@@ -699,8 +705,10 @@ namespace DravoVo.License
                     return httpResponseIsOK;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // The licence screen shows why the server refused.
+                ActivateException?.Invoke(this, new ParamEventArgs<Exception>(ex));
                 throw;
             }
         }
@@ -784,8 +792,10 @@ namespace DravoVo.License
                     return httpResponseIsOK;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // The licence screen shows why the server refused.
+                ActivateException?.Invoke(this, new ParamEventArgs<Exception>(ex));
                 throw;
             }
         }

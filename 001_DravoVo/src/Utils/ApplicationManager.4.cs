@@ -47,6 +47,18 @@ namespace DravoVo.Utils
 		}
 
 		/// <summary>
+		/// Whether the start found a SMART display; runtime state only, never saved.
+		/// </summary>
+		[JsonIgnore]
+		public bool IsSmartDeviceConnected { get; private set; }
+
+		public void SetSmartDeviceConnected(bool value)
+		{
+			IsSmartDeviceConnected = value;
+			OnPropertyChanged(nameof(IsSmartDeviceConnected));
+		}
+
+		/// <summary>
 		/// Runtime state only; it is never saved, so every launch starts with no restart pending.
 		/// </summary>
 		[JsonIgnore]

@@ -661,5 +661,10 @@ namespace DravoVo.Utils
 
             return (uint)hash;
         }
+
+        /// <summary>
+        /// The program's logger, as the ServiceLocator holds it (null when none is registered).
+        /// </summary>
+        public static ILogger Log(this object source) => ServiceLocator.Default.Resolve<ILogger>();
     }
 }
