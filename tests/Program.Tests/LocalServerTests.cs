@@ -143,7 +143,7 @@ namespace Program.Tests
         }
 
         /// <summary>LocalServer.exe under Mono on a free port, started as the README starts it.</summary>
-        sealed class LocalServerProcess : IDisposable
+        internal sealed class LocalServerProcess : IDisposable
         {
             readonly BlockingCollection<string> lines = new BlockingCollection<string>();
             public readonly Process Process;

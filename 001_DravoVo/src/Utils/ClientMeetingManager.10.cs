@@ -27,6 +27,7 @@ namespace DravoVo.Utils
 {
     public partial class ClientMeetingManager : StartableModuleBase
     {
+#if OTHER_VERSION // another version's tools and element order: ColorsEnabled, the pending color/erasing/highlighting actions and liveMeetingViewModel exist nowhere, nor do the hub methods they call (README)
         /// <summary>
         /// Updates the desired color.
         /// </summary>
@@ -104,6 +105,7 @@ namespace DravoVo.Utils
                     instanceOrder, instancesToDelete);
             });
         }
+#endif
 
         public void SetPageGridType(string pageKey, int gridType)
         {
@@ -140,6 +142,7 @@ namespace DravoVo.Utils
             }));
         }
 
+#if OTHER_VERSION // another version's annotation messages: Send and MessageMeetingElementsReady exist nowhere, nor does the hub's DeleteStroke (README)
         // messages sent back to server
 
         // Class: MeetingAnnotationManager
@@ -177,9 +180,11 @@ namespace DravoVo.Utils
         }
 
         // END messages sent back to server
+#endif
 
         #region Live Clipboard (LMWhiteboard) Manipulation
 
+#if OTHER_VERSION // another version's uploads through a dataCoordinator and MeetingElement.InternalId, which exist nowhere (README)
         public void SetPageBackgroundFile(string[] fileData, string pageKey, Action onComplete)
         {
             // Two-stage send: this action uploads the file, and only a successful upload queues a
@@ -212,6 +217,7 @@ namespace DravoVo.Utils
                 }
             }));
         }
+#endif
 
         public void SetPageThumb(byte[] data, string pageKey, Action onComplete)
         {
@@ -280,6 +286,7 @@ namespace DravoVo.Utils
             }));
         }
 
+#if OTHER_VERSION // another version's uploads through a dataCoordinator and MeetingElement.InternalId, which exist nowhere (README)
         public void SetThumb(byte[] data, string pageKey, MeetingElement element, bool checkEquality, Action onComplete)
         {
             this.outActions.Add(new PendingAction(async token =>
@@ -309,6 +316,7 @@ namespace DravoVo.Utils
                 while (!token.IsCancellationRequested);
             }));
         }
+#endif
         #endregion
     }
 }

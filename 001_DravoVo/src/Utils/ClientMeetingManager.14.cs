@@ -14,29 +14,6 @@ namespace DravoVo.Utils
 {
     public partial class ClientMeetingManager : StartableModuleBase
     {
-        private sealed partial class alb
-        {
-            /// <summary>
-            /// Each action returns a completed task without notifying once its token is cancelled,
-            /// so stale events are dropped.
-            /// </summary>
-            [MethodImpl(MethodImplOptions.NoInlining)]
-            internal Task hmx(CancellationToken token2)
-            {
-                if (token2.IsCancellationRequested)
-                {
-                    return Task.CompletedTask;
-                }
-                return Messenger.Default.NotifyAsync("AppServerOnSetPageElementFiles", new object[]
-                {
-                    this.hmw.pageKey,
-                    this.hmw.elementKey,
-                    this.data,
-                    this.pdfData
-                });
-            }
-        }
-
         private sealed class DeleteElementScope
         {
             public string pageKey;
@@ -63,7 +40,7 @@ namespace DravoVo.Utils
             public string name;
             public MeetingUser user;
 
-            public ClientMeetingManager.aii parent;
+            public ClientMeetingManager parent;
 
             [MethodImpl(MethodImplOptions.NoInlining)]
             internal Task WriteDocumentInfoAsync(CancellationToken token)
@@ -77,12 +54,12 @@ namespace DravoVo.Utils
                 // ".mpinfo" file.
                 if (string.Equals(this.folderName, "Documents", StringComparison.OrdinalIgnoreCase))
                 {
-                    string text = Path.Combine(this.parent.hcp.meeting.SharedFolder, this.folderName, this.name) + ".mpinfo";
-                    if (!ClientMeetingManager.IsPathInSharedFolder(this.parent.hcp.meeting.SharedFolder, text))
+                    string text = Path.Combine(this.parent.meeting.SharedFolder, this.folderName, this.name) + ".mpinfo";
+                    if (!ClientMeetingManager.IsPathInSharedFolder(this.parent.meeting.SharedFolder, text))
                     {
                         return Task.CompletedTask;
                     }
-                    string value = JsonConvert.SerializeObject(new ae<string>(this.user.UserUniqueId));
+                    string value = JsonConvert.SerializeObject(new { UserUniqueId = this.user.UserUniqueId });
                     FileUtils.WriteAllBytes(text, Encoding.UTF8.GetBytes(value));
                     // The info file is hidden so it does not show up among the shared documents
                     // next to the file it describes.
@@ -99,7 +76,7 @@ namespace DravoVo.Utils
             public Guid fileId;
             public DateTimeOffset serverTimestamp;
 
-            public ClientMeetingManager.aii parent;
+            public ClientMeetingManager parent;
 
             /// <summary>
             /// Runs in two phases: the download happens here, off the ordered queue, and the file
@@ -114,8 +91,8 @@ namespace DravoVo.Utils
                 {
                     return;
                 }
-                saveDocument.localFile = Path.Combine(this.parent.hcp.meeting.SharedFolder, this.folderName, this.name);
-                if (!ClientMeetingManager.IsPathInSharedFolder(this.parent.hcp.meeting.SharedFolder, saveDocument.localFile))
+                saveDocument.localFile = Path.Combine(this.parent.meeting.SharedFolder, this.folderName, this.name);
+                if (!ClientMeetingManager.IsPathInSharedFolder(this.parent.meeting.SharedFolder, saveDocument.localFile))
                 {
                     return;
                 }
@@ -167,7 +144,7 @@ namespace DravoVo.Utils
             public string folderName;
             public string fileName;
 
-            public ClientMeetingManager.aii parent;
+            public ClientMeetingManager parent;
 
             [MethodImpl(MethodImplOptions.NoInlining)]
             internal Task DeleteDocumentAsync(CancellationToken token)
@@ -178,8 +155,8 @@ namespace DravoVo.Utils
                 }
                 // The path is checked before the delete callback runs, so a crafted name cannot
                 // remove files outside the shared folder.
-                string path = Path.Combine(this.parent.hcp.meeting.SharedFolder, this.folderName, this.fileName);
-                if (!ClientMeetingManager.IsPathInSharedFolder(this.parent.hcp.meeting.SharedFolder, path))
+                string path = Path.Combine(this.parent.meeting.SharedFolder, this.folderName, this.fileName);
+                if (!ClientMeetingManager.IsPathInSharedFolder(this.parent.meeting.SharedFolder, path))
                 {
                     return Task.CompletedTask;
                 }
@@ -192,7 +169,7 @@ namespace DravoVo.Utils
         {
             public string userUniqueId;
 
-            public ClientMeetingManager.aii parent;
+            public ClientMeetingManager parent;
 
             public Func<MeetingUser, bool> matchUser;
 
@@ -206,7 +183,7 @@ namespace DravoVo.Utils
                 ClientMeetingManager.RemoveUserByIdAction action = new ClientMeetingManager.RemoveUserByIdAction();
                 action.scope = this;
                 action.token = token;
-                return this.parent.hcp.hcd.RunInContextAsync(new Action(action.RemoveUser));
+                return this.parent.RunInContextAsync(new Action(action.RemoveUser));
             }
 
             [MethodImpl(MethodImplOptions.NoInlining)]
@@ -237,12 +214,12 @@ namespace DravoVo.Utils
                 }
                 // User ids are compared without regard to case, and only the first matching
                 // attendee is removed; nothing happens when none matches.
-                MeetingUser meetingUser = this.scope.parent.hcp.hcd.Users.FirstOrDefault(this.scope.matchUser);
+                MeetingUser meetingUser = this.scope.parent.Users.FirstOrDefault(this.scope.matchUser);
                 if (meetingUser == null)
                 {
                     return;
                 }
-                this.scope.parent.hcp.hcd.Users.Remove(meetingUser);
+                this.scope.parent.Users.Remove(meetingUser);
             }
         }
 
@@ -250,17 +227,21 @@ namespace DravoVo.Utils
         {
             public MeetingUser user;
 
-            public ClientMeetingManager.aii parent;
+            public ClientMeetingManager parent;
 
             public Func<MeetingUser, bool> matchUser;
 
             [MethodImpl(MethodImplOptions.NoInlining)]
             internal Task RemoveUserAsync(CancellationToken token)
             {
-                ClientMeetingManager.all action = new ClientMeetingManager.all();
-                action.scope = this;
-                action.token = token;
-                return this.parent.hcp.hcd.RunInContextAsync(new Action(action.hnw));
+                // The joining user replaces an attendee with the same id, in the context that owns the
+                // attendee list.
+                return this.parent.RunInContextAsync(() =>
+                {
+                    this.matchUser = this.matchUser ?? new Func<MeetingUser, bool>(this.IsMatchingUser);
+                    this.parent.Users.Remove(this.parent.Users.FirstOrDefault(this.matchUser));
+                    this.parent.Users.Add(this.user);
+                }, token);
             }
 
             [MethodImpl(MethodImplOptions.NoInlining)]
@@ -285,13 +266,6 @@ namespace DravoVo.Utils
             string full = Path.GetFullPath(path);
             // The comparison ignores case to match Windows file system behaviour.
             return full.StartsWith(root, StringComparison.OrdinalIgnoreCase);
-        }
-
-        private sealed partial class all
-        {
-            public CancellationToken token;
-
-            public ClientMeetingManager.RemoveUserScope scope;
         }
     }
 }

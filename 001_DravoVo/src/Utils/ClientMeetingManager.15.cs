@@ -23,6 +23,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Ink;
 using System.Windows.Media;
+using SOLRITRA.Core.Http;
 using ZXing;
 using ZXing.Datamatrix;
 using ZXing.OneD;
@@ -61,7 +62,7 @@ namespace DravoVo.Utils
 
             // Assumed server version until something else sets it.
             serverVersion = new Version(2, 0);
-            initGuid = App.Current.ProductGuid();
+            initGuid = SOLRITRA.Core.Common.DeviceUtils.GetDeviceUniqueId();
             // Cleared first so that a failed join leaves no connection or meeting from an earlier
             // call.
             hubConnection = null;
@@ -69,7 +70,6 @@ namespace DravoVo.Utils
 
             var osPlatform = "Windows";
             var clientApp = Assembly.GetEntryAssembly().GetName().Version.ToString();
-            var devicePlatform = $"{SystemInformation.Info.Model}";
             var pin = "";
 
             // The dispose delegate and the cancellation callback are set before any network call,
@@ -93,12 +93,13 @@ namespace DravoVo.Utils
                         new
                         {
                             MeetingId = meetingId,
-                            PIN = meetingPin,
-                            UserName = userName,
+                            MeetingPin = meetingPin,
+                            Nickname = userName,
+                            UniqueId = initGuid,
                             Pin = pin,
-                            DevicePlatform = devicePlatform,
-                            OSPlatform = osPlatform,
-                            ClientApp = clientApp
+                            AppPlatform = osPlatform,
+                            AppVersion = clientApp,
+                            ApiVersion = clientApp
                         },
                         liveToken);
 
@@ -119,9 +120,10 @@ namespace DravoVo.Utils
                     authToken = await authResponse.Content.ReadAsAsync<MeetingToken>();
                 }
 
-                // A loopback hub address from the server can't be reached from this device, so the
-                // address the user entered is used instead.
-                meetingServerUrl = authToken.MeetingServerUrl.Contains("127.0.0.1") ? serverUri : authToken.MeetingServerUrl;
+                // A loopback hub address from the server can't be reached from this device, and a
+                // server that balances no meetings sends none, so the address the user entered is
+                // used instead.
+                meetingServerUrl = string.IsNullOrEmpty(authToken.MeetingServerUrl) || authToken.MeetingServerUrl.Contains("127.0.0.1") ? serverUri : authToken.MeetingServerUrl;
 
                 // join meeting server
                 hubConnection = new HubConnection(meetingServerUrl);
@@ -147,28 +149,21 @@ namespace DravoVo.Utils
                 // on the live token so that it can end this work.
                 meetingToken = syncCTS.Token;
 
-                liveToken.Register(OnMeetingCanceled);
+                liveToken.Register(CancelSync);
 
                 // These are bound to instance methods after the connection exists, so the
                 // meeting's file and role operations run through this hub.
-                getFile = GetFile;
-                setFile = SetFile;
                 tryGetFileAsync = TryGetFileAsync;
-                tryGetMeetingAsync = TryGetMeetingAsync;
+                tryGetMeetingAsync = GetMeeting;
                 trySetFileAsync = TrySetFileAsync;
-                removeRoleFromUser = RemoveRoleFromUser;
-                addRoleToUser = AddRoleToUser;
+                removeRoleFromUser = RemoveRoleNotificationEvent;
+                addRoleToUser = AddRoleNotificationEvent;
 
-                // A loopback hub address marks a local MobileS1 meeting. Any other address makes
-                // the meeting Interactive.
-                meeting = new Meeting(StringExtensions.GetShortGuid(), meetingServerUrl.Contains("127.0.0.1") ? MeetingType.MobileS1 : MeetingType.Interactive);
+                // A loopback hub address marks the local server's meeting (Server). Any other
+                // address makes the meeting Remote.
+                meeting = new Meeting(StringExtensions.GetShortGuid(), meetingServerUrl.Contains("127.0.0.1") ? MeetingType.Server : MeetingType.Remote);
 
-                meeting.SetSyncFunction((progress, token) =>
-                {
-                    // Each sync sends both pending queues in optimized, sorted order, serialized
-                    // as JSON, and the server answers true or false.
-                    return hubProxy.Invoke<bool>("Sync", progress, Meeting.SerializeToJson(inActions.OptimizedSortedCollection()), Meeting.SerializeToJson(outActions.OptimizedSortedCollection()));
-                });
+                meeting.SetSyncFunction(sync);
 
                 // The shared address replaces loopback with this machine's LAN IP, so other
                 // devices can reach it.
@@ -208,7 +203,7 @@ namespace DravoVo.Utils
                     }
 
                     // If this fails, the shared PIN stays the meeting PIN entered by the user, and
-                    // no moderator name is set.
+                    // the meeting is not set to be moderated from here.
                     try
                     {
                         using (var tokenDelegatingHandler = new MeetingTokenDelegatingHandler(authToken.Token))
@@ -222,7 +217,7 @@ namespace DravoVo.Utils
                                 // The server-issued PIN replaces the entered one in the shared
                                 // connection details.
                                 var clientPin = await response.Content.ReadAsAsync<string>();
-                                meeting.SetModerator(authToken.User.Name);
+                                meeting.SetCanModerate(true);
                                 // SharedConnection is the object set just above, so it is never
                                 // null here.
                                 meeting.SharedConnection.PIN = clientPin;
@@ -247,72 +242,72 @@ namespace DravoVo.Utils
 
                 // client messages to meeting server
 
-                Messenger.Default.RegisterAction(meeting, "AppRunAction", new Action<string, JsonObject>(OnAppRunAction));
-                Messenger.Default.RegisterAction(meeting, "AppDisconnectUser", new Action<List<string>>(OnAppDisconnectUser));
-                Messenger.Default.RegisterAction(meeting, "AppSetUserCanWrite", new Action<List<string>, bool>(OnAppSetUserCanWrite));
+                Messenger.Default.RegisterAction(meeting, "AppRunAction", new Action<string, JsonObject>(QueuePageObject));
+                Messenger.Default.RegisterAction(meeting, "AppDisconnectUser", new Action<List<string>>(QueueUsersUpdate));
+                Messenger.Default.RegisterAction(meeting, "AppSetUserCanWrite", new Action<List<string>, bool>(QueueWriteRights));
 
                 // Starts as a no-op, so calls made before a real handler is assigned do nothing.
                 deleteDocument = document => { };
 
-                Messenger.Default.RegisterAction(meeting, "AppAddDocument", new Action<string, Action>(OnAppAddDocument));
-                Messenger.Default.RegisterAction(meeting, "AppBeforeDeleteDocument", new Action<CancelParamEventArgs<string>>(OnAppBeforeDeleteDocument));
-                Messenger.Default.RegisterAction(meeting, "AppBeforeAddDocument", new Action<CancelParamEventArgs<string>>(OnAppBeforeAddDocument));
-                Messenger.Default.RegisterAction(meeting, "AppDeleteDocument", new Action<string>(OnAppDeleteDocument));
-                Messenger.Default.RegisterAction(meeting, "AppPageDraw", new Action<string, StrokeData>(OnAppPageDraw));
-                Messenger.Default.RegisterAction(meeting, "AppClearPage", new Action<string>(OnAppClearPage));
-                Messenger.Default.RegisterAction(meeting, "AppSetPageBackground", new Action<string, string, int>(OnAppSetPageBackground));
-                Messenger.Default.RegisterAction(meeting, "AppSetPageBackgroundFile", new Action<string, Uri, Action>(OnAppSetPageBackgroundFile));
-                Messenger.Default.RegisterAction(meeting, "AppSetPageGridType", new Action<string, int>(OnAppSetPageGridType));
-                Messenger.Default.RegisterAction(meeting, "AppSelectPage", new Action<string>(OnAppSelectPage));
-                Messenger.Default.RegisterAction(meeting, "AppDeletePage", new Action<string>(OnAppDeletePage));
-                Messenger.Default.RegisterAction(meeting, "AppClonePage", new Action<string, string>(OnAppClonePage));
-                Messenger.Default.RegisterAction(meeting, "AppSetPageThumb", new Action<string, byte[], Action>(OnAppSetPageThumb));
-                Messenger.Default.RegisterAction(meeting, "AppAddElementToPage", new Action<string, MeetingElement, string>(OnAppAddElementToPage));
-                Messenger.Default.RegisterAction(meeting, "AppDeleteElementFromPage", new Action<string, string>(OnAppDeleteElementFromPage));
-                Messenger.Default.RegisterAction(meeting, "AppUpdatePageElement", new Action<string, string, ElementState>(OnAppUpdatePageElement));
-                Messenger.Default.RegisterAction(meeting, "AppAskUserInputRights", new Action<string>(OnAppAskUserInputRights));
-                Messenger.Default.RegisterAction(meeting, "AppGiveUserInputRights", new Action<string>(OnAppGiveUserInputRights));
-                Messenger.Default.RegisterAction(meeting, "AppRemoveUserInputRights", new Action(OnAppRemoveUserInputRights));
-                Messenger.Default.RegisterAction(meeting, "AppSetInput", new Action<string, int, Point, bool>(OnAppSetInput));
-                Messenger.Default.RegisterAction(meeting, "AppSetKey", new Action<string, string, bool>(OnAppSetKey));
+                Messenger.Default.RegisterAction(meeting, "AppAddDocument", new Action<string, Action>(QueueFileShare));
+                Messenger.Default.RegisterAction(meeting, "AppBeforeDeleteDocument", new Action<CancelParamEventArgs<string>>(OnDocumentDeleting));
+                Messenger.Default.RegisterAction(meeting, "AppBeforeAddDocument", new Action<CancelParamEventArgs<string>>(OnDocumentSaving));
+                Messenger.Default.RegisterAction(meeting, "AppDeleteDocument", new Action<string>(QueueSharedFileRemoved));
+                Messenger.Default.RegisterAction(meeting, "AppPageDraw", new Action<string, StrokeData>(QueueStroke));
+                Messenger.Default.RegisterAction(meeting, "AppClearPage", new Action<string>(QueuePageReset));
+                Messenger.Default.RegisterAction(meeting, "AppSetPageBackground", new Action<string, string, int>(QueuePageBackground));
+                Messenger.Default.RegisterAction(meeting, "AppSetPageBackgroundFile", new Action<string, Uri, Action>(QueuePageFile));
+                Messenger.Default.RegisterAction(meeting, "AppSetPageGridType", new Action<string, int>(QueuePageGrid));
+                Messenger.Default.RegisterAction(meeting, "AppSelectPage", new Action<string>(QueuePageAdded));
+                Messenger.Default.RegisterAction(meeting, "AppDeletePage", new Action<string>(QueuePageRemoved));
+                Messenger.Default.RegisterAction(meeting, "AppClonePage", new Action<string, string>(QueuePageKeyChange));
+                Messenger.Default.RegisterAction(meeting, "AppSetPageThumb", new Action<string, byte[], Action>(QueuePageData));
+                Messenger.Default.RegisterAction(meeting, "AppAddElementToPage", new Action<string, MeetingElement, string>(QueueElementAdded));
+                Messenger.Default.RegisterAction(meeting, "AppDeleteElementFromPage", new Action<string, string>(QueueElementRemoved));
+                Messenger.Default.RegisterAction(meeting, "AppUpdatePageElement", new Action<string, string, ElementState>(QueueElementState));
+                Messenger.Default.RegisterAction(meeting, "AppAskUserInputRights", new Action<string>(QueueUserAction));
+                Messenger.Default.RegisterAction(meeting, "AppGiveUserInputRights", new Action<string>(QueueUserInputRights));
+                Messenger.Default.RegisterAction(meeting, "AppRemoveUserInputRights", new Action(QueueRemoveUserInputRights));
+                Messenger.Default.RegisterAction(meeting, "AppSetInput", new Action<string, int, Point, bool>(QueuePointerInput));
+                Messenger.Default.RegisterAction(meeting, "AppSetKey", new Action<string, string, bool>(QueueKeyInput));
 
                 // messages from to client
 
-                hubProxy.On<string, JsonObject, MeetingUser, DateTimeOffset>("OnRunAction", OnServerRunAction);
+                hubProxy.On<string, JsonObject, MeetingUser, DateTimeOffset>("OnRunAction", ReceivePageObject);
                 // Keeping the returned subscriptions lets them be disposed later. OnRunAction and
                 // OnAddDocument are not kept, so they can't be removed this way.
-                onDisconnect = hubProxy.On("Disconnect", OnServerDisconnect);
-                onPageDraw = hubProxy.On<string, StrokeData, MeetingUser, DateTimeOffset>("OnPageDraw", OnServerPageDraw);
-                onUpdatePageElement = hubProxy.On<string, string, ElementState, MeetingUser, DateTimeOffset>("OnUpdatePageElement", OnServerUpdatePageElement);
-                onClearPage = hubProxy.On<string, MeetingUser, DateTimeOffset>("OnClearPage", OnServerClearPage);
-                onSetPageBackground = hubProxy.On<string, string, MeetingUser, DateTimeOffset>("OnSetPageBackground", OnServerSetPageBackground);
-                onSetPageGridType = hubProxy.On<string, int, MeetingUser, DateTimeOffset>("OnSetPageGridType", OnServerSetPageGridType);
+                onDisconnect = hubProxy.On("Disconnect", () => OnDisconnect(this, EventArgs.Empty));
+                onPageDraw = hubProxy.On<string, StrokeData, MeetingUser, DateTimeOffset>("OnPageDraw", ReceiveStroke);
+                onUpdatePageElement = hubProxy.On<string, string, ElementState, MeetingUser, DateTimeOffset>("OnUpdatePageElement", ReceiveElementState);
+                onClearPage = hubProxy.On<string, MeetingUser, DateTimeOffset>("OnClearPage", OnReceivePageCleared);
+                onSetPageBackground = hubProxy.On<string, string, MeetingUser, DateTimeOffset>("OnSetPageBackground", OnReceivePageColor);
+                onSetPageGridType = hubProxy.On<string, int, MeetingUser, DateTimeOffset>("OnSetPageGridType", OnReceivePageStyle);
                 // File-bearing events arrive with Guid file ids, not content. The file itself is
                 // fetched separately.
-                onSetPageBackgroundFile = hubProxy.On<string, Guid, MeetingUser, DateTimeOffset>("OnSetPageBackgroundFile", OnServerSetPageBackgroundFile);
-                onSelectPage = hubProxy.On<string, MeetingUser, DateTimeOffset>("OnSelectPage", OnServerSelectPage);
-                onDeletePage = hubProxy.On<string, MeetingUser, DateTimeOffset>("OnDeletePage", OnServerDeletePage);
-                onClonePage = hubProxy.On<string, string, MeetingUser, DateTimeOffset>("OnClonePage", OnServerClonePage);
-                onSetPageThumb = hubProxy.On<string, Guid, MeetingUser, DateTimeOffset>("OnSetPageThumb", OnServerSetPageThumb);
-                onAddElementToPage = hubProxy.On<string, ElementInfo, MeetingUser, DateTimeOffset>("OnAddElementToPage", OnServerAddElementToPage);
-                onSetPageElementFiles = hubProxy.On<string, string, Guid, Guid, MeetingUser, DateTimeOffset>("OnSetPageElementFiles", OnServerSetPageElementFiles);
-                onDeleteElementFromPage = hubProxy.On<string, string, MeetingUser, DateTimeOffset>("OnDeleteElementFromPage", OnServerDeleteElementFromPage);
-                hubProxy.On<string, string, MeetingUser, DateTimeOffset>("OnAddDocument", OnServerAddDocument);
-                onSetDocumentFiles = hubProxy.On<string, string, Guid, MeetingUser, DateTimeOffset>("OnSetDocumentFile", OnServerSetDocumentFile);
-                onDeleteDocument = hubProxy.On<string, string, MeetingUser, DateTimeOffset>("OnDeleteDocument", OnServerDeleteDocument);
-                onUserDisconnect = hubProxy.On<string, DateTimeOffset>("OnUserDisconnect", OnServerUserDisconnect);
-                onUserConnect = hubProxy.On<MeetingUser, DateTimeOffset>("OnUserConnect", OnServerUserConnect);
-                onAddRoleToUsers = hubProxy.On<string[], string, DateTimeOffset>("OnAddRoleToUsers", OnServerAddRoleToUsers);
-                onRemoveRoleFromUsers = hubProxy.On<string[], string, DateTimeOffset>("OnRemoveRoleFromUsers", OnServerRemoveRoleFromUsers);
-                onAskUserInputRights = hubProxy.On<MeetingUser, DateTimeOffset>("OnAskUserInputRights", OnServerAskUserInputRights);
-                onGiveUserInputRights = hubProxy.On<MeetingUser, DateTimeOffset>("OnGiveUserInputRights", OnServerGiveUserInputRights);
-                onRemoveUserInputRights = hubProxy.On<MeetingUser, DateTimeOffset>("OnRemoveUserInputRights", OnServerRemoveUserInputRights);
-                onSetInput = hubProxy.On<int, Point, bool, MeetingUser, DateTimeOffset>("OnSetInput", OnServerSetInput);
-                onSetKey = hubProxy.On<string, bool, MeetingUser, DateTimeOffset>("OnSetKey", OnServerSetKey);
+                onSetPageBackgroundFile = hubProxy.On<string, Guid, MeetingUser, DateTimeOffset>("OnSetPageBackgroundFile", OnReceivePageFile);
+                onSelectPage = hubProxy.On<string, MeetingUser, DateTimeOffset>("OnSelectPage", OnReceiveNewPage);
+                onDeletePage = hubProxy.On<string, MeetingUser, DateTimeOffset>("OnDeletePage", OnReceiveRemovePage);
+                onClonePage = hubProxy.On<string, string, MeetingUser, DateTimeOffset>("OnClonePage", OnReceiveCopyPage);
+                onSetPageThumb = hubProxy.On<string, Guid, MeetingUser, DateTimeOffset>("OnSetPageThumb", OnReceivePageImage);
+                onAddElementToPage = hubProxy.On<string, ElementInfo, MeetingUser, DateTimeOffset>("OnAddElementToPage", OnReceiveElement);
+                onSetPageElementFiles = hubProxy.On<string, string, Guid, Guid, MeetingUser, DateTimeOffset>("OnSetPageElementFiles", OnReceiveElementFile);
+                onDeleteElementFromPage = hubProxy.On<string, string, MeetingUser, DateTimeOffset>("OnDeleteElementFromPage", OnReceiveRemoveElement);
+                hubProxy.On<string, string, MeetingUser, DateTimeOffset>("OnAddDocument", OnReceiveFolder);
+                onSetDocumentFiles = hubProxy.On<string, string, Guid, MeetingUser, DateTimeOffset>("OnSetDocumentFile", OnReceiveFile);
+                onDeleteDocument = hubProxy.On<string, string, MeetingUser, DateTimeOffset>("OnDeleteDocument", OnReceiveRemoveFile);
+                onUserDisconnect = hubProxy.On<string, DateTimeOffset>("OnUserDisconnect", OnReceiveUserLeft);
+                onUserConnect = hubProxy.On<MeetingUser, DateTimeOffset>("OnUserConnect", OnReceiveUserJoined);
+                onAddRoleToUsers = hubProxy.On<string[], string, DateTimeOffset>("OnAddRoleToUsers", OnReceiveRoleAdded);
+                onRemoveRoleFromUsers = hubProxy.On<string[], string, DateTimeOffset>("OnRemoveRoleFromUsers", OnReceiveRoleRemoved);
+                onAskUserInputRights = hubProxy.On<MeetingUser, DateTimeOffset>("OnAskUserInputRights", OnReceiveUserUpdated);
+                onGiveUserInputRights = hubProxy.On<MeetingUser, DateTimeOffset>("OnGiveUserInputRights", OnReceiveUserChanged);
+                onRemoveUserInputRights = hubProxy.On<MeetingUser, DateTimeOffset>("OnRemoveUserInputRights", OnReceiveReset);
+                onSetInput = hubProxy.On<int, Point, bool, MeetingUser, DateTimeOffset>("OnSetInput", OnReceivePointer);
+                onSetKey = hubProxy.On<string, bool, MeetingUser, DateTimeOffset>("OnSetKey", OnReceiveKey);
 
                 // Attached last, so a meeting that is disposed while joining has already gone
                 // through every setup step above.
-                meeting.Disposed += OnMeetingDisposed;
+                meeting.Disposed += OnDisconnect;
 
                 return meeting;
             }

@@ -9,8 +9,6 @@ namespace DravoVo.Utils
 {
 public partial class ClientMeetingManager: StartableModuleBase
 {
-   private sealed partial class ReceivedActionsScope
-   {
       /// <summary>
       /// Each handler only records the event as a pending action keyed by the server timestamp; the
       /// work runs later when the queue executes it with a cancellation token. The sender user is
@@ -19,27 +17,19 @@ public partial class ClientMeetingManager: StartableModuleBase
       [MethodImpl(MethodImplOptions.NoInlining)]
       internal void OnReceiveNewPage(string pageKey, MeetingUser user, DateTimeOffset serverTimestamp)
       {
-         ClientMeetingManager.NewPageState akInner = new ClientMeetingManager.NewPageState();
-         akInner.pageKey = pageKey;
-         this.inActions.Add(new PendingAction(serverTimestamp, new Func<CancellationToken, Task>(akInner.ExecuteAsync)));
+         this.inActions.Add(new PendingAction(serverTimestamp, token => token.IsCancellationRequested ? Task.CompletedTask : Messenger.Default.NotifyAsync("AppServerOnSelectPage", pageKey)));
       }
 
       [MethodImpl(MethodImplOptions.NoInlining)]
       internal void OnReceivePageColor(string pageKey, string hexColor, MeetingUser user, DateTimeOffset serverTimestamp)
       {
-         ClientMeetingManager.PageColorState akInner = new ClientMeetingManager.PageColorState();
-         akInner.pageKey = pageKey;
-         akInner.hexColor = hexColor;
-         this.inActions.Add(new PendingAction(serverTimestamp, new Func<CancellationToken, Task>(akInner.ExecuteAsync)));
+         this.inActions.Add(new PendingAction(serverTimestamp, token => token.IsCancellationRequested ? Task.CompletedTask : Messenger.Default.NotifyAsync("AppServerOnSetPageBackground", pageKey, hexColor)));
       }
 
       [MethodImpl(MethodImplOptions.NoInlining)]
       internal void OnReceivePageStyle(string pageKey, int style, MeetingUser user, DateTimeOffset serverTimestamp)
       {
-         ClientMeetingManager.PageStyleState akInner = new ClientMeetingManager.PageStyleState();
-         akInner.pageKey = pageKey;
-         akInner.style = style;
-         this.inActions.Add(new PendingAction(serverTimestamp, new Func<CancellationToken, Task>(akInner.ExecuteAsync)));
+         this.inActions.Add(new PendingAction(serverTimestamp, token => token.IsCancellationRequested ? Task.CompletedTask : Messenger.Default.NotifyAsync("AppServerOnSetPageGridType", pageKey, style)));
       }
 
       /// <summary>
@@ -49,59 +39,49 @@ public partial class ClientMeetingManager: StartableModuleBase
       [MethodImpl(MethodImplOptions.NoInlining)]
       internal void OnReceivePageFile(string pageKey, Guid fileId, MeetingUser user, DateTimeOffset serverTimestamp)
       {
-         ClientMeetingManager.PageFileState akInner = new ClientMeetingManager.PageFileState();
-         akInner.parent = this;
-         akInner.fileId = fileId;
-         akInner.serverTimestamp = serverTimestamp;
-         akInner.pageKey = pageKey;
-         // The pending action takes the timestamp from the state object, which holds the same
-         // value that was passed in, so the queue order and the stored time always agree.
-         this.inActions.Add(new PendingAction(akInner.serverTimestamp, new Func<CancellationToken, Task>(akInner.ExecuteAsync)));
+         // The file is fetched first; its notification is queued again at the server time, so it
+         // still applies in server order.
+         this.inActions.Add(new PendingAction(serverTimestamp, async token =>
+         {
+            var file = Converter.IsEmpty(fileId) || token.IsCancellationRequested ? null : await tryGetFileAsync(fileId, token).ConfigureAwait(false);
+            if (!token.IsCancellationRequested)
+               this.inActions.Add(new PendingAction(serverTimestamp, token2 => token2.IsCancellationRequested ? Task.CompletedTask : Messenger.Default.NotifyAsync("AppServerOnSetPageBackgroundFile", pageKey, file?.Item2, file?.Item1)));
+         }));
       }
 
       [MethodImpl(MethodImplOptions.NoInlining)]
       internal void OnReceivePageCleared(string pageKey, MeetingUser user, DateTimeOffset serverTimestamp)
       {
-         ClientMeetingManager.PageClearedState akInner = new ClientMeetingManager.PageClearedState();
-         akInner.pageKey = pageKey;
-         this.inActions.Add(new PendingAction(serverTimestamp, new Func<CancellationToken, Task>(akInner.ExecuteAsync)));
+         this.inActions.Add(new PendingAction(serverTimestamp, token => token.IsCancellationRequested ? Task.CompletedTask : Messenger.Default.NotifyAsync("AppServerOnClearPage", pageKey)));
       }
 
       [MethodImpl(MethodImplOptions.NoInlining)]
       internal void OnReceiveRemovePage(string pageKey, MeetingUser user, DateTimeOffset serverTimestamp)
       {
-         ClientMeetingManager.RemovePageState akInner = new ClientMeetingManager.RemovePageState();
-         akInner.pageKey = pageKey;
-         this.inActions.Add(new PendingAction(serverTimestamp, new Func<CancellationToken, Task>(akInner.ExecuteAsync)));
+         this.inActions.Add(new PendingAction(serverTimestamp, token => token.IsCancellationRequested ? Task.CompletedTask : Messenger.Default.NotifyAsync("AppServerOnDeletePage", pageKey)));
       }
 
       [MethodImpl(MethodImplOptions.NoInlining)]
       internal void OnReceiveCopyPage(string pageKey, string newPageKey, MeetingUser user, DateTimeOffset serverTimestamp)
       {
-         ClientMeetingManager.CopyPageState akInner = new ClientMeetingManager.CopyPageState();
-         akInner.pageKey = pageKey;
-         akInner.newPageKey = newPageKey;
-         this.inActions.Add(new PendingAction(serverTimestamp, new Func<CancellationToken, Task>(akInner.ExecuteAsync)));
+         this.inActions.Add(new PendingAction(serverTimestamp, token => token.IsCancellationRequested ? Task.CompletedTask : Messenger.Default.NotifyAsync("AppServerOnClonePage", pageKey, newPageKey)));
       }
 
       [MethodImpl(MethodImplOptions.NoInlining)]
       internal void OnReceivePageImage(string pageKey, Guid fileId, MeetingUser user, DateTimeOffset serverTimestamp)
       {
-         ClientMeetingManager.PageImageState akInner = new ClientMeetingManager.PageImageState();
-         akInner.parent = this;
-         akInner.fileId = fileId;
-         akInner.serverTimestamp = serverTimestamp;
-         akInner.pageKey = pageKey;
-         this.inActions.Add(new PendingAction(akInner.serverTimestamp, new Func<CancellationToken, Task>(akInner.ExecuteAsync)));
+         this.inActions.Add(new PendingAction(serverTimestamp, async token =>
+         {
+            var file = Converter.IsEmpty(fileId) || token.IsCancellationRequested ? null : await tryGetFileAsync(fileId, token).ConfigureAwait(false);
+            if (!token.IsCancellationRequested)
+               this.inActions.Add(new PendingAction(serverTimestamp, token2 => token2.IsCancellationRequested ? Task.CompletedTask : Messenger.Default.NotifyAsync("AppServerOnSetPageThumb", pageKey, file?.Item2)));
+         }));
       }
 
       [MethodImpl(MethodImplOptions.NoInlining)]
       internal void OnReceiveElement(string pageKey, ElementInfo elementInfo, MeetingUser user, DateTimeOffset serverTimestamp)
       {
-         ClientMeetingManager.ElementState akInner = new ClientMeetingManager.ElementState();
-         akInner.pageKey = pageKey;
-         akInner.elementInfo = elementInfo;
-         this.inActions.Add(new PendingAction(serverTimestamp, new Func<CancellationToken, Task>(akInner.ExecuteAsync)));
+         this.inActions.Add(new PendingAction(serverTimestamp, token => token.IsCancellationRequested ? Task.CompletedTask : Messenger.Default.NotifyAsync("AppServerOnAddElementToPage", pageKey, elementInfo)));
       }
 
       /// <summary>
@@ -118,23 +98,22 @@ public partial class ClientMeetingManager: StartableModuleBase
         MeetingUser user,
         DateTimeOffset serverTimestamp)
       {
-         ClientMeetingManager.ElementFileState akInner = new ClientMeetingManager.ElementFileState();
-         akInner.parent = this;
-         akInner.pdfFileId = pdfFileId;
-         akInner.fileId = fileId;
-         akInner.serverTimestamp = serverTimestamp;
-         akInner.pageKey = pageKey;
-         akInner.elementKey = elementKey;
-         this.inActions.Add(new PendingAction(akInner.serverTimestamp, new Func<CancellationToken, Task>(akInner.ExecuteAsync)));
+         this.inActions.Add(new PendingAction(serverTimestamp, async token =>
+         {
+            var file = Converter.IsEmpty(fileId) || token.IsCancellationRequested ? null : await tryGetFileAsync(fileId, token).ConfigureAwait(false);
+            var pdfFile = Converter.IsEmpty(pdfFileId) || token.IsCancellationRequested ? null : await tryGetFileAsync(pdfFileId, token).ConfigureAwait(false);
+            if (!token.IsCancellationRequested)
+               this.inActions.Add(new PendingAction(serverTimestamp, token2 => token2.IsCancellationRequested ? Task.CompletedTask : Messenger.Default.NotifyAsync("AppServerOnSetPageElementFiles", pageKey, elementKey, file?.Item2, pdfFile?.Item2)));
+         }));
       }
 
       [MethodImpl(MethodImplOptions.NoInlining)]
       internal void OnReceiveRemoveElement(string pageKey, string elementKey, MeetingUser user, DateTimeOffset serverTimestamp)
       {
-         ClientMeetingManager.RemoveElementState akInner = new ClientMeetingManager.RemoveElementState();
+         ClientMeetingManager.DeleteElementScope akInner = new ClientMeetingManager.DeleteElementScope();
          akInner.pageKey = pageKey;
          akInner.elementKey = elementKey;
-         this.inActions.Add(new PendingAction(serverTimestamp, new Func<CancellationToken, Task>(akInner.ExecuteAsync)));
+         this.inActions.Add(new PendingAction(serverTimestamp, new Func<CancellationToken, Task>(akInner.NotifyDeleteElementAsync)));
       }
 
       /// <summary>
@@ -144,18 +123,18 @@ public partial class ClientMeetingManager: StartableModuleBase
       [MethodImpl(MethodImplOptions.NoInlining)]
       internal void OnReceiveFolder(string name, string folderName, MeetingUser user, DateTimeOffset serverTimestamp)
       {
-         ClientMeetingManager.FolderState akInner = new ClientMeetingManager.FolderState();
+         ClientMeetingManager.WriteDocumentInfoScope akInner = new ClientMeetingManager.WriteDocumentInfoScope();
          akInner.parent = this;
          akInner.folderName = folderName;
          akInner.name = name;
          akInner.user = user;
-         this.inActions.Add(new PendingAction(serverTimestamp, new Func<CancellationToken, Task>(akInner.ExecuteAsync)));
+         this.inActions.Add(new PendingAction(serverTimestamp, new Func<CancellationToken, Task>(akInner.WriteDocumentInfoAsync)));
       }
 
       [MethodImpl(MethodImplOptions.NoInlining)]
       internal void OnReceiveFile(string name, string folderName, Guid fileId, MeetingUser user, DateTimeOffset serverTimestamp)
       {
-         ClientMeetingManager.FileState akInner = new ClientMeetingManager.FileState();
+         ClientMeetingManager.DownloadDocumentScope akInner = new ClientMeetingManager.DownloadDocumentScope();
          akInner.parent = this;
          akInner.folderName = folderName;
          akInner.name = name;
@@ -163,19 +142,19 @@ public partial class ClientMeetingManager: StartableModuleBase
          akInner.serverTimestamp = serverTimestamp;
          // An empty file id means nothing can be fetched, so the event is dropped without a
          // pending action; the state object built above is then discarded.
-         if (IsEmptyFileId(akInner.fileId))
+         if (Converter.IsEmpty(akInner.fileId))
             return;
-         this.inActions.Add(new PendingAction(akInner.serverTimestamp, new Func<CancellationToken, Task>(akInner.ExecuteAsync)));
+         this.inActions.Add(new PendingAction(akInner.serverTimestamp, new Func<CancellationToken, Task>(akInner.DownloadDocumentAsync)));
       }
 
       [MethodImpl(MethodImplOptions.NoInlining)]
       internal void OnReceiveRemoveFile(string fileName, string folderName, MeetingUser user, DateTimeOffset serverTimestamp)
       {
-         ClientMeetingManager.RemoveFileState akInner = new ClientMeetingManager.RemoveFileState();
+         ClientMeetingManager.DeleteDocumentScope akInner = new ClientMeetingManager.DeleteDocumentScope();
          akInner.parent = this;
          akInner.folderName = folderName;
          akInner.fileName = fileName;
-         this.inActions.Add(new PendingAction(serverTimestamp, new Func<CancellationToken, Task>(akInner.ExecuteAsync)));
+         this.inActions.Add(new PendingAction(serverTimestamp, new Func<CancellationToken, Task>(akInner.DeleteDocumentAsync)));
       }
 
       /// <summary>
@@ -184,34 +163,34 @@ public partial class ClientMeetingManager: StartableModuleBase
       [MethodImpl(MethodImplOptions.NoInlining)]
       internal void OnReceiveUserLeft(string userUniqueId, DateTimeOffset serverTimestamp)
       {
-         ClientMeetingManager.UserLeftState akInner = new ClientMeetingManager.UserLeftState();
+         ClientMeetingManager.RemoveUserByIdScope akInner = new ClientMeetingManager.RemoveUserByIdScope();
          akInner.parent = this;
          akInner.userUniqueId = userUniqueId;
-         this.inActions.Add(new PendingAction(serverTimestamp, new Func<CancellationToken, Task>(akInner.ExecuteAsync)));
+         this.inActions.Add(new PendingAction(serverTimestamp, new Func<CancellationToken, Task>(akInner.RemoveUserAsync)));
       }
 
       [MethodImpl(MethodImplOptions.NoInlining)]
       internal void OnReceiveUserJoined(MeetingUser user, DateTimeOffset serverTimestamp)
       {
-         ClientMeetingManager.UserJoinedState akInner = new ClientMeetingManager.UserJoinedState();
+         ClientMeetingManager.RemoveUserScope akInner = new ClientMeetingManager.RemoveUserScope();
          akInner.parent = this;
          akInner.user = user;
          // The join is queued before the write grant is sent, so the pending action exists even
          // when the grant goes out at once rather than at the server time.
-         this.inActions.Add(new PendingAction(serverTimestamp, new Func<CancellationToken, Task>(akInner.ExecuteAsync)));
+         this.inActions.Add(new PendingAction(serverTimestamp, new Func<CancellationToken, Task>(akInner.RemoveUserAsync)));
          // Only a moderator's client sends the grant, so one join yields one write-access
          // notification rather than one per connected client.
-         if (((MeetingUser) GetTokenUser(this.authToken)).IsModerator)
+         if (this.authToken.User.IsModerator)
          {
             // Write access is granted only while the whole meeting runs in writer mode; otherwise
             // the new user keeps the default rights and nothing is sent.
-            if (this.hcp.manager.AllClientsInWriterMode)
+            if (this.AllClientsInWriterMode)
             {
                List<string> stringList = new List<string>();
                // The message takes a list of user ids with a single flag, so the one new user is
                // wrapped in a one-item list.
-               stringList.Add((string) GetUserUniqueId(akInner.user));
-               ((Messenger) GetMessenger()).Notify("AppSetUserCanWrite", new object[2]
+               stringList.Add(akInner.user.UserUniqueId);
+               Messenger.Default.Notify("AppSetUserCanWrite", new object[2]
                {
                  stringList,
                  true
@@ -227,21 +206,13 @@ public partial class ClientMeetingManager: StartableModuleBase
       [MethodImpl(MethodImplOptions.NoInlining)]
       internal void OnReceiveRoleAdded(string[] userUniqueIds, string roleName, DateTimeOffset serverTimestamp)
       {
-         ClientMeetingManager.RoleAddedState akInner = new ClientMeetingManager.RoleAddedState();
-         akInner.parent = this;
-         akInner.userUniqueIds = userUniqueIds;
-         akInner.roleName = roleName;
-         this.inActions.Add(new PendingAction(serverTimestamp, new Func<CancellationToken, Task>(akInner.ExecuteAsync)));
+         this.inActions.Add(new PendingAction(serverTimestamp, token => RunInContextAsync(() => { foreach (var userUniqueId in userUniqueIds) addRoleToUser(userUniqueId, roleName); }, token)));
       }
 
       [MethodImpl(MethodImplOptions.NoInlining)]
       internal void OnReceiveRoleRemoved(string[] userUniqueIds, string roleName, DateTimeOffset serverTimestamp)
       {
-         ClientMeetingManager.RoleRemovedState akInner = new ClientMeetingManager.RoleRemovedState();
-         akInner.parent = this;
-         akInner.userUniqueIds = userUniqueIds;
-         akInner.roleName = roleName;
-         this.inActions.Add(new PendingAction(serverTimestamp, new Func<CancellationToken, Task>(akInner.ExecuteAsync)));
+         this.inActions.Add(new PendingAction(serverTimestamp, token => RunInContextAsync(() => { foreach (var userUniqueId in userUniqueIds) removeRoleFromUser(userUniqueId, roleName); }, token)));
       }
 
       /// <summary>
@@ -251,25 +222,20 @@ public partial class ClientMeetingManager: StartableModuleBase
       [MethodImpl(MethodImplOptions.NoInlining)]
       internal void OnReceiveUserUpdated(MeetingUser user, DateTimeOffset serverTimestamp)
       {
-         ClientMeetingManager.UserUpdatedState akInner = new ClientMeetingManager.UserUpdatedState();
-         akInner.user = user;
-         this.inActions.Add(new PendingAction(serverTimestamp, new Func<CancellationToken, Task>(akInner.ExecuteAsync)));
+         this.inActions.Add(new PendingAction(serverTimestamp, token => token.IsCancellationRequested ? Task.CompletedTask : Messenger.Default.NotifyAsync("AppServerOnAskUserInputRights", user)));
       }
 
       [MethodImpl(MethodImplOptions.NoInlining)]
       internal void OnReceiveUserChanged(MeetingUser user, DateTimeOffset serverTimestamp)
       {
-         ClientMeetingManager.UserChangedState akInner = new ClientMeetingManager.UserChangedState();
-         akInner.user = user;
-         this.inActions.Add(new PendingAction(serverTimestamp, new Func<CancellationToken, Task>(akInner.ExecuteAsync)));
+         this.inActions.Add(new PendingAction(serverTimestamp, token => token.IsCancellationRequested ? Task.CompletedTask : Messenger.Default.NotifyAsync("AppServerOnGiveUserInputRights", user)));
       }
 
       [MethodImpl(MethodImplOptions.NoInlining)]
       internal void OnReceiveReset(MeetingUser user, DateTimeOffset serverTimestamp)
       {
-         // Reset carries no per-event data, so one shared delegate is created on first use and
-         // reused for every reset instead of a new closure each time.
-         this.inActions.Add(new PendingAction(serverTimestamp, ClientMeetingManager.StaticActions.ResetAction ?? (ClientMeetingManager.StaticActions.ResetAction = new Func<CancellationToken, Task>(ClientMeetingManager.StaticActions.Instance.ResetAsync))));
+         // Reset carries no per-event data.
+         this.inActions.Add(new PendingAction(serverTimestamp, token => token.IsCancellationRequested ? Task.CompletedTask : Messenger.Default.NotifyAsync("AppServerOnRemoveUserInputRights")));
       }
 
       /// <summary>
@@ -279,12 +245,7 @@ public partial class ClientMeetingManager: StartableModuleBase
       [MethodImpl(MethodImplOptions.NoInlining)]
       internal void OnReceivePointer(int deviceId, Point position, bool isDown, MeetingUser user, DateTimeOffset serverTimestamp)
       {
-         ClientMeetingManager.PointerState akInner = new ClientMeetingManager.PointerState();
-         akInner.deviceId = deviceId;
-         akInner.position = position;
-         akInner.isDown = isDown;
-         akInner.user = user;
-         this.inActions.Add(new PendingAction(serverTimestamp, new Func<CancellationToken, Task>(akInner.ExecuteAsync)));
+         this.inActions.Add(new PendingAction(serverTimestamp, token => token.IsCancellationRequested ? Task.CompletedTask : Messenger.Default.NotifyAsync("AppServerOnSetInput", deviceId, position, isDown, user)));
       }
 
       /// <summary>
@@ -294,12 +255,7 @@ public partial class ClientMeetingManager: StartableModuleBase
       [MethodImpl(MethodImplOptions.NoInlining)]
       internal void OnReceiveKey(string key, bool isDown, MeetingUser user, DateTimeOffset serverTimestamp)
       {
-          ClientMeetingManager.KeyState akInner = new ClientMeetingManager.KeyState();
-          akInner.key = key;
-          akInner.isDown = isDown;
-          akInner.user = user;
-          this.inActions.Add(new PendingAction(serverTimestamp, new Func<CancellationToken, Task>(akInner.ExecuteAsync)));
+          this.inActions.Add(new PendingAction(serverTimestamp, token => token.IsCancellationRequested ? Task.CompletedTask : Messenger.Default.NotifyAsync("AppServerOnSetKey", key, isDown, user)));
       }
-   }
 }
 }

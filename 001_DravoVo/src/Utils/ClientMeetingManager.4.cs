@@ -68,12 +68,13 @@ namespace DravoVo.Utils
                 syncCTS?.TryCancel();
                 syncCTS?.Dispose();
 
-                hcd.processCancellationToken?.TryCancel();
+                processCancellationToken?.TryCancel();
             }
             catch { }
         }
 
         #region Files
+#if OTHER_VERSION // another version's file read, from a shared folder that holds files by id (SharedFolder.GetFile), which exists nowhere (README)
         private async Task<Tuple<string, byte[]>> GetFile(Guid fileId, CancellationToken cancel)
         {
             int trial = default;
@@ -130,6 +131,7 @@ namespace DravoVo.Utils
                 await Task.Delay(500);
             }
         }
+#endif
         #endregion Files
     }
     #endregion public class ClientMeetingManager

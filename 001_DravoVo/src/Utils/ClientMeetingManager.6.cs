@@ -10,6 +10,8 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using SOLRITRA.Core.Http;
+using SOLRITRA.Core.Hubs;
 
 namespace DravoVo.Utils
 {
@@ -32,8 +34,8 @@ namespace DravoVo.Utils
             }
 
             this.syncCTS = new CancellationTokenSource();
-            liveToken.Register(syncCTS_Cancel);
-            cancel.Register(syncCTS_Cancel);
+            liveToken.Register(CancelSync);
+            cancel.Register(CancelSync);
 
             // meetingToken now follows this sync's source, which is cancelled by the live token,
             // by the caller's token, or by the next call to sync, so the background processors
@@ -58,13 +60,13 @@ namespace DravoVo.Utils
                 // list, so that actions already reflected in this list are not replayed on top of
                 // it.
                 inActions.Clear(usersListData.Item2);
-                uiContext.RunInContext(() => updateUsers(usersListData));
+                ReloadUsersNotificationEvent(usersListData);
 
                 progress?.Report(LanguageDictionary.Default.GetValue("UpdatingWhiteboard"));
                 await Task.Delay(100);
 
                 var meeting = await tryGetMeetingAsync(this.meetingToken);
-                await Messenger.Default.NotifyAsync("AppServerSyncWhiteboard", meeting.Item1, (Func<Guid, CancellationToken, Task<byte[]>>)tryGetFileAsync, this.meetingToken, progress);
+                await Messenger.Default.NotifyAsync("AppServerSyncWhiteboard", meeting.Item1, tryGetFileAsync, this.meetingToken, progress);
 
                 return true;
             }
@@ -90,6 +92,7 @@ namespace DravoVo.Utils
             }
         }
 
+#if OTHER_VERSION // another version's upload: ServerVersion, fileTransferAccepted, Tools.Log and ConnectionState.Forbidden exist nowhere; TrySetFileAsync uploads (README)
         public async Task PostFile(Guid fileId, Guid fileToken, byte[] byteArray, IProgress<TransferProgress> progress, CancellationToken cancel)
         {
             // Built as the success report of 100 percent; the error paths reuse it and add only
@@ -155,21 +158,23 @@ namespace DravoVo.Utils
             }
         }
 
-        private async Task<byte[]> tryGetFileAsync(Guid fileId, CancellationToken cancel)
+#endif
+
+        private async Task<Tuple<string, byte[]>> TryGetFileAsync(Guid fileId, CancellationToken cancel)
         {
             try
             {
-                using (var client = new HttpClient())
+                using (var client = HttpClientFactory.Create(new MeetingTokenDelegatingHandler(authToken.Token)))
                 {
                     var response = await client.GetAsync($"{meetingServerUrl.TrimEnd('/')}/api/files/{fileId}", cancel);
                     // The status code is not checked, so an error reply returns its body bytes;
                     // null is returned only when the request or read throws.
-                    return await response.Content.ReadAsByteArrayAsync();
+                    return Tuple.Create(response.Content.Headers.ContentDisposition?.FileName?.Trim('"'), await response.Content.ReadAsByteArrayAsync());
                 }
             }
             catch (Exception t)
             {
-                this.GetService<ILogger>()?.Error(t);
+                ServiceLocator.Default.Resolve<ILogger>()?.Error(t);
             }
 
             return null;

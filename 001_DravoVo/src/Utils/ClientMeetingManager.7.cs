@@ -10,12 +10,14 @@ using System.Threading.Tasks;
 using System.Windows;
 using Microsoft.AspNet.SignalR.Client;
 using Windows.Data.Json;
+using SOLRITRA.Core.Http;
 using JsonObject = SOLRITRA.Core.Entities.JsonObject;
 
 namespace DravoVo.Utils
 {
     public partial class ClientMeetingManager : StartableModuleBase
     {
+#if OTHER_VERSION // another version's file transfer over synchronous getFile/setFile delegates and a FileReceived event (FileEventArgs), which exist nowhere; nothing calls them (README)
         private async Task GetFile(Guid fileId, Func<Guid, CancellationToken, Tuple<string, byte[]>> getFile, CancellationToken cancel = default)
         {
             var logger = ILogger;
@@ -97,9 +99,11 @@ namespace DravoVo.Utils
             return null;
         }
 
+#endif
+
         private async Task<Tuple<ServerMeeting, DateTimeOffset>> GetMeeting(CancellationToken cancel = default)
         {
-            var logger = ILogger;
+            var logger = ServiceLocator.Default.Resolve<ILogger>();
             Tuple<ServerMeeting, DateTimeOffset> result = null;
             try
             {
@@ -145,7 +149,7 @@ namespace DravoVo.Utils
 
         private void RemoveRoleNotificationEvent(string userUniqueId, string roleName)
         {
-            var user = client.Users?.FirstOrDefault(u => string.Equals(u.UserUniqueId, userUniqueId, StringComparison.OrdinalIgnoreCase));
+            var user = Users?.FirstOrDefault(u => string.Equals(u.UserUniqueId, userUniqueId, StringComparison.OrdinalIgnoreCase));
             if (user == null) return;
 
             // Role names match case-insensitively. RemoveAll drops every duplicate spelling of the
@@ -167,7 +171,7 @@ namespace DravoVo.Utils
 
         private void AddRoleNotificationEvent(string userUniqueId, string roleName)
         {
-            var user = client.Users?.FirstOrDefault(u => string.Equals(u.UserUniqueId, userUniqueId, StringComparison.OrdinalIgnoreCase));
+            var user = Users?.FirstOrDefault(u => string.Equals(u.UserUniqueId, userUniqueId, StringComparison.OrdinalIgnoreCase));
             if (user == null) return;
 
             // A role already present in any letter case is not added again, so the list holds no
@@ -193,15 +197,15 @@ namespace DravoVo.Utils
         {
             // This runs on the UI dispatcher so that the user collection and meeting state are
             // changed on that thread.
-            Dispatcher.Invoke(() =>
+            RunInContext(() =>
             {
                 // Writer mode is cleared before the list is replaced, so the incoming users decide
                 // it afresh.
-                client.AllClientsInWriterMode = false;
-                client.Users.UpdateWithRange(usersListData.Item1, null, UpdateRangeMode.All);
+                AllClientsInWriterMode = false;
+                Users.UpdateWithRange(usersListData.Item1, null, UpdateRangeMode.All);
                 // This picks any writer, not necessarily the local user. When there is no writer,
                 // SetCanWrite is not called and the previous permission stays.
-                var user = client.Users.FirstOrDefault(u => u.IsWriter);
+                var user = Users.FirstOrDefault(u => u.IsWriter);
                 if (user != null)
                 {
                     meeting.SetCanWrite(user.IsWriter);

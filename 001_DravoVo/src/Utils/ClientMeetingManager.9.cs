@@ -153,6 +153,7 @@ namespace DravoVo.Utils
             }));
         }
 
+#if OTHER_VERSION // another version's queueing: the page key from a CurrentMeeting with FilePath/SubPath/CurrentViewing* and errors through _evtHelper, which exist nowhere (README)
         /// <summary>
         /// Any exception thrown while building the key or queueing the action is reported through
         /// _evtHelper instead of reaching the caller.
@@ -230,5 +231,6 @@ namespace DravoVo.Utils
                 _evtHelper.FireEvent(this, ex.Message);
             }
         }
+#endif
     }
 }

@@ -57,7 +57,7 @@ namespace DravoVo.Utils
 
         private Func<string, string, string, Task<Meeting>> internalJoinToServerMeeting;
 
-        private ObservableCollection<MeetingUser> _Users;
+        private ObservableCollection<MeetingUser> _Users = new ObservableCollection<MeetingUser>();
         /// <summary>
         /// Meeting Users
         /// </summary>
@@ -102,7 +102,8 @@ namespace DravoVo.Utils
                     // every one of them only signals the same event, so one disconnect ends the
                     // wait for the whole client.
                     var onServerDisconnected = serverDisconnected ?? (serverDisconnected = () => processAre.Set());
-                    return await this.JoinToMeetingAsync(uri, userName, meetingId, password, onServerDisconnected, token).ConfigureAwait(false);
+                    meetingServerUrl = uri.ToString();
+                    return await this.JoinMeeting(meetingId, password, userName, token, onServerDisconnected).ConfigureAwait(false);
                 };
 
                 // This is set only after the join delegate exists, so anything that waits for the

@@ -242,6 +242,11 @@ namespace DravoVo.Utils
         public string Username { get; set; }
 
         /// <summary>
+        /// Whether documents are shared with the meeting server; off once the server refuses a file.
+        /// </summary>
+        public bool IsFileSharingEnabled { get; set; } = true;
+
+        /// <summary>
         /// Screenshots folder path
         /// </summary>
         public string ScreenshotsFolder

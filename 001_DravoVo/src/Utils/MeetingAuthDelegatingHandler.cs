@@ -20,7 +20,7 @@ namespace DravoVo.Utils
         {
             // The key is fixed at construction, so every request this handler sends is signed with
             // the same shared key.
-            _RequestKey = "<REQUEST_SHARED_KEY>";
+            _RequestKey = SOLRITRA.Core.Http.HMacAuthUtils.SharedKey;
         }
 
         protected async override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)

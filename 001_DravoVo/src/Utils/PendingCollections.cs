@@ -36,6 +36,18 @@ namespace DravoVo.Utils
                     Add(items[i]);
         }
 
+        /// <summary>
+        /// Drops one queued item; the others keep their order.
+        /// </summary>
+        public void Remove(PendingAction pendingAction)
+        {
+            var items = ToArray();
+            Clear();
+            foreach (var item in items)
+                if (item != pendingAction)
+                    Add(item);
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)] public void StartProcessInBackground(CancellationToken token, bool stopOnEmpty = false, int maxErrors = 5, int errorSleep = 500, ThreadPriority priority = ThreadPriority.Lowest, Action onComplete = null)
         {
             // Already-cancelled token: onComplete runs at once on the calling thread and no worker

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
@@ -201,7 +202,7 @@ namespace DravoVo.Utils
             }
         }
 
-        public override void OnPropertyChanged(string propertyName)
+        public override void OnPropertyChanged([CallerMemberName] string propertyName = null)
         {
             base.OnPropertyChanged(propertyName);
             var property = GetType().GetProperty(propertyName);
