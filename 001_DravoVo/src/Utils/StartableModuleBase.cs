@@ -151,6 +151,11 @@ namespace DravoVo.Utils
         }
 
         /// <summary>
+        /// StartAsync for a caller that may have given up already: a cancelled token starts nothing.
+        /// </summary>
+        public Task<bool> StartAndWait(CancellationToken token) => token.IsCancellationRequested ? Task.FromResult(false) : StartAsync();
+
+        /// <summary>
         /// Cancels the running job and completes when it has returned.
         /// </summary>
         public async Task StopAsync()
