@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
@@ -150,6 +151,11 @@ namespace DravoVo.Utils
         }
 
         /// <summary>
+        /// StartAsync for a caller that may have given up already: a cancelled token starts nothing.
+        /// </summary>
+        public Task<bool> StartAndWait(CancellationToken token) => token.IsCancellationRequested ? Task.FromResult(false) : StartAsync();
+
+        /// <summary>
         /// Cancels the running job and completes when it has returned.
         /// </summary>
         public async Task StopAsync()
@@ -201,7 +207,7 @@ namespace DravoVo.Utils
             }
         }
 
-        public override void OnPropertyChanged(string propertyName)
+        public override void OnPropertyChanged([CallerMemberName] string propertyName = null)
         {
             base.OnPropertyChanged(propertyName);
             var property = GetType().GetProperty(propertyName);
