@@ -27,7 +27,8 @@ namespace DravoVo
                 StreamReader reader = null;
                 try
                 {
-                    string pipeName = OwnerCustomizations.AppName + "PipeServer";
+                    // The name a second copy sends to (OnStartup): this process's name.
+                    string pipeName = System.Diagnostics.Process.GetCurrentProcess().ProcessName + "PipeServer";
                     // maxNumberOfServerInstances = 1, so a second client waits until the current
                     // one is disconnected.
                     pipeServer = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);

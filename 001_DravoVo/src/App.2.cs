@@ -211,6 +211,8 @@ namespace DravoVo
 		{
 			ServiceLocator.Default.Resolve<ILogger>()?.Trace("Application cancelled");
 			AirServerManager.Default.StopAsync().Forget(true);
+			ClientMeetingManager.Default.StopAsync().Forget(true);
+			ServerMeetingManager.Default.StopAsync().Forget(true);
 			VoiceManager.Default.StopAsync().Forget(true);
 		}
 	}

@@ -90,11 +90,9 @@ namespace DravoVo
 					// Default is set up before its settings file is loaded.
 					VoiceManager.Revitalize();
 
-#if MEETING_CLIENT // the meeting client and server (README)
 					ClientMeetingManager.Revitalize();
 
 					ServerMeetingManager.Revitalize();
-#endif
 
 					splashWindow?.SetMessage(LanguageDictionary.Default.GetValue("AppInitApplication"));
 
@@ -142,7 +140,6 @@ namespace DravoVo
 					}
 #endif
 
-#if MEETING_CLIENT
 					splashWindow?.SetMessage(LanguageDictionary.Default.GetValue("AppInitConnector"));
 
 					await ClientMeetingManager.Default.InitializeAsync(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + @"\" + OwnerCustomizations.AppName + @"\client_meeting.data");
@@ -153,7 +150,6 @@ namespace DravoVo
 					{
 						return false;
 					}
-#endif
 
 					splashWindow?.SetMessage(LanguageDictionary.Default.GetValue("AppInitPreferences"));
 
@@ -164,7 +160,6 @@ namespace DravoVo
 						return false;
 					}
 
-#if MEETING_CLIENT
 					splashWindow?.SetMessage(LanguageDictionary.Default.GetValue("AppInitServer"));
 
 					await ServerMeetingManager.Default.InitializeAsync(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + @"\" + OwnerCustomizations.AppName + @"\server_meeting.data");
@@ -175,7 +170,6 @@ namespace DravoVo
 					{
 						return false;
 					}
-#endif
 
 					splashWindow?.SetMessage(LanguageDictionary.Default.GetValue("AppInitSpeech"));
 

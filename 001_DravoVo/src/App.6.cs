@@ -11,6 +11,7 @@ namespace DravoVo
 {
 	public partial class App : Application, INotifyPropertyChanged
 	{
+#if DESKTOP_MENUS // RoundMenuWindow and LateralMenuWindow, not in the build yet (README)
 		/// <summary>
 		/// Cambia a el menu deseado.
 		/// </summary>
@@ -37,6 +38,7 @@ namespace DravoVo
 				CloseWindowAsync<RoundMenuWindow>().Forget(true);
 			}
 		}
+#endif
 
 		/// <summary>
 		/// Procesa un comando desde la cll.
@@ -91,6 +93,7 @@ namespace DravoVo
 			}
 		}
 
+#if OTHER_VERSION // resting on window types and lists that exist nowhere; nothing calls them (README)
 		void CloseOutWindows(List<Window> excludeWindows = null)
 		{
 			var windows = Windows.Cast<Window>();
@@ -124,5 +127,6 @@ namespace DravoVo
 				SystemUtils.EnableWindow(new WindowInteropHelper(sWin).Handle, true);
 			}
 		}
+#endif
 	}
 }

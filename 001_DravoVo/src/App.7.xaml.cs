@@ -73,7 +73,6 @@ namespace DravoVo {
             this.StartApplication();
         }
 
-#if MEETING_CLIENT // the meeting server (README)
         private EventHandler CreateApplicationStartedHandler( string value ) {
             EventHandler applicationStarted = null;
             applicationStarted = ( sender, ex ) => {
@@ -93,7 +92,6 @@ namespace DravoVo {
             };
             return applicationStarted;
         }
-#endif
 
         /// <summary>
         /// Reads the start arguments, written as the pipe's commands are ("name:value"):
@@ -106,10 +104,8 @@ namespace DravoVo {
                 try {
                     if( arg.StartsWith( "connectToServer:", StringComparison.OrdinalIgnoreCase ) )
                         this.startServerConnection = JsonConvert.DeserializeObject<ServerConnection>( arg.Substring( 16 ).Trim() );
-#if MEETING_CLIENT
                     else if( arg.StartsWith( "addFileToWhiteboard:", StringComparison.OrdinalIgnoreCase ) )
                         this.ApplicationStartCompleted += this.CreateApplicationStartedHandler( arg.Substring( 20 ) );
-#endif
                     else if( arg.StartsWith( "startDelay:", StringComparison.OrdinalIgnoreCase ) )
                         this.startDelay = Converter.ToInteger( arg.Substring( 11 ).Trim() );
                     else if( arg.Equals( "forceReMago", StringComparison.OrdinalIgnoreCase ) )

@@ -16,6 +16,12 @@ namespace DravoVo
     public partial class App : Application
     {
 
+        private Task TryJoinToMeetingAsync(ServerConnection serverConnection, bool skipError, Action<ActionResult<Meeting>> onComplete, System.Threading.CancellationToken skipToken, bool doNotOpenWhiteboard)
+        {
+            // The "JoinToMeeting" command's argument order.
+            return ConnectFromServerConnection(serverConnection, doNotOpenWhiteboard, skipToken, skipError, onComplete);
+        }
+
         /// <summary>
         /// Joins the meeting described by serverConnection and reports the outcome through
         /// onComplete, which is invoked on every path with the meeting (null on failure or cancel)
@@ -66,6 +72,7 @@ namespace DravoVo
                 else
                 {
                     bool connect = true;
+#if LAYER_WINDOW // the whiteboard (LayerWindow) and EndMeetingWindow, not in the build yet (README)
                     // Unsaved data in the current meeting needs a decision before it is torn down.
                     // A dialog result of null means the user backed out, so connect is cleared and
                     // nothing is stopped or joined.
@@ -84,6 +91,7 @@ namespace DravoVo
                             connect = false;
                         }
                     }
+#endif
 
                     if (connect)
                     {
@@ -221,6 +229,7 @@ namespace DravoVo
             onComplete?.Invoke(new ActionResult<Meeting>() { Result = meeting, Error = error});
         }
 
+#if OTHER_VERSION // another version's students, on client members that exist nowhere; nothing calls it (README)
         /// <summary>
         /// A slave client can never add a student, whatever the manager would otherwise allow.
         /// </summary>
@@ -232,9 +241,11 @@ namespace DravoVo
                 return false;
             return canAdd;
         }
+#endif
 
 
 
+#if OTHER_VERSION // another version's launcher and language, resting on what exists nowhere; nothing calls them (README)
         private bool disableLauncherOnClose = false;
 
         private IntPtr volumeRegister = IntPtr.Zero;
@@ -492,6 +503,7 @@ namespace DravoVo
         }
 
         #endregion
+#endif
     }
 
 

@@ -32,7 +32,7 @@ namespace DravoVo
         {
             base.OnLoaded();
             VersionNumber.Text = LanguageDictionary.Default.GetValue("GlobalVersion") + Assembly.GetEntryAssembly().GetName().Version.ToString();
-            // Demo text and the stored-serial activation run only while the status is Inactive and
+            // Demo text and the stored-serial activation run only while there is no licence (Invalid) and
             // the license server answers; offline, the trial link keeps an empty text.
             if (LicenseTerms.Default.Status == LicenseStatus.Invalid)
             {
