@@ -6,6 +6,7 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using DravoVo.License;
 using DravoVo.Properties;
 using DravoVo.Utils;
 namespace DravoVo
@@ -28,7 +29,7 @@ namespace DravoVo
         {
             // The launcher counts as available only for license version types numbered 2 or
             // higher.
-            IsLauncherAvailable = (int)CurrentAppLicense.VersionType >= 2;
+            IsLauncherAvailable = (int)LicenseTerms.Default.VersionType >= 2;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -100,6 +101,9 @@ namespace DravoVo
         private void RegisterStartApplicationCommands(CancellationToken token)
         {
             Messenger.Default.RegisterAction(this, "JoinToMeeting", new Func<ServerConnection, bool, Action<ActionResult<Meeting>>, CancellationToken, bool, Task>(TryJoinToMeetingAsync));
+            // The pipe's commands (App.14.xaml.cs), such as a second copy's connection.
+            Messenger.Default.RegisterAction(this, "AppPipeCommand", new Action<string>(AppCLLCommand));
+#if OTHER_VERSION // another version's planned-meeting join, resting on a credential store that exists nowhere (README)
             Messenger.Default.RegisterAction(this, "AppJoinPlannedMeeting", new Func<PlannedMeeting, bool, Action<ActionResult<Meeting>>, CancellationToken, bool, Task>(delegate (PlannedMeeting pm, bool s, Action<ActionResult<Meeting>> oc, CancellationToken t, bool isPin)
             {
                 List<ServerConnectionCredential> scr = ServerConnectionCredentialDAO.LoadServerConnectionCredential();
@@ -131,6 +135,7 @@ namespace DravoVo
                 // the onComplete callback, not the task.
                 return Task.CompletedTask;
             }));
+#endif
         }
     }
 }

@@ -9,11 +9,8 @@ using System.Net.Http;
 using System.Windows.Threading;
 using System.Threading.Tasks;
 using System.ComponentModel;
-using OAuth;
-using Remago.SOLRITRA.Connectors.Entities;
 using System.Windows.Controls;
 using System.IO.Compression;
-using CefSharp.Web;
 using Microsoft.Exchange.WebServices.Data;
 using System.Net.Http.Headers;
 using Microsoft.Identity.Client;
@@ -34,7 +31,7 @@ namespace DravoVo
 		/// the splash text before each step. Returns true only when the splash loaded, every step
 		/// finished and no cancellation was seen at a checkpoint.
 		/// </summary>
-		async System.Threading.Tasks.Task<bool> RegisterStartApplicationServicesAsync(CancellationToken token)
+		async System.Threading.Tasks.Task<bool> StartAppServiceAsync(bool checkSolritraAccount, CancellationToken token)
 		{
 			if (token.IsCancellationRequested)
 			{
@@ -99,7 +96,7 @@ namespace DravoVo
 
 					splashWindow?.SetMessage(LanguageDictionary.Default.GetValue("AppInitApplication"));
 
-					MetroManager.Default.Revitalize();
+					MetroManager.Default.Initialize();
 
 					if (token.IsCancellationRequested)
 					{
@@ -130,6 +127,7 @@ namespace DravoVo
 						return false;
 					}
 
+#if MARKER_MANAGER // the pen module, not in the build yet (README)
 					splashWindow?.SetMessage(LanguageDictionary.Default.GetValue("AppInitMarker"));
 
 					await MarkerManager.Default.InitializeAsync(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + @"\" + OwnerCustomizations.AppName + @"\pen_setting.data");
@@ -140,6 +138,7 @@ namespace DravoVo
 					{
 						return false;
 					}
+#endif
 
 					splashWindow?.SetMessage(LanguageDictionary.Default.GetValue("AppInitConnector"));
 
@@ -186,7 +185,7 @@ namespace DravoVo
 					// The account is checked only when startup asked for it and the loaded
 					// application settings also enable it. This is why the step follows
 					// ApplicationManager initialization.
-					if (checkSolritraAccount && ApplicationManager.Default.IsVerifySolritraAccount)
+					if (checkSolritraAccount && ApplicationManager.Default.HasSolritraAccount)
 					{
 						splashWindow?.SetMessage(LanguageDictionary.Default.GetValue("AppInitSOLRITRA"));
 
