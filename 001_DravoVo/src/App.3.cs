@@ -127,7 +127,6 @@ namespace DravoVo
 						return false;
 					}
 
-#if MARKER_MANAGER // the pen module, not in the build yet (README)
 					splashWindow?.SetMessage(LanguageDictionary.Default.GetValue("AppInitMarker"));
 
 					await MarkerManager.Default.InitializeAsync(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + @"\" + OwnerCustomizations.AppName + @"\pen_setting.data");
@@ -138,7 +137,6 @@ namespace DravoVo
 					{
 						return false;
 					}
-#endif
 
 					splashWindow?.SetMessage(LanguageDictionary.Default.GetValue("AppInitConnector"));
 

@@ -76,7 +76,7 @@ namespace DravoVo
         /// </summary>
         /// <param name="newLanguage"></param>
         /// <returns></returns>
-        private async Task WriteInterfaceLanguageAsync(string newLanguage)
+        internal async Task WriteInterfaceLanguageAsync(string newLanguage)
         {
             try
             {

@@ -22,6 +22,18 @@ namespace DravoVo
             Messenger.Default.Notify("AppMenuHide");
         }
 
+        /// <summary>
+        /// Shows the contributor app's address as a QR code.
+        /// </summary>
+        private async void GenerateQrCodeWindowsContributorApp()
+        {
+            var file = Utils.Utils.QRCodeGenerate(UrlWindowsContributorApp.Text);
+
+            // An empty path means the code could not be drawn: the address is still shown.
+            if (!string.IsNullOrEmpty(file))
+                QrCodeWindowsContributorApp.Source = await ImageUtils.GetBitmapImageFromUriAsync(new System.Uri(file));
+        }
+
         protected override void OnUnloaded()
         {
             Messenger.Default.Notify("AppMenuShow");

@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using DravoVo.Utils;
 using iTextSharp.text.pdf;
 using Microsoft.WindowsAPICodePack.Shell;
-using Microsoft.WindowsAPICodePack.Shell.PropertySystem;
 
 namespace DravoVo
 {

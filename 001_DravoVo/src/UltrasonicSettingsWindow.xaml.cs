@@ -5,6 +5,11 @@ namespace DravoVo
 {
     public partial class UltrasonicSettingsWindow : BaseWindow
     {
+        public UltrasonicSettingsWindow()
+        {
+            InitializeComponent();
+        }
+
         protected override void OnUnloaded()
         {
             base.OnUnloaded();

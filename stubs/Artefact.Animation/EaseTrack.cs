@@ -10,30 +10,37 @@ namespace Artefact.Animation
 {
     internal sealed class EaseTrack
     {
-        private readonly Func<object> read;
-        private readonly Action<object> write;
-        private readonly object end;
+        private readonly Action begin;
+        private readonly Action<double> show;
         private object start;
 
         public EaseTrack(object key, Func<object> read, Action<object> write, object end)
         {
             Key = key;
-            this.read = read;
-            this.write = write;
-            this.end = end;
+            begin = () => start = read();
+            show = shown => write(Between(start, end, shown));
+        }
+
+        /// <summary>A track for a property registered in AnimationTypes, which reads and sets it itself.</summary>
+        private EaseTrack(string key, GetterSetter getterSetter, object target, object end)
+        {
+            Key = key;
+            var data = new GetterSetterData { ValueEnd = end };
+            begin = () => data.ValueStart = getterSetter.Getter(target, data);
+            show = shown => getterSetter.Setter(target, data, shown);
         }
 
         /// <summary>What the ease drives: a DependencyProperty, or a name such as a property's or "autoalpha".</summary>
         public object Key { get; }
 
-        public void Begin() => start = read();
+        public void Begin() => begin();
 
-        public void Show(double shown) => write(Between(start, end, shown));
+        public void Show(double shown) => show(shown);
 
         public static bool SameKey(object a, object b) =>
             a is string x && b is string y ? string.Equals(x, y, StringComparison.OrdinalIgnoreCase) : Equals(a, b);
 
-        /// <summary>A track for a DependencyProperty of a DependencyObject, or for a public property named by a string.</summary>
+        /// <summary>A track for a DependencyProperty of a DependencyObject, or for a property named by a string (registered in AnimationTypes, else public).</summary>
         public static EaseTrack For(object target, object property, object value)
         {
             if (property is DependencyProperty dependencyProperty)
@@ -43,6 +50,8 @@ namespace Artefact.Animation
                     v => element.SetValue(dependencyProperty, v), ConvertTo(value, dependencyProperty.PropertyType));
             }
             var name = (string)property;
+            if (AnimationTypes.GetterSetterHash.TryGetValue(name, out var getterSetter))
+                return new EaseTrack(name, getterSetter, target, value);
             var info = target.GetType().GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase)
                 ?? throw new ArgumentException($"{target.GetType().Name} has no property {name}", nameof(property));
             return new EaseTrack(name, () => info.GetValue(target), v => info.SetValue(target, v), ConvertTo(value, info.PropertyType));

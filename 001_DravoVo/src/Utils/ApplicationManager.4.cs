@@ -198,6 +198,35 @@ namespace DravoVo.Utils
 			}
 		}
 
+		public string SMTPUsername
+		{
+			get { return _SMTPUsername; }
+			set
+			{
+				if (_SMTPUsername != value)
+				{
+					_SMTPUsername = value;
+					OnPropertyChanged("SMTPUsername");
+				}
+			}
+		}
+
+		/// <summary>
+		/// The time in milliseconds a mail may take to send (SmtpClient.Timeout).
+		/// </summary>
+		public int SMTPTimeout
+		{
+			get { return _SMTPTimeout; }
+			set
+			{
+				if (_SMTPTimeout != value)
+				{
+					_SMTPTimeout = value;
+					OnPropertyChanged("SMTPTimeout");
+				}
+			}
+		}
+
 		[JsonIgnore]
 		public bool IsSMTPSettingComplete
 		{

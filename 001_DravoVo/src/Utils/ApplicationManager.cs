@@ -57,6 +57,8 @@ namespace DravoVo.Utils
         private string _SMTPPort;
         private string _SMTPPassword;
         private bool _SMTPEnalbleSSL;
+        private string _SMTPUsername;
+        private int _SMTPTimeout;
         private bool _IsSMTPSettingComplete;
         private int _MaxElementPerPage;
         private int _MaxBrowserPerPage;
@@ -176,6 +178,7 @@ namespace DravoVo.Utils
             _CalendarRefreshMinutes = 5;
             _ExchangeVersion = Microsoft.Exchange.WebServices.Data.ExchangeVersion.Exchange2016;
             _ShowSkypeButton = true;
+            _SMTPTimeout = 100000;
             // This assignment goes through the property setter, so it raises a change notification
             // from inside the constructor.
             CurrentCulture = CultureInfo.CurrentCulture;

@@ -189,6 +189,53 @@ namespace DravoVo.Utils
             return null;
         }
 
+        /// <summary>
+        /// Connects to the pen found by FindDevice and passes its reports on as this marker's events.
+        /// </summary>
+        public void Connect(string deviceId)
+        {
+            if (string.IsNullOrEmpty(deviceId))
+            {
+                throw new Exception("Device id not valid");
+            }
+
+            sdkLib?.Dispose();
+            sdkLib = new eBeamSDKLib();
+
+            sdkLib.PenData += (s, e) =>
+            {
+                var rec = ((PenDataEvent)e).pen_rec;
+                this.DataChanged?.Invoke(this, new ILMarkerData()
+                {
+                    X = rec.X,
+                    Y = rec.Y,
+                    P = rec.P,
+                    PenStatus = rec.PenStatus,
+                    PenTiming = rec.PenTiming
+                });
+            };
+            sdkLib.PenButton += (s, e) => this.ButtonEvent?.Invoke(this, ILButtonType.NewPage);
+            sdkLib.PenCondition += (s, e) =>
+            {
+                if (((PenConditionEvent)e).conditionData.battery_pen < 20)
+                {
+                    this.LogMessage?.Invoke(this, new Tuple<string, LogType>(LanguageDictionary.Default.GetValue("LoggerMarkerLowBattery"), LogType.Alert));
+                }
+            };
+            sdkLib.PenConnection += (s, e) =>
+            {
+                if (((PenConnectionEvent)e).status == eBeamConnectionStatus.PEN_DISCONNECT)
+                {
+                    this.Disconnected?.Invoke(this, EventArgs.Empty);
+                }
+            };
+
+            if (!sdkLib.Connect(deviceId))
+            {
+                throw new Exception("Device id not valid");
+            }
+        }
+
         public void Dispose()
         {
             actionCTS?.TryCancel();
