@@ -172,6 +172,9 @@ namespace DravoVo
                 message.Body = "";
                 message.DeliveryNotificationOptions = DeliveryNotificationOptions.OnFailure;
 
+                smtpClient.Host = ApplicationManager.Default.SMTPServer;
+                smtpClient.Port = Converter.ToInteger(ApplicationManager.Default.SMTPPort, 0);
+                smtpClient.EnableSsl = ApplicationManager.Default.SMTPEnalbleSSL;
                 smtpClient.Credentials = new System.Net.NetworkCredential(ApplicationManager.Default.SMTPUsername, ApplicationManager.Default.SMTPPassword);
                 smtpClient.Timeout = ApplicationManager.Default.SMTPTimeout;
 

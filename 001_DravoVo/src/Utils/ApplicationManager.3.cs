@@ -299,6 +299,12 @@ namespace DravoVo.Utils
             }
         }
 
+        /// <summary>
+        /// The six drawing colours, as the whiteboard settings tab lists them.
+        /// </summary>
+        [JsonIgnore]
+        public DrawingColor[] Colors => new[] { DrawingColor1, DrawingColor2, DrawingColor3, DrawingColor4, DrawingColor5, DrawingColor6 };
+
         public bool ShowTutorial
         {
             get
