@@ -60,6 +60,7 @@ namespace DravoVo
                     }
                     Messenger.Default.Notify("AppScreencaptureSaved", screenshotFile);
 
+#if CAPTURE_WINDOWS // FeedbackScreenshotWindow, built by another issue (README)
                     if (showFeedback == true)
                     {
                         // The feedback window is a WPF element and must be created and shown on
@@ -80,6 +81,7 @@ namespace DravoVo
                         });
                     }
                     else
+#endif
                     {
                         Messenger.Default.NotifyAsync("AppWhiteboardAddElementFromPath", screenshotFile, null).Forget(true);
                     }
@@ -90,6 +92,7 @@ namespace DravoVo
             }).ConfigureAwait(false);
         }
 
+#if OTHER_VERSION // PrintBitmap exists nowhere; nothing calls it (README)
         public async Task ScreenshotToPrinterAsync()
         {
             Rectangle screenBounds = ApplicationManager.Default.ScreenBounds;
@@ -108,5 +111,6 @@ namespace DravoVo
                 }
             }).ConfigureAwait(false);
         }
+#endif
     }
 }

@@ -335,7 +335,6 @@ namespace DravoVo
             return (bool)action.Result;
         }
 
-#if OTHER_VERSION
         public static Bitmap GetBitmapScreenshot(DrawingRectangle bounds, bool showFeedback = true)
         {
             Bitmap screenshot = null;
@@ -343,7 +342,9 @@ namespace DravoVo
             {
                 Messenger.Default.Notify("AppScreencaptureStarted");
 
+#if OTHER_VERSION // ThrowScreenshotNotification exists nowhere (README)
                 App.Current.ThrowScreenshotNotification();
+#endif
 
                 screenshot = SystemUtils.CaptureScreen(bounds.Left, bounds.Top, bounds.Width, bounds.Height);
             }
@@ -362,6 +363,7 @@ namespace DravoVo
             return screenshot;
         }
 
+#if OTHER_VERSION // another version's cropped screenshot; ThrowScreenshotNotification exists nowhere and nothing calls it (README)
         public static Bitmap GetBitmapScreenshot(Screen screen, DrawingRectangle cropRect)
         {
             try

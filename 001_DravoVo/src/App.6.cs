@@ -11,7 +11,6 @@ namespace DravoVo
 {
 	public partial class App : Application, INotifyPropertyChanged
 	{
-#if DESKTOP_MENUS // RoundMenuWindow and LateralMenuWindow, not in the build yet (README)
 		/// <summary>
 		/// Cambia a el menu deseado.
 		/// </summary>
@@ -38,7 +37,6 @@ namespace DravoVo
 				CloseWindowAsync<RoundMenuWindow>().Forget(true);
 			}
 		}
-#endif
 
 		/// <summary>
 		/// Procesa un comando desde la cll.

@@ -12,7 +12,9 @@ using System.Web;
 using System.Windows;
 using System.Windows.Threading;
 
+#if OTHER_VERSION // the namespace of another version's start (OnStartup below), which exists nowhere
 using SMART.Meeting;
+#endif
 
 using DravoVo.Utils;
 
@@ -30,6 +32,7 @@ namespace DravoVo
     public partial class App : Application, System.ComponentModel.INotifyPropertyChanged
     {
         #region Override Methodss
+#if OTHER_VERSION // another version's OnStartup (GlobalSettingManager, Container, ShieldWindow, MainWindow...); App.7.xaml.cs's is built (README)
         protected override async void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
@@ -118,22 +121,30 @@ namespace DravoVo
                 await OpenWindowAsync<ShieldWindow>().ConfigureAwait(true);
             }
         }
+#endif
         #endregion
 
         #region Event Handler
         public async Task OnPrintCapture()
         {
+#if CAPTURE_WINDOWS // CaptureWindow, built by another issue (README)
             await OpenWindowAsync<CaptureWindow>(null, DispatcherPriority.Input).ConfigureAwait(false);
+#else
+            await Task.CompletedTask;
+#endif
         }
 
+#if OTHER_VERSION // PrintCaptureSettingWindow and a five-argument OpenWindow exist nowhere; nothing calls it
         public async Task OpenPrintCaptureSetting()
         {
             await Application.Current.Dispatcher.InvokeAsync(() => { OpenWindow(new PrintCaptureSettingWindow(), true, null, null, WindowStartupLocation.CenterOwner); }, DispatcherPriority.Normal);
         }
+#endif
 
         public async Task OnScreenCapture()
         {
-            await ScreenCaptureAsync(true);
+            // The capture with its feedback (App.10.xaml.cs).
+            await TakeScreenshotAsync(true);
         }
 
         public static async Task OnAppShareMeetingOpen()
@@ -155,10 +166,8 @@ namespace DravoVo
 
             screencastCTS = new CancellationTokenSource();
             var cancel = screencastCTS.Token;
-            await Task.Run(async () =>
-            {
-                await OpenWindowAsync<ScreenCastStartButtonWindow>().ConfigureAwait(false);
-            });
+            // The screen recording (App.5.xaml.cs) runs until the token is cancelled.
+            await StartRecording(cancel);
         }
         #endregion
     }

@@ -143,9 +143,10 @@ namespace DravoVo {
 #if LAYER_WINDOW
             await this.OpenWindowAsync<LayerWindow>();
 #endif
-#if DESKTOP_MENUS
             this.SwitchMenu( ApplicationManager.Default.DesktopMenuType );
-#endif
+            // The menu follows the setting, which also hides and shows it (ApplicationManager's
+            // AppHideDesktopMenu and AppShowDesktopMenu).
+            Messenger.Default.RegisterAction( this, "AppDesktopMenuTypeChanged", new Action<DesktopMenuType>( value => this.Dispatcher.InvokeAsync( () => this.SwitchMenu( value ) ) ) );
 #if LAUNCHER_WINDOW
             if( this.IsLauncherAvailable || ApplicationManager.Default.LauncerAlwaysVisible )
                 await this.OpenWindowAsync<LauncherWindow>();

@@ -502,8 +502,6 @@ namespace DravoVo
                 // afterwards, so every binding shares one command object.
                 if (_ConnectToServerCommand == null)
                 {
-                    // The handler awaited by this command has an empty body, so running it
-                    // completes at once without doing anything.
                     _ConnectToServerCommand = new AsyncRelayCommand(OnConnectToServer);
                 }
 
@@ -517,6 +515,12 @@ namespace DravoVo
         /// <param name="value"></param>
         private async Task OnConnectToServer(object value)
         {
+            // The meeting dialog joins the meeting it is given (App.4.xaml.cs's ConnectToMeeting).
+#if CONNECT_WINDOW // ConnectToMeetingWindow, built by another issue (README)
+            await this.OpenWindowAsync<ConnectToMeetingWindow>(null, DispatcherPriority.Input).ConfigureAwait(false);
+#else
+            await Task.CompletedTask;
+#endif
         }
 
         /// <summary>
@@ -619,6 +623,37 @@ namespace DravoVo
         /// to toggle meetings
         /// </summary>
         private AsyncRelayCommand _shareMeetingCommand;
+
+        public AsyncRelayCommand ToggleMagocastCommand => _toggleMagocastCommand ?? (_toggleMagocastCommand = new AsyncRelayCommand(OnToggleMagocast));
+
+        public AsyncRelayCommand ToggleScreencastCommand => _toggleScreencastCommand ?? (_toggleScreencastCommand = new AsyncRelayCommand(value => ToggleScreencastMode()));
+
+        public AsyncRelayCommand OpenCaptureCommand => _OpenCaptureCommand ?? (_OpenCaptureCommand = new AsyncRelayCommand(value => OnPrintCapture()));
+
+        public AsyncRelayCommand ToggleWhiteboardCommand => _toggleWhiteboardCommand ?? (_toggleWhiteboardCommand = new AsyncRelayCommand(OnToggleWhiteboard));
+
+        public AsyncRelayCommand ScreenCaptureCommand => _screenCaptureCommand ?? (_screenCaptureCommand = new AsyncRelayCommand(value => OnScreenCapture()));
+
+        public AsyncRelayCommand ShareMeetingCommand => _shareMeetingCommand ?? (_shareMeetingCommand = new AsyncRelayCommand(value => OnAppShareMeetingOpen()));
+
+        /// <summary>
+        /// Stops the cast that runs (as the meeting's end does, App.5.cs); a cast is started by
+        /// its sender window, which exists nowhere (README).
+        /// </summary>
+        private Task OnToggleMagocast(object value)
+        {
+            if (IsMagoCastActive)
+            {
+                Messenger.Default.Notify("AppStopMagocast");
+                IsMagoCastActive = false;
+            }
+            return Task.CompletedTask;
+        }
+
+        private async Task OnToggleWhiteboard(object value)
+        {
+            await Dispatcher.InvokeAsync(() => { IsWhiteboardActive = !IsWhiteboardActive; }, DispatcherPriority.Send);
+        }
 
         /// <summary>
         /// CancellationTokenSource for ultrasonic actions

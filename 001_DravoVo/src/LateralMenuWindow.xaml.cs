@@ -111,37 +111,8 @@ namespace DravoVo
             {
             }
         }
-        internal LateralMenuWindow MyWindow;
-
-        /// <summary>
-        /// The main grid
-        /// </summary>
-        internal Grid mainGrid;
-
-        /// <summary>
-        /// The border backgroud
-        /// </summary>
-        internal Border borderBackgroud;
-
-        /// <summary>
-        /// The button open
-        /// </summary>
-        internal ButtonEx buttonOpen;
-
-        /// <summary>
-        /// The buttons list
-        /// </summary>
-        internal Border buttonsListCnt;
-
-        /// <summary>
-        /// The popup colors
-        /// </summary>
-        internal PopupMenu menuColors;
-
-        /// <summary>
-        /// The popup editing
-        /// </summary>
-        internal PopupMenu menuEditing;
+        // MyWindow, mainGrid, borderBackgroud, buttonOpen, buttonsListCnt, menuColors and
+        // menuEditing are the elements that LateralMenuWindow.xaml names.
 
         /// <summary>
         /// Initializes a new instance of the <see cref="LateralMenuWindow"/> class.
@@ -532,7 +503,9 @@ namespace DravoVo
                     var process = System.Diagnostics.Process.GetProcessById((int)SystemUtils.GetWindowThreadProcessId(hWnd));
                     // Processes named in AlwaysOnTopApplications, compared case-insensitively, are
                     // allowed to stay above the menu.
+#if LAYER_WINDOW // LayerWindow, built by another issue (README)
                     if (!System.Linq.Enumerable.Contains(LayerWindow.AlwaysOnTopApplications, process.ProcessName, StringComparer.OrdinalIgnoreCase))
+#endif
                     {
                         // Re-asserts HWND_TOPMOST without moving, resizing or activating, so focus
                         // stays with the user's window.

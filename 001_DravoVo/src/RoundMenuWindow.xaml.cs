@@ -859,10 +859,12 @@ namespace DravoVo
                         uint processId = SystemUtils.GetWindowThreadProcessId(foregroundWindow);
 
                         Process foregroundProcess = Process.GetProcessById((int)processId);
+#if LAYER_WINDOW // LayerWindow, built by another issue (README)
                         if (LayerWindow.AlwaysOnTopApplications.Contains(foregroundProcess.ProcessName, StringComparer.OrdinalIgnoreCase))
                         {
                             return;
                         }
+#endif
 
                         SystemUtils.SetWindowPos(this.Handle, -1, 0, 0, 0, 0, 19);
                     }

@@ -16,6 +16,8 @@ namespace DravoVo.Utils
     {
         private async Task OnClearAsync(object value)
         {
+            // The desktop drawing is cleared where it is drawn (LayerWindow's AppDrawingClear).
+            await Messenger.Default.NotifyAsync("AppDrawingClear");
         }
 
         /// <summary>
