@@ -145,8 +145,13 @@ namespace DravoVo {
 #endif
             this.SwitchMenu( ApplicationManager.Default.DesktopMenuType );
             // The menu follows the setting, which also hides and shows it (ApplicationManager's
-            // AppHideDesktopMenu and AppShowDesktopMenu).
-            Messenger.Default.RegisterAction( this, "AppDesktopMenuTypeChanged", new Action<DesktopMenuType>( value => this.Dispatcher.InvokeAsync( () => this.SwitchMenu( value ) ) ) );
+            // AppHideDesktopMenu and AppShowDesktopMenu); an open lateral menu moves itself
+            // between the sides.
+            Messenger.Default.RegisterAction( this, "AppDesktopMenuTypeChanged", new Action<DesktopMenuType>( value => this.Dispatcher.InvokeAsync( async () => {
+                bool lateral = value == DesktopMenuType.LeftMenu || value == DesktopMenuType.RightMenu;
+                if( !lateral || !await this.IsWindowOpenAsync<LateralMenuWindow>() )
+                    this.SwitchMenu( value );
+            } ) ) );
 #if LAUNCHER_WINDOW
             if( this.IsLauncherAvailable || ApplicationManager.Default.LauncerAlwaysVisible )
                 await this.OpenWindowAsync<LauncherWindow>();
