@@ -515,12 +515,19 @@ namespace DravoVo
         /// <param name="value"></param>
         private async Task OnConnectToServer(object value)
         {
-            // The meeting dialog joins the meeting it is given (App.4.xaml.cs's ConnectToMeeting).
+            // As App.4.xaml.cs's ConnectToMeeting: the local server's meeting when it runs and no
+            // other meeting is joined (its TryConnectToLocalServer is the built CloseRemoteMeeting),
+            // else the meeting dialog.
+            if (ServerMeetingManager.Default.IsStarted && ApplicationManager.Default.CurrentMeeting.IsLocal)
+            {
+                await ClientMeetingManager.Default.CloseRemoteMeeting(true).ConfigureAwait(false);
+            }
+            else
+            {
 #if CONNECT_WINDOW // ConnectToMeetingWindow, built by another issue (README)
-            await this.OpenWindowAsync<ConnectToMeetingWindow>(null, DispatcherPriority.Input).ConfigureAwait(false);
-#else
-            await Task.CompletedTask;
+                await this.OpenWindowAsync<ConnectToMeetingWindow>(null, DispatcherPriority.Input).ConfigureAwait(false);
 #endif
+            }
         }
 
         /// <summary>
