@@ -502,8 +502,6 @@ namespace DravoVo
                 // afterwards, so every binding shares one command object.
                 if (_ConnectToServerCommand == null)
                 {
-                    // The handler awaited by this command has an empty body, so running it
-                    // completes at once without doing anything.
                     _ConnectToServerCommand = new AsyncRelayCommand(OnConnectToServer);
                 }
 
@@ -517,6 +515,19 @@ namespace DravoVo
         /// <param name="value"></param>
         private async Task OnConnectToServer(object value)
         {
+            // As App.4.xaml.cs's ConnectToMeeting: the local server's meeting when it runs and no
+            // other meeting is joined (its TryConnectToLocalServer is the built CloseRemoteMeeting),
+            // else the meeting dialog.
+            if (ServerMeetingManager.Default.IsStarted && ApplicationManager.Default.CurrentMeeting.IsLocal)
+            {
+                await ClientMeetingManager.Default.CloseRemoteMeeting(true).ConfigureAwait(false);
+            }
+            else
+            {
+#if CONNECT_WINDOW // ConnectToMeetingWindow, built by another issue (README)
+                await this.OpenWindowAsync<ConnectToMeetingWindow>(null, DispatcherPriority.Input).ConfigureAwait(false);
+#endif
+            }
         }
 
         /// <summary>
@@ -619,6 +630,37 @@ namespace DravoVo
         /// to toggle meetings
         /// </summary>
         private AsyncRelayCommand _shareMeetingCommand;
+
+        public AsyncRelayCommand ToggleMagocastCommand => _toggleMagocastCommand ?? (_toggleMagocastCommand = new AsyncRelayCommand(OnToggleMagocast));
+
+        public AsyncRelayCommand ToggleScreencastCommand => _toggleScreencastCommand ?? (_toggleScreencastCommand = new AsyncRelayCommand(value => ToggleScreencastMode()));
+
+        public AsyncRelayCommand OpenCaptureCommand => _OpenCaptureCommand ?? (_OpenCaptureCommand = new AsyncRelayCommand(value => OnPrintCapture()));
+
+        public AsyncRelayCommand ToggleWhiteboardCommand => _toggleWhiteboardCommand ?? (_toggleWhiteboardCommand = new AsyncRelayCommand(OnToggleWhiteboard));
+
+        public AsyncRelayCommand ScreenCaptureCommand => _screenCaptureCommand ?? (_screenCaptureCommand = new AsyncRelayCommand(value => OnScreenCapture()));
+
+        public AsyncRelayCommand ShareMeetingCommand => _shareMeetingCommand ?? (_shareMeetingCommand = new AsyncRelayCommand(value => OnAppShareMeetingOpen()));
+
+        /// <summary>
+        /// Stops the cast that runs (as the meeting's end does, App.5.cs); a cast is started by
+        /// its sender window, which exists nowhere (README).
+        /// </summary>
+        private Task OnToggleMagocast(object value)
+        {
+            if (IsMagoCastActive)
+            {
+                Messenger.Default.Notify("AppStopMagocast");
+                IsMagoCastActive = false;
+            }
+            return Task.CompletedTask;
+        }
+
+        private async Task OnToggleWhiteboard(object value)
+        {
+            await Dispatcher.InvokeAsync(() => { IsWhiteboardActive = !IsWhiteboardActive; }, DispatcherPriority.Send);
+        }
 
         /// <summary>
         /// CancellationTokenSource for ultrasonic actions
