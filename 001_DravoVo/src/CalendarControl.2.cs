@@ -94,6 +94,7 @@ namespace DravoVo
         #endregion
 
         #region Private Methods
+#if OTHER_VERSION // another version's password and details overlays: ShowPasswordOrConnectAsync (left out), PointerPosition, ListBoxEx.GetElementByPosition, Config, HighlightedPlannedMeeting, SetResource, ScrollIntoViewEx and FindParent exist nowhere (README)
         private async void OpenCalendarAccountPassword(object sender, RoutedEventArgs e)
         {
             FrameworkElement element = sender as FrameworkElement;
@@ -245,6 +246,7 @@ namespace DravoVo
                 isClosed = false;
             }
         }
+#endif
         #endregion
     }
 }

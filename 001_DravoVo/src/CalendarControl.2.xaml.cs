@@ -9,10 +9,12 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using DravoVo.Utils;
+#if OTHER_VERSION // the attachment count's namespaces (below)
 using Artefact.Utils;
 using Microsoft.Exchange.WebServices.Data;
-using Newtonsoft.Json;
 using Remago.SOLRITRA.Connectors.Entities;
+#endif
+using Newtonsoft.Json;
 using Task = System.Threading.Tasks.Task;
 
 namespace DravoVo
@@ -26,6 +28,7 @@ namespace DravoVo
         /// Found once through reflection because OnPreviewTouchDown is protected and cannot be
         /// called from outside the element.
         /// </summary>
+#if OTHER_VERSION // another version's free-area start through hand-gesture monitoring (ManipMonitorParameters, AngeloHandHelper, MyMouse, MyControl exist nowhere); ConnectToFreeAreaClick joins the built join (README)
         private static readonly MethodInfo OnPreviewTouchDownMethod =
             typeof(UIElement).GetMethod("OnPreviewTouchDown", BindingFlags.Instance | BindingFlags.NonPublic);
 
@@ -45,21 +48,25 @@ namespace DravoVo
             // Uses CancellationToken.None, so monitoring cannot be cancelled from here.
             await AngeloHandHelper.StartMonitoringAsync(param, CancellationToken.None);
         }
+#endif
 
         // 左右スワイプによるカレンダー切り替え操作
         private void CalendarList_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // スケジュール一覧の切り替わりの際に添付ファイル数を更新する
+#if OTHER_VERSION // the attachment count (below) rests on what exists nowhere (README)
             RefreshAttachmentsCountForSelectedItem(500);
+#endif
             if (CalendarList.SelectedIndex < 0) return;
 
             // 選択中のスケジュールの位置まで横スクロールさせる
             var scrollLength = CalendarList.SelectedIndex * 400; // 400はスケジュール一覧の横サイズ
             var scrollViewer = CalendarList.FindRecursiveChild<ScrollViewerEx>();
             if (scrollViewer is null) return;
-            scrollViewer.ScrollHorizontalTo(scrollLength);
+            scrollViewer.ScrollHorizontalTo(scrollLength, 0.5, Artefact.Animation.AnimationTransitions.SineEaseOut);
         }
 
+#if OTHER_VERSION // the attachment count over EWS: ExchangeServer, EWSUtil, ExItem, PlannedMeeting.ItemId and Meeting.EWSId exist nowhere (.7's REST copy rests on as much that is missing) (README)
         // 指定秒後にスケジュールごとの添付ファイル数を取得して各Borderに表示させる
         private async void RefreshAttachmentsCountForSelectedItem(int delay = 0)
         {
@@ -131,6 +138,7 @@ namespace DravoVo
                 return 0;
             }
         }
+#endif
 
         #region Option
         // スケジュールとスケジュールの空白をリストにまとめたものを返却する

@@ -17,7 +17,9 @@ namespace DravoVo
 	/// </summary>
 	public partial class CalendarControl : UserControl
 	{
+#if OTHER_VERSION // a repeat of the ItemsSource dependency property (CalendarControl.xaml.cs), which LauncherWindow sets
 		public IList<DravoVo.Utils.LauncherItem> ItemsSource { get; set; }
+#endif
 
         // Auto-Update Calendar
 
@@ -30,7 +32,7 @@ namespace DravoVo
 				this.autoUpdateCalendarMeetingTimer?.Stop();
 				try
 				{
-					await this.UpdateCalendarAsync();
+					await this.UpdateData();
 				}
 				catch(OperationCanceledException) { }
 				catch (Exception e)
@@ -69,7 +71,7 @@ namespace DravoVo
 				{
 					try
 					{
-						await this.UpdateCalendarAsync();
+						await this.UpdateData();
 					}
 					catch(OperationCanceledException) { }
 					catch (Exception e)
@@ -100,7 +102,7 @@ namespace DravoVo
 				await Task.Delay(500);
 				this.IsBusy = true;
 				this.CalendarList.ItemsSource = null;
-				await this.UpdateCalendarAsync();
+				await this.UpdateData();
 			}
 			catch(OperationCanceledException) { }
 			catch (Exception ex2)

@@ -13,6 +13,7 @@ using DravoVo.Utils;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows.Interop;
+using System.ComponentModel;
 using Task = System.Threading.Tasks.Task;
 
 namespace DravoVo
@@ -108,11 +109,17 @@ namespace DravoVo
                             skipAutoCancelPlannedMeetingIds.Add(plannedMeeting.Id);
                             // The close offer only appears when the current meeting holds data;
                             // otherwise the whiteboard is just marked inactive.
-                            if (LayerWindow.MeetingHasData(ApplicationManager.Default.CurrentMeeting).Item1)
+                            bool meetingHasData = false;
+#if LAYER_WINDOW // LayerWindow, built by another issue (README)
+                            meetingHasData = LayerWindow.MeetingHasData(ApplicationManager.Default.CurrentMeeting).Item1;
+#endif
+                            if (meetingHasData)
                             {
+#if CONNECT_WINDOW // AutoCloseMeetingWindow, built by another issue (README)
                                 AutoCloseMeetingWindow autoCloseMeeeting = new AutoCloseMeetingWindow();
                                 autoCloseMeeeting.Closing += AutoCloseMeeeting_Closing;
                                 autoCloseMeeeting.Show();
+#endif
                             }
                             else
                             {
@@ -127,6 +134,19 @@ namespace DravoVo
             RefreshWhiteboardButtonDataAndVisibility();
         }
 
+#if CONNECT_WINDOW // AutoCloseMeetingWindow, built by another issue (README)
+        /// <summary>
+        /// The answer to the question whether the current session goes on now that another booking
+        /// is due: No (or the countdown with ForceEndSessionAfterCountdown) ends the session.
+        /// </summary>
+        private void AutoCloseMeeeting_Closing(object sender, CancelEventArgs e)
+        {
+            if ((sender as AutoCloseMeetingWindow)?.Result == false)
+                Messenger.Default.Notify(ApplicationCommands.UserEndMeeting);
+        }
+#endif
+
+#if OTHER_VERSION // a second snap after the list's swipe; HandleSwipe (the list's ScrollViewerEx) snaps it
         private async void CalendarList_ManipulationCompleted(object sender, ManipulationCompletedEventArgs e)
         {
             ScrollViewerEx scrollViewer = CalendarList.FindRecursiveChild<ScrollViewerEx>(null, 10, false);
@@ -135,5 +155,6 @@ namespace DravoVo
             scrollViewer?.ScrollToHorizontalOffset(CalendarList.SelectedIndex * 400);
             await Task.Delay(20); // to make sure UI is updated
         }
+#endif
     }
 }

@@ -89,7 +89,16 @@ namespace DravoVo
                 // if the join throws, it stays detached.
                 ApplicationManager.Default.PropertyChanged -= ApplicationManager_PropertyChanged;
 
-                var joinTask = Messenger.Default.NotifyAsync("AppJoinPlannedMeeting", plannedMeeting, false, new Action<ActionResult<Utils.Meeting>>(resultAction =>
+                // The program's join (App's JoinToMeeting), with the booking's server, meeting id and
+                // PINs.
+                var connection = new ServerConnection
+                {
+                    ServerUrl = plannedMeeting.ServerUrl,
+                    MeetingId = plannedMeeting.ShortId,
+                    PIN = plannedMeeting.ClientPin,
+                    ModeratorPIN = plannedMeeting.ModeratorPin
+                };
+                var joinTask = Messenger.Default.NotifyAsync(ApplicationCommands.JoinToMeeting, connection, false, new Action<ActionResult<Utils.Meeting>>(resultAction =>
                    {
                        if (resultAction.Result != null)
                        {
@@ -123,8 +132,8 @@ namespace DravoVo
         }
 
         /// <summary>
-        /// Shares the click guard, delay and closed check of JoinPlannedMeetingClick, then hands
-        /// off to ConnectToFreeAreaAsync.
+        /// Shares the click guard, delay and closed check of JoinPlannedMeetingClick, then joins
+        /// without a meeting.
         /// </summary>
         private async void ConnectToFreeAreaClick(object sender, RoutedEventArgs e)
         {
@@ -135,7 +144,8 @@ namespace DravoVo
                 await Task.Delay(500);
                 if (isClosed)
                     return;
-                await ConnectToFreeAreaAsync(el);
+                // A free slot: the program's join without a meeting opens the whiteboard here.
+                await Messenger.Default.NotifyAsync(ApplicationCommands.JoinToMeeting, (ServerConnection)null);
             }
             catch { }
             finally

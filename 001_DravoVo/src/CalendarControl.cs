@@ -24,7 +24,11 @@ namespace DravoVo {
     /// <summary>
     /// CalendarControl
     /// </summary>
-    public partial class CalendarControl : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector {
+    public partial class CalendarControl : System.Windows.Controls.UserControl {
+
+        public CalendarControl() {
+            InitializeComponent();
+        }
 
         /// <summary>
         /// async void: an exception thrown after an await is not returned to the caller.
@@ -42,18 +46,21 @@ namespace DravoVo {
             // = 300 on each side. It relies on the UpdateLayout call above having given
             // ActualWidth a value.
             var margin = ((this.ActualWidth / 2) - 200);
+            // The list's template (PART_Panel) is otherwise built only at its first layout, after
+            // this runs.
+            this.CalendarList.ApplyTemplate();
             this.CalendarList.FindRecursiveChildByName<Panel>("PART_Panel", 1000).Margin = new Thickness(margin, 40, margin, 40);
 
             IsBusy = true;
 
-            // The timer is only created and given its Tick handler here. Nothing in this method
-            // starts it.
+            // The timer is created and given its Tick handler here; StartAutoUpdateMeetingTimer
+            // starts it after the first load.
             autoUpdateCalendarMeetingTimer = new DispatcherTimer(DispatcherPriority.ContextIdle)
             {
                 Interval = TimeSpan.FromSeconds(5)
             };
-            autoUpdateCalendarMeetingTimer.Tick += (sx, ex) => UpdateCalendarAsync();
-            Func<Task> startCalendarUpdateAsync = () => UpdateCalendarAsync();
+            autoUpdateCalendarMeetingTimer.Tick += AutoUpdateCalendarMeetingTimer_Tick;
+            Func<Task> startCalendarUpdateAsync = () => UpdateData();
 
             // Gives the control a short pause before the first load. If it was closed during the
             // pause, the load is skipped.
@@ -64,9 +71,11 @@ namespace DravoVo {
                 return;
             }
 
-            await startCalendarUpdateAsync();
+            // The first load: its errors are logged (their text stays on the list), then the timer
+            // starts.
+            StartAutoUpdateMeetingTimer();
 
-            // The control may have closed while the first load ran. Returning here keeps the
+            // The control may have closed during the pause. Returning here keeps the
             // messenger actions, the manipulation handler and the reload button from being set up
             // on a closed control.
             if (isClosed)
@@ -91,7 +100,7 @@ namespace DravoVo {
             // control closes part way.
             IsBusy = false;
 
-            CalendarReloadButton.Click += (sx, ex) => startCalendarUpdateAsync();
+            CalendarReloadButton.Click += RefreshButton_Click;
         }
     }
 }

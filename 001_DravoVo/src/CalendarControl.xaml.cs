@@ -88,6 +88,7 @@ namespace DravoVo
     #endregion
 
     #region Event Handling
+#if OTHER_VERSION // a second start of the control: OnInitialized (CalendarControl.cs) loads and subscribes once (README)
     /// <summary>
     /// Loading the calendar first means the whiteboard handlers are attached only after the first
     /// list exists.
@@ -103,6 +104,7 @@ namespace DravoVo
 
       ApplicationManager.Default.PropertyChanged += this.ApplicationManager_PropertyChanged;
     }
+#endif
 
     /// <summary>
     /// Cancels pending attach work and detaches the global handlers so the singleton
@@ -128,7 +130,7 @@ namespace DravoVo
       this.isClosed = true;
 
       if (App.Current != null)
-        App.Current.PropertyChanged -= this.Application_PropertyChanged;
+        ((App)App.Current).PropertyChanged -= this.Application_PropertyChanged;
 
       ApplicationManager.Default.PropertyChanged -= this.ApplicationManager_PropertyChanged;
     }
@@ -145,6 +147,12 @@ namespace DravoVo
       {
         return;
       }
+
+      // Keeps the 400-unit column centred (OnInitialized's margin) at the control's new width.
+      var margin = Math.Max(0, (newSize.Width / 2) - 200);
+      var panel = this.CalendarList.FindRecursiveChildByName<Panel>("PART_Panel", 1000);
+      if (panel != null)
+        panel.Margin = new Thickness(margin, 40, margin, 40);
 
       // Under 500 the list keeps the smallest height, between 500 and 600 the middle one, and from
       // 600 up the largest.
@@ -179,6 +187,7 @@ namespace DravoVo
     }
     #endregion
 
+#if OTHER_VERSION // another version of the load (UpdateData is built): MeetingExtensions, PersistenceManager, IJournalableMeeting, tenants and LayerWindow.LogMeetings exist nowhere (README)
     private async Task UpdateCalendarAsync()
     {
       await Task.Factory.StartNew
@@ -445,6 +454,7 @@ namespace DravoVo
         }
         );
     }
+#endif
 
     private void Application_PropertyChanged(object s, PropertyChangedEventArgs e)
     {
@@ -453,10 +463,12 @@ namespace DravoVo
         case nameof(App.IsWhiteboardActive):
           // Only when the whiteboard closes: activity time is reset and the button state is
           // rebuilt for the calendar.
-          if (!App.Current.IsWhiteboardActive)
+          if (!((App)App.Current).IsWhiteboardActive)
           {
             this.lastActivityTime = DateTimeOffset.Now;
+#if OTHER_VERSION // the attachment count rests on what exists nowhere (CalendarControl.2.xaml.cs, README)
             this.RefreshAttachmentsCountForSelectedItem(50);
+#endif
             this.RefreshWhiteboardButtonDataAndVisibility();
           }
           break;
@@ -480,9 +492,13 @@ namespace DravoVo
     private void RefreshWhiteboardButtonDataAndVisibility()
     {
       object dataToSet = DependencyProperty.UnsetValue;
+      bool currentMeetingHasData = false;
+#if LAYER_WINDOW // LayerWindow, built by another issue (README)
+      currentMeetingHasData = LayerWindow.CurrentMeetingHasData().Item1;
+#endif
       // A running meeting with data takes precedence: the button then shows the in-use caption
       // with the meeting id.
-      if (LayerWindow.CurrentMeetingHasData().Item1)
+      if (currentMeetingHasData)
       {
         string currentMeetingId = ApplicationManager.Default.CurrentMeeting?.SharedConnection?.MeetingId;
         dataToSet = new LauncherItem
@@ -490,10 +506,11 @@ namespace DravoVo
                         Background = "#FFFFFF",
                         Foreground = "#000000",
                         IconKey = "whiteboard",
-                        Caption = string.Format(LanguageDictionary.Default.GetValue("WhiteboardInUse"), currentMeetingId),
-                        Id = "LauncherDrawingWhiteboard"
+                        Name = string.Format(LanguageDictionary.Default.GetValue("WhiteboardInUse"), currentMeetingId),
+                        Command = LauncherCommands.DrawingWhiteboard
                       };
       }
+#if OTHER_VERSION // another version's whiteboard button on the current booking: IsFreeAreaMeeting, HandleAction and SetWhiteboardLicenseType exist nowhere (README)
       else if (this.hasSolritraServer &&
                ApplicationManager.Default.MeetingType == default(MeetingType))
       {
@@ -526,6 +543,7 @@ namespace DravoVo
           }
         }
       }
+#endif
 
       SetWhiteboardButtonData(dataToSet);
       this.RefreshWhiteboardButtonVisibility();
@@ -567,7 +585,7 @@ namespace DravoVo
         {
           dataToSet = false;
         }
-        else if (ApplicationManager.Default.MeetingType == MeetingType.Server)
+        else if (ApplicationManager.Default.CurrentMeeting?.Type == MeetingType.Server)
         {
           // for any type of client
           dataToSet = false;
@@ -626,6 +644,7 @@ namespace DravoVo
       return calendarList.IndexOf(currentMeeting);
     }
 
+#if OTHER_VERSION // another version's tile gestures, password popup and connect buttons: CanLicenseIsActivateLogicPlausible, MeetingLicenseType, CurrentView, DublicateWhiteboardExtensions, SecurityPasswordAsync, LicenseConnectPasswordPopup, PerformClick, TokenPassword, HandleAction and SetWhiteboardLicenseType exist nowhere; the list joins through JoinPlannedMeetingClick and ConnectToFreeAreaClick (README)
     private void ControlManipulationDelta(object sender, ManipulationDeltaEventArgs e)
     {
       if (!e.CanLicenseIsActivateLogicPlausible()) return;
@@ -746,5 +765,6 @@ namespace DravoVo
     {
       this.HandleAction(() => this.SetWhiteboardLicenseType());
     }
+#endif
   }
 }

@@ -247,6 +247,8 @@ namespace DravoVo.Utils
                 {
                     if (serviceCreationCTS != null)
                     {
+                        // Registers the service the settings now choose and tells the calendar.
+                        CalendarServiceType_Changed(tsk);
                         OnPropertyChanged(nameof(HasCalendar));
                     }
                 }, default(CancellationToken), TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.FromCurrentSynchronizationContext());

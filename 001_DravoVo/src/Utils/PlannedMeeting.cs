@@ -151,6 +151,20 @@ namespace DravoVo.Utils
             get; set;
         }
 
+        /// <summary>
+        /// The booking (or free slot) in progress now: started, and not ended; one without an end
+        /// runs on.
+        /// </summary>
+        [JsonIgnore]
+        public bool IsRunning =>
+            Scheduled != null && Scheduled.Start <= DateTimeOffset.Now && (Scheduled.End == null || Scheduled.End > DateTimeOffset.Now);
+
+        /// <summary>
+        /// A booking (or free slot) that starts later.
+        /// </summary>
+        [JsonIgnore]
+        public bool IsUpcoming => Scheduled != null && Scheduled.Start > DateTimeOffset.Now;
+
 
         /// <summary>
         /// This is computed from JoinOnlineType on each read, so changing JoinOnlineType changes

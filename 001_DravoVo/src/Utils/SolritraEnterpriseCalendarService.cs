@@ -68,11 +68,11 @@ namespace DravoVo.Utils
                 var data = new FormUrlEncodedContent(new[]
                 {
                             new KeyValuePair<string, string>("grant_type", "password"),
-                            new KeyValuePair<string, string>("username", ApplicationManager.Default.SOLRITRACalendarUser),
-                            new KeyValuePair<string, string>("password", ApplicationManager.Default.SOLRITRACalendarUserPassword)
+                            new KeyValuePair<string, string>("username", _userName),
+                            new KeyValuePair<string, string>("password", _userPassword)
                         });
 
-                var response = await client.PostAsync(ApplicationManager.Default.SOLRITRACalendarServerUrl.TrimEnd('/') + "/token", data, cancel);
+                var response = await client.PostAsync(_serverUrl.TrimEnd('/') + "/token", data, cancel);
 
                 if (response.IsSuccessStatusCode)
                 {
