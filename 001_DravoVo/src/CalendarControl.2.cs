@@ -76,12 +76,12 @@ namespace DravoVo
 
                 if (pendingScrollViewer.OutboundY > 0)
                 {
-                    Artefact.Animation.ArtefactAnimator.AddEase(this, ScrollViewerEx.OutboundYProperty, 0, 0.3, Artefact.Animation.AnimationTransitions.SineEaseOut);
+                    Artefact.Animation.ArtefactAnimator.AddEase(pendingScrollViewer, ScrollViewerEx.OutboundYProperty, 0, 0.3, Artefact.Animation.AnimationTransitions.SineEaseOut);
                 }
 
                 if (pendingScrollViewer.OutboundX > 0)
                 {
-                    Artefact.Animation.ArtefactAnimator.AddEase(this, ScrollViewerEx.OutboundXProperty, 0, 0.3, Artefact.Animation.AnimationTransitions.SineEaseOut);
+                    Artefact.Animation.ArtefactAnimator.AddEase(pendingScrollViewer, ScrollViewerEx.OutboundXProperty, 0, 0.3, Artefact.Animation.AnimationTransitions.SineEaseOut);
                 }
             }
 

@@ -280,8 +280,9 @@ namespace DravoVo
         private FrameworkElement GetWhiteboardButton()
         {
             // The share button is found by its command, matched without regard to case. With no
-            // such item, the method returns null and nothing is set.
-            var item = ItemsSource.FirstOrDefault(i => string.IsNullOrEmpty(i.Command) == false && i.Command.ToLowerInvariant() == "whiteboardsendscreen");
+            // such item (or no tiles yet: the launcher sets them after the control starts), the
+            // method returns null and nothing is set.
+            var item = ItemsSource?.FirstOrDefault(i => string.IsNullOrEmpty(i.Command) == false && i.Command.ToLowerInvariant() == "whiteboardsendscreen");
             if (item is null)
                 return null;
 
