@@ -54,9 +54,7 @@ namespace DravoVo
         private void CalendarList_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // スケジュール一覧の切り替わりの際に添付ファイル数を更新する
-#if OTHER_VERSION // the attachment count (below) rests on what exists nowhere (README)
-            RefreshAttachmentsCountForSelectedItem(500);
-#endif
+            UpdateAttachmentIndicator(500);
             if (CalendarList.SelectedIndex < 0) return;
 
             // 選択中のスケジュールの位置まで横スクロールさせる
@@ -66,7 +64,7 @@ namespace DravoVo
             scrollViewer.ScrollHorizontalTo(scrollLength, 0.5, Artefact.Animation.AnimationTransitions.SineEaseOut);
         }
 
-#if OTHER_VERSION // the attachment count over EWS: ExchangeServer, EWSUtil, ExItem, PlannedMeeting.ItemId and Meeting.EWSId exist nowhere (.7's REST copy rests on as much that is missing) (README)
+#if OTHER_VERSION // another version of the attachment count (UpdateAttachmentIndicator, .7, is built over the meeting server's document count, .3.cs), over EWS: ExchangeServer, EWSUtil, ExItem, PlannedMeeting.ItemId and Meeting.EWSId exist nowhere (README)
         // 指定秒後にスケジュールごとの添付ファイル数を取得して各Borderに表示させる
         private async void RefreshAttachmentsCountForSelectedItem(int delay = 0)
         {

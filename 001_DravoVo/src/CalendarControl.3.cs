@@ -10,6 +10,7 @@ using System.Windows.Controls;
 using System.Windows.Media.Animation;
 
 using DravoVo.Utils;
+using MeetingTokenDelegatingHandler = SOLRITRA.Core.Http.MeetingTokenDelegatingHandler;
 
 namespace DravoVo
 {

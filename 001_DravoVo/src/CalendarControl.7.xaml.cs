@@ -53,7 +53,8 @@ namespace DravoVo
                 }
                 else
                 {
-                    attachmentCount = await GetMeetingAttachmentsCountAsync(meeting, cancel);
+                    // The meeting server's count of the booking's documents (CalendarControl.3.cs).
+                    attachmentCount = await GetMeetingDocumentCountAsync(meeting, cancel);
                 }
 
                 var meetingContainer = GetContainerFromPlannedMeeting(meeting);
@@ -85,6 +86,7 @@ namespace DravoVo
             }
         }
 
+#if OTHER_VERSION // another version's count from an attachments service: PlannedMeeting.Attachments, SafeConfigureAwait, ObtainAuthFromWAM, ObtainAuthFromMeeting, AttachmentCountRequest, WhoAmI, MeetingAttachmentsUrl and StringToSHA512 exist nowhere (README)
         private async Task<int> GetMeetingAttachmentsCountAsync(PlannedMeeting meeting, CancellationToken cancel)
         {
             try
@@ -152,5 +154,6 @@ namespace DravoVo
                 return 0;
             }
         }
+#endif
     }
 }

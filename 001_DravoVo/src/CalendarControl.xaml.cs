@@ -466,9 +466,7 @@ namespace DravoVo
           if (!((App)App.Current).IsWhiteboardActive)
           {
             this.lastActivityTime = DateTimeOffset.Now;
-#if OTHER_VERSION // the attachment count rests on what exists nowhere (CalendarControl.2.xaml.cs, README)
-            this.RefreshAttachmentsCountForSelectedItem(50);
-#endif
+            this.UpdateAttachmentIndicator(50);
             this.RefreshWhiteboardButtonDataAndVisibility();
           }
           break;
