@@ -136,6 +136,10 @@ namespace DravoVo
                 return Task.CompletedTask;
             }));
 #endif
+            // A planned meeting (a calendar booking, a shared meeting) joins through the join above,
+            // with its server, meeting id and PINs.
+            Messenger.Default.RegisterAction(this, "AppJoinPlannedMeeting", new Func<PlannedMeeting, bool, Action<ActionResult<Meeting>>, CancellationToken, bool, Task>((pm, s, oc, t, isPin) =>
+                TryJoinToMeetingAsync(new ServerConnection { ServerUrl = pm.ServerUrl, MeetingId = pm.ShortId, PIN = pm.ClientPin, ModeratorPIN = pm.ModeratorPin }, s, oc, t, false)));
         }
     }
 }

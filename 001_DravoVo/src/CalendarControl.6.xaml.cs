@@ -89,16 +89,7 @@ namespace DravoVo
                 // if the join throws, it stays detached.
                 ApplicationManager.Default.PropertyChanged -= ApplicationManager_PropertyChanged;
 
-                // The program's join (App's JoinToMeeting), with the booking's server, meeting id and
-                // PINs.
-                var connection = new ServerConnection
-                {
-                    ServerUrl = plannedMeeting.ServerUrl,
-                    MeetingId = plannedMeeting.ShortId,
-                    PIN = plannedMeeting.ClientPin,
-                    ModeratorPIN = plannedMeeting.ModeratorPin
-                };
-                var joinTask = Messenger.Default.NotifyAsync(ApplicationCommands.JoinToMeeting, connection, false, new Action<ActionResult<Utils.Meeting>>(resultAction =>
+                var joinTask = Messenger.Default.NotifyAsync("AppJoinPlannedMeeting", plannedMeeting, false, new Action<ActionResult<Utils.Meeting>>(resultAction =>
                    {
                        if (resultAction.Result != null)
                        {
