@@ -123,8 +123,8 @@ namespace DravoVo
         }
 
         /// <summary>
-        /// Shares the click guard, delay and closed check of JoinPlannedMeetingClick, then hands
-        /// off to ConnectToFreeAreaAsync.
+        /// Shares the click guard, delay and closed check of JoinPlannedMeetingClick, then joins
+        /// without a meeting.
         /// </summary>
         private async void ConnectToFreeAreaClick(object sender, RoutedEventArgs e)
         {
@@ -135,7 +135,8 @@ namespace DravoVo
                 await Task.Delay(500);
                 if (isClosed)
                     return;
-                await ConnectToFreeAreaAsync(el);
+                // A free slot: the program's join without a meeting opens the whiteboard here.
+                await Messenger.Default.NotifyAsync(ApplicationCommands.JoinToMeeting, (ServerConnection)null);
             }
             catch { }
             finally
