@@ -90,6 +90,7 @@ namespace DravoVo
             }).ConfigureAwait(false);
         }
 
+#if LAYER_WINDOW // App.PrintBitmap, written with the LayerWindow screens by another issue (README)
         public async Task ScreenshotToPrinterAsync()
         {
             Rectangle screenBounds = ApplicationManager.Default.ScreenBounds;
@@ -108,5 +109,6 @@ namespace DravoVo
                 }
             }).ConfigureAwait(false);
         }
+#endif
     }
 }

@@ -136,6 +136,8 @@ namespace DravoVo
                 return Task.CompletedTask;
             }));
 #endif
+            // The voice commands and the screenshot messages that open windows (AppOpenWindow.cs).
+            RegisterWindowCommands();
         }
     }
 }

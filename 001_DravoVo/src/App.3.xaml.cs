@@ -335,15 +335,12 @@ namespace DravoVo
             return (bool)action.Result;
         }
 
-#if OTHER_VERSION
         public static Bitmap GetBitmapScreenshot(DrawingRectangle bounds, bool showFeedback = true)
         {
             Bitmap screenshot = null;
             try
             {
                 Messenger.Default.Notify("AppScreencaptureStarted");
-
-                App.Current.ThrowScreenshotNotification();
 
                 screenshot = SystemUtils.CaptureScreen(bounds.Left, bounds.Top, bounds.Width, bounds.Height);
             }
@@ -371,8 +368,6 @@ namespace DravoVo
                 // Screenshot
                 var bounds = ApplicationManager.Default.ScreenBounds;
 
-                App.Current.ThrowScreenshotNotification();
-
                 var screenshot = SystemUtils.CaptureScreen(bounds.Left, bounds.Top, bounds.Width, bounds.Height);
 
                 try
@@ -396,7 +391,6 @@ namespace DravoVo
                 Messenger.Default.Notify("AppScreencaptureEnded");
             }
         }
-#endif
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private Task RunPipeServerAsync()

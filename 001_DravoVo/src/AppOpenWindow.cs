@@ -11,6 +11,36 @@ namespace DravoVo
     public partial class App
     {
         /// <summary>
+        /// The messages that open or close a window or act on the screen: the voice commands that
+        /// VoiceManager sends under their command names, and the screenshot and print requests.
+        /// </summary>
+        private void RegisterWindowCommands()
+        {
+            Messenger.Default.RegisterAction(this, VoiceCommands.WindowTextNoteOpen, new Action(OpenNoteWindow));
+            Messenger.Default.RegisterAction(this, VoiceCommands.WindowTextNoteClose, new Action(CloseNoteWindow));
+            Messenger.Default.RegisterAction(this, VoiceCommands.WindowVoiceCommandsOpen, new Action(() => OpenVoiceCommands(null)));
+            Messenger.Default.RegisterAction(this, VoiceCommands.DrawingWhiteboard, new Action(ActivateWhiteboard));
+            Messenger.Default.RegisterAction(this, VoiceCommands.DrawingCloseWhiteboard, new Action(CloseWhiteboard));
+            Messenger.Default.RegisterAction(this, VoiceCommands.OpenKeyboard, new Func<Task>(() => OnShowKeyboard(null)));
+            Messenger.Default.RegisterAction(this, VoiceCommands.Clipping, new Action(OpenSnipping));
+            Messenger.Default.RegisterAction(this, VoiceCommands.ApplicationExit, new Action(ExitApplication));
+            Messenger.Default.RegisterAction(this, ApplicationCommands.ScreenCapture, new Func<Task>(StartScreenCaptureAsync));
+#if LAYER_WINDOW // App.PrintBitmap, written with the LayerWindow screens by another issue (README)
+            Messenger.Default.RegisterAction(this, ApplicationCommands.PrintScreen, new Func<Task>(StartPrintScreenAsync));
+#endif
+#if SETTING_WINDOW // SettingWindow, built by another issue (README)
+            Messenger.Default.RegisterAction(this, VoiceCommands.WindowSettingOpen, new Action(() => OpenSettings(null)));
+#endif
+#if RECAP_WINDOW // DocumentsWindow, built by another issue (README)
+            Messenger.Default.RegisterAction(this, VoiceCommands.WindowDocumentsOpen, new Action(OpenDocumentWindow));
+#endif
+#if LAUNCHER_WINDOW // LauncherWindow, built by another issue (README)
+            Messenger.Default.RegisterAction(this, VoiceCommands.LauncherOpen, new Action(OpenLauncherWindow));
+#endif
+        }
+
+#if OTHER_VERSION // another version's member, resting on ShowSingleWindow and window types that exist nowhere; nothing calls it (README)
+        /// <summary>
         /// Only window types in singleWindowsType are shown; any other window passed in is silently
         /// ignored. Windows in alwaysActiveWindows are handed to ShowSingleWindow along with that
         /// list.
@@ -39,11 +69,14 @@ namespace DravoVo
             // Invoke blocks the caller until the window has been shown on the UI thread.
             Application.Current.Dispatcher.Invoke(() => ShowSingleWindow(win, singleWindowsType, alwaysActiveWindows), DispatcherPriority.Send);
         }
+#endif
 
+#if SETTING_WINDOW // SettingWindow, built by another issue (README)
         private void OpenSettings(System.Windows.Forms.MenuItem settingItem)
         {
             OpenWindowAsync<SettingWindow>(settingItem, DispatcherPriority.Input).Forget(true);
         }
+#endif
 
         private void OpenVoiceCommands(System.Windows.Forms.MenuItem voiceCommandsItem)
         {
@@ -60,21 +93,27 @@ namespace DravoVo
             CloseWindowAsync<TextNoteWindow>(DispatcherPriority.Input, null).Forget(true);
         }
 
+#if CONNECT_WINDOW // ShareMeetingWindow, built by another issue (README)
         private void OpenMeetingShareWindow()
         {
             OpenWindowAsync<ShareMeetingWindow>(null, DispatcherPriority.Input).Forget(true);
         }
+#endif
 
+#if RECAP_WINDOW // DocumentsWindow, built by another issue (README)
         private void OpenDocumentWindow()
         {
             OpenWindowAsync<DocumentsWindow>(null, DispatcherPriority.Input).Forget(true);
         }
+#endif
 
+#if OTHER_VERSION // another version's member, resting on an OpenFileExplorer that exists nowhere; nothing calls it (README)
         private void OpenFileExplorerWindow(string filePath)
         {
             // InvokeAsync returns at once, without waiting for the explorer to open.
             Application.Current.Dispatcher.InvokeAsync(() => OpenFileExplorer(filePath), DispatcherPriority.Send);
         }
+#endif
 
         private void OpenSnipping()
         {
@@ -88,6 +127,7 @@ namespace DravoVo
             Application.Current.Dispatcher.InvokeAsync(() => { IsWhiteboardActive = false; }, DispatcherPriority.Normal);
         }
 
+#if OTHER_VERSION // another version's members, resting on ApplyStateValue and ApplyDesktopMenu that exist nowhere; nothing calls them (README)
         private void ApplyState(bool value)
         {
             Application.Current.Dispatcher.InvokeAsync(() => ApplyStateValue(value), DispatcherPriority.Send);
@@ -97,6 +137,7 @@ namespace DravoVo
         {
             Application.Current.Dispatcher.InvokeAsync(() => ApplyDesktopMenu(value), DispatcherPriority.Send);
         }
+#endif
 
         private void ActivateWhiteboard()
         {
@@ -125,19 +166,24 @@ namespace DravoVo
 
         private Task StartScreenCaptureAsync()
         {
-            return ScreenCaptureAsync(true);
+            return TakeScreenshotAsync(true);
         }
 
+#if LAYER_WINDOW // App.PrintBitmap, written with the LayerWindow screens by another issue (README)
         private Task StartPrintScreenAsync()
         {
-            return PrintScreenAsync();
+            return ScreenshotToPrinterAsync();
         }
+#endif
 
+#if LAUNCHER_WINDOW // LauncherWindow, built by another issue (README)
         private void OpenLauncherWindow()
         {
             OpenWindowAsync<LauncherWindow>(null, DispatcherPriority.Input).Forget(true);
         }
+#endif
 
+#if OTHER_VERSION // another version's member, resting on CloseAllWindow (App.5.cs, left out); nothing calls it (README)
         /// <summary>
         /// Invoke is synchronous, so the windows have been closed by the time this returns. Windows
         /// in excludeWindows are left open.
@@ -149,7 +195,9 @@ namespace DravoVo
                 CloseAllWindow(excludeWindows);
             }, DispatcherPriority.Send);
         }
+#endif
 
+#if LAYER_WINDOW // DrawingMode.Off, written with the LayerWindow screens by another issue (README)
         /// <summary>
         /// Reacts only to ApplicationManager's DrawingMode changing to Off; every other module,
         /// property or mode is ignored.
@@ -166,6 +214,7 @@ namespace DravoVo
                 }
             }
         }
+#endif
 
         private void PressEscape(LauncherItem item)
         {

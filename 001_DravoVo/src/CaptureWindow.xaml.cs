@@ -14,6 +14,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Artefact.Animation;
 using DravoVo.Utils;
+using MediaCaptureWPF;
 using Windows.Devices.Enumeration;
 using Windows.Media.Capture;
 using Windows.Media.Devices;

@@ -6,7 +6,6 @@ using System.Windows.Shapes;
 using DravoVo.Utils;
 using Artefact.Animation;
 using System.Windows.Interop;
-using Artefact.HTML;
 
 namespace DravoVo
 {
@@ -41,13 +40,13 @@ namespace DravoVo
             // it.
             WindowState = WindowState.Normal;
 
-            int flag = SWP.SWP_NOACTIVATE | SWP.SWP_NOZORDER | SWP.SWP_NOOWNERZORDER;
+            uint flag = (uint)(SystemUtils.SetWindowPosFlags.SWP_NOACTIVATE | SystemUtils.SetWindowPosFlags.SWP_NOZORDER | SystemUtils.SetWindowPosFlags.SWP_NOOWNERZORDER);
             // Sets position and size without activating the window or changing its z-order, so
             // focus stays with the window the user was in.
             SystemUtils.SetWindowPos(handle, 0, left, top, width, height, flag);            
-            uint windowAttibutes = SystemUtils.GetWindowLong(handle, GWL.GWL_EXSTYLE);
+            uint windowAttibutes = SystemUtils.GetWindowLong(handle, SystemUtils.GWL_EXSTYLE);
             // Tool-window style keeps the flash out of the taskbar and the Alt+Tab list.
-            SystemUtils.SetWindowLong(handle, GWL.GWL_EXSTYLE, windowAttibutes | WS.WS_EX_TOOLWINDOW);
+            SystemUtils.SetWindowLong(handle, SystemUtils.GWL_EXSTYLE, windowAttibutes | SystemUtils.Base.WS_EX_TOOLWINDOW);
         }
 
         private void Window_Loaded(object sender, EventArgs e)

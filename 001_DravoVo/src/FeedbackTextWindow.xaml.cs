@@ -6,7 +6,6 @@ using System.Windows.Shapes;
 using DravoVo.Utils;
 using Artefact.Animation;
 using System.Windows.Interop;
-using Artefact.HTML;
 
 namespace DravoVo
 {
@@ -37,11 +36,11 @@ namespace DravoVo
             IntPtr handle = new System.Windows.Interop.WindowInteropHelper(this).Handle;
 
             // Changing window properties.
-            uint windowAttibutes = SystemUtils.GetWindowLong(handle, GWL.GWL_EXSTYLE);
+            uint windowAttibutes = SystemUtils.GetWindowLong(handle, SystemUtils.GWL_EXSTYLE);
             // Click-through plus tool-window style keeps the notice from taking input or showing
             // in the taskbar; set here because the handle exists only from this point.
-            SystemUtils.SetWindowLong(handle, GWL.GWL_EXSTYLE,
-                windowAttibutes | WS_EX_TRANSPARENT | WS.WS_EX_TOOLWINDOW);
+            SystemUtils.SetWindowLong(handle, SystemUtils.GWL_EXSTYLE,
+                windowAttibutes | WS_EX_TRANSPARENT | SystemUtils.Base.WS_EX_TOOLWINDOW);
 
         }
 
@@ -58,7 +57,7 @@ namespace DravoVo
             // Centres horizontally within the screen bounds; the result is divided by the DPI
             // factor below, so the window keeps its top-left 20 units down.
             double x = rt.Left + (rt.Width * dpiFactor - this.ActualWidth) / 2;
-            int flag = SWP.SWP_NOACTIVATE | SWP.SWP_NOZORDER | SWP.SWP_NOOWNERZORDER | SWP.SWP_NOSIZE;
+            uint flag = (uint)(SystemUtils.SetWindowPosFlags.SWP_NOACTIVATE | SystemUtils.SetWindowPosFlags.SWP_NOZORDER | SystemUtils.SetWindowPosFlags.SWP_NOOWNERZORDER | SystemUtils.SetWindowPosFlags.SWP_NOSIZE);
             // NOSIZE and NOZORDER make the zero size and zero insert-after arguments ignored; only
             // the position changes.
             SystemUtils.SetWindowPos(handle, 0, (int)(x / dpiFactor), (int)(20 / dpiFactor),0,0, flag);

@@ -39,6 +39,12 @@ namespace DravoVo
         private bool isMoving;
         private Point startPoint;
 
+        public SnippingWindow()
+        {
+            InitializeComponent();
+            overlayBackground = new SolidColorBrush(Color.FromArgb(0x80, 0, 0, 0));
+        }
+
         protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
         {
             base.OnMouseLeftButtonDown(e);

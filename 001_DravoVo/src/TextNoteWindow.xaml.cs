@@ -21,7 +21,7 @@ namespace DravoVo
         private StringBuilder speechStringBuilder;
         private CancellationTokenSource speechCTS;
         private Thread speechThread;
-        private SingleSemaphore speechLock = new SingleSemaphore(1);
+        private SingleSemaphore speechLock = new SingleSemaphore();
         private string currentSelectedLanguage;
         private List<string> closePhrases;
         private List<string> savePhrases;
@@ -61,6 +61,11 @@ namespace DravoVo
         {
             get { return (bool)GetValue(IsPrivacyErrorProperty); }
             private set { SetValue(IsPrivacyErrorProperty, value); }
+        }
+
+        public TextNoteWindow()
+        {
+            InitializeComponent();
         }
 
         protected override void OnLoaded()
@@ -409,7 +414,7 @@ namespace DravoVo
             }
             catch (Exception ex)
             {
-                Log.Error(ex);
+                this.Log()?.Error(ex);
                 string status = LanguageDictionary.Default.GetValue("SpeechError") + ex.Message;
                 this.UiThreadRun(() => this.Status = status);
             }

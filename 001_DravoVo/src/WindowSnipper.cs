@@ -7,8 +7,7 @@ namespace DravoVo
 {
     /// <summary>
     /// Opens the screen snipping window, or closes it when it is open. The window is the
-    /// program's SnippingWindow, found by name so that this compiles before that screen does;
-    /// until it is in the program, nothing opens and the toggle answers false.
+    /// program's SnippingWindow, found by name; without it the toggle answers false.
     /// </summary>
     public static class WindowSnipper
     {
