@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 
 namespace DravoVo.Utils
 {
@@ -149,6 +152,75 @@ namespace DravoVo.Utils
                 _isPaused = value;
                 OnPropertyChanged("IsPaused");
             }
+        }
+
+        /// <summary>
+        /// The entry for a phrase the recognizer heard under a command tag; null when no entry
+        /// has that command or its phrase is paused (in stopKeys).
+        /// </summary>
+        public static PhraseCommand Find(IEnumerable<PhraseCommand> dictionary, ICollection<string> stopKeys, string key, string text)
+        {
+            // Several phrases share one command tag. An entry whose phrase equals the
+            // recognized text is preferred, otherwise the first entry in dictionary order is
+            // used. Variable entries are never matched.
+            var command = dictionary
+                .Where(item => !item.IsVariable && string.Equals(item.Command, key, StringComparison.OrdinalIgnoreCase))
+                .OrderBy(item => string.Equals(item.Phrase, text, StringComparison.OrdinalIgnoreCase) ? 0 : 1)
+                .FirstOrDefault();
+
+            if (command == null) return null;
+
+            // Paused phrases are dropped here, even though the grammar may still recognize
+            // them.
+            if (stopKeys != null && stopKeys.Contains(command.Phrase)) return null;
+
+            return command;
+        }
+
+        /// <summary>
+        /// The commands of a voice_commands file, one entry a phrase in the file's order; the
+        /// phrases of one command share its Index. A phrase in stopKeys is paused. No file gives
+        /// no commands.
+        /// </summary>
+        public static List<PhraseCommand> Read(string path, ICollection<string> stopKeys)
+        {
+            var commands = new List<PhraseCommand>();
+            int index = 0;
+
+            if (File.Exists(path))
+            {
+                XDocument xdoc = XDocument.Load(path);
+
+                xdoc.Root.Elements("Command").ForEach(item =>
+                {
+                    // Only the first phrase of each command is shown. Later phrases are hidden
+                    // synonyms that share the same Index.
+                    int i = 0;
+                    foreach (var element in item.Element("Phrases").Elements("Phrase"))
+                    {
+                        commands.Add(new PhraseCommand
+                        {
+                            Index = index,
+                            Phrase = element.Value,
+                            PhraseLabel = item.Element("PhraseLabel")?.Value,
+                            Description = item.Element("Description")?.Value,
+                            Command = item.Element("Command").Value,
+                            CommandParameter = (string)item.Element("CommandParameter")?.Value,
+                            Response = item.Element("Response")?.Value,
+                            ResponseLabel = (string)item.Element("ResponseLabel")?.Value,
+                            IsHidden = Convert.ToBoolean((string)item.Element("IsHidden")?.Value) || i > 0,
+                            IsPaused = stopKeys?.Contains(element.Value) ?? false
+                        }
+                        );
+
+                        i++;
+                    }
+
+                    index++;
+                });
+            }
+
+            return commands;
         }
     }
 

@@ -355,19 +355,9 @@ namespace DravoVo.Utils
                 // becomes 73. With the default level of 25 it passes.
                 int confidence = (int)(args.Result.RawConfidence * 100);
 
-                // Several phrases share one command tag. An entry whose phrase equals the
-                // recognized text is preferred, otherwise the first entry in dictionary order is
-                // used. Variable entries are never matched.
-                var command = Dictionary.Snapshot
-                    .Where(item => !item.IsVariable && string.Equals(item.Command, key, StringComparison.OrdinalIgnoreCase))
-                    .OrderBy(item => string.Equals(item.Phrase, text, StringComparison.OrdinalIgnoreCase) ? 0 : 1)
-                    .FirstOrDefault();
+                var command = PhraseCommand.Find(Dictionary.Snapshot, StopKeys, key, text);
 
                 if (command == null) return;
-
-                // Paused phrases are dropped here, even though the grammar may still recognize
-                // them.
-                if (StopKeys != null && StopKeys.Contains(command.Phrase)) return;
 
                 var detectedCommand = new DetectedPhraseCommand();
                 detectedCommand.CopyPropertiesFrom(command);
@@ -594,41 +584,7 @@ namespace DravoVo.Utils
                 // "en.xml".
                 string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"voice_commands", culture.TwoLetterISOLanguageName + ".xml");
 
-                var commands = new List<PhraseCommand>();
-                int index = 0;
-
-                if (File.Exists(path))
-                {
-                    XDocument xdoc = XDocument.Load(path);
-
-                    xdoc.Root.Elements("Command").ForEach(item =>
-                    {
-                        // Only the first phrase of each command is shown. Later phrases are hidden
-                        // synonyms that share the same Index.
-                        int i = 0;
-                        foreach (var element in item.Element("Phrases").Elements("Phrase"))
-                        {
-                            commands.Add(new PhraseCommand
-                            {
-                                Index = index,
-                                Phrase = element.Value,
-                                PhraseLabel = item.Element("PhraseLabel")?.Value,
-                                Description = item.Element("Description")?.Value,
-                                Command = item.Element("Command").Value,
-                                CommandParameter = (string)item.Element("CommandParameter")?.Value,
-                                Response = item.Element("Response")?.Value,
-                                ResponseLabel = (string)item.Element("ResponseLabel")?.Value,
-                                IsHidden = Convert.ToBoolean((string)item.Element("IsHidden")?.Value) || i > 0,
-                                IsPaused = StopKeys?.Contains(element.Value) ?? false
-                            }
-                            );
-
-                            i++;
-                        }
-
-                        index++;
-                    });
-                }
+                var commands = PhraseCommand.Read(path, StopKeys);
 
                 // Commands are removed for features that are unavailable now. A later change of
                 // those features triggers a rebuild.
