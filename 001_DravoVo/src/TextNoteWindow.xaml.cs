@@ -305,13 +305,12 @@ namespace DravoVo
                                     }
                                     else if (mode == CommandFeedback.Text)
                                     {
-                                        // Text feedback reads the WindowNote* commands and their
-                                        // ResponseLabel, while speech feedback reads
-                                        // WindowTextNote* and Response.
+                                        // Text feedback shows the same commands' ResponseLabel,
+                                        // speech feedback says their Response.
                                         if (ex.Parameter == CommandType.Save)
-                                            responseMessage = voiceManager.Dictionary.Snapshot.Where(p => !p.IsVariable && p.Command == "WindowNoteSave").Select(p => p.ResponseLabel).FirstOrDefault();
+                                            responseMessage = voiceManager.Dictionary.Snapshot.Where(p => !p.IsVariable && p.Command == "WindowTextNoteSave").Select(p => p.ResponseLabel).FirstOrDefault();
                                         else if (ex.Parameter == CommandType.Close)
-                                            responseMessage = voiceManager.Dictionary.Snapshot.Where(p => !p.IsVariable && p.Command == "WindowNoteClose").Select(p => p.ResponseLabel).FirstOrDefault();
+                                            responseMessage = voiceManager.Dictionary.Snapshot.Where(p => !p.IsVariable && p.Command == "WindowTextNoteClose").Select(p => p.ResponseLabel).FirstOrDefault();
                                     }
                                 });
 
