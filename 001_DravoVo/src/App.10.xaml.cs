@@ -92,7 +92,7 @@ namespace DravoVo
             }).ConfigureAwait(false);
         }
 
-#if OTHER_VERSION // PrintBitmap exists nowhere; nothing calls it (README)
+#if LAYER_WINDOW // App.PrintBitmap, written with the LayerWindow screens by another issue (README)
         public async Task ScreenshotToPrinterAsync()
         {
             Rectangle screenBounds = ApplicationManager.Default.ScreenBounds;

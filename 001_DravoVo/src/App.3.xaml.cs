@@ -363,7 +363,6 @@ namespace DravoVo
             return screenshot;
         }
 
-#if OTHER_VERSION // another version's cropped screenshot; ThrowScreenshotNotification exists nowhere and nothing calls it (README)
         public static Bitmap GetBitmapScreenshot(Screen screen, DrawingRectangle cropRect)
         {
             try
@@ -372,8 +371,6 @@ namespace DravoVo
 
                 // Screenshot
                 var bounds = ApplicationManager.Default.ScreenBounds;
-
-                App.Current.ThrowScreenshotNotification();
 
                 var screenshot = SystemUtils.CaptureScreen(bounds.Left, bounds.Top, bounds.Width, bounds.Height);
 
@@ -398,7 +395,6 @@ namespace DravoVo
                 Messenger.Default.Notify("AppScreencaptureEnded");
             }
         }
-#endif
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private Task RunPipeServerAsync()

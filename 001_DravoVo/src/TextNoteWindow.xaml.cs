@@ -21,7 +21,7 @@ namespace DravoVo
         private StringBuilder speechStringBuilder;
         private CancellationTokenSource speechCTS;
         private Thread speechThread;
-        private SingleSemaphore speechLock = new SingleSemaphore(1);
+        private SingleSemaphore speechLock = new SingleSemaphore();
         private string currentSelectedLanguage;
         private List<string> closePhrases;
         private List<string> savePhrases;
@@ -61,6 +61,11 @@ namespace DravoVo
         {
             get { return (bool)GetValue(IsPrivacyErrorProperty); }
             private set { SetValue(IsPrivacyErrorProperty, value); }
+        }
+
+        public TextNoteWindow()
+        {
+            InitializeComponent();
         }
 
         protected override void OnLoaded()
@@ -300,13 +305,12 @@ namespace DravoVo
                                     }
                                     else if (mode == CommandFeedback.Text)
                                     {
-                                        // Text feedback reads the WindowNote* commands and their
-                                        // ResponseLabel, while speech feedback reads
-                                        // WindowTextNote* and Response.
+                                        // Text feedback shows the same commands' ResponseLabel,
+                                        // speech feedback says their Response.
                                         if (ex.Parameter == CommandType.Save)
-                                            responseMessage = voiceManager.Dictionary.Snapshot.Where(p => !p.IsVariable && p.Command == "WindowNoteSave").Select(p => p.ResponseLabel).FirstOrDefault();
+                                            responseMessage = voiceManager.Dictionary.Snapshot.Where(p => !p.IsVariable && p.Command == "WindowTextNoteSave").Select(p => p.ResponseLabel).FirstOrDefault();
                                         else if (ex.Parameter == CommandType.Close)
-                                            responseMessage = voiceManager.Dictionary.Snapshot.Where(p => !p.IsVariable && p.Command == "WindowNoteClose").Select(p => p.ResponseLabel).FirstOrDefault();
+                                            responseMessage = voiceManager.Dictionary.Snapshot.Where(p => !p.IsVariable && p.Command == "WindowTextNoteClose").Select(p => p.ResponseLabel).FirstOrDefault();
                                     }
                                 });
 
@@ -409,7 +413,7 @@ namespace DravoVo
             }
             catch (Exception ex)
             {
-                Log.Error(ex);
+                this.Log()?.Error(ex);
                 string status = LanguageDictionary.Default.GetValue("SpeechError") + ex.Message;
                 this.UiThreadRun(() => this.Status = status);
             }
