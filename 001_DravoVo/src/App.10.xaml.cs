@@ -60,7 +60,6 @@ namespace DravoVo
                     }
                     Messenger.Default.Notify("AppScreencaptureSaved", screenshotFile);
 
-#if CAPTURE_WINDOWS // FeedbackScreenshotWindow, built by another issue (README)
                     if (showFeedback == true)
                     {
                         // The feedback window is a WPF element and must be created and shown on
@@ -81,7 +80,6 @@ namespace DravoVo
                         });
                     }
                     else
-#endif
                     {
                         Messenger.Default.NotifyAsync("AppWhiteboardAddElementFromPath", screenshotFile, null).Forget(true);
                     }

@@ -127,11 +127,7 @@ namespace DravoVo
         #region Event Handler
         public async Task OnPrintCapture()
         {
-#if CAPTURE_WINDOWS // CaptureWindow, built by another issue (README)
             await OpenWindowAsync<CaptureWindow>(null, DispatcherPriority.Input).ConfigureAwait(false);
-#else
-            await Task.CompletedTask;
-#endif
         }
 
 #if OTHER_VERSION // PrintCaptureSettingWindow and a five-argument OpenWindow exist nowhere; nothing calls it

@@ -28,9 +28,7 @@ namespace DravoVo
 #if LAYER_WINDOW // App.PrintBitmap, written with the LayerWindow screens by another issue (README)
             Messenger.Default.RegisterAction(this, ApplicationCommands.PrintScreen, new Func<Task>(StartPrintScreenAsync));
 #endif
-#if SETTING_WINDOW // SettingWindow, built by another issue (README)
             Messenger.Default.RegisterAction(this, VoiceCommands.WindowSettingOpen, new Action(() => OpenSettings(null)));
-#endif
 #if RECAP_WINDOW // DocumentsWindow, built by another issue (README)
             Messenger.Default.RegisterAction(this, VoiceCommands.WindowDocumentsOpen, new Action(OpenDocumentWindow));
 #endif
@@ -71,12 +69,10 @@ namespace DravoVo
         }
 #endif
 
-#if SETTING_WINDOW // SettingWindow, built by another issue (README)
         private void OpenSettings(System.Windows.Forms.MenuItem settingItem)
         {
             OpenWindowAsync<SettingWindow>(settingItem, DispatcherPriority.Input).Forget(true);
         }
-#endif
 
         private void OpenVoiceCommands(System.Windows.Forms.MenuItem voiceCommandsItem)
         {

@@ -22,9 +22,7 @@ namespace DravoVo
 #if LAUNCHER_WINDOW // LauncherControl, built by another issue (README)
             LauncherTab.Content = new LauncherControl();
 #endif
-#if CAPTURE_WINDOWS // VoiceControl, built by another issue (README)
             VoiceTab.Content = new VoiceControl();
-#endif
 
             Title = string.Format("{0} - {1}", ((OwnerCustomizations)((App)App.Current).OwnerCustomizations).AppName, (LanguageDictionary.Default.GetValue("Settings")));
             this.PreviewKeyDown += new KeyEventHandler(Control_PreviewKeyDown);

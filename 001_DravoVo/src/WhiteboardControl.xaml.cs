@@ -31,7 +31,6 @@ namespace DravoVo
 
         private void Color_Click(object sender, RoutedEventArgs e)
         {
-#if CAPTURE_WINDOWS // ColorPickerWindow, built by another issue (README)
             var button = sender as FrameworkElement;
             var data = button.DataContext as DravoVo.Utils.DrawingColor;
             // Disabling the swatch while its picker is open blocks a second picker for the same
@@ -61,7 +60,6 @@ namespace DravoVo
                                 BrushC.Color.G.ToString("X2") + BrushC.Color.B.ToString("X2");
                 button.IsHitTestVisible = true;
             };
-#endif
         }
     }
 }
