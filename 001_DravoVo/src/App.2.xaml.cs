@@ -94,6 +94,25 @@ namespace DravoVo
         }
 
         /// <summary>
+        /// Starts a tile's program, file or address (value) with its arguments (parameter), the
+        /// whiteboard closed first; a failure is logged.
+        /// </summary>
+        private void LaunchProgram(string value, string parameter)
+        {
+            if (string.IsNullOrEmpty(value))
+                return;
+            try
+            {
+                IsWhiteboardActive = false;
+                Process.Start(value, parameter);
+            }
+            catch (Exception exception)
+            {
+                ServiceLocator.Default.Resolve<ILogger>()?.Error(exception);
+            }
+        }
+
+        /// <summary>
         /// Register start application commands
         /// </summary>
         /// <param name="token">Token</param>
@@ -103,6 +122,17 @@ namespace DravoVo
             Messenger.Default.RegisterAction(this, "JoinToMeeting", new Func<ServerConnection, bool, Action<ActionResult<Meeting>>, CancellationToken, bool, Task>(TryJoinToMeetingAsync));
             // The pipe's commands (App.14.xaml.cs), such as a second copy's connection.
             Messenger.Default.RegisterAction(this, "AppPipeCommand", new Action<string>(AppCLLCommand));
+            // The launcher's tiles (LauncherItem.Run sends the tile's Command with its value and
+            // parameter): each one does what its tile says.
+            Messenger.Default.RegisterAction(this, "LauncherOpenProgram", new Action<string, string>(LaunchProgram));
+            Messenger.Default.RegisterAction(this, "LauncherOpenMetroProgram", new Action<string>(value => MetroManager.Default.LaunchAppAsync(value, null).Forget(true)));
+            Messenger.Default.RegisterAction(this, "LauncherDrawingWhiteboard", new Action(() => IsWhiteboardActive = true));
+#if SETTING_WINDOW // SettingWindow, built by another issue (README)
+            Messenger.Default.RegisterAction(this, "LauncherWindowSettingOpen", new Action(() => OpenWindowAsync<SettingWindow>(null, System.Windows.Threading.DispatcherPriority.Input).Forget(true)));
+#endif
+#if CONNECT_WINDOW // the meeting dialog, built by another issue (README)
+            Messenger.Default.RegisterAction(this, "LauncherConnectToMeeting", new Action(() => OpenWindowAsync<ConnectToMeetingWindow>(null, System.Windows.Threading.DispatcherPriority.Input).Forget(true)));
+#endif
 #if OTHER_VERSION // another version's planned-meeting join, resting on a credential store that exists nowhere (README)
             Messenger.Default.RegisterAction(this, "AppJoinPlannedMeeting", new Func<PlannedMeeting, bool, Action<ActionResult<Meeting>>, CancellationToken, bool, Task>(delegate (PlannedMeeting pm, bool s, Action<ActionResult<Meeting>> oc, CancellationToken t, bool isPin)
             {

@@ -146,10 +146,8 @@ namespace DravoVo {
 #if DESKTOP_MENUS
             this.SwitchMenu( ApplicationManager.Default.DesktopMenuType );
 #endif
-#if LAUNCHER_WINDOW
             if( this.IsLauncherAvailable || ApplicationManager.Default.LauncerAlwaysVisible )
                 await this.OpenWindowAsync<LauncherWindow>();
-#endif
         }
 
         private async Task<bool> ConnectToServer(bool forceConnection, ServerConnection connection, CancellationToken token) {

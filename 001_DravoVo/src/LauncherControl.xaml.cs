@@ -142,7 +142,7 @@ namespace DravoVo
                 if (isClosed)
                     return;
 
-                LauncherItemWindow itemWindow = new LauncherItemWindow();
+                LauncherItemWindow itemWindow = new LauncherItemWindow(null);
 
                 // Set modal next form
                 itemWindow.Owner = Window.GetWindow(this);

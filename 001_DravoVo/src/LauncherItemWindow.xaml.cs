@@ -213,6 +213,7 @@ namespace DravoVo
 
         private void Color_Click(object sender, RoutedEventArgs e)
         {
+#if CAPTURE_WINDOWS // ColorPickerWindow, built by another issue (README)
             var button = (FrameworkElement)sender;
 
             var b = Converter.ToColorBrush(button.Tag, null, false, true);
@@ -237,6 +238,7 @@ namespace DravoVo
             };
 
             color.Show();
+#endif
         }
     }
 }

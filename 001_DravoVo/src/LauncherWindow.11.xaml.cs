@@ -111,6 +111,7 @@ namespace DravoVo
 
                 Messenger.Default.Notify("AppCloseAllToolsWindow");
 
+#if LAYER_WINDOW // EndMeetingWindow, built by another issue (README)
                 EndMeetingWindow itemWindow = new EndMeetingWindow();
                 itemWindow.Owner = this;
 
@@ -133,13 +134,14 @@ namespace DravoVo
                 // True or false sets whether a recap is created.
                 if (itemWindow.Result.HasValue)
                 {
-                    MeetingManager.Default.CurrentMeeting.CreateRecap = itemWindow.Result;
+                    ApplicationManager.Default.CurrentMeeting.CreateRecap = itemWindow.Result;
                     await Messenger.Default.NotifyAsync("AppCloseCurrentMeeting");
                 }
 
                 // Detached only on this path. An exception skips it and leaves the handler
                 // attached.
                 Closing -= closingHandler;
+#endif
             }
             catch { }
             finally

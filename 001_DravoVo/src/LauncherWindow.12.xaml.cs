@@ -73,7 +73,9 @@ namespace DravoVo
 				if ( isClosing ) return;
 				
 				// Awaited so the element stays disabled until the window has opened.
+#if CAPTURE_WINDOWS // VoiceCommandsWindow, built by another issue (README)
 				await App.Current.OpenWindowAsync<VoiceCommandsWindow>( priority: System.Windows.Threading.DispatcherPriority.Input );
+#endif
 			}
 			catch
 			{

@@ -23,13 +23,13 @@ namespace DravoVo
             {
                 // The items are redrawn only for a non-null meeting. Handlers are attached after
                 // that, and that call skips a null meeting or one that is not a Meeting.
-                if (this.ApplicationManager.CurrentMeeting != null) this.DrawItems();
+                if (ApplicationManager.Default.CurrentMeeting != null) this.DrawItems();
                 this.AddCurrentMeetingHandlers();
             }
         }
         private void AddCurrentMeetingHandlers()
         {
-            Meeting m = this.ApplicationManager.CurrentMeeting as Meeting;
+            Meeting m = ApplicationManager.Default.CurrentMeeting as Meeting;
             if (m != null)
             {
                 // Removing the handlers before adding them keeps each one attached only once, even
@@ -77,8 +77,9 @@ namespace DravoVo
                     var data = item.FindRecursiveChild<System.Windows.FrameworkElement>().DataContext as LauncherItem;
                     if (data != null)
                     {
-                        // A tap only bounces a tile that has a LauncherItem as its data context.
-                        item.Bounce(0.8, p =>{}, true);
+                        // A tap bounces a tile that has a LauncherItem as its data context, then runs
+                        // the item (its program or its command).
+                        item.Bounce(0.8, (eo, p) => data.Run(), true);
                     }
                 }
             }
@@ -150,7 +151,7 @@ namespace DravoVo
             // The page of an item is its position divided by the number of items per page. The
             // page is animated only when it differs from the current one.
             double pageOfItem = data.Position / this.ItemsInPage;
-            if (pageOfItem != this.CurrentPage) this.AnimateProperty(CurrentPageProperty, pageOfItem, 0.3, AnimationTransitions.SineEaseOut);
+            if (pageOfItem != this.CurrentPage) ArtefactAnimator.AddEase(this, CurrentPageProperty, pageOfItem, 0.3, AnimationTransitions.SineEaseOut);
         }
         private LauncherWindow.ReleasePosition GetReleasePositionFromRect(System.Windows.Rect releaseRect)
         {
@@ -163,13 +164,15 @@ namespace DravoVo
                     // CurrentPage can sit between pages while a page animation runs, so it is
                     // rounded to the nearest whole page.
                     int currentPage = (int)Math.Round(this.CurrentPage, 0);
-                if (ApplicationManager.Default.ShowPageArrows)
+                // The tutorial page that stands before the calendar (DrawItems) holds no slots.
+                if (ApplicationManager.Default.HasCalendar)
                 {
                         currentPage--;
                 }
                 // When fixed items are shown on page 0, the drop can only land on a fixed item.
                 // Any other point on that page returns null, and the page grid below is not tried.
-                if (currentPage == 0 && ApplicationManager.Default.ShowFixedItems)
+                // The calendar's tiles (its ButtonsList) are the fixed items.
+                if (currentPage == 0 && ApplicationManager.Default.HasCalendar)
                 {
                     //The releasePoint is somewhere in a fixed area
                     System.Windows.Controls.ItemsControl fixedItemsCtl = this.PagesContainer.FindRecursiveChildByName<System.Windows.Controls.ItemsControl>("ButtonsList");

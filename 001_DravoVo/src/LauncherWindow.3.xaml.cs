@@ -72,17 +72,23 @@ namespace DravoVo
                 {
                     // The start page must be the calendar when there is one, otherwise a plain
                     // items page.
+#if CALENDAR_CONTROL // CalendarControl, built by another issue (README)
                     if (hasCalendar ? !(frameworkElement is CalendarControl) : !(frameworkElement is ItemsControl))
+#else
+                    if (!(frameworkElement is ItemsControl))
+#endif
                     {
                         frameworkElement.Unload();
                         frameworkElement = null;
                     }
                 }
+#if CALENDAR_CONTROL
                 else if (i > startPage && frameworkElement is CalendarControl)
                 {
                     frameworkElement.Unload();
                     frameworkElement = null;
                 }
+#endif
 
                 if (frameworkElement == null)
                 {
@@ -91,6 +97,7 @@ namespace DravoVo
                         TutorialControl tutorial = new TutorialControl();
                         frameworkElement = tutorial;
                     }
+#if CALENDAR_CONTROL
                     else if (hasCalendar && i == startPage)
                     {
                         CalendarControl calendarControl = new CalendarControl
@@ -99,6 +106,7 @@ namespace DravoVo
                         };
                         frameworkElement = calendarControl;
                     }
+#endif
                     else
                     {
                         ItemsControl itemsControl = new ItemsControl
@@ -149,6 +157,7 @@ namespace DravoVo
                         pane.ItemsSource = observableCollection;
                     }
                 }
+#if CALENDAR_CONTROL
                 else
                 {
                     CalendarControl calendarControl2 = frameworkElement as CalendarControl;
@@ -167,7 +176,7 @@ namespace DravoVo
                             items = items.Take(5).ToList();
                         }
 
-                        if (!items.Any(item => item.Id == appGuid))
+                        if (!items.Any(item => item.Key == appGuid))
                         {
                             if (items.Count > 4)
                             {
@@ -188,7 +197,7 @@ namespace DravoVo
                             items.Add(launcherItem);
                         }
 
-                        if (!items.Any(item => item.Id == screencastGuid))
+                        if (!items.Any(item => item.Key == screencastGuid))
                         {
                             if (items.Count > 4)
                             {
@@ -209,6 +218,8 @@ namespace DravoVo
                         }
                     }
                 }
+
+#endif
 
                 if (observableCollection != null)
                 {
@@ -259,11 +270,10 @@ namespace DravoVo
 
         void ResetMaxPage()
         {
-            // Max() on an empty sequence of int? returns null, so value.Value throws when there
-            // are no items.
-            int? value = LauncherManager.Default.Items.Select(i => i.Page).Max();
+            // Max() on an empty sequence of int? returns null: with no items there is one page.
+            int? value = LauncherManager.Default.Items.Select(i => (int?)i.Position).Max();
 
-            MaxPage = (int)Math.Floor((double)value.Value / (double)ItemsInPage);
+            MaxPage = (int)Math.Floor((double)(value ?? 0) / (double)ItemsInPage);
 
             if (ApplicationManager.Default.HasCalendar)
             {

@@ -9,14 +9,20 @@ using System.Windows.Interop;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+#if OTHER_VERSION // the second partial's usings (below)
 using Artefact.Activity;
+#endif
 using Artefact.Animation;
+#if OTHER_VERSION
 using Artefact.Extensions;
 using Artefact.Log;
 using Artefact.Network;
+#endif
 using Newtonsoft.Json;
 using DravoVo.Utils;
+#if OTHER_VERSION
 using File = DravoVo.Utils.File;
+#endif
 using Color = System.Windows.Media.Color;
 using System.Windows.Controls.Primitives;
 
@@ -39,7 +45,7 @@ namespace DravoVo
             CenterContainer.IsManipulationEnabled = false;
             Messenger.Default.Notify("AppCloseAllToolsWindow");
             Rect startBounds = element.GetBounds(MainGrid);
-            var windowPoint = tapPoint.Point(this);
+            var windowPoint = tapPoint.StartPoint;
             ContentControl dragElement = new ContentControl
             {
                 Name = "DragElement",
@@ -52,13 +58,13 @@ namespace DravoVo
             // same content is never hosted in two places at once.
             dragElement.Content = new Image()
             {
-                Source = element.GetImage(),
+                Source = element.RenderToBitmap(),
                 Stretch = Stretch.Fill,
                 Width = element.ActualWidth,
                 Height = element.ActualHeight
             };
             dragElement.NormalizeTransformGroup();
-            dragElement.SetPosition(startBounds.X, startBounds.Y);
+            dragElement.OffsetTo(startBounds.X, startBounds.Y);
             // A very large row span lets the overlay cover every row of MainGrid, whatever row
             // count the layout has.
             Grid.SetRowSpan(dragElement, int.MaxValue);
@@ -96,8 +102,8 @@ namespace DravoVo
             {
                 // The offset is measured from the window point of the original tap, so the tile
                 // keeps its grab point under the finger.
-                var (x, y) = t1.GetPosition2(this) - windowPoint;
-                dragElement.UpdatePosition(x, y);
+                var offset = t1.GetPosition(this) - windowPoint;
+                dragElement.OffsetTo(startBounds.X + offset.X, startBounds.Y + offset.Y);
             };
             touchMove = (d, e) => inputMove(e);
             mouseMove = (d, e) => inputMove(e);
@@ -106,20 +112,11 @@ namespace DravoVo
             // is why the Unloaded path can pass null.
             inputUp = t =>
             {
-                foreach (Grid g in CenterContainer.ChildrenOfType<Grid>())
-                {
-                    if (g.ChildrenOfType<ContentPresenter>().All(c => !c.IsMouseOver)) continue;
-                    var data = (LauncherItem)element.Content;
-                    // The page grid's Name must parse as an int. The index is the last character
-                    // of the tile's name, so only indexes 0 to 9 can be expressed.
-                    LauncherWindow.ReleasePosition releasePosition = new LauncherWindow.ReleasePosition()
-                    {
-                        Page = int.Parse(g.Name),
-                        Index = g.ChildrenOfType<ContentPresenter>().Where(c => c.IsMouseOver).Select(c => c.Name.Right(1).ToInt32()).FirstOrDefault()
-                    };
-                    MoveElementToReleasePosition(data, releasePosition);
-                    break;
-                }
+                // The drop goes to the page slot nearest the dragged copy's centre, in the pages
+                // DrawItems lays out (GetReleasePositionFromRect); outside them the order is
+                // unchanged and only the cleanup runs.
+                var data = element.Content as LauncherItem;
+                MoveElementToReleasePosition(data, GetReleasePositionFromRect(dragElement.GetBounds(this)));
                 element.Opacity = 1;
                 MainGrid.Children.Remove(dragElement);
                 element.Unloaded -= unloaded;
@@ -145,6 +142,7 @@ namespace DravoVo
             PreviewMouseDown += mouseDown;
             PreviewTouchDown += touchDown;
             TouchMove += touchMove;
+            MouseMove += mouseMove;
         }
 
         /// <summary>
@@ -195,11 +193,11 @@ namespace DravoVo
             }
             else
             {
-                // Here the position comes from the index alone, with one added for a right-side
-                // drop.
-                int newPosition = releasePosition.Direction == "R"
+                // Here the position comes from the page and the index, with one added for a
+                // right-side drop.
+                int newPosition = releasePosition.Page * ItemsInPage + (releasePosition.Direction == "R"
                     ? releasePosition.Index + 1
-                    : releasePosition.Index;
+                    : releasePosition.Index);
 
                 data.Position = newPosition;
                 // The dropped item already holds newPosition, so it is excluded from the occupant
@@ -220,6 +218,7 @@ namespace DravoVo
         #endregion
     }
 
+#if OTHER_VERSION // another version's toolbar (15 Button*_Click): Artefact.Activity/Log/Network, DravoVo.Utils.File, ToolsLauncher, LinkIco, ContributorsModel, CameTeamWorkCmsMemberApi exist nowhere; no XAML wires them (README)
     #region Actions
 
     public partial class LauncherWindow
@@ -379,4 +378,5 @@ namespace DravoVo
         }
         #endregion
     }
+#endif
 }

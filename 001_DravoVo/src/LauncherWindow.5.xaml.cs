@@ -1,3 +1,4 @@
+using System;
 using DravoVo.Utils;
 using System.Windows;
 using System.Windows.Controls;
@@ -76,6 +77,48 @@ namespace DravoVo
         private bool EvalEbookItem(LauncherItem item) => item.GetItemAppGuid() == this.appGuid;
         private bool EvalScreenCastItem(LauncherItem item) => item.Key == this.screencastGuid;
 
+        /// <summary>
+        /// Places the window on its screen before the items are drawn (LauncherWindow_Loaded).
+        /// </summary>
+        private void InitializeLauncher() => ResetPositionOnLoaded();
+
+        /// <summary>
+        /// The page size follows the centre area: rows are measured again and the pages redrawn.
+        /// </summary>
+        private void CenterContainer_SizeChanged(object sender, SizeChangedEventArgs e)
+        {
+            if (e.NewSize.Height > 0 && e.NewSize.Width > 0)
+                DrawItems();
+        }
+
+        /// <summary>
+        /// LauncherShowApplications (the calendar's applications tile): to the first items page.
+        /// </summary>
+        private void ShowApplications() => AnimatePage();
+
+        /// <summary>
+        /// LauncherShowScreencasts (the tutorial tile): to the tutorial.
+        /// </summary>
+        private void ShowScreencasts() => SnapToHomePage();
+
+        /// <summary>
+        /// AppUserEndMeeting: back to the start page when a meeting ends.
+        /// </summary>
+        private void UserEndMeeting() => SnapToPage();
+
         #endregion Event Implementation
+    }
+
+    internal static class LauncherWindowExtensions
+    {
+        /// <summary>
+        /// The width a page is laid out with (GoToItem slides pages by it).
+        /// </summary>
+        public static double GetEstandarizedActualWidth(this FrameworkElement element) => element.ActualWidth;
+
+        /// <summary>
+        /// The key of the application a tile stands for: its own key.
+        /// </summary>
+        public static Guid GetItemAppGuid(this LauncherItem item) => item.Key;
     }
 }

@@ -16,6 +16,7 @@ namespace DravoVo
         /// Wires drag-to-reorder for one tile; all drag state lives in these captured locals, so
         /// each tile gets its own independent drag session.
         /// </summary>
+#if OTHER_VERSION // nothing calls it (Hold drags through StartDragItem); winState/WindowLayoutState, RestoreState, Bounds and Timeout.IsRunning/Restart exist nowhere (README)
         void InitializeDrag(ContentPresenter element)
         {
             ContentControl dragElement = null;
@@ -187,6 +188,7 @@ namespace DravoVo
 
             element.Unloaded += unloaded;
         }
+#endif
 
         private async void Filter_TouchStart(object sender, TouchEventArgs e)
         {

@@ -1,5 +1,7 @@
 using CefSharp;
+#if OTHER_VERSION // the browser control (CefSharp.Wpf), which nothing here uses (README)
 using CefSharp.Wpf;
+#endif
 using Gma.QrCodeNet.Encoding.Windows.Render;
 using DravoVo.Utils;
 using System;
@@ -46,11 +48,13 @@ namespace DravoVo
                 // started after that.
                 if (isClosing) return;
 
+#if SETTING_WINDOW // SettingWindow, built by another issue (README)
                 var wnd = await App.Current.OpenWindowAsync<SettingWindow>(null, DispatcherPriority.Input); // Always open on top
                 // A missing tag leaves the settings window on its current page; a tag that does
                 // not convert goes to page 0.
                 if (wnd != null && element.Tag != null)
                     wnd.GotoPage(Converter.ToInteger(element.Tag, 0, null));
+#endif
             }
             catch { }
             finally
@@ -75,8 +79,10 @@ namespace DravoVo
                 await Task.Delay(500); // Let user see animation
                 if (isClosing) return;
 
+#if SETTING_WINDOW // ContributorsAppWindow, built by another issue (README)
                 var wnd = new ContributorsAppWindow();
                 wnd.Show();
+#endif
             }
             catch { }
             finally
@@ -120,7 +126,9 @@ namespace DravoVo
 
                 // The button stays disabled until the toggle finishes, so a second press cannot
                 // overlap it.
-                await app.ToggleScreencast();
+#if DESKTOP_MENUS // App.6.xaml.cs's ToggleScreencastMode, brought in with the menus' commands (README)
+                await app.ToggleScreencastMode();
+#endif
             }
             catch { }
             finally

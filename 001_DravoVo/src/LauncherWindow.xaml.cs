@@ -15,7 +15,9 @@ using System.Windows.Controls;
 using Brush = System.Windows.Media.Brush;
 using Brushes = System.Windows.Media.Brushes;
 using Color = System.Windows.Media.Color;
+#if OTHER_VERSION // a DravoVo.Utils.MessageBox that exists nowhere; nothing here uses it (README)
 using MessageBox = DravoVo.Utils.MessageBox;
+#endif
 using Point = System.Windows.Point;
 
 namespace DravoVo
@@ -224,7 +226,7 @@ namespace DravoVo
 			/// </summary>
 			public LauncherWindow()
 			{
-				Title = string.Format("{0} - {1}", App.Current.OwnerCustomizations.AppName, ((LanguageDictionary) LanguageManager.Default.Dictionary).GetValue("LauncherTitle"));
+				Title = string.Format("{0} - {1}", App.Current.OwnerCustomizations.AppName, LanguageDictionary.Default.GetValue("LauncherTitle"));
 				SizeChanged += OnSizeChanged;
 				InitializeComponent();
 			}
@@ -339,7 +341,7 @@ namespace DravoVo
 				}
 				else
 				{
-					var state = WindowsUtils.TaskbarPosition;
+					var state = WindowsUtils.GetTaskbarState();
 					var screen = System.Windows.Forms.Screen.PrimaryScreen;
 					y = area.Top;
 					x = area.Left;

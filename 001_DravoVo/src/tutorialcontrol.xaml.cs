@@ -17,7 +17,7 @@ namespace DravoVo
             UpdateVideoSource();
             // Disables the button whose Tag matches the current index, so the video already
             // playing can't be picked again.
-            this.FindRecursiveChilds<ButtonEx>(limit: 1000).ForEach(item => item.IsHitTestVisible = !(item.Tag.ToInteger() == VideoIndex));
+            this.FindRecursiveChilds<ButtonEx>(maxRecursion: 1000).ForEach(item => item.IsHitTestVisible = !(item.Tag.ToInteger() == VideoIndex));
         }
         #endregion Dependency Properies
 
