@@ -113,6 +113,19 @@ namespace DravoVo
         }
 
         /// <summary>
+        /// Opens the Windows Start menu (Ctrl+Esc: both keys pressed, then released), the
+        /// whiteboard closed first.
+        /// </summary>
+        private void ShowStartMenu()
+        {
+            IsWhiteboardActive = false;
+            SystemUtils.keybd_event(0x11, 0, 0, UIntPtr.Zero);
+            SystemUtils.keybd_event(0x1B, 0, 0, UIntPtr.Zero);
+            SystemUtils.keybd_event(0x11, 0, 2, UIntPtr.Zero);
+            SystemUtils.keybd_event(0x1B, 0, 2, UIntPtr.Zero);
+        }
+
+        /// <summary>
         /// Register start application commands
         /// </summary>
         /// <param name="token">Token</param>
@@ -127,6 +140,7 @@ namespace DravoVo
             Messenger.Default.RegisterAction(this, "LauncherOpenProgram", new Action<string, string>(LaunchProgram));
             Messenger.Default.RegisterAction(this, "LauncherOpenMetroProgram", new Action<string>(value => MetroManager.Default.LaunchAppAsync(value, null).Forget(true)));
             Messenger.Default.RegisterAction(this, "LauncherDrawingWhiteboard", new Action(() => IsWhiteboardActive = true));
+            Messenger.Default.RegisterAction(this, "LauncherShowStartMenu", new Action(ShowStartMenu));
 #if SETTING_WINDOW // SettingWindow, built by another issue (README)
             Messenger.Default.RegisterAction(this, "LauncherWindowSettingOpen", new Action(() => OpenWindowAsync<SettingWindow>(null, System.Windows.Threading.DispatcherPriority.Input).Forget(true)));
 #endif
