@@ -156,7 +156,8 @@ namespace DravoVo
         private LauncherWindow.ReleasePosition GetReleasePositionFromRect(System.Windows.Rect releaseRect)
         {
             System.Windows.Point releasePoint = releaseRect.Center();
-            System.Windows.Rect visibleButtonsArea = this.PagesContainer.GetBounds();
+            // The release rectangle is in window coordinates, so the areas are measured there too.
+            System.Windows.Rect visibleButtonsArea = this.PagesContainer.GetBounds(this);
             if (visibleButtonsArea.Contains(releasePoint))
             {
                 List<Tuple<ReleasePosition,double>> releasePositions = new List<Tuple<ReleasePosition,double>>();
@@ -178,7 +179,7 @@ namespace DravoVo
                     System.Windows.Controls.ItemsControl fixedItemsCtl = this.PagesContainer.FindRecursiveChildByName<System.Windows.Controls.ItemsControl>("ButtonsList");
                     if (fixedItemsCtl != null)
                     {
-                        System.Windows.Rect fixedButtonsArea = fixedItemsCtl.GetBounds();
+                        System.Windows.Rect fixedButtonsArea = fixedItemsCtl.GetBounds(this);
                         if (fixedButtonsArea.Contains(releasePoint))
                         {
                             foreach (System.Windows.Controls.ContentPresenter _item in fixedItemsCtl.FindRecursiveChilds<System.Windows.Controls.ContentPresenter>(null, 1000))
