@@ -152,10 +152,8 @@ namespace DravoVo {
                 if( !lateral || !await this.IsWindowOpenAsync<LateralMenuWindow>() )
                     this.SwitchMenu( value );
             } ) ) );
-#if LAUNCHER_WINDOW
             if( this.IsLauncherAvailable || ApplicationManager.Default.LauncerAlwaysVisible )
                 await this.OpenWindowAsync<LauncherWindow>();
-#endif
         }
 
         private async Task<bool> ConnectToServer(bool forceConnection, ServerConnection connection, CancellationToken token) {

@@ -32,9 +32,7 @@ namespace DravoVo
 #if RECAP_WINDOW // DocumentsWindow, built by another issue (README)
             Messenger.Default.RegisterAction(this, VoiceCommands.WindowDocumentsOpen, new Action(OpenDocumentWindow));
 #endif
-#if LAUNCHER_WINDOW // LauncherWindow, built by another issue (README)
             Messenger.Default.RegisterAction(this, VoiceCommands.LauncherOpen, new Action(OpenLauncherWindow));
-#endif
         }
 
 #if OTHER_VERSION // another version's member, resting on ShowSingleWindow and window types that exist nowhere; nothing calls it (README)
@@ -172,12 +170,10 @@ namespace DravoVo
         }
 #endif
 
-#if LAUNCHER_WINDOW // LauncherWindow, built by another issue (README)
         private void OpenLauncherWindow()
         {
             OpenWindowAsync<LauncherWindow>(null, DispatcherPriority.Input).Forget(true);
         }
-#endif
 
 #if OTHER_VERSION // another version's member, resting on CloseAllWindow (App.5.cs, left out); nothing calls it (README)
         /// <summary>

@@ -167,7 +167,7 @@ namespace DravoVo
                             items = items.Take(5).ToList();
                         }
 
-                        if (!items.Any(item => item.Id == appGuid))
+                        if (!items.Any(item => item.Key == appGuid))
                         {
                             if (items.Count > 4)
                             {
@@ -188,7 +188,7 @@ namespace DravoVo
                             items.Add(launcherItem);
                         }
 
-                        if (!items.Any(item => item.Id == screencastGuid))
+                        if (!items.Any(item => item.Key == screencastGuid))
                         {
                             if (items.Count > 4)
                             {
@@ -209,6 +209,7 @@ namespace DravoVo
                         }
                     }
                 }
+
 
                 if (observableCollection != null)
                 {
@@ -259,11 +260,10 @@ namespace DravoVo
 
         void ResetMaxPage()
         {
-            // Max() on an empty sequence of int? returns null, so value.Value throws when there
-            // are no items.
-            int? value = LauncherManager.Default.Items.Select(i => i.Page).Max();
+            // Max() on an empty sequence of int? returns null: with no items there is one page.
+            int? value = LauncherManager.Default.Items.Select(i => (int?)i.Position).Max();
 
-            MaxPage = (int)Math.Floor((double)value.Value / (double)ItemsInPage);
+            MaxPage = (int)Math.Floor((double)(value ?? 0) / (double)ItemsInPage);
 
             if (ApplicationManager.Default.HasCalendar)
             {

@@ -1,5 +1,7 @@
 using CefSharp;
+#if OTHER_VERSION // the browser control (CefSharp.Wpf), which nothing here uses (README)
 using CefSharp.Wpf;
+#endif
 using Gma.QrCodeNet.Encoding.Windows.Render;
 using DravoVo.Utils;
 using System;
@@ -120,7 +122,7 @@ namespace DravoVo
 
                 // The button stays disabled until the toggle finishes, so a second press cannot
                 // overlap it.
-                await app.ToggleScreencast();
+                await app.ToggleScreencastMode();
             }
             catch { }
             finally

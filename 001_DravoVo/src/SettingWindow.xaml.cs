@@ -19,9 +19,7 @@ namespace DravoVo
         {
             InitializeComponent();
 
-#if LAUNCHER_WINDOW // LauncherControl, built by another issue (README)
             LauncherTab.Content = new LauncherControl();
-#endif
             VoiceTab.Content = new VoiceControl();
 
             Title = string.Format("{0} - {1}", ((OwnerCustomizations)((App)App.Current).OwnerCustomizations).AppName, (LanguageDictionary.Default.GetValue("Settings")));
