@@ -282,6 +282,7 @@ namespace DravoVo
                 this.UpdateLayout();
 
                 fileManagerViewModel = new FileManagerViewModel();
+                fileManagerViewModel.Initialize();
                 
                 DataContext = fileManagerViewModel;
 
@@ -623,7 +624,7 @@ namespace DravoVo
                                 {
                                     byte[] fileData;
 
-                                    if (httpResult.Type == OutlookAttachmentType.File)
+                                    if (httpResult.Type == WebResultType.File)
                                     {
                                         fileData = await ImageUtils.GetByteFromUriAsync(uri);
 

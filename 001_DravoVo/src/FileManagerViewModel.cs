@@ -24,6 +24,15 @@ namespace DravoVo {
         private ObservableCollection<FileManagerItem> _FolderItems;
         private Processing _processing;
 
+        /// <summary>
+        /// Built on the UI thread: the folder items are posted to the creator's context.
+        /// </summary>
+        public FileManagerViewModel() {
+            context = SynchronizationContext.Current;
+            liveCTS = new CancellationTokenSource();
+            watcherPendingItems = new Dictionary<string, CancellationTokenSource>();
+        }
+
         public bool IsBusy {
             get => _IsBusy;
             private set {

@@ -418,7 +418,7 @@ namespace DravoVo
                 {
                     // adds the special item
                     var parent = folder.Parent;
-                    result.Add(new FileManagerFolder(token) { Parent = parent?.Parent, Name = "", Selectable = false, FullPath = parent?.FullPath, FolderType = parent?.FolderType ?? FolderType.Default, Icon = BitmapFrame.Create(new Uri("pack://application:,,,/Velvevo;component/Images/parent-icon.png")) });
+                    result.Add(new FileManagerFolder(token) { Parent = parent?.Parent, Name = "", Selectable = false, FullPath = parent?.FullPath, FolderType = parent?.FolderType ?? FolderType.Default, Icon = BitmapFrame.Create(new Uri("pack://application:,,,/DravoVo;component/Images/parent-icon.png")) });
                 }
 
                 await Task.Run(() =>

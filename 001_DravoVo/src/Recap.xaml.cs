@@ -1,9 +1,4 @@
-using Artefact;
-using Gma.QrCodeNet.Encoding;
-using Gma.QrCodeNet.Encoding.Windows.Render;
-using Microsoft.WindowsAPICodePack.Shell;
 using Newtonsoft.Json;
-using ObjectListView.EventArgs;
 using DravoVo.Utils;
 using System;
 using System.Collections.Generic;
@@ -29,7 +24,7 @@ namespace DravoVo
         /// Loads step 2's file list off the UI thread. An empty result continues in the direction
         /// of travel. Any exception is logged and returns to step 1.
         /// </summary>
-        async Task GoToStep2Async(bool backward)
+        async Task GoToStep2Async(bool backward = false)
         {
             try
             {

@@ -32,7 +32,7 @@ namespace DravoVo
             CancellationToken stepToken;
 
             // The List of files names
-            List<ab<String, String>> currentOriginalFiles;
+            List<(string Name, string FileUrl)> currentOriginalFiles;
 
             // Any failure while loading is logged and the wizard goes back to step 1 without
             // awaiting it.
@@ -71,7 +71,7 @@ namespace DravoVo
 
                 // Set Items source
                 currentOriginalFiles = (this.originalFiles.ItemsSource as List<FileManagerFile>)
-                    .Select(x => new ab<String, String>(x.Name,x.FileUrl)).ToList();
+                    .Select(x => (x.Name, FileUrl: x.FullPath)).ToList();
 
                 // Set the current step.
                 this.Step = 3;
@@ -131,7 +131,7 @@ namespace DravoVo
                                 // The list grows during the walk, so each later stroke-free
                                 // element is also checked against attachments produced earlier in
                                 // this pass.
-                                foreach (ab<String, String> originalFile in currentOriginalFiles)
+                                foreach ((string Name, string FileUrl) originalFile in currentOriginalFiles)
                                 {
                                     // A match needs both the name (case ignored) and identical
                                     // file contents; a same-named file whose contents differ is
@@ -174,7 +174,7 @@ namespace DravoVo
                                 returnList.Add(fileToSend);
 
                                 // Remember this file as an original one
-                                currentOriginalFiles.Add(new ab<String, String>(fileAttachment.FileName, fileAttachment.FilePath));
+                                currentOriginalFiles.Add((fileAttachment.FileName, fileAttachment.FilePath));
                             }
                         }
 

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using CefSharp.Wpf;
 using DravoVo.Utils;
 
 namespace DravoVo

@@ -34,7 +34,7 @@ namespace DravoVo
 
 				// Selections are copied to lists on the UI thread first, because building the file
 				// runs on a worker thread.
-				string destination = await Task.Run(() => CreateRecapFile(fmFolder, currentListPages, currentOriginalFiles, currentModifiedFiles, processing, token));
+				string destination = await Task.Run(() => CreateRecapFiles(fmFolder, currentListPages, currentOriginalFiles, currentModifiedFiles, processing, token));
 				// A cancelled build shows no result step at all, even though a path may have come
 				// back.
 				if (token.IsCancellationRequested)
@@ -45,7 +45,7 @@ namespace DravoVo
 				if (fmFolder.FolderType == FolderType.Email)
 				{
 					List<EmailAttachment> attachment = new List<EmailAttachment>();
-					attachment.Add(new EmailAttachment(destination));
+					attachment.Add(new EmailAttachment(destination, Path.GetFileName(destination)));
 					SendEmailWindow sendEmailWindow = new SendEmailWindow(attachment, ApplicationManager.Default.CurrentMeeting.Participants?.ToList()) { Owner = this };
 					this.TryHide();
 					sendEmailWindow.ShowDialog();

@@ -57,7 +57,7 @@ namespace DravoVo
                     using (FileStream fs = new FileStream(temppath, FileMode.Create))
                     {
                         PdfWriter writer = PdfWriter.GetInstance(doc, fs);
-                        writer.SetPdfVersion(PdfWriter.PDF_VERSION_1_6);
+                        writer.SetPdfVersion(PdfWriter.PdfVersion16);
 
                         doc.Open();
 
@@ -112,10 +112,10 @@ namespace DravoVo
                                                     iTextSharp.text.pdf.PdfAnnotation(writer, new
                                                     Rectangle(doc.PageSize.Width / 2, doc.PageSize.Height / 2, doc.PageSize.Width / 2, doc.PageSize.Height / 2));
 
-                                            userComment.Put(PdfName.SUBTYPE, PdfName.TEXT);
-                                            userComment.Put(PdfName.CONTENTS, new PdfString(text));
-                                            userComment.Put(PdfName.NAME, new PdfName("Note"));
-                                            userComment.Put(PdfName.OPEN, PdfBoolean.PDFTRUE);
+                                            userComment.Put(PdfName.Subtype, PdfName.Text);
+                                            userComment.Put(PdfName.Contents, new PdfString(text));
+                                            userComment.Put(PdfName.Name, new PdfName("Note"));
+                                            userComment.Put(PdfName.Open, PdfBoolean.Pdftrue);
 
                                             writer.AddAnnotation(userComment);
                                         }
@@ -209,7 +209,7 @@ namespace DravoVo
                                 // the names already used, while originals keep their raw names.
                                 // Two originals with the same Name would therefore add duplicate
                                 // entries under "Original Files/".
-                                fileName = CheckCurrentFileName(file.Name.CleanFileName("_", true), currentFileNames);
+                                fileName = CheckCurrentFileName(FileUtils.CleanFileName(file.Name, "_", true), currentFileNames);
 
                                 using (var fileToCompressStream = new FileStream(file.FullPath, FileMode.Open, FileAccess.Read))
                                 using (var entryStream = archive.CreateEntry("Modified Files/" + fileName).Open())

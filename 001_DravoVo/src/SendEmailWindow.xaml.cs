@@ -1,4 +1,3 @@
-using Microsoft.WindowsAPICodePack.Dialogs;
 using DravoVo.Utils;
 using System;
 using System.Collections.Generic;

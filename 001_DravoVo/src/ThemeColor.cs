@@ -10,5 +10,6 @@ namespace DravoVo
   {
     White,
     Black,
+    LightGray,
   }
 }

@@ -1,4 +1,3 @@
-using Artefact.Shared.Messaging;
 using NLog;
 using Remago.SOLRITRA.EWS;
 using DravoVo.Properties;
@@ -23,17 +22,8 @@ namespace DravoVo
         private readonly IEnumerable<InkPage> recapPages;
         private CancellationTokenSource stepCTS;
 
-        internal RecapWindow MyWindow;
-        internal TextBlock TimeoutSeconds;
-        internal CheckBoxEx selectAllPagesCheckbox;
-        internal ListBoxEx listPages;
-        internal CheckBoxEx selectAllOriginalFilesCheckbox;
-        internal ListBoxEx originalFiles;
-        internal CheckBoxEx selectAllModifiedFilesCheckbox;
-        internal ListBoxEx modifiedFiles;
-        internal FolderSelector saveFolders;
-        internal System.Windows.Shapes.Path recapIco;
-        internal TextBlock recapMessage;
+        // The named elements (MyWindow, TimeoutSeconds, the three lists with their select-all boxes,
+        // saveFolders, recapIco, recapMessage) are declared by RecapWindow.xaml.
 
         public static readonly DependencyProperty ProcessingProperty =
             DependencyProperty.Register(nameof(Processing), typeof(Processing), typeof(RecapWindow));
@@ -104,8 +94,12 @@ namespace DravoVo
             this.recapPages = pages;
             // Looked up before InitializeComponent, but it is only used afterwards, because
             // TimeoutSeconds exists only once the XAML is loaded.
+#if LAYER_WINDOW // EndMeetingWindow, built by another issue (README)
             var endMeetingWindow = Application.Current.Windows.Cast<Window>().Where(x => x is EndMeetingWindow).Select(x => x as EndMeetingWindow)
                 .FirstOrDefault();
+#else
+            Window endMeetingWindow = null;
+#endif
             InitializeComponent();
             this.Title = $"{App.Current.OwnerCustomizations.AppName} - {LanguageDictionary.Default.GetValue("RecapTitle")}";
             if (endMeetingWindow is not null)
@@ -119,6 +113,19 @@ namespace DravoVo
             if (step == 0)
                 OnStepChanged(step);
             this.MakeDragging(null);
+        }
+
+        /// <summary>
+        /// Awaited by the owner (LayerWindow) when it closes while the recap is open: the running
+        /// step stops and the recap closes.
+        /// </summary>
+        public Task OnClosingAsync()
+        {
+            stepCTS?.TryCancel();
+            Processing?.Dispose();
+            Processing = null;
+            this.TryClose();
+            return Task.CompletedTask;
         }
 
         protected override void OnUnloaded()
@@ -168,6 +175,7 @@ namespace DravoVo
             await GoToStep1Async();
         }
 
+#if OTHER_VERSION // another version's close: it cancels an UploadPdfProcessing and reads PresentationWindow.LastAbort, which exist nowhere; RecapWindow.5's SaveAsync saves the recap
         private async void ButtonClose_Click(object sender, RoutedEventArgs e)
         {
             //just in case someone put the computer to sleep
@@ -182,12 +190,17 @@ namespace DravoVo
             await GoToStep1Async();
         }
 
+#endif
         /// <summary>
         /// Step changes are queued on the dispatcher so they can be awaited from any thread. The
         /// task finishes once the UI has been updated.
         /// </summary>
         private Task GoToStep1Async()
         {
+            // The page list is filled once, by RecapWindow.2's LoadPreviewsAsync (which selects
+            // every page).
+            if (listPages.ItemsSource == null)
+                return LoadPreviewsAsync();
             var tcs = new TaskCompletionSource<object>();
             this.Dispatcher.InvokeAsync(() =>
             {
@@ -261,6 +274,7 @@ namespace DravoVo
             }
 
         }
+#if OTHER_VERSION // another version of step 2 (EventManagerFile, RecapPreview.File/FindUserInMeeting exist nowhere); Recap.xaml.cs's GoToStep2Async is built
         private Task GoToStep2Async(bool backward = false)
         {
 
@@ -301,6 +315,7 @@ namespace DravoVo
             return tcs.Task;
         }
 
+#endif
         private void OriginalFiles_ItemTap(object sender, TapItemEventArgs e)
         {
             var overCbx = e.Element.FindRecursiveChild<CheckBoxEx>(null, 1000);
@@ -357,6 +372,7 @@ namespace DravoVo
             }
         }
 
+#if OTHER_VERSION // another version of step 3 (EventManagerFile, ListEntity, OrderByField, InkPage.User exist nowhere); RecapWindow.3's GoToStep3Async is built
         private Task GoToStep3Async(bool backward = false)
         {
             var tcs = new TaskCompletionSource<object>();
@@ -408,6 +424,7 @@ namespace DravoVo
             return tcs.Task;
         }
 
+#endif
         private void ModifiedFiles_ItemTap(object sender, TapItemEventArgs e)
         {
             var overCbx = e.Element.FindRecursiveChild<CheckBoxEx>(null, 1000);
@@ -446,6 +463,7 @@ namespace DravoVo
                 modifiedFiles.UnselectAll();
             }
         }
+#if OTHER_VERSION // another version's save (UploadPdfProcessing, EventManagerFile, Processing.Cancelled/GetDispatcher exist nowhere); the built step 4 is RecapWindow.4's, the save RecapWindow.5's SaveAsync
         private async void ButtonGotoStep4_Click(object sender, RoutedEventArgs e)
         {
             // Processing is reused between saves, so its cancelled flag is reset before each new
@@ -465,5 +483,6 @@ namespace DravoVo
                 btn.IsEnabled = true;
             }
         }
+#endif
     }
 }
