@@ -191,6 +191,30 @@ namespace DravoVo
         }
 
         /// <summary>
+        /// Identifies the <see cref="TextHeaderProperty"/> dependency property.
+        /// </summary>
+        public static readonly DependencyProperty TextHeaderProperty =
+            DependencyProperty.Register("TextHeader", typeof(string), typeof(FileManager));
+
+        /// <summary>
+        /// Gets or sets the text shown in the header (e.g. what the picker is choosing)
+        /// </summary>
+        public string TextHeader
+        {
+            get { return (string)GetValue(TextHeaderProperty); }
+            set { SetValue(TextHeaderProperty, value); }
+        }
+
+        /// <summary>
+        /// Gets or sets whether several files can be chosen at once
+        /// </summary>
+        public bool AllowMultipleSelection
+        {
+            get { return listItems.SelectionMode == ListBoxEx.SelectedMode.Multiple; }
+            set { listItems.SelectionMode = value ? ListBoxEx.SelectedMode.Multiple : ListBoxEx.SelectedMode.Single; }
+        }
+
+        /// <summary>
         /// Identifies the <see cref="SelectedItemsProperty"/> dependency property.
         /// </summary>
         public static readonly DependencyProperty SelectedItemsProperty =
@@ -365,6 +389,8 @@ namespace DravoVo
 
             listItems.ItemTap += ListItems_ItemTap;
             listFolders.ItemTap += ListFolders_ItemTap;
+            // The select button hands on the files chosen in the list.
+            listItems.SelectionChanged += (sx, ex) => SelectedItems = listItems.SelectedItems;
         }
         /// <summary>
         /// Select a file in file manager, asynchronously
