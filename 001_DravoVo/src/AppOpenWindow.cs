@@ -29,9 +29,7 @@ namespace DravoVo
             Messenger.Default.RegisterAction(this, ApplicationCommands.PrintScreen, new Func<Task>(StartPrintScreenAsync));
 #endif
             Messenger.Default.RegisterAction(this, VoiceCommands.WindowSettingOpen, new Action(() => OpenSettings(null)));
-#if RECAP_WINDOW // DocumentsWindow, built by another issue (README)
             Messenger.Default.RegisterAction(this, VoiceCommands.WindowDocumentsOpen, new Action(OpenDocumentWindow));
-#endif
             Messenger.Default.RegisterAction(this, VoiceCommands.LauncherOpen, new Action(OpenLauncherWindow));
         }
 
@@ -94,12 +92,10 @@ namespace DravoVo
         }
 #endif
 
-#if RECAP_WINDOW // DocumentsWindow, built by another issue (README)
         private void OpenDocumentWindow()
         {
             OpenWindowAsync<DocumentsWindow>(null, DispatcherPriority.Input).Forget(true);
         }
-#endif
 
 #if OTHER_VERSION // another version's member, resting on an OpenFileExplorer that exists nowhere; nothing calls it (README)
         private void OpenFileExplorerWindow(string filePath)
