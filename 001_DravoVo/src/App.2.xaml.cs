@@ -103,6 +103,8 @@ namespace DravoVo
             Messenger.Default.RegisterAction(this, "JoinToMeeting", new Func<ServerConnection, bool, Action<ActionResult<Meeting>>, CancellationToken, bool, Task>(TryJoinToMeetingAsync));
             // The pipe's commands (App.14.xaml.cs), such as a second copy's connection.
             Messenger.Default.RegisterAction(this, "AppPipeCommand", new Action<string>(AppCLLCommand));
+            // Sharing the current meeting, asked for by the whiteboard and the menus.
+            Messenger.Default.RegisterAction(this, "AppShareMeetingOpen", new Action(() => OpenWindowAsync<ShareMeetingWindow>().Forget(true)));
 #if OTHER_VERSION // another version's planned-meeting join, resting on a credential store that exists nowhere (README)
             Messenger.Default.RegisterAction(this, "AppJoinPlannedMeeting", new Func<PlannedMeeting, bool, Action<ActionResult<Meeting>>, CancellationToken, bool, Task>(delegate (PlannedMeeting pm, bool s, Action<ActionResult<Meeting>> oc, CancellationToken t, bool isPin)
             {

@@ -157,7 +157,6 @@ namespace DravoVo {
                 return false;
 
             if (forceConnection || connection != null) {
-#if CONNECT_WINDOW // the meeting dialog, not in the build yet (README)
                 Messenger.Default.Notify("AppCloseAllToolsWindow");
 
                 var itemWindow = new ConnectToMeetingWindow(connection);
@@ -185,12 +184,6 @@ namespace DravoVo {
                         );
                     };
                 }
-#else
-                // Without the dialog no meeting is joined: as when it is cancelled.
-                if (forceConnection)
-                    this.ExitApplication();
-                return true;
-#endif
             }
 
             await this.StartAppWindowsAsync(token);

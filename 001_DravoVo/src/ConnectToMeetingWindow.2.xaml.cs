@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Windows;
 using System.Windows.Controls;
+using Artefact.Animation;
 
 using DravoVo.Utils;
 
@@ -77,7 +78,7 @@ namespace DravoVo
 						ClientMeetingManager.Default.ServerUrl = url;
 				}
 
-				return await ConnectToServerAsync(url, nickname, meeting_id, pin);
+				return await ConnectAsync(url, meeting_id, pin);
 			}
 			catch
 			{
@@ -99,13 +100,13 @@ namespace DravoVo
 				if(isClosing)
 					return;
 
-				var server_url = (string)Converter.ToString(ServerUrl.Value, null);
+				var server_url = ServerUrl.Text;
 				var meeting_id = MeetingId.Text;
 
 				var nickname = UserNickname.Text;
 				var pin = PIN.Password;
 
-				await ConnectToServerAsync(server_url, nickname, meeting_id, pin);
+				await ConnectAsync(server_url, meeting_id, pin);
 			}
 			catch
 			{

@@ -3,7 +3,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using DravoVo.Utils;
-using WPFExtensions.Controls;
 using NLog;
 using System.Threading.Tasks;
 

@@ -50,8 +50,10 @@ namespace DravoVo
             }
         }
 
+#if OTHER_VERSION // repeats of the fields in ConnectToMeetingWindow.xaml.cs
         private CancellationTokenSource findCTS;
         private int lastFindIndex = 0;
+#endif
         /// <summary>
         /// Scans hosts lastFindIndex..255 of the local /24 subnet on port 8033 and stops at the
         /// first hub that answers.
@@ -77,8 +79,8 @@ namespace DravoVo
 
                 FindProgress.Text = $"{LanguageDictionary.Default.GetValue("GlobalSearching")}...";
 
-                // FindCancelled runs when a Stop or a newer search cancels this token.
-                cancel.Register(FindCancelled);
+                // ResetFindControls runs when a Stop or a newer search cancels this token.
+                cancel.Register(ResetFindControls);
                 // Captured on the UI thread so the worker can post progress and results back to
                 // it.
                 var context = SynchronizationContext.Current;
@@ -124,7 +126,7 @@ namespace DravoVo
                                 {
                                     if (cancel.IsCancellationRequested)
                                         return;
-                                    ServerUrl.Value = "http://" + currIP + ":8033";
+                                    ServerUrl.Text = "http://" + currIP + ":8033";
                                     FindProgress.Text = "";
                                     PIN.SetPassword("");
                                     PIN.Focus();

@@ -13,6 +13,15 @@ namespace DravoVo
     /// </summary>
     public partial class ConnectToMeetingWindow : BaseWindow
     {
+        /// <summary>The history of the servers joined, beside the program's settings.</summary>
+        private static string JsonFilePath => Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\" + App.Current.OwnerCustomizations.AppName + @"\server_history.json";
+
+        /// <summary>Drops what this window registered outside itself: its messenger actions.</summary>
+        private void ResetExternalReferences()
+        {
+            Messenger.Default.UnregisterAction(this);
+        }
+
         //<summary>Saves server history to disk.</summary>
         private void SaveHistoryList()
         {

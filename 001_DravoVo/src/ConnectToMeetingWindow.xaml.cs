@@ -28,7 +28,7 @@ namespace DravoVo
         public ConnectToMeetingWindow()
         {
             InitializeComponent();
-            Title = string.Format("{0} - {1}", (App.Current.OwnerCustomizations as OwnerCustomizations)?.AppName, I18n.Get("ConnectMeetingTitle"));
+            Title = string.Format("{0} - {1}", (App.Current.OwnerCustomizations as OwnerCustomizations)?.AppName, LanguageDictionary.Default.GetValue("ConnectMeetingTitle"));
             this.MakeDragging(null);
         }
 
@@ -51,8 +51,10 @@ namespace DravoVo
             // box until it is rebound.
             ServerUrl.ItemsSource = historyList?.ToList<object>();
 
+#if OTHER_VERSION // another version's smart meeting service: SmartServiceUrl and SmartMeetingServiceAddress exist nowhere and nothing reads them (README)
             if (string.IsNullOrEmpty(ClientMeetingManager.Default.SmartServiceUrl))
                 ClientMeetingManager.Default.SetSmartServiceUrl(ApplicationManager.Default.SmartMeetingServiceAddress);
+#endif
 
             if (startConnection != null)
             {
@@ -61,7 +63,7 @@ namespace DravoVo
                 PIN.SetPassword(startConnection.PIN);
                 // With a connection passed to the constructor, joining starts as soon as the
                 // window loads and needs no click.
-                ConnectToServerAsync(startConnection.ServerUrl, ClientMeetingManager.Default.UserNickname, startConnection.MeetingId, startConnection.PIN).Forget(true);
+                ConnectAsync(startConnection.ServerUrl, startConnection.MeetingId, startConnection.PIN).Forget(true);
             }
             else
             {
@@ -83,12 +85,14 @@ namespace DravoVo
                 CamContainer.Child = control;
             }
 
-            Action<string> showMessage = delegate (string message) { this.ShowMasterMessageBox(message); };
+            Action<string> showMessage = delegate (string message) { ShowMessageDlg(message); };
             Messenger.Default.RegisterAction(this, "AppShowUsonicMessage", new Action<string>(message => showMessage(message)));
 
             if (this.IsModal())
                 Closing += StopClosing;
+#if OTHER_VERSION // App.AllowDisconnect exists nowhere and nothing reads it (README)
             App.Current.AllowDisconnect = true;
+#endif
         }
 
         protected override void OnUnloaded()
@@ -109,10 +113,12 @@ namespace DravoVo
 
             // When this process hosts the meeting, the client reconnects to its own local server
             // after this window goes away.
-            if (ServerMeetingManager.Default.IsServer && ApplicationManager.Default.CurrentMeeting != null)
-                ClientMeetingManager.Default.TryConnectToLocalServer(false).Forget(true);
+            if (ServerMeetingManager.Default.IsRunning && ApplicationManager.Default.CurrentMeeting != null)
+                ClientMeetingManager.Default.CloseRemoteMeeting(false).Forget(true);
 
+#if OTHER_VERSION // App.AllowDisconnect exists nowhere and nothing reads it (README)
             App.Current.AllowDisconnect = false;
+#endif
         }
 
         protected override void OnSizeChanged(SizeChangedEventArgs e)
@@ -142,7 +148,7 @@ namespace DravoVo
             // connection.
             if (isClosing)
                 return;
-            ConnectToUriAsync(e.ToUri()).Forget(true);
+            ConnectToServerAsync(e.ToUri()).Forget(true);
         }
 
         private void StopClosing(object sender, CancelEventArgs e)
@@ -152,6 +158,7 @@ namespace DravoVo
             e.Cancel = !userClosed;
         }
 
+#if OTHER_VERSION // other versions' handlers: CheckPin, ConnectToServerAsync with four arguments, WaitingWindow, SignIn, SOLRITRAClient, CreateMeetingAsync, ... exist nowhere (README)
         private async void ButtonConnect_Click(object sender, RoutedEventArgs e)
         {
             if (!sender.CheckAccess())
@@ -232,15 +239,19 @@ namespace DravoVo
             await App.Current.StartDoSomething();
         }
 
+#endif
         private void ButtonClose_Click(object sender, RoutedEventArgs e)
         {
             // Guards against a second close request while closing is already under way.
             if (isClosing || userClosed)
                 return;
+            // The close is the user's, so StopClosing lets a modal dialog close (cancelled).
+            userClosed = true;
             ResetExternalReferences();
             Close();
         }
 
+#if OTHER_VERSION // another version's camera switch (cameraWebControl exists nowhere); the switch runs OnCameraDeviceClick (.6)
         private void CameraSwitch_Click(object sender, RoutedEventArgs e)
         {
             if (!sender.CheckAccess())
@@ -252,6 +263,8 @@ namespace DravoVo
             cameraWebControl?.Dispatcher.Invoke(() => cameraWebControl.StartCaptureFrom(cameraIndex));
         }
 
+#endif
+#if OTHER_VERSION // another version's stop of the search; the stop button runs StopFindButton_Click (.5)
         private void StopSearchMeetingButton_Click(object sender, RoutedEventArgs e)
         {
             if (!sender.CheckAccess())
@@ -262,6 +275,7 @@ namespace DravoVo
             findCTS.TryCancel();
         }
 
+#endif
         private static async Task<bool> TryCheckHubAvailability(IPAddress hubIP, int hubPort, CancellationToken token)
         {
             using (var tcpClient = new TcpClient())

@@ -19,6 +19,13 @@ namespace DravoVo
         public event EventHandler<string> QrDecoded;
         public event EventHandler<int> DevicesInitialized;
 
+        public QrWebCamControl()
+        {
+            InitializeComponent();
+            _CameraChoice = new CameraChoice();
+            barcodeReader = new BarcodeReader { Options = { PossibleFormats = new[] { BarcodeFormat.QR_CODE } } };
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Control_Unloaded(object sender, EventArgs e)
         {

@@ -6,6 +6,11 @@ namespace DravoVo
 {
 	public partial class ShareMeetingWindow : BaseWindow
 	{
+		public ShareMeetingWindow()
+		{
+			InitializeComponent();
+		}
+
 		/// <summary>
 		/// Read-only for outside callers. Only this window sets it, through the private setter.
 		/// </summary>

@@ -275,7 +275,11 @@ namespace DravoVo
 				if (ApplicationManager.Default.IsSMTPSettingComplete)
 				{
 					// The invite caption depends on whether the meeting already has data.
+#if LAYER_WINDOW // LayerWindow, built by another issue (README)
 					bool hasData = LayerWindow.MeetingHasData(ApplicationManager.Default.CurrentMeeting).Item1;
+#else
+					bool hasData = false;
+#endif
 					InviteText.Text = (hasData ? LanguageDictionary.Default.GetValue("ShareMeetingInvite") : LanguageDictionary.Default.GetValue("ShareMeetingInviteAndStart"));
 					InviteButton.Visibility = Visibility.Visible;
 				}
@@ -324,7 +328,7 @@ namespace DravoVo
 				string subject = "Host meeting from " + ApplicationManager.Default.MeetingRoomName;
 				// A checked moderator-PIN box means the server should not create a unique PIN.
 				bool createUnique = !ProtectWithModeratorPin.IsChecked.GetValueOrDefault();
-				plannedMeeting = await CreateShareAsync(createUnique, sourceId, subject, token);
+				plannedMeeting = await PlannedMeetingService.CreateShareAsync(createUnique, sourceId, subject, token);
 				if (plannedMeeting == null)
 				{
 					throw new NullReferenceException("PlannedMeeting cannot be null");
@@ -367,53 +371,6 @@ namespace DravoVo
 				}
 			}
 			return plannedMeeting;
-		}
-
-		/// <summary>
-		/// Posts the request and returns Item1 of the server's tuple. When there is no sourceId, a
-		/// new GUID is used. A JSON "Message" in an error body becomes the exception text, which
-		/// GetShareMeetingAsync matches on.
-		/// </summary>
-		public static async Task<PlannedMeeting> CreateShareAsync(bool useUniquePin, string sourceId, string subject, CancellationToken cancel)
-		{
-			TokenResponse token = await GetAuthorizationTokenAsync(cancel);
-			if (string.IsNullOrEmpty(sourceId))
-			{
-				sourceId = Guid.NewGuid().ToString();
-			}
-			PlannedMeeting result;
-			using (HttpClient client = new HttpClient())
-			{
-				client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token.AccessToken);
-				StringContent content = new StringContent(JsonConvert.SerializeObject(new
-				{
-					SourceId = sourceId,
-					Subject = subject,
-					UseUniquePin = useUniquePin
-				}), Encoding.UTF8, "application/json");
-				HttpResponseMessage response = await client.PostAsync(ApplicationManager.Default.SOLRITRACalendarServerUrl.TrimEnd('/') + "/api/Service/AddPlannedMeeting", content, cancel);
-				if (!response.IsSuccessStatusCode)
-				{
-					string errorMessage = null;
-					try
-					{
-						string responseText = await response.Content.ReadAsStringAsync();
-						errorMessage = JObject.Parse(responseText).SelectToken("Message")?.ToString();
-					}
-					catch
-					{
-					}
-					if (!string.IsNullOrEmpty(errorMessage))
-					{
-						throw new Exception(errorMessage);
-					}
-				}
-				// Still throws for a failed status whose body held no readable "Message".
-				response.EnsureSuccessStatusCode();
-				Tuple<PlannedMeeting, bool> tuple = await response.Content.ReadAsAsync<Tuple<PlannedMeeting, bool>>(cancel);
-				result = tuple.Item1;
-			}
-			return result;
 		}
 
 		async void ButtonClose_Click(object sender, RoutedEventArgs e)

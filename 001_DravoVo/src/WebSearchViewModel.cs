@@ -92,7 +92,7 @@ namespace DravoVo
                 // the HTTP call to unwind. This matters because the finally block skips the reset
                 // for a cancelled search.
                 cancel.Register(() => this.IsBusy = false);
-                tokenResponse = await this.GetAuthorizationTokenAsync(cancel);
+                tokenResponse = await PlannedMeetingService.GetAuthorizationTokenAsync(cancel);
 
                 var applicationManager = (ApplicationManager)ApplicationManager.Default;
                 // Trailing slashes are trimmed from the server URL so the path joins with a single
