@@ -89,57 +89,38 @@ namespace DravoVo
                 {
                     try
                     {
-                        int lastPerc = 0;
                         string ip = StringExtensions.LeftToLast(NetworkUtils.GetLocalIp(), ".", true, StringComparison.OrdinalIgnoreCase);
-                        int index = lastFindIndex;
+                        int index = NetworkUtils.FindHub(ip, lastFindIndex, 8033, perc => context?.Post(_ =>
+                        {
+                            if (!cancel.IsCancellationRequested)
+                                FindProgress.Text =
+                                    $"{LanguageDictionary.Default.GetValue("GlobalSearching")}... {perc}%";
+                        }, null), cancel);
 
-                        while (index <= 255)
+                        if (index < 0)
+                        {
+                            // A search that reached the last host wraps the next one back to 0; a
+                            // cancelled one resumes where it was.
+                            if (!cancel.IsCancellationRequested)
+                                lastFindIndex = 0;
+                            return false;
+                        }
+
+                        var currIP = ip + index.ToString();
+                        context?.Post(_ =>
                         {
                             if (cancel.IsCancellationRequested)
-                                return false;
+                                return;
+                            ServerUrl.Text = "http://" + currIP + ":8033";
+                            FindProgress.Text = "";
+                            PIN.SetPassword("");
+                            PIN.Focus();
+                        }, null);
 
-                            // Reaching the last host wraps the next search back to 0, unless a hub
-                            // is found here and overwrites it.
-                            if (index == 255)
-                                lastFindIndex = 0;
-
-                            // Percent of the subnet covered, e.g. index 128 gives
-                            // (int)(128/255.0*100) = 50; progress is posted only when it changes.
-                            int perc = (int)(index / 255.0 * 100);
-                            if (perc != lastPerc)
-                            {
-                                lastPerc = perc;
-                                context?.Post(_ =>
-                                {
-                                    if (!cancel.IsCancellationRequested)
-                                        FindProgress.Text =
-                                            $"{LanguageDictionary.Default.GetValue("GlobalSearching")}... {perc}%";
-                                }, null);
-                            }
-
-                            var currIP = ip + index.ToString();
-                            // Blocks the worker thread on each probe, so hosts are checked one at
-                            // a time.
-                            if (TryCheckHubAvailability(IPAddress.Parse(currIP), 8033, cancel).Result)
-                            {
-                                context?.Post(_ =>
-                                {
-                                    if (cancel.IsCancellationRequested)
-                                        return;
-                                    ServerUrl.Text = "http://" + currIP + ":8033";
-                                    FindProgress.Text = "";
-                                    PIN.SetPassword("");
-                                    PIN.Focus();
-                                }, null);
-
-                                // The next search resumes after this hub, e.g. a hub at .20 makes
-                                // it start at .21.
-                                lastFindIndex = index + 1;
-                                return true;
-                            }
-
-                            index++;
-                        }
+                        // The next search resumes after this hub, e.g. a hub at .20 makes
+                        // it start at .21.
+                        lastFindIndex = index + 1;
+                        return true;
                     }
                     catch
                     {

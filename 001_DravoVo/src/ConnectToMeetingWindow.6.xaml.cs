@@ -42,42 +42,5 @@ namespace DravoVo
                 clickedButton.IsHitTestVisible = true;
             }
         }
-
-        /// <summary>
-        /// Probes whether the hub accepts a TCP connection within 100 ms, or sooner if the caller's
-        /// token is cancelled. Any failure, including timeout, gives false rather than an
-        /// exception.
-        /// </summary>
-        private static async Task<bool> WaitHubDiscovery(CancellationToken token, IPAddress hubIP, int hubPort)
-        {
-            if (token.IsCancellationRequested)
-                return false;
-
-            TcpClient socket = null;
-            var cts = new CancellationTokenSource();
-            try
-            {
-                socket = new TcpClient(AddressFamily.InterNetwork);
-                cts.CancelAfter(TimeSpan.FromMilliseconds(100));
-                // The callback reads cts through the captured variable, so once the finally block
-                // sets it to null, a late cancellation does nothing.
-                token.Register(() => cts?.TryCancel());
-                await socket.ConnectAsync(hubIP, hubPort)
-                    .WithCancellation(cts.Token);
-                return true;
-            }
-            catch
-            {
-                return false;
-            }
-            finally
-            {
-                cts?.TryCancel();
-                cts?.Dispose();
-                cts = null;
-                socket?.Dispose();
-                socket = null;
-            }
-        }
     }
 }

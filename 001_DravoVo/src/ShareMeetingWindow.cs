@@ -464,6 +464,43 @@ namespace DravoVo
 		}
 
 		/// <summary>
+		/// Mails the shared link to the selected participants through the SMTP settings; a failed
+		/// send shows as LastErrorMessage.
+		/// </summary>
+		private async void InviteButton_Click(object sender, RoutedEventArgs e)
+		{
+			ButtonEx button = sender as ButtonEx;
+			button.IsHitTestVisible = false;
+			try
+			{
+				string emailTo = string.Join(";", listParticipants.SelectedItems.OfType<MeetingParticipant>().Select(p => p.Email));
+				PlannedMeeting shareMeeting = ApplicationManager.Default.CurrentShareMeeting;
+				if (string.IsNullOrEmpty(emailTo) || string.IsNullOrEmpty(shareMeeting?.SharedLink))
+				{
+					return;
+				}
+				StopAllMeetingPendingActions();
+				sendEmailCTS = new CancellationTokenSource();
+				IsBusy = true;
+				EmailObject email = new EmailObject
+				{
+					EmailTo = emailTo,
+					EmailSubject = "Host meeting from " + ApplicationManager.Default.MeetingRoomName,
+					EmailMessage = shareMeeting.SharedLink
+				};
+				if (!await SendSMTPEmailAsync(email, sendEmailCTS.Token) && sendEmailCTS?.IsCancellationRequested == false)
+				{
+					LastErrorMessage = LanguageDictionary.Default.GetValue("DialogConnectionNotSuccessful");
+				}
+			}
+			finally
+			{
+				IsBusy = false;
+				button.IsHitTestVisible = true;
+			}
+		}
+
+		/// <summary>
 		/// Returns true only when the SMTP send completes without error or cancel. Errors are
 		/// logged unless cancelled, and false is returned.
 		/// </summary>
