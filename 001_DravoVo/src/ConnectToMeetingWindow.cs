@@ -29,8 +29,7 @@ namespace DravoVo
             // dialog.
             try
             {
-                string appData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                string fileName = appData + @"\" + App.Current.OwnerCustomizations.AppName + @"\server_history.json";
+                string fileName = JsonFilePath;
                 if (historyList != null)
                 {
                     // The list is capped at five entries; oldest entries sit at the front because
