@@ -110,9 +110,9 @@ namespace DravoVo
             Messenger.Default.RegisterAction(this, "LauncherDrawingWhiteboard", new Action(() => IsWhiteboardActive = true));
             Messenger.Default.RegisterAction(this, "LauncherShowStartMenu", new Action(() => PressEscape(null)));
             Messenger.Default.RegisterAction(this, "LauncherWindowSettingOpen", new Action(() => OpenWindowAsync<SettingWindow>(null, System.Windows.Threading.DispatcherPriority.Input).Forget(true)));
-#if CONNECT_WINDOW // the meeting dialog, built by another issue (README)
             Messenger.Default.RegisterAction(this, "LauncherConnectToMeeting", new Action(() => OpenWindowAsync<ConnectToMeetingWindow>(null, System.Windows.Threading.DispatcherPriority.Input).Forget(true)));
-#endif
+            // Sharing the current meeting, asked for by the whiteboard and the menus.
+            Messenger.Default.RegisterAction(this, "AppShareMeetingOpen", new Action(() => OpenWindowAsync<ShareMeetingWindow>().Forget(true)));
 #if OTHER_VERSION // another version's planned-meeting join, resting on a credential store that exists nowhere (README)
             Messenger.Default.RegisterAction(this, "AppJoinPlannedMeeting", new Func<PlannedMeeting, bool, Action<ActionResult<Meeting>>, CancellationToken, bool, Task>(delegate (PlannedMeeting pm, bool s, Action<ActionResult<Meeting>> oc, CancellationToken t, bool isPin)
             {

@@ -524,9 +524,7 @@ namespace DravoVo
             }
             else
             {
-#if CONNECT_WINDOW // ConnectToMeetingWindow, built by another issue (README)
                 await this.OpenWindowAsync<ConnectToMeetingWindow>(null, DispatcherPriority.Input).ConfigureAwait(false);
-#endif
             }
         }
 

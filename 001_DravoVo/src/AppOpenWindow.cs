@@ -85,12 +85,10 @@ namespace DravoVo
             CloseWindowAsync<TextNoteWindow>(DispatcherPriority.Input, null).Forget(true);
         }
 
-#if CONNECT_WINDOW // ShareMeetingWindow, built by another issue (README)
         private void OpenMeetingShareWindow()
         {
             OpenWindowAsync<ShareMeetingWindow>(null, DispatcherPriority.Input).Forget(true);
         }
-#endif
 
         private void OpenDocumentWindow()
         {

@@ -115,11 +115,9 @@ namespace DravoVo
 #endif
                             if (meetingHasData)
                             {
-#if CONNECT_WINDOW // AutoCloseMeetingWindow, built by another issue (README)
                                 AutoCloseMeetingWindow autoCloseMeeeting = new AutoCloseMeetingWindow();
                                 autoCloseMeeeting.Closing += AutoCloseMeeeting_Closing;
                                 autoCloseMeeeting.Show();
-#endif
                             }
                             else
                             {
@@ -134,7 +132,6 @@ namespace DravoVo
             RefreshWhiteboardButtonDataAndVisibility();
         }
 
-#if CONNECT_WINDOW // AutoCloseMeetingWindow, built by another issue (README)
         /// <summary>
         /// The answer to the question whether the current session goes on now that another booking
         /// is due: No (or the countdown with ForceEndSessionAfterCountdown) ends the session.
@@ -144,7 +141,6 @@ namespace DravoVo
             if ((sender as AutoCloseMeetingWindow)?.Result == false)
                 Messenger.Default.Notify(ApplicationCommands.UserEndMeeting);
         }
-#endif
 
 #if OTHER_VERSION // a second snap after the list's swipe; HandleSwipe (the list's ScrollViewerEx) snaps it
         private async void CalendarList_ManipulationCompleted(object sender, ManipulationCompletedEventArgs e)
