@@ -62,9 +62,15 @@ namespace Program.Tests
             await loaded.InitializeAsync(file);
             Assert.Equal("From json", loaded.Room);
 
-            for (int i = 0; i < 100 && !File.Exists(file); i++)
+            // The .data file is saved in the background: wait until it is written whole.
+            string saved = null;
+            for (int i = 0; i < 100 && saved == null; i++)
+            {
                 await Task.Delay(50);
-            Assert.Contains("From json", EncryptionHelper.Decrypt(File.ReadAllText(file)));
+                try { saved = EncryptionHelper.Decrypt(File.ReadAllText(file)); }
+                catch (IOException) { }
+            }
+            Assert.Contains("From json", saved);
         }
     }
 }
