@@ -496,6 +496,9 @@ namespace DravoVo
             MovableChanged?.Invoke(this, newMovable);
         }
 
+        /// <summary>Set while the whiteboard has this element selected (LayerWindow.SelectedPageElement).</summary>
+        public bool IsSelected { get; set; }
+
         public object? Tag
         {
             get => _tag;

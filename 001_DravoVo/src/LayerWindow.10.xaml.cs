@@ -1,10 +1,7 @@
-using Camera_NET;
 using CefSharp;
 using Microsoft.Exchange.WebServices.Data;
 using Newtonsoft.Json;
 using Remago.SOLRITRA.EWS;
-using Remago.SOLRITRA.EWS.Exceptions;
-using Remago.SOLRITRA.EWS.Mail;
 using DravoVo.Utils;
 using System;
 using System.Linq;
@@ -24,13 +21,12 @@ using ZXing.QrCode;
 using Brushes = System.Windows.Media.Brushes;
 using Color = System.Windows.Media.Color;
 using DrawingPoint = System.Drawing.Point;
+using JsonObject = SOLRITRA.Core.Entities.JsonObject;
 
 namespace DravoVo
 {
     public partial class LayerWindow : BaseWindow
     {
-        private InkCanvasEx cropRefInkCanvas;
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void StopCrop()
         {
@@ -63,7 +59,7 @@ namespace DravoVo
 
                         cropInkElementStrokes.Transform(cropElementTransformationToInkCanvas, false);
 
-                        DoubleTransformation cropTransformation = croppedElement.GetTransformation2D(cropRefInkCanvasCopy);
+                        Transformation2D cropTransformation = croppedElement.GetTransformation2D(cropRefInkCanvasCopy);
 
                         if (cropTransformation.ScaleX != 1)
                         {
@@ -97,11 +93,11 @@ namespace DravoVo
                                 // SourceSize carries the canvas size at the time of the drop, so
                                 // receivers can rescale the stroke points to their own canvas
                                 // size.
-                                this.Messenger().Notify("AppRunAction", CurrentWhiteboardPageKey, new JsonObject(new InkAction()
+                                Messenger.Default.Notify("AppRunAction", CurrentWhiteboardPageKey, new JsonObject(new InkAction()
                                 {
-                                    PageId = pageId,
+                                    SourceKey = pageId,
                                     SourceSize = cropRefInkCanvasCopy.RenderSize,
-                                    Strokes = crop.Select(s => s.ToSimpleStroke()).ToList(),
+                                    Strokes = crop.Select(s => (SimpleStroke)s).ToList(),
                                     ActionType = InkActionType.Add
                                 }));
                             }
@@ -155,6 +151,7 @@ namespace DravoVo
             StopCrop();
         }
 
+#if OTHER_VERSION // rests on HandleEndCurrentMeetingAsync, which exist nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async void DisconnectMeetingButton_Click(object sender, RoutedEventArgs e)
         {
@@ -171,6 +168,7 @@ namespace DravoVo
                     break;
             }
         }
+#endif
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Layer_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
@@ -273,6 +271,7 @@ namespace DravoVo
             }
         }
 
+#if OTHER_VERSION // rests on UndoButtonButtonAsync, which exist nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async void UndoButton_Click(object sender, RoutedEventArgs e)
         {
@@ -289,7 +288,9 @@ namespace DravoVo
                     break;
             }
         }
+#endif
 
+#if OTHER_VERSION // rests on RedoButtonButtonAsync, which exist nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async void RedoButton_Click(object sender, RoutedEventArgs e)
         {
@@ -306,7 +307,9 @@ namespace DravoVo
                     break;
             }
         }
+#endif
 
+#if OTHER_VERSION // rests on HandleEndSessionAsync, which exist nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async void EndSessionButton_Click(object sender, RoutedEventArgs e)
         {
@@ -323,7 +326,9 @@ namespace DravoVo
                     break;
             }
         }
+#endif
 
+#if OTHER_VERSION // rests on ShareOverSolritra, which exist nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async void SolritraShareButton_Click(object sender, RoutedEventArgs e)
         {
@@ -342,7 +347,9 @@ namespace DravoVo
                     break;
             }
         }
+#endif
 
+#if OTHER_VERSION // rests on HandleShowSettingsAsync, which exist nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async void OpenSettingsButton_Click(object sender, RoutedEventArgs e)
         {
@@ -359,7 +366,9 @@ namespace DravoVo
                     break;
             }
         }
+#endif
 
+#if OTHER_VERSION // rests on CurrentMeeting, which exist nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async void SkypeButton_Click(object sender, RoutedEventArgs e)
         {
@@ -378,7 +387,9 @@ namespace DravoVo
                     break;
             }
         }
+#endif
 
+#if OTHER_VERSION // rests on HandleReopenEmailMeetingInvitationAsync, which exist nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async void OpenUsersMenuButton_Click(object sender, RoutedEventArgs e)
         {
@@ -395,7 +406,9 @@ namespace DravoVo
                     break;
             }
         }
+#endif
 
+#if OTHER_VERSION // rests on HandlePageNavigationActionAsync, NavigationAction, which exist nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async void PreviousPageMenuButton_Click(object sender, RoutedEventArgs e)
         {
@@ -412,7 +425,9 @@ namespace DravoVo
                     break;
             }
         }
+#endif
 
+#if OTHER_VERSION // rests on HandlePageNavigationActionAsync, NavigationAction, which exist nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async void NextPageMenuButton_Click(object sender, RoutedEventArgs e)
         {
@@ -429,7 +444,9 @@ namespace DravoVo
                     break;
             }
         }
+#endif
 
+#if OTHER_VERSION // rests on OpenPageList, which exist nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async void OpenPagesMenuButton_Click(object sender, RoutedEventArgs e)
         {
@@ -446,7 +463,9 @@ namespace DravoVo
                     break;
             }
         }
+#endif
 
+#if OTHER_VERSION // rests on OpenFilesList, which exist nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async void OpenFilesMenuButton_Click(object sender, RoutedEventArgs e)
         {
@@ -463,7 +482,9 @@ namespace DravoVo
                     break;
             }
         }
+#endif
 
+#if OTHER_VERSION // rests on OpenQrCodeList, which exist nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async void OpenQrCodeMenuButton_Click(object sender, RoutedEventArgs e)
         {
@@ -480,7 +501,9 @@ namespace DravoVo
                     break;
             }
         }
+#endif
 
+#if OTHER_VERSION // rests on ShowAddWindow, which exist nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async void OpenAddMenuButton_Click(object sender, RoutedEventArgs e)
         {
@@ -497,5 +520,6 @@ namespace DravoVo
                     break;
             }
         }
+#endif
     }
 }

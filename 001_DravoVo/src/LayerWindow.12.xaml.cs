@@ -13,6 +13,7 @@ namespace DravoVo {
 	/// </summary>
 	public partial class LayerWindow : BaseWindow {
 
+#if OTHER_VERSION // rests on StopManipulation(ManipulationDeltaEventArgs), InkAnalysis, ManipulationUtils.GetZoomLevel, Matrix.ForceTransformToVisual, Point.TransformToVisual, which exist nowhere (README)
 		private void ApplyManipulationOptions(FrameworkElement element, ManipulationOptions manipulationOptions,
 				Action beforeStarting = null, Func<bool> cancelDelta = null) {
 			if (element != null) {
@@ -123,6 +124,7 @@ namespace DravoVo {
 				ControlExtensions.InsertRouteEventHandler(element, "ManipulationDelta", deltaHandler, 0);
 			}
 		}
+#endif
 
 
 		private void ListBoxItem_UpdateZoomAndSize(object sender, SizeChangedEventArgs ex) {
@@ -149,6 +151,7 @@ namespace DravoVo {
 			}
 		}
 
+#if OTHER_VERSION // rests on EditMode, ItemTapEventArgs, LayerEditionMode, LayerWindowConsts, LayerWindow_OnMouseUp, TapItemEventArgs.DoubleTap ..., which exist nowhere (README)
 		private async void PageElements_ItemTap(object sender, TapItemEventArgs e) {
 			// A second tap during the wait cancels the pending token instead of starting another
 			// wait.
@@ -203,6 +206,7 @@ namespace DravoVo {
 				}
 			}
 		}
+#endif
 
 		private void PageElements_ItemDoubleTap(object sender, TapItemEventArgs e) {
 			try {
@@ -213,7 +217,7 @@ namespace DravoVo {
 				}
 				elementTapCTS?.Dispose();
 				elementTapCTS = null;
-				if((e.Parent as ListBoxItem)?.DataContext is InkPageElement element) {
+				if(e.Element?.DataContext is InkPageElement element) {
 					if(element.IsDisposed) {
 						return;
 					}
@@ -234,7 +238,7 @@ namespace DravoVo {
 			if(element == null) {
 				return;
 			}
-			element.SetupMenu(menuElementTools);
+			element.InitializeTools(menuElementTools);
 			menuElementTools.DataContext = element;
 			menuElementTools.ShowAtPoint(point, position, 0);
 			EventHandler closed = null;
@@ -244,6 +248,7 @@ namespace DravoVo {
 			menuElementTools.Closed += closed;
 		}
 
+#if OTHER_VERSION // rests on ResetOpenMenuButtonPosition, which exist nowhere (README)
 		private void OpenMenuButton_Loaded(object sender, RoutedEventArgs e) {
 			Button button = sender as Button;
 			// These subscriptions are added each time Loaded fires.
@@ -255,7 +260,9 @@ namespace DravoVo {
 			};
 			ResetOpenMenuButtonPosition(button);
 		}
+#endif
 
+#if OTHER_VERSION // rests on ManipulationUtils.GetZoomLevel, which exist nowhere (README)
 		private void ResetOpenMenuButtonPosition(Button button) {
 			Matrix matrix;
 			Rect translationRect;
@@ -304,5 +311,6 @@ namespace DravoVo {
 			// renders inside the item.
 			button.RenderTransform = new MatrixTransform(MathExtensions.TransformToVisual(matrix, parentItem));
 		}
+#endif
 	}
 }

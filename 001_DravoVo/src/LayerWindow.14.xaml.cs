@@ -6,7 +6,8 @@ using System.Windows.Controls;
 using DravoVo.Utils;
 
 namespace DravoVo {
-    public partial class LayerWindow : BaseWindow, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector {
+    public partial class LayerWindow : BaseWindow {
+#if OTHER_VERSION // rests on AddPageElementsToListAsync, which exist nowhere (README)
         private async Task AddCropResultAsync(object obj) {
             try {
                 Uri uri = obj as Uri;
@@ -22,7 +23,9 @@ namespace DravoVo {
             } catch {
             }
         }
+#endif
 
+#if OTHER_VERSION // the file manager's root folders: another version's (an obfuscated ua context) that nothing creates (README)
         /// <summary>
         /// Holds the state shared by the file manager's ready and visibility handlers.
         /// </summary>
@@ -89,5 +92,6 @@ namespace DravoVo {
                 owner.fmg.ViewModel.RemoveRootFolder(backgroundFolder);
             }
         }
+#endif
     }
 }

@@ -11,7 +11,6 @@ using System.Windows.Threading;
 
 using DravoVo.Utils;
 using Artefact.Animation;
-using Artefact.Logging;
 using DravoVo.Properties;
 
 namespace DravoVo
@@ -29,15 +28,17 @@ namespace DravoVo
                 ApplicationManager.Default.DrawingMode = DrawingMode.Pen;
             }
 
-            var element = await AddPageElementsToListAsync(path, point);
+            AddElementFromPath(path, point);
         }
 
+#if OTHER_VERSION // rests on LayerWindow.AddPageElementsToListAsync, which exist nowhere (README)
         private void JumpToSlide(WebResult webResult, Point? point = null)
         {
             App.Current.IsWhiteboardActive = true;
 
             this.AddPageElementsToListAsync(webResult, point).Forget(true);
         }
+#endif
 
         private void ShowSummaryRecap(int step)
         {
@@ -54,6 +55,7 @@ namespace DravoVo
 
             // Only pages stored under the current meeting's folder are listed, sorted by storage
             // folder so the recap order is stable.
+#if RECAP_WINDOW // RecapWindow, SendEmailWindow and FileManager, built by another issue (README)
             var window = new RecapWindow(meeting, inkPagesState.Values.Where(p => FileUtils.IsPathChild(p.StorageFolder, meetingFolder)).OrderBy(p => p.StorageFolder).ToList(), step);
             window.Owner = this;
 
@@ -73,6 +75,7 @@ namespace DravoVo
             // The handler must be detached after the dialog returns, or each recap shown would
             // leave another handler on this window's Closing event.
             this.Closing -= closingHandler;
+#endif
         }
 
         private void ShowNotification(string content, TimeSpan? duration = null)

@@ -28,6 +28,7 @@ namespace DravoVo
 
         #region Page Elements
 
+#if OTHER_VERSION // rests on CheckCanAddNewBrowserToCurrentPage, which exist nowhere (README)
         /// <summary>
         /// Adds a local file as a new page element, selected for moving; returns null when the page
         /// is full, the file is missing or any step throws.
@@ -92,7 +93,9 @@ namespace DravoVo
                 return null;
             }
         }
+#endif
 
+#if OTHER_VERSION // rests on WebResult.ResultType, which exist nowhere (README)
         /// <summary>
         /// Adds a web search result as a new page element; returns null when the page has no room
         /// or any step throws.
@@ -134,6 +137,7 @@ namespace DravoVo
                 return null;
             }
         }
+#endif
 
         #endregion
 

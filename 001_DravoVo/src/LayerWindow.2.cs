@@ -7,10 +7,13 @@ namespace DravoVo
 {
     public partial class LayerWindow
     {
+#if OTHER_VERSION // rests on DeleteCropArtifact, which exist nowhere (README)
         private async void DeleteCropButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             await DeleteCropArtifact();
         }
+#endif
+#if OTHER_VERSION // rests on DrawTemplate, SVGSelector, which exist nowhere (README)
         private void AutoDrawButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             try
@@ -81,12 +84,19 @@ namespace DravoVo
             {
             }
         }
+#endif
         private async void ListPages_ItemTap(object sender, TapItemEventArgs e)
         {
             // Single taps are ignored; only a double tap opens the page.
+#if OTHER_VERSION // boards (BoardModel, OpenBoard, a tap type) belong to another version (README)
             if (e.TapType != TapType.Double) return;
             await OpenBoard(e.Data as BoardModel);
+#else
+            // A tapped preview opens its page.
+            if (e.Element?.DataContext is InkPagePreview preview) await OpenPageAsync(preview.Key, true);
+#endif
         }
+#if OTHER_VERSION // another version's: its types don't fit the built ones (README)
         private void RevealOnPage(InkPageElement inkElement)
         {
             WhiteboardState = WhiteboardState.ElementsMove;
@@ -107,18 +117,26 @@ namespace DravoVo
                        Artefact.Animation.ArtefactAnimator.AddEase(listBoxItem.RenderTransform, System.Windows.Media.MatrixTransform.MatrixProperty, matrix, 0.3, Artefact.Animation.AnimationTransitions.BounceEaseOut, 0);
                    });
         }
+#endif
+#if OTHER_VERSION // rests on DuplicateBoard, which exist nowhere (README)
         private async void DuplicatePageButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             await DuplicateBoard();
         }
+#endif
+#if OTHER_VERSION // rests on DeleteBoard, which exist nowhere (README)
         private async void DeletePageButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             await DeleteBoard();
         }
+#endif
+#if OTHER_VERSION // rests on AddBoard, which exist nowhere (README)
         private async void AddPageButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             await AddBoard(sender);
         }
+#endif
+#if OTHER_VERSION // rests on ReverseAccessEditClientsAll, which exist nowhere (README)
         private async void ToggleAllClientsInWriterModeButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             if (sender is System.Windows.FrameworkElement toggleButton)
@@ -128,6 +146,8 @@ namespace DravoVo
                 toggleButton.IsEnabled = true;
             }
        }
+#endif
+#if OTHER_VERSION // rests on LayerWindow.DisconnectFromServer, which exist nowhere (README)
         private async void DisconnectButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             if (sender == disconnectButton)
@@ -137,6 +157,8 @@ namespace DravoVo
                 disconnectButton.IsEnabled = true;
             }
         }
+#endif
+#if OTHER_VERSION // rests on ReverseAccessEditClients, which exist nowhere (README)
         private async void ReadWriteButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             if (sender == readWriteButton)
@@ -146,10 +168,14 @@ namespace DravoVo
                 readWriteButton.IsEnabled = true;
             }
         }
+#endif
+#if OTHER_VERSION // rests on OpenMenuElement, which exist nowhere (README)
         private async void OpenMenuElementButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             await OpenMenuElement();
         }
+#endif
+#if OTHER_VERSION // rests on ElementState.Undefined, LayerWindow.svgElementSelector, which exist nowhere (README)
         private async void MoveElementButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             if (sender == moveElementButton)
@@ -160,18 +186,26 @@ namespace DravoVo
                 moveElementButton.IsEnabled = true;
             }
         }
+#endif
+#if OTHER_VERSION // rests on OpenFileElement, which exist nowhere (README)
         private async void OpenFileElementButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             await OpenFileElement();
         }
+#endif
+#if OTHER_VERSION // rests on DuplicateElement, which exist nowhere (README)
         private async void DuplicateElementButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             await DuplicateElement();
         }
+#endif
+#if OTHER_VERSION // rests on DuplicateImageElement, which exist nowhere (README)
         private async void DuplicateImageElementButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             await DuplicateImageElement();
         }
+#endif
+#if OTHER_VERSION // rests on InkPageElement.Parent, which exist nowhere (README)
         private async void SendToBackElementButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             // Bitmap images stay at the bottom of the panel, so "send to back" places the element
@@ -191,10 +225,13 @@ namespace DravoVo
                 panel.Children.Insert(finalIndex, SelectedPageElement);
             }
         }
+#endif
+#if OTHER_VERSION // rests on AutoRearrangeElement, which exist nowhere (README)
         private async void RearrangeElementButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             await AutoRearrangeElement();
         }
+#endif
         /// <summary>
         /// This only switches the whiteboard state and does not check which element is selected.
         /// </summary>
@@ -202,16 +239,21 @@ namespace DravoVo
         {
                 this.WhiteboardState = WhiteboardState.Fullscreen;
         }
+#if OTHER_VERSION // rests on EmailFileElement, FilePageElement, which exist nowhere (README)
         private async void EmailElementButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             // E-mail is offered only for file elements; for any other selection the click does
             // nothing.
             if (SelectedPageElement is FilePageElement) await EmailFileElement();
         }
+#endif
+#if OTHER_VERSION // rests on DeleteElement, which exist nowhere (README)
         private async void DeleteElementButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             await DeleteElement();
         }
+#endif
+#if OTHER_VERSION // rests on ManipulationOptions.AllowDrag, which exist nowhere (README)
         private void ListBoxItem_Loaded(object sender, System.Windows.RoutedEventArgs e)
         {
             var listboxitem = DravoVo.Utils.ControlExtensions.FindRecursiveParent<System.Windows.Controls.ListBoxItem>((System.Windows.FrameworkElement)sender, null, 1000, false);
@@ -232,5 +274,6 @@ namespace DravoVo
             // item is passed.
             CreateContentAsync(listboxitem).Forget(true);
         }
+#endif
     }
 }

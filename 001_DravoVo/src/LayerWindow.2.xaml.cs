@@ -10,7 +10,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using Newtonsoft.Json;
 using DravoVo.Utils;
-using Artefact.FileElementFactories;
 using Microsoft.Win32;
 using InputManager = System.Windows.Input.InputManager;
 using ListBox = System.Windows.Controls.ListBox;
@@ -64,7 +63,7 @@ namespace DravoVo
         case WhiteboardState.ElementsMove:
           // Entering move mode selects the element with the highest Index, or null when there are
           // no page elements.
-          this.SelectedPageElement = this.pageElements.Items.Cast<InkPageElement>().OrderByDescending(pe => pe.Index).FirstOrDefault();
+          this.SelectedPageElement = this.pageElements.Items.Cast<InkPageElement>().OrderByDescending(pe => pe.ZIndex).FirstOrDefault();
           break;
       }
     }
@@ -144,13 +143,15 @@ namespace DravoVo
       // Native pointer events are registered only when enhanced pointers are on; mouse pointer
       // events are always registered.
       if (this.isPointersEnhanced)
-        TouchUtils.NativePointerDevice.RegisterEvents(this, App.Current.OwnerCustomizations);
+        TouchUtils.NativePointerDevice.RegisterEvents(this, App.Current.TouchDeviceType);
       TouchUtils.MousePointerDevice.RegisterEvents(this);
 
       this.listPages.ItemTap += this.ListPages_ItemTap;
       this.listPages.ItemsSource = previewWhiteboardList;
       Gesture.SetIsDoubleTapEnabled(this.pageElements, true);
+#if OTHER_VERSION // PageElements_ItemTap rests on a tap state and edit modes of another version (README)
       this.pageElements.ItemTap += this.PageElements_ItemTap;
+#endif
       this.pageElements.ItemDoubleTap += this.PageElements_ItemDoubleTap;
       // Page preview changes are observed only after the list is bound to the same collection.
       previewWhiteboardList.CollectionChanged += this.PagePreview_CollectionChanged;
@@ -164,7 +165,9 @@ namespace DravoVo
 
       ApplicationManager.Default.PropertyChanged += this.ApplicationManager_PropertyChanged;
       App.Current.PropertyChanged += this.Application_PropertyChanged;
+#if MARKER_MANAGER // the pen module (MarkerManager), built by another issue (README)
       MarkerManager.Default.MarkerChanged += this.MarkerManager_MarkerChanged;
+#endif
       ServerMeetingManager.Default.PropertyChanged += this.ServerMeetingManager_PropertyChanged;
       ClientMeetingManager.Default.PropertyChanged += this.ClientMeetingManager_PropertyChanged;
 
@@ -176,7 +179,7 @@ namespace DravoVo
       this.UpdateConnectionVisibility();
 
       // Editing is allowed when any drawing mode is on or the whiteboard is active.
-      this._isEditable = ((ApplicationManager.Default.DrawingMode != DrawingMode.Off) || App.Current.IsWhiteboardActive);
+      this._isEditable = ((ApplicationManager.Default.DrawingMode != DrawingMode.None) || App.Current.IsWhiteboardActive);
 
       this._isWhiteboard = App.Current.IsWhiteboardActive;
       this.SetColorBrush(ApplicationManager.Default.DrawingColor.ColorBrush);

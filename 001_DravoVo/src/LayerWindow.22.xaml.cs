@@ -8,6 +8,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using DravoVo.Utils;
 using System.Windows.Media.Animation;
+using JsonObject = SOLRITRA.Core.Entities.JsonObject;
 
 namespace DravoVo
 {

@@ -1,6 +1,4 @@
-using DirectShowLib;
 using Microsoft.WindowsAPICodePack.Shell;
-using SharpVectors.Renderers.Wpf;
 using DravoVo.Utils;
 using System;
 using System.Collections.Concurrent;
@@ -19,7 +17,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using ZXing;
-using static DravoVo.Utils.UnsafeNativeMethods;
 
 namespace DravoVo
 {
@@ -86,7 +83,7 @@ namespace DravoVo
 
             // Iterates a copy so the loop does not run over StateInkPages itself while pages are
             // updated.
-            Dictionary<string, InkPage> inkPages = new Dictionary<string, InkPage>(StateInkPages);
+            Dictionary<string, InkPage> inkPages = new Dictionary<string, InkPage>(inkPagesState);
             foreach (KeyValuePair<string, InkPage> keyValue in inkPages)
             {
                 InkPage inkPage = keyValue.Value;

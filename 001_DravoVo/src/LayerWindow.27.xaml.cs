@@ -14,6 +14,7 @@ namespace DravoVo
     {
         #region Private
 
+#if OTHER_VERSION // rests on CheckCanAddNewBrowserToCurrentPage, which exist nowhere (README)
         /// <summary>
         /// Adds a directory or shared-drive item as a new page element, selected for moving, and
         /// returns null when the page has no room or any step throws.
@@ -67,6 +68,7 @@ namespace DravoVo
                 return null;
             }
         }
+#endif
 
         #endregion
     }

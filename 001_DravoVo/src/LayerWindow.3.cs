@@ -18,17 +18,21 @@ namespace DravoVo
             return ((ApplicationManager)manager).CurrentMeeting;
         }
 
+#if OTHER_VERSION // rests on FileManager, which exist nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void SetMultiSelectEnabled(object fileManager, bool value)
         {
             ((FileManager)fileManager).MultiSelectEnabled = value;
         }
+#endif
 
+#if OTHER_VERSION // rests on FileManager, which exist nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void SetSelectButtonText(object fileManager, object text)
         {
             ((FileManager)fileManager).SelectButtonText = (string)text;
         }
+#endif
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void AddIsVisibleChangedHandler(object element, object handler)

@@ -1,4 +1,3 @@
-using Microsoft.WindowsAPICodePack.Dialogs;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -18,7 +17,6 @@ using static DravoVo.Utils.SystemUtils;
 using static DravoVo.Utils.WindowsUtils;
 using static DravoVo.Utils.ControlExtensions;
 using static DravoVo.Utils.Utils;
-using static DravoVo.Utils.WebCommunicationManager;
 
 namespace DravoVo
 {
@@ -77,6 +75,7 @@ namespace DravoVo
                 return;
             }
 
+#if OTHER_VERSION // the meeting's shared folder (ApplicationManager.Meeting) exists nowhere (README)
             // ALT + F
             if (ex.Alt && ex.KeyCode == Keys.F)
             {
@@ -90,6 +89,7 @@ namespace DravoVo
                 catch { }
                 return;
             }
+#endif
 
             // ALT + T
             if (ex.Alt && ex.KeyCode == Keys.T)
@@ -116,7 +116,9 @@ namespace DravoVo
                 {
                     ApplicationManager.Default.HideDesktop = false;
                     //restore all if is minimized
+#if OTHER_VERSION // the desktop minimizer (App.minimizer) exists nowhere (README)
                     App.minimizer.MinimizeRestoreDesktop();
+#endif
                 }
                 return;
             }
@@ -154,6 +156,7 @@ namespace DravoVo
                     disposable.Dispose();
                 }
 
+#if OTHER_VERSION // ConsoleLogger opens a LoggerWindow and NLogger: both exist nowhere (README)
                 if (logger is ConsoleLogger)
                 {
                     // Recover the default logger
@@ -168,6 +171,7 @@ namespace DravoVo
                     ServiceLocator.Default.Register<ILogger>(consoleLogger, true);
                     consoleLogger.Trace("Logger switched to ConsoleLogger");
                 }
+#endif
             }
         }
 
@@ -197,7 +201,9 @@ namespace DravoVo
             // static events no longer keep this window alive after unload.
             App.Current.PropertyChanged -= Application_PropertyChanged;
             ApplicationManager.Default.PropertyChanged -= ApplicationManager_PropertyChanged;
+#if MARKER_MANAGER // the pen module (MarkerManager), built by another issue (README)
             MarkerManager.Default.MarkerChanged -= MarkerManager_MarkerChanged;
+#endif
             WindowsUtils.TaskBarStateChanged -= Windows_TaskBarStateChanged;
             ServerMeetingManager.Default.PropertyChanged -= ServerMeetingManager_PropertyChanged;
             ClientMeetingManager.Default.PropertyChanged -= ClientMeetingManager_PropertyChanged;
@@ -244,6 +250,7 @@ namespace DravoVo
             }
         }
 
+#if MARKER_MANAGER // the pen module (MarkerManager, ObservableMarker), built by another issue (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void MarkerManager_MarkerChanged(object s, EventArgs e)
         {
@@ -329,6 +336,7 @@ namespace DravoVo
                 StopMarker();
             }
         }
+#endif
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void StopMarker()
@@ -370,7 +378,7 @@ namespace DravoVo
             int x = 0;
             int y = 0;
 
-            TaskbarState tbs = TaskbarStateGet();
+            TaskbarState tbs = WindowsUtils.GetTaskbarState();
 
             y = bounds.Top;
             x = bounds.Left;

@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using DravoVo.Utils;
-using static DravoVo.Utils.Helper;
 using SWF = System.Windows.Forms;
 
 namespace DravoVo

@@ -7,8 +7,9 @@ using DravoVo.Utils;
 
 namespace DravoVo
 {
-    public partial class LayerWindow : BaseWindow, IComponentConnector, IStyleConnector
+    public partial class LayerWindow : BaseWindow
     {
+#if OTHER_VERSION // rests on CheckCanAddNewBrowserToCurrentPage, which exist nowhere (README)
         /// <summary>
         /// Keeps hit testing off on the clicked button while the element is being added, so
         /// repeated clicks cannot start a second add, and restores it in the finally block.
@@ -71,6 +72,7 @@ namespace DravoVo
                 fe.IsHitTestVisible = true;
             }
         }
+#endif
 
         private async void OpenMarker_Click(object sender, RoutedEventArgs e)
         {
@@ -122,6 +124,7 @@ namespace DravoVo
             }
         }
 
+#if OTHER_VERSION // rests on CheckCanAddNewBrowserToCurrentPage, which exist nowhere (README)
         /// <summary>
         /// This handler has no catch, so an exception leaves the async void method after the
         /// finally block re-enables the button.
@@ -169,5 +172,6 @@ namespace DravoVo
                 fe.IsHitTestVisible = true;
             }
         }
+#endif
     }
 }

@@ -41,7 +41,7 @@ namespace DravoVo
 			}
 
 			var existingPageImg = previewWhiteboardList.Select((item, index) => new { Item = item, Index = index })
-				  .FirstOrDefault(x => x.Item.PageKey == this.CurrentWhiteboardPageKey);
+				  .FirstOrDefault(x => x.Item.Key == this.CurrentWhiteboardPageKey);
 
 			// The preview goes where the current page already sits in the list, or at the front
 			// when that page has no preview yet.
@@ -62,7 +62,7 @@ namespace DravoVo
 			ButtonEx pagesButton = ApplicationManager.Default.PageScreenshotsPosition ==
 				PageScreenshotsPosition.InFileManager ? this.filesButton : this.pagesButton;
 
-			var icon = pagesButton.FindRecursiveChild<Path>(timeout: 1000);
+			var icon = pagesButton.FindRecursiveChild<Path>(maxRecursion: 1000);
 			var bounds = pagesButton.GetBounds(mainGrid);
 
 			Border screenshotAnimation = new Border()
@@ -147,6 +147,7 @@ namespace DravoVo
 			}
 		}
 
+#if OTHER_VERSION // rests on App.PrintBitmap, which exist nowhere (README)
 		private async Task ButtonPrint_Click(object sender, RoutedEventArgs e)
 		{
 			// Outside whiteboard mode, the app handles printing; otherwise the current page
@@ -165,5 +166,6 @@ namespace DravoVo
 				(App.Current as App)?.PrintBitmap(bmp);
 			}
 		}
+#endif
 	}
 }

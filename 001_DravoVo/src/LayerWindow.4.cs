@@ -1,5 +1,3 @@
-using SMARTMeetingClient;
-using SMARTMeetingClient.Model;
 using DravoVo.Utils;
 using System;
 using System.Threading;

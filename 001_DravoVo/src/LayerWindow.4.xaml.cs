@@ -1,5 +1,4 @@
 using NLog;
-using SharpVectors.Runtime;
 using DravoVo.Utils;
 using System;
 using System.Diagnostics;
@@ -13,6 +12,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Brushes = System.Windows.Media.Brushes;
+using JsonObject = SOLRITRA.Core.Entities.JsonObject;
 
 namespace DravoVo
 {
@@ -29,7 +29,11 @@ namespace DravoVo
 			// The overlay is kept topmost only while recording outside whiteboard mode. In every
 			// other case the re-assert timer is stopped, not disposed, and the next call reuses
 			// it.
+#if OTHER_VERSION // the screen recorder (IsRecording) exists nowhere (README)
 			this.Topmost = !this.IsWhiteboard && IsRecording();
+#else
+			this.Topmost = false;
+#endif
 			if (this.Topmost)
 			{
 				if (this.topMostTimer == null)
@@ -232,13 +236,17 @@ namespace DravoVo
 			{
 			}));
 
+#if OTHER_VERSION // the screen recorder (RecordUtilities) exists nowhere (README)
             DravoVo.Utils.Messenger.Default.RegisterAction(this, "ScreenCapture", new Action(() =>
             {
                 RecordUtilities.ScreenCapture();
             }));
+#endif
 
+#if OTHER_VERSION // PrintTool and SearchImage exist nowhere (README)
 			Messenger.Default.RegisterAction(this, "Print", new System.Action(PrintTool));
 			Messenger.Default.RegisterAction(this, "SearchImage", new System.Action(SearchImage));
+#endif
 
 			Messenger.Default.RegisterAction(this, "DrawingClear", new Action(() =>
 			{
@@ -261,16 +269,20 @@ namespace DravoVo
 				window.AddElementFromPath(path, pos);
 			}));
 
+#if OTHER_VERSION // web image results (WebResult with a result file) belong to another version (README)
 			Messenger.Default.RegisterAction(this, "AppWhiteboardAddElementFromWebImage", new Action<WebResult, Point?>(async (webResult, pos) =>
 			   {
 				   await window.AddElementFromWebImageAsync(webResult, pos);
 			   }));
+#endif
 
+#if OTHER_VERSION // RecapMsgDialog exists nowhere (README)
             Messenger.Default.RegisterAction(this, "AppShowRecapDialog", new Func<int, Task>(async totalMiliSec =>
             {
                 var recapdlg= new RecapMsgDialog(this, totalMiliSec);
                 await recapdlg.ShowAsync();
             }));
+#endif
 
 			// Marshals message boxes onto the application dispatcher, because this message can
 			// arrive from a non-UI thread.
@@ -281,12 +293,15 @@ namespace DravoVo
 				showMessage(message);
 			}));
 
+#if OTHER_VERSION // UsonicMessageDialog (ultrasonic) exists nowhere (README)
 			Messenger.Default.RegisterAction(this, "AppShowUsonicMessage", new Action<string>(async message =>
 			{
 				UsonicMessageDialog dialog = new UsonicMessageDialog(this);
 				await dialog.ShowAsync(message);
 			}));
+#endif
 
+#if OTHER_VERSION // SetData and the static sLayerWindow belong to another version and exist nowhere (README)
 			Messenger.Default.RegisterAction(this, "AppMeetingDisposed", new Action<DravoVo.Utils.Meeting>(meeting =>
 				{
 					this.SetData(null, true);
@@ -294,7 +309,9 @@ namespace DravoVo
 					// gets a new overlay.
 					sLayerWindow = null;
 				}));
+#endif
 
+#if OTHER_VERSION // LayerViewModel exists nowhere (README)
 			Messenger.Default.RegisterAction(this, "AppNewPage", new Action(() =>
 			{
 				if (DataContext is LayerViewModel viewModel)
@@ -302,17 +319,23 @@ namespace DravoVo
 					viewModel.IsRemoteActivated = false;
 				}
 			}));
+#endif
 
+#if MEETING_WHITEBOARD // the meeting's server messages on the whiteboard, issue 14 (README)
 			Messenger.Default.RegisterAction(this, "AppServerSyncWhiteboard", new Func<ServerMeeting, Func<Guid, CancellationToken, Task<Tuple<string, byte[]>>>, CancellationToken, IProgress<string>, Task>(async (serverMeeting, reqFile, ct, p) =>
 			{
 				await window.SyncPagesAsync(serverMeeting, reqFile, ct, p);
 			}));
+#endif
 
+#if MEETING_WHITEBOARD // the meeting's server messages on the whiteboard, issue 14 (README)
 			Messenger.Default.RegisterAction(this, "AppServerOnAddDocument", new Func<string, Task>(async id =>
 			{
 				await this.AppServerOnAddDocumentAsync(id);
 			}));
+#endif
 
+#if MEETING_WHITEBOARD // the meeting's server messages on the whiteboard, issue 14 (README)
 			// The same handler serves both server-initiated and locally initiated document
 			// deletion.
 			Func<string, Task> deleteDocument = async id =>
@@ -321,8 +344,10 @@ namespace DravoVo
 				};
 			Messenger.Default.RegisterAction(this, "AppServerOnDeleteDocument", deleteDocument);
 			Messenger.Default.RegisterAction(this, "AppDeleteDocument", deleteDocument);
+#endif
 
-			Messenger.Default.RegisterAction(this, "AppServerOnRunAction", new Func<string, DravoVo.Utils.JsonObject, Task>(async (id, o) =>
+#if MEETING_WHITEBOARD // the meeting's server messages on the whiteboard, issue 14 (README)
+			Messenger.Default.RegisterAction(this, "AppServerOnRunAction", new Func<string, JsonObject, Task>(async (id, o) =>
 				{
 					await this.AppServerOnRunActionAsync(id, o);
 				}));
@@ -330,17 +355,21 @@ namespace DravoVo
 			{
 				await this.AppServerOnPageDrawAsync(id, s);
 			}));
+#endif
 			Messenger.Default.RegisterAction(this, "AppServerOnClearPage", new Func<string, Task>(async id =>
 				{
 					window.ClearPage(id);
 					this.SetPageModified();
 			   }));
 
+#if MEETING_WHITEBOARD // the meeting's server messages on the whiteboard, issue 14 (README)
 			Messenger.Default.RegisterAction(this, "AppAddMagocastToPage", new Action<MagocastInfo>(magocastInfo =>
 			{
 				window.m_drawingCanvas.AddMagocastWindow(magocastInfo);
 			}));
+#endif
 
+#if MEETING_WHITEBOARD // the meeting's server messages on the whiteboard, issue 14 (README)
 			Messenger.Default.RegisterAction(this, "AppServerOnSetPageBackground", new Func<string, string, Task>(async (id, bg) =>
 			{
 				await this.AppServerOnSetPageBackgroundAsync(id, bg);
@@ -385,6 +414,7 @@ namespace DravoVo
 			   {
 				   await this.AppServerOnClonePageAsync(id, objectId);
 			   }));
+#endif
 		}
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -450,6 +480,7 @@ namespace DravoVo
 			if (_uri != null)
 			{
 				// The extension match is case-sensitive, so ".SVG" goes down the bitmap path.
+#if MEETING_WHITEBOARD // SVGImageEx comes with the SVG element factory, issue 14 (README)
 				if (string.Equals(Path.GetExtension(filePath), ".svg"))
 				{
 					this.backImage.Child = new SVGImageEx()
@@ -462,6 +493,7 @@ namespace DravoVo
 					};
 				}
 				else
+#endif
 				{
 					this.backImage.Child = new System.Windows.Controls.Image()
 					{

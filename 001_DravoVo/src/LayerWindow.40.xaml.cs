@@ -55,6 +55,7 @@ namespace DravoVo
 			}
 		}
 
+#if OTHER_VERSION // rests on LayerWindow.DrawEllipse, LayerWindow.DrawPolygon, which exist nowhere (README)
 		private async void AutoCorrect_Click(object sender, RoutedEventArgs e)
 		{
 			Button button = sender as Button;
@@ -136,5 +137,6 @@ namespace DravoVo
 				button.IsHitTestVisible = true;
 			}
 		}
+#endif
 	}
 }

@@ -1,4 +1,3 @@
-using ArtefactComponents.Webcam;
 using Artefact.Animation;
 using Microsoft.Win32;
 using Newtonsoft.Json;
@@ -16,21 +15,16 @@ using System.Windows.Ink;
 using DravoVo.Utils;
 using Brush = System.Windows.Media.Brush;
 using Size = System.Windows.Size;
-using SharpVectors.Renderers.Wpf;
-using SharpVectors.Converters;
 using Point = System.Windows.Point;
 using Rectangle = System.Windows.Shapes.Rectangle;
 using Artefact;
 using ZXing;
 using System.Windows.Media.Animation;
 using Brushes = System.Windows.Media.Brushes;
-using Remago.SOLRITRA.Connectors.Entities;
 using System.Windows.Controls.Primitives;
 using System.Windows.Interactivity;
-using MediaCaptureWPF;
 using System.Windows.Threading;
 using Debugger = System.Diagnostics.Debugger;
-using ArtefactComponents.ColorPicker;
 using System.Xml.Serialization;
 using Remago.SOLRITRA.EWS;
 using System.Diagnostics.Eventing.Reader;
@@ -88,7 +82,7 @@ namespace DravoVo
                 ClientMeetingManager.Default.AllClientsInWriterMode = !ClientMeetingManager.Default.AllClientsInWriterMode;
 
                 // ToList takes a snapshot of the user names at the moment of the toggle.
-                var users = ClientMeetingManager.Default.Users.Select(a => a.UserName).ToList();
+                var users = ClientMeetingManager.Default.Users.Select(a => a.UserNickname).ToList();
 
                 Messenger.Default.Notify("AppSetUserCanWrite", users, ClientMeetingManager.Default.AllClientsInWriterMode);
             }
@@ -107,7 +101,7 @@ namespace DravoVo
                 await Task.Delay(250);
 
                 // With no selection, this sends an empty list.
-                var users = listUsers.SelectedItems.Cast<MeetingUser>().Select(a => a.UserName).ToList();
+                var users = listUsers.SelectedItems.Cast<MeetingUser>().Select(a => a.UserNickname).ToList();
                 Messenger.Default.Notify("AppDisconnectUser", users);
             }
             catch { }

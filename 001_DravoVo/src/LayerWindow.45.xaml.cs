@@ -31,10 +31,10 @@ namespace DravoVo
                 await Task.Delay (250);
 
                 IEnumerable<MeetingUser> selectedUsers = this.listUsers.SelectedItems.Cast<MeetingUser>();
-                List<string> userIds = selectedUsers.Select(user => user.Id).ToList();
+                List<string> userIds = selectedUsers.Select(user => user.UserUniqueId).ToList();
                 // Example: two selected users, one with CanWrite false, give true, so both get
                 // write rights; with none selected, Any is false and an empty id list is sent.
-                bool canWrite = selectedUsers.Any(user => !user.CanWrite);
+                bool canWrite = selectedUsers.Any(user => !user.IsWriter);
 
                 Messenger.Default.Notify("AppSetUserCanWrite", new object[] { userIds, canWrite });
             }

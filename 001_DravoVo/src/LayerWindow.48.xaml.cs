@@ -91,6 +91,7 @@ namespace DravoVo
                 if (ApplicationManager.Default.IsSMTPSettingComplete)
                 {
                     var attachment = await element.GetEmailAttachmentAsync();
+#if RECAP_WINDOW // RecapWindow, SendEmailWindow and FileManager, built by another issue (README)
                     SendEmailWindow emailWindow = new SendEmailWindow(new List<EmailAttachment> { attachment })
                     {
                         Owner = this
@@ -108,6 +109,7 @@ namespace DravoVo
                     this.Closing += Window_Closing;
                     emailWindow.ShowDialog();
                     this.Closing -= Window_Closing;
+#endif
                 }
                 else
                 {

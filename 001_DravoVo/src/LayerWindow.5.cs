@@ -6,11 +6,9 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using Microsoft.WindowsAPICodePack.Dialogs;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using DravoVo.Utils;
-using ParallelExtensionsExtras;
 
 namespace DravoVo
 {
@@ -19,6 +17,7 @@ namespace DravoVo
     /// </summary>
     public partial class LayerWindow : BaseWindow
     {
+#if OTHER_VERSION // rests on rootFolder, tryGetFileAsync, which exist nowhere (README)
         /// <summary>
         /// Downloads one meeting document into rootFolder/FolderName/Name and notifies listeners
         /// with the written path. A missing download result writes nothing and sends no notice.
@@ -57,6 +56,7 @@ namespace DravoVo
                 await Messenger.Default.NotifyAsync("AppServerOnAddDocument", fullpath);
             }
         }
+#endif
 
         private static bool IsUnderFolder(string baseFolder, string path)
         {
@@ -71,6 +71,7 @@ namespace DravoVo
             return full.StartsWith(basePath, StringComparison.OrdinalIgnoreCase);
         }
 
+#if OTHER_VERSION // rests on Dispatcher.invokeOnMain, rootFolder, which exist nowhere (README)
         /// <summary>
         /// Errors are swallowed at both levels, so one bad file cannot stop the rebuild or raise on
         /// the UI thread.
@@ -120,5 +121,6 @@ namespace DravoVo
 
             }
         }
+#endif
     }
 }

@@ -116,7 +116,9 @@ namespace DravoVo
                     // prompt.
                     if (!this.IsWhiteboard)
                     {
+#if CONNECT_WINDOW // AutoCloseMeetingWindow, built by another issue (README)
                         App.Current.CloseWindowAsync<AutoCloseMeetingWindow>(DispatcherPriority.Input, null).Forget();
+#endif
                     }
 
                     break;
@@ -172,20 +174,24 @@ namespace DravoVo
                     {
                         ServerMeetingManager.Default.StopAsync().Forget();
                     }
-                    else if (ServerMeetingManager.Default.IsEnabled && !ServerMeetingManager.Default.IsStarted)
+                    else if (ServerMeetingManager.Default.IsActive && !ServerMeetingManager.Default.IsStarted)
                     {
                         ServerMeetingManager.Default.StartAsync().Forget();
                     }
 
                     break;
                 case "UltrasonicSendingEnable":
+#if OTHER_VERSION // App.UpdateUltrasonic belongs to another version and stays out (README)
                     App.Current.UpdateUltrasonic(false);
+#endif
                     break;
                 // A new meeting closes the auto-close prompt and rewires the meeting events. A
                 // local meeting starts from an empty board. Colours, history and page drawing are
                 // reset for every meeting.
                 case "CurrentMeeting":
+#if CONNECT_WINDOW // AutoCloseMeetingWindow, built by another issue (README)
                     App.Current.CloseWindowAsync<AutoCloseMeetingWindow>(DispatcherPriority.Input, null).Forget();
+#endif
                     AddCurrentMeetingHandlers();
                     var currentMeeting = ApplicationManager.Default.CurrentMeeting;
                     if (currentMeeting != null && currentMeeting.IsLocal)
@@ -197,8 +203,12 @@ namespace DravoVo
                     UpdateConnectionVisibility();
                     UpdateQrImage();
                     ResetDrawingColors();
+#if RECAP_WINDOW // RecapWindow, SendEmailWindow and FileManager, built by another issue (README)
                     FileManager.ClearHistory();
+#endif
+#if OTHER_VERSION // App.UpdateUltrasonic belongs to another version and stays out (README)
                     App.Current.UpdateUltrasonic(false);
+#endif
                     EndCurrentPageDrawing();
                     break;
                 case nameof(ApplicationManager.EnableDesktopWriting):
@@ -363,7 +373,7 @@ namespace DravoVo
             // Matches states by the parent of their folder against the parent of PagesFolder, so
             // pages of one meeting share one directory. Sorting by folder keeps the page order
             // stable for the recap.
-            var states = inkPagesState.Values.Where(s => s.Folder.IsSet() && meetingFolder == Path.GetDirectoryName(s.Folder)).OrderBy(s => s.Folder).ToList();
+            var states = inkPagesState.Values.Where(s => !string.IsNullOrEmpty(s.StorageFolder) && meetingFolder == Path.GetDirectoryName(s.StorageFolder)).OrderBy(s => s.StorageFolder).ToList();
 
             // Reports true when more than one ink page state lives under this meeting's folder, or
             // the only state holds data. Otherwise the answer comes from whether the documents
@@ -393,6 +403,7 @@ namespace DravoVo
                             this.UpdateCurrentPagePreview(false);
                         }
 
+#if RECAP_WINDOW // RecapWindow, SendEmailWindow and FileManager, built by another issue (README)
                         var window = new RecapWindow(meeting, result.Item2, meeting.CreateRecap.GetValueOrDefault(false) ? 1 : 0) { Owner = this };
 
                         // The owner's Closing event awaits the recap window's own closing work
@@ -408,6 +419,7 @@ namespace DravoVo
                         window.ShowDialog();
 
                         this.Closing -= ClosingHandler;
+#endif
                     }
                     break;
                 case false:
@@ -430,8 +442,8 @@ namespace DravoVo
                         // order, because each pass overwrites it. Earlier failures are not
                         // remembered. Each state is saved at the new size and then reloaded from
                         // it; the load runs only if the save succeeded.
-                        result = this.SaveState(false, state.Value, state.Value.Canvas, new Size(newWidth, newHeight))
-                            && this.LoadState(state.Value, state.Value.Canvas, new Size(newWidth, newHeight));
+                        result = this.SaveState(false, state.Value, state.Value.InkCanvas, new Size(newWidth, newHeight))
+                            && this.LoadState(state.Value, state.Value.InkCanvas, new Size(newWidth, newHeight));
                     }
                     catch { }
                 });

@@ -7,7 +7,6 @@ using System.Windows.Media;
 
 using Artefact.Animation;
 using Newtonsoft.Json;
-using Remago.SOLRITRA.Connectors.Entities.Entities;
 
 using DravoVo.Utils;
 

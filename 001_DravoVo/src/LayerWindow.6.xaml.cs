@@ -1,6 +1,4 @@
 using Microsoft.Win32;
-using Remago.SOLRITRA.Connectors;
-using Remago.SOLRITRA.Connectors.Entities;
 using DravoVo.Utils;
 using System;
 using System.Collections.Generic;
@@ -17,7 +15,7 @@ using ZXing.QrCode;
 
 namespace DravoVo
 {
-    public partial class LayerWindow : BaseWindow, IComponentConnector, IStyleConnector
+    public partial class LayerWindow : BaseWindow
     {
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         void EndDrawing()
@@ -64,7 +62,7 @@ namespace DravoVo
                 }
 
                 // Which notification is sent depends on the new value. Both are sent before the
-                // state changes, and listeners are informed last through ekq.
+                // state changes, and listeners are informed last through IsWhiteboardChanged.
                 if (value == false) {
                     Messenger.Default.Notify("AppDrawingModeStop");
                 } else {
@@ -73,7 +71,7 @@ namespace DravoVo
 
                 SetWhiteboard(value);
 
-                ekq?.Invoke(this, value);
+                IsWhiteboardChanged?.Invoke(this, value);
             }
         }
 
@@ -140,7 +138,7 @@ namespace DravoVo
         {
             brush.TryFreeze();
             pen.TryFreeze();
-            double r = 1d / this.RenderDpiXY();
+            double r = 1d / this.FactorDPI;
             width *= r;
             height *= r;
 
@@ -204,7 +202,7 @@ namespace DravoVo
             var color = colorBrush.Color;
             // The alpha comes from the brush's Transparency value rather than from the color's own
             // alpha.
-            color.ScA = (float)colorBrush.Transparency();
+            color.ScA = (float)colorBrush.Opacity;
             inkCanvas.DefaultDrawingAttributes.Color = (color);
         }
 
@@ -228,7 +226,7 @@ namespace DravoVo
                     var brush2 = new System.Windows.Media.SolidColorBrush(inkCanvas.DefaultDrawingAttributes.Color);
                     // The highlighter cursor is drawn partly transparent to look like the
                     // translucent ink.
-                    brush2.Transparency(0.7);
+                    brush2.Opacity = 0.7;
                     inkCanvas.Cursor = CreateCursor(w, h, brush2, new System.Windows.Media.Pen(System.Windows.Media.Brushes.Gray, 1));
                     break;
                 case DrawingMode.Eraser:
@@ -247,6 +245,7 @@ namespace DravoVo
             drawContainer.Cursor = this.WhiteboardState == WhiteboardState.FullDraw ? inkCanvas.Cursor : null;
         }
 
+#if OTHER_VERSION // rests on AddPressDismissPage, ConcurrentProcesser, LayerWindow.ClearCanvasBackground, Meeting.CommentType, Multilang, SMARTShowMessageAsync ..., which exist nowhere (README)
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         async void ClearCurrentPage(bool confirm = true)
         {
@@ -264,6 +263,7 @@ namespace DravoVo
             ConcurrentProcesser().Start(canClearTask, addTask);
             SetObjects(await canClearTask && (await addTask != null));
         }
+#endif
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         async void UpdateQrImage()
@@ -278,10 +278,14 @@ namespace DravoVo
                 }
             };
 
+#if OTHER_VERSION // the SMART receivers' API (APIClient, RetrieveSessionId, SMARTMeetingReceiverSSIM) exists nowhere (README)
             var rs = await ServerMeetingManager.Default.APIClient.UpdateSMARTMeetingReceiversSSID(await App.Current.RetrieveSessionId());
             // If the request fails, an empty string is encoded instead. Find returns null when no
             // receiver has a DesktopID.
             string qrResult = rs.IsOK ? Response<List<SMARTMeetingReceiverSSIM>>.Decode(rs.Message, out var id).Find(itemId => itemId.DesktopID != null).ItemSSID : string.Empty;
+#else
+            string qrResult = string.Empty;
+#endif
             var bitmap = writer.Write(qrResult);
             using (var memory = new System.IO.MemoryStream())
             {
@@ -302,11 +306,13 @@ namespace DravoVo
         void UpdateClientConnection()
         {
             if (ServerMeetingManager.Default.IsRunning) {
+#if OTHER_VERSION // ClientMeetingManager.TryConnectToLocalServer exists nowhere (README)
                 if (ClientMeetingManager.Default.IsRunning == false) {
                     ClientMeetingManager.Default.TryConnectToLocalServer().Forget();
                 }
+#endif
             } else if (ClientMeetingManager.Default.ServerUrl?.Contains("127.0.0.1") == true) {
-                ClientMeetingManager.Default.Stop().Forget();
+                ClientMeetingManager.Default.StopAsync().Forget();
             }
         }
 
@@ -322,7 +328,7 @@ namespace DravoVo
 
             if (sync == false && App.Current.IsWhiteboardActive) {
                 // The overlay also shows while the client has started but is not running yet.
-                if (ClientMeetingManager.Default.IsStart && !ClientMeetingManager.Default.IsRunning) {
+                if (ClientMeetingManager.Default.IsStarted && !ClientMeetingManager.Default.IsRunning) {
                     sync = true;
                 }
             }
@@ -341,7 +347,7 @@ namespace DravoVo
             bool show = false;
             if (App.Current.IsWhiteboardActive)
             {
-                var meeting = ApplicationManager.Default.GetOpenMeeting();
+                var meeting = ApplicationManager.Default.CurrentMeeting;
                 // The connection overlay applies only to non-local meetings where the client runs
                 // but is not connected.
                 if (meeting != null && meeting.IsLocal == false) {

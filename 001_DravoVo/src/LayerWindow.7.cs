@@ -57,6 +57,7 @@ namespace DravoVo
                 // found.
                 if (pageKey == CurrentWhiteboardPageKey)
                 {
+#if OTHER_VERSION // RemoveElementFromCurrentInkPage belongs to another element model; the page's own removal below updates the list (README)
                     var item = ControlExtensions.FindRecursiveChild<ListBoxItem>(pageElements, i =>
                     {
                         var element = i.DataContext as InkPageElement;
@@ -67,6 +68,7 @@ namespace DravoVo
                         RemoveElementFromCurrentInkPage(item, false);
                         return;
                     }
+#endif
                 }
                 // Removal passes false so that a missing page is not created just to remove
                 // something from it.
@@ -141,7 +143,9 @@ namespace DravoVo
             if (meeting != null && !meeting.CanWrite)
             {
                 EndCurrentPageDrawing();
+#if OTHER_VERSION // the screencast (App.StopScreencast) exists nowhere (README)
                 ((App)App.Current).StopScreencast();
+#endif
             }
         }
 
@@ -153,13 +157,15 @@ namespace DravoVo
             if (Equals(ApplicationManager.Default.CurrentMeeting, sender))
             {
                 UpdateQrImage();
+#if OTHER_VERSION // App.UpdateUltrasonic belongs to another version and stays out (README)
                 ((App)App.Current).UpdateUltrasonic(false);
+#endif
             }
         }
 
         static bool IsInMeetingFolder(InkPage page, string meetingFolder)
         {
-            return FileUtils.IsPathChild(page.FolderPath, meetingFolder);
+            return FileUtils.IsPathChild(page.StorageFolder, meetingFolder);
         }
     }
 }

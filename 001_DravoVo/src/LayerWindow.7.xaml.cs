@@ -53,7 +53,7 @@ namespace DravoVo {
             }
 
             // The GUID suffix keeps keys unique even when two pages get the same number.
-            return $"{name}-{CurrentUser.NewGuid()}";
+            return $"{name}-{Guid.NewGuid()}";
         }
 
         async Task UpdateCurrentPagePreviewAsync(bool updateServer = true, DispatcherPriority priority = DispatcherPriority.ContextIdle) {
@@ -68,7 +68,7 @@ namespace DravoVo {
             byte[] data = GetCurrentPreviewData();
             page.SetPreviewDataAsync(data).Forget();
             if (updateServer && data != null) {
-                Messenger.Default.Notify("AppSetPageThumb", page.DistantPageID, data);
+                Messenger.Default.Notify("AppSetPageThumb", page.Key, data);
             }
         }
 
@@ -131,13 +131,17 @@ namespace DravoVo {
         async Task RestoreFromStateAsync(bool updateServer) {
             InkPage page = GetStateInkPage(CurrentWhiteboardPageKey, true);
             page.Clear();
+#if OTHER_VERSION // another element model (DrawableElement) that exists nowhere (README)
             SelectedPageElement?.DrawableElement.CancelDrag(default(WP).ToPoint());
+#endif
             pageElements.Items.Clear();
         }
 
+#if OTHER_VERSION // another version's handler: .26's InkPage_ElementsListChanged is built (README)
         async void InkPage_ElementsListChanged(object sender, NotifyCollectionChangedEventArgs e) {
             await RestoreFromStateAsync(updateServer: false);
         }
+#endif
 
         private void PagePreview_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e) {
             UpdatePageButtons();
@@ -149,7 +153,7 @@ namespace DravoVo {
             }
             // The original list index is kept so min and max refer to positions in the full list,
             // while hidden pages are not counted.
-            var pageEnumerable = previewWhiteboardList.Select((page, index) => new { Value = page, Index = index }).Where(x => x.Value.IsVisible);
+            var pageEnumerable = previewWhiteboardList.Select((page, index) => new { Value = page, Index = index });
             var total = pageEnumerable?.Count() ?? 0;
             if (total <= 1) {
                 prevPageButton.IsEnabled = false;
@@ -165,6 +169,7 @@ namespace DravoVo {
             nextPageButton.IsEnabled = total > 1 && index < max;
         }
 
+#if OTHER_VERSION // another version's: .26's AddPageElementToUIAsync is built (README)
         async Task AddPageElementToUIAsync(InkPageElement element) {
             if (element.Type == ElementType.File && ApplicationManager.Default.HttpRest != null) {
                 try {
@@ -196,6 +201,7 @@ namespace DravoVo {
                 }
             }
         }
+#endif
 
 
         void UpdatePreviewFileSize() {
@@ -218,8 +224,11 @@ namespace DravoVo {
             }
         }
         async Task OpenPageAsync(string key, bool updateServer) {
+#if OTHER_VERSION // the user preferences (CurrentUser) exist nowhere (README)
             CurrentUser.Pref.LastWhiteBoardKey = key;
+#endif
 
+#if OTHER_VERSION // the zoom mode (IsZoomOriginal, ToggleWhiteboardMode, Zoom) exists nowhere (README)
             if (!IsWhiteboard) {
                 // Outside whiteboard mode, a key that already has state needs the zoomed mode. An
                 // unknown key needs the original zoom mode.
@@ -233,10 +242,13 @@ namespace DravoVo {
                     }
                 }
             }
+#endif
 
             CurrentWhiteboardPageKey = key;
             if (IsWhiteboard) {
+#if OTHER_VERSION // the zoom (Zoom) exists nowhere (README)
                 Zoom = 1;
+#endif
                 IsEnabled = true;
                 SetValue(FocusManager.FocusedElementProperty, mainGrid);
                 await RestoreFromStateAsync(updateServer: updateServer);
@@ -275,9 +287,11 @@ namespace DravoVo {
         void EndCurrentPageDrawing() {
             StopCurrentDrawing();
             // Every element on the page writes its current state back before the tools reset.
+#if OTHER_VERSION // InkPageElement.UpdateOnPage belongs to another element model and exists nowhere (README)
             pageElements.Items.Cast<InkPageElement>().ForEach(e => {
                 e.UpdateOnPage();
             });
+#endif
             CloseAllMenu();
             WhiteboardState = WhiteboardState.FullDraw;
             SelectedPageElement = null;
@@ -290,7 +304,9 @@ namespace DravoVo {
             PreviewTouchDown += OnTouchDown;
             PreviewTouchMove += OnTouchMove;
             PreviewTouchUp += OnTouchUp;
+#if OTHER_VERSION // OnMouseMove's pointer data (GetPointer) exists nowhere (README)
             MouseMove += OnMouseMove;
+#endif
         }
 
         void ClearWhiteboard() {

@@ -28,7 +28,7 @@ namespace DravoVo
             // A pending element tap is cancelled on any new contact, unless the contact lands
             // inside the visible element tools menu, so using that menu keeps the pending tap
             // alive.
-            if (this.elementTapCTS != null && !(menuElementTools.IsVisible && menuElementTools.IsInputInside(e)))
+            if (this.elementTapCTS != null && !(menuElementTools.IsVisible && menuElementTools.IsInElement(e)))
             {
                 this.elementTapCTS?.Cancel();
                 this.elementTapCTS?.Dispose();
@@ -70,12 +70,12 @@ namespace DravoVo
                 if (fullScreenOverlay.IsVisible)
                 {
                     ListBoxItem selectedItem = pageElements.FindRecursiveChild<ListBoxItem>(item => item.IsSelected, 10, false);
-                    cropRefInkCanvas = selectedItem?.FindRecursiveChild<InkCanvasEx>(c => !(c.DataContext as InkPageElement).IsNull(), 1000, false);
+                    cropRefInkCanvas = selectedItem?.FindRecursiveChild<InkCanvasEx>(c => (c.DataContext as InkPageElement) != null, 1000, false);
                 }
                 if (cropRefInkCanvas == null)
                 {
                     DependencyObject hitElement = pageElements.InputHitTest(p) as DependencyObject;
-                    cropRefInkCanvas = hitElement?.FindRecursiveChild<InkCanvasEx>(c => !(c.DataContext as InkPageElement).IsNull(), 1000, false);
+                    cropRefInkCanvas = hitElement?.FindRecursiveChild<InkCanvasEx>(c => (c.DataContext as InkPageElement) != null, 1000, false);
                 }
                 if (cropRefInkCanvas == null)
                 {
@@ -109,7 +109,7 @@ namespace DravoVo
                 StartDrawing();
             }
 
-            int id = ((int)(e.Device as InputDevice).GetDeviceId());
+            string id = (e.Device as InputDevice).GetDeviceId();
             // The stroke key combines this window's UID with the device id. Each pen therefore has
             // at most one active stroke here, and a new down on the same device replaces the
             // entry.
@@ -129,7 +129,7 @@ namespace DravoVo
             {
                 currentCanvas = inkCanvas;
             }
-            else if (ApplicationManager.Default.DrawingType == DrawingType.OnlyPens)
+            else if (ApplicationManager.Default.DrawingType == DravoVo.Utils.DrawingType.OnlyPens)
             {
                 ListBoxItem selectedLBItem = null;
                 if (!controlLayer && SelectedPageElement != null)
@@ -141,7 +141,7 @@ namespace DravoVo
                     selectedLBItem = null;
                 }
 
-                InkCanvasEx selectedLBCanvas = selectedLBItem?.FindRecursiveChild<InkCanvasEx>(c => !(c.DataContext as InkPageElement).IsNull(), 1000, false);
+                InkCanvasEx selectedLBCanvas = selectedLBItem?.FindRecursiveChild<InkCanvasEx>(c => (c.DataContext as InkPageElement) != null, 1000, false);
 
                 // In pens-only mode, touch never draws; it only clears or keeps the selection.
                 // pointerDevice is dereferenced here without a null check, unlike below.
@@ -184,7 +184,7 @@ namespace DravoVo
                             ? null
                             : (e.OriginalSource as DependencyObject)?.FindRecursiveParent<ListBoxItem>(null, 1000, false);
 
-                InkCanvasEx touchedElementCanvas = elementTouched?.FindRecursiveChild<InkCanvasEx>(c => !(c.DataContext as InkPageElement).IsNull(), 1000, false);
+                InkCanvasEx touchedElementCanvas = elementTouched?.FindRecursiveChild<InkCanvasEx>(c => (c.DataContext as InkPageElement) != null, 1000, false);
 
                 // Outside the drawing state, touching an element only affects the selection and no
                 // stroke starts.
@@ -229,7 +229,7 @@ namespace DravoVo
             DrawingDetail inkCanvasProperties = new DrawingDetail()
             {
                 DrawingAttributes = da,
-                Mode = inkCanvas.EditingMode == InkCanvasEditingMode.Ink ? StrokeMode.Normal : StrokeMode.Erase,
+                Mode = inkCanvas.EditingMode == InkCanvasEditingMode.Ink ? StrokeMode.Draw : StrokeMode.Erase,
                 InkCanvas = currentCanvas,
                 Tag = tag
             };
@@ -294,7 +294,7 @@ namespace DravoVo
             // arrive for this UID find their canvas.
             this.drawingDetails.AddOrUpdate(UID, inkCanvasProperties, null);
             StrokeData strokeData = new StrokeData();
-            strokeData.ID = UID;
+            strokeData.UID = UID;
             strokeData.State = StrokeState.Down;
             strokeData.Point = e.GetPosition(inkCanvasProperties.InkCanvas);
             strokeData.Size = inkCanvasProperties.InkCanvas.RenderSize;
@@ -304,7 +304,7 @@ namespace DravoVo
             strokeData.PressureFactor = (pointerDevice != null) ? pointerDevice.PressureFactor : 0.5f;
             strokeData.Tag = tag;
             StrokeData strokeData2 = strokeData;
-            inkCanvasProperties.InkCanvas.ProcessStrokeData(strokeData2);
+            inkCanvasProperties.InkCanvas.DrawData(strokeData2);
 
             if (IsWhiteboard)
             {

@@ -26,11 +26,11 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using DravoVo.Utils;
-using Camera.WPF;
 using System.Runtime.CompilerServices;
 using Artefact.Animation;
 using System.Windows.Media.Animation;
 using DravoVo;
+using JsonObject = SOLRITRA.Core.Entities.JsonObject;
 
 namespace DravoVo
 {
@@ -48,7 +48,7 @@ namespace DravoVo
             var elementState = new ElementState
             {
                 ContainerSize = drawContainer.GetRenderSize(),
-                ManipulationData = (Transformation2D)inkPageElement.GetRenderTransform(),
+                ManipulationData = inkPageElement.ManipulationData,
                 ZIndex = inkPageElement.ZIndex,
                 Size = inkPageElement.Size,
                 State = inkPageElement.State,
@@ -77,6 +77,7 @@ namespace DravoVo
             Messenger.Default.Notify("AppUpdatePageElement", CurrentWhiteboardPageKey, inkPageElement.Key, elementState);
         }
 
+#if OTHER_VERSION // rests on Transform.AnimateProperty, which exist nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         void BrowseToFullScreen(InkPageElement inkPageElement, bool intUpdated, double delay = 0.6)
         {
@@ -208,7 +209,9 @@ namespace DravoVo
             }
             catch { }
         }
+#endif
 
+#if OTHER_VERSION // rests on LayerWindow.StartContentStaTask, which exist nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         async Task CreateContentAsync(ListBoxItem listBoxItem)
         {
@@ -229,7 +232,9 @@ namespace DravoVo
                         refSnapContentControl.Visibility = Visibility.Visible;
             });
         }
+#endif
 
+#if OTHER_VERSION // rests on FocusTo, which exist nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Element_PreviewTouchDown(object sender, TouchEventArgs e)
         {
@@ -259,7 +264,9 @@ namespace DravoVo
             listBoxItem.Focus();
             FocusTo(listBoxItem);
         }
+#endif
 
+#if OTHER_VERSION // rests on ErrorContent, which exist nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         async void AddError(ListBoxItem listBoxItem, string templateName = "ErrorMessage")
         {
@@ -268,6 +275,7 @@ namespace DravoVo
                 MessageError = this.TryFindResource(templateName) as DataTemplate
             };
         }
+#endif
 #endregion
 #region Start Crop
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -281,6 +289,7 @@ namespace DravoVo
                 filesButton.IsHitTestVisible = false;
                 var center = filesButton.GetBounds(mainGrid).Center();
 
+#if RECAP_WINDOW // RecapWindow, SendEmailWindow and FileManager, built by another issue (README)
                 var fm = new FileManager();
                 fm.DragItemStarting += (sender, args) =>
                 {
@@ -309,19 +318,20 @@ namespace DravoVo
                 };
 
                 fmngCnt.Child = fm;
+#endif
 
                 menuFiles.ShowAtPoint(new Point(center.X, center.Y - 42), PopupPosition.CenterTop);
 
                 DependencyPropertyChangedEventHandler visibilityChanged = null;
                 visibilityChanged = (s, ev) =>
                 {
-                    if (menuFiles.IsOpen)
+                    if (menuFiles.IsVisible)
                         return;
 
-                    menuFiles.IsOpenChanged -= visibilityChanged;
+                    menuFiles.IsVisibleChanged -= visibilityChanged;
                     filesButton.IsHitTestVisible = true;
                 };
-                menuFiles.IsOpenChanged += visibilityChanged;
+                menuFiles.IsVisibleChanged += visibilityChanged;
             }
             catch
             {
@@ -442,7 +452,9 @@ namespace DravoVo
                     elementMatrix.OffsetX = offset.X;
                     elementMatrix.OffsetY = offset.Y;
                     element.RenderTransform = new MatrixTransform(elementMatrix);
+#if OTHER_VERSION // ApplyManipulationOptions rests on zoom helpers of another version (README)
                     ApplyManipulationOptions(element, options, null, null);
+#endif
 
                     double menuCropToolsOffset = 20;
                         // Adjust menuCropTools position on scale and rotate
@@ -450,7 +462,7 @@ namespace DravoVo
                     {
                         // The menu gap grows with the vertical scale but never drops below 20. The
                         // anchor still uses the original offset and unscaled size.
-                        menuCropToolsOffset = Math.Max(20, 20 * element.GetRenderTransform().Decompose2D().Scale.Y);
+                        menuCropToolsOffset = Math.Max(20, 20 * element.RenderTransform.Value.Decompose2D().ScaleY);
                         menuCropTools.ShowAtPoint(new Point(offset.X + element.Width / 2, offset.Y + element.Height + menuCropToolsOffset));
                     };
 

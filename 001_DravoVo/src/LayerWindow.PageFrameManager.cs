@@ -14,6 +14,7 @@ namespace DravoVo
             return p.Key == CurrentWhiteboardPageKey;
         }
 
+#if OTHER_VERSION // rests on an obfuscated pair type (af) that exists nowhere; nothing calls it (README)
         // Check whether the entry belongs to the current whiteboard page
         private bool IsCurrentPageEntry(af<InkPagePreview, int> p)
         {
@@ -21,6 +22,7 @@ namespace DravoVo
             // file.
             return p.Value.Key == CurrentWhiteboardPageKey;
         }
+#endif
         #endregion
     }
 }

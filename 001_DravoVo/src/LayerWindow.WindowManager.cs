@@ -12,6 +12,7 @@ namespace DravoVo
     {
         #region Other
 
+#if OTHER_VERSION // rests on an obfuscated process lookup that exists nowhere; nothing calls it (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void RestoreSkypeWindows()
         {
@@ -76,6 +77,7 @@ namespace DravoVo
                 SystemUtils.SetForegroundWindow(handleWindow);
             }
         }
+#endif
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void ApplyDefaultDrawingAttributes(System.Windows.Ink.Stroke str)
@@ -102,13 +104,13 @@ namespace DravoVo
         {
             // Marker mode halves the width, so a slider value of 10 gives a 5 by 5 marker and a 10
             // by 10 pen.
-            if (((ApplicationManager)Xqpf1GqlSp3Q3gTSOks()).DrawingMode == DrawingMode.Marker)
+            if (ApplicationManager.Default.DrawingMode == DrawingMode.Marker)
             {
-                inkCanvas.DefaultDrawingAttributes.SetWidthHeight(0.5 * SliderSize.Value);
+                inkCanvas.DefaultDrawingAttributes.Width = inkCanvas.DefaultDrawingAttributes.Height = 0.5 * SliderSize.Value;
             }
             else
             {
-                inkCanvas.DefaultDrawingAttributes.SetWidthHeight(1 * SliderSize.Value);
+                inkCanvas.DefaultDrawingAttributes.Width = inkCanvas.DefaultDrawingAttributes.Height = 1 * SliderSize.Value;
             }
             // Runs after the size change so the cursor matches the new stroke dimensions.
             UpdateDrawCursor();

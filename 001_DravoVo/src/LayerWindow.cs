@@ -196,8 +196,10 @@ namespace DravoVo
                 // Ends erase strokes on canvases not under the pointer, searching 12 levels deep,
                 // because a move may have started an eraser stroke on them that never gets its own
                 // up event.
+#if OTHER_VERSION // InkCanvasEx.IsPointerOver and EndDrawing belong to another canvas and exist nowhere (README)
                 List<InkCanvasEx>? allInkCanvasEx = drawContainer.FindRecursiveChilds<InkCanvasEx>(item => !item.IsPointerOver, 12);
                 allInkCanvasEx?.ForEach(item => item.EndDrawing());
+#endif
             }
 
             // Drawing as a whole ends only when no pointer still holds a stroke, so lifting one
@@ -210,6 +212,7 @@ namespace DravoVo
 
         #region OverlayWindow
         #region OnMouseMove
+#if OTHER_VERSION // rests on MouseEventArgs.GetPointer, which exist nowhere (README)
         /// <summary>
         /// OnMouseMove
         /// </summary>
@@ -231,6 +234,7 @@ namespace DravoVo
                     Mouse.OverrideCursor = null;
             }
         }
+#endif
         #endregion
         #endregion
         #endregion
@@ -259,11 +263,12 @@ namespace DravoVo
             newStrokeData.DrawingAttributes = drawingAttributes;
             // The tag names the target item's key, or null when the target is not a page item, so
             // the data is sent to the matching item.
-            newStrokeData.Tag = (toVisual as InkPageElement)?.Key;
+            newStrokeData.Tag = (toVisual?.DataContext as InkPageElement)?.Key;
 
             return newStrokeData;
         }
 
+#if OTHER_VERSION // rests on DisconnectState, InkPageElement.DetachElementFromItemSource, InkPageElement.SaveToFolderAsync, IsInkingElementCacheValid, IsNextItemIsFileUpload, ReadOnlyObservableCollection<InkPageElement>.Remove ..., which exist nowhere (README)
         /// <summary>
         /// RemoveElementFromCurrentInkPage
         /// </summary>
@@ -315,7 +320,9 @@ namespace DravoVo
                 }
             }
         }
+#endif
 
+#if OTHER_VERSION // rests on InkPageElement.GetInkPageElement, InkPageElement.getListBox, Resolver, SpecialFilesData, which exist nowhere (README)
         /// <summary>
         /// AddPageElementsToListAsync
         /// </summary>
@@ -378,7 +385,9 @@ namespace DravoVo
             // finish after this returns.
             return element.GetInkPageElement();
         }
+#endif
 
+#if OTHER_VERSION // rests on InkPageElement.GetInkPageElement, InkPageElement.getListBox, Resolver, which exist nowhere (README)
         /// <summary>
         /// AddPageElementsToListAsync
         /// </summary>
@@ -426,7 +435,9 @@ namespace DravoVo
             }
             return element.GetInkPageElement();
         }
+#endif
 
+#if OTHER_VERSION // rests on InkPageElement.GetInkPageElement, InkPageElement.getListBox, Resolver, WebResult.ResultFilePath, which exist nowhere (README)
         private async Task<InkPageElement> AddPageElementsToListAsync(WebResult webResult, Point? point = null)
         {
 
@@ -468,7 +479,9 @@ namespace DravoVo
             }
             return element.GetInkPageElement();
         }
+#endif
 
+#if OTHER_VERSION // rests on ADManagerItem.MapKey, InkPageElement.GetInkPageElement, InkPageElement.getListBox, Resolver, which exist nowhere (README)
         private async Task<InkPageElement> AddPageElementsToListAsync(ADManagerItem adManagerItem, Point? point = null)
         {
             // Ad items use MapKey as the element name.
@@ -510,6 +523,7 @@ namespace DravoVo
             }
             return element.GetInkPageElement();
         }
+#endif
 
         /// <summary>
         /// CheckCanAddNewElementToCurrentPage
@@ -533,6 +547,7 @@ namespace DravoVo
             return true;
         }
 
+#if OTHER_VERSION // rests on InkPageElement.OriginalLink, which exist nowhere (README)
         /// <summary>
         /// CheckCanAddNewBrowserToCurrentPage
         /// </summary>
@@ -555,6 +570,7 @@ namespace DravoVo
 
             return true;
         }
+#endif
 
         /// <summary>
         /// CreateNewPageElement

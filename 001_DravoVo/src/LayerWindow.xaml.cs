@@ -35,7 +35,7 @@ namespace DravoVo
         private readonly Dictionary<string, DrawingDetail> drawingDetails = new Dictionary<string, DrawingDetail>();
         private bool isDrawingStart = false;
         private bool _isWhiteboard;
-        private readonly DispatcherTimer topMostTimer = new DispatcherTimer();
+        private DispatcherTimer topMostTimer = new DispatcherTimer();
         private uint currProcessID = 0;
         private string UID = "";
         private CancellationTokenSource pageCTS = new CancellationTokenSource();
@@ -46,7 +46,6 @@ namespace DravoVo
         private CancellationTokenSource elementTapCTS = new CancellationTokenSource();
         private SingleSemaphore addElementLocker = new SingleSemaphore();
         private DrawingDetail markerDrawing;
-        internal LayerWindow MyWindow;
         /// <summary>
         /// Index 0 is null, meaning no layer background; the grid colours come from theme resource
         /// strings converted once when the window is created.
@@ -55,80 +54,16 @@ namespace DravoVo
         private KeyboardHook keyboardHook = new DravoVo.Utils.KeyboardHook();
         public event EventHandler<bool> IsWhiteboardChanged;
 
-        internal Grid mainGrid;
-        internal Grid drawContainer;
-        internal Border backImage;
-        internal Border gridImage;
-        internal Canvas fullScreenOverlay;
-        internal ListBoxEx pageElements;
-        internal InkCanvasEx inkCanvas;
-        internal Grid cropOverlay;
-        internal PathFigure selectionGeometry;
-        internal Canvas cropElement;
-        internal Grid toolsContainer;
-        internal Grid layersBar;
-        internal Border fixedQrCnt;
-        internal StackPanel dataCnt;
-        internal Border qrCnt;
-        internal Border pagesBar;
-        internal ButtonEx prevPageButton;
-        internal ButtonEx pagesButton;
-        internal ButtonEx nextPageButton;
-        internal Border buttonsBar;
-        internal StackPanel interactionPanel;
-        internal WrapPanel AddButtonsCnt;
-        internal ButtonEx OpenAddMenuButton;
-        internal ButtonEx filesButton;
-        internal ButtonEx lassoButton;
-        internal StackPanel interactionPanel2;
-        internal ButtonEx screenCaptureButton;
-        internal ButtonEx recButton;
-        internal ButtonEx keyboardButton;
-        internal ButtonEx connectorButton;
-        internal ButtonEx usersButton;
-        internal ButtonEx qrButton;
-        internal System.Windows.Controls.Image QrCode;
-        internal ButtonEx SolritraShareButton;
-        internal ButtonEx skypeButton;
-        internal ButtonEx exitButton;
-        internal ButtonEx exitTopButton;
-        internal PopupMenu menuDraw;
-        internal InkCanvas StrokePreview;
-        internal SliderEx SliderSize;
-        internal PopupMenu menuColors;
-        internal ListBoxEx colorsList;
-        internal ListBoxEx gridList;
-        internal PopupMenu menuQr;
-        internal Grid ConnectionGridTxt;
-        internal TextBlock ServerUrl;
-        internal TextBlock MeetingID;
-        internal TextBlock Pin;
-        internal PopupMenu menuUsers;
-        internal ButtonEx BtToggleReadWriteUser;
-        internal ListBoxEx listUsers;
-        internal PopupMenu menuPages;
-        internal ButtonEx addPageButton;
-        internal ListBoxEx listPages;
-        internal TranslateTransform BindingFix;
-        internal PopupMenu menuFiles;
-        internal ClipBorder fmngCnt;
-        internal Grid menuFilesIndicator;
-        internal PopupMenu menuCropTools;
-        internal PopupMenu menuElementTools;
-        internal StackPanel doubleDuplicateCnt;
-        internal ContentControl CustomButtons;
-        internal ContentControl CustomBar;
-        internal PopupMenu menuAdd;
-        internal Grid connectionLayer;
-        internal Grid syncLayer;
-        internal TextBlock processText;
 
         private AsyncRelayCommand _ImportSVGCommand;
+#if OTHER_VERSION // rests on OnImportSVGAsync, which exist nowhere (README)
         /// <summary>
         /// import svg
         /// </summary>
         public AsyncRelayCommand ImportSVGCommand => _ImportSVGCommand ?? (_ImportSVGCommand = new AsyncRelayCommand(OnImportSVGAsync));
+#endif
 
+#if OTHER_VERSION // rests on App.RaiseWarning, BtoAdd2Images, IsSharing, addImportsToList, imageImports, updateSvgs, which exist nowhere (README)
         private async Task OnImportSVGAsync(object obj)
         {
             // SVG import is refused while the screen is being shared, and a warning is shown
@@ -156,10 +91,14 @@ namespace DravoVo
                 }
             }
         }
+#endif
 
         private RelayCommand _AddBackgroundFileCommand;
+#if OTHER_VERSION // rests on OnAddBackgroundFile, which exist nowhere (README)
         public RelayCommand AddBackgroundFileCommand => _AddBackgroundFileCommand ?? (_AddBackgroundFileCommand = new RelayCommand(OnAddBackgroundFile));
+#endif
 
+#if OTHER_VERSION // rests on FileManager, OnBackgroundFilesSelected, which exist nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnAddBackgroundFile(object value)
         {
@@ -215,10 +154,10 @@ namespace DravoVo
                     // Only the hide transition matters here; a show event leaves the handler
                     // attached.
                     if ((bool)e.NewValue) return;
-                    menuFiles.VisibilityChanged -= visibilityChanged;
+                    menuFiles.IsVisibleChanged -= visibilityChanged;
                     fmngCnt.Child = null;
                 };
-                menuFiles.VisibilityChanged += visibilityChanged;
+                menuFiles.IsVisibleChanged += visibilityChanged;
 
                 menuFiles.ShowAtPoint(point, openPosition, 0);
 
@@ -239,10 +178,14 @@ namespace DravoVo
             }
             catch { }
         }
+#endif
 
         private AsyncRelayCommand _UpdatePageBackgroundImage;
+#if OTHER_VERSION // rests on OnUpdatePageBackgroundImageAsync, which exist nowhere (README)
         public AsyncRelayCommand UpdatePageBackgroundImage => _UpdatePageBackgroundImage ?? (_UpdatePageBackgroundImage = new AsyncRelayCommand(OnUpdatePageBackgroundImageAsync));
+#endif
 
+#if OTHER_VERSION // rests on App.RaiseLoading, App.SaveBackground, App.StopLoading, ApplicationManager.DrawingPageList, BackgroundImage, Meeting.CurrentWhiteboardPage ..., which exist nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async Task OnUpdatePageBackgroundImageAsync(object value)
         {
@@ -284,6 +227,7 @@ namespace DravoVo
             catch (Exception ex) { Console.WriteLine("Exception in OnUpdatePAgeBackground"); }
             finally { await App.StopLoading(); }
         }
+#endif
 
         /// <summary>
         /// Returns the popup anchor in toolsContainer coordinates. For example, bounds at left 100,
@@ -376,14 +320,16 @@ namespace DravoVo
             // for picking elements.
             if ((bool)e.NewValue)
             {
+#if OTHER_VERSION // the lasso cursor (SelectionTool) exists nowhere (README)
                 cropOverlay.Cursor = SelectionTool.SelectionToolIcon.ToCursor();
+#endif
                 Gesture.SetIsTapEnabled(cropOverlay, true);
                 Gesture.AddTapHandler(cropOverlay, CropElement_Tap);
             }
         }
 
-        public static readonly DependencyProperty WhiteboardStateProperty = DependencyProperty.Register("WhiteboardState", typeof(bool), typeof(LayerWindow), new FrameworkPropertyMetadata(false, LayerWindow.OnWhiteboardStateChanged));
-        public static readonly DependencyProperty SelectedPageElementProperty = DependencyProperty.Register("SelectedPageElement", typeof(PageElement), typeof(LayerWindow), new FrameworkPropertyMetadata(null));
+        public static readonly DependencyProperty WhiteboardStateProperty = DependencyProperty.Register("WhiteboardState", typeof(WhiteboardState), typeof(LayerWindow), new FrameworkPropertyMetadata(WhiteboardState.Draw, LayerWindow.OnWhiteboardStateChanged));
+        public static readonly DependencyProperty SelectedPageElementProperty = DependencyProperty.Register("SelectedPageElement", typeof(InkPageElement), typeof(LayerWindow), new FrameworkPropertyMetadata(null, LayerWindow.OnSelectedPageElementChanged));
 
         public const int SW_RESTORE = 9;
 

@@ -10,5 +10,8 @@ namespace DravoVo
   {
     FullDraw,
     ElementsMove,
+    Draw,
+    Drawing,
+    Fullscreen,
   }
 }
