@@ -140,9 +140,7 @@ namespace DravoVo {
         private async Task StartAppWindowsAsync( CancellationToken token ) {
             if( token.IsCancellationRequested )
                 return;
-#if LAYER_WINDOW
             await this.OpenWindowAsync<LayerWindow>();
-#endif
 #if DESKTOP_MENUS
             this.SwitchMenu( ApplicationManager.Default.DesktopMenuType );
 #endif

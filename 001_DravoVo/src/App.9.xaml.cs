@@ -72,7 +72,6 @@ namespace DravoVo
                 else
                 {
                     bool connect = true;
-#if LAYER_WINDOW // the whiteboard (LayerWindow) and EndMeetingWindow, not in the build yet (README)
                     // Unsaved data in the current meeting needs a decision before it is torn down.
                     // A dialog result of null means the user backed out, so connect is cleared and
                     // nothing is stopped or joined.
@@ -91,7 +90,6 @@ namespace DravoVo
                             connect = false;
                         }
                     }
-#endif
 
                     if (connect)
                     {

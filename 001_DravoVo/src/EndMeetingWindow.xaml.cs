@@ -20,6 +20,11 @@ namespace DravoVo
 
 		#endregion
 
+		public EndMeetingWindow()
+		{
+			InitializeComponent();
+		}
+
 		#region Override Functions
 
 		protected override void OnLoaded()
