@@ -408,7 +408,6 @@ namespace DravoVo
         }
 #endif
 
-#if OTHER_VERSION // rests on HandlePageNavigationActionAsync, NavigationAction, which exist nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async void PreviousPageMenuButton_Click(object sender, RoutedEventArgs e)
         {
@@ -425,9 +424,7 @@ namespace DravoVo
                     break;
             }
         }
-#endif
 
-#if OTHER_VERSION // rests on HandlePageNavigationActionAsync, NavigationAction, which exist nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async void NextPageMenuButton_Click(object sender, RoutedEventArgs e)
         {
@@ -444,9 +441,7 @@ namespace DravoVo
                     break;
             }
         }
-#endif
 
-#if OTHER_VERSION // rests on OpenPageList, which exist nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async void OpenPagesMenuButton_Click(object sender, RoutedEventArgs e)
         {
@@ -463,7 +458,6 @@ namespace DravoVo
                     break;
             }
         }
-#endif
 
 #if OTHER_VERSION // rests on OpenFilesList, which exist nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -484,7 +478,6 @@ namespace DravoVo
         }
 #endif
 
-#if OTHER_VERSION // rests on OpenQrCodeList, which exist nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async void OpenQrCodeMenuButton_Click(object sender, RoutedEventArgs e)
         {
@@ -501,7 +494,6 @@ namespace DravoVo
                     break;
             }
         }
-#endif
 
 #if OTHER_VERSION // rests on ShowAddWindow, which exist nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]

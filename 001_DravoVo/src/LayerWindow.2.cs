@@ -253,10 +253,10 @@ namespace DravoVo
             await DeleteElement();
         }
 #endif
-#if OTHER_VERSION // rests on ManipulationOptions.AllowDrag, which exist nowhere (README)
         private void ListBoxItem_Loaded(object sender, System.Windows.RoutedEventArgs e)
         {
             var listboxitem = DravoVo.Utils.ControlExtensions.FindRecursiveParent<System.Windows.Controls.ListBoxItem>((System.Windows.FrameworkElement)sender, null, 1000, false);
+#if OTHER_VERSION // ApplyManipulationOptions and the drag option rest on helpers of another version (README)
             if (listboxitem != null)
             {
                 // Zooming is allowed only while the ink element is selected, and only between
@@ -268,12 +268,16 @@ namespace DravoVo
                 options.MaxZoomSize = new System.Windows.Size(550, 550);
                 ApplyManipulationOptions(listboxitem, options, null, () => { return inkPageElement != null && inkPageElement.IsSelected; });
             }
+#endif
             if (listboxitem != null) listboxitem.SizeChanged += ListBoxItem_UpdateZoomAndSize;
+#if OTHER_VERSION // Element_PreviewTouchDown rests on FocusTo, which exists nowhere (README)
             if (listboxitem != null) listboxitem.PreviewTouchDown += Element_PreviewTouchDown;
             // Content is created even when no ListBoxItem parent is found, in which case a null
             // item is passed.
             CreateContentAsync(listboxitem).Forget(true);
-        }
+#else
+            SetListBoxItemContent(listboxitem).Forget(true);
 #endif
+        }
     }
 }

@@ -47,11 +47,13 @@ namespace DravoVo
                 if (content == null) {
                     // With this factory type a failed load removes the element from the page; any
                     // other type shows an error on the item.
+#if OTHER_VERSION // RemoveElementFromCurrentInkPage and AddError (ErrorContent) belong to another version (README)
                     if (inkPageElement.FactoryType == "MagocastElementFactory") {
                         RemoveElementFromCurrentInkPage(listBoxItem, true);
                     } else {
                         AddError(listBoxItem, "ErrorMessage");
                     }
+#endif
 
                     return;
                 }
@@ -68,6 +70,7 @@ namespace DravoVo
                     updateLayout?.Invoke();
                 }
 
+#if OTHER_VERSION // BrowseToFullScreen rests on an animation helper (AnimateProperty) that exists nowhere (README)
                 EventHandler<bool> inFullscreenChanged = (s, e) => {
                     if (inkPageElement.InFullscreen) {
                         BrowseToFullScreen(inkPageElement, false, 0.6);
@@ -88,6 +91,7 @@ namespace DravoVo
                 if (inkPageElement.InFullscreen) {
                     BrowseToFullScreen(inkPageElement, false, 0.6);
                 }
+#endif
 
                 // Both handlers leave the touch and manipulation events unhandled, so they keep
                 // routing to other handlers.
@@ -105,7 +109,9 @@ namespace DravoVo
 
                 content.InsertRouteEventHandler("PreviewTouchDown", htEv, 0);
 
+#if OTHER_VERSION // onUnloaded comes with the fullscreen handler above
                 content.InsertRouteEventHandler("Unloaded", onUnloaded, 0);
+#endif
             } else {
                 EventHandler dataChanged = null;
                 // The handler detaches itself first, so each data change triggers only one reload
@@ -125,6 +131,7 @@ namespace DravoVo
             }
         }
 
+#if OTHER_VERSION // a repeat of SetListBoxItemContent (an error template) that rests on RemoveElementFromCurrentInkPage of another version; the first copy is built (README)
         /// <summary>
         /// Shows the named template in place of the content for 1.5 seconds, then fades the item
         /// out over 0.4 seconds and removes its element from the page.
@@ -163,5 +170,6 @@ namespace DravoVo
                 RemoveElementFromCurrentInkPage(listBoxItem, false);
             });
         }
+#endif
     }
 }

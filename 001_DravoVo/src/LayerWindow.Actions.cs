@@ -1,4 +1,6 @@
 using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using DravoVo.Utils;
@@ -11,23 +13,8 @@ namespace DravoVo
     /// </summary>
     public partial class LayerWindow : BaseWindow
     {
-        /// <summary>
-        /// Clears the ink on show: on the whiteboard the current page, as ALT+C does (the meeting
-        /// is told through AppClearPage); over the desktop the overlay's strokes.
-        /// </summary>
-        internal void ClearStroke()
-        {
-            if (IsWhiteboard)
-            {
-                Messenger.Default.Notify("AppClearPage", CurrentWhiteboardPageKey);
-                ClearPage(CurrentWhiteboardPageKey);
-                SetPageModified();
-            }
-            else
-            {
-                inkCanvas.Strokes.Clear();
-            }
-        }
+        /// <summary>Clears the page on show after asking (ClearLayer), for the clear messages.</summary>
+        internal void ClearStroke() => ClearLayer(true);
 
         /// <summary>Clears the strokes and elements of a whiteboard page (key without the inkWhite§ prefix).</summary>
         internal void ClearPage(string pageKey) => ClearInkPage(pageKey);
@@ -70,6 +57,32 @@ namespace DravoVo
         {
             page.Size = size;
             return true;
+        }
+
+        /// <summary>The page buttons' directions.</summary>
+        enum NavigationAction { Previous, Next }
+
+        /// <summary>Opens the page before or after the current one in the pages list.</summary>
+        async Task HandlePageNavigationActionAsync(NavigationAction action)
+        {
+            var keys = previewWhiteboardList.Select(p => p.Key).Where(k => !string.IsNullOrEmpty(k)).ToList();
+            int index = keys.IndexOf(CurrentWhiteboardPageKey) + (action == NavigationAction.Next ? 1 : -1);
+            if (index < 0 || index >= keys.Count) return;
+            await OpenPageAsync(keys[index], true);
+        }
+
+        /// <summary>Shows the pages list above the pages button.</summary>
+        Task OpenPageList()
+        {
+            menuPages.ShowAtPoint(GetPoint(pagesButton, PopupPosition.CenterTop), PopupPosition.CenterTop);
+            return Task.CompletedTask;
+        }
+
+        /// <summary>Shows the meeting's connection (QR code, server, meeting id, PIN) above the QR button.</summary>
+        Task OpenQrCodeList()
+        {
+            menuQr.ShowAtPoint(GetPoint(qrButton, PopupPosition.CenterTop), PopupPosition.CenterTop);
+            return Task.CompletedTask;
         }
 
         internal void ShowMessageBox(string message) => MessageBox.Show(this, message, Title);
