@@ -12,7 +12,7 @@ namespace DravoVo
 	/// </summary>
 	public partial class LayerWindow : BaseWindow
 	{
-#if OTHER_VERSION // rests on Extensions.RandomInRange, which exist nowhere (README)
+#if OTHER_VERSION // rests on Extensions.RandomInRange, which exists nowhere (README)
 		/// <summary>
 		/// Adds each dropped item as a page element; the first lands on the drop point, every later
 		/// one within 30 units of it on each axis. Items that are not files, web results or
@@ -53,7 +53,7 @@ namespace DravoVo
 		}
 #endif
 
-#if OTHER_VERSION // rests on OnElementTapCancelled, which exist nowhere (README)
+#if OTHER_VERSION // rests on OnElementTapCancelled, which exists nowhere (README)
 		private async void FilesPreviewList_MouseDown(object sender, TapItemEventArgs e)
 		{
 			// A new press cancels any pending hold, so only the latest press can open the tools

@@ -151,7 +151,7 @@ namespace DravoVo
             StopCrop();
         }
 
-#if OTHER_VERSION // rests on HandleEndCurrentMeetingAsync, which exist nowhere (README)
+#if OTHER_VERSION // rests on HandleEndCurrentMeetingAsync, which exists nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async void DisconnectMeetingButton_Click(object sender, RoutedEventArgs e)
         {
@@ -271,7 +271,7 @@ namespace DravoVo
             }
         }
 
-#if OTHER_VERSION // rests on UndoButtonButtonAsync, which exist nowhere (README)
+#if OTHER_VERSION // rests on UndoButtonButtonAsync, which exists nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async void UndoButton_Click(object sender, RoutedEventArgs e)
         {
@@ -290,7 +290,7 @@ namespace DravoVo
         }
 #endif
 
-#if OTHER_VERSION // rests on RedoButtonButtonAsync, which exist nowhere (README)
+#if OTHER_VERSION // rests on RedoButtonButtonAsync, which exists nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async void RedoButton_Click(object sender, RoutedEventArgs e)
         {
@@ -309,7 +309,7 @@ namespace DravoVo
         }
 #endif
 
-#if OTHER_VERSION // rests on HandleEndSessionAsync, which exist nowhere (README)
+#if OTHER_VERSION // rests on HandleEndSessionAsync, which exists nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async void EndSessionButton_Click(object sender, RoutedEventArgs e)
         {
@@ -328,7 +328,7 @@ namespace DravoVo
         }
 #endif
 
-#if OTHER_VERSION // rests on ShareOverSolritra, which exist nowhere (README)
+#if OTHER_VERSION // rests on ShareOverSolritra, which exists nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async void SolritraShareButton_Click(object sender, RoutedEventArgs e)
         {
@@ -349,7 +349,7 @@ namespace DravoVo
         }
 #endif
 
-#if OTHER_VERSION // rests on HandleShowSettingsAsync, which exist nowhere (README)
+#if OTHER_VERSION // rests on HandleShowSettingsAsync, which exists nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async void OpenSettingsButton_Click(object sender, RoutedEventArgs e)
         {
@@ -368,7 +368,7 @@ namespace DravoVo
         }
 #endif
 
-#if OTHER_VERSION // rests on CurrentMeeting, which exist nowhere (README)
+#if OTHER_VERSION // rests on a Skype instance and a CurrentMeeting member that exist nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async void SkypeButton_Click(object sender, RoutedEventArgs e)
         {
@@ -389,7 +389,7 @@ namespace DravoVo
         }
 #endif
 
-#if OTHER_VERSION // rests on HandleReopenEmailMeetingInvitationAsync, which exist nowhere (README)
+#if OTHER_VERSION // rests on HandleReopenEmailMeetingInvitationAsync, which exists nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async void OpenUsersMenuButton_Click(object sender, RoutedEventArgs e)
         {
@@ -459,7 +459,7 @@ namespace DravoVo
             }
         }
 
-#if OTHER_VERSION // rests on OpenFilesList, which exist nowhere (README)
+#if OTHER_VERSION // rests on OpenFilesList, which exists nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async void OpenFilesMenuButton_Click(object sender, RoutedEventArgs e)
         {
@@ -495,7 +495,7 @@ namespace DravoVo
             }
         }
 
-#if OTHER_VERSION // rests on ShowAddWindow, which exist nowhere (README)
+#if OTHER_VERSION // rests on ShowAddWindow, which exists nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async void OpenAddMenuButton_Click(object sender, RoutedEventArgs e)
         {

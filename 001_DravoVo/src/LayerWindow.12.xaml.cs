@@ -248,7 +248,7 @@ namespace DravoVo {
 			menuElementTools.Closed += closed;
 		}
 
-#if OTHER_VERSION // rests on ResetOpenMenuButtonPosition, which exist nowhere (README)
+#if OTHER_VERSION // rests on ResetOpenMenuButtonPosition, which stays out (ManipulationUtils.GetZoomLevel exists nowhere) (README)
 		private void OpenMenuButton_Loaded(object sender, RoutedEventArgs e) {
 			Button button = sender as Button;
 			// These subscriptions are added each time Loaded fires.
@@ -262,7 +262,7 @@ namespace DravoVo {
 		}
 #endif
 
-#if OTHER_VERSION // rests on ManipulationUtils.GetZoomLevel, which exist nowhere (README)
+#if OTHER_VERSION // rests on ManipulationUtils.GetZoomLevel, which exists nowhere (README)
 		private void ResetOpenMenuButtonPosition(Button button) {
 			Matrix matrix;
 			Rect translationRect;

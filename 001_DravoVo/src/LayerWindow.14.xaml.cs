@@ -7,7 +7,7 @@ using DravoVo.Utils;
 
 namespace DravoVo {
     public partial class LayerWindow : BaseWindow {
-#if OTHER_VERSION // rests on AddPageElementsToListAsync, which exist nowhere (README)
+#if OTHER_VERSION // rests on AddPageElementsToListAsync, whose copies belong to another element model and stay out (README)
         private async Task AddCropResultAsync(object obj) {
             try {
                 Uri uri = obj as Uri;

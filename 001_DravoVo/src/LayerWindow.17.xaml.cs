@@ -31,7 +31,7 @@ namespace DravoVo
             AddElementFromPath(path, point);
         }
 
-#if OTHER_VERSION // rests on LayerWindow.AddPageElementsToListAsync, which exist nowhere (README)
+#if OTHER_VERSION // rests on AddPageElementsToListAsync, whose copies belong to another element model and stay out (README)
         private void JumpToSlide(WebResult webResult, Point? point = null)
         {
             App.Current.IsWhiteboardActive = true;

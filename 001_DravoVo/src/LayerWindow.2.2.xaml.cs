@@ -28,7 +28,7 @@ namespace DravoVo
 
         #region Page Elements
 
-#if OTHER_VERSION // rests on CheckCanAddNewBrowserToCurrentPage, which exist nowhere (README)
+#if OTHER_VERSION // rests on CheckCanAddNewBrowserToCurrentPage, which stays out (InkPageElement.OriginalLink exists nowhere) (README)
         /// <summary>
         /// Adds a local file as a new page element, selected for moving; returns null when the page
         /// is full, the file is missing or any step throws.
@@ -95,7 +95,7 @@ namespace DravoVo
         }
 #endif
 
-#if OTHER_VERSION // rests on WebResult.ResultType, which exist nowhere (README)
+#if OTHER_VERSION // rests on WebResult.ResultType, which exists nowhere (README)
         /// <summary>
         /// Adds a web search result as a new page element; returns null when the page has no room
         /// or any step throws.

@@ -7,7 +7,7 @@ namespace DravoVo
 {
     public partial class LayerWindow
     {
-#if OTHER_VERSION // rests on DeleteCropArtifact, which exist nowhere (README)
+#if OTHER_VERSION // rests on DeleteCropArtifact, which exists nowhere (README)
         private async void DeleteCropButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             await DeleteCropArtifact();
@@ -118,25 +118,25 @@ namespace DravoVo
                    });
         }
 #endif
-#if OTHER_VERSION // rests on DuplicateBoard, which exist nowhere (README)
+#if OTHER_VERSION // rests on DuplicateBoard, which exists nowhere (README)
         private async void DuplicatePageButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             await DuplicateBoard();
         }
 #endif
-#if OTHER_VERSION // rests on DeleteBoard, which exist nowhere (README)
+#if OTHER_VERSION // rests on DeleteBoard, which exists nowhere (README)
         private async void DeletePageButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             await DeleteBoard();
         }
 #endif
-#if OTHER_VERSION // rests on AddBoard, which exist nowhere (README)
+#if OTHER_VERSION // rests on AddBoard, which exists nowhere (README)
         private async void AddPageButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             await AddBoard(sender);
         }
 #endif
-#if OTHER_VERSION // rests on ReverseAccessEditClientsAll, which exist nowhere (README)
+#if OTHER_VERSION // rests on ReverseAccessEditClientsAll, which exists nowhere (README)
         private async void ToggleAllClientsInWriterModeButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             if (sender is System.Windows.FrameworkElement toggleButton)
@@ -147,7 +147,7 @@ namespace DravoVo
             }
        }
 #endif
-#if OTHER_VERSION // rests on LayerWindow.DisconnectFromServer, which exist nowhere (README)
+#if OTHER_VERSION // rests on LayerWindow.DisconnectFromServer, which exists nowhere (README)
         private async void DisconnectButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             if (sender == disconnectButton)
@@ -158,7 +158,7 @@ namespace DravoVo
             }
         }
 #endif
-#if OTHER_VERSION // rests on ReverseAccessEditClients, which exist nowhere (README)
+#if OTHER_VERSION // rests on ReverseAccessEditClients, which exists nowhere (README)
         private async void ReadWriteButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             if (sender == readWriteButton)
@@ -169,7 +169,7 @@ namespace DravoVo
             }
         }
 #endif
-#if OTHER_VERSION // rests on OpenMenuElement, which exist nowhere (README)
+#if OTHER_VERSION // rests on OpenMenuElement, which exists nowhere (README)
         private async void OpenMenuElementButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             await OpenMenuElement();
@@ -187,25 +187,25 @@ namespace DravoVo
             }
         }
 #endif
-#if OTHER_VERSION // rests on OpenFileElement, which exist nowhere (README)
+#if OTHER_VERSION // rests on OpenFileElement, which exists nowhere (README)
         private async void OpenFileElementButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             await OpenFileElement();
         }
 #endif
-#if OTHER_VERSION // rests on DuplicateElement, which exist nowhere (README)
+#if OTHER_VERSION // rests on DuplicateElement, which exists nowhere (README)
         private async void DuplicateElementButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             await DuplicateElement();
         }
 #endif
-#if OTHER_VERSION // rests on DuplicateImageElement, which exist nowhere (README)
+#if OTHER_VERSION // rests on DuplicateImageElement, which exists nowhere (README)
         private async void DuplicateImageElementButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             await DuplicateImageElement();
         }
 #endif
-#if OTHER_VERSION // rests on InkPageElement.Parent, which exist nowhere (README)
+#if OTHER_VERSION // rests on InkPageElement.Parent, which exists nowhere (README)
         private async void SendToBackElementButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             // Bitmap images stay at the bottom of the panel, so "send to back" places the element
@@ -226,7 +226,7 @@ namespace DravoVo
             }
         }
 #endif
-#if OTHER_VERSION // rests on AutoRearrangeElement, which exist nowhere (README)
+#if OTHER_VERSION // rests on AutoRearrangeElement, which exists nowhere (README)
         private async void RearrangeElementButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             await AutoRearrangeElement();
@@ -247,7 +247,7 @@ namespace DravoVo
             if (SelectedPageElement is FilePageElement) await EmailFileElement();
         }
 #endif
-#if OTHER_VERSION // rests on DeleteElement, which exist nowhere (README)
+#if OTHER_VERSION // rests on DeleteElement, which exists nowhere (README)
         private async void DeleteElementButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             await DeleteElement();

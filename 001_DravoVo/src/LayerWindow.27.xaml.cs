@@ -14,7 +14,7 @@ namespace DravoVo
     {
         #region Private
 
-#if OTHER_VERSION // rests on CheckCanAddNewBrowserToCurrentPage, which exist nowhere (README)
+#if OTHER_VERSION // rests on CheckCanAddNewBrowserToCurrentPage, which stays out (InkPageElement.OriginalLink exists nowhere) (README)
         /// <summary>
         /// Adds a directory or shared-drive item as a new page element, selected for moving, and
         /// returns null when the page has no room or any step throws.

@@ -18,7 +18,7 @@ namespace DravoVo
             return ((ApplicationManager)manager).CurrentMeeting;
         }
 
-#if OTHER_VERSION // rests on FileManager, which exist nowhere (README)
+#if RECAP_WINDOW // FileManager, built by another issue (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void SetMultiSelectEnabled(object fileManager, bool value)
         {
@@ -26,7 +26,7 @@ namespace DravoVo
         }
 #endif
 
-#if OTHER_VERSION // rests on FileManager, which exist nowhere (README)
+#if RECAP_WINDOW // FileManager, built by another issue (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void SetSelectButtonText(object fileManager, object text)
         {

@@ -9,7 +9,7 @@ namespace DravoVo
 {
     public partial class LayerWindow : BaseWindow
     {
-#if OTHER_VERSION // rests on CheckCanAddNewBrowserToCurrentPage, which exist nowhere (README)
+#if OTHER_VERSION // rests on CheckCanAddNewBrowserToCurrentPage, which stays out (InkPageElement.OriginalLink exists nowhere) (README)
         /// <summary>
         /// Keeps hit testing off on the clicked button while the element is being added, so
         /// repeated clicks cannot start a second add, and restores it in the finally block.
@@ -124,7 +124,7 @@ namespace DravoVo
             }
         }
 
-#if OTHER_VERSION // rests on CheckCanAddNewBrowserToCurrentPage, which exist nowhere (README)
+#if OTHER_VERSION // rests on CheckCanAddNewBrowserToCurrentPage, which stays out (InkPageElement.OriginalLink exists nowhere) (README)
         /// <summary>
         /// This handler has no catch, so an exception leaves the async void method after the
         /// finally block re-enables the button.

@@ -147,7 +147,7 @@ namespace DravoVo
 			}
 		}
 
-#if OTHER_VERSION // rests on App.PrintBitmap, which exist nowhere (README)
+#if OTHER_VERSION // rests on App.PrintBitmap, which exists nowhere (README)
 		private async Task ButtonPrint_Click(object sender, RoutedEventArgs e)
 		{
 			// Outside whiteboard mode, the app handles printing; otherwise the current page

@@ -77,7 +77,7 @@ namespace DravoVo
             Messenger.Default.Notify("AppUpdatePageElement", CurrentWhiteboardPageKey, inkPageElement.Key, elementState);
         }
 
-#if OTHER_VERSION // rests on Transform.AnimateProperty, which exist nowhere (README)
+#if OTHER_VERSION // rests on Transform.AnimateProperty, which exists nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         void BrowseToFullScreen(InkPageElement inkPageElement, bool intUpdated, double delay = 0.6)
         {
@@ -211,7 +211,7 @@ namespace DravoVo
         }
 #endif
 
-#if OTHER_VERSION // rests on LayerWindow.StartContentStaTask, which exist nowhere (README)
+#if OTHER_VERSION // rests on LayerWindow.StartContentStaTask, which exists nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         async Task CreateContentAsync(ListBoxItem listBoxItem)
         {
@@ -234,7 +234,7 @@ namespace DravoVo
         }
 #endif
 
-#if OTHER_VERSION // rests on FocusTo, which exist nowhere (README)
+#if OTHER_VERSION // rests on FocusTo, which exists nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Element_PreviewTouchDown(object sender, TouchEventArgs e)
         {
@@ -266,7 +266,7 @@ namespace DravoVo
         }
 #endif
 
-#if OTHER_VERSION // rests on ErrorContent, which exist nowhere (README)
+#if OTHER_VERSION // rests on ErrorContent, which exists nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         async void AddError(ListBoxItem listBoxItem, string templateName = "ErrorMessage")
         {

@@ -212,7 +212,7 @@ namespace DravoVo
 
         #region OverlayWindow
         #region OnMouseMove
-#if OTHER_VERSION // rests on MouseEventArgs.GetPointer, which exist nowhere (README)
+#if OTHER_VERSION // rests on MouseEventArgs.GetPointer, which exists nowhere (README)
         /// <summary>
         /// OnMouseMove
         /// </summary>
@@ -547,7 +547,7 @@ namespace DravoVo
             return true;
         }
 
-#if OTHER_VERSION // rests on InkPageElement.OriginalLink, which exist nowhere (README)
+#if OTHER_VERSION // rests on InkPageElement.OriginalLink, which exists nowhere (README)
         /// <summary>
         /// CheckCanAddNewBrowserToCurrentPage
         /// </summary>

@@ -56,7 +56,7 @@ namespace DravoVo
 
 
         private AsyncRelayCommand _ImportSVGCommand;
-#if OTHER_VERSION // rests on OnImportSVGAsync, which exist nowhere (README)
+#if OTHER_VERSION // its method OnImportSVGAsync stays out (README)
         /// <summary>
         /// import svg
         /// </summary>
@@ -94,11 +94,11 @@ namespace DravoVo
 #endif
 
         private RelayCommand _AddBackgroundFileCommand;
-#if OTHER_VERSION // rests on OnAddBackgroundFile, which exist nowhere (README)
+#if OTHER_VERSION // its method OnAddBackgroundFile stays out (README)
         public RelayCommand AddBackgroundFileCommand => _AddBackgroundFileCommand ?? (_AddBackgroundFileCommand = new RelayCommand(OnAddBackgroundFile));
 #endif
 
-#if OTHER_VERSION // rests on FileManager, OnBackgroundFilesSelected, which exist nowhere (README)
+#if OTHER_VERSION // rests on OnBackgroundFilesSelected, which exists nowhere, and FileManager (another issue's screen) (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnAddBackgroundFile(object value)
         {
@@ -181,7 +181,7 @@ namespace DravoVo
 #endif
 
         private AsyncRelayCommand _UpdatePageBackgroundImage;
-#if OTHER_VERSION // rests on OnUpdatePageBackgroundImageAsync, which exist nowhere (README)
+#if OTHER_VERSION // its method OnUpdatePageBackgroundImageAsync stays out (README)
         public AsyncRelayCommand UpdatePageBackgroundImage => _UpdatePageBackgroundImage ?? (_UpdatePageBackgroundImage = new AsyncRelayCommand(OnUpdatePageBackgroundImageAsync));
 #endif
 
