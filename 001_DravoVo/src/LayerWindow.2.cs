@@ -247,12 +247,10 @@ namespace DravoVo
             if (SelectedPageElement is FilePageElement) await EmailFileElement();
         }
 #endif
-#if OTHER_VERSION // rests on DeleteElement, which exists nowhere (README)
         private async void DeleteElementButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             await DeleteElement();
         }
-#endif
         private void ListBoxItem_Loaded(object sender, System.Windows.RoutedEventArgs e)
         {
             var listboxitem = DravoVo.Utils.ControlExtensions.FindRecursiveParent<System.Windows.Controls.ListBoxItem>((System.Windows.FrameworkElement)sender, null, 1000, false);
@@ -268,6 +266,11 @@ namespace DravoVo
                 options.MaxZoomSize = new System.Windows.Size(550, 550);
                 ApplyManipulationOptions(listboxitem, options, null, () => { return inkPageElement != null && inkPageElement.IsSelected; });
             }
+#else
+            // The element moves, scales and rotates by touch and mouse (ManipulationUtils); its
+            // place is bound to the element's ManipulationData by the item style.
+            if (listboxitem != null)
+                DravoVo.Utils.ManipulationUtils.SetManipulationOptions(listboxitem, new DravoVo.Utils.ManipulationOptions { MinZoomSize = new System.Windows.Size(150, 150), MaxZoomSize = new System.Windows.Size(550, 550) });
 #endif
             if (listboxitem != null) listboxitem.SizeChanged += ListBoxItem_UpdateZoomAndSize;
 #if OTHER_VERSION // Element_PreviewTouchDown rests on FocusTo, which exists nowhere (README)

@@ -151,6 +151,8 @@ namespace DravoVo
       Gesture.SetIsDoubleTapEnabled(this.pageElements, true);
 #if OTHER_VERSION // PageElements_ItemTap rests on a tap state and edit modes of another version (README)
       this.pageElements.ItemTap += this.PageElements_ItemTap;
+#else
+      this.pageElements.ItemTap += this.PageElements_ElementTap;
 #endif
       this.pageElements.ItemDoubleTap += this.PageElements_ItemDoubleTap;
       // Page preview changes are observed only after the list is bound to the same collection.

@@ -85,6 +85,31 @@ namespace DravoVo
             return Task.CompletedTask;
         }
 
+        /// <summary>
+        /// A tapped element becomes the selected one and opens its tools menu over it (.12's tap
+        /// handler belongs to another version).
+        /// </summary>
+        void PageElements_ElementTap(object sender, TapItemEventArgs e)
+        {
+            if (!(e.Element?.DataContext is InkPageElement element) || element.IsDisposed) return;
+            SelectedPageElement = element;
+            element.IsSelected = true;
+            OpenMenuElementTools(e.Element, GetPoint(e.Element, PopupPosition.CenterMiddle));
+        }
+
+        /// <summary>Removes the selected element from the current page and tells the meeting.</summary>
+        Task DeleteElement()
+        {
+            InkPageElement element = SelectedPageElement;
+            if (element == null) return Task.CompletedTask;
+            CloseAllMenu();
+            SelectedPageElement = null;
+            RemoveStatePageElement(CurrentWhiteboardPageKey, element.Key);
+            if (IsWhiteboard)
+                Messenger.Default.Notify("AppDeleteElementFromPage", CurrentWhiteboardPageKey, element.Key);
+            return Task.CompletedTask;
+        }
+
         internal void ShowMessageBox(string message) => MessageBox.Show(this, message, Title);
     }
 }
