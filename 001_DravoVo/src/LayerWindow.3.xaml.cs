@@ -431,7 +431,7 @@ namespace DravoVo
 
             // The pixel size from SetWindowPos is scaled by FactorDPI before the ink pages are
             // resized, so a 1920 by 1080 area with a factor of 1.25 becomes 2400 by 1350.
-            ResizeInkPages(w * FactorDPI, h * FactorDPI);
+            OnContainerResized(w * FactorDPI, h * FactorDPI);
         }
     }
 

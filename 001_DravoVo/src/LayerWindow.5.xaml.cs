@@ -427,6 +427,7 @@ namespace DravoVo
             }
         }
 
+#if OTHER_VERSION // another copy of the pages' rescale: SaveState and LoadState exist nowhere; ResetPositionAndDimensions calls .24's OnContainerResized, which rescales strokes and elements (README)
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         bool ResizeInkPages(double newWidth, double newHeight)
         {
@@ -461,6 +462,7 @@ namespace DravoVo
 
             return result;
         }
+#endif
         #endregion
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -2,7 +2,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Media;
 using DravoVo.Utils;
 
 namespace DravoVo
@@ -37,26 +36,6 @@ namespace DravoVo
                     Messenger.Default.Notify("AppAddElementToPage", CurrentWhiteboardPageKey, ToMeetingElement(element), element.FileUrl);
             }
             catch { }
-        }
-
-        /// <summary>
-        /// Rescales a page's ink to a new size (the window was resized): its strokes keep their
-        /// place relative to the page.
-        /// </summary>
-        bool SaveState(bool updateServer, InkPage page, InkCanvasEx canvas, Size size)
-        {
-            if (canvas == null || page.Size.Width <= 0 || page.Size.Height <= 0 || size.Width <= 0 || size.Height <= 0) return false;
-            var scale = new Matrix();
-            scale.Scale(size.Width / page.Size.Width, size.Height / page.Size.Height);
-            canvas.Strokes.Transform(scale, false);
-            return true;
-        }
-
-        /// <summary>The page takes the new size, and its canvas with it.</summary>
-        bool LoadState(InkPage page, InkCanvasEx canvas, Size size)
-        {
-            page.Size = size;
-            return true;
         }
 
         /// <summary>The page buttons' directions.</summary>
