@@ -232,6 +232,7 @@ namespace DravoVo
             await AutoRearrangeElement();
         }
 #endif
+#if OTHER_VERSION // a Fullscreen whiteboard state exists nowhere (the state is FullDraw or ElementsMove); .48's Button_ClickFullscreen is wired (README)
         /// <summary>
         /// This only switches the whiteboard state and does not check which element is selected.
         /// </summary>
@@ -239,6 +240,7 @@ namespace DravoVo
         {
                 this.WhiteboardState = WhiteboardState.Fullscreen;
         }
+#endif
 #if OTHER_VERSION // rests on EmailFileElement, FilePageElement, which exist nowhere (README)
         private async void EmailElementButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {

@@ -47,14 +47,14 @@ namespace DravoVo
       // carry over into the new state.
       this.StopCurrentDrawing();
 
-      // The draw cursor is shown only in Draw state; null lets the container fall back to its
+      // The draw cursor is shown only in the FullDraw (drawing) state; null lets the container fall back to its
       // inherited cursor.
-      this.drawContainer.Cursor = this.WhiteboardState == WhiteboardState.Draw ? this.inkCanvas.Cursor : null;
+      this.drawContainer.Cursor = this.WhiteboardState == WhiteboardState.FullDraw ? this.inkCanvas.Cursor : null;
 
       switch ((WhiteboardState)e.NewValue)
       {
-        case WhiteboardState.Draw:
-          // In Draw state the selection is kept while the full-screen overlay is visible and
+        case WhiteboardState.FullDraw:
+          // In the FullDraw state the selection is kept while the full-screen overlay is visible and
           // cleared otherwise.
           if (!this.fullScreenOverlay.IsVisible)
             this.SelectedPageElement = null;

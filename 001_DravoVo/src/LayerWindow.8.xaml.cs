@@ -188,7 +188,7 @@ namespace DravoVo
 
                 // Outside the drawing state, touching an element only affects the selection and no
                 // stroke starts.
-                if (this.WhiteboardState != WhiteboardState.Drawing)
+                if (this.WhiteboardState != WhiteboardState.FullDraw)
                 {
                     if (!fullScreenOverlay.IsVisible && touchedElementCanvas == null)
                     {

@@ -328,7 +328,7 @@ namespace DravoVo
             }
         }
 
-        public static readonly DependencyProperty WhiteboardStateProperty = DependencyProperty.Register("WhiteboardState", typeof(WhiteboardState), typeof(LayerWindow), new FrameworkPropertyMetadata(WhiteboardState.Draw, LayerWindow.OnWhiteboardStateChanged));
+        public static readonly DependencyProperty WhiteboardStateProperty = DependencyProperty.Register("WhiteboardState", typeof(WhiteboardState), typeof(LayerWindow), new FrameworkPropertyMetadata(WhiteboardState.FullDraw, LayerWindow.OnWhiteboardStateChanged));
         public static readonly DependencyProperty SelectedPageElementProperty = DependencyProperty.Register("SelectedPageElement", typeof(InkPageElement), typeof(LayerWindow), new FrameworkPropertyMetadata(null, LayerWindow.OnSelectedPageElementChanged));
 
         public const int SW_RESTORE = 9;

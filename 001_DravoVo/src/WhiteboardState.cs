@@ -10,8 +10,5 @@ namespace DravoVo
   {
     FullDraw,
     ElementsMove,
-    Draw,
-    Drawing,
-    Fullscreen,
   }
 }
