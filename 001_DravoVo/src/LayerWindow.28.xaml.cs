@@ -70,7 +70,6 @@ namespace DravoVo
                     updateLayout?.Invoke();
                 }
 
-#if OTHER_VERSION // BrowseToFullScreen rests on an animation helper (AnimateProperty) that exists nowhere (README)
                 EventHandler<bool> inFullscreenChanged = (s, e) => {
                     if (inkPageElement.InFullscreen) {
                         BrowseToFullScreen(inkPageElement, false, 0.6);
@@ -91,7 +90,6 @@ namespace DravoVo
                 if (inkPageElement.InFullscreen) {
                     BrowseToFullScreen(inkPageElement, false, 0.6);
                 }
-#endif
 
                 // Both handlers leave the touch and manipulation events unhandled, so they keep
                 // routing to other handlers.
@@ -109,9 +107,7 @@ namespace DravoVo
 
                 content.InsertRouteEventHandler("PreviewTouchDown", htEv, 0);
 
-#if OTHER_VERSION // onUnloaded comes with the fullscreen handler above
                 content.InsertRouteEventHandler("Unloaded", onUnloaded, 0);
-#endif
             } else {
                 EventHandler dataChanged = null;
                 // The handler detaches itself first, so each data change triggers only one reload

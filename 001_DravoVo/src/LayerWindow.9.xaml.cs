@@ -77,7 +77,6 @@ namespace DravoVo
             Messenger.Default.Notify("AppUpdatePageElement", CurrentWhiteboardPageKey, inkPageElement.Key, elementState);
         }
 
-#if OTHER_VERSION // rests on Transform.AnimateProperty, which exists nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         void BrowseToFullScreen(InkPageElement inkPageElement, bool intUpdated, double delay = 0.6)
         {
@@ -167,7 +166,7 @@ namespace DravoVo
                 // turned back on only when fullscreen is left.
                 listBoxItem.IsHitTestVisible = false;
                 listBoxItem.SetValue(ManipulationUtils.IsInManipulationPropertyKey, true);
-                listBoxItem.RenderTransform.AnimateProperty(MatrixTransform.MatrixProperty, matrix, delay, AnimationTransitions.SineEaseOut).OnCompleteOrCancel(start, stopAction);
+                ArtefactAnimator.AddEase(listBoxItem.RenderTransform, MatrixTransform.MatrixProperty, matrix, delay, AnimationTransitions.SineEaseOut, 0).OnCompleteOrCancel(start, stopAction);
 
                 // Only the transition out of fullscreen is handled; entering fullscreen returns
                 // early. The handler is added on every call and never removed here.
@@ -209,7 +208,6 @@ namespace DravoVo
             }
             catch { }
         }
-#endif
 
 #if OTHER_VERSION // rests on LayerWindow.StartContentStaTask, which exists nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
