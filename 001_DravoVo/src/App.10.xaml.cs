@@ -90,7 +90,24 @@ namespace DravoVo
             }).ConfigureAwait(false);
         }
 
-#if LAYER_WINDOW // App.PrintBitmap, written with the LayerWindow screens by another issue (README)
+        /// <summary>
+        /// Prints the picture on the default printer, on one page, as large as the margins allow
+        /// without changing its proportions.
+        /// </summary>
+        public void PrintBitmap(Bitmap bitmap)
+        {
+            using (var document = new System.Drawing.Printing.PrintDocument())
+            {
+                document.PrintPage += (sender, e) =>
+                {
+                    Rectangle margins = e.MarginBounds;
+                    double scale = Math.Min((double)margins.Width / bitmap.Width, (double)margins.Height / bitmap.Height);
+                    e.Graphics.DrawImage(bitmap, margins.Left, margins.Top, (float)(bitmap.Width * scale), (float)(bitmap.Height * scale));
+                };
+                document.Print();
+            }
+        }
+
         public async Task ScreenshotToPrinterAsync()
         {
             Rectangle screenBounds = ApplicationManager.Default.ScreenBounds;
@@ -109,6 +126,5 @@ namespace DravoVo
                 }
             }).ConfigureAwait(false);
         }
-#endif
     }
 }

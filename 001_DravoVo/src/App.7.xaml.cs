@@ -134,15 +134,12 @@ namespace DravoVo {
 
         /// <summary>
         /// Opens the program's windows: the LayerWindow overlay, the desktop menu that the settings
-        /// choose, and the launcher when the licence or the settings keep it visible. Each window
-        /// waits for its screen to come into the build (README).
+        /// choose, and the launcher when the licence or the settings keep it visible.
         /// </summary>
         private async Task StartAppWindowsAsync( CancellationToken token ) {
             if( token.IsCancellationRequested )
                 return;
-#if LAYER_WINDOW
             await this.OpenWindowAsync<LayerWindow>();
-#endif
             this.SwitchMenu( ApplicationManager.Default.DesktopMenuType );
             // The menu follows the setting, which also hides and shows it (ApplicationManager's
             // AppHideDesktopMenu and AppShowDesktopMenu); an open lateral menu moves itself

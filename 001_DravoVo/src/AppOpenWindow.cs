@@ -25,9 +25,7 @@ namespace DravoVo
             Messenger.Default.RegisterAction(this, VoiceCommands.Clipping, new Action(OpenSnipping));
             Messenger.Default.RegisterAction(this, VoiceCommands.ApplicationExit, new Action(ExitApplication));
             Messenger.Default.RegisterAction(this, ApplicationCommands.ScreenCapture, new Func<Task>(StartScreenCaptureAsync));
-#if LAYER_WINDOW // App.PrintBitmap, written with the LayerWindow screens by another issue (README)
             Messenger.Default.RegisterAction(this, ApplicationCommands.PrintScreen, new Func<Task>(StartPrintScreenAsync));
-#endif
             Messenger.Default.RegisterAction(this, VoiceCommands.WindowSettingOpen, new Action(() => OpenSettings(null)));
             Messenger.Default.RegisterAction(this, VoiceCommands.WindowDocumentsOpen, new Action(OpenDocumentWindow));
             Messenger.Default.RegisterAction(this, VoiceCommands.LauncherOpen, new Action(OpenLauncherWindow));
@@ -157,12 +155,10 @@ namespace DravoVo
             return TakeScreenshotAsync(true);
         }
 
-#if LAYER_WINDOW // App.PrintBitmap, written with the LayerWindow screens by another issue (README)
         private Task StartPrintScreenAsync()
         {
             return ScreenshotToPrinterAsync();
         }
-#endif
 
         private void OpenLauncherWindow()
         {
@@ -183,7 +179,7 @@ namespace DravoVo
         }
 #endif
 
-#if LAYER_WINDOW // DrawingMode.Off, written with the LayerWindow screens by another issue (README)
+#if OTHER_VERSION // another version's member: DrawingMode has no Off (not drawing is None); nothing calls it (README)
         /// <summary>
         /// Reacts only to ApplicationManager's DrawingMode changing to Off; every other module,
         /// property or mode is ignored.

@@ -110,9 +110,7 @@ namespace DravoVo
                             // The close offer only appears when the current meeting holds data;
                             // otherwise the whiteboard is just marked inactive.
                             bool meetingHasData = false;
-#if LAYER_WINDOW // LayerWindow, built by another issue (README)
                             meetingHasData = LayerWindow.MeetingHasData(ApplicationManager.Default.CurrentMeeting).Item1;
-#endif
                             if (meetingHasData)
                             {
                                 AutoCloseMeetingWindow autoCloseMeeeting = new AutoCloseMeetingWindow();

@@ -491,9 +491,7 @@ namespace DravoVo
     {
       object dataToSet = DependencyProperty.UnsetValue;
       bool currentMeetingHasData = false;
-#if LAYER_WINDOW // LayerWindow, built by another issue (README)
       currentMeetingHasData = LayerWindow.CurrentMeetingHasData().Item1;
-#endif
       // A running meeting with data takes precedence: the button then shows the in-use caption
       // with the meeting id.
       if (currentMeetingHasData)

@@ -503,9 +503,7 @@ namespace DravoVo
                     var process = System.Diagnostics.Process.GetProcessById((int)SystemUtils.GetWindowThreadProcessId(hWnd));
                     // Processes named in AlwaysOnTopApplications, compared case-insensitively, are
                     // allowed to stay above the menu.
-#if LAYER_WINDOW // LayerWindow, built by another issue (README)
                     if (!System.Linq.Enumerable.Contains(LayerWindow.AlwaysOnTopApplications, process.ProcessName, StringComparer.OrdinalIgnoreCase))
-#endif
                     {
                         // Re-asserts HWND_TOPMOST without moving, resizing or activating, so focus
                         // stays with the user's window.

@@ -111,7 +111,6 @@ namespace DravoVo
 
                 Messenger.Default.Notify("AppCloseAllToolsWindow");
 
-#if LAYER_WINDOW // EndMeetingWindow, built by another issue (README)
                 EndMeetingWindow itemWindow = new EndMeetingWindow();
                 itemWindow.Owner = this;
 
@@ -141,7 +140,6 @@ namespace DravoVo
                 // Detached only on this path. An exception skips it and leaves the handler
                 // attached.
                 Closing -= closingHandler;
-#endif
             }
             catch { }
             finally

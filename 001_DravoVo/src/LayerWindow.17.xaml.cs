@@ -11,7 +11,6 @@ using System.Windows.Threading;
 
 using DravoVo.Utils;
 using Artefact.Animation;
-using Artefact.Logging;
 using DravoVo.Properties;
 
 namespace DravoVo
@@ -29,15 +28,17 @@ namespace DravoVo
                 ApplicationManager.Default.DrawingMode = DrawingMode.Pen;
             }
 
-            var element = await AddPageElementsToListAsync(path, point);
+            AddElementFromPath(path, point);
         }
 
+#if OTHER_VERSION // rests on AddPageElementsToListAsync, whose copies belong to another element model and stay out (README)
         private void JumpToSlide(WebResult webResult, Point? point = null)
         {
             App.Current.IsWhiteboardActive = true;
 
             this.AddPageElementsToListAsync(webResult, point).Forget(true);
         }
+#endif
 
         private void ShowSummaryRecap(int step)
         {

@@ -10,7 +10,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using Newtonsoft.Json;
 using DravoVo.Utils;
-using Artefact.FileElementFactories;
 using Microsoft.Win32;
 using InputManager = System.Windows.Input.InputManager;
 using ListBox = System.Windows.Controls.ListBox;
@@ -48,14 +47,14 @@ namespace DravoVo
       // carry over into the new state.
       this.StopCurrentDrawing();
 
-      // The draw cursor is shown only in Draw state; null lets the container fall back to its
+      // The draw cursor is shown only in the FullDraw (drawing) state; null lets the container fall back to its
       // inherited cursor.
-      this.drawContainer.Cursor = this.WhiteboardState == WhiteboardState.Draw ? this.inkCanvas.Cursor : null;
+      this.drawContainer.Cursor = this.WhiteboardState == WhiteboardState.FullDraw ? this.inkCanvas.Cursor : null;
 
       switch ((WhiteboardState)e.NewValue)
       {
-        case WhiteboardState.Draw:
-          // In Draw state the selection is kept while the full-screen overlay is visible and
+        case WhiteboardState.FullDraw:
+          // In the FullDraw state the selection is kept while the full-screen overlay is visible and
           // cleared otherwise.
           if (!this.fullScreenOverlay.IsVisible)
             this.SelectedPageElement = null;
@@ -64,7 +63,7 @@ namespace DravoVo
         case WhiteboardState.ElementsMove:
           // Entering move mode selects the element with the highest Index, or null when there are
           // no page elements.
-          this.SelectedPageElement = this.pageElements.Items.Cast<InkPageElement>().OrderByDescending(pe => pe.Index).FirstOrDefault();
+          this.SelectedPageElement = this.pageElements.Items.Cast<InkPageElement>().OrderByDescending(pe => pe.ZIndex).FirstOrDefault();
           break;
       }
     }
@@ -144,13 +143,17 @@ namespace DravoVo
       // Native pointer events are registered only when enhanced pointers are on; mouse pointer
       // events are always registered.
       if (this.isPointersEnhanced)
-        TouchUtils.NativePointerDevice.RegisterEvents(this, App.Current.OwnerCustomizations);
+        TouchUtils.NativePointerDevice.RegisterEvents(this, App.Current.TouchDeviceType);
       TouchUtils.MousePointerDevice.RegisterEvents(this);
 
       this.listPages.ItemTap += this.ListPages_ItemTap;
       this.listPages.ItemsSource = previewWhiteboardList;
       Gesture.SetIsDoubleTapEnabled(this.pageElements, true);
+#if OTHER_VERSION // PageElements_ItemTap rests on a tap state and edit modes of another version (README)
       this.pageElements.ItemTap += this.PageElements_ItemTap;
+#else
+      this.pageElements.ItemTap += this.PageElements_ElementTap;
+#endif
       this.pageElements.ItemDoubleTap += this.PageElements_ItemDoubleTap;
       // Page preview changes are observed only after the list is bound to the same collection.
       previewWhiteboardList.CollectionChanged += this.PagePreview_CollectionChanged;
@@ -176,7 +179,7 @@ namespace DravoVo
       this.UpdateConnectionVisibility();
 
       // Editing is allowed when any drawing mode is on or the whiteboard is active.
-      this._isEditable = ((ApplicationManager.Default.DrawingMode != DrawingMode.Off) || App.Current.IsWhiteboardActive);
+      this._isEditable = ((ApplicationManager.Default.DrawingMode != DrawingMode.None) || App.Current.IsWhiteboardActive);
 
       this._isWhiteboard = App.Current.IsWhiteboardActive;
       this.SetColorBrush(ApplicationManager.Default.DrawingColor.ColorBrush);

@@ -47,11 +47,13 @@ namespace DravoVo
                 if (content == null) {
                     // With this factory type a failed load removes the element from the page; any
                     // other type shows an error on the item.
+#if OTHER_VERSION // RemoveElementFromCurrentInkPage and AddError (ErrorContent) belong to another version (README)
                     if (inkPageElement.FactoryType == "MagocastElementFactory") {
                         RemoveElementFromCurrentInkPage(listBoxItem, true);
                     } else {
                         AddError(listBoxItem, "ErrorMessage");
                     }
+#endif
 
                     return;
                 }
@@ -125,6 +127,7 @@ namespace DravoVo
             }
         }
 
+#if OTHER_VERSION // a repeat of SetListBoxItemContent (an error template) that rests on RemoveElementFromCurrentInkPage of another version; the first copy is built (README)
         /// <summary>
         /// Shows the named template in place of the content for 1.5 seconds, then fades the item
         /// out over 0.4 seconds and removes its element from the page.
@@ -163,5 +166,6 @@ namespace DravoVo
                 RemoveElementFromCurrentInkPage(listBoxItem, false);
             });
         }
+#endif
     }
 }

@@ -1,4 +1,3 @@
-using Microsoft.WindowsAPICodePack.Dialogs;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -18,7 +17,6 @@ using static DravoVo.Utils.SystemUtils;
 using static DravoVo.Utils.WindowsUtils;
 using static DravoVo.Utils.ControlExtensions;
 using static DravoVo.Utils.Utils;
-using static DravoVo.Utils.WebCommunicationManager;
 
 namespace DravoVo
 {
@@ -77,6 +75,7 @@ namespace DravoVo
                 return;
             }
 
+#if OTHER_VERSION // the meeting's shared folder (ApplicationManager.Meeting) exists nowhere (README)
             // ALT + F
             if (ex.Alt && ex.KeyCode == Keys.F)
             {
@@ -90,6 +89,7 @@ namespace DravoVo
                 catch { }
                 return;
             }
+#endif
 
             // ALT + T
             if (ex.Alt && ex.KeyCode == Keys.T)
@@ -116,7 +116,9 @@ namespace DravoVo
                 {
                     ApplicationManager.Default.HideDesktop = false;
                     //restore all if is minimized
+#if OTHER_VERSION // the desktop minimizer (App.minimizer) exists nowhere (README)
                     App.minimizer.MinimizeRestoreDesktop();
+#endif
                 }
                 return;
             }
@@ -154,6 +156,7 @@ namespace DravoVo
                     disposable.Dispose();
                 }
 
+#if OTHER_VERSION // ConsoleLogger opens a LoggerWindow and NLogger: both exist nowhere (README)
                 if (logger is ConsoleLogger)
                 {
                     // Recover the default logger
@@ -168,6 +171,7 @@ namespace DravoVo
                     ServiceLocator.Default.Register<ILogger>(consoleLogger, true);
                     consoleLogger.Trace("Logger switched to ConsoleLogger");
                 }
+#endif
             }
         }
 
@@ -252,7 +256,7 @@ namespace DravoVo
                 ObservableMarker mrk = (ObservableMarker)MarkerManager.Default.Marker;
                 if (mrk != null)
                 {
-                    Size originalInk = ImageUtils.TransformSize(mrk.InkSize, inkCanvas.RenderSize, true);
+                    Size originalInk = ImageUtils.TransformSize(mrk.Size, inkCanvas.RenderSize, true);
                     var pt = mrk.NormalizedPoint;
                     // The normalized marker point is mapped into the ink area fitted inside the
                     // canvas, then offset by half the spare space to centre it. For example, with
@@ -266,7 +270,7 @@ namespace DravoVo
                     };
 
 
-                    newData.Add(ptDraw);
+                    newData.Point = ptDraw;
 
                     newData.Size = inkCanvas.RenderSize;
 
@@ -370,7 +374,7 @@ namespace DravoVo
             int x = 0;
             int y = 0;
 
-            TaskbarState tbs = TaskbarStateGet();
+            TaskbarState tbs = WindowsUtils.GetTaskbarState();
 
             y = bounds.Top;
             x = bounds.Left;
@@ -423,7 +427,7 @@ namespace DravoVo
 
             // The pixel size from SetWindowPos is scaled by FactorDPI before the ink pages are
             // resized, so a 1920 by 1080 area with a factor of 1.25 becomes 2400 by 1350.
-            ResizeInkPages(w * FactorDPI, h * FactorDPI);
+            OnContainerResized(w * FactorDPI, h * FactorDPI);
         }
     }
 

@@ -172,14 +172,16 @@ namespace DravoVo
                     {
                         ServerMeetingManager.Default.StopAsync().Forget();
                     }
-                    else if (ServerMeetingManager.Default.IsEnabled && !ServerMeetingManager.Default.IsStarted)
+                    else if (ServerMeetingManager.Default.IsActive && !ServerMeetingManager.Default.IsStarted)
                     {
                         ServerMeetingManager.Default.StartAsync().Forget();
                     }
 
                     break;
                 case "UltrasonicSendingEnable":
+#if OTHER_VERSION // App.UpdateUltrasonic belongs to another version and stays out (README)
                     App.Current.UpdateUltrasonic(false);
+#endif
                     break;
                 // A new meeting closes the auto-close prompt and rewires the meeting events. A
                 // local meeting starts from an empty board. Colours, history and page drawing are
@@ -198,7 +200,9 @@ namespace DravoVo
                     UpdateQrImage();
                     ResetDrawingColors();
                     FileManager.ClearHistory();
+#if OTHER_VERSION // App.UpdateUltrasonic belongs to another version and stays out (README)
                     App.Current.UpdateUltrasonic(false);
+#endif
                     EndCurrentPageDrawing();
                     break;
                 case nameof(ApplicationManager.EnableDesktopWriting):
@@ -363,7 +367,7 @@ namespace DravoVo
             // Matches states by the parent of their folder against the parent of PagesFolder, so
             // pages of one meeting share one directory. Sorting by folder keeps the page order
             // stable for the recap.
-            var states = inkPagesState.Values.Where(s => s.Folder.IsSet() && meetingFolder == Path.GetDirectoryName(s.Folder)).OrderBy(s => s.Folder).ToList();
+            var states = inkPagesState.Values.Where(s => !string.IsNullOrEmpty(s.StorageFolder) && meetingFolder == Path.GetDirectoryName(s.StorageFolder)).OrderBy(s => s.StorageFolder).ToList();
 
             // Reports true when more than one ink page state lives under this meeting's folder, or
             // the only state holds data. Otherwise the answer comes from whether the documents
@@ -415,6 +419,7 @@ namespace DravoVo
             }
         }
 
+#if OTHER_VERSION // another copy of the pages' rescale: SaveState and LoadState exist nowhere; ResetPositionAndDimensions calls .24's OnContainerResized, which rescales strokes and elements (README)
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         bool ResizeInkPages(double newWidth, double newHeight)
         {
@@ -430,8 +435,8 @@ namespace DravoVo
                         // order, because each pass overwrites it. Earlier failures are not
                         // remembered. Each state is saved at the new size and then reloaded from
                         // it; the load runs only if the save succeeded.
-                        result = this.SaveState(false, state.Value, state.Value.Canvas, new Size(newWidth, newHeight))
-                            && this.LoadState(state.Value, state.Value.Canvas, new Size(newWidth, newHeight));
+                        result = this.SaveState(false, state.Value, state.Value.InkCanvas, new Size(newWidth, newHeight))
+                            && this.LoadState(state.Value, state.Value.InkCanvas, new Size(newWidth, newHeight));
                     }
                     catch { }
                 });
@@ -449,6 +454,7 @@ namespace DravoVo
 
             return result;
         }
+#endif
         #endregion
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -26,11 +26,11 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using DravoVo.Utils;
-using Camera.WPF;
 using System.Runtime.CompilerServices;
 using Artefact.Animation;
 using System.Windows.Media.Animation;
 using DravoVo;
+using JsonObject = SOLRITRA.Core.Entities.JsonObject;
 
 namespace DravoVo
 {
@@ -48,7 +48,7 @@ namespace DravoVo
             var elementState = new ElementState
             {
                 ContainerSize = drawContainer.GetRenderSize(),
-                ManipulationData = (Transformation2D)inkPageElement.GetRenderTransform(),
+                ManipulationData = inkPageElement.ManipulationData,
                 ZIndex = inkPageElement.ZIndex,
                 Size = inkPageElement.Size,
                 State = inkPageElement.State,
@@ -166,7 +166,7 @@ namespace DravoVo
                 // turned back on only when fullscreen is left.
                 listBoxItem.IsHitTestVisible = false;
                 listBoxItem.SetValue(ManipulationUtils.IsInManipulationPropertyKey, true);
-                listBoxItem.RenderTransform.AnimateProperty(MatrixTransform.MatrixProperty, matrix, delay, AnimationTransitions.SineEaseOut).OnCompleteOrCancel(start, stopAction);
+                ArtefactAnimator.AddEase(listBoxItem.RenderTransform, MatrixTransform.MatrixProperty, matrix, delay, AnimationTransitions.SineEaseOut, 0).OnCompleteOrCancel(start, stopAction);
 
                 // Only the transition out of fullscreen is handled; entering fullscreen returns
                 // early. The handler is added on every call and never removed here.
@@ -209,6 +209,7 @@ namespace DravoVo
             catch { }
         }
 
+#if OTHER_VERSION // rests on LayerWindow.StartContentStaTask, which exists nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         async Task CreateContentAsync(ListBoxItem listBoxItem)
         {
@@ -229,7 +230,9 @@ namespace DravoVo
                         refSnapContentControl.Visibility = Visibility.Visible;
             });
         }
+#endif
 
+#if OTHER_VERSION // rests on FocusTo, which exists nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Element_PreviewTouchDown(object sender, TouchEventArgs e)
         {
@@ -259,7 +262,9 @@ namespace DravoVo
             listBoxItem.Focus();
             FocusTo(listBoxItem);
         }
+#endif
 
+#if OTHER_VERSION // rests on ErrorContent, which exists nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         async void AddError(ListBoxItem listBoxItem, string templateName = "ErrorMessage")
         {
@@ -268,6 +273,7 @@ namespace DravoVo
                 MessageError = this.TryFindResource(templateName) as DataTemplate
             };
         }
+#endif
 #endregion
 #region Start Crop
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -282,6 +288,7 @@ namespace DravoVo
                 var center = filesButton.GetBounds(mainGrid).Center();
 
                 var fm = new FileManager();
+#if OTHER_VERSION // another version's page list in the file manager: ChangePage, HoldPages, ignoreAppKeyDownCount and postInputAction exist nowhere (README)
                 fm.DragItemStarting += (sender, args) =>
                 {
                     if (args == null)
@@ -300,12 +307,18 @@ namespace DravoVo
 
                     postInputAction = () => ignoreAppKeyDownCount = 0;
                 };
+#endif
                 fm.DragItemsOut += (sender, args) =>
                 {
                     if (args == null)
                         return;
 
+                    // The files dragged out of the file manager go onto the page.
+                    foreach (var file in args.Items.OfType<FileManagerFile>())
+                        Messenger.Default.Notify("AppWhiteboardAddElementFromPath", file.FullPath, null);
+#if OTHER_VERSION
                     HoldPages(args.Items.ToListBoxItems());
+#endif
                 };
 
                 fmngCnt.Child = fm;
@@ -315,13 +328,13 @@ namespace DravoVo
                 DependencyPropertyChangedEventHandler visibilityChanged = null;
                 visibilityChanged = (s, ev) =>
                 {
-                    if (menuFiles.IsOpen)
+                    if (menuFiles.IsVisible)
                         return;
 
-                    menuFiles.IsOpenChanged -= visibilityChanged;
+                    menuFiles.IsVisibleChanged -= visibilityChanged;
                     filesButton.IsHitTestVisible = true;
                 };
-                menuFiles.IsOpenChanged += visibilityChanged;
+                menuFiles.IsVisibleChanged += visibilityChanged;
             }
             catch
             {
@@ -442,7 +455,9 @@ namespace DravoVo
                     elementMatrix.OffsetX = offset.X;
                     elementMatrix.OffsetY = offset.Y;
                     element.RenderTransform = new MatrixTransform(elementMatrix);
+#if OTHER_VERSION // ApplyManipulationOptions rests on zoom helpers of another version (README)
                     ApplyManipulationOptions(element, options, null, null);
+#endif
 
                     double menuCropToolsOffset = 20;
                         // Adjust menuCropTools position on scale and rotate
@@ -450,7 +465,7 @@ namespace DravoVo
                     {
                         // The menu gap grows with the vertical scale but never drops below 20. The
                         // anchor still uses the original offset and unscaled size.
-                        menuCropToolsOffset = Math.Max(20, 20 * element.GetRenderTransform().Decompose2D().Scale.Y);
+                        menuCropToolsOffset = Math.Max(20, 20 * element.RenderTransform.Value.Decompose2D().ScaleY);
                         menuCropTools.ShowAtPoint(new Point(offset.X + element.Width / 2, offset.Y + element.Height + menuCropToolsOffset));
                     };
 

@@ -275,11 +275,7 @@ namespace DravoVo
 				if (ApplicationManager.Default.IsSMTPSettingComplete)
 				{
 					// The invite caption depends on whether the meeting already has data.
-#if LAYER_WINDOW // LayerWindow, built by another issue (README)
 					bool hasData = LayerWindow.MeetingHasData(ApplicationManager.Default.CurrentMeeting).Item1;
-#else
-					bool hasData = false;
-#endif
 					InviteText.Text = (hasData ? LanguageDictionary.Default.GetValue("ShareMeetingInvite") : LanguageDictionary.Default.GetValue("ShareMeetingInviteAndStart"));
 					InviteButton.Visibility = Visibility.Visible;
 				}

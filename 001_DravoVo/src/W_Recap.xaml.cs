@@ -94,12 +94,8 @@ namespace DravoVo
             this.recapPages = pages;
             // Looked up before InitializeComponent, but it is only used afterwards, because
             // TimeoutSeconds exists only once the XAML is loaded.
-#if LAYER_WINDOW // EndMeetingWindow, built by another issue (README)
             var endMeetingWindow = Application.Current.Windows.Cast<Window>().Where(x => x is EndMeetingWindow).Select(x => x as EndMeetingWindow)
                 .FirstOrDefault();
-#else
-            Window endMeetingWindow = null;
-#endif
             InitializeComponent();
             this.Title = $"{App.Current.OwnerCustomizations.AppName} - {LanguageDictionary.Default.GetValue("RecapTitle")}";
             if (endMeetingWindow is not null)
