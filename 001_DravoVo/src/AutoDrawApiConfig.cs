@@ -9,6 +9,16 @@ namespace DravoVo
 
         public Rootobject RootObj;
 
+        /// <summary>A recognition request for the strokes drawn on a canvas of the given height and width.</summary>
+        public AutoDrawApiConfig(double height, double width, StrokeCollection strokes)
+        {
+            API_ENDPOINT = "https://inputtools.google.com/request?ime=handwriting&app=autodraw&dbg=1&cs=1&oe=UTF-8";
+            RootObj = new Rootobject
+            {
+                requests = new[] { new Request { writing_guide = new Writing_Guide { width = width, height = height }, ink = BuildStrokesData(strokes) } }
+            };
+        }
+
         private double[][,] BuildStrokesData(StrokeCollection strokes)
         {
             // One entry per stroke, in collection order. An empty collection gives an empty array.

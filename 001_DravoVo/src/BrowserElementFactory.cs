@@ -10,7 +10,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Documents;
 using Newtonsoft.Json;
-using Camera_NET;
 using Newtonsoft.Json.Linq;
 using System.IO;
 using System.Xaml;

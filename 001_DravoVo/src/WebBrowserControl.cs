@@ -10,7 +10,6 @@ using System.Windows.Media;
 using CefSharp;
 using CefSharp.Wpf;
 using System.Windows.Threading;
-using CefSharp.Internals;
 using DravoVo.Utils;
 using System.Windows.Data;
 using System.Windows.Interop;

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 
 namespace CefSharp
 {
-    public static class Cef
+    public static partial class Cef
     {
         private static readonly CookieManager GlobalCookies = new CookieManager();
 
