@@ -321,21 +321,16 @@ namespace DravoVo
 			}));
 #endif
 
-#if MEETING_WHITEBOARD // the meeting's server messages on the whiteboard, issue 14 (README)
 			Messenger.Default.RegisterAction(this, "AppServerSyncWhiteboard", new Func<ServerMeeting, Func<Guid, CancellationToken, Task<Tuple<string, byte[]>>>, CancellationToken, IProgress<string>, Task>(async (serverMeeting, reqFile, ct, p) =>
 			{
 				await window.SyncPagesAsync(serverMeeting, reqFile, ct, p);
 			}));
-#endif
 
-#if MEETING_WHITEBOARD // the meeting's server messages on the whiteboard, issue 14 (README)
 			Messenger.Default.RegisterAction(this, "AppServerOnAddDocument", new Func<string, Task>(async id =>
 			{
 				await this.AppServerOnAddDocumentAsync(id);
 			}));
-#endif
 
-#if MEETING_WHITEBOARD // the meeting's server messages on the whiteboard, issue 14 (README)
 			// The same handler serves both server-initiated and locally initiated document
 			// deletion.
 			Func<string, Task> deleteDocument = async id =>
@@ -344,9 +339,7 @@ namespace DravoVo
 				};
 			Messenger.Default.RegisterAction(this, "AppServerOnDeleteDocument", deleteDocument);
 			Messenger.Default.RegisterAction(this, "AppDeleteDocument", deleteDocument);
-#endif
 
-#if MEETING_WHITEBOARD // the meeting's server messages on the whiteboard, issue 14 (README)
 			Messenger.Default.RegisterAction(this, "AppServerOnRunAction", new Func<string, JsonObject, Task>(async (id, o) =>
 				{
 					await this.AppServerOnRunActionAsync(id, o);
@@ -355,21 +348,17 @@ namespace DravoVo
 			{
 				await this.AppServerOnPageDrawAsync(id, s);
 			}));
-#endif
 			Messenger.Default.RegisterAction(this, "AppServerOnClearPage", new Func<string, Task>(async id =>
 				{
 					window.ClearPage(id);
 					this.SetPageModified();
 			   }));
 
-#if MEETING_WHITEBOARD // the meeting's server messages on the whiteboard, issue 14 (README)
 			Messenger.Default.RegisterAction(this, "AppAddMagocastToPage", new Action<MagocastInfo>(magocastInfo =>
 			{
-				window.m_drawingCanvas.AddMagocastWindow(magocastInfo);
+				window.AddMagocastAsync(magocastInfo).Forget();
 			}));
-#endif
 
-#if MEETING_WHITEBOARD // the meeting's server messages on the whiteboard, issue 14 (README)
 			Messenger.Default.RegisterAction(this, "AppServerOnSetPageBackground", new Func<string, string, Task>(async (id, bg) =>
 			{
 				await this.AppServerOnSetPageBackgroundAsync(id, bg);
@@ -414,7 +403,6 @@ namespace DravoVo
 			   {
 				   await this.AppServerOnClonePageAsync(id, objectId);
 			   }));
-#endif
 		}
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -480,7 +468,6 @@ namespace DravoVo
 			if (_uri != null)
 			{
 				// The extension match is case-sensitive, so ".SVG" goes down the bitmap path.
-#if MEETING_WHITEBOARD // SVGImageEx comes with the SVG element factory, issue 14 (README)
 				if (string.Equals(Path.GetExtension(filePath), ".svg"))
 				{
 					this.backImage.Child = new SVGImageEx()
@@ -488,12 +475,12 @@ namespace DravoVo
 						VerticalAlignment = VerticalAlignment.Center,
 						HorizontalAlignment = HorizontalAlignment.Center,
 						Stretch = Stretch.Uniform,
-						AllowDrawingOutsideViewBox = false,
+						// SVGImageEx is a Viewbox: nothing drawn outside it (another version's AllowDrawingOutsideViewBox = false)
+						ClipToBounds = true,
 						UriSource = _uri
 					};
 				}
 				else
-#endif
 				{
 					this.backImage.Child = new System.Windows.Controls.Image()
 					{

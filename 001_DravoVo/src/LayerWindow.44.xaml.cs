@@ -81,8 +81,8 @@ namespace DravoVo
                 // This flips the shared flag, and the new value is sent to every user below.
                 ClientMeetingManager.Default.AllClientsInWriterMode = !ClientMeetingManager.Default.AllClientsInWriterMode;
 
-                // ToList takes a snapshot of the user names at the moment of the toggle.
-                var users = ClientMeetingManager.Default.Users.Select(a => a.UserNickname).ToList();
+                // ToList takes a snapshot of the users' ids at the moment of the toggle.
+                var users = ClientMeetingManager.Default.Users.Select(a => a.UserUniqueId).ToList();
 
                 Messenger.Default.Notify("AppSetUserCanWrite", users, ClientMeetingManager.Default.AllClientsInWriterMode);
             }
@@ -101,7 +101,7 @@ namespace DravoVo
                 await Task.Delay(250);
 
                 // With no selection, this sends an empty list.
-                var users = listUsers.SelectedItems.Cast<MeetingUser>().Select(a => a.UserNickname).ToList();
+                var users = listUsers.SelectedItems.Cast<MeetingUser>().Select(a => a.UserUniqueId).ToList();
                 Messenger.Default.Notify("AppDisconnectUser", users);
             }
             catch { }

@@ -17,7 +17,6 @@ namespace DravoVo
     /// </summary>
     public partial class LayerWindow : BaseWindow
     {
-#if OTHER_VERSION // rests on rootFolder, tryGetFileAsync, which exist nowhere (README)
         /// <summary>
         /// Downloads one meeting document into rootFolder/FolderName/Name and notifies listeners
         /// with the written path. A missing download result writes nothing and sends no notice.
@@ -56,7 +55,6 @@ namespace DravoVo
                 await Messenger.Default.NotifyAsync("AppServerOnAddDocument", fullpath);
             }
         }
-#endif
 
         private static bool IsUnderFolder(string baseFolder, string path)
         {

@@ -259,6 +259,9 @@ namespace DravoVo {
 #endif
 
             CurrentWhiteboardPageKey = key;
+            // The meeting's other clients open it too (the server adds a page it doesn't hold).
+            if (updateServer && IsWhiteboard)
+                Messenger.Default.Notify("AppSelectPage", key);
             if (IsWhiteboard) {
 #if OTHER_VERSION // the zoom (Zoom) exists nowhere (README)
                 Zoom = 1;

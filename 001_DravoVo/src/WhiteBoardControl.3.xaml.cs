@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using Remago.SOLRITRA.Connectors.Entities.Enums;
 using DravoVo.Utils;
 using System;
 using System.Collections.ObjectModel;

@@ -246,8 +246,9 @@ namespace DravoVo.Utils
                 Messenger.Default.RegisterAction(meeting, "AppDisconnectUser", new Action<List<string>>(QueueUsersUpdate));
                 Messenger.Default.RegisterAction(meeting, "AppSetUserCanWrite", new Action<List<string>, bool>(QueueWriteRights));
 
-                // Starts as a no-op, so calls made before a real handler is assigned do nothing.
-                deleteDocument = document => { };
+                // A document that the server deleted, or whose upload failed, goes from the shared
+                // folder and the whiteboard (LayerWindow's AppServerOnDeleteDocument).
+                deleteDocument = document => Messenger.Default.NotifyAsync("AppServerOnDeleteDocument", document).Forget(false);
 
                 Messenger.Default.RegisterAction(meeting, "AppAddDocument", new Action<string, Action>(QueueFileShare));
                 Messenger.Default.RegisterAction(meeting, "AppBeforeDeleteDocument", new Action<CancelParamEventArgs<string>>(OnDocumentDeleting));
