@@ -156,7 +156,6 @@ namespace DravoVo
                     disposable.Dispose();
                 }
 
-#if OTHER_VERSION // ConsoleLogger opens a LoggerWindow and NLogger: both exist nowhere (README)
                 if (logger is ConsoleLogger)
                 {
                     // Recover the default logger
@@ -171,7 +170,6 @@ namespace DravoVo
                     ServiceLocator.Default.Register<ILogger>(consoleLogger, true);
                     consoleLogger.Trace("Logger switched to ConsoleLogger");
                 }
-#endif
             }
         }
 
