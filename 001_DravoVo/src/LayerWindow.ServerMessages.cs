@@ -81,7 +81,10 @@ namespace DravoVo
                     WhiteboardSync.Missing(localPages, pages.Keys).ForEach(RemovePageState);
                 }
 
-                var order = WhiteboardSync.LoadOrder(pages.Select(p => new KeyValuePair<string, DateTimeOffset>(p.Key, p.Value.CreationDate)), serverMeeting.SelectedPageKey);
+                // The pages list takes the new pages in their creation order; the selected one loads first.
+                var created = pages.Select(p => new KeyValuePair<string, DateTimeOffset>(p.Key, p.Value.CreationDate)).ToList();
+                WhiteboardSync.LoadOrder(created, null).ForEach(key => GetStateInkPage(WhiteboardSync.PagePrefix + key, true));
+                var order = WhiteboardSync.LoadOrder(created, serverMeeting.SelectedPageKey);
                 foreach (var pageKey in order)
                 {
                     if (cancel.IsCancellationRequested)
