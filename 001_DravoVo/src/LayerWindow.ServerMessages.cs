@@ -370,7 +370,7 @@ namespace DravoVo
 
         /// <summary>
         /// A document written to the meeting's shared folder: a screenshot shows in the pages list
-        /// (as a page without a key, which the list deletes as a document).
+        /// before its page (as a page without a key, which the list deletes as a document).
         /// </summary>
         Task AppServerOnAddDocumentAsync(string path)
         {
@@ -378,8 +378,12 @@ namespace DravoVo
             {
                 if (!WhiteboardSync.IsPagesListDocument(path, ApplicationManager.Default.CurrentMeeting?.ScreenshotsFolder))
                     return;
-                if (!previewWhiteboardList.Any(p => string.IsNullOrEmpty(p.Key) && FileUtils.IsPathEquals(p.PreviewUrl, path)))
-                    previewWhiteboardList.Add(new InkPagePreview(path));
+                if (previewWhiteboardList.Any(p => string.IsNullOrEmpty(p.Key) && FileUtils.IsPathEquals(p.PreviewUrl, path)))
+                    return;
+                // It goes before its page's preview, as a screenshot taken here does (PrintScreenAsync).
+                string pageKey = WhiteboardSync.ScreenshotPageKey(path);
+                var page = previewWhiteboardList.FirstOrDefault(p => pageKey != null && p.Key == pageKey);
+                previewWhiteboardList.Insert(page == null ? previewWhiteboardList.Count : previewWhiteboardList.IndexOf(page), new InkPagePreview(path));
             });
         }
 

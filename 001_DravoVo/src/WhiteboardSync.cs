@@ -63,5 +63,16 @@ namespace DravoVo
             var folder = Path.GetFullPath(screenshotsFolder).TrimEnd(Path.DirectorySeparatorChar);
             return string.Equals(Path.GetDirectoryName(Path.GetFullPath(path)), folder, StringComparison.OrdinalIgnoreCase);
         }
+
+        /// <summary>
+        /// The page a screenshot was taken of, from its name ("screenshot-10.00.00-page-{key}.png",
+        /// LayerWindow's PrintScreenAsync); null when the name names none.
+        /// </summary>
+        public static string ScreenshotPageKey(string path)
+        {
+            var name = Path.GetFileNameWithoutExtension(path ?? string.Empty);
+            int index = name.LastIndexOf("-page-", StringComparison.OrdinalIgnoreCase);
+            return index < 0 || index + 6 >= name.Length ? null : name.Substring(index + 6);
+        }
     }
 }

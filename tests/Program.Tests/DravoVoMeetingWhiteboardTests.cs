@@ -48,7 +48,7 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void OnlyAScreenshotOfTheMeetingShowsInThePagesList()
+        public void OnlyAScreenshotOfTheMeetingShowsInThePagesListBeforeItsPage()
         {
             var root = Path.Combine(Path.GetTempPath(), "DravoVoMeetingWhiteboardTests", "Root");
             var screenshots = Path.Combine(root, "Screenshots");
@@ -59,6 +59,11 @@ namespace Program.Tests
             Assert.False(WhiteboardSync.IsPagesListDocument(Path.Combine(screenshots, "sub", "a.png"), screenshots));
             Assert.False(WhiteboardSync.IsPagesListDocument(Path.Combine(root, "Screenshots2", "a.png"), screenshots));
             Assert.False(WhiteboardSync.IsPagesListDocument(Path.Combine(screenshots, "a.png"), null));
+
+            // It sits before the page it was taken of.
+            Assert.Equal("002-7f3c-4a1e", WhiteboardSync.ScreenshotPageKey(Path.Combine(screenshots, "screenshot-10.00.00-page-002-7f3c-4a1e.png")));
+            Assert.Null(WhiteboardSync.ScreenshotPageKey(Path.Combine(screenshots, "photo.png")));
+            Assert.Null(WhiteboardSync.ScreenshotPageKey(Path.Combine(screenshots, "screenshot-10.00.00-page-.png")));
         }
     }
 }
