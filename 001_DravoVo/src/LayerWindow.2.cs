@@ -13,7 +13,7 @@ namespace DravoVo
             await DeleteCropArtifact();
         }
 #endif
-#if OTHER_VERSION // rests on DrawTemplate, SVGSelector, which exist nowhere (README)
+#if OTHER_VERSION // rests on DrawTemplate and SVGSelector.SVGFile, which exist nowhere (README)
         private void AutoDrawButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             try
