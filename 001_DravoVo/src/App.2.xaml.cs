@@ -113,6 +113,9 @@ namespace DravoVo
             Messenger.Default.RegisterAction(this, "LauncherConnectToMeeting", new Action(() => OpenWindowAsync<ConnectToMeetingWindow>(null, System.Windows.Threading.DispatcherPriority.Input).Forget(true)));
             // Sharing the current meeting, asked for by the whiteboard and the menus.
             Messenger.Default.RegisterAction(this, "AppShareMeetingOpen", new Action(() => OpenWindowAsync<ShareMeetingWindow>().Forget(true)));
+            // Ending the current meeting, asked for by the overlay's and the launcher's end buttons
+            // (App.5.cs ShutDown).
+            Messenger.Default.RegisterAction(this, "AppCloseCurrentMeeting", new Func<Task>(ShutDown));
 #if OTHER_VERSION // another version's planned-meeting join, resting on a credential store that exists nowhere (README)
             Messenger.Default.RegisterAction(this, "AppJoinPlannedMeeting", new Func<PlannedMeeting, bool, Action<ActionResult<Meeting>>, CancellationToken, bool, Task>(delegate (PlannedMeeting pm, bool s, Action<ActionResult<Meeting>> oc, CancellationToken t, bool isPin)
             {

@@ -1,5 +1,4 @@
 using MediaCaptureWPF;
-using Microsoft.WindowsAPICodePack.Dialogs;
 using Newtonsoft.Json;
 using DravoVo.Utils;
 using System;
@@ -93,6 +92,7 @@ namespace DravoVo
             }
         }
 
+#if OTHER_VERSION // another version's tool windows (DrawingToolWindow, ChatWindow, ...) exist nowhere (README)
         void CloseAllWindow(Window win)
         {
             var isDialog = win.IsDialog();
@@ -147,5 +147,6 @@ namespace DravoVo
                 });
             }
         }
+#endif
     }
 }

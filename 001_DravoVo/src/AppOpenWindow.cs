@@ -26,6 +26,9 @@ namespace DravoVo
             Messenger.Default.RegisterAction(this, VoiceCommands.ApplicationExit, new Action(ExitApplication));
             Messenger.Default.RegisterAction(this, ApplicationCommands.ScreenCapture, new Func<Task>(StartScreenCaptureAsync));
             Messenger.Default.RegisterAction(this, ApplicationCommands.PrintScreen, new Func<Task>(StartPrintScreenAsync));
+            // The voice module sends the same two requests under its own names.
+            Messenger.Default.RegisterAction(this, VoiceCommands.ScreenCapture, new Func<Task>(StartScreenCaptureAsync));
+            Messenger.Default.RegisterAction(this, VoiceCommands.Print, new Func<Task>(StartPrintScreenAsync));
             Messenger.Default.RegisterAction(this, VoiceCommands.WindowSettingOpen, new Action(() => OpenSettings(null)));
             Messenger.Default.RegisterAction(this, VoiceCommands.WindowDocumentsOpen, new Action(OpenDocumentWindow));
             Messenger.Default.RegisterAction(this, VoiceCommands.LauncherOpen, new Action(OpenLauncherWindow));
@@ -165,7 +168,7 @@ namespace DravoVo
             OpenWindowAsync<LauncherWindow>(null, DispatcherPriority.Input).Forget(true);
         }
 
-#if OTHER_VERSION // another version's member, resting on CloseAllWindow (App.5.cs, left out); nothing calls it (README)
+#if OTHER_VERSION // another version's member, resting on a CloseAllWindow over a window list, which exists nowhere (App.5.cs's takes one window and stays out); nothing calls it (README)
         /// <summary>
         /// Invoke is synchronous, so the windows have been closed by the time this returns. Windows
         /// in excludeWindows are left open.

@@ -277,6 +277,9 @@ namespace DravoVo
 #endregion
 #region Start Crop
         [MethodImpl(MethodImplOptions.NoInlining)]
+        // The toolbar's files button opens the file manager.
+        private void OpenFileManager_Click(object sender, RoutedEventArgs e) => OpenFileManager();
+
         private void OpenFileManager()
         {
             try
@@ -316,7 +319,7 @@ namespace DravoVo
                     // The files dragged out of the file manager go onto the page.
                     foreach (var file in args.Items.OfType<FileManagerFile>())
                         Messenger.Default.Notify("AppWhiteboardAddElementFromPath", file.FullPath, null);
-#if OTHER_VERSION
+#if OTHER_VERSION // another version's page list in the file manager: HoldPages and ToListBoxItems exist nowhere (README)
                     HoldPages(args.Items.ToListBoxItems());
 #endif
                 };

@@ -71,10 +71,11 @@ namespace DravoVo.Utils
         }
 
         /// <summary>
-        /// The sender as a T, wrapped for a switch; null when it is something else.
+        /// The sender wrapped for a switch, whatever its type: the callers' own switch picks the
+        /// T case and the default case takes the rest (the overlay's buttons, which are no menu items).
         /// </summary>
         public static TrySenderResult TryExtractSender<T>(this object owner, object sender) where T : class =>
-            sender is T value ? new TrySenderResult(value) : null;
+            new TrySenderResult(sender);
 
         public static void LogError(this Exception ex) => ServiceLocator.Default.Resolve<ILogger>()?.Error(ex);
     }
