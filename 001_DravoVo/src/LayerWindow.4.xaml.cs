@@ -283,8 +283,8 @@ namespace DravoVo
                 await recapdlg.ShowAsync();
             }));
 #endif
-			// The recap (the end of a meeting, the recap button, the file manager) opens RecapWindow
-			// at the step the message carries.
+			// The recap (the recap button, the file manager, the voice commands) opens RecapWindow at the
+			// step the message carries.
 			Messenger.Default.RegisterAction(this, "AppShowRecapDialog", new Action<int>(step => window.ShowSummaryRecap(step)));
 
 			// Marshals message boxes onto the application dispatcher, because this message can
