@@ -91,6 +91,8 @@ namespace DravoVo
             Key = key;
             Name = name;
             this.storageFolder = storageFolder;
+            // The handler that shows the element is the one that takes its file's extension.
+            elementFactory = FileElementFactoryBase.Find(name);
             inkCanvasDictionary = new Dictionary<int, InkCanvasEx>();
         }
 

@@ -378,7 +378,7 @@ namespace DravoVo
             // control.
             if (!ImageSize.IsNullOrEmpty() && Stretch != StretchMode.Fill && Math.Abs(Math.Round(ImageSize.Width / ImageSize.Height - this.ActualWidth / this.ActualHeight, 1)) > 0.1)
             {
-                var imageSize = ImageSize.TransformSize(new Size(this.ActualWidth, this.ActualHeight), false);
+                var imageSize = ImageUtils.TransformSize(ImageSize, new Size(this.ActualWidth, this.ActualHeight), false);
                 contentGrid.Width = imageSize.Width;
                 contentGrid.Height = imageSize.Height;
             }
@@ -486,7 +486,7 @@ namespace DravoVo
                 var token = renderCTS.Token;
 
                 var time = TimeSpan.FromMilliseconds(delay);
-                await time.TryDelay(token);
+                await Utils.Extensions.TryDelay(time, token);
 
                 if (token.IsCancellationRequested)
                     return;
@@ -511,9 +511,11 @@ namespace DravoVo
                 if (token.IsCancellationRequested)
                     return;
 
-                Parallel.ForEach(levels, async (i) =>
+                // Each level's scale transform and size handler are made here on the UI thread,
+                // which alone may read and write them; only the tiles go to worker threads.
+                foreach (var i in levels)
                 {
-                    var levelSize = Source.GetLevelSize(i);
+                    var levelSize = Source.GetSizeFromLevel(i);
 
                     // Each level canvas is scaled from level pixels to control size. For example,
                     // a 400-pixel-wide level in an 800-pixel control gives ScaleX 2.
@@ -529,7 +531,7 @@ namespace DravoVo
                     // to the canvas on the UI thread.
                     xTransforms.TryAdd(i, new xScaleTransform { scaleX = scaleTransform.ScaleX, scaleY = scaleTransform.ScaleY });
 
-                    var layers = Source.GetLayers(i);
+                    var layers = Source.GetLevelTiles(i);
                     var layer = $"L{i}"; ;
                     var canvas = default(Canvas);
 
@@ -544,18 +546,17 @@ namespace DravoVo
                              // A level canvas is created once per level and given the name "L"
                              // plus the level number, which RemoveSmallTiles and
                              // RemoveTilesNotInLevel look it up by.
-                             if (canvas == default || !string.Equals(canvas.Name, layer))
+                             if (canvas == default || !string.Equals(Dispatcher.Invoke(() => canvas.Name), layer))
                              {
                                  if (token.IsCancellationRequested)
                                      return;
 
                                  Dispatcher.Invoke(() =>
                                  {
-                                     canvas = new Canvas() { Name = layer, RenderTransform = new ScaleTransform() };
+                                     canvas = new Canvas() { Name = layer, RenderTransform = new ScaleTransform(xTransforms[i].scaleX, xTransforms[i].scaleY) };
                                      contentGrid.Children.Add(canvas);
+                                     contentGrid.SwapToFront();
                                  });
-
-                                 contentGrid.SwapToFront();
                              }
                              else
                              {
@@ -566,10 +567,12 @@ namespace DravoVo
                              if (token.IsCancellationRequested)
                                  return;
 
-                             var name = Source.GetTileName(tile.Point, i);
+                             // A tile is named after its file, "<column>_<row>", with a letter
+                             // first, as an element name needs.
+                             var name = "T" + System.IO.Path.GetFileNameWithoutExtension(tile.Path);
                              // Tiles already on the canvas are skipped, so a new render only adds
                              // tiles that are missing.
-                             if(canvas.FindRecursiveChildByName<Image>(name, 0)==null)
+                             if(Dispatcher.Invoke(() => canvas.FindRecursiveChildByName<Image>(name, 0))==null)
                              {
                                  var tileImage = Dispatcher.Invoke(() =>
                                   {
@@ -579,28 +582,22 @@ namespace DravoVo
                                  if (token.IsCancellationRequested)
                                      return;
  
-                                 // Tile positions are the tile grid index times the tile size
-                                 // scaled to the level size.
-                                 var positionSize = tile.Size.TransformSize(levelSize, true);
-                                 var x = tile.Point.X * positionSize.Width;
-                                 var y = tile.Point.Y * positionSize.Height;
+                                 // Tile positions are already in the level's pixels, which the
+                                 // level canvas scales to the control.
+                                 var x = tile.Point.X;
+                                 var y = tile.Point.Y;
 
-                                 if (Source.BaseLevelHeight < Source.BaseLevelWidth)
+                                 if (Source.Size.Height < Source.Size.Width)
                                      x += (this.ActualWidth / 2.0 - this.ActualHeight / 2.0 * levelSize.Width / levelSize.Height);
-                                 else if (Source.BaseLevelWidth < Source.BaseLevelHeight)
-                                     y += (this.ActualWidth / 2.0 - this.ActualWidth / 2.0 * levelSize.Height / levelSize.Width);
+                                 else if (Source.Size.Width < Source.Size.Height)
+                                     y += (this.ActualHeight / 2.0 - this.ActualWidth / 2.0 * levelSize.Height / levelSize.Width);
 
                                  if (token.IsCancellationRequested)
                                      return;
 
-                                 // The stream is decoded into the image before it is disposed, and
-                                 // only after that is the tile added on the UI thread.
-                                 using (var stream = Source.GetStream(tile.Point, i, tile.Size.Width, tile.Size.Height))
-                                 {
-                                        var image = new BitmapImage();
-                                        image.SetSource(stream);
-                                        tileImage.SetSource(image);
-                                 }
+                                 // The tile's file is decoded here into a frozen image, and only
+                                 // after that is the tile shown and added on the UI thread.
+                                 var image = ImageUtils.GetBitmapImageFromUri(new Uri(tile.Path));
 
                                  if (token.IsCancellationRequested)
                                      return;
@@ -609,6 +606,7 @@ namespace DravoVo
                                  // must run on the dispatcher.
                                  Dispatcher.Invoke(() =>
                                  {
+                                     tileImage.Source = image;
                                      tileImage.SetValue(Canvas.LeftProperty, x);
                                      tileImage.SetValue(Canvas.TopProperty, y);
                                      canvas.Children.Add(tileImage);
@@ -616,7 +614,7 @@ namespace DravoVo
                              }
                          });
                     });
-                });
+                }
             }
             catch { }
         }
