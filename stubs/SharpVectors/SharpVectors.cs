@@ -28,11 +28,9 @@ namespace SharpVectors.Converters
 
     public sealed class FileSvgReader : System.IDisposable
     {
-        private readonly WpfDrawingSettings settings;
-
+        /// <summary>The settings tune SharpVectors' own renderer; the Svg package draws with its defaults.</summary>
         public FileSvgReader(WpfDrawingSettings settings)
         {
-            this.settings = settings;
         }
 
         /// <summary>Reads an SVG document from the stream; the drawing holds it rendered at its own size.</summary>
