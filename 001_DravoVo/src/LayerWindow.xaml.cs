@@ -98,7 +98,7 @@ namespace DravoVo
         public RelayCommand AddBackgroundFileCommand => _AddBackgroundFileCommand ?? (_AddBackgroundFileCommand = new RelayCommand(OnAddBackgroundFile));
 #endif
 
-#if OTHER_VERSION // rests on OnBackgroundFilesSelected, which exists nowhere, and FileManager (another issue's screen) (README)
+#if OTHER_VERSION // rests on OnBackgroundFilesSelected, which exists nowhere (README)
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnAddBackgroundFile(object value)
         {
