@@ -109,9 +109,7 @@ namespace DravoVo
                             skipAutoCancelPlannedMeetingIds.Add(plannedMeeting.Id);
                             // The close offer only appears when the current meeting holds data;
                             // otherwise the whiteboard is just marked inactive.
-                            bool meetingHasData = false;
-                            meetingHasData = LayerWindow.MeetingHasData(ApplicationManager.Default.CurrentMeeting).Item1;
-                            if (meetingHasData)
+                            if (LayerWindow.MeetingHasData(ApplicationManager.Default.CurrentMeeting).Item1)
                             {
                                 AutoCloseMeetingWindow autoCloseMeeeting = new AutoCloseMeetingWindow();
                                 autoCloseMeeeting.Closing += AutoCloseMeeeting_Closing;

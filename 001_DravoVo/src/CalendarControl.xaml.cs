@@ -490,11 +490,9 @@ namespace DravoVo
     private void RefreshWhiteboardButtonDataAndVisibility()
     {
       object dataToSet = DependencyProperty.UnsetValue;
-      bool currentMeetingHasData = false;
-      currentMeetingHasData = LayerWindow.CurrentMeetingHasData().Item1;
       // A running meeting with data takes precedence: the button then shows the in-use caption
       // with the meeting id.
-      if (currentMeetingHasData)
+      if (LayerWindow.CurrentMeetingHasData().Item1)
       {
         string currentMeetingId = ApplicationManager.Default.CurrentMeeting?.SharedConnection?.MeetingId;
         dataToSet = new LauncherItem
