@@ -15,7 +15,6 @@ namespace DravoVo
     public class WebSearchViewModel : ObservableObject
     {
         private CancellationTokenSource searchCTS;
-        private TokenResponse lastTokenResponse;
 
         private bool _IsBusy;
         public bool IsBusy
@@ -191,20 +190,6 @@ namespace DravoVo
                     this.IsBusy = false;
                 }
             }
-        }
-
-        private async Task<TokenResponse> GetAuthorizationTokenAsync(CancellationToken cancel)
-        {
-            // The cached token is reused only while more than 60 seconds remain before ExpireUtc.
-            // For example, a token expiring in 45 s is fetched again, which keeps it from lapsing
-            // during the request.
-            if (this.lastTokenResponse != null && (this.lastTokenResponse.ExpireUtc - DateTime.UtcNow).TotalSeconds > 60.0)
-            {
-                return this.lastTokenResponse;
-            }
-            SolritraEnterpriseCalendarService solritraEnterpriseCalendarService = new SolritraEnterpriseCalendarService(((ApplicationManager)ApplicationManager.Default).SOLRITRACalendarServerUrl, ((ApplicationManager)ApplicationManager.Default).SOLRITRACalendarUser, ((ApplicationManager)ApplicationManager.Default).SOLRITRACalendarUserPassword);
-            this.lastTokenResponse = await solritraEnterpriseCalendarService.GetTokenAsync(cancel);
-            return this.lastTokenResponse;
         }
 
         /// <summary>
