@@ -56,7 +56,7 @@ namespace Program.Tests
             var service = new SolritraEnterpriseCalendarService(url, User, Password);
             Assert.Empty(await service.GetMeetingListAsync());
 
-            // Posted as ShareMeetingWindow.CreateShareAsync posts them.
+            // Posted as PlannedMeetingService.CreateShareAsync (the share window's) posts them.
             var token = await service.GetTokenAsync();
             using (var client = new HttpClient())
             {
