@@ -135,7 +135,7 @@ namespace DravoVo
         private void AutoCloseMeeeting_Closing(object sender, CancelEventArgs e)
         {
             if ((sender as AutoCloseMeetingWindow)?.Result == false)
-                Messenger.Default.Notify(ApplicationCommands.UserEndMeeting);
+                Messenger.Default.Notify(ApplicationCommands.CloseCurrentMeeting);
         }
 
 #if OTHER_VERSION // a second snap after the list's swipe; HandleSwipe (the list's ScrollViewerEx) snaps it
