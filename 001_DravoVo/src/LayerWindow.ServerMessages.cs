@@ -137,7 +137,7 @@ namespace DravoVo
             page.Size = newSize;
 
             page.ClearStrokes();
-            (serverPage.Strokes ?? new List<SimpleStroke>()).ForEach(s => AddScaledStroke(page, s, pageSize, newSize, factor));
+            (serverPage.Strokes ?? new List<SimpleStroke>()).ForEach(s => AddScaledStroke(page, s, factor));
             page.CreationDate = serverPage.CreationDate;
             page.Background = Utils.Converter.ToColorBrush(serverPage.Background, null, true, true);
             page.GridType = Utils.Converter.ToEnum<GridType>(serverPage.GridType, GridType.None);
@@ -187,19 +187,17 @@ namespace DravoVo
         }
 
         /// <summary>
-        /// A server stroke on a page of another size: points scale by each axis, the pen's width
-        /// and height by the page's factor.
+        /// A server stroke on a page of another size: its points and the pen's width and height
+        /// scale by the page's factor (as .24's OnContainerResized scales a resized page's strokes).
         /// </summary>
-        static void AddScaledStroke(InkPage page, SimpleStroke stroke, Size pageSize, Size newSize, double factor)
+        static void AddScaledStroke(InkPage page, SimpleStroke stroke, double factor)
         {
             if (stroke?.StylusPoints == null || stroke.StylusPoints.Count == 0 || page.InkCanvas == null)
                 return;
             var attributes = (stroke.DrawingAttributes ?? new DrawingAttributes()).Clone();
             attributes.Width *= factor;
             attributes.Height *= factor;
-            double scaleX = pageSize.Width > 0 ? newSize.Width / pageSize.Width : 1d;
-            double scaleY = pageSize.Height > 0 ? newSize.Height / pageSize.Height : 1d;
-            var points = stroke.StylusPoints.Select(p => new StylusPoint(p.X * scaleX, p.Y * scaleY, p.PressureFactor));
+            var points = stroke.StylusPoints.Select(p => new StylusPoint(p.X * factor, p.Y * factor, p.PressureFactor));
             page.InkCanvas.Strokes.Add(new Stroke(new StylusPointCollection(points), attributes));
         }
 
