@@ -135,8 +135,20 @@ namespace DravoVo {
             SelectedPageElement?.DrawableElement.CancelDrag(default(WP).ToPoint());
 #endif
             pageElements.Items.Clear();
-            // The page on show is loaded by .25's UpdateAllPageDataCoreAsync.
-            await UpdateAllPageDataCoreAsync();
+
+            // The page on show: the overlay's canvas draws on its strokes, and on the whiteboard
+            // its elements fill the list, its grid and background are drawn.
+            InkPage shown = GetStateInkPage(IsWhiteboard ? "inkWhite§" + CurrentWhiteboardPageKey : "inkNormal", true);
+            inkCanvas.Strokes = shown.InkCanvas.Strokes;
+            if (IsWhiteboard) {
+                shown.ElementsListChanged -= InkPage_ElementsListChanged;
+                shown.ElementsListChanged += InkPage_ElementsListChanged;
+                foreach (var element in shown.ElementsList.ToList()) {
+                    await AddPageElementToUIAsync(element);
+                }
+                RedrawBoardGrid(shown.Background?.ToString()?.EndsWith("000000") == true ? Colors.LightGray : Colors.Black, shown.GridType);
+                RedrawBackImage(shown.BackgroundFileUrl);
+            }
         }
 
 #if OTHER_VERSION // another version's handler: .26's InkPage_ElementsListChanged is built (README)
