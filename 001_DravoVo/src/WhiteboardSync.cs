@@ -60,8 +60,7 @@ namespace DravoVo
         {
             if (string.IsNullOrEmpty(path) || string.IsNullOrEmpty(screenshotsFolder))
                 return false;
-            var folder = Path.GetFullPath(screenshotsFolder).TrimEnd(Path.DirectorySeparatorChar);
-            return string.Equals(Path.GetDirectoryName(Path.GetFullPath(path)), folder, StringComparison.OrdinalIgnoreCase);
+            return Utils.FileUtils.IsPathEquals(Path.GetDirectoryName(path), screenshotsFolder);
         }
 
         /// <summary>
