@@ -69,7 +69,7 @@ namespace DravoVo
             return full.StartsWith(basePath, StringComparison.OrdinalIgnoreCase);
         }
 
-#if OTHER_VERSION // rests on Dispatcher.invokeOnMain, rootFolder, which exist nowhere (README)
+#if OTHER_VERSION // rests on Dispatcher.invokeOnMain, which exists nowhere; nothing calls it (a server screenshot goes before its page through LayerWindow.ServerMessages's AppServerOnAddDocumentAsync) (README)
         /// <summary>
         /// Errors are swallowed at both levels, so one bad file cannot stop the rebuild or raise on
         /// the UI thread.
