@@ -32,11 +32,6 @@ namespace DravoVo
             return Dispatcher.CheckAccess() ? work() : Dispatcher.InvokeAsync(work).Task.Unwrap();
         }
 
-        Task OnWindowThread(Action work)
-        {
-            return OnWindowThreadAsync(() => { work(); return Task.CompletedTask; });
-        }
-
         bool IsPageOnShow(string pageKey) => IsWhiteboard && pageKey == CurrentWhiteboardPageKey;
 
         /// <summary>Draws the grid, background image and pen colours of the page on show again.</summary>
@@ -256,7 +251,7 @@ namespace DravoVo
 
         Task AppServerOnDeletePageAsync(string pageKey)
         {
-            return OnWindowThread(() => DeleteStateInkPage(new[] { pageKey }, false));
+            return this.UiThreadRunAsync(() => DeleteStateInkPage(new[] { pageKey }, false));
         }
 
         Task AppServerOnClonePageAsync(string pageKey, string newPageKey)
@@ -266,7 +261,7 @@ namespace DravoVo
 
         Task AppServerOnSetPageBackgroundAsync(string pageKey, string hexColor)
         {
-            return OnWindowThread(() =>
+            return this.UiThreadRunAsync(() =>
             {
                 InkPage page = GetStateInkPage(WhiteboardSync.PagePrefix + pageKey, true);
                 page.Background = Utils.Converter.ToColorBrush(hexColor, null, true, true);
@@ -277,7 +272,7 @@ namespace DravoVo
 
         Task AppServerOnSetPageGridTypeAsync(string pageKey, int gridType)
         {
-            return OnWindowThread(() =>
+            return this.UiThreadRunAsync(() =>
             {
                 InkPage page = GetStateInkPage(WhiteboardSync.PagePrefix + pageKey, true);
                 page.GridType = Utils.Converter.ToEnum<GridType>(gridType, GridType.None);
@@ -315,12 +310,12 @@ namespace DravoVo
 
         Task AppServerOnPageDrawAsync(string pageKey, StrokeData data)
         {
-            return OnWindowThread(() => ApplyInkPageStrokeData(pageKey, data));
+            return this.UiThreadRunAsync(() => ApplyInkPageStrokeData(pageKey, data));
         }
 
         Task AppServerOnRunActionAsync(string pageKey, JsonObject data)
         {
-            return OnWindowThread(() =>
+            return this.UiThreadRunAsync(() =>
             {
                 RunInkPageAction(pageKey, data);
                 if (IsPageOnShow(pageKey))
@@ -331,7 +326,7 @@ namespace DravoVo
         /// <summary>An element put on a page elsewhere: its files follow (AppServerOnSetPageElementFiles).</summary>
         internal Task AppServerOnAddElementToPageAsync(string pageKey, ElementInfo elementInfo)
         {
-            return OnWindowThread(() => AddElementToStatePage(pageKey, elementInfo));
+            return this.UiThreadRunAsync(() => AddElementToStatePage(pageKey, elementInfo));
         }
 
         Task AppServerOnSetPageElementFilesAsync(string pageKey, string elementKey, byte[] data, byte[] pdfData)
@@ -346,12 +341,12 @@ namespace DravoVo
 
         Task AppServerOnUpdatePageElementAsync(string pageKey, string elementKey, ElementState state)
         {
-            return OnWindowThread(() => UpdateStatePageElement(pageKey, elementKey, state));
+            return this.UiThreadRunAsync(() => UpdateStatePageElement(pageKey, elementKey, state));
         }
 
         Task AppServerOnDeleteElementFromPageAsync(string pageKey, string elementKey)
         {
-            return OnWindowThread(() =>
+            return this.UiThreadRunAsync(() =>
             {
                 if (SelectedPageElement?.Key == elementKey && IsPageOnShow(pageKey))
                 {
@@ -372,7 +367,7 @@ namespace DravoVo
         /// </summary>
         Task AppServerOnAddDocumentAsync(string path)
         {
-            return OnWindowThread(() =>
+            return this.UiThreadRunAsync(() =>
             {
                 if (!WhiteboardSync.IsPagesListDocument(path, ApplicationManager.Default.CurrentMeeting?.ScreenshotsFolder))
                     return;
@@ -391,7 +386,7 @@ namespace DravoVo
         /// </summary>
         Task AppServerOnDeleteDocumentAsync(string path)
         {
-            return OnWindowThread(() =>
+            return this.UiThreadRunAsync(() =>
             {
                 if (string.IsNullOrEmpty(path))
                     return;
