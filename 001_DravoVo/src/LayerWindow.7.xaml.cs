@@ -165,8 +165,8 @@ namespace DravoVo {
             if (!IsWhiteboard) {
                 return;
             }
-            // The original list index is kept so min and max refer to positions in the full list,
-            // while hidden pages are not counted.
+            // Every preview in the list counts, the meeting's screenshots (previews without a key)
+            // too.
             var pageEnumerable = previewWhiteboardList.Select((page, index) => new { Value = page, Index = index });
             var total = pageEnumerable?.Count() ?? 0;
             if (total <= 1) {
@@ -174,7 +174,7 @@ namespace DravoVo {
                 nextPageButton.IsEnabled = false;
                 return;
             }
-            // If the current page is not visible, the index is -1. Then "next" is enabled and
+            // If the current page has no preview, the index is -1. Then "next" is enabled and
             // "previous" is not.
             var index = pageEnumerable.FirstOrDefault(x => x.Value.Key == CurrentWhiteboardPageKey)?.Index ?? -1;
             var max = pageEnumerable.Max(x => x.Index);
