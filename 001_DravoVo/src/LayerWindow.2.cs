@@ -92,8 +92,8 @@ namespace DravoVo
             if (e.TapType != TapType.Double) return;
             await OpenBoard(e.Data as BoardModel);
 #else
-            // A tapped preview opens its page.
-            if (e.Element?.DataContext is InkPagePreview preview) await OpenPageAsync(preview.Key, true);
+            // A tapped preview opens its page; a meeting screenshot's preview has no page (no key).
+            if (e.Element?.DataContext is InkPagePreview preview && !string.IsNullOrEmpty(preview.Key)) await OpenPageAsync(preview.Key, true);
 #endif
         }
 #if OTHER_VERSION // another version's: its types don't fit the built ones (README)
