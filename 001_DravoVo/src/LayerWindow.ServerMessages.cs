@@ -32,11 +32,6 @@ namespace DravoVo
             return Dispatcher.CheckAccess() ? work() : Dispatcher.InvokeAsync(work).Task.Unwrap();
         }
 
-        Task OnWindowThread(Action work)
-        {
-            return OnWindowThreadAsync(() => { work(); return Task.CompletedTask; });
-        }
-
         bool IsPageOnShow(string pageKey) => IsWhiteboard && pageKey == CurrentWhiteboardPageKey;
 
         /// <summary>Draws the grid, background image and pen colours of the page on show again.</summary>
@@ -137,7 +132,7 @@ namespace DravoVo
             page.Size = newSize;
 
             page.ClearStrokes();
-            (serverPage.Strokes ?? new List<SimpleStroke>()).ForEach(s => AddScaledStroke(page, s, pageSize, newSize, factor));
+            (serverPage.Strokes ?? new List<SimpleStroke>()).ForEach(s => AddScaledStroke(page, s, factor));
             page.CreationDate = serverPage.CreationDate;
             page.Background = Utils.Converter.ToColorBrush(serverPage.Background, null, true, true);
             page.GridType = Utils.Converter.ToEnum<GridType>(serverPage.GridType, GridType.None);
@@ -187,19 +182,17 @@ namespace DravoVo
         }
 
         /// <summary>
-        /// A server stroke on a page of another size: points scale by each axis, the pen's width
-        /// and height by the page's factor.
+        /// A server stroke on a page of another size: its points and the pen's width and height
+        /// scale by the page's factor (as .24's OnContainerResized scales a resized page's strokes).
         /// </summary>
-        static void AddScaledStroke(InkPage page, SimpleStroke stroke, Size pageSize, Size newSize, double factor)
+        static void AddScaledStroke(InkPage page, SimpleStroke stroke, double factor)
         {
             if (stroke?.StylusPoints == null || stroke.StylusPoints.Count == 0 || page.InkCanvas == null)
                 return;
             var attributes = (stroke.DrawingAttributes ?? new DrawingAttributes()).Clone();
             attributes.Width *= factor;
             attributes.Height *= factor;
-            double scaleX = pageSize.Width > 0 ? newSize.Width / pageSize.Width : 1d;
-            double scaleY = pageSize.Height > 0 ? newSize.Height / pageSize.Height : 1d;
-            var points = stroke.StylusPoints.Select(p => new StylusPoint(p.X * scaleX, p.Y * scaleY, p.PressureFactor));
+            var points = stroke.StylusPoints.Select(p => new StylusPoint(p.X * factor, p.Y * factor, p.PressureFactor));
             page.InkCanvas.Strokes.Add(new Stroke(new StylusPointCollection(points), attributes));
         }
 
@@ -258,7 +251,7 @@ namespace DravoVo
 
         Task AppServerOnDeletePageAsync(string pageKey)
         {
-            return OnWindowThread(() => DeleteStateInkPage(new[] { pageKey }, false));
+            return this.UiThreadRunAsync(() => DeleteStateInkPage(new[] { pageKey }, false));
         }
 
         Task AppServerOnClonePageAsync(string pageKey, string newPageKey)
@@ -268,7 +261,7 @@ namespace DravoVo
 
         Task AppServerOnSetPageBackgroundAsync(string pageKey, string hexColor)
         {
-            return OnWindowThread(() =>
+            return this.UiThreadRunAsync(() =>
             {
                 InkPage page = GetStateInkPage(WhiteboardSync.PagePrefix + pageKey, true);
                 page.Background = Utils.Converter.ToColorBrush(hexColor, null, true, true);
@@ -279,7 +272,7 @@ namespace DravoVo
 
         Task AppServerOnSetPageGridTypeAsync(string pageKey, int gridType)
         {
-            return OnWindowThread(() =>
+            return this.UiThreadRunAsync(() =>
             {
                 InkPage page = GetStateInkPage(WhiteboardSync.PagePrefix + pageKey, true);
                 page.GridType = Utils.Converter.ToEnum<GridType>(gridType, GridType.None);
@@ -317,12 +310,12 @@ namespace DravoVo
 
         Task AppServerOnPageDrawAsync(string pageKey, StrokeData data)
         {
-            return OnWindowThread(() => ApplyInkPageStrokeData(pageKey, data));
+            return this.UiThreadRunAsync(() => ApplyInkPageStrokeData(pageKey, data));
         }
 
         Task AppServerOnRunActionAsync(string pageKey, JsonObject data)
         {
-            return OnWindowThread(() =>
+            return this.UiThreadRunAsync(() =>
             {
                 RunInkPageAction(pageKey, data);
                 if (IsPageOnShow(pageKey))
@@ -333,7 +326,7 @@ namespace DravoVo
         /// <summary>An element put on a page elsewhere: its files follow (AppServerOnSetPageElementFiles).</summary>
         internal Task AppServerOnAddElementToPageAsync(string pageKey, ElementInfo elementInfo)
         {
-            return OnWindowThread(() => AddElementToStatePage(pageKey, elementInfo));
+            return this.UiThreadRunAsync(() => AddElementToStatePage(pageKey, elementInfo));
         }
 
         Task AppServerOnSetPageElementFilesAsync(string pageKey, string elementKey, byte[] data, byte[] pdfData)
@@ -348,12 +341,12 @@ namespace DravoVo
 
         Task AppServerOnUpdatePageElementAsync(string pageKey, string elementKey, ElementState state)
         {
-            return OnWindowThread(() => UpdateStatePageElement(pageKey, elementKey, state));
+            return this.UiThreadRunAsync(() => UpdateStatePageElement(pageKey, elementKey, state));
         }
 
         Task AppServerOnDeleteElementFromPageAsync(string pageKey, string elementKey)
         {
-            return OnWindowThread(() =>
+            return this.UiThreadRunAsync(() =>
             {
                 if (SelectedPageElement?.Key == elementKey && IsPageOnShow(pageKey))
                 {
@@ -374,7 +367,7 @@ namespace DravoVo
         /// </summary>
         Task AppServerOnAddDocumentAsync(string path)
         {
-            return OnWindowThread(() =>
+            return this.UiThreadRunAsync(() =>
             {
                 if (!WhiteboardSync.IsPagesListDocument(path, ApplicationManager.Default.CurrentMeeting?.ScreenshotsFolder))
                     return;
@@ -393,7 +386,7 @@ namespace DravoVo
         /// </summary>
         Task AppServerOnDeleteDocumentAsync(string path)
         {
-            return OnWindowThread(() =>
+            return this.UiThreadRunAsync(() =>
             {
                 if (string.IsNullOrEmpty(path))
                     return;
