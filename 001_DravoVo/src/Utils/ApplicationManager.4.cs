@@ -198,18 +198,11 @@ namespace DravoVo.Utils
 			}
 		}
 
-		public string SMTPUsername
-		{
-			get { return _SMTPUsername; }
-			set
-			{
-				if (_SMTPUsername != value)
-				{
-					_SMTPUsername = value;
-					OnPropertyChanged("SMTPUsername");
-				}
-			}
-		}
+		/// <summary>
+		/// The SMTP sender and login: the one the settings keep as EmailSender.
+		/// </summary>
+		[JsonIgnore]
+		public string SMTPUsername => EmailSender;
 
 		/// <summary>
 		/// The time in milliseconds a mail may take to send (SmtpClient.Timeout).

@@ -57,7 +57,6 @@ namespace DravoVo.Utils
         private string _SMTPPort;
         private string _SMTPPassword;
         private bool _SMTPEnalbleSSL;
-        private string _SMTPUsername;
         private int _SMTPTimeout;
         private bool _IsSMTPSettingComplete;
         private int _MaxElementPerPage;
