@@ -107,12 +107,12 @@ namespace DravoVo
             // parameter): each one does what its tile says.
             Messenger.Default.RegisterAction(this, "LauncherOpenProgram", new Action<string, string>(AppLaunch));
             Messenger.Default.RegisterAction(this, "LauncherOpenMetroProgram", new Action<string, string>(LaunchTile));
-            Messenger.Default.RegisterAction(this, "LauncherDrawingWhiteboard", new Action(() => IsWhiteboardActive = true));
+            Messenger.Default.RegisterAction(this, "LauncherDrawingWhiteboard", new Action(ActivateWhiteboard));
             Messenger.Default.RegisterAction(this, "LauncherShowStartMenu", new Action(() => PressEscape(null)));
-            Messenger.Default.RegisterAction(this, "LauncherWindowSettingOpen", new Action(() => OpenWindowAsync<SettingWindow>(null, System.Windows.Threading.DispatcherPriority.Input).Forget(true)));
+            Messenger.Default.RegisterAction(this, "LauncherWindowSettingOpen", new Action(() => OpenSettings(null)));
             Messenger.Default.RegisterAction(this, "LauncherConnectToMeeting", new Action(() => OpenWindowAsync<ConnectToMeetingWindow>(null, System.Windows.Threading.DispatcherPriority.Input).Forget(true)));
             // Sharing the current meeting, asked for by the whiteboard and the menus.
-            Messenger.Default.RegisterAction(this, "AppShareMeetingOpen", new Action(() => OpenWindowAsync<ShareMeetingWindow>().Forget(true)));
+            Messenger.Default.RegisterAction(this, "AppShareMeetingOpen", new Action(OpenMeetingShareWindow));
             // Ending the current meeting, asked for by the overlay's and the launcher's end buttons
             // (App.5.cs ShutDown).
             Messenger.Default.RegisterAction(this, "AppCloseCurrentMeeting", new Func<Task>(ShutDown));
