@@ -107,14 +107,12 @@ namespace DravoVo
             };
             touchMove = (d, e) => inputMove(e);
             mouseMove = (d, e) => inputMove(e);
-            // Drops onto the page grid whose tile is under the pointer. If no tile is under it,
-            // the order is unchanged and only the cleanup runs. The argument is never read, which
-            // is why the Unloaded path can pass null.
+            // The drop goes to the page slot nearest the dragged copy's centre, in the pages
+            // DrawItems lays out (GetReleasePositionFromRect); outside them the order is unchanged
+            // and only the cleanup runs. The argument is never read, which is why the Unloaded
+            // path can pass null.
             inputUp = t =>
             {
-                // The drop goes to the page slot nearest the dragged copy's centre, in the pages
-                // DrawItems lays out (GetReleasePositionFromRect); outside them the order is
-                // unchanged and only the cleanup runs.
                 var data = element.Content as LauncherItem;
                 MoveElementToReleasePosition(data, GetReleasePositionFromRect(dragElement.GetBounds(this)));
                 element.Opacity = 1;
