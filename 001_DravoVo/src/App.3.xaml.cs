@@ -372,6 +372,10 @@ namespace DravoVo
                 // Screenshot
                 var bounds = ApplicationManager.Default.ScreenBounds;
 
+#if OTHER_VERSION // ThrowScreenshotNotification exists nowhere (README)
+                App.Current.ThrowScreenshotNotification();
+#endif
+
                 var screenshot = SystemUtils.CaptureScreen(bounds.Left, bounds.Top, bounds.Width, bounds.Height);
 
                 try
