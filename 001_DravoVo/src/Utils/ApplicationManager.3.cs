@@ -95,7 +95,7 @@ namespace DravoVo.Utils
             get => CurrentDrawingColor;
             set
             {
-                var index = Array.IndexOf(new[] { DrawingColor1, DrawingColor2, DrawingColor3, DrawingColor4, DrawingColor5, DrawingColor6 }, value);
+                var index = Array.IndexOf(Colors, value);
                 if (index >= 0)
                     ColorIndex = index;
             }
