@@ -19,9 +19,6 @@ namespace DravoVo
         {
             InitializeComponent();
 
-            LauncherTab.Content = new LauncherControl();
-            VoiceTab.Content = new VoiceControl();
-
             Title = string.Format("{0} - {1}", ((OwnerCustomizations)((App)App.Current).OwnerCustomizations).AppName, (LanguageDictionary.Default.GetValue("Settings")));
             this.PreviewKeyDown += new KeyEventHandler(Control_PreviewKeyDown);
             this.MakeDragging();
