@@ -148,6 +148,7 @@ namespace DravoVo
 
       this.listPages.ItemTap += this.ListPages_ItemTap;
       this.listPages.ItemsSource = previewWhiteboardList;
+      this.listUsers.ItemsSource = ClientMeetingManager.Default.Users;
       Gesture.SetIsDoubleTapEnabled(this.pageElements, true);
 #if OTHER_VERSION // PageElements_ItemTap rests on a tap state and edit modes of another version (README)
       this.pageElements.ItemTap += this.PageElements_ItemTap;

@@ -1,7 +1,6 @@
 using CefSharp;
 using CefSharp.Wpf;
 using Newtonsoft.Json;
-using Remago.SOLRITRA.Connectors.Entities;
 using DravoVo.Utils;
 using System;
 using System.Windows;
