@@ -149,11 +149,13 @@ namespace DravoVo.Utils
 			if (window == null) return;
 			Action setAction = null;
 			setAction = () => {
-				if (window.Owner != null)
-					window.Owner.IsEnabled = false;
+				var owner = window.Owner;
+				if (owner == null) return;
+				owner.IsEnabled = false;
+				window.Closed += (s, e) => owner.IsEnabled = true;
 			};
 			// Owner is disabled on Loaded when the window is not yet visible, otherwise
-			// immediately.
+			// immediately; it is enabled again when the window closes.
 			if (!window.IsVisible) {
 				window.Loaded += (s, e) => setAction?.Invoke();
 				return;
