@@ -50,6 +50,11 @@ namespace DravoVo
             // The handler is attached only after the initial selection is set, so opening the page
             // neither writes the language nor flags a restart.
             langComboBox.SelectionChanged += langComboBox_SelectionChanged;
+
+            // The desktop menu: round or lateral, on the left or right side.
+            MenuCombo.ItemsSource = new[] { DesktopMenuType.RoundMenu, DesktopMenuType.LeftMenu, DesktopMenuType.RightMenu };
+            MenuCombo.SelectedItem = ApplicationManager.Default.DesktopMenuType;
+            MenuCombo.SelectionChanged += (s, e) => ApplicationManager.Default.DesktopMenuType = (DesktopMenuType)MenuCombo.SelectedItem;
         }
 
         private void Control_Loaded(object sender, EventArgs e)

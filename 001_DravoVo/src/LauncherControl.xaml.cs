@@ -39,6 +39,8 @@ namespace DravoVo
                 calendarServices.Remove(calendarServices.Where(x => x.Contains("SOLRITRA")).FirstOrDefault());
 
             CalendarServiceCombo.ItemsSource = calendarServices;
+            CalendarServiceCombo.SelectedItem = ApplicationManager.Default.CalendarServiceType.ToString().Replace("_", " ");
+            CalendarServiceCombo.SelectionChanged += (s, e) => ApplicationManager.Default.CalendarServiceType = (CalendarServiceType)Enum.Parse(typeof(CalendarServiceType), CalendarServiceCombo.SelectedItem.ToString().Replace(" ", "_"));
 
             var exchangeVersions = Enum.GetValues(typeof(ExchangeVersion)).Cast<ExchangeVersion>().Select(v => v.ToString().Replace("_", " ")).ToList();
 
@@ -56,6 +58,9 @@ namespace DravoVo
             }
 
             ExchangeCombo.ItemsSource = dicVersionFilter;
+            var versions = Enum.GetValues(typeof(ExchangeVersion));
+            ExchangeCombo.SelectedValue = Array.IndexOf(versions, ApplicationManager.Default.ExchangeVersion);
+            ExchangeCombo.SelectionChanged += (s, e) => ApplicationManager.Default.ExchangeVersion = (ExchangeVersion)versions.GetValue((int)ExchangeCombo.SelectedValue);
 
             Loaded += new RoutedEventHandler(Control_Loaded);
             Unloaded += new RoutedEventHandler(Control_UnLoaded);
