@@ -63,6 +63,10 @@ namespace DravoVo
 
 		#endregion // Dependency Properties
 
+        public MarkerCalibrationWindow()
+        {
+            InitializeComponent();
+        }
 
   
         /// <summary>
