@@ -16,7 +16,8 @@ namespace DravoVo
 	{
 		private async void InkPage_ElementsListChanged(object sender, NotifyCollectionChangedEventArgs e)
 		{
-			if (!IsWhiteboard)
+			// Only the page on show feeds the list: a page left earlier stays subscribed.
+			if (!IsWhiteboard || !inkPagesState.TryGetValue($"inkWhite§{CurrentWhiteboardPageKey}", out InkPage shown) || sender != shown.ElementsList)
 				return;
 
 			switch (e.Action)

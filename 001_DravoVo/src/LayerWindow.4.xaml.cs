@@ -232,9 +232,8 @@ namespace DravoVo
 			// and they stay registered against this window as the owner.
 			var window = this;
 
-			DravoVo.Utils.Messenger.Default.RegisterAction(this, "AppMeetingProcessChanged", new Action<Processing>(processType =>
-			{
-			}));
+			// The sync layer follows the meeting's processing ("Sync"), on the window's thread.
+			DravoVo.Utils.Messenger.Default.RegisterAction(this, "AppMeetingProcessChanged", new Func<Processing, Task>(processType => window.UiThreadRunAsync(window.UpdateSyncVisibility)));
 
 #if OTHER_VERSION // the screen recorder (RecordUtilities) exists nowhere (README)
             DravoVo.Utils.Messenger.Default.RegisterAction(this, "ScreenCapture", new Action(() =>
@@ -351,11 +350,11 @@ namespace DravoVo
 			{
 				await this.AppServerOnPageDrawAsync(id, s);
 			}));
-			Messenger.Default.RegisterAction(this, "AppServerOnClearPage", new Func<string, Task>(async id =>
+			Messenger.Default.RegisterAction(this, "AppServerOnClearPage", new Func<string, Task>(id => window.UiThreadRunAsync(() =>
 				{
 					window.ClearPage(id);
 					this.SetPageModified();
-			   }));
+			   })));
 
 			Messenger.Default.RegisterAction(this, "AppAddMagocastToPage", new Action<MagocastInfo>(magocastInfo =>
 			{

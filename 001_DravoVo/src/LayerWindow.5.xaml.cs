@@ -363,10 +363,10 @@ namespace DravoVo
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static Tuple<bool, List<InkPage>> MeetingHasData(Meeting meeting)
         {
-            var meetingFolder = Path.GetDirectoryName(meeting?.PagesFolder);
-            // Matches states by the parent of their folder against the parent of PagesFolder, so
-            // pages of one meeting share one directory. Sorting by folder keeps the page order
-            // stable for the recap.
+            var meetingFolder = meeting?.PagesFolder;
+            // Matches states by the parent of their folder against PagesFolder, where the pages of
+            // one meeting share one directory (PagesFolder\Page-<id>). Sorting by folder keeps the
+            // page order stable for the recap.
             var states = inkPagesState.Values.Where(s => !string.IsNullOrEmpty(s.StorageFolder) && meetingFolder == Path.GetDirectoryName(s.StorageFolder)).OrderBy(s => s.StorageFolder).ToList();
 
             // Reports true when more than one ink page state lives under this meeting's folder, or
