@@ -29,8 +29,9 @@ namespace DravoVo
 				CancellationToken token = Processing.Token;
 
 				List<RecapPreview> currentListPages = listPages.Selected.Cast<RecapPreview>().OrderBy(page => page.Index).ToList();
-				List<FileManagerFile> currentOriginalFiles = originalFiles.Selected.Cast<FileManagerFile>().ToList();
-				List<FileManagerFile> currentModifiedFiles = modifiedFiles.Selected.Cast<FileManagerFile>().ToList();
+				// A files list whose step was skipped (nothing in it) never loaded, so its Selected is still null.
+				List<FileManagerFile> currentOriginalFiles = (originalFiles.Selected ?? new object[0]).Cast<FileManagerFile>().ToList();
+				List<FileManagerFile> currentModifiedFiles = (modifiedFiles.Selected ?? new object[0]).Cast<FileManagerFile>().ToList();
 
 				// Selections are copied to lists on the UI thread first, because building the file
 				// runs on a worker thread.
