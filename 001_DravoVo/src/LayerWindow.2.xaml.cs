@@ -174,7 +174,7 @@ namespace DravoVo
 
       this.AddCurrentMeetingHandlers();
 
-      this.UpdateQrImage();
+      this.UpdateServerQR();
       this.UpdateClientConnection();
       this.UpdateSyncVisibility();
       this.UpdateConnectionVisibility();

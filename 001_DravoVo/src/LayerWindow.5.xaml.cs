@@ -197,7 +197,7 @@ namespace DravoVo
 
                     UpdateSyncVisibility();
                     UpdateConnectionVisibility();
-                    UpdateQrImage();
+                    UpdateServerQR();
                     ResetDrawingColors();
                     FileManager.ClearHistory();
 #if OTHER_VERSION // App.UpdateUltrasonic belongs to another version and stays out (README)

@@ -156,7 +156,7 @@ namespace DravoVo
         {
             if (Equals(ApplicationManager.Default.CurrentMeeting, sender))
             {
-                UpdateQrImage();
+                UpdateServerQR();
 #if OTHER_VERSION // App.UpdateUltrasonic belongs to another version and stays out (README)
                 ((App)App.Current).UpdateUltrasonic(false);
 #endif
