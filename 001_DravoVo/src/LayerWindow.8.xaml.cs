@@ -109,7 +109,7 @@ namespace DravoVo
                 StartDrawing();
             }
 
-            string id = (e.Device as InputDevice).GetDeviceId();
+            int id = (e.Device as InputDevice).GetId();
             // The stroke key combines this window's UID with the device id. Each pen therefore has
             // at most one active stroke here, and a new down on the same device replaces the
             // entry.
