@@ -402,7 +402,8 @@ namespace DravoVo
 			if (undoActions?.Count > 0)
 			{
 				CancelPendingDrawing();
-				StartNewAction();
+				// The next stroke opens a new step; the last step stays the one undone or redone.
+				currentAction = null;
 				var action = undoActions?.Last();
 				undoActions.Remove(action);
 				// Stored swapped, so Redo can run this entry's InverseActions to reapply the
@@ -440,7 +441,7 @@ namespace DravoVo
 			if (redoActions?.Count > 0)
 			{
 				CancelPendingDrawing();
-				StartNewAction();
+				currentAction = null;
 				var action = redoActions?.Last();
 				redoActions.Remove(action);
 				// Swapped again, so the step can be undone once more.
