@@ -3,11 +3,13 @@
 //   POST /token (grant_type=password, username, password): a bearer token for that account, else
 //        400 {"error": "invalid_grant", "error_description": ...};
 //   POST /api/Service/AddPlannedMeeting ({SourceId, Subject, UseUniquePin}): keeps a planned meeting
-//        (new id, short id and PINs, starting now for an hour; the same SourceId gives the kept one)
-//        and answers the tuple {Item1: meeting, Item2: true when it was added now};
+//        (new id, short id and PINs, a link to it on this server, starting now for an hour; the same
+//        SourceId updates the kept one's subject and UniquePin) and answers the tuple
+//        {Item1: meeting, Item2: true when it was added now};
 //   GET  /api/Service/GetTodayPlannedMeetings: the kept meetings that start today (local time);
 //   GET  /api/Service/BingSearch/{page}?query=: no results (a search engine is not rebuilt).
-// The /api routes need the bearer token; without it they answer 401 {"Message": ...}.
+// The /api routes need the bearer token; without it they answer 401 {"Message": ...}. The token
+// carries the add-ons the server was started with (BingSearch enables DravoVo's web search).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,15 +25,15 @@ namespace SolritraCalendarServer
 {
     public static class Program
     {
-        /// <summary>SolritraCalendarServer.exe PORT USER PASSWORD [MEETING_SERVER_URL]</summary>
+        /// <summary>SolritraCalendarServer.exe PORT USER PASSWORD [MEETING_SERVER_URL [ADDONS]]</summary>
         public static void Main(string[] args)
         {
             if (args.Length < 3)
             {
-                Console.WriteLine("usage: SolritraCalendarServer.exe PORT USER PASSWORD [MEETING_SERVER_URL]");
+                Console.WriteLine("usage: SolritraCalendarServer.exe PORT USER PASSWORD [MEETING_SERVER_URL [ADDONS]]");
                 return;
             }
-            using (var server = new CalendarServer(int.Parse(args[0]), args[1], args[2], args.Length > 3 ? args[3] : null))
+            using (var server = new CalendarServer(int.Parse(args[0]), args[1], args[2], args.Length > 3 ? args[3] : null, args.Length > 4 ? args[4] : null))
             {
                 Console.WriteLine($"SOLRITRA calendar server stand-in on http://127.0.0.1:{args[0]}/ for {args[1]} (Enter stops it)");
                 Console.ReadLine();
@@ -43,17 +45,19 @@ namespace SolritraCalendarServer
     public sealed class CalendarServer : IDisposable
     {
         private readonly HttpListener listener = new HttpListener();
-        private readonly string user, password, meetingServerUrl;
+        private readonly string user, password, meetingServerUrl, addons, address;
         private readonly string accessToken = Guid.NewGuid().ToString("N");
         private readonly List<JObject> meetings = new List<JObject>();
         private readonly Random random = new Random();
 
-        public CalendarServer(int port, string user, string password, string meetingServerUrl = null)
+        public CalendarServer(int port, string user, string password, string meetingServerUrl = null, string addons = null)
         {
             this.user = user;
             this.password = password;
             this.meetingServerUrl = meetingServerUrl;
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            this.addons = addons ?? "";
+            address = $"http://127.0.0.1:{port}/";
+            listener.Prefixes.Add(address);
             listener.Start();
             Task.Run(() =>
             {
@@ -132,7 +136,7 @@ namespace SolritraCalendarServer
                 ["UserId"] = user,
                 ["Roles"] = "Room",
                 ["Subscription"] = "Enterprise",
-                ["Addons"] = "",
+                ["Addons"] = addons,
                 [".issued"] = DateTime.UtcNow.ToString("r"),
                 [".expires"] = expires.ToString("r")
             };
@@ -145,16 +149,23 @@ namespace SolritraCalendarServer
             {
                 var kept = meetings.FirstOrDefault(m => (string)m["SourceId"] == sourceId);
                 if (kept != null)
+                {
+                    kept["Subject"] = (string)posted["Subject"];
+                    kept["UniquePin"] = (bool?)posted["UseUniquePin"] ?? false;
                     return new JObject { ["Item1"] = kept, ["Item2"] = false };
+                }
                 var start = DateTimeOffset.Now;
+                var meetingId = Guid.NewGuid();
+                var shortId = $"{Digits(3)}-{Digits(3)}-{Digits(3)}";
                 var meeting = new JObject
                 {
-                    ["MeetingId"] = Guid.NewGuid(),
+                    ["MeetingId"] = meetingId,
                     ["SourceId"] = sourceId,
                     ["Subject"] = (string)posted["Subject"],
                     ["UniquePin"] = (bool?)posted["UseUniquePin"] ?? false,
                     ["ServerUrl"] = meetingServerUrl,
-                    ["ShortId"] = $"{Digits(3)}-{Digits(3)}-{Digits(3)}",
+                    ["ShortId"] = shortId,
+                    ["SharedLink"] = $"{address}Meeting/{shortId}?Id={meetingId:N}",
                     ["ClientPin"] = Digits(4),
                     ["ModeratorPin"] = Digits(8),
                     ["Organizer"] = new JObject { ["FullName"] = user, ["Email"] = user },
