@@ -111,9 +111,10 @@ namespace DravoVo
             connectCTS?.Dispose();
             connectCTS = null;
 
-            // When this process hosts the meeting, the client reconnects to its own local server
-            // after this window goes away.
-            if (ServerMeetingManager.Default.IsRunning && ApplicationManager.Default.CurrentMeeting != null)
+            // When this process hosts the meeting and the window goes away without having joined
+            // another (the current meeting is still the local one), the client reconnects to its
+            // own local server.
+            if (ServerMeetingManager.Default.IsRunning && ApplicationManager.Default.CurrentMeeting.IsLocal)
                 ClientMeetingManager.Default.CloseRemoteMeeting(false).Forget(true);
 
 #if OTHER_VERSION // App.AllowDisconnect exists nowhere and nothing reads it (README)

@@ -41,6 +41,8 @@ namespace DravoVo
             // Captured at load: true only when no account existed before the dialog opened, so
             // only a newly entered account is removed later.
             resetSolritraAccount = !ApplicationManager.Default.HasSolritraAccount;
+            // The bound password field shows the stored password masked, one "*" a character.
+            SOLRITRAPassword.SetPassword(ApplicationManager.Default.SOLRITRACalendarUserPassword);
 
             base.OnLoaded();
         }

@@ -210,7 +210,9 @@ namespace DravoVo
 					windows.Add(Owner);
 				}
 				Messenger.Default.Notify("AppCloseAllToolsWindow", windows);
-				await Messenger.Default.NotifyAsync("AppJoinPlannedMeeting", plannedMeeting, false, null, token);
+				// The joined meeting takes the share's link, which the window (participants, Invite)
+				// and the share buttons read from the current meeting.
+				await Messenger.Default.NotifyAsync("AppJoinPlannedMeeting", plannedMeeting, false, new Action<ActionResult<Meeting>>(result => result.Result?.SetSharedLink(plannedMeeting.SharedLink)), token);
 			}
 			catch
 			{
