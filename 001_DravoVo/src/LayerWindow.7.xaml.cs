@@ -137,10 +137,12 @@ namespace DravoVo {
             pageElements.Items.Clear();
 
             // The page on show: the overlay's canvas draws on its strokes, and on the whiteboard
-            // its elements fill the list, its grid and background are drawn.
+            // its elements fill the list, its grid and background image are drawn, and its background
+            // colour follows the page's.
             InkPage shown = GetStateInkPage(IsWhiteboard ? "inkWhite§" + CurrentWhiteboardPageKey : "inkNormal", true);
             inkCanvas.Strokes = shown.InkCanvas.Strokes;
             if (IsWhiteboard) {
+                backImage.SetBinding(Border.BackgroundProperty, new System.Windows.Data.Binding(nameof(InkPage.Background)) { Source = shown });
                 shown.ElementsListChanged -= InkPage_ElementsListChanged;
                 shown.ElementsListChanged += InkPage_ElementsListChanged;
                 foreach (var element in shown.ElementsList.ToList()) {

@@ -53,7 +53,7 @@ namespace DravoVo {
                 // the same instance as the list item. If nothing matches, the first list colour is
                 // selected.
                 var activeBackgroundColor = (inkPage.Background is SolidColorBrush)
-                    ? backgroundColors.FirstOrDefault(b => b.ToString() == (inkPage.Background as SolidColorBrush).ToString())
+                    ? backgroundColors.FirstOrDefault(b => b?.ToString() == (inkPage.Background as SolidColorBrush).ToString())
                     : null;
                 if (activeBackgroundColor == null) {
                     activeBackgroundColor = backgroundColors.FirstOrDefault();
@@ -86,7 +86,7 @@ namespace DravoVo {
                     this.RedrawBoardGrid(gridColor, inkPage.GridType);
                     this.RedrawBackImage(inkPage.BackgroundFileUrl);
                     this.RedrawPenColorForSameBackgroundColor(inkPage.Background);
-                    Messenger.Default.Notify("AppSetPageBackground", this.CurrentWhiteboardPageKey, brush.ToString());
+                    Messenger.Default.Notify("AppSetPageBackground", this.CurrentWhiteboardPageKey, brush?.ToString());
                 });
                 gridValueChanged = new SelectionChangedEventHandler((sx, ex) => {
                     // Falls back to GridType.None when the selection cannot be converted.
