@@ -26,7 +26,7 @@ namespace Program.Tests
         {
             var port = MonoProcess.FreePort();
             url = $"http://127.0.0.1:{port}/";
-            server = new CalendarServer(port, User, Password);
+            server = new CalendarServer(port, User, Password, null, "BingSearch");
         }
 
         public void Dispose() => server.Dispose();
@@ -39,6 +39,8 @@ namespace Program.Tests
             Assert.False(string.IsNullOrEmpty(token.AccessToken));
             Assert.Equal("Enterprise", token.Subscription);
             Assert.True(token.ExpireUtc > DateTime.UtcNow);
+            // The web search shows only with this add-on (ApplicationManager.10's BingSearchEnabled).
+            Assert.Contains("BingSearch", token.Addons);
         }
 
         [Fact]
@@ -78,6 +80,8 @@ namespace Program.Tests
                 Assert.Matches(@"^\d{3}-\d{3}-\d{3}$", m.ShortId);
                 Assert.Equal(DateTime.Today, m.Scheduled.Start.LocalDateTime.Date);
                 Assert.True(m.IsRunning);
+                // The share window copies and mails this link.
+                Assert.StartsWith(url, m.SharedLink);
             });
         }
     }
