@@ -22,6 +22,8 @@ namespace DravoVo
             Messenger.Default.RegisterAction(this, VoiceCommands.DrawingWhiteboard, new Action(ActivateWhiteboard));
             Messenger.Default.RegisterAction(this, VoiceCommands.DrawingCloseWhiteboard, new Action(CloseWhiteboard));
             Messenger.Default.RegisterAction(this, VoiceCommands.OpenKeyboard, new Func<Task>(() => OnShowKeyboard(null)));
+            // The launcher's Keyboard button sends the App's own name for it.
+            Messenger.Default.RegisterAction(this, ApplicationCommands.KeyboardOpen, new Func<Task>(() => OnShowKeyboard(null)));
             Messenger.Default.RegisterAction(this, VoiceCommands.Clipping, new Action(OpenSnipping));
             Messenger.Default.RegisterAction(this, VoiceCommands.ApplicationExit, new Action(ExitApplication));
             Messenger.Default.RegisterAction(this, ApplicationCommands.ScreenCapture, new Func<Task>(StartScreenCaptureAsync));

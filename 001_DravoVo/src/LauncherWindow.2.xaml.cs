@@ -104,9 +104,9 @@ namespace DravoVo
         }
         private System.Windows.Controls.ContentPresenter GetItemInPoint(System.Windows.Point windowPoint)
         {
-            // Only visible, enabled presenters are collected, and the search goes at most 15
-            // levels deep.
-            var items = this.CenterContainer.FindRecursiveChilds<System.Windows.Controls.ContentPresenter>(q0=>{return(q0.IsVisible && q0.IsEnabled);}, 15);
+            // Only visible, enabled presenters of a tile (a LauncherItem) are collected, not the
+            // calendar's or tutorial's own, and the search goes at most 15 levels deep.
+            var items = this.CenterContainer.FindRecursiveChilds<System.Windows.Controls.ContentPresenter>(q0=>{return(q0.IsVisible && q0.IsEnabled && q0.Content is LauncherItem);}, 15);
             if (items != null && items.Count > 0)
             {
                 foreach (var item in items)

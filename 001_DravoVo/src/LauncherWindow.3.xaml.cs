@@ -323,8 +323,12 @@ namespace DravoVo
             CenterContainer.Focus();
 
             Stylus.SetIsTapFeedbackEnabled(CenterContainer, true);
+            Gesture.SetIsTapEnabled(CenterContainer, true);
             Gesture.AddTapHandler(CenterContainer, Tap);
             Stylus.SetIsPressAndHoldEnabled(CenterContainer, true);
+            // A hold lasts longer than a tap may (600 ms), so a held tile is never also tapped.
+            Gesture.SetHoldTime(CenterContainer, TimeSpan.FromSeconds(1));
+            Gesture.SetIsHoldEnabled(CenterContainer, true);
             Gesture.AddHoldHandler(CenterContainer, Hold);
 
             // Keeps the same delegate instances that were attached, because detaching needs the

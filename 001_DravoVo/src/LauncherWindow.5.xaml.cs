@@ -35,9 +35,9 @@ namespace DravoVo
         private void SnapToHomePage()
         {
             CompleteManipulation();
-            // When the tutorial is not shown, a separate tutorial window opens instead of moving
-            // to page 0.
-            if (!Utils.ApplicationManager.Default.ShowTutorial)
+            // When the tutorial is not shown, or there is no calendar (page 0 is the tutorial only
+            // beside one, DrawItems), a separate tutorial window opens instead of moving to page 0.
+            if (!Utils.ApplicationManager.Default.ShowTutorial || !Utils.ApplicationManager.Default.HasCalendar)
                 new TutorialWindow().Show();
             else
                 ArtefactAnimator.AddEase(this, CurrentPageProperty, 0, .8, AnimationTransitions.SineEaseOut);

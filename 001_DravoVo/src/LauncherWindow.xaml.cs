@@ -165,6 +165,10 @@ namespace DravoVo
 						transform = new TranslateTransform();
 						fe.RenderTransform = transform;
 					}
+					// The pages shown are made visible: DrawItems hid every page but the current one,
+					// and the last branch below hides the pages left behind.
+					if (i == actual || i == previous)
+						fe.Visibility = Visibility.Visible;
 					// The incoming page fades in with the fraction already travelled and the
 					// outgoing page fades out with the fraction left, so their opacities always
 					// add up to 1. Example: at 1.3 they are 0.3 and 0.7.
