@@ -142,6 +142,8 @@ namespace DravoVo
             Gesture.SetIsTapEnabled(this, true);
             Gesture.RemoveTapHandler(this, Tap);
             Gesture.AddTapHandler(this, Tap);
+            // Gesture's HoldTime has no usable default (TimeSpan.MinValue makes every press throw).
+            Gesture.SetHoldTime(this, TimeSpan.FromSeconds(1));
             Gesture.SetIsHoldEnabled(this, true);
             Gesture.RemoveHoldHandler(this, Hold);
             Gesture.AddHoldHandler(this, Hold);
