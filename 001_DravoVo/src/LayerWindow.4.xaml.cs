@@ -264,9 +264,11 @@ namespace DravoVo
 				window.CloseAllMenu();
 			}));
 
+            // The snip and the screenshot send it from Task.Run: it runs on the window's thread, and
+            // with the whiteboard off JumpToSlide opens it first.
             Messenger.Default.RegisterAction(this, "AppWhiteboardAddElementFromPath", new Action<string, Point?>((path, pos) =>
 			{
-				window.AddElementFromPath(path, pos);
+				window.UiThreadRunAsync(() => window.JumpToSlide(path, pos).Forget()).Forget();
 			}));
 
 #if OTHER_VERSION // web image results (WebResult with a result file) belong to another version (README)
@@ -323,6 +325,12 @@ namespace DravoVo
 				}
 			}));
 #endif
+			// The pen's and the dongle's new-page button (MarkerManager, from the device's thread) open a
+			// new white page, as the pages menu's New page does.
+			Messenger.Default.RegisterAction(this, "AppNewPage", new Action(() =>
+			{
+				window.UiThreadRunAsync(() => window.OpenPageAsync(window.GenerateNewWhitePageName(), true).Forget()).Forget();
+			}));
 
 			Messenger.Default.RegisterAction(this, "AppServerSyncWhiteboard", new Func<ServerMeeting, Func<Guid, CancellationToken, Task<Tuple<string, byte[]>>>, CancellationToken, IProgress<string>, Task>(async (serverMeeting, reqFile, ct, p) =>
 			{

@@ -291,6 +291,7 @@ namespace DravoVo
                 var center = filesButton.GetBounds(mainGrid).Center();
 
                 var fm = new FileManager();
+                fm.IsDragOutEnabled = true;
 #if OTHER_VERSION // another version's page list in the file manager: ChangePage, HoldPages, ignoreAppKeyDownCount and postInputAction exist nowhere (README)
                 fm.DragItemStarting += (sender, args) =>
                 {
