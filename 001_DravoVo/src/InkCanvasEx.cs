@@ -94,6 +94,10 @@ namespace DravoVo
 				return;
 
 			canvas.inkPresenter.Strokes = newStrokes;
+			// The steps belong to the strokes they were drawn on (another page's): the history starts anew.
+			canvas.currentAction = null;
+			canvas.undoActions.Clear();
+			canvas.redoActions.Clear();
 		}
 
 		/// <summary>
