@@ -71,6 +71,8 @@ namespace DravoVo
             {
                 // Only the start point of the last tap in the list is hit-tested.
                 System.Windows.Point lastTap = tapPoints.Last().StartPoint;
+                // A press on a tile's Edit or Delete runs that button only, not the tile.
+                if ((tapPoints.Last().OriginalSource as System.Windows.DependencyObject).FindRecursiveParentByName<System.Windows.Controls.StackPanel>("ItemButtons", includeSelf: true) != null) return;
                 var item = GetItemInPoint(lastTap);
                 if (item != null)
                 {
