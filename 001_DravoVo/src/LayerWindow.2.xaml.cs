@@ -193,6 +193,10 @@ namespace DravoVo
       this.EnableMultiTouchDraw();
 
       this.RegisterMessengerEvents();
+      // A meeting joined before the overlay loaded (the start's meeting dialog) synced with no
+      // receiver here, so its pages were lost: it syncs again now that they are registered.
+      if (ApplicationManager.Default.CurrentMeeting?.IsSynchronized == true)
+        ApplicationManager.Default.CurrentMeeting.TrySynchronizeAsync().Forget();
 
       // Save process id of explorer thread.
       this.currProcessID = SystemUtils.GetWindowThreadProcessId(this.Handle);
