@@ -137,10 +137,9 @@ namespace DravoVo.Utils
         protected override async Task OnInitialized(bool populated)
         {
             await base.OnInitialized(populated);
-            // A fresh local meeting (the start's first one, as CommonDataStartup sets it): its readers,
-            // such as the round menu's MagoCast item, take it as set.
-            CurrentMeeting = null;
-            await DeleteOldMeetingFoldersAsync();
+            // The start's steps once the settings are read: the first local meeting, the old meeting
+            // folders, the screen size (ScreenBounds, which the overlay, launcher and menus are placed by).
+            await CommonDataStartup(populated);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
