@@ -109,6 +109,15 @@ namespace DravoVo
             {
                 case nameof(App.IsWhiteboardActive):
                     this.IsWhiteboard = App.Current.IsWhiteboardActive;
+
+                    // A whiteboard opened without a tool (Board, the launcher, the voice command,
+                    // a join) picks the pen, as JumpToSlide does: with no tool the window takes
+                    // no input, so nothing could draw on it or close it.
+                    if (this.IsWhiteboard && ApplicationManager.Default.DrawingMode == DrawingMode.None)
+                    {
+                        ApplicationManager.Default.DrawingMode = DrawingMode.Pen;
+                    }
+
                     UpdateSyncVisibility();
                     UpdateConnectionVisibility();
 
