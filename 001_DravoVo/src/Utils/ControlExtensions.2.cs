@@ -506,15 +506,16 @@ namespace DravoVo.Utils
                 VisualTreeHelper.HitTest(element,
                     hitTestCallback =>
                     {
-                        // The filter casts every hit to FrameworkElement. Elements that are
-                        // transparent, hidden, or smaller than 1×1 are pruned along with their
-                        // children.
-                        if (((FrameworkElement)hitTestCallback).Opacity == 0 || ((FrameworkElement)hitTestCallback).Visibility != Visibility.Visible || ((FrameworkElement)hitTestCallback).RenderSize.Width < 1 || ((FrameworkElement)hitTestCallback).RenderSize.Height < 1)
+                        // Elements that are transparent, hidden, or smaller than 1×1 are pruned
+                        // along with their children. Other visuals, such as the strokes an
+                        // InkPresenter draws, are no FrameworkElement and are passed over.
+                        if (hitTestCallback is FrameworkElement frameworkElement && (frameworkElement.Opacity == 0 || frameworkElement.Visibility != Visibility.Visible || frameworkElement.RenderSize.Width < 1 || frameworkElement.RenderSize.Height < 1))
                             return HitTestFilterBehavior.ContinueSkipSelfAndChildren;
 
-                        // The element itself is never reported, only its descendants, so an
-                        // element with no visible children counts as not hit.
-                        return HitTestFilterBehavior.ContinueSkipSelf;
+                        // Each visual and its descendants are tested: skipping every visual's own
+                        // content (ContinueSkipSelf) left nothing to hit, so no point was ever over
+                        // an element.
+                        return HitTestFilterBehavior.Continue;
                     },
                     hitTestResult =>
                     {
