@@ -685,6 +685,10 @@ namespace DravoVo
             {
                 Messenger.Default.Notify("AppSpeechRecognizerInitialized", this);
 
+                // The save and close phrases and the language are read from the voice commands at
+                // each start.
+                VoiceManager.Default.RunInContext(item => TagsInit((StartableModuleBase)item));
+
                 var language = SpeechRecognizer.SupportedTopicLanguages.FirstOrDefault(l => l.DisplayName == currentSelectedLanguage) ?? SpeechRecognizer.SystemSpeechLanguage;
                 using (var recognizer = new SpeechRecognizer(language))
                 {
