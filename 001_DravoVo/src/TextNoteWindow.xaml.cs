@@ -248,7 +248,7 @@ namespace DravoVo
                     this.currentSelectedLanguage = voiceManager.SelectedLanguage;
                 });
 
-                var selectedLanguage = new Language(currentSelectedLanguage);
+                var selectedLanguage = SpeechRecognizer.SupportedTopicLanguages.FirstOrDefault(l => l.DisplayName == currentSelectedLanguage) ?? SpeechRecognizer.SystemSpeechLanguage;
                 var processAre = new AutoResetEvent(false);
 
                 using (var speechRecognizer = new SpeechRecognizer(selectedLanguage))
@@ -373,6 +373,9 @@ namespace DravoVo
                     // RecognitionResultGenerated raises this event after a command, so it must be
                     // attached before the session starts.
                     internalCommandDetected += commandDetected;
+
+                    // WinRT compiles the (default dictation) constraints before the session starts.
+                    speechRecognizer.CompileConstraintsAsync().WaitResult(token);
 
                     // Starting the session holds speechLock so a concurrent DisposeSpeech cannot
                     // cancel and join the thread halfway through StartAsync.
