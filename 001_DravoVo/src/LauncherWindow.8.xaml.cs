@@ -190,7 +190,7 @@ namespace DravoVo
         }
 #endif
 
-        private async void Filter_TouchStart(object sender, TouchEventArgs e)
+        private async void Filter_TouchStart(object sender, MouseButtonEventArgs e)
         {
             var x = sender as FrameworkElement;
             try
