@@ -174,7 +174,6 @@ namespace DravoVo
                                 items = items.Take(4).ToList();
                             }
 
-                            // If items is empty here, Max() throws InvalidOperationException.
                             LauncherItem launcherItem = new LauncherItem(appGuid)
                             {
                                 Background = "#FFFFFF",
@@ -182,7 +181,7 @@ namespace DravoVo
                                 IconKey = "apps",
                                 Name = LanguageDictionary.Default.GetValue("LauncherItemApplications"),
                                 Command = "LauncherShowApplications",
-                                Position = items.Select(item => item.Position).Max() + 1
+                                Position = items.Select(item => item.Position).DefaultIfEmpty(positionMin - 1).Max() + 1
                             };
 
                             items.Add(launcherItem);
