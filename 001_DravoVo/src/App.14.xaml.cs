@@ -32,7 +32,6 @@ namespace DravoVo
                     // maxNumberOfServerInstances = 1, so a second client waits until the current
                     // one is disconnected.
                     pipeServer = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-                    reader = new StreamReader(pipeServer);
 
                     while (true)
                     {
@@ -40,6 +39,10 @@ namespace DravoVo
 
                         if (pipeServer.IsConnected)
                         {
+                            // A reader per connection: each sender starts with a byte-order mark,
+                            // which a reader detects only at its own start. The pipe stays open
+                            // for the next connection, so the old reader is not disposed.
+                            reader = new StreamReader(pipeServer);
                             Task<string> readTask = reader.ReadLineAsync();
                             string command = string.Empty;
 
