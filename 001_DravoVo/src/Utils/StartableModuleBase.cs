@@ -12,6 +12,9 @@ namespace DravoVo.Utils
     /// load it starts by itself when AutoStart is set and it is available; the job reports through
     /// moduleStarted when it is up, and runs until its token is cancelled or it ends by itself.
     /// Its property changes are broadcast as "AppModulePropertyChanged" (module, name, value).
+    /// IsRunning and IsStarted change on the module's threads, and windows listen to them: their
+    /// changes are raised in the module's context (the window's thread), as ClientMeetingManager
+    /// raises IsConnected, but posted, so that the module's thread never waits on that thread.
     /// </summary>
     public abstract class StartableModuleBase : JsonSetting
     {
@@ -67,7 +70,7 @@ namespace DravoVo.Utils
             {
                 if (isRunning == value) return;
                 isRunning = value;
-                OnPropertyChanged(nameof(IsRunning));
+                RunInContextAsync(() => OnPropertyChanged(nameof(IsRunning))).Forget(true);
             }
         }
 
@@ -82,7 +85,7 @@ namespace DravoVo.Utils
             {
                 if (isStarted == value) return;
                 isStarted = value;
-                OnPropertyChanged(nameof(IsStarted));
+                RunInContextAsync(() => OnPropertyChanged(nameof(IsStarted))).Forget(true);
             }
         }
 
