@@ -70,5 +70,24 @@ namespace Program.Tests
                 raised.Add(change);
             Assert.Equal(new[] { "IsRunning", "IsStarted", "IsStarted", "IsRunning" }, raised);
         }
+
+        [Fact]
+        public void AVoiceListWrittenOffTheWindowsThreadChangesOnItAndTheWriterReadsItAtOnce()
+        {
+            var window = new WindowContext();
+            ConcurrentObservableCollection<string> phrases = null;
+            window.Send(_ => phrases = new ConcurrentObservableCollection<string>(), null);
+            var onWindowsThread = new List<bool>();
+            phrases.CollectionChanged += (s, e) => onWindowsThread.Add(Thread.CurrentThread == window.Thread);
+
+            // The recognizer's thread adds a heard phrase; the window's thread removes it.
+            phrases.Add("open the whiteboard");
+            Assert.Contains("open the whiteboard", phrases);
+            var count = -1;
+            window.Send(_ => { phrases.Remove("open the whiteboard"); count = phrases.Count; }, null);
+
+            Assert.Equal(0, count);
+            Assert.Equal(new[] { true, true }, onWindowsThread);
+        }
     }
 }

@@ -11,7 +11,10 @@ namespace DravoVo.Utils
 {
     /// <summary>
     /// An observable list that several threads may read and write: every read and write of the
-    /// list runs under one reader/writer lock, and enumeration walks a snapshot.
+    /// list runs under one reader/writer lock, and enumeration walks a snapshot. Every write runs
+    /// in the context of the thread that made the list (the window's thread), sent there from any
+    /// other thread, so that the views bound to the list take its changes on their thread, in step
+    /// with the items they read, and the writer reads its change as soon as the write returns.
     /// </summary>
     [Serializable]
     public abstract class ConcurrentObservableBase<T> : INotifyCollectionChanged, INotifyPropertyChanged, IEnumerable<T>
@@ -19,6 +22,8 @@ namespace DravoVo.Utils
         private readonly ObservableCollection<T> collection;
         [NonSerialized]
         private ReaderWriterLockSlim rwLock;
+        [NonSerialized]
+        private readonly SynchronizationContext context = SynchronizationContext.Current;
 
         [field: NonSerialized]
         public event NotifyCollectionChangedEventHandler CollectionChanged;
@@ -61,6 +66,17 @@ namespace DravoVo.Utils
         protected void DoBaseRead(Action read) => DoBaseRead(() => { read(); return true; });
 
         protected TResult DoBaseWrite<TResult>(Func<TResult> write)
+        {
+            if (context != null)
+            {
+                var result = default(TResult);
+                context.Send(_ => result = DoLockedWrite(write), null);
+                return result;
+            }
+            return DoLockedWrite(write);
+        }
+
+        private TResult DoLockedWrite<TResult>(Func<TResult> write)
         {
             Lock.EnterWriteLock();
             try { return write(); }
