@@ -465,7 +465,10 @@ namespace DravoVo.Utils
 
                         moduleStarted.Value = true;
 
+                        // The lock guards the loads only: Stop takes it before it cancels.
+                        this.internalLock.TryRelease();
                         reset.WaitOne();
+                        this.internalLock.Wait();
 
                         recognizer.ContinuousRecognitionSession.ResultGenerated -= RecognitionResultGenerated;
                         recognizer.CancelContinuousRecognitionSession();
