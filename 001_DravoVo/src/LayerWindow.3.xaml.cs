@@ -203,6 +203,9 @@ namespace DravoVo
             WindowsUtils.TaskBarStateChanged -= Windows_TaskBarStateChanged;
             ServerMeetingManager.Default.PropertyChanged -= ServerMeetingManager_PropertyChanged;
             ClientMeetingManager.Default.PropertyChanged -= ClientMeetingManager_PropertyChanged;
+            // A closed overlay (one replaced for desktop writing) shows no recap for the meeting.
+            if (ApplicationManager.Default.CurrentMeeting != null)
+                ApplicationManager.Default.CurrentMeeting.Disposing -= Meeting_Disposing;
 
             keyboardHook.KeyEvent -= KeyEvent;
 

@@ -322,8 +322,20 @@ namespace DravoVo
             meeting.CanWriteChanged -= Meeting_CanWriteChanged;
             meeting.CanWriteChanged += Meeting_CanWriteChanged;
 
+            meeting.Disposing -= Meeting_Disposing;
+            meeting.Disposing += Meeting_Disposing;
+
             meeting.Disposed -= Meeting_Disposed;
             meeting.Disposed += Meeting_Disposed;
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        void Meeting_Disposing(object sender, CancelEventArgs e)
+        {
+            // A meeting ends by its Dispose (End meeting, a join of another, the server's
+            // Disconnect): the recap runs on the window's thread before Dispose deletes the
+            // meeting's folder; a stop off that thread waits for it.
+            this.Dispatcher.Invoke(() => ShowAutoMeetingRecapWindow((Meeting)sender));
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -349,6 +361,8 @@ namespace DravoVo
             meeting.SharedConnectionChanged -= Meeting_SharedConnectionChanged;
 
             meeting.CanWriteChanged -= Meeting_CanWriteChanged;
+
+            meeting.Disposing -= Meeting_Disposing;
 
             meeting.Disposed -= Meeting_Disposed;
         }

@@ -90,7 +90,16 @@ namespace DravoVo.Utils
 
         private void OnLiveTokenCanceled() => dispose?.Invoke();
 
-        private void DisposeMeetingConnection() => hubConnection?.Dispose();
+        /// <summary>
+        /// The client's stop ends its meeting at once, while the fields are still that meeting's:
+        /// its Disposed (OnDisconnect) clears this meeting's actions and subscriptions, not the
+        /// next join's, and the board gets a fresh local meeting.
+        /// </summary>
+        private void DisposeMeetingConnection()
+        {
+            meeting?.Dispose();
+            hubConnection?.Dispose();
+        }
 
         /// <summary>
         /// The server refused the meeting token: the client's run ends as on a server disconnect,
