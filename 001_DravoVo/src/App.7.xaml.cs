@@ -142,10 +142,11 @@ namespace DravoVo {
             await this.OpenWindowAsync<LayerWindow>();
             this.SwitchMenu( ApplicationManager.Default.DesktopMenuType );
             // The menu follows the setting, which also hides and shows it (ApplicationManager's
-            // AppHideDesktopMenu and AppShowDesktopMenu); an open lateral menu moves itself
+            // AppHideDesktopMenu and AppShowDesktopMenu); an open lateral menu (any type but None
+            // and RoundMenu, as SwitchMenu counts them) stays the one menu and moves itself
             // between the sides.
             Messenger.Default.RegisterAction( this, "AppDesktopMenuTypeChanged", new Action<DesktopMenuType>( value => this.Dispatcher.InvokeAsync( async () => {
-                bool lateral = value == DesktopMenuType.LeftMenu || value == DesktopMenuType.RightMenu;
+                bool lateral = value != DesktopMenuType.None && value != DesktopMenuType.RoundMenu;
                 if( !lateral || !await this.IsWindowOpenAsync<LateralMenuWindow>() )
                     this.SwitchMenu( value );
             } ) ) );

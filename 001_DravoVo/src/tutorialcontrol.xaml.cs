@@ -16,8 +16,8 @@ namespace DravoVo
         {
             UpdateVideoSource();
             // Disables the button whose Tag matches the current index, so the video already
-            // playing can't be picked again.
-            this.FindRecursiveChilds<ButtonEx>(maxRecursion: 1000).ForEach(item => item.IsHitTestVisible = !(item.Tag.ToInteger() == VideoIndex));
+            // playing can't be picked again; More's Tag, the site, reads as -1 and stays enabled.
+            this.FindRecursiveChilds<ButtonEx>(maxRecursion: 1000).ForEach(item => item.IsHitTestVisible = !(item.Tag.ToInteger(-1) == VideoIndex));
         }
         #endregion Dependency Properies
 
