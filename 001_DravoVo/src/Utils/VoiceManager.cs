@@ -114,12 +114,16 @@ namespace DravoVo.Utils
         }
 
         /// <summary>
-        /// Resets only an existing instance, so the next Default access creates a fresh one.
+        /// Resets only an existing instance, so the next Default access creates a fresh one; the
+        /// dropped instance's message receivers go with it, so that only the new one reacts.
         /// </summary>
         public static void Revitalize()
         {
             if (defaultInstance.IsValueCreated)
+            {
+                Messenger.Default.UnregisterAction(defaultInstance.Value);
                 defaultInstance.Reset();
+            }
         }
 
         public static bool IsDefaultCreated()
@@ -569,10 +573,12 @@ namespace DravoVo.Utils
             if (selectedLanguage == null)
                 throw new Exception(LanguageDictionary.Default.GetValue("LoggerLanguageNotFound"));
 
-            // Writes the resolved display name back when the saved name was not found. The
-            // write-back is posted to the context without waiting.
+            // Writes the resolved display name back (and so saves it) when the saved name was not
+            // found. The write-back is posted to the context without waiting, and past the setter:
+            // the job already runs in this language, and the setter's restart would wait for the
+            // lock this job holds on the thread the job next needs.
             if (currentSelectedLanguage != "Default" && selectedLanguage.DisplayName != currentSelectedLanguage)
-                ControlExtensions.Forget(RunInContextAsync(() => { SelectedLanguage = selectedLanguage.DisplayName; }, default(CancellationToken)), true);
+                ControlExtensions.Forget(RunInContextAsync(() => { _selectedLanguage = selectedLanguage.DisplayName; OnPropertyChanged(nameof(SelectedLanguage)); }, default(CancellationToken)), true);
 
             return selectedLanguage;
         }
