@@ -262,6 +262,7 @@ namespace DravoVo
                     switch (trySenderResult.Value)
                     {
                         case MenuItem menu:
+                        default:
                             // This only flips the mode. Leaving lasso through StopCrop or
                             // ClearCrop also sets it to false.
                             LassoActive = !LassoActive;

@@ -74,7 +74,7 @@ namespace DravoVo
                 }
                 if (cropRefInkCanvas == null)
                 {
-                    DependencyObject hitElement = pageElements.InputHitTest(p) as DependencyObject;
+                    DependencyObject hitElement = (pageElements.InputHitTest(p) as DependencyObject)?.FindRecursiveParent<ListBoxItem>(i => i.DataContext is InkPageElement, 1000, true);
                     cropRefInkCanvas = hitElement?.FindRecursiveChild<InkCanvasEx>(c => (c.DataContext as InkPageElement) != null, 1000, false);
                 }
                 if (cropRefInkCanvas == null)
