@@ -126,7 +126,8 @@ namespace DravoVo.Utils
                 zIndex = zIndex + 1;
             }
 
-            Panel.SetZIndex(element, zIndex);
+            // SetCurrentValue keeps the item style's ZIndex binding, which stores and sends the order.
+            element.SetCurrentValue(Panel.ZIndexProperty, zIndex);
 
             return zIndex;
         }
@@ -161,7 +162,8 @@ namespace DravoVo.Utils
                 zIndex = zIndex - 1;
             }
 
-            Panel.SetZIndex(element, zIndex);
+            // SetCurrentValue keeps the item style's ZIndex binding, which stores and sends the order.
+            element.SetCurrentValue(Panel.ZIndexProperty, zIndex);
 
             return zIndex;
         }
