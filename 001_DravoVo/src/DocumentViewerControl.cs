@@ -666,6 +666,17 @@ namespace DravoVo
 		private void Scroller_IsDraggingChanged(object sender, DependencyPropertyChangedEventArgs e)
 		{
 			IsDragging = (bool)e.NewValue;
+			if (IsDragging || SelectedIndex < 0)
+				return;
+
+			// A drag ends on the page nearest its offset: with ActualWidth 800, offset 1300 selects
+			// index 2 (OnSelectedIndexChanged scrolls there and renders its neighbours); a drag short
+			// of half a page scrolls back to the selected one.
+			var index = (int)Math.Round(Scroller.HorizontalOffset / ActualWidth);
+			if (index != SelectedIndex)
+				SelectedIndex = index;
+			else
+				Scroller.ScrollHorizontalTo(index * ActualWidth, 0.5, AnimationTransitions.SineEaseOut, 0);
 		}
 
 		private void Scroller_ScrollChanged(object sender, ScrollChangedEventArgs e)
@@ -780,7 +791,7 @@ namespace DravoVo
 				return;
 
 			// Inertia is cut off while the scroller is dragging, so a flick does not keep moving
-			// the ancestor after release; the scroller handles paging on its own.
+			// the ancestor after release; the drag's end picks the page (Scroller_IsDraggingChanged).
 			if (e.IsInertial)
 			{
 				e.Complete();
