@@ -3,9 +3,11 @@ using DravoVo.Utils;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
@@ -364,5 +366,25 @@ namespace DravoVo
             }
         }
         #endregion
+    }
+
+    /// <summary>
+    /// The margin that stands a tile in the cell its Position names on its page, the slot
+    /// GetReleasePositionFromRect measures. Values: Position, ItemsInPage, ItemsInRow, RowWidth,
+    /// RowHeight. Example: Position 14 with 9 a page and 3 a row is cell 5, at (2 * RowWidth, RowHeight).
+    /// </summary>
+    public class LauncherCellConverter : IMultiValueConverter
+    {
+        public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
+        {
+            int cell = Converter.ToInteger(values[0]) % Converter.ToInteger(values[1], 1);
+            int itemsInRow = Converter.ToInteger(values[2], 1);
+            return new Thickness(cell % itemsInRow * Converter.ToInteger(values[3]), cell / itemsInRow * Converter.ToInteger(values[4]), 0, 0);
+        }
+
+        public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
+        {
+            throw new NotSupportedException();
+        }
     }
 }

@@ -157,7 +157,7 @@ namespace DravoVo
             {
                 // On page 0 this equals Index, because the page term is zero.
                 int newPosition = releasePosition.Index + releasePosition.Page * ItemsInPage;
-                var currentData = LauncherManager.Default.Items.FirstOrDefault(i => i.Position == newPosition);
+                var currentData = LauncherManager.Default.Items.FirstOrDefault(i => i.Position == newPosition && i != data);
 
                 // A right-side drop onto an occupied slot becomes a left-side drop on the next
                 // slot. On the last slot of the page it wraps to index 0 of the next page. That
@@ -192,8 +192,9 @@ namespace DravoVo
             else
             {
                 // Here the position comes from the page and the index, with one added for a
-                // right-side drop.
+                // right-side drop onto a slot another item holds.
                 int newPosition = releasePosition.Page * ItemsInPage + (releasePosition.Direction == "R"
+                    && LauncherManager.Default.Items.Any(i => i.Position == releasePosition.Page * ItemsInPage + releasePosition.Index && i != data)
                     ? releasePosition.Index + 1
                     : releasePosition.Index);
 
