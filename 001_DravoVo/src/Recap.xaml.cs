@@ -70,9 +70,12 @@ namespace DravoVo
                 });
 
                 // After a cancelled scan, files may be null. Returning here keeps it out of
-                // ItemsSource and the Count check.
+                // ItemsSource and the Count check. A Cancel on the overlay takes the overlay away;
+                // one a newer step put up stays.
                 if (token.IsCancellationRequested)
                 {
+                    if (this.Processing?.Token == token)
+                        this.Processing = null;
                     return;
                 }
 

@@ -150,9 +150,12 @@ namespace DravoVo
                     return list;
                 });
                 // Checked again on the UI thread so a load cancelled during the await does not
-                // overwrite the list.
+                // overwrite the list. A Cancel on the overlay takes the overlay away; one a newer
+                // step put up stays.
                 if (token.IsCancellationRequested)
                 {
+                    if (Processing?.Token == token)
+                        Processing = null;
                     return;
                 }
                 Processing?.Dispose();

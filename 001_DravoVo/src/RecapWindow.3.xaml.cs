@@ -190,6 +190,10 @@ namespace DravoVo
                 // Check cancellation, a navigation could have been triggered
                 if (token.IsCancellationRequested == true)
                 {
+                    // A Cancel on the overlay takes the overlay away; one a newer step put up stays.
+                    if (this.Processing?.Token == token)
+                        this.Processing = null;
+
                     // Return
                     return;
                 }

@@ -28,7 +28,9 @@ namespace DravoVo
 				Processing.SetLabel(LanguageDictionary.Default.GetValue("GlobalProcessing"));
 				CancellationToken token = Processing.Token;
 
-				List<RecapPreview> currentListPages = listPages.Selected.Cast<RecapPreview>().OrderBy(page => page.Index).ToList();
+				// The list's own selection: ListBoxEx's Selected stays null while the list was never
+				// loaded, as when the countdown went past step 1.
+				List<RecapPreview> currentListPages = listPages.SelectedItems.Cast<RecapPreview>().OrderBy(page => page.Index).ToList();
 				// A files list whose step was skipped (nothing in it) never loaded, so its Selected is still null.
 				List<FileManagerFile> currentOriginalFiles = (originalFiles.Selected ?? new object[0]).Cast<FileManagerFile>().ToList();
 				List<FileManagerFile> currentModifiedFiles = (modifiedFiles.Selected ?? new object[0]).Cast<FileManagerFile>().ToList();
@@ -37,9 +39,11 @@ namespace DravoVo
 				// runs on a worker thread.
 				string destination = await Task.Run(() => CreateRecapFiles(fmFolder, currentListPages, currentOriginalFiles, currentModifiedFiles, processing, token));
 				// A cancelled build shows no result step at all, even though a path may have come
-				// back.
+				// back. A Cancel on the overlay takes the overlay away and leaves step 4 as it was.
 				if (token.IsCancellationRequested)
 				{
+					if (Processing == processing)
+						Processing = null;
 					return;
 				}
 

@@ -69,7 +69,7 @@ namespace DravoVo
                 // The text shows the current value before it is decremented, so the user sees 15
                 // down to 0, and the step advances on the tick after 0 is shown, about 16 seconds
                 // after start.
-                countDownTimer.Tick += (s, ev) =>
+                countDownTimer.Tick += async (s, ev) =>
                 {
                     TimeoutSeconds.Text = string.Format(LanguageDictionary.Default.GetValue("RecapDeleteCountdown"), seconds.ToString());
                     if (seconds > 0)
@@ -79,9 +79,12 @@ namespace DravoVo
                     else
                     {
                         countDownTimer.Stop();
-                        // Timeout means the user didn't discard, so the recap moves straight on to
-                        // the file review with the pages currently selected.
-                        _ = GoToStep2Async();
+                        // Timeout means the user didn't discard, so the recap loads the pages (all
+                        // selected, as step 1 starts) and moves straight on to the file review,
+                        // unless the load was cancelled.
+                        await LoadPreviewsAsync();
+                        if (listPages.ItemsSource != null)
+                            await GoToStep2Async();
                     }
                 };
                 countDownTimer.Start();
@@ -223,6 +226,9 @@ namespace DravoVo
             }
             if (Gesture.IsTapOverElement(listPages, overCbx))
             {
+                // The box toggles the item (IsChecked is bound to IsSelected); the list's own flip
+                // of the same tap is undone so the tap toggles it once.
+                e.Element.IsSelected = !e.Element.IsSelected;
                 return;
             }
             listPages.SelectedItem = e.Element.DataContext as RecapPreview;
@@ -322,6 +328,9 @@ namespace DravoVo
             }
             if (Gesture.IsTapOverElement(originalFiles, overCbx))
             {
+                // The box toggles the item (IsChecked is bound to IsSelected); the list's own flip
+                // of the same tap is undone so the tap toggles it once.
+                e.Element.IsSelected = !e.Element.IsSelected;
                 return;
             }
             originalFiles.SelectedItem = e.Element.DataContext as FileManagerFile;
@@ -431,6 +440,9 @@ namespace DravoVo
             }
             if (Gesture.IsTapOverElement(modifiedFiles, overCbx))
             {
+                // The box toggles the item (IsChecked is bound to IsSelected); the list's own flip
+                // of the same tap is undone so the tap toggles it once.
+                e.Element.IsSelected = !e.Element.IsSelected;
                 return;
             }
             modifiedFiles.SelectedItem = e.Element.DataContext as FileManagerFile;
