@@ -188,9 +188,9 @@ namespace DravoVo
                             {
                                 screenElements?.ForEach(i =>
                                 {
-                                    // Each item's z-index comes back from the int kept in its Tag,
-                                    // or 0 when none is stored, and the Tag is then cleared.
-                                    Panel.SetZIndex(i, i.Tag as int? ?? 0);
+                                    // Each item's z-index comes back from its element's stored
+                                    // ZIndex through the item style's binding, and the Tag is then cleared.
+                                    i.ClearValue(Panel.ZIndexProperty);
                                     i.ClearValue(FrameworkElement.TagProperty);
                                 });
                                 // Nulling the list makes a second exit notification a no-op and
