@@ -69,8 +69,8 @@ namespace DravoVo
                     token = this.Processing.Token;
                 }
 
-                // Set Items source
-                currentOriginalFiles = (this.originalFiles.ItemsSource as List<FileManagerFile>)
+                // Set Items source (none while step 2's load was cancelled)
+                currentOriginalFiles = (this.originalFiles.ItemsSource as List<FileManagerFile> ?? new List<FileManagerFile>())
                     .Select(x => (x.Name, FileUrl: x.FullPath)).ToList();
 
                 // Set the current step.
