@@ -316,13 +316,14 @@ namespace DravoVo
                 StopCrop();
             }
             ClearCropData();
-            // Turning the lasso on gives the crop overlay the selection cursor and a tap handler
-            // for picking elements.
+            // Turning the lasso on makes the crop overlay take the presses, so no element under it
+            // moves, and gives it the selection cursor and a tap handler that ends the lasso.
             if ((bool)e.NewValue)
             {
 #if OTHER_VERSION // the lasso cursor (SelectionTool) exists nowhere (README)
                 cropOverlay.Cursor = SelectionTool.SelectionToolIcon.ToCursor();
 #endif
+                cropOverlay.IsHitTestVisible = true;
                 Gesture.SetIsTapEnabled(cropOverlay, true);
                 Gesture.AddTapHandler(cropOverlay, CropElement_Tap);
             }
