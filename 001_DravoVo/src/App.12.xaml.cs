@@ -176,9 +176,9 @@ namespace DravoVo {
 
 							output += txt + Environment.NewLine;
 							// A line counts as an invitation only if it starts with the marker and
-							// has at least 13 characters after it, which covers the meeting ID
-							// plus the PIN.
-							if (txt.StartsWith(stopReceiving) && txt.Length - stopReceiving.Length >= 13)
+							// has at least 14 characters after it once trimmed, which covers the
+							// meeting ID, the PIN and the scheme flag.
+							if (txt.StartsWith(stopReceiving) && txt.Substring(stopReceiving.Length).Trim().Length >= 14)
 							{
 								var d = txt.Substring(stopReceiving.Length).Trim();
 
