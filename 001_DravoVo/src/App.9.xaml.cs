@@ -64,6 +64,7 @@ namespace DravoVo
                 // whiteboard, so unsaved work is neither prompted about nor dropped.
                 if (reconnectToSameServer)
                 {
+                    meeting = ApplicationManager.Default.CurrentMeeting;
                     if (!doNotOpenWhiteboard)
                     {
                         IsWhiteboardActive = true;
