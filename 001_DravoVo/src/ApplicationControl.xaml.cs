@@ -183,7 +183,6 @@ namespace DravoVo
                 smtpClient.Credentials = new System.Net.NetworkCredential(ApplicationManager.Default.SMTPUsername, ApplicationManager.Default.SMTPPassword);
                 smtpClient.Timeout = ApplicationManager.Default.SMTPTimeout;
 
-                smtpClient.SendMailAsync(message);
                 var tcs = new TaskCompletionSource<bool>();
                 smtpClient.SendCompleted += (sx, ex) =>
                 {
@@ -196,6 +195,9 @@ namespace DravoVo
                         tcs.TrySetResult(true);
                     }
                 };
+
+                await smtpClient.SendMailAsync(message);
+                tcs.TrySetResult(true);
 
                 await Task.Delay(500);
                 if (tcs.Task.IsCompleted)
