@@ -81,7 +81,7 @@ namespace DravoVo
                        System.Speech.AudioFormat.AudioBitsPerSample.Sixteen,
                        System.Speech.AudioFormat.AudioChannel.Mono);
 
-                FileStream fileStream = new FileStream(fileName, FileMode.OpenOrCreate, FileAccess.ReadWrite);
+                FileStream fileStream = new FileStream(fileName, FileMode.Create, FileAccess.ReadWrite);
                 System.Speech.Synthesis.SpeechSynthesizer speechsynt = new System.Speech.Synthesis.SpeechSynthesizer();
                 //Change according installed voices on machine
                 speechsynt.SelectVoice("Microsoft Hazel Desktop");
