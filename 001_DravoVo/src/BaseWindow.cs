@@ -276,14 +276,14 @@ namespace DravoVo
 			// Dividing the WPF size by FactorDPI rescales it before centring. For example, a
 			// working area 1920 wide and a window 800 wide at factor 1.25 give (1920 - 640) / 2 =
 			// 640.
-			int x = (int)((screenRect.Width - this.ActualWidth / this.FactorDPI) / 2D);
-			int y = (int)((screenRect.Height - this.ActualHeight / this.FactorDPI) / 2D);
+			int x = screenRect.Left + (int)((screenRect.Width - this.ActualWidth / this.FactorDPI) / 2D);
+			int y = screenRect.Top + (int)((screenRect.Height - this.ActualHeight / this.FactorDPI) / 2D);
 
 			this.WindowStartupLocation = WindowStartupLocation.Manual;
 			// The flags keep the current size and z-order and leave the owner's z-order alone, so
 			// only the position changes. The top edge is kept at least 10 pixels down, even when
 			// offsetY pushes the window above the screen.
-			DravoVo.Utils.SystemUtils.SetWindowPos(this.Handle, 0, x, Math.Max(10, y + offsetY), 0, 0, 0x00000200 | 0x00000001 | 0x00000004);
+			DravoVo.Utils.SystemUtils.SetWindowPos(this.Handle, 0, x, Math.Max(screenRect.Top + 10, y + offsetY), 0, 0, 0x00000200 | 0x00000001 | 0x00000004);
 		}
 
 		/// <summary>
