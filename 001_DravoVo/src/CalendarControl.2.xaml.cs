@@ -87,7 +87,7 @@ namespace DravoVo
                 // 項目の名称
                 var containersindex = GetContainerFromIndex(CalendarList.Items.IndexOf(plannedMeeting));
                 // Items whose template has no element named BorderItem get no badge.
-                var itemBorder = (FrameworkElement)containersindex.FindName("BorderItem");
+                var itemBorder = (FrameworkElement)containersindex?.FindName("BorderItem");
                 if (itemBorder == null)
                     continue;
 
