@@ -88,6 +88,7 @@ namespace DravoVo
 
 		private void StopAutoUpdateCalendarMeetingTimer()
 		{
+			this.autoUpdateCalendarMeetingTimer?.Stop();
 			this.skipAutoCancelPlannedMeetingIds.Clear();
 		}
 
