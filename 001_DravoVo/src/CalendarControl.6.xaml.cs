@@ -85,8 +85,8 @@ namespace DravoVo
                 }
 
                 Messenger.Default.Notify("AppCloseAllToolsWindow");
-                // Detached while the join runs and reattached only after the join task completes;
-                // if the join throws, it stays detached.
+                // Detached while the join runs and reattached once the join task completes,
+                // whether or not it throws.
                 ApplicationManager.Default.PropertyChanged -= ApplicationManager_PropertyChanged;
 
                 var joinTask = Messenger.Default.NotifyAsync("AppJoinPlannedMeeting", plannedMeeting, false, new Action<ActionResult<Utils.Meeting>>(resultAction =>
@@ -111,9 +111,22 @@ namespace DravoVo
                 // they appear while the task is awaited.
                 panel?.AutoAlphaCollapsedTo(0);
                 progressBar?.AutoAlphaCollapsedTo(1);
-                await joinTask;
-                progressBar?.AutoAlphaCollapsedTo(0);
-                ApplicationManager.Default.PropertyChanged += ApplicationManager_PropertyChanged;
+                try
+                {
+                    await joinTask;
+                }
+                catch
+                {
+                    if (errorMessage != null)
+                        errorMessage.Text = LanguageDictionary.Default.GetValue("CalendarUnable2Connect");
+                    panel?.AutoAlphaCollapsedTo(1);
+                    errorBox?.AutoAlphaCollapsedTo(1);
+                }
+                finally
+                {
+                    progressBar?.AutoAlphaCollapsedTo(0);
+                    ApplicationManager.Default.PropertyChanged += ApplicationManager_PropertyChanged;
+                }
             }
             catch { }
             finally
