@@ -34,6 +34,7 @@ namespace DravoVo {
         /// async void: an exception thrown after an await is not returned to the caller.
         /// </summary>
         protected override async void OnInitialized(EventArgs e) {
+            base.OnInitialized(e);
             // Misc startup stuff
             isClosed = false;
             this.UpdateLayout();
