@@ -324,6 +324,8 @@ namespace DravoVo
               }
             }
 
+            plannedMeetings = plannedMeetings.ToArray();
+
             if (plannedMeetings.Count() > 0)
             {
               // there are meetings in the repetition reservation range.
@@ -443,7 +445,7 @@ namespace DravoVo
                 (
                   () =>
                   {
-                    this.CalendarList.SetCurrentValue(ItemsControl.ItemsSourceProperty, plannedMeetings);
+                    this.CalendarList.SetCurrentValue(ItemsControl.ItemsSourceProperty, plannedMeetings.ToArray());
                     // Recomputed from the bound list so it matches what is actually shown.
                     this.EmptyMeetingRoom.Visibility =
                       this.CalendarList.Items.Count <= 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -720,34 +722,44 @@ namespace DravoVo
     /// <param name="e">The event arguments containing information about the routed event.</param>
     private async void ButtonConnect_Click(object sender, RoutedEventArgs e)
     {
-      await Task.Factory.StartNew
-      (
-      async () =>
+      try
       {
-        var item = sender as ListBoxItem;
-        if (item == null) return;
-        var plannedMeeting = item.DataContext as PlannedMeeting;
+        await Task.Factory.StartNew
+        (
+        async () =>
+        {
+          var item = sender as ListBoxItem;
+          if (item == null) return;
+          var plannedMeeting = item.DataContext as PlannedMeeting;
 
-        if (plannedMeeting == null) return;
-        // The container is looked up again from the list, so only items still shown in the
-        // calendar are connected.
-        item = this.CalendarList.ItemContainerGenerator.ContainerFromItem(plannedMeeting) as ListBoxItem;
-        if (item == null) return;
+          if (plannedMeeting == null) return;
+          // The container is looked up again from the list, so only items still shown in the
+          // calendar are connected.
+          item = this.CalendarList.ItemContainerGenerator.ContainerFromItem(plannedMeeting) as ListBoxItem;
+          if (item == null) return;
 
-        var button = item.Style.Resources["buttonConnect"] as Button;
-        if (button == null) return;
-        // A null password is replaced by the empty token password before the click is simulated.
-        var password = await plannedMeeting.SecurityPasswordAsync() ?? TokenPassword.Empty.Codefacet;
+          var button = item.Style.Resources["buttonConnect"] as Button;
+          if (button == null) return;
+          // A null password is replaced by the empty token password before the click is simulated.
+          var password = await plannedMeeting.SecurityPasswordAsync() ?? TokenPassword.Empty.Codefacet;
 
-        button.PerformClick(cd =>
-                                {
-                                  cd.mouseClick = false;
-                                  cd.CommandConnect = false;
-                                  cd.CodePassword = password;
-                                }
-        );
+          button.PerformClick(cd =>
+                                  {
+                                    cd.mouseClick = false;
+                                    cd.CommandConnect = false;
+                                    cd.CodePassword = password;
+                                  }
+          );
+        },
+        CancellationToken.None,
+        TaskCreationOptions.None,
+        TaskScheduler.FromCurrentSynchronizationContext()
+        ).Unwrap();
       }
-      );
+      catch (Exception ex)
+      {
+        ServiceLocator.Default.Resolve<ILogger>()?.Error(ex);
+      }
     }
 
     /// <summary>
