@@ -70,16 +70,16 @@ namespace DravoVo
             // Fixes Height to the laid out size so the bottom edge check below uses a real number.
             this.Height = this.ActualHeight;
 
-            if (Top + this.Height > scrn.Bounds.Height * dpi)
+            if (Top + this.Height > scrn.Bounds.Bottom * dpi)
             {
-                this.Top = scrn.Bounds.Height * dpi - this.Height;
+                this.Top = scrn.Bounds.Bottom * dpi - this.Height;
             }
 
             // Width is used as set, not ActualWidth, so this check depends on the window having a
             // set width.
-            if (Left + this.Width > scrn.Bounds.Width * dpi)
+            if (Left + this.Width > scrn.Bounds.Right * dpi)
             {
-                this.Left = scrn.Bounds.Width * dpi - this.Width;
+                this.Left = scrn.Bounds.Right * dpi - this.Width;
             }
 
             colorImage.PreviewMouseDown += ColorImage_MouseDown;
