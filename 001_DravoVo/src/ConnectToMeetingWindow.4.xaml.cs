@@ -75,7 +75,7 @@ namespace DravoVo
 
                 // Only a whiteboard meeting is kept; any other current meeting is cleared before
                 // whiteboard mode is switched on.
-                if(ApplicationManager.Default.CurrentMeeting.Type != MeetingType.Whiteboard)
+                if(ApplicationManager.Default.CurrentMeeting != null && ApplicationManager.Default.CurrentMeeting.Type != MeetingType.Whiteboard)
                 {
                     ApplicationManager.Default.CurrentMeeting = null;
                 }
