@@ -115,7 +115,7 @@ namespace DravoVo
                 return;
 
             // Joining a local meeting leaves the dialog open; only a remote meeting closes it.
-            if (Utils.ApplicationManager.Default.CurrentMeeting.IsLocal)
+            if (Utils.ApplicationManager.Default.CurrentMeeting?.IsLocal != false)
                 return;
 
             // The property change may arrive off the UI thread, so closing is marshalled through
