@@ -173,8 +173,10 @@ namespace DravoVo
             };
             // CheckPin can rewrite or reject the PIN. A rejected PIN stops the attempt before the
             // toolbar is suppressed.
-            if (!CheckPin(ref connection.PIN))
+            var pin = connection.PIN;
+            if (!CheckPin(ref pin))
                 return;
+            connection.PIN = pin;
 
             // A non-modal window hides the toolbar during the attempt and restores it only on
             // failure. On success a waiting window takes over.
