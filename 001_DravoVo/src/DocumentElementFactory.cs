@@ -333,10 +333,10 @@ namespace DravoVo
 										writer.DirectContent.AddTemplate(page, 0, -1f, 1.0F, 0, 0F, oldFile.GetPageSizeWithRotation(i).Height);
 										break;
 									case 180:
-										writer.DirectContent.AddTemplate(page, 1.0F, 0, 0, -1f, oldFile.GetPageSizeWithRotation(i).Width, oldFile.GetPageSizeWithRotation(i).Height);
+										writer.DirectContent.AddTemplate(page, -1f, 0, 0, -1f, oldFile.GetPageSizeWithRotation(i).Width, oldFile.GetPageSizeWithRotation(i).Height);
 										break;
 									case 270:
-										writer.DirectContent.AddTemplate(page, 0, -1f, 1.0F, 0, 0F, oldFile.GetPageSizeWithRotation(i).Height);
+										writer.DirectContent.AddTemplate(page, 0, 1.0F, -1f, 0, oldFile.GetPageSizeWithRotation(i).Width, 0F);
 										break;
 								}
 								if (image != null)
