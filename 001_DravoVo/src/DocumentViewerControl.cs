@@ -535,17 +535,22 @@ namespace DravoVo
 						int npages = await factory.StartNew(() => DocumentUtils.GetNumberOfPagesInPdf(pdfFile, token));
 						if (token.IsCancellationRequested) return;
 
+						// Position of this document's first page in the shared page list.
+						var firstIndex = pages.Count;
+
 						// Each document reassigns this delegate, so after a multi-document Path
 						// only the last document's pages can be rendered on demand. The delegate
 						// returns null on failure so callers keep an empty URL.
 						generateActionAsync = async (num, cancel) =>
 						{
 							string result = null;
+							if (num < firstIndex)
+								return result;
 							try
 							{
-								// Page files are named one-based: page index 0 is cached as
-								// "page1.png".
-								var fileName = System.IO.Path.Combine(tempFolder, string.Format("page{0}.png", num + 1));
+								// Page files are named one-based: this document's first page is
+								// cached as "page1.png".
+								var fileName = System.IO.Path.Combine(tempFolder, string.Format("page{0}.png", num - firstIndex + 1));
 								if (File.Exists(fileName))
 									result = fileName;
 								else if (ImagesGenerator != null && await ImagesGenerator.GenerateAsync(factory, fileName, null, cancel))
@@ -566,7 +571,10 @@ namespace DravoVo
 							// others stay with a null URL until OnSelectedIndexChanged loads them
 							// around the current page.
 							if (i == 0)
-								url = await generateActionAsync(i, token);
+							{
+								url = await generateActionAsync(firstIndex, token);
+								if (token.IsCancellationRequested) return;
+							}
 
 							pages.Add(new PageUrl(pages.Count, url, Size.Empty));
 						}
@@ -578,6 +586,7 @@ namespace DravoVo
 					// определяем размер страниц
 					var firstPage = pages.FirstOrDefault(s => !string.IsNullOrEmpty(s.Url));
 					var size = await ImageUtils.GetImageSizeFromUriAsync(new Uri(firstPage.Url, UriKind.Absolute), token, true);
+					if (token.IsCancellationRequested) return;
 					for (int i = 0; i < pages.Count; i++)
 					{
 						var p = pages[i];
@@ -655,9 +664,12 @@ namespace DravoVo
 					// The scroller is looked up lazily inside the list's visual tree and
 					// subscribed to only once per template. OnApplyTemplate resets the field to
 					// allow a fresh lookup.
-					scroller = list.FindRecursiveChild<ScrollViewerEx>();
-					scroller.IsDraggingChanged += Scroller_IsDraggingChanged;
-					scroller.ScrollChanged += Scroller_ScrollChanged;
+					scroller = list?.FindRecursiveChild<ScrollViewerEx>();
+					if (scroller != null)
+					{
+						scroller.IsDraggingChanged += Scroller_IsDraggingChanged;
+						scroller.ScrollChanged += Scroller_ScrollChanged;
+					}
 				}
 				return scroller;
 			}
@@ -845,6 +857,8 @@ namespace DravoVo
 			// lastIndex is 0 for lists of one page or none, so the next-page step is skipped when
 			// there is no next page.
 			var lastIndex = (PagesList?.Count > 1) ? PagesList.Count - 1 : 0;
+			if (PagesList == null || index >= PagesList.Count)
+				return;
 
 			// дозагружаем текущую
 			var page = PagesList[index];
