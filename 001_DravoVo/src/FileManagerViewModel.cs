@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
@@ -30,7 +31,7 @@ namespace DravoVo {
         public FileManagerViewModel() {
             context = SynchronizationContext.Current;
             liveCTS = new CancellationTokenSource();
-            watcherPendingItems = new Dictionary<string, CancellationTokenSource>();
+            watcherPendingItems = new ConcurrentDictionary<string, CancellationTokenSource>();
         }
 
         public bool IsBusy {
@@ -377,6 +378,7 @@ namespace DravoVo {
                 // A fresh collection is assigned before any early return, so an unsupported or
                 // missing folder always ends with an empty list.
                 FolderItems = new ObservableCollection<FileManagerItem>();
+                var folderItems = FolderItems;
                 var selectedFolder = SelectedFolder;
                 if (selectedFolder is null) return false;
 
@@ -407,7 +409,7 @@ namespace DravoVo {
                         if (!FileUtils.IsManageablePath(folder)) continue;
                         if (!FileUtils.HasReadPermission(folder)) continue;
                         var newFolder = new FileManagerFolder(folderToken) { FullPath = folder, Selectable = false, Name = Path.GetFileName(folder), Parent = selectedFolder };
-                        context.Post(s => FolderItems.Add(newFolder), null);
+                        context.Post(s => folderItems.Add(newFolder), null);
                     }
 
                     // Files
@@ -423,7 +425,7 @@ namespace DravoVo {
                             if (match.Success) name = match.Groups[1].Value + match.Groups[3].Value;
                         }
                         var newFile = new FileManagerFile(folderToken) { FullPath = file, Name = name };
-                        context.Post(s => FolderItems.Add(newFile), null);
+                        context.Post(s => folderItems.Add(newFile), null);
                     }
 
                     // Posted after all item posts, so handlers see the complete list in post
@@ -474,7 +476,7 @@ namespace DravoVo {
             });
         }
 
-        private Dictionary<string, CancellationTokenSource> watcherPendingItems;
+        private ConcurrentDictionary<string, CancellationTokenSource> watcherPendingItems;
 
         private void OnCreated(object sender, FileSystemEventArgs e) {
             if (!FileUtils.IsManageablePath(e.FullPath)) return;
