@@ -374,6 +374,13 @@ namespace DravoVo
                         switch (type)
                         {
                             case PathType.File:
+                                // A move onto the same file can only change the case of its name.
+                                if (IsPathEquals(path, destPath))
+                                {
+                                    if (!string.Equals(GetAbsolutePath(path), GetAbsolutePath(destPath), StringComparison.Ordinal))
+                                        File.Move(path, destPath);
+                                    return true;
+                                }
                                 // File.Move does not overwrite, so an existing target is removed
                                 // first and its removal is awaited.
                                 if (File.Exists(destPath))
@@ -410,10 +417,11 @@ namespace DravoVo
                                 return true;
                             case PathType.Directory:
                                 // If the target folder exists, the two folders are merged: each
-                                // subfolder and file is moved on its own. The results of these
-                                // child moves are not checked.
+                                // subfolder and file is moved on its own. If any child move
+                                // fails, the source is kept and false is returned.
                                 if (Directory.Exists(destPath))
                                 {
+                                    var allMoved = true;
                                     var folders = Directory.GetDirectories(path);
                                     for(int i = 0; i < folders.Length; i++)
                                     {
@@ -422,7 +430,7 @@ namespace DravoVo
 
                                         var src = folders[i];
                                         var folderName = Path.GetFileName(src);
-                                        TryMove(src, Path.Combine(destPath, folderName), maxWaitForAccess, waitComplete, cancel);
+                                        allMoved &= TryMove(src, Path.Combine(destPath, folderName), maxWaitForAccess, waitComplete, cancel);
                                     }
 
                                     var files = Directory.GetFiles(path);
@@ -434,8 +442,11 @@ namespace DravoVo
                                         var src = files[i];
                                         var filename = Path.GetFileName(src);
                                         var dest = Path.Combine(destPath, filename);
-                                        TryMove(src, dest, maxWaitForAccess, waitComplete, cancel);
+                                        allMoved &= TryMove(src, dest, maxWaitForAccess, waitComplete, cancel);
                                     }
+
+                                    if (!allMoved)
+                                        return false;
 
                                     // The source may already have been taken away by the child
                                     // moves.
@@ -512,6 +523,9 @@ namespace DravoVo
                         switch (type)
                         {
                             case PathType.File:
+                                // A file copied onto itself is already in place.
+                                if (IsPathEquals(path, destPath))
+                                    return true;
                                 if (File.Exists(destPath))
                                 {
                                     File.SetAttributes(destPath, FileAttributes.Normal);
@@ -539,8 +553,9 @@ namespace DravoVo
                                     return true;
 
                                 // FileCanRead needs an exclusive read-write open, so this waits
-                                // until no handle on the copy is left open.
-                                while (!FileCanRead(destPath))
+                                // until no handle on the copy is left open, unless the copy is
+                                // read-only.
+                                while (!FileCanRead(destPath) && (File.GetAttributes(destPath) & FileAttributes.ReadOnly) == 0)
                                 {
                                     if (cancel.IsCancellationRequested)
                                         return false;
@@ -947,7 +962,7 @@ namespace DravoVo
                 }
 
                 var folderPath = Path.GetDirectoryName(filePath);
-                if (!Directory.Exists(folderPath))
+                if (!string.IsNullOrEmpty(folderPath) && !Directory.Exists(folderPath))
                     Directory.CreateDirectory(folderPath);
                 
                 var written = 0;
@@ -984,7 +999,7 @@ namespace DravoVo
                 }
 
                 var folderPath = Path.GetDirectoryName(filePath);
-                if (!Directory.Exists(folderPath))
+                if (!string.IsNullOrEmpty(folderPath) && !Directory.Exists(folderPath))
                     Directory.CreateDirectory(folderPath);
 
                 // Data is appended to an existing file, or a new file is created. Null data
@@ -1276,9 +1291,9 @@ namespace DravoVo
                         .Translate(typeof (NTAccount));
 
                         FileSecurity fileSecurity = File.GetAccessControl(fullPathFileName);
-                        var accRule = new FileSystemAccessRule(identity, FileSystemRights.FullControl, AccessControlType.Allow);
-                        // This gives full control to all local users. An exception is logged, not
-                        // thrown.
+                        var accRule = new FileSystemAccessRule(identity, FileSystemRights.Modify, AccessControlType.Allow);
+                        // This lets all local users read and change the file. An exception is
+                        // logged, not thrown.
                         fileSecurity.AddAccessRule(accRule);
                         File.SetAccessControl(fullPathFileName, fileSecurity);
                     }
