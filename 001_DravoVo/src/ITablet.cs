@@ -4,8 +4,8 @@ using System.Runtime.InteropServices;
 namespace DravoVo
 {
   /// <summary>
-  /// Dummy1 and Dummy2 occupy the first two vtable slots. GetName must stay third and
-  /// GetHardwareCaps fourth.
+  /// Dummy1 and Dummy2 occupy the first two vtable slots. GetName must stay third,
+  /// Dummy3 fourth and GetHardwareCaps fifth.
   /// </summary>
   [ComImport]
   [Guid("1CB2EFC3-ABC7-4172-8FCB-3BC9CB93E29F")]
@@ -17,6 +17,8 @@ namespace DravoVo
     void Dummy2();
 
     void GetName(out IntPtr pname);
+
+    void Dummy3();
 
     void GetHardwareCaps(out uint caps);
   }
