@@ -90,7 +90,7 @@ namespace DravoVo
         /// </summary>
         public static readonly DependencyProperty DecodePixelSizeProperty
             = DependencyProperty.Register("DecodePixelSize", typeof(Size),
-            typeof(ImageEx), new PropertyMetadata(null));
+            typeof(ImageEx), new PropertyMetadata(Size.Empty));
         /// <summary>
         /// Gets if loading is in progress.
         /// </summary>
