@@ -513,9 +513,10 @@ namespace DravoVo
 
         public async Task<InkPage> CloneAsync(string newKey)
         {
-            // The clone's folder is nested inside this page's storage folder. Disposing this page
-            // deletes that folder, and the clone's files with it.
-            var newPage = new InkPage(newKey, Path.Combine(StorageFolder, newKey));
+            // The clone's folder sits beside this page's storage folder, named as pages are
+            // ("Page-" and the key), so disposing this page leaves the clone's files in place.
+            var parentFolder = Path.GetDirectoryName(StorageFolder.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)) ?? StorageFolder;
+            var newPage = new InkPage(newKey, Path.Combine(parentFolder, "Page-" + newKey));
 
             newPage.Size = Size;
             newPage.GridType = GridType;
