@@ -106,9 +106,9 @@ public class InkPagePreview : ObservableObject
 
    public async Task<InkPagePreview> CloneAsync(string newKey)
    {
-      // The new path nests under the current page's folder. For example, "C:\s\Page-1\preview.jpg"
-      // with key "7" gives "C:\s\Page-1\Page-7\preview.jpg".
-      var previewUrl = Path.Combine(Path.GetDirectoryName(PreviewUrl), "Page-" + newKey, "preview.jpg");
+      // The new path sits beside the current page's folder. For example, "C:\s\Page-1\preview.jpg"
+      // with key "7" gives "C:\s\Page-7\preview.jpg".
+      var previewUrl = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(PreviewUrl)), "Page-" + newKey, "preview.jpg");
       var temp = new InkPagePreview(previewUrl)
                  {
                     Key = newKey

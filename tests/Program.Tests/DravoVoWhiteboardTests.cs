@@ -29,7 +29,7 @@ namespace Program.Tests
 
             var clone = await preview.CloneAsync("002");
             Assert.Equal("002", clone.Key);
-            Assert.Equal(Path.Combine(folder, "Page-001", "Page-002", "preview.jpg"), clone.PreviewUrl);
+            Assert.Equal(Path.Combine(folder, "Page-002", "preview.jpg"), clone.PreviewUrl);
             Assert.Equal(new byte[] { 1, 2, 3 }, await clone.GetPreviewDataAsync());
 
             // A new preview of the clone leaves the source's as it was.
