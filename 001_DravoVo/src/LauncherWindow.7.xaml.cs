@@ -696,9 +696,8 @@ namespace DravoVo
 
                 var packageInfo = DravoVoPlugin.Model.Misc.Util.GetMyPackageInfo<DravoVoPlugin.Model.Misc.Util.PackageInstallInformation>();
                 
-                // Reads the version from the AssemblyVersionAttribute constructor argument. If the
-                // attribute is absent, this throws, and the catch below logs the exception.
-                var coreVersion = System.Reflection.Assembly.GetExecutingAssembly().GetCustomAttributesData().Where(p => p.AttributeType == typeof(System.Reflection.AssemblyVersionAttribute)).Select(p => p.ConstructorArguments[0]).ToArray()[0].Value.ToString();
+                // Reads the version from the executing assembly's name.
+                var coreVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
                 // IsUpToDate is only recomputed when package info exists. Otherwise it keeps its
                 // current value, which is then published below.
@@ -707,9 +706,8 @@ namespace DravoVo
                     LastUpdate = packageInfo.LastInstalled;
                     LastVersion = packageInfo.Version;
 
-                    // This is an ordinal string comparison of the two version strings, not a
-                    // numeric comparison.
-                    IsUpToDate = string.Compare(packageInfo.Version, coreVersion, StringComparison.Ordinal) >= 0;
+                    // The two version strings are compared numerically by component.
+                    IsUpToDate = IsVersionAtLeast(packageInfo.Version, coreVersion);
                 }
 
                 ApplicationManager.Default.ApplicationUpToDate = IsUpToDate;
@@ -724,6 +722,13 @@ namespace DravoVo
 
             // Runs whether or not the version lookup above succeeded.
             OnLoaded();
+        }
+
+        private static bool IsVersionAtLeast(string version, string minimum)
+        {
+            if (!Version.TryParse(version, out var v) || !Version.TryParse(minimum, out var m))
+                return string.Compare(version, minimum, StringComparison.Ordinal) >= 0;
+            return new Version(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0)) >= new Version(m.Major, m.Minor, Math.Max(m.Build, 0), Math.Max(m.Revision, 0));
         }
 
         #endregion
@@ -789,7 +794,7 @@ namespace DravoVo
             // On every page but the last, the range ends three slots early. Example: page 1 covers
             // 14–24, but as the last page it covers 14–27.
             int positionMax = CurrentPage == MaxPage ? ((int)CurrentPage + 1) * 14 - 1 : ((int)CurrentPage + 1) * 14 - 4;
-            return CurrentTabItems.FirstOrDefault(item => item.Position >= positionMin && item.Position <= positionMax);
+            return CurrentTabItems.FirstOrDefault(item => item.Position == position && item.Position >= positionMin && item.Position <= positionMax);
         }
         #endregion
         #region TilePosition stuff
@@ -803,6 +808,7 @@ namespace DravoVo
             if (MainGrid.Dispatcher.CheckAccess())
             {
                 var tile = default(LauncherItem);
+                var movedTiles = new List<LauncherItem>();
                 // Walks forward from the insert position, shifting each occupied slot by one. It
                 // stops at the first empty slot or at the next page boundary, a multiple of 14.
                 // Items in ignoreItems are stepped over but not moved.
@@ -811,7 +817,10 @@ namespace DravoVo
                     tile = CurrentTabItems.ToArray().FirstOrDefault(item => item.Position == position);
                     position++;
                     if (tile != null && !ignoreItems.Contains(tile))
+                    {
                         tile.Position++;
+                        movedTiles.Add(tile);
+                    }
                 }
                 while (tile != null && position % 14 != 0);
                 // A tile still found when the loop ends means the page had no free slot. In that
@@ -824,11 +833,9 @@ namespace DravoVo
                         ((ShowWarningDelegate)Application.Current.TryFindResource("ShowWarning"))($"{SLanguageManager.Default("No space left on this page!")}", (ImageSource)TryFindResource("Launcher_Warning_Icon"));
                     else
                         MessageBox.Show("No space left on this page!\nPlease delete an item on this page.");
-                    // Rolls back by decrementing every tile beyond the final probe position, then
-                    // the last tile found.
-                    for (LauncherItem tile2 = CurrentTabItems.ToArray().FirstOrDefault(si => si.Position > position); tile2 != null; tile2 = CurrentTabItems.ToArray().FirstOrDefault(si => si.Position > position))
-                        tile2.Position--;
-                    tile.Position--;
+                    // Rolls back by decrementing every tile that was moved above.
+                    foreach (var movedTile in movedTiles)
+                        movedTile.Position--;
                 }
             }
             else
@@ -1058,9 +1065,9 @@ namespace DravoVo
             // Hit testing is off while columns and borders are rebuilt.
             PagesContainer.IsHitTestVisible = false;
             // There are 14 positions per page, and the highest position decides the page count.
-            // Example: a highest position of 20 gives Ceiling(1.43) − 1 = 1, that is pages 0 and
-            // 1. A highest position of 14 gives 0.
-            MaxPage = CurrentTabItems.Count == 0 ? 0 : Math.Ceiling(CurrentTabItems.Max(item => item.Position) / 14d) - 1;
+            // Example: a highest position of 20 gives Floor(1.43) = 1, that is pages 0 and
+            // 1. A highest position of 14 gives 1.
+            MaxPage = CurrentTabItems.Count == 0 ? 0 : Math.Floor(CurrentTabItems.Max(item => item.Position) / 14d);
             // One star-width column and one background border are added per page, so the pages
             // share the container width equally.
             for (int i = 0; i <= MaxPage; i++)
