@@ -63,7 +63,7 @@ namespace DravoVo
             inputDown = e =>
             {
                 var pagePos = e.GetPosition(this);
-                if (e.IsOverElement(this.PagesContainer))
+                if (e.IsOverElement(this.PagesContainer) && e.IsOverElement(element))
                 {
                     var p = e.GetPosition(this.PagesContainer);
 
@@ -165,6 +165,16 @@ namespace DravoVo
                             // The real tile stays hidden while the copy slides over it.
                             element.Opacity = 0;
                             dragElement.OffsetTo(bounds.X, bounds.Y, 0.3, AnimationTransitions.SineEaseOut);
+
+                            // Once the slide ends the copy is dropped and the real tile shown again.
+                            var copy = dragElement;
+                            var tile = element;
+                            dragElement = null;
+                            Task.Delay(TimeSpan.FromSeconds(0.3)).ContinueWith(_ =>
+                            {
+                                this.MQuerysContainer.Children.Remove(copy);
+                                tile.Opacity = 1;
+                            }, TaskScheduler.FromCurrentSynchronizationContext());
                         }
                         else
                         {
@@ -177,6 +187,11 @@ namespace DravoVo
                     }
 
                     this.ResetMaxPage();
+                }
+                else if (dragElement != null)
+                {
+                    this.MQuerysContainer.Children.Remove(dragElement);
+                    dragElement = null;
                 }
             };
 
