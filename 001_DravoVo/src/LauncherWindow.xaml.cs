@@ -384,9 +384,11 @@ namespace DravoVo
 								break;
 							case TaskbarPosition.Top:
 								y += (screen.Bounds.Height - screen.WorkingArea.Height);
+								height -= (screen.Bounds.Height - screen.WorkingArea.Height);
 								break;
 							case TaskbarPosition.Left:
 								x += (screen.Bounds.Width - screen.WorkingArea.Width);
+								width -= (screen.Bounds.Width - screen.WorkingArea.Width);
 								break;
 							case TaskbarPosition.Right:
 								// Trims the width only when the area is exactly the primary
