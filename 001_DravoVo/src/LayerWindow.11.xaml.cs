@@ -53,7 +53,8 @@ namespace DravoVo
             }
             else
             {
-                UtilsMessage.Notice(DravoVo.Data.Instance.CurrentNetwork.Id, "There is no recap for this meeting");
+                if (DravoVo.Data.Instance.CurrentNetwork != null)
+                    UtilsMessage.Notice(DravoVo.Data.Instance.CurrentNetwork.Id, "There is no recap for this meeting");
             }
         }
 
@@ -144,10 +145,10 @@ namespace DravoVo
                             this.App.SetWindowRegular(App.Current.Host.Window.Handle);
                             if (result == false)
                                 return;
-
-                            Bitmap img = new Bitmap(filepath);
-                            await this.AttachFilesAsync(new List<DravoVo.Models.FileItem>() { new DravoVo.Models.FileItem(filename, img) });
                         }
+
+                        Bitmap img = new Bitmap(filepath);
+                        await this.AttachFilesAsync(new List<DravoVo.Models.FileItem>() { new DravoVo.Models.FileItem(filename, img) });
                     }
                 }
                 catch (Exception ex)
@@ -303,9 +304,6 @@ namespace DravoVo
                     List<System.Windows.Media.Imaging.BitmapImage> strokesImages = await this.GetBitampsOfInkCanvasAsync(this.DrawingSurface, true);
                     string jsonResult = await HandwritingAnalysisAsync.AnalyzeStrokes(strokesImages);
 
-                    // Clear detected shapes container
-                    DrawingSurface.Strokes = new StrokeCollection();
-
                     if (jsonResult.IsEmpty()) return;
 
                     List<InkRecognitionRoot> recognitionElement = JsonConvert.DeserializeObject<List<InkRecognitionRoot>>(jsonResult);
@@ -359,6 +357,8 @@ namespace DravoVo
                     {
                         App.Current.Dispatcher.Invoke(() =>
                         {
+                            // Clear detected shapes container
+                            DrawingSurface.Strokes = new StrokeCollection();
 #if (DEBUG)
                             DrawingSurface.Strokes = recognizedStrokes;
 #else
