@@ -28,6 +28,7 @@ namespace DravoVo {
 				bool isZooming = false;
 				bool isRotating = false;
 				EventHandler<ManipulationStartingEventArgs> startingHandler = (s, ex) => {
+					container = element;
 					beforeStarting?.Invoke();
 				};
 				EventHandler<ManipulationDeltaEventArgs> deltaHandler = (s, ex) => {
