@@ -69,7 +69,7 @@ namespace DravoVo
             {
                 try
                 {
-                    var manager = new InkPageManager(null);
+                    var manager = this.Container;
 
                     var pageElement = new InkPageElement(pageKey, Key);
                     pageElement.pageData = data;
