@@ -89,7 +89,8 @@ namespace DravoVo
 					InkPagePreview pagePreview = previewWhiteboardList.FirstOrDefault(preview => preview.Key == page.Key);
 					Size thumbnailSize = ImageUtils.TransformSize(inkPage.Size, previewSize, false);
 					BitmapSource blankImage = ImageUtils.CreateBitmap((int)thumbnailSize.Width, (int)thumbnailSize.Height, Colors.White);
-					await pagePreview.SetImageAsync(ImageUtils.BitmapSourceToByte(blankImage));
+					if (pagePreview != null)
+						await pagePreview.SetImageAsync(ImageUtils.BitmapSourceToByte(blankImage));
 				}
 
 				// The selected page is visited first so its preview, background and element loads
@@ -214,7 +215,7 @@ namespace DravoVo
 					// stopping when the outer token is cancelled.
 					CancellationTokenSource backgroundCTS = new CancellationTokenSource();
 					CancellationToken backgroundCancel = backgroundCTS.Token;
-					cancel.Register(() => backgroundCTS.Cancel());
+					CancellationTokenRegistration backgroundRegistration = cancel.Register(() => backgroundCTS.Cancel());
 
 					// While the queue runs, switching pages moves that page's pending actions to
 					// the front. The handler is detached on completion or on cancellation.
@@ -226,6 +227,7 @@ namespace DravoVo
 					onComplete = () =>
 					{
 						CurrentWhiteboardPageKeyChanged -= currentPageChanged;
+						backgroundRegistration.Dispose();
 						backgroundCTS.Dispose();
 					};
 
