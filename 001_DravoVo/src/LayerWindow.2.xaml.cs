@@ -102,11 +102,11 @@ namespace DravoVo
       {
         // Keys are sorted with the default string comparer, and the last one becomes the current
         // page.
-        keys = inkPagesState.Keys?.Where(k => k.StartsWith("Whiteboard_")).OrderBy(k => k);
+        keys = inkPagesState.Keys?.Where(k => k.StartsWith("inkWhite§")).OrderBy(k => k);
       }
 
       // When no whiteboard keys are stored, a freshly generated page name is used instead.
-      this.CurrentWhiteboardPageKey = keys != null && keys.Count() > 0 ? keys.LastOrDefault().Substring(9) : this.GenerateNewWhitePageName();
+      this.CurrentWhiteboardPageKey = keys != null && keys.Count() > 0 ? keys.LastOrDefault().Substring("inkWhite§".Length) : this.GenerateNewWhitePageName();
 
       // This is set before InitializeComponent and before the window is shown, because WPF rejects
       // changes to AllowsTransparency once the window is displayed.
