@@ -66,7 +66,7 @@ namespace DravoVo
 
                 // Ink pages are stored under the part of the page key after "§". Any stored key
                 // that no longer matches a server page has its page unhooked and disposed.
-                if (!itemPages.Any(page => page.Key == key.RightToFirst("§")))
+                if (!itemPages.Any(page => page.Key.RightToFirst("§") == key))
                 {
                     // TryRemove makes sure a page is unhooked and disposed only once, even if
                     // another thread removed it first.
