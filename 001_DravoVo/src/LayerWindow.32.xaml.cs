@@ -89,8 +89,10 @@ namespace DravoVo
 
 				string key = null;
 
+				int remaining = previewWhiteboardList.Count;
+
 				// loop backwards through previews starting before the selected index, wrapping around, and find the first non-empty page
-				while (true)
+				while (remaining-- > 0)
 				{
 					// Wraps below zero to the end. For example, with 5 previews and the first one
 					// clicked, index -1 becomes 4.
@@ -103,6 +105,8 @@ namespace DravoVo
 
 					index--;
 				}
+
+				if (string.IsNullOrEmpty(key)) return;
 
 				// Not awaited, so the finally re-enables the button before the page has loaded.
 				OpenPageAsync(key, true).Forget(true);
@@ -135,8 +139,10 @@ namespace DravoVo
 
 				index++;
 
+				int remaining = previewWhiteboardList.Count;
+
 				// loop through previews starting from the index + 1, wrapping around, and find the first non-empty page
-				while (true)
+				while (remaining-- > 0)
 				{
 					// Wraps past the end to the start. For example, with 5 previews and the last
 					// one clicked, index 5 becomes 0.
