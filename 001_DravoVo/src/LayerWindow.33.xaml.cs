@@ -58,7 +58,10 @@ namespace DravoVo
 				await Task.Delay(500);
 
 				if (this.isClosing)
+				{
+					button.IsHitTestVisible = true;
 					return;
+				}
 
 				var position = MathExtensions.Center(button.GetBounds(this.mainGrid));
 
@@ -70,7 +73,7 @@ namespace DravoVo
 
 				this.menuPages.IsVisibleChanged += visibilityChanged;
 				// Detaches on the first hide, so each opening adds exactly one handler. The button
-				// is re-enabled only on failure here.
+				// is re-enabled once the menu hides.
 				void visibilityChanged(object sx, DependencyPropertyChangedEventArgs ex)
 				{
 					if (this.menuPages.IsVisible == true)
@@ -78,6 +81,7 @@ namespace DravoVo
 
 					this.listPages.SelectedIndex = -1;
 					this.menuPages.IsVisibleChanged -= visibilityChanged;
+					button.IsHitTestVisible = true;
 
 					this.MakePreviewPageVisible(this.CurrentWhiteboardPageKey);
 				}
