@@ -136,7 +136,7 @@ namespace DravoVo
             {
                 fe.IsHitTestVisible = false;
 
-                if (CheckCanAddNewElementToCurrentPage() != CheckCanAddNewBrowserToCurrentPage())
+                if (CheckCanAddNewElementToCurrentPage() && CheckCanAddNewBrowserToCurrentPage())
                 {
                     while (this.isClosing)
                     {
