@@ -161,7 +161,10 @@ namespace DravoVo
 				System.Drawing.Bitmap bmp;
 				using (var memoryStream = new MemoryStream(this.GetCurrentPreviewData()))
 				{
-					bmp = new System.Drawing.Bitmap(memoryStream);
+					using (var source = new System.Drawing.Bitmap(memoryStream))
+					{
+						bmp = new System.Drawing.Bitmap(source);
+					}
 				}
 				(App.Current as App)?.PrintBitmap(bmp);
 			}
