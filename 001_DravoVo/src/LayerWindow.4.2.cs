@@ -25,12 +25,14 @@ namespace DravoVo
     public partial class LayerWindow : BaseWindow
     {
         CancellationTokenSource backgroundCTS = null;
+        volatile bool backgroundStopped;
 
         /// <summary>
         /// Safe to call repeatedly, because the field is nulled after disposal.
         /// </summary>
         public void StopBackgroundActions()
         {
+            backgroundStopped = true;
             backgroundCTS?.TryCancel();
             backgroundCTS?.Dispose();
             backgroundCTS = null;
@@ -38,6 +40,7 @@ namespace DravoVo
 
         public void StartBackgroundActions()
         {
+            backgroundStopped = false;
             // Any page change cancels the running batch. onComplete then requeues whatever
             // remains.
             currentPageChanged = (sx, ex) =>
@@ -50,12 +53,12 @@ namespace DravoVo
 
             CancellationToken backgroundCancel = default(CancellationToken);
             Action onComplete = null;
-            // Runs after each pass. While the window is not cancelled and work remains, the queue
-            // is re-sorted by ascending Priority and restarted with a fresh token. When it
-            // empties, the page handler is detached.
+            // Runs after each pass. While the window is not cancelled, the actions are not stopped
+            // and work remains, the queue is re-sorted by ascending Priority and restarted with a
+            // fresh token. Otherwise the page handler is detached.
             onComplete = () =>
             {
-                if (!cancel.IsCancellationRequested && backgroundActions.Count > 0)
+                if (!cancel.IsCancellationRequested && !backgroundStopped && backgroundActions.Count > 0)
                 {
                     var list = backgroundActions.ToList();
                     backgroundActions.Clear();
