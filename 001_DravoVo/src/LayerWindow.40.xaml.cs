@@ -43,9 +43,9 @@ namespace DravoVo
 
 					ManipulationUtils.ApplyManipulationData(frameContent, imageResult.Decompose2D(), 0.6, null, null);
 
-					// After alignment the stored angle is set to -90, so a second click rotates by
-					// +90 from there.
-					resizeItem.Angle = -90;
+					// After alignment the stored angle is set to 0, so a second click leaves the
+					// frame upright.
+					resizeItem.Angle = 0;
 				}
 			}
 			catch { }
