@@ -70,6 +70,7 @@ namespace DravoVo
 
 					Action close = () =>
 					{
+						this.PreviewTouchDown -= previewTouchDown;
 						previewTouchDown = null;
 						loaded = null;
 						if (!listPages.IsKeyboardFocusWithin)
