@@ -78,7 +78,7 @@ namespace DravoVo
         {
             try
             {
-                var currentFolder = Path.Combine(rootFolder, "Whiteboard");
+                var currentFolder = Path.Combine(rootFolder, "Screenshots");
                 var files = Directory.EnumerateFiles(currentFolder).ToList();
                 foreach (var filePath in files)
                 {
