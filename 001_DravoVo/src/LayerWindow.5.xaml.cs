@@ -395,9 +395,8 @@ namespace DravoVo
             // Reports true when more than one ink page state lives under this meeting's folder, or
             // the only state holds data. Otherwise the answer comes from whether the documents
             // folder has any file at any depth. If meeting is null, meetingFolder is null and the
-            // fallback reads meeting.DocumentsFolder, so callers must pass a meeting unless ink
-            // states match.
-            return new Tuple<bool, List<InkPage>>((states == null || states.Count <= 1 && states.FirstOrDefault()?.GetHasData() != true) ? Directory.Exists(meeting.DocumentsFolder) ? Directory.EnumerateFiles(meeting.DocumentsFolder, "*.*", SearchOption.AllDirectories).Any() : false : true, states);
+            // fallback reports false.
+            return new Tuple<bool, List<InkPage>>((states == null || states.Count <= 1 && states.FirstOrDefault()?.GetHasData() != true) ? Directory.Exists(meeting?.DocumentsFolder) ? Directory.EnumerateFiles(meeting.DocumentsFolder, "*.*", SearchOption.AllDirectories).Any() : false : true, states);
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
