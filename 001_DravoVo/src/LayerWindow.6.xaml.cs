@@ -280,12 +280,13 @@ namespace DravoVo
 
 #if OTHER_VERSION // the SMART receivers' API (APIClient, RetrieveSessionId, SMARTMeetingReceiverSSIM) exists nowhere (README)
             var rs = await ServerMeetingManager.Default.APIClient.UpdateSMARTMeetingReceiversSSID(await App.Current.RetrieveSessionId());
-            // If the request fails, an empty string is encoded instead. Find returns null when no
-            // receiver has a DesktopID.
-            string qrResult = rs.IsOK ? Response<List<SMARTMeetingReceiverSSIM>>.Decode(rs.Message, out var id).Find(itemId => itemId.DesktopID != null).ItemSSID : string.Empty;
+            // If the request fails or no receiver has a DesktopID, the result is empty and no code
+            // is drawn, since the writer refuses empty text.
+            string qrResult = rs.IsOK ? Response<List<SMARTMeetingReceiverSSIM>>.Decode(rs.Message, out var id).Find(itemId => itemId.DesktopID != null)?.ItemSSID ?? string.Empty : string.Empty;
 #else
             string qrResult = string.Empty;
 #endif
+            if (qrResult.Length == 0) { QRCodeImage.Source = null; return; }
             var bitmap = writer.Write(qrResult);
             using (var memory = new System.IO.MemoryStream())
             {
