@@ -144,8 +144,8 @@ namespace DravoVo
                 InkCanvasEx selectedLBCanvas = selectedLBItem?.FindRecursiveChild<InkCanvasEx>(c => (c.DataContext as InkPageElement) != null, 1000, false);
 
                 // In pens-only mode, touch never draws; it only clears or keeps the selection.
-                // pointerDevice is dereferenced here without a null check, unlike below.
-                if (pointerDevice.PointerType == PointerType.Touch)
+                // A device that is not a pointer device is not treated as touch here.
+                if (pointerDevice?.PointerType == PointerType.Touch)
                 {
                     if (!fullScreenOverlay.IsVisible && selectedLBCanvas == null)
                     {
