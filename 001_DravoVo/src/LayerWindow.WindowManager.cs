@@ -46,9 +46,10 @@ namespace DravoVo
                 if (currProcessID == process)
                     continue;
 
-                // Throws if the process has exited between enumeration and this call; nothing here
-                // catches it.
-                var skype = Process.GetProcessById((int)process);
+                // A process that has exited between enumeration and this call is skipped.
+                Process skype;
+                try { skype = Process.GetProcessById((int)process); }
+                catch (ArgumentException) { continue; }
 
                 // Get the title & path of the window
                 string windowTitle = SystemUtils.GetWindowText(handleWindow);
@@ -82,9 +83,9 @@ namespace DravoVo
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void ApplyDefaultDrawingAttributes(System.Windows.Ink.Stroke str)
         {
-            // Shares the canvas's default attributes object rather than a copy, so later size
-            // changes to the defaults also reach this stroke.
-            str.DrawingAttributes = inkCanvas.DefaultDrawingAttributes;
+            // Takes a copy of the canvas's default attributes, so later size changes to the
+            // defaults do not reach this stroke.
+            str.DrawingAttributes = inkCanvas.DefaultDrawingAttributes.Clone();
         }
         #endregion
 
