@@ -355,7 +355,10 @@ namespace DravoVo
                 listBoxItem.Tag = specialFilesData;
                 // The list item template must contain a Thumb. Its DragCompleted is used to pick
                 // up moves of the item.
-                listBoxItem.FindFirstChild<Thumb>()!.DragCompleted += Thumb_DragCompleted;
+                listBoxItem.ApplyTemplate();
+                Thumb? thumb = listBoxItem.FindFirstChild<Thumb>();
+                if (thumb != null)
+                    thumb.DragCompleted += Thumb_DragCompleted;
                 ListBox?.Items.Add(listBoxItem);
                 element.AttachElementFromItemSource(drawContainer);
                 await element.WaitElementAvailableAsync();
@@ -409,7 +412,10 @@ namespace DravoVo
                 // For files, the list item's Tag holds the path. Other overloads store their
                 // source object there.
                 listBoxItem.Tag = filePath;
-                listBoxItem.FindFirstChild<Thumb>()!.DragCompleted += Thumb_DragCompleted;
+                listBoxItem.ApplyTemplate();
+                Thumb? thumb = listBoxItem.FindFirstChild<Thumb>();
+                if (thumb != null)
+                    thumb.DragCompleted += Thumb_DragCompleted;
                 ListBox?.Items.Add(listBoxItem);
                 element.AttachElementFromItemSource(drawContainer);
                 await element.WaitElementAvailableAsync();
@@ -453,7 +459,10 @@ namespace DravoVo
                 listBoxItem.Style = (Style)TryFindResource("ListBoxItemFullStyle");
                 listBoxItem.Content = element;
                 listBoxItem.Tag = webResult;
-                listBoxItem.FindFirstChild<Thumb>()!.DragCompleted += Thumb_DragCompleted;
+                listBoxItem.ApplyTemplate();
+                Thumb? thumb = listBoxItem.FindFirstChild<Thumb>();
+                if (thumb != null)
+                    thumb.DragCompleted += Thumb_DragCompleted;
                 ListBox?.Items.Add(listBoxItem);
                 element.AttachElementFromItemSource(drawContainer);
                 await element.WaitElementAvailableAsync();
@@ -497,7 +506,10 @@ namespace DravoVo
                 listBoxItem.Style = (Style)TryFindResource("ListBoxItemFullStyle");
                 listBoxItem.Content = element;
                 listBoxItem.Tag = adManagerItem;
-                listBoxItem.FindFirstChild<Thumb>()!.DragCompleted += Thumb_DragCompleted;
+                listBoxItem.ApplyTemplate();
+                Thumb? thumb = listBoxItem.FindFirstChild<Thumb>();
+                if (thumb != null)
+                    thumb.DragCompleted += Thumb_DragCompleted;
                 ListBox?.Items.Add(listBoxItem);
                 element.AttachElementFromItemSource(drawContainer);
                 await element.WaitElementAvailableAsync();
