@@ -219,7 +219,7 @@ namespace DravoVo
                 // path sent to the meeting is the saved copy.
                 refImage.FilePath = await App.SaveBackground(refImage.FilePath);
 
-                if (ApplicationManager.Default is Meeting meeting) meeting.RaiseBackgroundImage(refImage.FilePath, meeting.CurrentWhiteboardPage.PageId);
+                if (ApplicationManager.Default is Meeting meeting) meeting.RaiseBackgroundImage(refImage.FilePath, inkPage.PageId);
 
                 backgroundBehaviors.ApplyImage(true, DravoVo.BackgroundBehaviors.ImageApplyType.CURRENT);
                 updateSvgs();
