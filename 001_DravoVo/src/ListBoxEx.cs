@@ -304,7 +304,7 @@ namespace DravoVo
 						// In the base Single mode a tap always selects the item; in Multiple mode
 						// it toggles the selection.
 						item.IsSelected = base.SelectionMode == System.Windows.Controls.SelectionMode.Single || !item.IsSelected;
-						item.RaiseEvent(new ParamRoutedEventArgs<object>(e.Parameter, ItemTapEvent));
+						item.RaiseEvent(new TapItemEventArgs(item, window.TranslatePoint(windowPoint, item), e.RoutedEvent, tap.OriginalSource) { RoutedEvent = ItemTapEvent });
 						this.itemTap?.Invoke(this, new TapItemEventArgs(item, window.TranslatePoint(windowPoint, item), e.RoutedEvent, tap.OriginalSource));
 					}
 				}
@@ -591,10 +591,11 @@ namespace DravoVo
 				// The detach handler is stored under "DragOutManipulators" so that
 				// RemoveDragOutManipulations can undo whichever stage was reached, registered or
 				// only waiting for Loaded.
-				Utils.Extensions.AddOrUpdate<string, object>(storage, "DragOutManipulators", unregisterEvents, null);
+				Utils.Extensions.AddOrUpdate<string, object>(storage, "DragOutManipulators", new RoutedEventHandler((us, ue) => { this.Loaded -= registerEvents; detachEvents(us, ue); }), null);
 			};
 			if (this.IsLoaded)
 			{
+				this.InsertRouteEventHandler("Loaded", registerEvents, 0);
 				registerEvents(this, null);
 				return;
 			}
