@@ -45,7 +45,7 @@ namespace DravoVo
                 }
                 var min = new Size(20, 20);
                 // The upper limit is the element's size fitted into 1920 by 1920.
-                var max = ImageUtils.TransformSize(inkPageElement.Size, new Size(1920, 1920), true);
+                var max = ImageUtils.TransformSize(size, new Size(1920, 1920), true);
 
                 // Content
                 content = new MarkerControl()
