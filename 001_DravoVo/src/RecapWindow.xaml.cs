@@ -31,9 +31,10 @@ namespace DravoVo
                 TimeoutSeconds.Text = string.Format(LanguageDictionary.Default.GetValue("RecapDeleteCountdown"),
                     seconds.ToString());
 
-                // The timer is never stopped here; closing relies on TryClose ending the window.
+                // The timer is stopped here before the window is closed.
                 if (seconds <= 0)
                 {
+                    dt.Stop();
                     // Close Recap Wnd
                     this.TryClose();
                 }
