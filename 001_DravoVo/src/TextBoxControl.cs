@@ -219,6 +219,17 @@ namespace DravoVo
             isClosing = false;
             TextSize = textbox.RenderSize;
 
+            // Handlers detached in Control_Unloaded are attached again here, removed first so
+            // each stays attached once.
+            textbox.SizeChanged -= new SizeChangedEventHandler(this.TextBox_SizeChanged);
+            textbox.SizeChanged += new SizeChangedEventHandler(this.TextBox_SizeChanged);
+            textbox.LostFocus -= new RoutedEventHandler(this.InternalStopRecognition);
+            textbox.LostFocus += new RoutedEventHandler(this.InternalStopRecognition);
+            textbox.PreviewKeyDown -= new KeyEventHandler(this.InternalStopRecognition);
+            textbox.PreviewKeyDown += new KeyEventHandler(this.InternalStopRecognition);
+            textbox.PreviewTextInput -= new TextCompositionEventHandler(this.InternalStopRecognition);
+            textbox.PreviewTextInput += new TextCompositionEventHandler(this.InternalStopRecognition);
+
 
             SetEditable(Editable);
 
