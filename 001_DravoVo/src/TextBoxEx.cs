@@ -335,7 +335,7 @@ namespace DravoVo
 
         private void Validate()
         {
-            IsValid = IsTextValid(Text);
+            IsValid = IsTextValid(TextBoxMode == TextBoxMode.Password ? (Password ?? string.Empty) : Text);
         }
 
         private void Control_GotFocus(object sender, RoutedEventArgs e)
@@ -468,7 +468,8 @@ namespace DravoVo
                 // Space is handled here because in password mode it is added to the hidden
                 // Password rather than typed into Text.
                 case Key.Space:
-                    AddToSecureString(" ");
+                    if ((MaxLength <= 0 || LengthOfModifiedText(" ", true) <= MaxLength) && IsTextValid(" "))
+                        AddToSecureString(" ");
                     e.Handled = true;
                     break;
                 case Key.Delete:
