@@ -229,7 +229,7 @@ namespace DravoVo
         /// cancelled; the recognizer and synthesizer are created and disposed on this thread only,
         /// so their lifetime ends when the wait below returns.
         /// </summary>
-        private async void SpeechThread(object param)
+        private void SpeechThread(object param)
         {
             CancellationToken token = (CancellationToken)param;
 
@@ -379,10 +379,10 @@ namespace DravoVo
 
                     // Starting the session holds speechLock so a concurrent DisposeSpeech cannot
                     // cancel and join the thread halfway through StartAsync.
-                    await speechLock.WaitAsync(token);
+                    speechLock.WaitAsync(token).GetAwaiter().GetResult();
                     try
                     {
-                        await session.StartAsync();
+                        session.StartAsync().AsTask().GetAwaiter().GetResult();
                     }
                     finally
                     {
