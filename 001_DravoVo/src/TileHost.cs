@@ -70,7 +70,13 @@ namespace DravoVo
         {
             // A fresh visual replaces the old one even when Source is null, which leaves an empty
             // child in place of the old image.
+            if (_visual != null)
+            {
+                RemoveVisualChild(_visual);
+            }
+
             _visual = new DrawingVisual();
+            AddVisualChild(_visual);
 
             if (Source == null)
             {
