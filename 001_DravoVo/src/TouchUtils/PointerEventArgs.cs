@@ -67,7 +67,7 @@ namespace DravoVo.TouchUtils
         /// <summary>
         /// Returns the time this event occurred.
         /// </summary>
-        public DateTime Time => new DateTime((long)PointerInfo.Time);
+        public DateTime Time => DateTime.Now - TimeSpan.FromMilliseconds(unchecked((uint)Environment.TickCount - (uint)PointerInfo.Time));
 
         /// <summary>
         /// Returns the unique identifier for the pointer contact.
