@@ -9,7 +9,11 @@ namespace DravoVo {
     using Microsoft.Win32;
 
     public class UserIcon : Control {
-        public static readonly DependencyProperty UserNameProperty = DependencyProperty.Register("UserName", typeof(string), typeof(UserIcon), new PropertyMetadata( null ));
+        public static readonly DependencyProperty UserNameProperty = DependencyProperty.Register("UserName", typeof(string), typeof(UserIcon), new PropertyMetadata( null, OnUserNameChanged ));
+
+        private static void OnUserNameChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) {
+            ((UserIcon)d).Control_Load(d, EventArgs.Empty);
+        }
 
         public string UserName {
             get => (string)GetValue(UserNameProperty);
