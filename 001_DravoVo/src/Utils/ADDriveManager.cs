@@ -314,7 +314,7 @@ namespace DravoVo.Utils
 
                     // The conflict behaviour "replace" overwrites an existing item with the same
                     // name in the target location.
-                    var content = new StringContent("{\"item\":{\"@microsoft.graph.conflictBehavior\":\"replace\"},\"deferCommit\": false};", Encoding.UTF8, "application/json");
+                    var content = new StringContent("{\"item\":{\"@microsoft.graph.conflictBehavior\":\"replace\"},\"deferCommit\": false}", Encoding.UTF8, "application/json");
 
                     string urlPath = null;
                     ADManagerDrive drive = selectedItem as ADManagerDrive;
@@ -352,11 +352,11 @@ namespace DravoVo.Utils
                 using (var stream = File.OpenRead(filePath))
                 {
                     long startPos = 0;
-                    // Each PUT carries at most 3145728 bytes (3 × 1024 × 1024). For a 7340032-byte
-                    // file the ranges are 0-3145727, 3145728-6291455 and 6291456-7340031, each
+                    // Each PUT carries at most 3276800 bytes (10 × 320 × 1024). For a 7340032-byte
+                    // file the ranges are 0-3276799, 3276800-6553599 and 6553600-7340031, each
                     // with a total of 7340032.
                     long totalSize = stream.Length;
-                    int length = 3145728;
+                    int length = 3276800;
 
                     while (true)
                     {
@@ -372,7 +372,6 @@ namespace DravoVo.Utils
 
                         using (var client = new HttpClient(headers))
                         {
-                            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", lastAuthResult.AccessToken);
 
                             // The range end is inclusive, hence the minus one. A last fragment
                             // shorter than the chunk size still yields a range ending at totalSize
@@ -580,7 +579,13 @@ namespace DravoVo.Utils
 
             var resp = await GetHttpResponseAsync(url, accessToken, cancel);
 
-            var children = JObject.Parse(resp).SelectToken("value");
+            var page = JObject.Parse(resp);
+            var children = page.SelectToken("value").ToList();
+            while (page["@odata.nextLink"] != null)
+            {
+                page = JObject.Parse(await GetHttpResponseAsync(page["@odata.nextLink"].ToString(), accessToken, cancel));
+                children.AddRange(page.SelectToken("value"));
+            }
             var folders = new List<ADManagerFolder>();
             var files = new List<ADManagerFile>();
 
@@ -623,7 +628,13 @@ namespace DravoVo.Utils
 
             var resp = await GetHttpResponseAsync(url, accessToken, cancel);
 
-            var children = (JObject.Parse(resp as string)).SelectToken("value");
+            var page = JObject.Parse(resp as string);
+            var children = page.SelectToken("value").ToList();
+            while (page["@odata.nextLink"] != null)
+            {
+                page = JObject.Parse(await GetHttpResponseAsync(page["@odata.nextLink"].ToString(), accessToken, cancel));
+                children.AddRange(page.SelectToken("value"));
+            }
 
             var folders = new List<ADManagerFolder>();
             var files = new List<ADManagerFile>();
