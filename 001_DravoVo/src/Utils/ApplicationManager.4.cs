@@ -120,9 +120,12 @@ namespace DravoVo.Utils
 						customShellStateChange.ContinueWith((task) =>
 						{
 							// If the shell change reports failure, the field goes back to the old
-							// value. This happens on a background task and raises no change
-							// notification, so bound views keep showing the new value.
-							if (task.Result == false) _KioskMode = oldValue;
+							// value and a change notification is raised for it.
+							if (task.Result == false)
+							{
+								_KioskMode = oldValue;
+								OnPropertyChanged("KioskMode");
+							}
 						});
 					}
 				}
