@@ -76,9 +76,15 @@ namespace DravoVo.Utils
                 // and reports false.
                 this._task = this._execute(parameter);
                 this.RaiseCanExecuteChanged();
-                await _task;
-                // Runs after the task ends so bound controls re-enable; if the task faults, the
-                // await throws first and this is skipped.
+                try
+                {
+                    await _task;
+                }
+                catch (Exception)
+                {
+                    // A faulted task ends here so it cannot escape this async void method.
+                }
+                // Runs after the task ends so bound controls re-enable, whether it succeeded or faulted.
                 this.RaiseCanExecuteChanged();
         }
     }
