@@ -53,7 +53,7 @@ namespace DravoVo.Utils
                     aimportantObject = AssociatedObject;
                 var target = aimportantObject as DependencyObject;
 
-                Type targetType = target.GetType();
+                Type targetType = aimportantObject.GetType();
                 PropertyInfo targetProperty = targetType.GetProperty(PropertyName);
 
                 Type memberType = targetProperty.PropertyType;
@@ -81,7 +81,7 @@ namespace DravoVo.Utils
                     {
                         // Input is cut off only for the wait; the finally block turns hit testing
                         // back on.
-                        wnd = Window.GetWindow(target);
+                        wnd = target != null ? Window.GetWindow(target) : null;
 
                         // блокируем главное окно -- запрещаем ему принимать сообщения извне
                         if (wnd != null)
@@ -90,7 +90,7 @@ namespace DravoVo.Utils
                     await Task.Delay(Delay);
                 }
 
-                targetProperty.SetValue(target, convertedValue, null);
+                targetProperty.SetValue(aimportantObject, convertedValue, null);
             }
             finally
             {
