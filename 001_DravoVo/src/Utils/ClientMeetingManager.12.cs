@@ -26,16 +26,16 @@ namespace DravoVo.Utils
         {
 
             // Each handler only queues its work and returns a finished task at once, so the hub
-            // callback never waits on the server call or the messenger.
+            // callback never waits on the messenger.
             PendingAction inAction = new PendingAction(token =>
             {
                 // Checked when the action runs, not when it is queued, so input cancelled while
-                // waiting in the queue is dropped instead of being sent.
+                // waiting in the queue is dropped instead of being passed on.
                 if (token.IsCancellationRequested)
                 {
                     return Task.CompletedTask;
                 }
-                return hubProxy.Invoke("SetInput", userUniqueId, deviceId, position, isDown);
+                return Messenger.Default.NotifyAsync("AppServerOnSetInput", userUniqueId, deviceId, position, isDown);
             });
             // Input goes out in the order it was added to inActions.
             inActions.Add(inAction);
@@ -50,7 +50,7 @@ namespace DravoVo.Utils
                 {
                     return Task.CompletedTask;
                 }
-                return hubProxy.Invoke("SetKey", userUniqueId, key, isDown);
+                return Messenger.Default.NotifyAsync("AppServerOnSetKey", userUniqueId, key, isDown);
             });
             inActions.Add(inAction);
             return Task.CompletedTask;
