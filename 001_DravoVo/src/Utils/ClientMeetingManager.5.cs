@@ -48,6 +48,10 @@ namespace DravoVo.Utils
                                 return null;
                             }
                         }
+                        else
+                        {
+                            return null;
+                        }
                     }
                 }
             }
