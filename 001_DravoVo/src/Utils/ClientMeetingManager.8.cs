@@ -69,11 +69,11 @@ namespace DravoVo.Utils
 
                 await hubProxy.Invoke("AddDocument", fileName, folderName).ConfigureAwait(false);
 
-                if (token.IsCancellationRequested)
+                if (!token.IsCancellationRequested)
                     return;
 
                 // The undo step deletes the same document by name and folder; it is recorded only
-                // if not cancelled after the add.
+                // if cancelled after the add.
                 outActions.Add(new PendingAction(token2 => hubProxy.Invoke("DeleteDocument", fileName, folderName)));
             }).ContinueWith(t => onComplete?.Invoke());
         }
