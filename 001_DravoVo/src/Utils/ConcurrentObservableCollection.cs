@@ -321,10 +321,18 @@ namespace DravoVo.Utils
         /// </summary>
         private void ApplySort(List<T> sortedItems)
         {
-            foreach (T item in sortedItems)
+            for (int newIndex = 0; newIndex < sortedItems.Count; newIndex++)
             {
-                int oldIndex = this.WriteCollection.IndexOf(item);
-                int newIndex = sortedItems.IndexOf(item);
+                T item = sortedItems[newIndex];
+                int oldIndex = -1;
+                for (int j = newIndex; j < this.WriteCollection.Count; j++)
+                {
+                    if (EqualityComparer<T>.Default.Equals(this.WriteCollection[j], item))
+                    {
+                        oldIndex = j;
+                        break;
+                    }
+                }
                 if (oldIndex != newIndex)
                 {
                     // A move is done as a RemoveAt followed by an Insert at the target index.
