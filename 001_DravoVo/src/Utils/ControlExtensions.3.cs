@@ -155,9 +155,9 @@ namespace DravoVo.Utils
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool RemoveEventHandlerByName(this object obj, string eventName, string fullMethodName)
         {
-            // The predicate compares the handler method's declaring type name, not the method
-            // name, against fullMethodName.
-            return RemoveEventHandler(obj, eventName, handler => handler.GetMethodInfo().DeclaringType.GetFullTypeName() == fullMethodName);
+            // The predicate compares the handler method's declaring type name and method name,
+            // joined by a dot, against fullMethodName.
+            return RemoveEventHandler(obj, eventName, handler => handler.GetMethodInfo().DeclaringType.GetFullTypeName() + "." + handler.GetMethodInfo().Name == fullMethodName);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool RemoveEventHandler(this object obj, string eventName, Func<Delegate, bool> find = null)
@@ -313,7 +313,7 @@ namespace DravoVo.Utils
         {
             // Reading Exception marks a faulted task's exception as observed, so it is not raised
             // later as unobserved.
-            if (task.IsCompleted) _ = task.Exception;
+            if (task.IsCompleted && !throwExeption) _ = task.Exception;
             else
             {
                 try
