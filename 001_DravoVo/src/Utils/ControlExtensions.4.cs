@@ -204,11 +204,13 @@ namespace DravoVo.Utils
 				List<Windows.Foundation.Point> points = s.StylusPoints.Select(u => new Windows.Foundation.Point(u.X, u.Y)).ToList();
 
 				Windows.UI.Input.Inking.InkStroke stroke = builder.CreateStroke(points);
-				stroke.DrawingAttributes.Size = new Windows.Foundation.Size(s.DrawingAttributes.Width, s.DrawingAttributes.Height);
+				Windows.UI.Input.Inking.InkDrawingAttributes attributes = stroke.DrawingAttributes;
+				attributes.Size = new Windows.Foundation.Size(s.DrawingAttributes.Width, s.DrawingAttributes.Height);
 				// Each color channel is copied on its own because the two color types differ.
 				// FitToCurve is always turned on for the converted strokes.
-				stroke.DrawingAttributes.FitToCurve = true;
-				stroke.DrawingAttributes.Color = new Windows.UI.Color() { A = s.DrawingAttributes.Color.A, B = s.DrawingAttributes.Color.B, G = s.DrawingAttributes.Color.G, R = s.DrawingAttributes.Color.R };
+				attributes.FitToCurve = true;
+				attributes.Color = new Windows.UI.Color() { A = s.DrawingAttributes.Color.A, B = s.DrawingAttributes.Color.B, G = s.DrawingAttributes.Color.G, R = s.DrawingAttributes.Color.R };
+				stroke.DrawingAttributes = attributes;
 				resultStrokes.Add(stroke);
 			}
 			return resultStrokes;
