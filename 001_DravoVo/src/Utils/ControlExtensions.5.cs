@@ -24,7 +24,8 @@ namespace DravoVo.Utils
             // loop below runs, not here. Only children at exactly this ZIndex are considered, and
             // the given element itself is skipped by reference.
             var query = panel.Children.Cast<UIElement>()
-                                      .Where(child => zIndex == Panel.GetZIndex(child) && child != element);
+                                      .Where(child => zIndex == Panel.GetZIndex(child) && child != element)
+                                      .Reverse();
 
             foreach (UIElement child in query)
             {
@@ -50,7 +51,7 @@ namespace DravoVo.Utils
                         var handler = handlers?.LastOrDefault().Handler;
                         if (handler != null)
                         {
-                            // Returns the first subscribed child in Children order. A child that
+                            // Returns the last subscribed child in Children order. A child that
                             // is a UIElement but not a FrameworkElement gives null here, and the
                             // search stops anyway.
                             return child as FrameworkElement;
@@ -75,7 +76,8 @@ namespace DravoVo.Utils
             // Same search as the ZIndex variant but across all children, skipping only the given
             // element by reference. A null element skips nothing, because no child is null.
             var query = panel.Children.Cast<UIElement>()
-                                      .Where(child => child != element);
+                                      .Where(child => child != element)
+                                      .Reverse();
 
             foreach (UIElement child in query)
             {
@@ -91,7 +93,7 @@ namespace DravoVo.Utils
                         var handler = handlers?.LastOrDefault().Handler;
                         if (handler != null)
                         {
-                            // Returns the first match in Children order. A non-FrameworkElement
+                            // Returns the last match in Children order. A non-FrameworkElement
                             // match returns null and ends the search.
                             return child as FrameworkElement;
                         }
@@ -289,20 +291,15 @@ namespace DravoVo.Utils
             {
                 DependencyObject child = VisualTreeHelper.GetChild(parent, i);
                 T val;
-                // For a child that is not a T, only the first match inside its subtree is taken.
-                // At most one element is yielded per direct child.
-                if ((val = child as T) == null)
+                // A child that is a T is yielded first, then every match inside its subtree.
+                if ((val = child as T) != null)
                 {
-                    // FirstOrDefault stops the inner iterator early, so deeper siblings in that
-                    // subtree are never visited.
-                    val = FindAllVisualChildren<T>(child).FirstOrDefault();
+                    yield return val;
                 }
 
-                if (val != null)
+                foreach (T descendant in FindAllVisualChildren<T>(child))
                 {
-                    // A child that is a T is yielded without searching beneath it, so T elements
-                    // nested inside another T are not returned.
-                    yield return val;
+                    yield return descendant;
                 }
             }
         }
@@ -632,7 +629,7 @@ namespace DravoVo.Utils
             Type typeFromHandle = typeof(T);
             while (parent != null)
             {
-                if (parent.GetType() == typeFromHandle || parent.GetType().IsInstanceOfType(typeFromHandle))
+                if (parent.GetType() == typeFromHandle || typeFromHandle.IsInstanceOfType(parent))
                 {
                     return parent as T;
                 }
@@ -686,7 +683,7 @@ namespace DravoVo.Utils
             Type typeFromHandle = typeof(T);
             while (dependencyObject != null)
             {
-                if ((dependencyObject.GetType() == typeFromHandle || dependencyObject.GetType().IsInstanceOfType(typeFromHandle)) && identity.Equals((dependencyObject as FrameworkElement).Name))
+                if ((dependencyObject.GetType() == typeFromHandle || typeFromHandle.IsInstanceOfType(dependencyObject)) && identity.Equals((dependencyObject as FrameworkElement).Name))
                 {
                     return dependencyObject as T;
                 }
@@ -703,8 +700,8 @@ namespace DravoVo.Utils
 
                     ContentControl contentControl = dependencyObject as ContentControl;
                     // A detached ContentControl whose content is a UIElement continues the named
-                    // search from that content instead.
-                    if (contentControl != null && contentControl.Content is UIElement)
+                    // search from that content instead, unless the search already came from it.
+                    if (contentControl != null && contentControl.Content is UIElement && contentControl.Content != element && !((UIElement)contentControl.Content).IsAncestorOf(element))
                     {
                         UIElement element2 = contentControl.Content as UIElement;
                         return element2.FindParentOfType<T>(identity, userControl);
