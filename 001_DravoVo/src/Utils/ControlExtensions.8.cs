@@ -65,9 +65,9 @@ namespace DravoVo.Utils
                 // Only the first match is removed; further duplicates stay, and the new item is
                 // always appended at the end rather than put in the old position.
                 var currentItem = srcList.FirstOrDefault(it => findFunction(it, newItem));
-                // For value types default(T) is never null, so Remove is always attempted; with no
-                // match it removes nothing.
-                if (currentItem != null)
+                // Remove is attempted only when an element actually matches, so a default-valued
+                // element is never taken for a match.
+                if (srcList.Any(it => findFunction(it, newItem)))
                 {
                     ((ICollection<T>)srcList).Remove((T)currentItem);
                 }
@@ -91,7 +91,7 @@ namespace DravoVo.Utils
                 // currentItem is overwritten with the match, or default(T) when nothing matches,
                 // so the caller sees which entry was replaced.
                 currentItem = srcList.FirstOrDefault(it => findFunction(it, newItem));
-                if (currentItem != null)
+                if (srcList.Any(it => findFunction(it, newItem)))
                 {
                     ((ICollection<T>)srcList).Remove(currentItem);
                 }
