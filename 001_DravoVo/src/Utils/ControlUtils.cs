@@ -33,7 +33,7 @@ namespace DravoVo.Utils
         #region UniqueID
 
         public static readonly DependencyProperty UniqueIDProperty =
-            DependencyProperty.RegisterAttached("UniqueID", typeof(Guid), typeof(ControlUtils), new PropertyMetadata(null));
+            DependencyProperty.RegisterAttached("UniqueID", typeof(Guid), typeof(ControlUtils), new PropertyMetadata(Guid.Empty));
 
         public static Guid GetUniqueID(UIElement element)
         {
