@@ -74,10 +74,10 @@ namespace DravoVo.Utils
 
             valueType = obj.GetType();
 
-            // Primitives such as 0 or false are not treated as empty here, so the numeric
-            // converters keep zero values. Structs at their default, such as Guid.Empty or a
+            // Primitives and decimals, such as 0 or false, are not treated as empty here, so the
+            // numeric converters keep zero values. Structs at their default, such as Guid.Empty or a
             // default DateTime, do count as empty.
-            if (!valueType.IsValueType || valueType.IsPrimitive) return false;
+            if (!valueType.IsValueType || valueType.IsPrimitive || obj is decimal) return false;
 
             return Equals(obj, GetDefault(valueType));
         }
@@ -205,7 +205,7 @@ namespace DravoVo.Utils
 
                     // NumberStyles.Any allows thousands separators, currency symbols and
                     // exponents. Parsing as double first lets "2.5" become an int.
-                    if (double.TryParse(value.ToString(), NumberStyles.Any, culture, out var parsedValue))
+                    if (double.TryParse(Convert.ToString(value, culture), NumberStyles.Any, culture, out var parsedValue))
                     {
                         // Convert.ToInt32 rounds half to even, so "2.5" gives 2 and "3.5" gives 4.
                         // Values outside the int range throw and return the failure value.
@@ -245,9 +245,13 @@ namespace DravoVo.Utils
 
                     if (value is int)
                     {
-                        // Only boxed int is taken directly. A boxed long goes through text and
+                        // Boxed int and long are taken directly. Other values go through text and
                         // double parsing, so values beyond 2^53 can lose precision.
                         valueLong = (int)value;
+                    }
+                    else if (value is long)
+                    {
+                        valueLong = (long)value;
                     }
                     else if (value.GetType().IsEnum)
                     {
@@ -263,7 +267,7 @@ namespace DravoVo.Utils
 
                         // Parsing through double rounds to the nearest representable value, and
                         // Convert.ToInt64 rounds half to even.
-                        if (double.TryParse(value.ToString(), NumberStyles.Any, culture, out var parsedValue))
+                        if (double.TryParse(Convert.ToString(value, culture), NumberStyles.Any, culture, out var parsedValue))
                             valueLong = Convert.ToInt64(parsedValue);
                         else
                             return failureReturnValue;
@@ -317,7 +321,7 @@ namespace DravoVo.Utils
 
                     // Unsigned parsing rejects fractions like "2.5" and negatives, returning the
                     // failure value; it does not round.
-                    if (uint.TryParse(value.ToString(), NumberStyles.Any, culture, out uint parsedValue))
+                    if (uint.TryParse(Convert.ToString(value, culture), NumberStyles.Any, culture, out uint parsedValue))
                     {
                         valueUInt = parsedValue;
                     }
@@ -374,7 +378,7 @@ namespace DravoVo.Utils
                                 ? CultureInfo.CurrentCulture
                                 : new CultureInfo(cultureName);
 
-                            if (ulong.TryParse(value.ToString(), NumberStyles.Any, culture, out ulong parsedValue))
+                            if (ulong.TryParse(Convert.ToString(value, culture), NumberStyles.Any, culture, out ulong parsedValue))
                                 valueULong = Convert.ToUInt64(parsedValue);
                             else
                                 return failureReturnValue;
@@ -422,7 +426,7 @@ namespace DravoVo.Utils
 
                 // Decimal parsing rejects exponent forms that overflow decimal's range and falls
                 // back.
-                if (decimal.TryParse(value.ToString(), NumberStyles.Any, culture, out decimal parsedValue))
+                if (decimal.TryParse(Convert.ToString(value, culture), NumberStyles.Any, culture, out decimal parsedValue))
                 {
                     return parsedValue;
                 }
@@ -465,7 +469,7 @@ namespace DravoVo.Utils
                         ? CultureInfo.CurrentCulture
                         : new CultureInfo(cultureName);
 
-                    if (double.TryParse(value.ToString(), NumberStyles.Any, culture, out var parsedValue))
+                    if (double.TryParse(Convert.ToString(value, culture), NumberStyles.Any, culture, out var parsedValue))
                     {
                         return parsedValue;
                     }
@@ -511,7 +515,7 @@ namespace DravoVo.Utils
                     ? CultureInfo.CurrentCulture
                     : new CultureInfo(cultureName);
 
-                if (float.TryParse(value.ToString(), NumberStyles.Any, culture, out var parsedValue))
+                if (float.TryParse(Convert.ToString(value, culture), NumberStyles.Any, culture, out var parsedValue))
                 {
                     return parsedValue;
                 }
