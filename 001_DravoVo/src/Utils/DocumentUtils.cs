@@ -111,7 +111,7 @@ namespace DravoVo.Utils
                         // as the count of pages done. Lines that do not parse to a positive number
                         // are ignored.
                         int done = Converter.ToInteger(line.LeftToLast(" ").RightToLast(" "), 0);
-                        if (done <= 0) {
+                        if (done <= 0 || totalPages <= 0) {
                             return;
                         }
                         progress.Report(new ProgressStatus {
@@ -179,7 +179,7 @@ namespace DravoVo.Utils
                 IntPtr progressWindow = IntPtr.Zero;
                 tempFile = Path.Combine(Path.GetTempPath(), $"{Path.GetFileNameWithoutExtension(Path.GetRandomFileName())}.pdf");
                 powerPoint = Activator.CreateInstance(pp);
-                powerPoint.DisplayAlerts = 0;
+                powerPoint.DisplayAlerts = 1;
 
                 presentation = powerPoint.Presentations.Open(filePath, true, true, false);
                 // The range passed to the export is created from this presentation's print
