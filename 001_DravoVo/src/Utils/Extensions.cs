@@ -321,9 +321,9 @@ namespace DravoVo.Utils
                 return;
             }
             var bind = new Binding(propertyName) { Source = element };
-            // Each call registers a new attached property. DependencyProperty.RegisterAttached
-            // throws if the same propertyName is registered twice for this owner type.
-            var prop = DependencyProperty.RegisterAttached(propertyName + "ListenerProperty",
+            // Each call registers a new attached property. A unique suffix keeps each name distinct,
+            // because DependencyProperty.RegisterAttached throws on a repeated name for this owner type.
+            var prop = DependencyProperty.RegisterAttached(propertyName + "ListenerProperty" + Guid.NewGuid().ToString("N"),
                 typeof(object), typeof(DependencyObject), new PropertyMetadata(callback));
 
             // The binding pushes every change of the watched property into the listener property,
