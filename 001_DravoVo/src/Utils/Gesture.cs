@@ -672,7 +672,7 @@ namespace DravoVo.Utils
 
                 string deviceID = ControlExtensions.GetDeviceId(device);
 
-                var tapPoint = tapPointList.Where(item => string.Equals(item.ID, deviceID)).FirstOrDefault();
+                var tapPoint = tapPointList.Where(item => string.Equals(item.ID, deviceID) && !item.EndTime.HasValue).FirstOrDefault();
                 return tapPoint;
             }
 
