@@ -30,6 +30,11 @@ namespace DravoVo.Utils
         {
             if (s is ItemsControl autoscrolledControl)
             {
+                if (!(bool)e.NewValue)
+                {
+                    autoscrolledControl.Loaded -= SetAutoScroll;
+                    return;
+                }
                 // Loaded has already fired here, so hook the ScrollViewer now instead of waiting.
                 if (autoscrolledControl.IsLoaded)
                 {
@@ -59,6 +64,8 @@ namespace DravoVo.Utils
                 {
                     control.ItemContainerGenerator.ItemsChanged += (sx, ex) =>
                     {
+                        if (!GetAutoScrollToBottom(control))
+                            return;
                         // Stops any running scroll animation so the new one starts from the
                         // current offset.
                         ControlExtensions.ResetScrollAnimations(scrollViewer);
