@@ -97,7 +97,7 @@ namespace DravoVo.Utils
 
         protected void AutoSave(object s, PropertyChangedEventArgs e)
         {
-            var prop = GetType().GetProperty(e.PropertyName);
+            var prop = e.PropertyName is null ? null : GetType().GetProperty(e.PropertyName);
 
             // Properties marked JsonIgnore and events for names that are not public properties,
             // such as indexers or an empty name, do not trigger a save.
