@@ -519,6 +519,15 @@ namespace DravoVo.Utils
 					options.Changed -= optionsChanged;
 
 					element.IsManipulationEnabled = false;
+
+					// An unload (not an explicit removal) leaves the element ready to register
+					// again when it is loaded back.
+					if (e2 != null)
+					{
+						element.InsertRouteEventHandler("Loaded", registerEvents);
+						RoutedEventHandler removePending = (s3, e3) => element.Loaded -= registerEvents;
+						storage.AddOrUpdate("RemoveManipulations", removePending);
+					}
 				};
 
 				element.Unloaded += unregisterEvents;
@@ -570,7 +579,8 @@ namespace DravoVo.Utils
 				//Si no se estableció un contenedor, entonces utilizar el contenedor del elemento.
 				FrameworkElement el = options.BoundingContainer ?? elementContainer;
 				FrameworkElement element = el;
-				return element.TransformToVisual(elementContainer).TransformBounds(new Rect(padding, padding, element.ActualWidth - padding * 2, element.ActualHeight - padding * 2));
+				double padX = Math.Min(padding, element.ActualWidth / 2), padY = Math.Min(padding, element.ActualHeight / 2);
+				return element.TransformToVisual(elementContainer).TransformBounds(new Rect(padX, padY, element.ActualWidth - padX * 2, element.ActualHeight - padY * 2));
 			}
 
 			return options.BoundingRect;
