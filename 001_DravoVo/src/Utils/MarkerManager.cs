@@ -322,6 +322,8 @@ namespace DravoVo.Utils
 
                 var lowBatteryGuid = Guid.Empty;
 
+                var drawingAttached = false;
+
                 var lastSendPoint = new Point();
 
                 // Measures pen frame rate: restarted on every PEN_DOWN sample and ticked on every
@@ -545,6 +547,7 @@ namespace DravoVo.Utils
 
                             // Removes before adding so that defaultDataChanged is never subscribed
                             // twice, whether or not it was attached at start.
+                            drawingAttached = true;
                             model.DataChanged -= calibrationDataChanged;
                             model.DataChanged -= defaultDataChanged;
                             model.DataChanged += defaultDataChanged;
@@ -573,6 +576,15 @@ namespace DravoVo.Utils
                             winCal.ShowDialog();
                         }
                     });
+
+                    // Calibration listening ends with the dialog; normal drawing is attached again
+                    // when it was attached before or calibration completed.
+                    model.DataChanged -= calibrationDataChanged;
+                    model.DataChanged -= defaultDataChanged;
+                    if (drawingAttached)
+                    {
+                        model.DataChanged += defaultDataChanged;
+                    }
                 });
 
                 // Start blocks on this event until the device disconnects or the token is
@@ -592,6 +604,7 @@ namespace DravoVo.Utils
                 }
                 else
                 {
+                    drawingAttached = true;
                     model.DataChanged += defaultDataChanged;
                 }
 
