@@ -74,8 +74,8 @@ namespace DravoVo.Utils
             TypedEventHandler<DeviceWatcher, DeviceInformation> addedHandler = delegate (DeviceWatcher s, DeviceInformation deviceInfo)
             {
                 // Once a device is chosen, later arrivals are ignored, so the first qualifying one
-                // wins.
-                if (device != null)
+                // wins; only the requested default can still take its place.
+                if (device != null && deviceInfo.Id != defaultDeviceId_inner)
                 {
                     return;
                 }
@@ -97,7 +97,7 @@ namespace DravoVo.Utils
 
                 device = deviceInfo;
                 // The first connectable device is kept even when its ID differs from the requested
-                // default; only a match, or no default, ends the wait early.
+                // default, until the default arrives; only a match, or no default, ends the wait early.
                 if (device.Id == defaultDeviceId_inner || string.IsNullOrEmpty(defaultDeviceId_inner))
                 {
                     initAre.Set();
@@ -105,7 +105,7 @@ namespace DravoVo.Utils
             };
             TypedEventHandler<DeviceWatcher, DeviceInformationUpdate> updatedHandler = delegate (DeviceWatcher s, DeviceInformationUpdate deviceInfoUpdate)
             {
-                if (device != null)
+                if (device != null && deviceInfoUpdate.Id != defaultDeviceId_inner)
                 {
                     return;
                 }
