@@ -62,9 +62,9 @@ namespace DravoVo.Utils
             }
             else if (targetType.Equals(typeof(int)))
             {
-                // The integer branch still returns a double, the product of the parameter and the
-                // X inverse.
-                return Converter.ToInteger(parameter, 0, "en-GB") * scaleInverseX;
+                // The integer branch returns the product of the parameter and the X inverse,
+                // rounded to an integer.
+                return (int)Math.Round(Converter.ToInteger(parameter, 0, "en-GB") * scaleInverseX);
             }
             else
             {
