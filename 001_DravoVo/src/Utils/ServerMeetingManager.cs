@@ -431,8 +431,9 @@ namespace DravoVo.Utils
 
         server.Start();
         // Asynchronous reading must begin before OutputDataReceived is raised. stderr is
-        // redirected but not read here.
+        // read asynchronously and its lines are discarded.
         server.BeginOutputReadLine();
+        server.BeginErrorReadLine();
 
         return server;
       }
