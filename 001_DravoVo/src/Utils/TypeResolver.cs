@@ -144,9 +144,9 @@ namespace DravoVo.Utils
 
 				string itemType = null;
 
-				if (isListType) itemType = typeStringName.RightToFirst("[", false, StringComparison.OrdinalIgnoreCase).LeftToLast("]", false, StringComparison.OrdinalIgnoreCase);
+				if (isListType) itemType = type.GetGenericArguments()[0].AssemblyQualifiedName;
 				else if (isArray) itemType = typeStringName.LeftToLast("[]", false, StringComparison.OrdinalIgnoreCase);
-				else if (typeStringName.EndsWith("?")) itemType = typeStringName.LeftToLast("?", false, StringComparison.OrdinalIgnoreCase);
+				else if (Nullable.GetUnderlyingType(type) != null) itemType = Nullable.GetUnderlyingType(type).AssemblyQualifiedName;
 
 				if (!String.IsNullOrEmpty(itemType))
 				{
