@@ -333,9 +333,9 @@ namespace DravoVo.Utils
                                     // disk name, e.g. "E:" matches "E:\"; null is added if none
                                     // matches.
                                     var drive = drives.Where(x => x.Name.StartsWith(logicalDisk["Name"] as string, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
-                                    // A disk whose MediaType is null throws here, and the
-                                    // exception leaves GetExternalDrives.
-                                    var mediaType = (mo["MediaType"] as string).ToLowerInvariant();
+                                    // A disk whose MediaType is null is treated as neither
+                                    // external nor removable.
+                                    var mediaType = (mo["MediaType"] as string)?.ToLowerInvariant() ?? string.Empty;
 
                                     if (mediaType.Contains("external") ||
                                         mediaType.Contains("removable"))
