@@ -113,8 +113,9 @@ namespace DravoVo.Utils
             {
                 // OrderBy puts false before true, so this picks a window that is inactive and then
                 // invisible ahead of active or visible ones. If no window exists, _handler stays
-                // zero.
+                // zero. Windows that have no handle yet are skipped.
                 var baseMainWindow = Application.Current?.Windows.OfType<Window>()
+                    .Where(x => new WindowInteropHelper(x).Handle != IntPtr.Zero)
                     .OrderBy(x => x.IsActive).ThenBy(x => x.IsVisible).FirstOrDefault();
                 if (baseMainWindow != null)
                     _handler = new WindowInteropHelper(baseMainWindow).Handle;
@@ -179,7 +180,7 @@ namespace DravoVo.Utils
                 if (_handler != IntPtr.Zero)
                 {
                     // Removes the hook before deregistering the shell hook window.
-                    HwndSource.FromHwnd(_handler).RemoveHook(hookDelegate);
+                    HwndSource.FromHwnd(_handler)?.RemoveHook(hookDelegate);
                     DeregisterShellHookWindow(_handler);
                 }
             }
