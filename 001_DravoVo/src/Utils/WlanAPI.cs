@@ -6,16 +6,16 @@ namespace DravoVo.Utils
     internal enum Dot11PhyType
     {
         Unknown = 0,
-        Any = 1,
-        FHSS = 2,
-        DSSS = 3,
-        IRBaseband = 4,
-        OFDM = 5,
-        HRDSSS = 6,
-        ERP = 7,
-        HT = 8,
-        IHVStart = 9,
-        IHVEnd = 10,
+        Any = 0,
+        FHSS = 1,
+        DSSS = 2,
+        IRBaseband = 3,
+        OFDM = 4,
+        HRDSSS = 5,
+        ERP = 6,
+        HT = 7,
+        IHVStart = unchecked((int)0x80000000),
+        IHVEnd = unchecked((int)0xffffffff),
     }
 
     /// <summary>
