@@ -16,7 +16,16 @@ namespace DravoVo {
             }
             set
             {
+                if (_visual != null)
+                {
+                    RemoveVisualChild(_visual);
+                }
                 _visual = value;
+                if (_visual != null)
+                {
+                    AddVisualChild(_visual);
+                }
+                InvalidateVisual();
             }
         }
 
