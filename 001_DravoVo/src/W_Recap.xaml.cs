@@ -206,10 +206,10 @@ namespace DravoVo
                 //move to step 1
                 Step = 1;
                 // Step 1 starts with every page selected: the checkbox shows that, and the list
-                // selection is cleared here.
+                // selects every page here.
                 selectAllPagesCheckbox.IsChecked = true;
-                if (listPages.SelectedItems.Count > 0)
-                    listPages.SelectedItems.Clear();
+                if (listPages.SelectedItems.Count != listPages.Items.Count)
+                    listPages.SelectAll();
                 tcs.TrySetResult(null);
             });
             return tcs.Task;
