@@ -434,7 +434,7 @@ namespace DravoVo
         /// </summary>
         private void RefreshBrowserFocus()
         {
-            if (webBrowser == null || !webBrowser.IsInitialized)
+            if (webBrowser == null || !webBrowser.IsBrowserInitialized)
             {
                 return;
             }
@@ -504,7 +504,7 @@ namespace DravoVo
         protected void Control_PreviewInputDown(object sender, InputEventArgs e)
         {
             if (!Browsable) return;
-            if (webBrowser == null || !webBrowser.IsInitialized) return;
+            if (webBrowser == null || !webBrowser.IsBrowserInitialized) return;
             var pointId = e.Device.GetId();
             if (tapPointsId.Contains(pointId))
                 return;
@@ -552,7 +552,7 @@ namespace DravoVo
         protected void Control_PreviewInputMove(object sender, InputEventArgs e)
         {
             if (!Browsable) return;
-            if (webBrowser == null || !webBrowser.IsInitialized) return;
+            if (webBrowser == null || !webBrowser.IsBrowserInitialized) return;
             var pointId = e.Device.GetId();
             if (!tapPointsId.Contains(pointId))
             {
@@ -610,7 +610,7 @@ namespace DravoVo
         protected void Window_PreviewInputUp(object sender, InputEventArgs e)
         {
             if (!Browsable) return;
-            if (webBrowser == null || !webBrowser.IsInitialized) return;
+            if (webBrowser == null || !webBrowser.IsBrowserInitialized) return;
             var pointId = e.Device.GetId();
             if (!tapPointsId.Contains(pointId))
                 return;
@@ -677,7 +677,7 @@ namespace DravoVo
             if (!IsFocused) return;
             CefEventFlags cefEventFlags = new CefEventFlags();
 
-            if (webBrowser == null || !webBrowser.IsInitialized)
+            if (webBrowser == null || !webBrowser.IsBrowserInitialized)
             {
                 return;
             }
@@ -710,7 +710,7 @@ namespace DravoVo
 
             IBrowser browser;
 
-            if (webBrowser == null || !webBrowser.IsInitialized)
+            if (webBrowser == null || !webBrowser.IsBrowserInitialized)
             {
                 return;
             }

@@ -136,6 +136,9 @@ namespace CefSharp.Wpf
         public IDownloadHandler DownloadHandler { get; set; }
         public IRenderHandler RenderHandler { get; set; }
 
+        /// <summary>Whether the engine has made the page's browser: never here.</summary>
+        public bool IsBrowserInitialized => false;
+
         /// <summary>Raised when the engine has made the page's browser: never here.</summary>
         public event DependencyPropertyChangedEventHandler IsBrowserInitializedChanged;
 
