@@ -58,9 +58,10 @@ namespace KioskMode {
 					string command = arguments[i].Substring(3).Trim();
 
 					if (!string.IsNullOrWhiteSpace(command)) {
-						// Substring match, so "install" or "reinstall" selects install; any other
-						// non-empty text, such as "remove", selects removal.
-						installKiosk = command.Contains("install");
+						// Case-insensitive substring match, so "install" or "reinstall" selects install;
+						// "uninstall" or any other non-empty text, such as "remove", selects removal.
+						installKiosk = command.IndexOf("install", StringComparison.OrdinalIgnoreCase) >= 0
+							&& command.IndexOf("uninstall", StringComparison.OrdinalIgnoreCase) < 0;
 						Console.WriteLine("KioskMode set to " + command);
 						returnValue = true;
 					} else {

@@ -67,6 +67,16 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void ModeIsReadWithoutRegardToCaseAndUninstallRemoves()
+        {
+            MonoProcess.Run("KioskMode.exe", "-m:Install");
+            Assert.Equal(1, Value("System", "DisableTaskMgr"));
+
+            MonoProcess.Run("KioskMode.exe", "-m:uninstall");
+            Assert.Null(Value("System", "DisableTaskMgr"));
+        }
+
+        [Fact]
         public void InstallLeavesAMissingExplorerKeyAlone()
         {
             MonoProcess.Run("KioskMode.exe", "-m:install");
