@@ -217,22 +217,22 @@ namespace SOLRITRA.Core.Common
 
                     string typeFullName = type.FullName;
 
-                    // A generic List full name embeds its argument in brackets. The text between
-                    // the first "[" and the last "]" is resolved on its own.
+                    // A generic List full name embeds its argument in brackets. The generic
+                    // argument's assembly-qualified name is resolved on its own.
                     if (typeFullName.StartsWith("System.Collections.Generic.List`1[", System.StringComparison.OrdinalIgnoreCase))
                     {
                         isLin8List = true;
-                        bodyPart = typeFullName.RightToFirst("[", false, StringComparison.OrdinalIgnoreCase).LeftToLast("]", false, StringComparison.OrdinalIgnoreCase);
+                        bodyPart = type.GetGenericArguments()[0].AssemblyQualifiedName;
                     }
                     else if (typeFullName.EndsWith("[]"))
                     {
                         isArray = true;
                         bodyPart = typeFullName.LeftToLast("[]", false, StringComparison.OrdinalIgnoreCase);
                     }
-                    else if (typeFullName.EndsWith("?"))
+                    else if (Nullable.GetUnderlyingType(type) != null)
                     {
                         isNullable = true;
-                        bodyPart = typeFullName.LeftToLast("?", false, StringComparison.OrdinalIgnoreCase);
+                        bodyPart = Nullable.GetUnderlyingType(type).AssemblyQualifiedName;
                     }
 
                     if (!String.IsNullOrEmpty(bodyPart))
