@@ -33,6 +33,7 @@ namespace SOLRITRA.Core.Controllers
                 IMeetingFileServer fileServer = null;
 
                 HttpResponseMessage response = null;
+                string fileName = null;
                 var serverUrl = string.Empty;
                 int pagesCount = 0;
 
@@ -64,9 +65,9 @@ namespace SOLRITRA.Core.Controllers
                     }
 
                     var imagePath = FileUtils.GetAbsolutePath(@"{AppFolder}/PdfToImage");
-                    // The file id is the temp name, so concurrent requests for the same file write
-                    // to the same path.
-                    var fileName = $"{imagePath}\\{fileInfo.Item1.FileId}.pdf";
+                    // The temp name combines the file id with a per-request suffix, so concurrent
+                    // requests for the same file write to separate paths.
+                    fileName = $"{imagePath}\\{fileInfo.Item1.FileId}_{Guid.NewGuid():N}.pdf";
 
                     await FileUtils.WriteAllBytesAsync(fileName, fileInfo.Item2, 1024 * 80, cancel);
 
@@ -125,6 +126,8 @@ namespace SOLRITRA.Core.Controllers
                 finally
                 { 
                     fileServer?.Dispose();
+                    if (fileName != null)
+                        File.Delete(fileName);
                 }
 
                 return response;
