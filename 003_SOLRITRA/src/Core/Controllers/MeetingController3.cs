@@ -48,7 +48,23 @@ namespace SOLRITRA.Core.Controllers
                             // The cache is keyed only by FileId, so once the copy exists, later
                             // requests load the disk file rather than the fetched bytes.
                             if (!File.Exists(fileName))
-                                await FileUtils.WriteAllBytesAsync(fileName, result.Item2, 81920, cancel);
+                            {
+                                var tempName = fileName + "." + Guid.NewGuid().ToString("N") + ".tmp";
+                                try
+                                {
+                                    await FileUtils.WriteAllBytesAsync(tempName, result.Item2, 81920, cancel);
+                                    File.Move(tempName, fileName);
+                                }
+                                catch (IOException) when (File.Exists(fileName))
+                                {
+                                    // Another request stored the same file first.
+                                }
+                                finally
+                                {
+                                    if (File.Exists(tempName))
+                                        File.Delete(tempName);
+                                }
+                            }
 
                             using (var pdfProcessor = new PdfDocumentProcessor())
                             {
