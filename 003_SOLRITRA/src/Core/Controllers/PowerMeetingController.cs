@@ -88,11 +88,14 @@ namespace SOLRITRA.Core.Controllers
     [Route("api/PowerMeeting/UpdateMeetingData")]
     [HttpPost]
     [ActionName("UpdateMeetingData")]
+    [Authorize(Roles = "Moderator")]
     public async Task<HttpResponseMessage> UpdateMeetingData(ServerMeeting data, CancellationToken cancel = default(CancellationToken))
     {
       try
       {
-        var _ = User.Identity;
+        var identity = User.Identity as MeetingConnectionIdentity;
+        if (identity == null || identity.MeetingId != data.MeetingId)
+          return Request.CreateResponse(HttpStatusCode.Forbidden);
 
         using (var meetingService = ServiceLocator.Default.Resolve<IMeetingService>())
           await meetingService.ValidateMeetingAsync(data.MeetingId);
