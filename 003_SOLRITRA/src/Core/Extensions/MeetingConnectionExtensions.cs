@@ -109,6 +109,10 @@ namespace SOLRITRA.Core.Extensions
             currentUtc = CurrentServerOptions.SystemClock.UtcNow;
 
             ticket = CurrentServerOptions.AccessTokenFormat.Unprotect(token);
+            if (ticket == null)
+            {
+                throw new Exception("Invalid Token");
+            }
             expires = ticket.Properties.ExpiresUtc;
 
             if (expires.HasValue)
