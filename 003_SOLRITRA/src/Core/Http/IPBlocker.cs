@@ -21,7 +21,7 @@ namespace SOLRITRA.Core.Http
             return Converter.ToInteger(MemoryCache.Default.Get(cacheKey), 0) > 10;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining | MethodImplOptions.Synchronized)]
         public static int IncreaseErrors(string ipAddress)
         {
             string cacheKey = String.Format("BLOCK-IP[{0}]", ipAddress);
