@@ -74,7 +74,8 @@ namespace SOLRITRA.Core.Http
                 var nonceKey = string.Format("NONCE[{0}]", meetingAuthRequest.Nonce);
                 var memoryCache = MemoryCache.Default;
 
-                // A nonce may be used once in the last 60 minutes. The cache is process-local, so
+                // A nonce may be used once in the last 120 minutes, which covers the full timestamp
+                // window of 60 minutes either side of now. The cache is process-local, so
                 // the record does not carry across servers or restarts.
                 if (memoryCache.Contains(nonceKey, null))
                     throw new CodedException("A04", "Nonce already used");
@@ -82,7 +83,7 @@ namespace SOLRITRA.Core.Http
                 var policy = new CacheItemPolicy
                 {
                     Priority = CacheItemPriority.NotRemovable,
-                    AbsoluteExpiration = DateTimeOffset.Now.AddMinutes(60.0)
+                    AbsoluteExpiration = DateTimeOffset.Now.AddMinutes(120.0)
                 };
 
                 // The nonce is recorded before the timestamp check. A request rejected with A05
