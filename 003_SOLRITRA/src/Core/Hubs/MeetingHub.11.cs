@@ -219,25 +219,29 @@ namespace SOLRITRA.Core.Hubs {
                 if (userInfo != null)
                     userInfo.ConnectionIds = new List<string> { Context.ConnectionId };
                 if (meetingData.HubNodeClient != null) {
-                    Logger.Info($"Confirming user [{userInfo.UserNickname}]...");
+                    Logger.Info($"Confirming user [{userInfo?.UserNickname}]...");
                     var resultCheckUser = meetingData.HubNodeClient.CheckUser(Context.ConnectionId, meetingExpires: out var expires);
                     if (resultCheckUser != null && resultCheckUser.Status) {
-                        Logger.Info($"User status for [{userInfo.UserNickname}]: [{resultCheckUser.Status}].");
+                        Logger.Info($"User status for [{userInfo?.UserNickname}]: [{resultCheckUser.Status}].");
                         Logger.Info($"AddUserHub");
                         var resultAddUserToHub = meetingData.HubNodeClient.AddUserHub(meetingUser, Context.ConnectionId, meetingUser.DeviceUniqueId);
                         meetingData.HubNodeClient.AddConnectionsToGroupHub(Context.ConnectionId, $"{Constants.GROUPS.ALL_USERS}");
                         meetingData.HubNodeClient.AddConnectionsToGroupHub(Context.ConnectionId, $"{meetingUser.Roles}");
-                            Logger.Info($"Renewing meeting because it's expiring in less than an hour...");
-                        meetingData.HubNodeClient.RenewMeeting(expires.Value.AddHours(Constants.TIME.HOURS_TO_RENEW));
-                        meetingExpires = Helper.ConvertDateTimeOffsetUTCToLocal(expires.Value);
+                        if (expires.HasValue) {
+                            if (expires.Value - DateTimeOffset.Now < TimeSpan.FromHours(1)) {
+                                Logger.Info($"Renewing meeting because it's expiring in less than an hour...");
+                                meetingData.HubNodeClient.RenewMeeting(expires.Value.AddHours(Constants.TIME.HOURS_TO_RENEW));
+                            }
+                            meetingExpires = Helper.ConvertDateTimeOffsetUTCToLocal(expires.Value);
+                        }
                         if (resultAddUserToHub != null) {
-                            Logger.Info($"User [{userInfo.UserNickname}] added successfully to Hub node. User in charge: [{resultAddUserToHub.Status}].");
+                            Logger.Info($"User [{userInfo?.UserNickname}] added successfully to Hub node. User in charge: [{resultAddUserToHub.Status}].");
                             if (resultAddUserToHub.Status) {
                                 GroupAddSingleConnectionId(Constants.GROUPS.ALL_LOCKED_USERS, this.Context.ConnectionId);
                                 meetingData.UserInfos.TryRemove(hubDeviceUniqueId, out _);
                             }
                         }
-                    } else Logger.Warn($"User [{userInfo.UserNickname}] not verified successfully from Hub node.");
+                    } else Logger.Warn($"User [{userInfo?.UserNickname}] not verified successfully from Hub node.");
                 }
             });
         }
@@ -333,6 +337,7 @@ namespace SOLRITRA.Core.Hubs {
             var meetingId = string.Empty;
             var hubDeviceUniqueId = (this.Context.User as MeetingUser).HubDeviceUniqueId;
             MeetingManager.Instance.ExecActionWithMeetingData(meetingData => {
+                meetingData.Lock.EnterReadLock();
                 try {
                     meetingId = meetingData.Meeting;
 
