@@ -61,6 +61,10 @@ namespace SOLRITRA.Core.Hubs
                         );
                     }
                 }
+                else
+                {
+                    userInfo = null;
+                }
 
                 serverTimestamp = DateTimeOffset.Now;
             }
