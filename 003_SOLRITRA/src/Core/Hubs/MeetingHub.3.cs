@@ -405,7 +405,7 @@ namespace SOLRITRA.Core.Hubs {
                 }, "Hub");
 
                 RemoveConnectionFromMeeting(connectionId);
-                return false;
+                return true;
             } catch (UnauthorizedAccessException) {
             } catch (Exception ex) {
                 ServiceLocator.Default.Resolve<ISiteLogger>()?.Error(ex);
