@@ -286,6 +286,12 @@ namespace SOLRITRA.Core.Hubs
         public void TestCrossSessionAll(Guid meetingId)
         {
             this.Logger.LogFormatted($"TestCrossSessionAll at {SOLRITRASettings.HubConnectionUrl}");
+
+            if (!this.Context.User.IsMeetingOrganizer)
+            {
+                return;
+            }
+
             DisconnectAllUsersFromMeeting(meetingId);
         }
 
