@@ -117,13 +117,14 @@ namespace SOLRITRA.Core.HubsNode
             // Strict "greater than" drops events stamped at or before the list time, since the
             // list already reflects them. For example, with the list at 10:00:05, a disconnect at
             // 10:00:03 is dropped and one at 10:00:07 is replayed.
-            removedBeforeInitialize.Where(t => t.Item2 > usersListData.Item2)
-                                   .ForEach(t => this.OnUserDisconnect?.Invoke(this, new OnUserDisconnectEventArgs(t.Item1, t.Item2)));
-
-            // Replay runs per kind, not in overall timestamp order. A connect buffered before a
-            // disconnect of the same device is still raised after it.
+            // Connects and disconnects are replayed together in timestamp order, so a connect
+            // buffered before a disconnect of the same device is raised before it.
             addedBeforeInitialize.Where(t => t.Item2 > usersListData.Item2)
-                                 .ForEach(t => this.OnUserConnect?.Invoke(this, new OnUserConnectEventArgs(t.Item1, t.Item2)));
+                                 .Select(t => new Tuple<DateTimeOffset, Action>(t.Item2, () => this.OnUserConnect?.Invoke(this, new OnUserConnectEventArgs(t.Item1, t.Item2))))
+                                 .Concat(removedBeforeInitialize.Where(t => t.Item2 > usersListData.Item2)
+                                         .Select(t => new Tuple<DateTimeOffset, Action>(t.Item2, () => this.OnUserDisconnect?.Invoke(this, new OnUserDisconnectEventArgs(t.Item1, t.Item2)))))
+                                 .OrderBy(t => t.Item1)
+                                 .ForEach(t => t.Item2());
 
             addRoleToUsersBeforeInitialize.Where(t => t.Item3 > usersListData.Item2)
                                           .ForEach(t => this.OnAddRoleToUsers?.Invoke(this, new OnAddRoleToUsersEventArgs(t.Item1?.ToList(), t.Item2, t.Item3)));
