@@ -172,7 +172,7 @@ namespace SOLRITRA.Core.HubsNode
 
             // Without a base hub there is no remote node to fetch from, so null means no file was
             // downloaded.
-            if (file.DbMeeting.BaseHub == "" || file.DbMeeting.BaseHub == null)
+            if (file == null || file.DbMeeting.BaseHub == "" || file.DbMeeting.BaseHub == null)
                 return null;
 
             // Missing ports default to 0 here, while the returned info below casts AspPort
