@@ -76,18 +76,23 @@ namespace SOLRITRA.Core.HubsNode
 
                     var content = new MultipartFormDataContent("web_**_form_**")
                     {
-                        { new ByteArrayContent(byteArray), "files" }
+                        { new ByteArrayContent(byteArray), "files", fileName }
                     };
 
                     HttpResponseMessage response = await http.PostAsync(endpointUrl, content);
 
                     // A 401 is retried once after EnsureInstanceActiveAsync, so the token is read
-                    // again afterwards. The same content instance is sent a second time.
+                    // again afterwards. A new content instance is built for the second request.
                     if (response.StatusCode == HttpStatusCode.Unauthorized)
                     {
                         await hubClient.EnsureInstanceActiveAsync();
 
                         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", hubClient.meetingToken.Token);
+
+                        content = new MultipartFormDataContent("web_**_form_**")
+                        {
+                            { new ByteArrayContent(byteArray), "files", fileName }
+                        };
 
                         response = await http.PostAsync(endpointUrl, content);
                     }
