@@ -60,8 +60,12 @@ namespace SOLRITRA.Core.HubsNode
         var stateChange = new Action<StateChange>(state => StateChange(state, connectionToken));
         hubConnection.StateChanged += stateChange;
 
-        // The handler is removed when this attempt's token is cancelled by the next call.
-        connectionToken.Register(() => hubConnection.StateChanged -= stateChange);
+        // The handler is removed and the connection closed when this attempt's token is cancelled by the next call.
+        connectionToken.Register(() =>
+        {
+          hubConnection.StateChanged -= stateChange;
+          hubConnection.Dispose();
+        });
 
         AddPagesEvents(hubProxy, connectionToken);
         AddDocumentsEvents(hubProxy, connectionToken);
@@ -76,6 +80,7 @@ namespace SOLRITRA.Core.HubsNode
       }
       catch (Exception)
       {
+        hubConnection?.Dispose();
         connectFailed = true;
       }
 
