@@ -63,14 +63,14 @@ namespace SOLRITRA.Core.HubsNode
             [MethodImpl(MethodImplOptions.NoInlining)]
             private set
             {
-                // OnDisconnect fires on every change of _IsConnected, false to true as well as
-                // true to false, and setting the current value again raises nothing.
+                // OnDisconnect fires only when _IsConnected changes from true to false,
+                // and setting the current value again raises nothing.
                 if (_IsConnected != value)
                 {
                     _IsConnected = value;
                     // The handler list is read twice, so a handler removed on another thread
                     // between the check and the call can leave a null delegate to invoke.
-                    if (OnDisconnect != null)
+                    if (!value && OnDisconnect != null)
                         OnDisconnect(this, EventArgs.Empty);
                 }
             }
