@@ -167,10 +167,9 @@ namespace SOLRITRA.Core.Common
             {
                 var dictionary = new Dictionary<string, object>();
 
-                // Dictionary.Add throws on a repeated key, so two details sharing a key make
-                // logging fail.
+                // A repeated key overwrites the earlier value here; a null key throws.
                 foreach (var arg in args)
-                    dictionary.Add(arg.Key, arg.Value);
+                    dictionary[arg.Key] = arg.Value;
 
                 // The whole list is stored as one JSON string under "Args", not as separate event
                 // properties.

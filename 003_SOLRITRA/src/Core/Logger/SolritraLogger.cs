@@ -156,9 +156,9 @@ namespace SOLRITRA.Core.Logger
                 var dict = new Dictionary<string, object>();
                 foreach(var kvp in args)
                 {
-                    // A duplicate key throws ArgumentException here and the entry is never logged;
-                    // a null key throws too.
-                    dict.Add(kvp.Key, kvp.Value);
+                    // A repeated key overwrites the earlier value here;
+                    // a null key throws.
+                    dict[kvp.Key] = kvp.Value;
                 }
 
                 // Args holds the pairs as a JSON array of Key/Value objects, kept in the order
