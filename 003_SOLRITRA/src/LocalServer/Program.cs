@@ -201,7 +201,9 @@ namespace SOLRITRA.LocalServer
                     for (; ;)
                     {
                         string cmd;
-                        while (string.IsNullOrWhiteSpace(cmd = Console.ReadLine())) ;
+                        while (string.IsNullOrWhiteSpace(cmd = Console.ReadLine()))
+                            if (cmd == null)
+                                System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
                         cmd = cmd.Trim();
                         if (string.Equals(cmd, "EXIT", StringComparison.OrdinalIgnoreCase))
                         {
