@@ -1,5 +1,5 @@
 @echo off
-rem The screen recorder that App.5.xaml.cs's StartRecording runs: ffmpeg.exe (beside the program)
+rem The screen recorder that App.ScreenRecording.cs's StartRecording runs: ffmpeg.exe (beside the program)
 rem records the desktop and the audio device %2 into the file %1 until "q" comes on its input.
 rem %3, when given, is one display's width:height:left:top; without it every display is recorded.
 setlocal

@@ -1,5 +1,5 @@
 @echo off
-rem The screen recorder without sound that App.5.xaml.cs's StartRecording runs when no audio device
+rem The screen recorder without sound that App.ScreenRecording.cs's StartRecording runs when no audio device
 rem is found: ffmpeg.exe (beside the program) records the desktop into the file %1 until "q" comes on
 rem its input. %2, when given, is one display's width:height:left:top; without it every display.
 setlocal

@@ -515,7 +515,7 @@ namespace DravoVo
         /// <param name="value"></param>
         private async Task OnConnectToServer(object value)
         {
-            // As App.4.xaml.cs's ConnectToMeeting: the local server's meeting when it runs and no
+            // As App.MenuActions.OtherVersion.cs's ConnectToMeeting: the local server's meeting when it runs and no
             // other meeting is joined (its TryConnectToLocalServer is the built CloseRemoteMeeting),
             // else the meeting dialog.
             if (ServerMeetingManager.Default.IsStarted && ApplicationManager.Default.CurrentMeeting.IsLocal)
@@ -642,7 +642,7 @@ namespace DravoVo
         public AsyncRelayCommand ShareMeetingCommand => _shareMeetingCommand ?? (_shareMeetingCommand = new AsyncRelayCommand(value => OnAppShareMeetingOpen()));
 
         /// <summary>
-        /// Stops the cast that runs (as the meeting's end does, App.5.cs); a cast is started by
+        /// Stops the cast that runs (as the meeting's end does, App.MeetingEnd.cs); a cast is started by
         /// its sender window, which exists nowhere (README).
         /// </summary>
         private Task OnToggleMagocast(object value)

@@ -170,7 +170,7 @@ namespace DravoVo
             OpenWindowAsync<LauncherWindow>(null, DispatcherPriority.Input).Forget(true);
         }
 
-#if OTHER_VERSION // another version's member, resting on a CloseAllWindow over a window list, which exists nowhere (App.5.cs's takes one window and stays out); nothing calls it (README)
+#if OTHER_VERSION // another version's member, resting on a CloseAllWindow over a window list, which exists nowhere (App.MeetingEnd.cs's takes one window and stays out); nothing calls it (README)
         /// <summary>
         /// Invoke is synchronous, so the windows have been closed by the time this returns. Windows
         /// in excludeWindows are left open.

@@ -12,7 +12,7 @@ using Xunit;
 namespace Program.Tests
 {
     /// <summary>
-    /// The licence rules the start rests on (App.2.cs: LicenseTerms.InitializeAsync on
+    /// The licence rules the start rests on (App.Startup.cs: LicenseTerms.InitializeAsync on
     /// license.lic, then the periodic integrity check), and the texts the start shows.
     /// </summary>
     public class DravoVoLicenseTests : IDisposable

@@ -101,7 +101,7 @@ namespace DravoVo
         private void RegisterStartApplicationCommands(CancellationToken token)
         {
             Messenger.Default.RegisterAction(this, "JoinToMeeting", new Func<ServerConnection, bool, Action<ActionResult<Meeting>>, CancellationToken, bool, Task>(TryJoinToMeetingAsync));
-            // The pipe's commands (App.14.xaml.cs), such as a second copy's connection.
+            // The pipe's commands (App.PipeServer.cs), such as a second copy's connection.
             Messenger.Default.RegisterAction(this, "AppPipeCommand", new Action<string>(AppCLLCommand));
             // The launcher's tiles (LauncherItem.Run sends the tile's Command with its value and
             // parameter): each one does what its tile says.
@@ -114,7 +114,7 @@ namespace DravoVo
             // Sharing the current meeting, asked for by the whiteboard and the menus.
             Messenger.Default.RegisterAction(this, "AppShareMeetingOpen", new Action(OpenMeetingShareWindow));
             // Ending the current meeting, asked for by the overlay's and the launcher's end buttons
-            // (App.5.cs ShutDown).
+            // (App.MeetingEnd.cs ShutDown).
             Messenger.Default.RegisterAction(this, "AppCloseCurrentMeeting", new Func<Task>(ShutDown));
 #if OTHER_VERSION // another version's planned-meeting join, resting on a credential store that exists nowhere (README)
             Messenger.Default.RegisterAction(this, "AppJoinPlannedMeeting", new Func<PlannedMeeting, bool, Action<ActionResult<Meeting>>, CancellationToken, bool, Task>(delegate (PlannedMeeting pm, bool s, Action<ActionResult<Meeting>> oc, CancellationToken t, bool isPin)

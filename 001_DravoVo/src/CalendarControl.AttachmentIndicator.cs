@@ -53,7 +53,7 @@ namespace DravoVo
                 }
                 else
                 {
-                    // The meeting server's count of the booking's documents (CalendarControl.3.cs).
+                    // The meeting server's count of the booking's documents (CalendarControl.DocumentCount.cs).
                     attachmentCount = await GetMeetingDocumentCountAsync(meeting, cancel);
                 }
 

@@ -32,7 +32,7 @@ namespace DravoVo
     public partial class App : Application, System.ComponentModel.INotifyPropertyChanged
     {
         #region Override Methodss
-#if OTHER_VERSION // another version's OnStartup (GlobalSettingManager, Container, ShieldWindow, MainWindow...); App.7.xaml.cs's is built (README)
+#if OTHER_VERSION // another version's OnStartup (GlobalSettingManager, Container, ShieldWindow, MainWindow...); App.StartArguments.cs's is built (README)
         protected override async void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
@@ -139,7 +139,7 @@ namespace DravoVo
 
         public async Task OnScreenCapture()
         {
-            // The capture with its feedback (App.10.xaml.cs).
+            // The capture with its feedback (App.Screenshots.cs).
             await TakeScreenshotAsync(true);
         }
 
@@ -162,7 +162,7 @@ namespace DravoVo
 
             screencastCTS = new CancellationTokenSource();
             var cancel = screencastCTS.Token;
-            // The screen recording (App.5.xaml.cs) runs until the token is cancelled.
+            // The screen recording (App.ScreenRecording.cs) runs until the token is cancelled.
             await StartRecording(cancel);
         }
         #endregion
