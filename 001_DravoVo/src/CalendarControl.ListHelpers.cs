@@ -64,7 +64,7 @@ namespace DravoVo
             scrollViewer.ScrollHorizontalTo(scrollLength, 0.5, Artefact.Animation.AnimationTransitions.SineEaseOut);
         }
 
-#if OTHER_VERSION // another version of the attachment count (UpdateAttachmentIndicator, .7, is built over the meeting server's document count, .3.cs), over EWS: ExchangeServer, EWSUtil, ExItem, PlannedMeeting.ItemId and Meeting.EWSId exist nowhere (README)
+#if OTHER_VERSION // another version of the attachment count (UpdateAttachmentIndicator, CalendarControl.AttachmentIndicator, is built over the meeting server's document count, CalendarControl.DocumentCount.cs), over EWS: ExchangeServer, EWSUtil, ExItem, PlannedMeeting.ItemId and Meeting.EWSId exist nowhere (README)
         // 指定秒後にスケジュールごとの添付ファイル数を取得して各Borderに表示させる
         private async void RefreshAttachmentsCountForSelectedItem(int delay = 0)
         {

@@ -254,7 +254,7 @@ namespace DravoVo
             Close();
         }
 
-#if OTHER_VERSION // another version's camera switch (cameraWebControl exists nowhere); the switch runs OnCameraDeviceClick (.6)
+#if OTHER_VERSION // another version's camera switch (cameraWebControl exists nowhere); the switch runs OnCameraDeviceClick (ConnectToMeetingWindow.CameraSwitch)
         private void CameraSwitch_Click(object sender, RoutedEventArgs e)
         {
             if (!sender.CheckAccess())
@@ -267,7 +267,7 @@ namespace DravoVo
         }
 
 #endif
-#if OTHER_VERSION // another version's stop of the search; the stop button runs StopFindButton_Click (.5)
+#if OTHER_VERSION // another version's stop of the search; the stop button runs StopFindButton_Click (ConnectToMeetingWindow.ServerSearch)
         private void StopSearchMeetingButton_Click(object sender, RoutedEventArgs e)
         {
             if (!sender.CheckAccess())

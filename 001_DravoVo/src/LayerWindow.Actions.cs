@@ -65,7 +65,7 @@ namespace DravoVo
         }
 
         /// <summary>
-        /// A tapped element becomes the selected one and opens its tools menu over it (.12's tap
+        /// A tapped element becomes the selected one and opens its tools menu over it (LayerWindow.ElementGestures's tap
         /// handler belongs to another version).
         /// </summary>
         void PageElements_ElementTap(object sender, TapItemEventArgs e)

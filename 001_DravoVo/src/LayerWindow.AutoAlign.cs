@@ -55,7 +55,7 @@ namespace DravoVo
 			}
 		}
 
-#if OTHER_VERSION // rests on DrawEllipse and DrawPolygon, whose only copies (.11) take WinRT ink analysis shapes of another version (README)
+#if OTHER_VERSION // rests on DrawEllipse and DrawPolygon, whose only copies (LayerWindow.InkAnalysis.OtherVersion) take WinRT ink analysis shapes of another version (README)
 		private async void AutoCorrect_Click(object sender, RoutedEventArgs e)
 		{
 			Button button = sender as Button;

@@ -441,7 +441,7 @@ namespace DravoVo
             }
         }
 
-#if OTHER_VERSION // another copy of the pages' rescale: SaveState and LoadState exist nowhere; ResetPositionAndDimensions calls .24's OnContainerResized, which rescales strokes and elements (README)
+#if OTHER_VERSION // another copy of the pages' rescale: SaveState and LoadState exist nowhere; ResetPositionAndDimensions calls LayerWindow.ClearResize's OnContainerResized, which rescales strokes and elements (README)
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         bool ResizeInkPages(double newWidth, double newHeight)
         {

@@ -232,7 +232,7 @@ namespace DravoVo
             await AutoRearrangeElement();
         }
 #endif
-#if OTHER_VERSION // a Fullscreen whiteboard state exists nowhere (the state is FullDraw or ElementsMove); .48's Button_ClickFullscreen is wired (README)
+#if OTHER_VERSION // a Fullscreen whiteboard state exists nowhere (the state is FullDraw or ElementsMove); LayerWindow.ElementTools's Button_ClickFullscreen is wired (README)
         /// <summary>
         /// This only switches the whiteboard state and does not check which element is selected.
         /// </summary>

@@ -153,7 +153,7 @@ namespace DravoVo {
             }
         }
 
-#if OTHER_VERSION // another version's handler: .26's InkPage_ElementsListChanged is built (README)
+#if OTHER_VERSION // another version's handler: LayerWindow.ElementList's InkPage_ElementsListChanged is built (README)
         async void InkPage_ElementsListChanged(object sender, NotifyCollectionChangedEventArgs e) {
             await RestoreFromStateAsync(updateServer: false);
         }
@@ -185,7 +185,7 @@ namespace DravoVo {
             nextPageButton.IsEnabled = total > 1 && index < max;
         }
 
-#if OTHER_VERSION // another version's: .26's AddPageElementToUIAsync is built (README)
+#if OTHER_VERSION // another version's: LayerWindow.ElementList's AddPageElementToUIAsync is built (README)
         async Task AddPageElementToUIAsync(InkPageElement element) {
             if (element.Type == ElementType.File && ApplicationManager.Default.HttpRest != null) {
                 try {

@@ -183,7 +183,7 @@ namespace DravoVo
 
         /// <summary>
         /// A server stroke on a page of another size: its points and the pen's width and height
-        /// scale by the page's factor (as .24's OnContainerResized scales a resized page's strokes).
+        /// scale by the page's factor (as LayerWindow.ClearResize's OnContainerResized scales a resized page's strokes).
         /// </summary>
         static void AddScaledStroke(InkPage page, SimpleStroke stroke, double factor)
         {

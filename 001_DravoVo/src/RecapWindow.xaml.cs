@@ -14,7 +14,7 @@ namespace DravoVo
 {
     public partial class RecapWindow : BaseWindow
     {
-#if OTHER_VERSION // another version of step 4 (a 30-second close); RecapWindow.4's GoToStep4Async, the folder choice, is built
+#if OTHER_VERSION // another version of step 4 (a 30-second close); RecapWindow.FolderStep's GoToStep4Async, the folder choice, is built
         private async Task GoToStep4Async()
         {
             var seconds = 30;
@@ -42,7 +42,7 @@ namespace DravoVo
             dt.Start();
         }
 #endif
-#if OTHER_VERSION // another version's save button over a RecapFolder that exists nowhere; RecapWindow.4's CreateRecap_Click saves to the chosen folder
+#if OTHER_VERSION // another version's save button over a RecapFolder that exists nowhere; RecapWindow.FolderStep's CreateRecap_Click saves to the chosen folder
         private async void ButtonCreateRecap_Click(object sender, RoutedEventArgs e)
         {
             if (!(sender is Button btn)) return;

@@ -174,7 +174,7 @@ namespace DravoVo
             await GoToStep1Async();
         }
 
-#if OTHER_VERSION // another version's close: it cancels an UploadPdfProcessing and reads PresentationWindow.LastAbort, which exist nowhere; RecapWindow.5's SaveAsync saves the recap
+#if OTHER_VERSION // another version's close: it cancels an UploadPdfProcessing and reads PresentationWindow.LastAbort, which exist nowhere; RecapWindow.Save's SaveAsync saves the recap
         private async void ButtonClose_Click(object sender, RoutedEventArgs e)
         {
             //just in case someone put the computer to sleep
@@ -196,7 +196,7 @@ namespace DravoVo
         /// </summary>
         private Task GoToStep1Async()
         {
-            // The page list is filled once, by RecapWindow.2's LoadPreviewsAsync (which selects
+            // The page list is filled once, by RecapWindow.PagesStep's LoadPreviewsAsync (which selects
             // every page).
             if (listPages.ItemsSource == null)
                 return LoadPreviewsAsync();
@@ -377,7 +377,7 @@ namespace DravoVo
             }
         }
 
-#if OTHER_VERSION // another version of step 3 (EventManagerFile, ListEntity, OrderByField, InkPage.User exist nowhere); RecapWindow.3's GoToStep3Async is built
+#if OTHER_VERSION // another version of step 3 (EventManagerFile, ListEntity, OrderByField, InkPage.User exist nowhere); RecapWindow.FilesStep's GoToStep3Async is built
         private Task GoToStep3Async(bool backward = false)
         {
             var tcs = new TaskCompletionSource<object>();
@@ -471,7 +471,7 @@ namespace DravoVo
                 modifiedFiles.UnselectAll();
             }
         }
-#if OTHER_VERSION // another version's save (UploadPdfProcessing, EventManagerFile, Processing.Cancelled/GetDispatcher exist nowhere); the built step 4 is RecapWindow.4's, the save RecapWindow.5's SaveAsync
+#if OTHER_VERSION // another version's save (UploadPdfProcessing, EventManagerFile, Processing.Cancelled/GetDispatcher exist nowhere); the built step 4 is RecapWindow.FolderStep's, the save RecapWindow.Save's SaveAsync
         private async void ButtonGotoStep4_Click(object sender, RoutedEventArgs e)
         {
             // Processing is reused between saves, so its cancelled flag is reset before each new

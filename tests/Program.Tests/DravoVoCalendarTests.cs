@@ -39,7 +39,7 @@ namespace Program.Tests
             Assert.False(string.IsNullOrEmpty(token.AccessToken));
             Assert.Equal("Enterprise", token.Subscription);
             Assert.True(token.ExpireUtc > DateTime.UtcNow);
-            // The web search shows only with this add-on (ApplicationManager.10's BingSearchEnabled).
+            // The web search shows only with this add-on (ApplicationManager.CalendarAccounts's BingSearchEnabled).
             Assert.Contains("BingSearch", token.Addons);
         }
 
