@@ -153,7 +153,7 @@ namespace DravoVo
             // with its server, meeting id and PINs.
             Messenger.Default.RegisterAction(this, "AppJoinPlannedMeeting", new Func<PlannedMeeting, bool, Action<ActionResult<Meeting>>, CancellationToken, bool, Task>((pm, s, oc, t, isPin) =>
                 TryJoinToMeetingAsync(new ServerConnection { ServerUrl = pm.ServerUrl, MeetingId = pm.ShortId, PIN = pm.ClientPin, ModeratorPIN = pm.ModeratorPin }, s, oc, t, false)));
-            // The voice commands and the screenshot messages that open windows (AppOpenWindow.cs).
+            // The voice commands and the screenshot messages that open windows (App.WindowCommands.cs).
             RegisterWindowCommands();
         }
     }

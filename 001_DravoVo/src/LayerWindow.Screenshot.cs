@@ -147,7 +147,7 @@ namespace DravoVo
 			}
 		}
 
-#if OTHER_VERSION // nothing wires it: the overlay has no print button, and as an async Task it can be no Click handler; printing comes through AppPrint (AppOpenWindow.cs, App.Screenshots.cs ScreenshotToPrinterAsync) (README)
+#if OTHER_VERSION // nothing wires it: the overlay has no print button, and as an async Task it can be no Click handler; printing comes through AppPrint (App.WindowCommands.cs, App.Screenshots.cs ScreenshotToPrinterAsync) (README)
 		private async Task ButtonPrint_Click(object sender, RoutedEventArgs e)
 		{
 			// Outside whiteboard mode, the app handles printing; otherwise the current page

@@ -276,7 +276,7 @@ namespace DravoVo
             }
 
         }
-#if OTHER_VERSION // another version of step 2 (EventManagerFile, RecapPreview.File/FindUserInMeeting exist nowhere); Recap.xaml.cs's GoToStep2Async is built
+#if OTHER_VERSION // another version of step 2 (EventManagerFile, RecapPreview.File/FindUserInMeeting exist nowhere); RecapWindow.OriginalFilesStep.cs's GoToStep2Async is built
         private Task GoToStep2Async(bool backward = false)
         {
 
