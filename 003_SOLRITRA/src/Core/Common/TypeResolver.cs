@@ -209,7 +209,7 @@ namespace SOLRITRA.Core.Common
 
                 if (String.IsNullOrEmpty(nativeResult))
                 {
-                    bool isLin8List = false;
+                    bool isListType = false;
                     bool isNullable = false;
                     bool isArray = false;
 
@@ -221,7 +221,7 @@ namespace SOLRITRA.Core.Common
                     // argument's assembly-qualified name is resolved on its own.
                     if (typeFullName.StartsWith("System.Collections.Generic.List`1[", System.StringComparison.OrdinalIgnoreCase))
                     {
-                        isLin8List = true;
+                        isListType = true;
                         bodyPart = type.GetGenericArguments()[0].AssemblyQualifiedName;
                     }
                     else if (typeFullName.EndsWith("[]"))
@@ -244,7 +244,7 @@ namespace SOLRITRA.Core.Common
                         {
                             string genericPart = ToSimpleName(bodyType);
 
-                            if (isLin8List)
+                            if (isListType)
                             {
                                 // Uses lower-case "list<...>". GetTypeFromSimpleName matches the
                                 // "List<" prefix without regard to case, so this name can be read

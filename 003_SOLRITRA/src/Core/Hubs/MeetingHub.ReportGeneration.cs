@@ -14,7 +14,7 @@ namespace SOLRITRA.Core.Hubs
         public async Task StartPollReportGenerationAsync(Guid pollId, PollReportTypeRequest reportTypeRequest,
             bool addToMeetingDocuments = false)
         {
-            bool isReportInvalid = reportTypeRequest == default(PollReportTypeRequest);
+            bool success = reportTypeRequest == default(PollReportTypeRequest);
 
             var meetingConnection =
                 (Context.User.Identity as MeetingConnectionIdentity);
@@ -41,7 +41,7 @@ namespace SOLRITRA.Core.Hubs
                         // for it.
                         if (!Converter.IsEmpty(aggregateResult.Item1))
                         {
-                            isReportInvalid = true;
+                            success = true;
                             fileInfos.Add(new PollFileInfo()
                             {
                                 FileId = aggregateResult.Item1,
@@ -56,7 +56,7 @@ namespace SOLRITRA.Core.Hubs
 
                         if (!Converter.IsEmpty(detailResult.Item1))
                         {
-                            isReportInvalid = true;
+                            success = true;
                             fileInfos.Add(new PollFileInfo
                             {
                                 FileId = detailResult.Item1,
@@ -89,7 +89,7 @@ namespace SOLRITRA.Core.Hubs
                         // tuple.
                         if (!Converter.IsEmpty(aggregateResult?.Item1))
                         {
-                            isReportInvalid = true;
+                            success = true;
                             fileInfos.Add(new PollFileInfo()
                             {
                                 FileId = aggregateResult.Item1,
@@ -100,7 +100,7 @@ namespace SOLRITRA.Core.Hubs
 
                         if (!Converter.IsEmpty(detailResult?.Item1))
                         {
-                            isReportInvalid = true;
+                            success = true;
                             fileInfos.Add(new PollFileInfo
                             {
                                 FileId = detailResult.Item1,
@@ -138,7 +138,7 @@ namespace SOLRITRA.Core.Hubs
                 // currentUser is null, the call throws, and the exception is only logged.
                 Clients.Clients(currentUser.ConnectionIds).OnPollReportsComplete(
                     pollId,
-                    isReportInvalid,
+                    success,
                     fileInfos,
                     meetingConnection.User,
                     serverTimestamp);
