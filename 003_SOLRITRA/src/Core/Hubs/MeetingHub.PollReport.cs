@@ -47,16 +47,16 @@ namespace SOLRITRA.Core.Hubs
 
             var reportDetailedPath = FileUtils.GetAbsolutePath("{AppFolder}/Reports/PollReportDetailed.rdlc");
             reportDetailedPath = reportDetailedPath.Replace(@"\\", @"\");
-            var generateReport1 = pollReporting.GetDetailedReport(detailedEntities, reportDetailedPath);
+            var result = pollReporting.GetDetailedReport(detailedEntities, reportDetailedPath);
 
             // A non-empty Item1 holds the rendering error text; Item2 is the PDF bytes and Item3
             // the elapsed time.
-            if (!string.IsNullOrEmpty(generateReport1.Item1))
+            if (!string.IsNullOrEmpty(result.Item1))
             {
                 var siteLoggerById = ServiceLocator.Default.Resolve<ISiteLogger>();
 
                 if (siteLoggerById != null)
-                    siteLoggerById.Error(new Exception(generateReport1.Item1));
+                    siteLoggerById.Error(new Exception(result.Item1));
 
                 return new Tuple<Guid, string>(new Guid(), string.Empty);
             }
@@ -64,9 +64,9 @@ namespace SOLRITRA.Core.Hubs
             var siteLogger = ServiceLocator.Default.Resolve<ISiteLogger>();
 
             if (siteLogger != null)
-                siteLogger.Trace("Detailed Report Elapsed " + generateReport1.Item3);
+                siteLogger.Trace("Detailed Report Elapsed " + result.Item3);
 
-            bytesData = generateReport1.Item2;
+            bytesData = result.Item2;
 
             // One id is shared by the poll file and the meeting document, so both records point to
             // the same file.

@@ -88,11 +88,11 @@ namespace SOLRITRA.Core.HubsNode
         {
             // The remote fetch returns null when the hub has no bytes or reports no representative
             // server. Either case ends here with null and nothing is written locally.
-            var xx = await TryGetRemoteFileAsync(fileId).ConfigureAwait(false);
-            if (xx != null)
+            var remoteFile = await TryGetRemoteFileAsync(fileId).ConfigureAwait(false);
+            if (remoteFile != null)
             {
-                var meetingFileServerInfo = xx.Item1; // 서버 파일 정보
-                var byteArray = xx.Item2;             // 서버 파일 바이트
+                var meetingFileServerInfo = remoteFile.Item1; // 서버 파일 정보
+                var byteArray = remoteFile.Item2;             // 서버 파일 바이트
 
                 // The server info returned by the hub is what gets stored locally. It is returned
                 // to the caller only when the local write reports success.
