@@ -118,8 +118,7 @@ namespace SOLRITRA.Core.HubsNode
 
                 // A null from the remote write is passed straight through as null, so the caller
                 // cannot tell a missing local file from a failed upload.
-                var result2 = await TrySetRemoteFileAsync(localMeetingFileServerInfo.Name, localByteArray).ConfigureAwait(false);
-                var remoteMeetingFileServerInfo = result2;
+                var remoteMeetingFileServerInfo = await TrySetRemoteFileAsync(localMeetingFileServerInfo.Name, localByteArray).ConfigureAwait(false);
                 if (remoteMeetingFileServerInfo != null)
                 {
                     return remoteMeetingFileServerInfo;
