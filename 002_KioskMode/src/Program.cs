@@ -12,30 +12,30 @@ namespace KioskMode {
 			if (checkArguments(Environment.GetCommandLineArgs())) {
 				// Kiosk
 				if (installKiosk) {
-					RegistryKey keyHklm = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
+					RegistryKey keyHkcu64 = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
 					// Only the System policy key is created here; the Explorer key is not, so its
 					// two values are set only if it already exists.
-					if (keyHklm.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\System", true) == null) {
+					if (keyHkcu64.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\System", true) == null) {
 						RegistryKey keyHKCU = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Policies", true);
 						keyHKCU.CreateSubKey("System", true);
 					}
 
-					SetValue(keyHklm, "Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\System", "DisableLockWorkstation", 1);
-					SetValue(keyHklm, "Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\System", "HideFastUserSwitching", 1);
-					SetValue(keyHklm, "Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\System", "DisableChangePassword", 1);
-					SetValue(keyHklm, "Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\System", "DisableTaskMgr", 1);
-					SetValue(keyHklm, "Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\Explorer", "NoDesktop", 1);
-					SetValue(keyHklm, "Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\Explorer", "NoLogoff", 1);
+					SetValue(keyHkcu64, "Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\System", "DisableLockWorkstation", 1);
+					SetValue(keyHkcu64, "Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\System", "HideFastUserSwitching", 1);
+					SetValue(keyHkcu64, "Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\System", "DisableChangePassword", 1);
+					SetValue(keyHkcu64, "Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\System", "DisableTaskMgr", 1);
+					SetValue(keyHkcu64, "Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\Explorer", "NoDesktop", 1);
+					SetValue(keyHkcu64, "Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\Explorer", "NoLogoff", 1);
 				}
 				// Non - Kiosk
 				else {
-					RegistryKey keyHklm = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
-					DeleteValue(keyHklm, "Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\System", "DisableLockWorkstation");
-					DeleteValue(keyHklm, "Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\System", "HideFastUserSwitching");
-					DeleteValue(keyHklm, "Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\System", "DisableChangePassword");
-					DeleteValue(keyHklm, "Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\System", "DisableTaskMgr");
-					DeleteValue(keyHklm, "Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\Explorer", "NoDesktop");
-					DeleteValue(keyHklm, "Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\Explorer", "NoLogoff");
+					RegistryKey keyHkcu64 = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
+					DeleteValue(keyHkcu64, "Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\System", "DisableLockWorkstation");
+					DeleteValue(keyHkcu64, "Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\System", "HideFastUserSwitching");
+					DeleteValue(keyHkcu64, "Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\System", "DisableChangePassword");
+					DeleteValue(keyHkcu64, "Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\System", "DisableTaskMgr");
+					DeleteValue(keyHkcu64, "Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\Explorer", "NoDesktop");
+					DeleteValue(keyHkcu64, "Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\Explorer", "NoLogoff");
 				}
 			}
 		}

@@ -82,17 +82,17 @@ namespace SOLRITRA.Core.Common
             {
                     
                 str = string.Empty;
-                foreach (DbEntityValidationResult validationError in entityValidException.EntityValidationErrors)
+                foreach (DbEntityValidationResult validationResult in entityValidException.EntityValidationErrors)
                 {
                     if (!string.IsNullOrEmpty(str))
                         str += Environment.NewLine;
                     // Produces lines like: Entity of type "Order" in state "Added" has the
                     // following validation errors:, followed by one Property/Error line per
                     // failure.
-                    str = str + string.Format("Entity of type \"{0}\" in state \"{1}\" has the following validation errors:", (object)validationError.Entry.Entity.GetType().Name, (object)validationError.Entry.State);
+                    str = str + string.Format("Entity of type \"{0}\" in state \"{1}\" has the following validation errors:", (object)validationResult.Entry.Entity.GetType().Name, (object)validationResult.Entry.State);
                    
-                    foreach (DbValidationError validationError1 in validationError.ValidationErrors)
-                        str += Environment.NewLine + string.Format("Property: \"{0}\", Error: \"{1}\"", (object)validationError1.PropertyName, (object)validationError1.ErrorMessage);
+                    foreach (DbValidationError validationError in validationResult.ValidationErrors)
+                        str += Environment.NewLine + string.Format("Property: \"{0}\", Error: \"{1}\"", (object)validationError.PropertyName, (object)validationError.ErrorMessage);
                  
                 }
                 // Empty when the exception lists no failing entities, in which case no

@@ -30,10 +30,10 @@ namespace SOLRITRA.Core.Controllers
         FileInfo file = ((IEnumerable<FileInfo>) directoryInfo.GetFiles()).OrderByDescending<FileInfo, DateTime>((Func<FileInfo, DateTime>) (f => f.LastWriteTime)).FirstOrDefault<FileInfo>();
         if (file == null || !file.Exists)
           return this.Request.CreateResponse(HttpStatusCode.NotFound);
-        byte[] numArray = FileUtils.ReadAllBytes(file.FullName, 81920);
+        byte[] fileBytes = FileUtils.ReadAllBytes(file.FullName, 81920);
         HttpResponseMessage response = new HttpResponseMessage()
         {
-          Content = (HttpContent) new ByteArrayContent(numArray)
+          Content = (HttpContent) new ByteArrayContent(fileBytes)
         };
         response.Content.Headers.ContentDisposition = new ContentDispositionHeaderValue("attachment")
         {
