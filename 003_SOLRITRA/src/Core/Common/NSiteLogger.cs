@@ -45,10 +45,10 @@ namespace SOLRITRA.Core.Common
            
                 list = new List<KeyValuePair<string, object>>();
                 if (args != null)
-                    list.AddRange((IEnumerable<KeyValuePair<string, object>>)args);
+                    list.AddRange(args);
                 // The full exception text, including inner exceptions and stack trace, goes into
                 // the "Error" detail; the message alone becomes the event text.
-                list.Add(new KeyValuePair<string, object>("Error", (object)ex.ToString()));
+                list.Add(new KeyValuePair<string, object>("Error", ex.ToString()));
          
 
             if(ex is TaskCanceledException)
@@ -89,16 +89,16 @@ namespace SOLRITRA.Core.Common
                     // Produces lines like: Entity of type "Order" in state "Added" has the
                     // following validation errors:, followed by one Property/Error line per
                     // failure.
-                    str = str + string.Format("Entity of type \"{0}\" in state \"{1}\" has the following validation errors:", (object)validationResult.Entry.Entity.GetType().Name, (object)validationResult.Entry.State);
+                    str = str + string.Format("Entity of type \"{0}\" in state \"{1}\" has the following validation errors:", validationResult.Entry.Entity.GetType().Name, validationResult.Entry.State);
                    
                     foreach (DbValidationError validationError in validationResult.ValidationErrors)
-                        str += Environment.NewLine + string.Format("Property: \"{0}\", Error: \"{1}\"", (object)validationError.PropertyName, (object)validationError.ErrorMessage);
+                        str += Environment.NewLine + string.Format("Property: \"{0}\", Error: \"{1}\"", validationError.PropertyName, validationError.ErrorMessage);
                  
                 }
                 // Empty when the exception lists no failing entities, in which case no
                 // "EntityError" detail is added.
                 if (!string.IsNullOrEmpty(str))
-                    list.Add(new KeyValuePair<string, object>("EntityError", (object)str));
+                    list.Add(new KeyValuePair<string, object>("EntityError", str));
             }
 
             var logEvnt = CreateEvent(LogLevel.Error, ex.Message, list);
@@ -118,9 +118,9 @@ namespace SOLRITRA.Core.Common
 
             var list = new List<KeyValuePair<string, object>>();
             if (args != null)
-                list.AddRange((IEnumerable<KeyValuePair<string, object>>)args);
+                list.AddRange(args);
             if (ex.StackTrace != null)
-                list.Add(new KeyValuePair<string, object>("StackTrace", (object)ex.StackTrace));
+                list.Add(new KeyValuePair<string, object>("StackTrace", ex.StackTrace));
 
 
             var logEvnt = CreateEvent(LogLevel.Fatal, ex.Message, list);

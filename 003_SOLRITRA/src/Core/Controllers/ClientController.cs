@@ -27,13 +27,13 @@ namespace SOLRITRA.Core.Controllers
           return this.Request.CreateResponse(HttpStatusCode.NotFound);
         // Only the newest file by last write time is served; on a tie, which file wins is not
         // fixed. An empty folder yields null here and falls through to the not-found answer.
-        FileInfo file = ((IEnumerable<FileInfo>) directoryInfo.GetFiles()).OrderByDescending<FileInfo, DateTime>((Func<FileInfo, DateTime>) (f => f.LastWriteTime)).FirstOrDefault<FileInfo>();
+        FileInfo file = directoryInfo.GetFiles().OrderByDescending<FileInfo, DateTime>(f => f.LastWriteTime).FirstOrDefault<FileInfo>();
         if (file == null || !file.Exists)
           return this.Request.CreateResponse(HttpStatusCode.NotFound);
         byte[] fileBytes = FileUtils.ReadAllBytes(file.FullName, 81920);
         HttpResponseMessage response = new HttpResponseMessage()
         {
-          Content = (HttpContent) new ByteArrayContent(fileBytes)
+          Content = new ByteArrayContent(fileBytes)
         };
         response.Content.Headers.ContentDisposition = new ContentDispositionHeaderValue("attachment")
         {

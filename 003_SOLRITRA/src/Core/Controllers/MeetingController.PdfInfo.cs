@@ -42,7 +42,7 @@ namespace SOLRITRA.Core.Controllers
                             Guid uniqueId = result.Item1.FileId;
                             var dicName = uniqueId.ToString();
 
-                            var directory = (string)FileUtils.GetAbsolutePath("{AppFolder}/PdfToImage");
+                            var directory = FileUtils.GetAbsolutePath("{AppFolder}/PdfToImage");
                             var fileName = directory + "\\" + dicName + ".pdf";
 
                             // The cache is keyed only by FileId, so once the copy exists, later

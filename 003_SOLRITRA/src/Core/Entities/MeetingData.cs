@@ -147,7 +147,7 @@ namespace SOLRITRA.Core.Entities
                     }
 
                     context?.Clients.Group(groupName)
-                        .OnPageDraw(ex.PageKey, ex.Data, (MeetingUser)ex.User, serverTimestamp);
+                        .OnPageDraw(ex.PageKey, ex.Data, ex.User, serverTimestamp);
                 }
                 catch { }
             };
@@ -200,7 +200,7 @@ namespace SOLRITRA.Core.Entities
                     bool shouldSend = false;
                     DateTimeOffset serverTimestamp = default(DateTimeOffset);
 
-                    var deviceuuid = (string)ex.DeviceUniqueId.ToLower();
+                    var deviceuuid = ex.DeviceUniqueId.ToLower();
 
                     Lock.EnterWriteLock();
                     try
@@ -327,7 +327,7 @@ namespace SOLRITRA.Core.Entities
                         
                         // GetOrAddPage creates the page when it is missing, so an element change
                         // for an unseen page key makes that page exist locally.
-                        var page = Meeting.GetOrAddPage((string)ex.PageKey);
+                        var page = Meeting.GetOrAddPage(ex.PageKey);
                         if (page != null)
                             page.UpdateElement(ex.ElementKey, ex.State);
 
@@ -419,7 +419,7 @@ namespace SOLRITRA.Core.Entities
 
                         // The page key is stored as given; whether such a page exists is not
                         // checked here.
-                        Meeting.SelectedPageKey = (string)ex.PageKey;
+                        Meeting.SelectedPageKey = ex.PageKey;
 
                         Meeting.SaveData(throttleInMS: 5000);
 
@@ -445,7 +445,7 @@ namespace SOLRITRA.Core.Entities
                     {
                         Lock.EnterWriteLock();
 
-                        var page = Meeting.GetOrAddPage((string)ex.PageKey);
+                        var page = Meeting.GetOrAddPage(ex.PageKey);
                         if (page != null)
                             page.RunAction(ex.Action);
 
@@ -616,7 +616,7 @@ namespace SOLRITRA.Core.Entities
                     {
                         Lock.EnterWriteLock();
 
-                        var page = Meeting.GetOrAddPage((string)ex.PageKey);
+                        var page = Meeting.GetOrAddPage(ex.PageKey);
                         if (page != null)
                             page.AddElement(ex.Element);
 
@@ -629,7 +629,7 @@ namespace SOLRITRA.Core.Entities
                         Lock.ExitWriteLock();
                     }
 
-                    context?.Clients.Group(groupName).OnAddElementToPage(ex.PageKey, ex.Element, (MeetingUser)ex.User, serverTimestamp);
+                    context?.Clients.Group(groupName).OnAddElementToPage(ex.PageKey, ex.Element, ex.User, serverTimestamp);
                 }
                 catch { }
             };
@@ -781,7 +781,7 @@ namespace SOLRITRA.Core.Entities
                         {
                             Lock.EnterWriteLock();
 
-                            var page = Meeting.GetOrAddPage((string)ex.PageKey);
+                            var page = Meeting.GetOrAddPage(ex.PageKey);
                             if (page != null)
                             {
                                 page.ThumbFileId = remoteFileInfo.FileId;
@@ -815,7 +815,7 @@ namespace SOLRITRA.Core.Entities
                     {
                         Lock.EnterWriteLock();
 
-                        var page = Meeting.GetOrAddPage((string)ex.PageKey) as MeetingPage;
+                        var page = Meeting.GetOrAddPage(ex.PageKey) as MeetingPage;
 
                         if (page != null)
                         {
@@ -850,7 +850,7 @@ namespace SOLRITRA.Core.Entities
 
                         foreach (var uniqueId in ex.DevicesUniqueIds)
                         {
-                            if (UserInfos.TryGetValue(((string)uniqueId).ToLower(), out userInfo))
+                            if (UserInfos.TryGetValue(uniqueId.ToLower(), out userInfo))
                             {
                                 // Every connection id of each matched device is gathered, so a
                                 // device with several open connections is disconnected on all of
@@ -901,7 +901,7 @@ namespace SOLRITRA.Core.Entities
             {
                 try
                 {
-                    MeetingHub.InternalSetInput(context.Clients, ID, ex.DeviceUniqueId, ex.PointId, ex.Position, ex.IsDown, (MeetingUser)ex.CallerUser);
+                    MeetingHub.InternalSetInput(context.Clients, ID, ex.DeviceUniqueId, ex.PointId, ex.Position, ex.IsDown, ex.CallerUser);
                 } catch { }
             };
 
@@ -909,7 +909,7 @@ namespace SOLRITRA.Core.Entities
             {
                 try
                 {
-                    MeetingHub.InternalSetKey(context.Clients, ID, ex.DeviceUniqueId, ex.Key, ex.IsDown, (MeetingUser)ex.CallerUser);
+                    MeetingHub.InternalSetKey(context.Clients, ID, ex.DeviceUniqueId, ex.Key, ex.IsDown, ex.CallerUser);
                 } catch { }
             };
         }

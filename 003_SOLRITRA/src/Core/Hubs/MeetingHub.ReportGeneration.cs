@@ -122,7 +122,7 @@ namespace SOLRITRA.Core.Hubs
                     {
                         // The UserInfos keys are lower-cased device ids, so the lookup must
                         // lower-case too.
-                        md.UserInfos.TryGetValue(((MeetingUser)meetingConnection.User).DeviceUniqueId.ToLower(),
+                        md.UserInfos.TryGetValue(meetingConnection.User.DeviceUniqueId.ToLower(),
                             out currentUser);
                         // The timestamp is taken after generation has finished, so it marks when
                         // the notification was prepared.
