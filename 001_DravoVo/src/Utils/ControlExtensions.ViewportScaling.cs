@@ -54,15 +54,6 @@ namespace DravoVo.Utils
 		public static bool IsDescendantOf(this DependencyObject obj, DependencyObject parent)
 		{
 			var result = false;
-			// Hit-test one pixel inside the top-left corner of the virtual screen; obj keeps
-			// its passed value.
-			var tvsp = new Point(SystemParameters.VirtualScreenLeft, SystemParameters.VirtualScreenTop);
-			var pt = new Point(tvsp.X + 1, tvsp.Y + 1);
-			var htp = new System.Windows.Media.PointHitTestParameters(pt);
-			System.Windows.Media.VisualTreeHelper.HitTest(parent as System.Windows.Media.Visual, null, hit =>
-			{
-				return System.Windows.Media.HitTestResultBehavior.Stop;
-			}, htp);
 			result = obj == parent || IsAncestorOf(obj, parent);
 			return result;
 		}
