@@ -703,8 +703,8 @@ namespace DravoVo
 
         protected void HandleKeyPress(KeyEventArgs e)
         {
-            int flag;
-            int wlFlag = 0;
+            int message;
+            int virtualKey = 0;
 
             Key key;
 
@@ -734,36 +734,36 @@ namespace DravoVo
                 {
                     case Key.LeftShift:
                     case Key.RightShift:
-                        wlFlag = 16;
+                        virtualKey = 16;
                         break;
                     case Key.LeftCtrl:
                     case Key.RightCtrl:
-                        wlFlag = 17;
+                        virtualKey = 17;
                         break;
                     case Key.LeftAlt:
                     case Key.RightAlt:
-                        wlFlag = 18;
+                        virtualKey = 18;
                         break;
                     default:
-                        wlFlag = KeyInterop.VirtualKeyFromKey(key);
+                        virtualKey = KeyInterop.VirtualKeyFromKey(key);
                         break;
                 }
 
                 if (e.IsDown)
                 {
                     int num = (e.SystemKey == Key.None) ? 256 : 260;
-                    flag = num;
+                    message = num;
                 }
                 else
                 {
                     int num2 = (e.SystemKey == Key.None) ? 257 : 261;
-                    flag = num2;
+                    message = num2;
                 }
 
                 IBrowserHost host = browser.GetHost();
                 if (host != null)
                 {
-                    host.SendKeyEvent(flag, wlFlag, (int)modifiers);
+                    host.SendKeyEvent(message, virtualKey, (int)modifiers);
                 }
             }
 
