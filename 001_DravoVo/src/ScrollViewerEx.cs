@@ -557,13 +557,13 @@ namespace DravoVo
             if (!e.IsOverElement(this))
                 return ScrollInputPosition.None;
 
-            ScrollBar hsb = GetInputScrollBar(e);
-            if (hsb != null)
+            ScrollBar scrollBar = GetInputScrollBar(e);
+            if (scrollBar != null)
             {
-                Thumb hsbt = hsb.FindRecursiveChild<Thumb>();
-                if (hsbt != null)
+                Thumb thumb = scrollBar.FindRecursiveChild<Thumb>();
+                if (thumb != null)
                 {
-                    if (e.IsOverElement(hsbt))
+                    if (e.IsOverElement(thumb))
                         return ScrollInputPosition.Thumb;
                 }
 
@@ -579,16 +579,16 @@ namespace DravoVo
         /// </summary>
         private double GetThumbDensity(InputEventArgs e)
         {
-            ScrollBar hsb = GetInputScrollBar(e);
-            if (hsb != null)
+            ScrollBar scrollBar = GetInputScrollBar(e);
+            if (scrollBar != null)
             {
-                Track hsbtr = hsb.FindRecursiveChild<Track>();
-                if (hsbtr != null)
+                Track track = scrollBar.FindRecursiveChild<Track>();
+                if (track != null)
                 {
-                    PropertyInfo p = hsbtr.GetType().GetProperty("Density", BindingFlags.NonPublic | BindingFlags.Instance);
+                    PropertyInfo p = track.GetType().GetProperty("Density", BindingFlags.NonPublic | BindingFlags.Instance);
                     if (p != null)
                     {
-                        return (double)p.GetValue(hsbtr);
+                        return (double)p.GetValue(track);
                     }
                 }
             }
@@ -630,11 +630,11 @@ namespace DravoVo
             if (scrollBars == null)
                 return null;
 
-            foreach (ScrollBar hsb in scrollBars)
+            foreach (ScrollBar scrollBar in scrollBars)
             {
-                if (e.IsOverElement(hsb))
+                if (e.IsOverElement(scrollBar))
                 {
-                    return hsb;
+                    return scrollBar;
                 }
             }
             return null;
