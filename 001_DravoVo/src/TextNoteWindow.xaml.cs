@@ -162,10 +162,10 @@ namespace DravoVo
             // The builder is reset to the text without the selection, so new dictation effectively
             // replaces the selected text. Example: text "abc def" with "def" selected leaves "abc
             // " in the builder.
-            string sss = MyNote.SelectionLength > 0 ? MyNote.Text.Remove(MyNote.SelectionStart, MyNote.SelectionLength) : MyNote.Text;
-            if (string.IsNullOrEmpty(sss))
+            string noteText = MyNote.SelectionLength > 0 ? MyNote.Text.Remove(MyNote.SelectionStart, MyNote.SelectionLength) : MyNote.Text;
+            if (string.IsNullOrEmpty(noteText))
                 return;
-            speechStringBuilder.Append(sss);
+            speechStringBuilder.Append(noteText);
         }
 
         protected override void OnSizeChanged(SizeChangedEventArgs e)
@@ -512,14 +512,14 @@ namespace DravoVo
                 return;
             }
 
-            var sss = speechStringBuilder.ToString();
+            var noteText = speechStringBuilder.ToString();
             // Saving an empty note becomes a close, so no empty file or screenshot is written.
-            if (string.IsNullOrWhiteSpace(sss))
+            if (string.IsNullOrWhiteSpace(noteText))
                 command = CommandType.Close;
 
             this.UiThreadRunAsync(() =>
             {
-                this.SetListenText(sss);
+                this.SetListenText(noteText);
                 // The window is hidden before SaveNote so the screenshot it takes does not show
                 // the note window.
                 this.TryHide();

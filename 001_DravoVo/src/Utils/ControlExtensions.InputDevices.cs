@@ -466,17 +466,17 @@ namespace DravoVo.Utils
         {
             TaskCompletionSource<bool> taskContainersGenerated = new TaskCompletionSource<bool>();
 
-            EventHandler task3 = null;
+            EventHandler statusChanged = null;
 
             // Any StatusChanged completes the wait, whatever the new status is, and then the
             // handler detaches itself.
-            task3 = (s, ea2) =>
+            statusChanged = (s, ea2) =>
             {
                 try
                 {
                     taskContainersGenerated.TrySetResult(true);
 
-                    itemsControl.ItemContainerGenerator.StatusChanged -= task3;
+                    itemsControl.ItemContainerGenerator.StatusChanged -= statusChanged;
                 }
                 catch (Exception ex)
                 {
@@ -484,7 +484,7 @@ namespace DravoVo.Utils
                 }
             };
 
-            itemsControl.ItemContainerGenerator.StatusChanged += task3;
+            itemsControl.ItemContainerGenerator.StatusChanged += statusChanged;
 
             // Cancellation completes the wait without throwing, but the StatusChanged handler
             // stays attached until the next status change.

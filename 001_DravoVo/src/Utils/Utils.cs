@@ -317,15 +317,15 @@ namespace DravoVo.Utils
 
                             var p = new ManagementObjectSearcher($"associators of {{Win32_DiskPartition.DeviceID='{partition["DeviceID"]}'}} where AssocClass = Win32_LogicalDiskToPartition");
 
-                            var mmm = p
+                            var logicalDisks = p
                                       .Get()
                                       .GetEnumerator();
 
                             try
                             {
-                                while (mmm.MoveNext())
+                                while (logicalDisks.MoveNext())
                                 {
-                                    var logicalDisk = mmm.Current;
+                                    var logicalDisk = logicalDisks.Current;
                                     if (logicalDisk == null)
                                         continue;
 
@@ -346,7 +346,7 @@ namespace DravoVo.Utils
                             }
                             finally
                             {
-                                mmm?.Dispose();
+                                logicalDisks?.Dispose();
                             }
                         }
                     }
