@@ -38,26 +38,22 @@ namespace DravoVo
             // Each token source is cancelled before it is disposed, so listeners see cancellation
             // first.
             CancellationTokenSource cancellationTokenSource = screencastCTS;
-            bool flag = cancellationTokenSource != null;
-            if (flag)
+            if (cancellationTokenSource != null)
             {
                 cancellationTokenSource.TryCancel();
             }
             CancellationTokenSource cancellationTokenSource2 = screencastCTS;
-            bool flag2 = cancellationTokenSource2 != null;
-            if (flag2)
+            if (cancellationTokenSource2 != null)
             {
                 cancellationTokenSource2.Dispose();
             }
             CancellationTokenSource cancellationTokenSource3 = applicationCTS;
-            bool flag3 = cancellationTokenSource3 != null;
-            if (flag3)
+            if (cancellationTokenSource3 != null)
             {
                 cancellationTokenSource3.TryCancel();
             }
             CancellationTokenSource cancellationTokenSource4 = applicationCTS;
-            bool flag4 = cancellationTokenSource4 != null;
-            if (flag4)
+            if (cancellationTokenSource4 != null)
             {
                 cancellationTokenSource4.Dispose();
             }

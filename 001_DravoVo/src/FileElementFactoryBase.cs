@@ -78,8 +78,6 @@ namespace DravoVo
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected void Initialize(ListBoxItem listBoxItem, Size newSize, Size minSize, Size maxSize, double time = 0.4, Action onComplete = null)
         {
-            FileElementFactoryBase dbe = this;
-
             InkPageElement inkPageElement = listBoxItem.DataContext as InkPageElement;
             if (inkPageElement == null) return;
 
@@ -111,7 +109,7 @@ namespace DravoVo
                 // The old SizeChanged handler is removed before the new one is attached, so
                 // calling Initialize more than once leaves a single handler.
                 listBoxItem.RemoveEventHandler("SizeChanged");
-                listBoxItem.SizeChanged += new SizeChangedEventHandler(dbe.Content_UpdateSize);
+                listBoxItem.SizeChanged += new SizeChangedEventHandler(this.Content_UpdateSize);
                 if (onComplete != null) onComplete();
             }
 

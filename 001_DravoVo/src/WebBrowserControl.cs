@@ -751,13 +751,11 @@ namespace DravoVo
 
                 if (e.IsDown)
                 {
-                    int num = (e.SystemKey == Key.None) ? 256 : 260;
-                    message = num;
+                    message = (e.SystemKey == Key.None) ? 256 : 260;
                 }
                 else
                 {
-                    int num2 = (e.SystemKey == Key.None) ? 257 : 261;
-                    message = num2;
+                    message = (e.SystemKey == Key.None) ? 257 : 261;
                 }
 
                 IBrowserHost host = browser.GetHost();

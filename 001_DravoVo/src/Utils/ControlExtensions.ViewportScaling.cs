@@ -53,9 +53,7 @@ namespace DravoVo.Utils
 
 		public static bool IsDescendantOf(this DependencyObject obj, DependencyObject parent)
 		{
-			var result = false;
-			result = obj == parent || IsAncestorOf(obj, parent);
-			return result;
+			return obj == parent || IsAncestorOf(obj, parent);
 		}
 
 		static bool IsAncestorOf(this DependencyObject descendant, DependencyObject potentialAncestor)
@@ -146,10 +144,6 @@ namespace DravoVo.Utils
 			var window = Window.GetWindow(element);
 			window.IsHitTestVisible = false;
 			element.CacheMode = new BitmapCache();
-			Action aCache = () =>
-			{
-				element.CacheMode = null;
-			};
 			// The element must be a ViewportScrollViewer, or this cast throws.
 			element.Ease(ViewportScrollViewer.ScaleProperty, ((ViewportScrollViewer)element).Scale, 1.0, 2, Artefact.Animation.EasingFunctionBase.EasingMode.EaseOut | Artefact.Animation.EasingFunctionBase.EasingMode.LinearInterpolation,
 				(ease, perc) =>
