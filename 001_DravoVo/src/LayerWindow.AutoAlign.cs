@@ -33,7 +33,7 @@ namespace DravoVo
 				{
 					ManipulationUtils.StopManipulation(frameContent);
 
-					Matrix imageResult = ((Transform)frameContent.RenderTransform).Value;
+					Matrix imageResult = frameContent.RenderTransform.Value;
 
 					// Rotating by the negative stored angle about the frame's centre in
 					// cropElement space undoes the current rotation without moving the centre.

@@ -383,7 +383,7 @@ namespace DravoVo
                 // The parent may be rotated and scaled. The delta is rotated back into this
                 // control's axes, and 1 / ScaleY turns screen distance into content distance: at
                 // scale 2, 100 px of finger travel scrolls 50 units.
-                transformManip = ((Transform)parentManipulatorElement.RenderTransform).Decompose2D();
+                transformManip = parentManipulatorElement.RenderTransform.Decompose2D();
             }
 
             Point startValue = info.Value;
@@ -619,7 +619,7 @@ namespace DravoVo
                 return 1;
 
             RectangleGeometry gsv = new RectangleGeometry(this.GetBounds(parentManipulatorElement), 0, 0,
-                new MatrixTransform(((Transform)parentManipulatorElement.RenderTransform).Value));
+                new MatrixTransform(parentManipulatorElement.RenderTransform.Value));
             Geometry gc = new RectangleGeometry(new Rect(0, 0, containerSize.Width, containerSize.Height));
 
             return new CombinedGeometry(GeometryCombineMode.Intersect, gc, gsv).GetArea() / gsv.GetArea();
