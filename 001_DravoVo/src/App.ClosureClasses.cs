@@ -117,18 +117,18 @@ namespace DravoVo
 		{
 			public string args;
 
-			public App ggc;
+			public App app;
 
 			internal void ggd()
 			{
 				adn state = new adn();
 				state.process = null;
-				ggc.ultrasonicCTS = new CancellationTokenSource();
-				CancellationToken token = ggc.ultrasonicCTS.Token;
+				app.ultrasonicCTS = new CancellationTokenSource();
+				CancellationToken token = app.ultrasonicCTS.Token;
 				try
 				{
-					Application.Current.Dispatcher.InvokeAsync(new Action(ggc.fua), DispatcherPriority.Send);
-					token.Register(new Action(ggc.fub));
+					Application.Current.Dispatcher.InvokeAsync(new Action(app.fua), DispatcherPriority.Send);
+					token.Register(new Action(app.fub));
 					state.process = new Process();
 					state.process.StartInfo = new ProcessStartInfo
 					{
@@ -142,10 +142,10 @@ namespace DravoVo
 					state.output = string.Empty;
 					state.stopReceiving = "Received: ";
 					state.readOutput = null;
-					state.readOutput = new DataReceivedEventHandler(state.gge);
+					state.readOutput = new DataReceivedEventHandler(state.OnOutputDataReceived);
 					state.process.OutputDataReceived += state.readOutput;
 					state.process.EnableRaisingEvents = true;
-					state.exitFunc = new EventHandler(ggc.fud);
+					state.exitFunc = new EventHandler(app.fud);
 					if (state.process != null)
 					{
 						state.process.Exited += state.exitFunc;
