@@ -137,11 +137,11 @@ namespace DravoVo
 			}
 
 			// Change the extended window style to include WS_EX_TRANSPARENT and WS_EX_TOOLWINDOW
-			uint extendedStyle = SystemUtils.GetWindowLong(hwnd, -20 /* GWL_EXSTYLE */);
+			uint extendedStyle = SystemUtils.GetWindowLong(hwnd, SystemUtils.GWL_EXSTYLE);
 			var newStyle = extendedStyle | 0x20u /* WS_EX_TRANSPARENT */ | 0x80u /* WS_EX_TOOLWINDOW */;
 			if (extendedStyle != newStyle)
 			{
-				SystemUtils.SetWindowLong(hwnd, -20 /* GWL_EXSTYLE */, newStyle);
+				SystemUtils.SetWindowLong(hwnd, SystemUtils.GWL_EXSTYLE, newStyle);
 			}
 		}
 
@@ -154,13 +154,13 @@ namespace DravoVo
 			}
 
 			// Change the extended window style to not include WS_EX_TRANSPARENT
-			uint extendedStyle = SystemUtils.GetWindowLong(hwnd, -20 /* GWL_EXSTYLE */);
+			uint extendedStyle = SystemUtils.GetWindowLong(hwnd, SystemUtils.GWL_EXSTYLE);
 			// Clears only the transparent bit and keeps WS_EX_TOOLWINDOW, so leaving click-through
 			// mode never brings the window back into the taskbar.
 			var newStyle = (extendedStyle & ~0x20u /* WS_EX_TRANSPARENT */) | 0x80u /* WS_EX_TOOLWINDOW */;
 			if (extendedStyle != newStyle)
 			{
-				SystemUtils.SetWindowLong(hwnd, -20 /* GWL_EXSTYLE */, newStyle);
+				SystemUtils.SetWindowLong(hwnd, SystemUtils.GWL_EXSTYLE, newStyle);
 			}
 		}
 
@@ -188,7 +188,7 @@ namespace DravoVo
 				}
 
 				// only another topmost window (WS_EX_TOPMOST) can cover this one
-				if ((SystemUtils.GetWindowLong(hwnd, -20 /* GWL_EXSTYLE */) & 0x8u) == 0u)
+				if ((SystemUtils.GetWindowLong(hwnd, SystemUtils.GWL_EXSTYLE) & 0x8u) == 0u)
 				{
 					return;
 				}

@@ -129,9 +129,9 @@ namespace DravoVo
 
             SystemUtils.SetWindowPos(this.Handle, 0, (int)(x / FactorDPI), (int)(y / FactorDPI), 0, 0, 1557);
 
-            uint ws_ex = SystemUtils.GetWindowLong(this.Handle, -20);
+            uint ws_ex = SystemUtils.GetWindowLong(this.Handle, SystemUtils.GWL_EXSTYLE);
             // An extra extended-style bit is ORed in and the existing bits are kept.
-            SystemUtils.SetWindowLong(this.Handle, -20, ws_ex | 0x80);
+            SystemUtils.SetWindowLong(this.Handle, SystemUtils.GWL_EXSTYLE, ws_ex | 0x80);
 
             // Setting this here runs the collapse animation, so the menu always starts at 54 by
             // 54.
@@ -854,7 +854,7 @@ namespace DravoVo
                     // The menu acts only when the foreground window has this extended-style bit
                     // set. Processes named in AlwaysOnTopApplications, compared without case, are
                     // left in front.
-                    if ((SystemUtils.GetWindowLong(foregroundWindow, -20) & 0x8) != 0)
+                    if ((SystemUtils.GetWindowLong(foregroundWindow, SystemUtils.GWL_EXSTYLE) & 0x8) != 0)
                     {
                         uint processId = SystemUtils.GetWindowThreadProcessId(foregroundWindow);
 
