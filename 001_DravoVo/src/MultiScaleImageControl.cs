@@ -166,7 +166,7 @@ namespace DravoVo
             #region Fields
             internal string currentPath;
             internal bool showDelayed;
-            internal MultiScaleImageControl m;
+            internal MultiScaleImageControl owner;
             #endregion
 
             #region Methods
@@ -193,28 +193,28 @@ namespace DravoVo
                     RenderOptions.SetBitmapScalingMode(imageBrush, BitmapScalingMode.NearestNeighbor);
                     RenderOptions.SetEdgeMode(imageBrush, EdgeMode.Unspecified);
                     imageBrush.TryFreeze();
-                    m.contentGrid.Background = imageBrush;
+                    owner.contentGrid.Background = imageBrush;
                 }
                 else
                 {
-                    m.contentGrid.Background = null;
-                    m.contentGrid.AutoAlphaTo(1.0);
+                    owner.contentGrid.Background = null;
+                    owner.contentGrid.AutoAlphaTo(1.0);
                     return;
                 }
 
                 if (showDelayed)
                 {
-                    var delay = m.ShowDelay;
+                    var delay = owner.ShowDelay;
                     // ShowDelay is turned into seconds for the fade, so the default of 500 ms
                     // gives a 0.5 s sine ease-out; zero or a negative value shows the grid at
                     // once.
                     if (delay.TotalMilliseconds > 0.0)
-                        m.contentGrid.AutoAlphaTo(1.0, delay.TotalMilliseconds / 1000.0, AnimationTransitions.SineEaseOut, 0.0);
+                        owner.contentGrid.AutoAlphaTo(1.0, delay.TotalMilliseconds / 1000.0, AnimationTransitions.SineEaseOut, 0.0);
                     else
-                        m.contentGrid.AutoAlphaTo(1.0);
+                        owner.contentGrid.AutoAlphaTo(1.0);
                 }
                 else
-                    m.contentGrid.AutoAlphaTo(1.0);
+                    owner.contentGrid.AutoAlphaTo(1.0);
             }
             #endregion
         }
@@ -232,7 +232,7 @@ namespace DravoVo
             if (contentGrid == default)
                 return;
 
-            var state = new State() { m = this };
+            var state = new State() { owner = this };
             var ct = default(CancellationToken);
             try
             {
