@@ -9,7 +9,7 @@ namespace DravoVo
 {
     public class ScrollBarEx : ScrollBar
     {
-        private DependencyPropertyChangedEventHandler cbk;
+        private DependencyPropertyChangedEventHandler isDraggingChanged;
 
         public static readonly DependencyProperty IsDraggingProperty;
 
@@ -25,12 +25,12 @@ namespace DravoVo
                 // Lock-free subscribe: combine onto a snapshot, then publish it only if the field
                 // still holds that snapshot. Otherwise retry from the value just read, so
                 // concurrent subscriptions are not lost.
-                DependencyPropertyChangedEventHandler value2 = this.cbk;
+                DependencyPropertyChangedEventHandler value2 = this.isDraggingChanged;
                 while (true)
                 {
                     DependencyPropertyChangedEventHandler value3 = value2;
                     DependencyPropertyChangedEventHandler value4 = (DependencyPropertyChangedEventHandler)Delegate.Combine(value3, value);
-                    value2 = Interlocked.CompareExchange(ref this.cbk, value4, value3);
+                    value2 = Interlocked.CompareExchange(ref this.isDraggingChanged, value4, value3);
                     if ((object)value2 == value3)
                     {
                         break;
@@ -41,14 +41,14 @@ namespace DravoVo
             remove
             {
                 DependencyPropertyChangedEventHandler value3;
-                DependencyPropertyChangedEventHandler value2 = this.cbk;
+                DependencyPropertyChangedEventHandler value2 = this.isDraggingChanged;
                 while (true)
                 {
                     value3 = value2;
                     // Delegate.Remove drops the last matching entry. A handler that was never
                     // added leaves the list unchanged, and removing the only handler yields null.
                     DependencyPropertyChangedEventHandler value4 = (DependencyPropertyChangedEventHandler)Delegate.Remove(value3, value);
-                    value2 = Interlocked.CompareExchange(ref this.cbk, value4, value3);
+                    value2 = Interlocked.CompareExchange(ref this.isDraggingChanged, value4, value3);
                     if ((object)value2 == value3)
                     {
                         break;
@@ -86,7 +86,7 @@ namespace DravoVo
         {
             // The handler list is copied to a local first, so an unsubscribe on another thread
             // between the null check and the call cannot leave a null delegate to invoke.
-            DependencyPropertyChangedEventHandler dependencyPropertyChangedEventHandler = this.cbk;
+            DependencyPropertyChangedEventHandler dependencyPropertyChangedEventHandler = this.isDraggingChanged;
             if (dependencyPropertyChangedEventHandler != null)
             {
                 dependencyPropertyChangedEventHandler(this, e);
