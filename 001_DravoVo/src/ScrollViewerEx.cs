@@ -383,7 +383,7 @@ namespace DravoVo
                 // The parent may be rotated and scaled. The delta is rotated back into this
                 // control's axes, and 1 / ScaleY turns screen distance into content distance: at
                 // scale 2, 100 px of finger travel scrolls 50 units.
-                transformManip = ((Transform)parentManipulatorElement.RenderTransform).Decompose2D();
+                transformManip = parentManipulatorElement.RenderTransform.Decompose2D();
             }
 
             Point startValue = info.Value;
@@ -557,13 +557,13 @@ namespace DravoVo
             if (!e.IsOverElement(this))
                 return ScrollInputPosition.None;
 
-            ScrollBar hsb = GetInputScrollBar(e);
-            if (hsb != null)
+            ScrollBar scrollBar = GetInputScrollBar(e);
+            if (scrollBar != null)
             {
-                Thumb hsbt = hsb.FindRecursiveChild<Thumb>();
-                if (hsbt != null)
+                Thumb thumb = scrollBar.FindRecursiveChild<Thumb>();
+                if (thumb != null)
                 {
-                    if (e.IsOverElement(hsbt))
+                    if (e.IsOverElement(thumb))
                         return ScrollInputPosition.Thumb;
                 }
 
@@ -579,16 +579,16 @@ namespace DravoVo
         /// </summary>
         private double GetThumbDensity(InputEventArgs e)
         {
-            ScrollBar hsb = GetInputScrollBar(e);
-            if (hsb != null)
+            ScrollBar scrollBar = GetInputScrollBar(e);
+            if (scrollBar != null)
             {
-                Track hsbtr = hsb.FindRecursiveChild<Track>();
-                if (hsbtr != null)
+                Track track = scrollBar.FindRecursiveChild<Track>();
+                if (track != null)
                 {
-                    PropertyInfo p = hsbtr.GetType().GetProperty("Density", BindingFlags.NonPublic | BindingFlags.Instance);
+                    PropertyInfo p = track.GetType().GetProperty("Density", BindingFlags.NonPublic | BindingFlags.Instance);
                     if (p != null)
                     {
-                        return (double)p.GetValue(hsbtr);
+                        return (double)p.GetValue(track);
                     }
                 }
             }
@@ -619,7 +619,7 @@ namespace DravoVo
                 return 1;
 
             RectangleGeometry gsv = new RectangleGeometry(this.GetBounds(parentManipulatorElement), 0, 0,
-                new MatrixTransform(((Transform)parentManipulatorElement.RenderTransform).Value));
+                new MatrixTransform(parentManipulatorElement.RenderTransform.Value));
             Geometry gc = new RectangleGeometry(new Rect(0, 0, containerSize.Width, containerSize.Height));
 
             return new CombinedGeometry(GeometryCombineMode.Intersect, gc, gsv).GetArea() / gsv.GetArea();
@@ -630,11 +630,11 @@ namespace DravoVo
             if (scrollBars == null)
                 return null;
 
-            foreach (ScrollBar hsb in scrollBars)
+            foreach (ScrollBar scrollBar in scrollBars)
             {
-                if (e.IsOverElement(hsb))
+                if (e.IsOverElement(scrollBar))
                 {
-                    return hsb;
+                    return scrollBar;
                 }
             }
             return null;

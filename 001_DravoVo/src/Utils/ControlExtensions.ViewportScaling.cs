@@ -53,18 +53,7 @@ namespace DravoVo.Utils
 
 		public static bool IsDescendantOf(this DependencyObject obj, DependencyObject parent)
 		{
-			var result = false;
-			// Hit-test one pixel inside the top-left corner of the virtual screen; obj keeps
-			// its passed value.
-			var tvsp = new Point(SystemParameters.VirtualScreenLeft, SystemParameters.VirtualScreenTop);
-			var pt = new Point(tvsp.X + 1, tvsp.Y + 1);
-			var htp = new System.Windows.Media.PointHitTestParameters(pt);
-			System.Windows.Media.VisualTreeHelper.HitTest(parent as System.Windows.Media.Visual, null, hit =>
-			{
-				return System.Windows.Media.HitTestResultBehavior.Stop;
-			}, htp);
-			result = obj == parent || IsAncestorOf(obj, parent);
-			return result;
+			return obj == parent || IsAncestorOf(obj, parent);
 		}
 
 		static bool IsAncestorOf(this DependencyObject descendant, DependencyObject potentialAncestor)
@@ -155,10 +144,6 @@ namespace DravoVo.Utils
 			var window = Window.GetWindow(element);
 			window.IsHitTestVisible = false;
 			element.CacheMode = new BitmapCache();
-			Action aCache = () =>
-			{
-				element.CacheMode = null;
-			};
 			// The element must be a ViewportScrollViewer, or this cast throws.
 			element.Ease(ViewportScrollViewer.ScaleProperty, ((ViewportScrollViewer)element).Scale, 1.0, 2, Artefact.Animation.EasingFunctionBase.EasingMode.EaseOut | Artefact.Animation.EasingFunctionBase.EasingMode.LinearInterpolation,
 				(ease, perc) =>
