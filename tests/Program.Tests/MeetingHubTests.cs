@@ -46,6 +46,22 @@ namespace Program.Tests
     }
 
     [Collection("MeetingTokens")]
+    class MeetingTrackerService : IMeetingTrackerService
+    {
+        public static readonly List<Guid> Updated = new List<Guid>();
+        public Task StartConnectionAsync(Guid meetingId, MeetingConnectionInfo connectionInfo, CancellationToken cancel = default(CancellationToken)) => Task.CompletedTask;
+        public Task EndConnectionAsync(string connectionId, CancellationToken cancel = default(CancellationToken)) => Task.CompletedTask;
+        public Task UpdateConnectionAsync(IEnumerable<string> connectionIds, CancellationToken cancel = default(CancellationToken)) => Task.CompletedTask;
+        public Task ClearConnectionsAsync(Guid meetingId, CancellationToken cancel = default(CancellationToken)) => Task.CompletedTask;
+        public Task ClearAllConnectionsAsync(CancellationToken cancel = default(CancellationToken)) => Task.CompletedTask;
+        public Task UpdateMeetingDataAsync(Guid meetingId, bool hasData, int documentsCount, CancellationToken cancel = default(CancellationToken))
+        {
+            lock (Updated) Updated.Add(meetingId);
+            return Task.CompletedTask;
+        }
+        public void Dispose() { }
+    }
+
     public class MeetingHubTests
     {
         public MeetingHubTests()
@@ -124,6 +140,22 @@ namespace Program.Tests
             var hub = new MeetingHub { Context = new HubCallerContext(new ServerRequest(environment), "connection-1") };
 
             Assert.False(hub.DisconnectUsers(new List<string> { "device-1" }));
+        }
+
+        [Fact]
+        public async Task AModeratorUpdatesTheDataOfItsOwnMeetingOnly()
+        {
+            ServiceLocator.Default.Register<IMeetingTrackerService>(typeof(MeetingTrackerService));
+            var environment = Environment("transport=webSockets", "Bearer " + await ModeratorTokenAsync());
+            Assert.True(Authorize(environment));
+            var hub = new MeetingHub { Context = new HubCallerContext(new ServerRequest(environment), "connection-1") };
+            var otherMeetingId = Guid.NewGuid();
+
+            await hub.UpdateMeetingData(otherMeetingId, true, 3);
+            await hub.UpdateMeetingData(MeetingId, true, 3);
+
+            Assert.DoesNotContain(otherMeetingId, MeetingTrackerService.Updated);
+            Assert.Contains(MeetingId, MeetingTrackerService.Updated);
         }
     }
 

@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNet.SignalR;
 using Microsoft.AspNet.SignalR.Hubs;
 using SOLRITRA.Core.Common;
+using SOLRITRA.Core.Entities;
 
 namespace SOLRITRA.Core.Hubs {
     public partial class MeetingHub: Hub<IMeetingClient>, IMeetingHub {
@@ -12,11 +13,14 @@ namespace SOLRITRA.Core.Hubs {
         #region Methods
 
         /// <summary>
-        /// Hub method callable by clients; clears stored connection records for every meeting. Any
-        /// exception is logged and swallowed, so the caller always sees success.
+        /// Hub method callable by clients with the "Hub" role; clears stored connection records for
+        /// every meeting. Any exception, a refused caller's too, is logged and swallowed, so the
+        /// caller always sees success.
         /// </summary>
         public async Task ClearAllConnections() {
             try {
+                if ((Context.User.Identity as MeetingConnectionIdentity)?.User?.IsHub != true)
+                    throw new UnauthorizedAccessException();
                 using (var service = ServiceLocator.Default.Resolve<IMeetingTrackerService>()) {
                     // Task.Run unwraps the returned task, so the await finishes only when the
                     // clear completes, before the using block disposes the service.
@@ -33,6 +37,7 @@ namespace SOLRITRA.Core.Hubs {
 
         public async Task ClearConnections(Guid meetingId) {
             try {
+                CheckOwnMeetingModerator(meetingId);
                 using (var service = ServiceLocator.Default.Resolve<IMeetingTrackerService>()) {
                     await Task.Run(() => service.ClearConnectionsAsync(meetingId));
                 }
@@ -44,10 +49,11 @@ namespace SOLRITRA.Core.Hubs {
         }
 
         /// <summary>
-        /// The meeting id, flag and count are passed through unchecked.
+        /// Only a moderator of the given meeting may change its flag and count.
         /// </summary>
         public  async Task UpdateMeetingData(Guid meetingId, bool hasData, int documentsCount) {
             try {
+                CheckOwnMeetingModerator(meetingId);
 
                 using (var service = ServiceLocator.Default.Resolve<IMeetingTrackerService>()) {
                     await Task.Run(() => service.UpdateMeetingDataAsync(meetingId, hasData, documentsCount));
@@ -59,6 +65,14 @@ namespace SOLRITRA.Core.Hubs {
         }
 
 
+        /// <summary>
+        /// Throws UnauthorizedAccessException unless the caller is a moderator of the given meeting.
+        /// </summary>
+        private void CheckOwnMeetingModerator(Guid meetingId) {
+            var identity = Context.User.Identity as MeetingConnectionIdentity;
+            if (identity?.MeetingId != meetingId || identity.User?.IsModerator != true)
+                throw new UnauthorizedAccessException();
+        }
 
         #endregion
         #region Properties
