@@ -187,5 +187,19 @@ namespace Program.Tests
                 Assert.Equal(1000, png[20] << 24 | png[21] << 16 | png[22] << 8 | png[23]);
             }
         }
+
+        [Fact]
+        public async Task APollReportIsRefusedForAnotherMeeting()
+        {
+            var connection = new MeetingConnection { MeetingId = MeetingFiles.MeetingId, User = new MeetingUser { UserNickname = "Ann", DeviceUniqueId = "device-1" } };
+            var token = (await connection.CreateMeetingTokenAsync()).Token;
+
+            using (var client = new HttpClient(new MeetingTokenDelegatingHandler(token) { InnerHandler = server }, false))
+            {
+                var response = await client.GetAsync($"http://localhost/api/Polls/GeneratePollDetailedReport/{Guid.NewGuid()}/{Guid.NewGuid()}/device-1/true");
+
+                Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
+            }
+        }
     }
 }

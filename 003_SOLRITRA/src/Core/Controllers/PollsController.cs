@@ -175,6 +175,10 @@ namespace SOLRITRA.Core.Controllers
         [HttpGet]
         public async Task<IHttpActionResult> GeneratePollDetailedReport(Guid pollId, Guid meetingId, string deviceUniqueId, bool addToMeetingDocuments, CancellationToken cancel = default(CancellationToken))
         {
+            // The report may only go into the caller's own meeting.
+            if ((User.Identity as MeetingConnectionIdentity)?.MeetingId != meetingId)
+                return StatusCode(HttpStatusCode.Forbidden);
+
             IHttpActionResult actionResult;
             try
             {
