@@ -109,6 +109,8 @@ namespace Program.Tests
             Assert.True(Guid.Empty.IsEmpty());
             Assert.False(" ".IsEmpty());
             Assert.False(0.IsEmpty());
+            Assert.Equal(0m, Converter.ToDecimal(0m, 5m));
+            Assert.Equal("00:00:00", Converter.ToString(TimeSpan.Zero, null));
         }
 
         [Fact]

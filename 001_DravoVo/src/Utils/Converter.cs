@@ -74,10 +74,10 @@ namespace DravoVo.Utils
 
             valueType = obj.GetType();
 
-            // Primitives and decimals, such as 0 or false, are not treated as empty here, so the
-            // numeric converters keep zero values. Structs at their default, such as Guid.Empty or a
-            // default DateTime, do count as empty.
-            if (!valueType.IsValueType || valueType.IsPrimitive || obj is decimal) return false;
+            // Primitives, decimals and TimeSpans, such as 0 or false, are not treated as empty here,
+            // so the numeric converters keep zero values. Structs at their default, such as
+            // Guid.Empty or a default DateTime, do count as empty.
+            if (!valueType.IsValueType || valueType.IsPrimitive || obj is decimal || obj is TimeSpan) return false;
 
             return Equals(obj, GetDefault(valueType));
         }
