@@ -311,11 +311,10 @@ namespace SOLRITRA.Core.Entities
                     inkCanvas.OnStrokeData(data));
             }
 
-            // A stroke that is still in progress only marks the page stale; a stroke in the
-            // default state is synced into Strokes at once.
-            if (data.State != default(StrokeState))
-                hasPendingStrokesData = true;
-            else
+            // Every stroke marks the page stale; a stroke in the default state (Up) is also
+            // synced into Strokes at once.
+            hasPendingStrokesData = true;
+            if (data.State == default(StrokeState))
                 EnsureStrokesUpdated();
         }
 
