@@ -174,6 +174,12 @@ namespace SOLRITRA.Core.Hubs
                 localConnectionsIds.AddRange(user.ConnectionIds);
             }
 
+            if (localConnectionsIds.Any())
+            {
+                Clients.Clients(localConnectionsIds).Disconnect();
+                result = true;
+            }
+
             if (users.Any())
             {
                 if (MeetingApplication.Instance.MeetingData.HubNodeClient != null)
