@@ -75,12 +75,12 @@ namespace SOLRITRA.Core.Hubs
                 {
                     meeting.WebConferenceStatus = status;
                     meeting.WasWebStatusSet = false;
-                    meeting.WebConferenceLink = null;
 
                     if (!string.IsNullOrWhiteSpace(meeting.WebConferenceLink))
                     {
                         this.GetHubNodeConnection().Send(msg => Clients.Group(this.Context.User.MeetingGroupName()).OnSetWebConferenceStatus(status, this.Context.User, serverTimestamp));
                     }
+                    meeting.WebConferenceLink = null;
                 }
             }
         }
