@@ -117,10 +117,12 @@ namespace SOLRITRA.Core.Services
             var directory = await GetMeetingDirectoryAsync(meetingId, cancel);
             if (directory != null)
             {
+                // The first upload of a meeting creates its folder.
+                if (await directory.ExistsAsync(cancel) == false)
+                    await directory.CreateAsync(cancel);
+
                 var file = directory.GetFileReference(meetingFileInfo.FileId.ToString());
 
-                // The meeting folder is not created here; the upload relies on it already
-                // existing.
                 await file.UploadFromByteArrayAsync(data, 0, data.Length, cancel);
 
 
