@@ -42,6 +42,16 @@ namespace Program.Tests
                 Assert.Equal(id, file.Headers.GetValues("FileId").Single());
                 Assert.Equal(((int)FileType.Document).ToString(), file.Headers.GetValues("FileType").Single());
                 Assert.Equal(HttpStatusCode.NotFound, (await server.Client.GetAsync("api/Meeting/Files/" + Guid.NewGuid())).StatusCode);
+
+                // A record saved again, as the hub saves a page's thumbnail, keeps its new type.
+                using (var infos = new MeetingFileServerInfoService())
+                {
+                    var meetingId = Guid.Parse(server.Printed("ID"));
+                    var info = await infos.TryGetMeetingFileInfoAsync(meetingId, Guid.Parse(id));
+                    info.FileType = FileType.PageThumbnail;
+                    Assert.True(await infos.TrySaveMeetingFileInfoAsync(meetingId, info));
+                    Assert.Equal(FileType.PageThumbnail, (await infos.TryGetMeetingFileInfoAsync(meetingId, Guid.Parse(id))).FileType);
+                }
             }
         }
 
@@ -91,16 +101,21 @@ namespace Program.Tests
             {
                 var poll = await StorePollAsync(server);
                 var yes = poll.Items[0].AllowedResponse[0].ResponseId;
+                using (var polls = new MeetingPollService())
+                {
+                    var bobsAnswer = new UserPollItemResponse { ItemId = poll.Items[0].ItemId, ResponseIds = new List<Guid> { poll.Items[0].AllowedResponse[1].ResponseId } };
+                    Assert.True(await polls.SetPollResponseAsync(Guid.Parse(server.Printed("ID")), new MeetingUser { DeviceUniqueId = "device-3", UserNickname = "Bob" }, bobsAnswer));
+                }
 
                 var aggregate = await ReadJsonAsync(await server.Client.GetAsync($"api/Polls/ReportAggregate/{poll.PollId}"));
                 var rows = aggregate.ToDictionary(row => (string)row["Response"]);
                 Assert.Equal(2, rows.Count);
                 Assert.Equal(1, (int)rows["Yes"]["CountByResponseId"]);
-                Assert.Equal(100.0, (double)rows["Yes"]["Percentage"]);
-                Assert.Equal(0, (int)rows["No"]["CountByResponseId"]);
+                Assert.Equal(50.0, (double)rows["Yes"]["Percentage"]);
+                Assert.Equal(1, (int)rows["No"]["CountByResponseId"]);
 
                 var detailed = await ReadJsonAsync(await server.Client.GetAsync($"api/Polls/ReportDetailed/{poll.PollId}"));
-                var answer = detailed.Single(row => (Guid)row["ResponseId"] == yes);
+                var answer = detailed.Single(row => (Guid)row["ResponseId"] == yes && (string)row["UserNickName"] == "Ann");
                 Assert.Equal("Ann", (string)answer["UserNickName"]);
                 Assert.Equal("Yes", (string)answer["UserResponseResponse"]);
                 Assert.True((bool)answer["IsCorrect"]);

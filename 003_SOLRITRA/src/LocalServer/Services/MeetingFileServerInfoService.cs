@@ -110,7 +110,7 @@ namespace SOLRITRA.LocalServer.Services
 
         /// <summary>
         /// Inserts the record when no row exists for this meeting and file, and otherwise
-        /// overwrites its name, device, length and custom data. Returns false on any exception,
+        /// overwrites its name, device, length, file type and custom data. Returns false on any exception,
         /// including cancellation.
         /// </summary>
         public async Task<bool> TrySaveMeetingFileInfoAsync(Guid meetingId, MeetingFileServerInfo meetingFileInfo, CancellationToken cancel = default(CancellationToken))
@@ -144,6 +144,7 @@ namespace SOLRITRA.LocalServer.Services
                     info.DeviceUniqueId = meetingFileInfo.DeviceUniqueId;
                     info.Lenght = meetingFileInfo.Lenght;
                     info.CustomData = meetingFileInfo.CustomData;
+                    info.FileType = meetingFileInfo.FileType.ToInteger();
 
                     // The entity is marked Modified explicitly, so the update writes every column,
                     // not just the changed ones.
