@@ -283,9 +283,14 @@ namespace DravoVo.Utils
             window.PreviewMouseMove += (sender, e) =>
             {
                 // DragMove runs a modal move loop until the button is released. That is why it is
-                // started only on a move after the drag threshold was crossed.
+                // started only on a move after the drag threshold was crossed. The loop takes the
+                // release itself, so the up handler below never sees it and the drag is ended here.
                 if (isInDrag)
+                {
                     window.DragMove();
+                    allowDrag = false;
+                    isInDrag = false;
+                }
 
                 if (allowDrag && e.LeftButton == MouseButtonState.Pressed)
                 {
