@@ -286,29 +286,31 @@ namespace DravoVo
                 previousRemoveMenuManipulations();
             }
 
-            // These values are captured by the handlers below and shared by every gesture.
-            // startPosition is never reset between gestures.
+            // These values are captured by the handlers below and set again when each gesture
+            // starts: the page it starts on and the width of one page.
             double startPosition = 0;
             double maxTranslateX = 0;
             bool canMove = false;
 
             EventHandler<ManipulationStartingEventArgs> manipulationStarting = delegate (object sender, ManipulationStartingEventArgs e)
             {
-                maxTranslateX = 0;
-                canMove = false;
+                startPosition = CurrentPage;
+                maxTranslateX = CenterContainer.ActualWidth;
+                // With a single page there is nothing to swipe to.
+                canMove = MaxPage > 0 && maxTranslateX > 0;
             };
 
             EventHandler<ManipulationDeltaEventArgs> manipulationDelta = delegate (object sender, ManipulationDeltaEventArgs e)
             {
-                // canMove is set to false when a gesture starts and is not set to true anywhere
-                // here, so this handler returns early.
-                if (!canMove || startPosition + e.CumulativeManipulation.Translation.X > maxTranslateX)
+                // A swipe moves at most one page from where it started.
+                if (!canMove || Math.Abs(e.CumulativeManipulation.Translation.X) > maxTranslateX)
                 {
                     return;
                 }
 
-                startPosition += e.CumulativeManipulation.Translation.X;
-                CurrentPage += e.CumulativeManipulation.Translation.X / maxTranslateX;
+                // Dragging left (negative X) goes on to the next page. Example: -300 px on a
+                // 1200 px container from page 1 gives 1.25.
+                CurrentPage = startPosition - e.CumulativeManipulation.Translation.X / maxTranslateX;
             };
 
             EventHandler<ManipulationCompletedEventArgs> manipulationCompleted = delegate (object sender, ManipulationCompletedEventArgs e)
