@@ -144,7 +144,8 @@ namespace DravoVo
                 }
 
             }
-            catch (OperationCanceledException) { return 0; }
+            // A cancelled lookup has no count: it is passed on so the caller leaves the icon as is.
+            catch (OperationCanceledException) { throw; }
             catch (Exception ex)
             {
                 if (!cancel.IsCancellationRequested)
