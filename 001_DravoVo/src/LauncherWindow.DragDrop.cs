@@ -124,6 +124,8 @@ namespace DravoVo
                 PreviewTouchDown -= touchDown;
                 TouchMove -= touchMove;
                 MouseMove -= mouseMove;
+                // Panning was switched off only for the drag.
+                CenterContainer.IsManipulationEnabled = true;
                 stop();
             };
             touchUp = (d, e) => inputUp(e);
