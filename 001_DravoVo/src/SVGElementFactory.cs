@@ -1,12 +1,17 @@
 using DravoVo.Utils;
 using System;
+using System.Globalization;
 using System.IO;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
+using SharpVectors.Converters;
+using SharpVectors.Renderers.Wpf;
 
 namespace DravoVo
 {
@@ -182,7 +187,26 @@ namespace DravoVo
 
                     image = null;
 
-                    iTextSharp.text.Image background = iTextSharp.text.Image.GetInstance(imgFilePath);
+                    // iTextSharp reads no SVG: the drawing is rendered on the UI thread to a PNG of
+                    // the page's size, and that PNG is the background.
+                    byte[] svgImage = null;
+
+                    Application.Current.Dispatcher.Invoke(new Action(() =>
+                    {
+                        using (FileStream svgStream = File.OpenRead(imgFilePath))
+                        using (FileSvgReader reader = new FileSvgReader(new WpfDrawingSettings { IgnoreRootViewbox = true, CultureInfo = new CultureInfo("en-US") }))
+                        {
+                            DrawingGroup drawing = reader.Read(svgStream);
+                            DrawingVisual visual = new DrawingVisual();
+                            using (DrawingContext context = visual.RenderOpen())
+                                context.DrawImage(new DrawingImage(drawing), new Rect(0, 0, imgSize.Width, imgSize.Height));
+                            RenderTargetBitmap bitmap = new RenderTargetBitmap((int)Math.Ceiling(imgSize.Width), (int)Math.Ceiling(imgSize.Height), 96, 96, PixelFormats.Pbgra32);
+                            bitmap.Render(visual);
+                            svgImage = ImageUtils.BitmapSourceToByte(bitmap);
+                        }
+                    }));
+
+                    iTextSharp.text.Image background = iTextSharp.text.Image.GetInstance(svgImage);
                     background.SetAbsolutePosition(0, 0);
                     cb.AddImage(background);
 
