@@ -49,6 +49,7 @@ namespace DravoVo
                 container.FindRecursiveChildByName<ContentControl>("loader", 1000).Visibility = Visibility.Collapsed;
 
                 string text = await GetTextAsync(inkPageElement).ConfigureAwait(true);
+                string wholeText = await GetTextAsync(inkPageElement, true).ConfigureAwait(true);
 
                 // Checked again because the element may be disposed while the text was loading.
                 if (inkPageElement.IsDisposed)
@@ -171,6 +172,10 @@ namespace DravoVo
                     if ((bool)ex.NewValue)
                     {
                         window.PreviewTouchDown += touchDown;
+                        // A long note shows cut; editing holds the whole text, so leaving edit
+                        // mode saves none of it cut.
+                        if (content.Text == text)
+                            content.Text = wholeText;
                         return;
                     }
 
@@ -327,14 +332,14 @@ namespace DravoVo
             return attachment;
         }
 
-        private async Task<string> GetTextAsync(InkPageElement inkPageElement)
+        private async Task<string> GetTextAsync(InkPageElement inkPageElement, bool whole = false)
         {
             byte[] data = await inkPageElement.GetDataAsync().ConfigureAwait(true);
             string text = data != null ? Encoding.UTF8.GetString(data) : string.Empty;
 
-            // Text over 2010 characters is cut to 2000 plus "...", for example 3000 characters
-            // become 2003; text of 2001 to 2010 characters is kept whole.
-            if (text.Length > 2010)
+            // Unless whole is asked for, text over 2010 characters is cut to 2000 plus "...", for
+            // example 3000 characters become 2003; text of 2001 to 2010 characters is kept whole.
+            if (!whole && text.Length > 2010)
             {
                 text = text.Substring(0, 2000) + "...";
             }
