@@ -53,5 +53,16 @@ namespace Program.Tests
             for (int i = 0; i < 50 && File.Exists(preview.PreviewUrl); i++) await Task.Delay(100);
             Assert.False(File.Exists(preview.PreviewUrl));
         }
+
+        [Fact]
+        public void ARotatedPointKeepsItsFractionalCoordinates()
+        {
+            var point = new System.Windows.Point(10.4, 2.6);
+
+            Assert.Equal(point, DravoVo.Utils.MathExtensions.RotatePoint(point, new System.Windows.Point(0, 0), 0));
+            var turned = DravoVo.Utils.MathExtensions.RotatePoint(new System.Windows.Point(1.25, 0), new System.Windows.Point(0, 0), 90);
+            Assert.Equal(0, turned.X, 9);
+            Assert.Equal(1.25, turned.Y, 9);
+        }
     }
 }

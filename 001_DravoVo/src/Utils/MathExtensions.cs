@@ -721,15 +721,10 @@ namespace DravoVo.Utils {
 			double cosTheta = Math.Cos(angleInRadians);
 			double sinTheta = Math.Sin(angleInRadians);
 			Point returnPoint = new Point();
-			// Convert.ToInt32 rounds to the nearest whole number, with .5 going to the even
-			// neighbour. The result has integer coordinates, and values outside the Int32 range
-			// throw OverflowException.
 			returnPoint.X =
-				Convert.ToInt32
 				( cosTheta * ( point.X - centerPoint.X ) -
 				  sinTheta * ( point.Y - centerPoint.Y ) + centerPoint.X );
 			returnPoint.Y =
-				Convert.ToInt32
 				( sinTheta * ( point.X - centerPoint.X ) +
 				  cosTheta * ( point.Y - centerPoint.Y ) + centerPoint.Y );
 			return returnPoint;
