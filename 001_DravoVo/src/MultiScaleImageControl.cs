@@ -305,6 +305,14 @@ namespace DravoVo
                             // appears with no delay.
                             state.showDelayed = true;
                         }
+                        else
+                        {
+                            // A cached image gets no load callbacks, so its size and thumbnail are
+                            // applied here.
+                            ImageSize = storage.Size;
+                            Control_SizeChanged(this, null);
+                            state.MultiScaleImaged_StartLoad(storage.Thumb);
+                        }
                     }
                 }
 
