@@ -124,8 +124,8 @@ namespace DravoVo
 
         /// <summary>
         /// Keeps the anchored edge fixed when content resizes after opening, using the alignment of
-        /// the last ShowAtPoint. Right... grows leftward by the full width change, Center... by
-        /// half of it. Example: width 200 to 260 under Center adds 30 to OffsetX.
+        /// the last ShowAtPoint. Left... grows leftward by the full width change, Center... by
+        /// half of it. Example: width 200 to 260 under Center subtracts 30 from OffsetX.
         /// </summary>
         private void Control_SizeChanged(object sender, SizeChangedEventArgs e)
         {
@@ -134,24 +134,24 @@ namespace DravoVo
             Matrix matrix = this.RenderTransform.Value;
             string currentPosition = Enum.GetName(typeof(PopupPosition), lastOpenPosition);
 
-            if (currentPosition.StartsWith("Right"))
+            if (currentPosition.StartsWith("Left"))
             {
-                matrix.OffsetX += xChange;
+                matrix.OffsetX -= xChange;
             }
             else if (currentPosition.StartsWith("Center"))
             {
-                matrix.OffsetX += xChange / 2d;
+                matrix.OffsetX -= xChange / 2d;
             }
 
             // Vertical handling mirrors the horizontal one: Top subtracts the full height change,
-            // Middle adds half of it, and any other alignment leaves OffsetY unchanged.
+            // Middle subtracts half of it, and any other alignment leaves OffsetY unchanged.
             if (currentPosition.EndsWith("Top"))
             {
                 matrix.OffsetY -= yChange;
             }
             else if (currentPosition.EndsWith("Middle"))
             {
-                matrix.OffsetY += yChange / 2d;
+                matrix.OffsetY -= yChange / 2d;
             }
 
             ((MatrixTransform)this.RenderTransform).Matrix =  matrix;
