@@ -120,14 +120,18 @@ namespace DravoVo.Utils
                         // the general catch rather than the WebException branch.
                         var response = Task.Run(() => client.GetAsync(meetingServerUrl.TrimEnd('/') + "/api/Meeting/GetMeeting", cancel)).Result;
 
-                        // A 401 skips EnsureSuccessStatusCode and leaves the result null, so the
-                        // caller gets null with no message. Any other non-success status throws.
+                        // A 401 skips EnsureSuccessStatusCode, leaves the result null and starts
+                        // re-authentication. Any other non-success status throws.
                         if (response.StatusCode != HttpStatusCode.Unauthorized)
                         {
                             response.EnsureSuccessStatusCode();
 
                             // A 401 response skips this read, so the method returns null.
                             result = Task.Run(() => response.Content.ReadAsAsync<Tuple<ServerMeeting, DateTimeOffset>>()).Result;
+                        }
+                        else
+                        {
+                            AuthenticateError();
                         }
                     }
 
