@@ -182,11 +182,8 @@ namespace DravoVo.Utils
                 {
                     if (devices[i] is MouseDevice)
                     {
-                        // Only the mouse is ever kept, and only when its left button is pressed.
-                        // Given how leftPressed is computed, that branch is reached only when
-                        // leftPressed is false, so in practice the list ends up with touch devices
-                        // only.
-                        if (!leftPressed && ((MouseDevice)devices[i]).LeftButton == MouseButtonState.Pressed)
+                        // A mouse is kept only while its left button is pressed.
+                        if (leftPressed && ((MouseDevice)devices[i]).LeftButton == MouseButtonState.Pressed)
                             continue;
 
                         devices.RemoveAt(i);
@@ -403,6 +400,10 @@ namespace DravoVo.Utils
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static async Task WaitLoadAsync(this FrameworkElement element)
         {
+            // An element that is already loaded raises no Loaded event.
+            if (element.IsLoaded)
+                return;
+
             TaskCompletionSource<bool> task = new TaskCompletionSource<bool>();
 
             RoutedEventHandler onLoad = null;
