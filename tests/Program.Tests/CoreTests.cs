@@ -92,7 +92,8 @@ namespace Program.Tests
             Assert.Equal(Guid.Empty, id.ToString("N").ToGuid());
             Assert.Equal(42, "42".ToInteger());
             Assert.Equal(7, "forty-two".ToInteger(7));
-            Assert.Equal(12345678901L, "12345678901".ToLong());
+            Assert.Equal(9007199254740993L, "9007199254740993".ToLong());
+            Assert.Equal((byte)7, Converter.ChangeType("7", typeof(byte?)));
             Assert.Equal(-1L, "x".ToLong(-1L));
             // File types are stored as numbers and read back as the enum.
             Assert.Equal(FileType.Meeting, FileType.Meeting.ToInteger().ToEnum(FileType.Unknown));

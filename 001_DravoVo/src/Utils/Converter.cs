@@ -246,7 +246,7 @@ namespace DravoVo.Utils
                     if (value is int)
                     {
                         // Boxed int and long are taken directly. Other values go through text and
-                        // double parsing, so values beyond 2^53 can lose precision.
+                        // decimal parsing, which keeps every digit of a long.
                         valueLong = (int)value;
                     }
                     else if (value is long)
@@ -265,9 +265,8 @@ namespace DravoVo.Utils
                             ? CultureInfo.CurrentCulture
                             : new CultureInfo(cultureName);
 
-                        // Parsing through double rounds to the nearest representable value, and
                         // Convert.ToInt64 rounds half to even.
-                        if (double.TryParse(Convert.ToString(value, culture), NumberStyles.Any, culture, out var parsedValue))
+                        if (decimal.TryParse(Convert.ToString(value, culture), NumberStyles.Any, culture, out var parsedValue))
                             valueLong = Convert.ToInt64(parsedValue);
                         else
                             return failureReturnValue;
@@ -695,9 +694,10 @@ namespace DravoVo.Utils
                     return (SolidColorBrush)value;
                 }
 
-                // This goes through ToColor with its default, so input that cannot be read gives a
-                // transparent black colour instead of the caller's failure brush.
-                var colorValue = ToColor(value);
+                // Input that ToColor cannot read gives back each call's own fallback, so two
+                // different fallbacks tell it apart and the caller's failure brush is returned.
+                var colorValue = ToColor(value, Colors.Black);
+                if (colorValue != ToColor(value, Colors.White)) return failureReturnValue;
                 // ScA is the alpha on a 0 to 1 scale. For example, alpha byte 0x80 gives about
                 // 0.502, which becomes the brush opacity while the colour itself is made opaque.
                 var alpha = colorValue.ScA;
@@ -1295,10 +1295,10 @@ namespace DravoVo.Utils
                         convertedValue = visibilityValue;
                         break;
                     default:
-                        // Every other type goes to Convert.ChangeType. Types that are not
-                        // IConvertible, or input that cannot be cast, throw and return the
-                        // fallback unconverted.
-                        convertedValue = Convert.ChangeType(value, converType);
+                        // Every other type goes to Convert.ChangeType, a Nullable one with its
+                        // underlying type. Types that are not IConvertible, or input that cannot
+                        // be cast, throw and return the fallback unconverted.
+                        convertedValue = Convert.ChangeType(value, Nullable.GetUnderlyingType(converType) ?? converType);
                         break;
                 }
 
