@@ -275,7 +275,7 @@ namespace SOLRITRA.Core.Hubs
         /// <summary>
         /// Returns true when some participant owns the given device, whether or not rights are
         /// granted now. If that owner already confirmed input rights earlier, control is given at
-        /// once to the caller's device without a new confirmation.
+        /// once to the caller's device without a new confirmation; else the owner is asked.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static bool InternalAskUserInputRights(
@@ -289,7 +289,7 @@ namespace SOLRITRA.Core.Hubs
                 return false;
             }
 
-            MeetingUser userToCall = null;
+            MeetingUserInfo userToCall = null;
             bool userIsAlreadyConfirmed = false;
 
             ExecuteMeetingAction(
@@ -314,6 +314,12 @@ namespace SOLRITRA.Core.Hubs
                 if (userIsAlreadyConfirmed)
                 {
                     InternalGiveUserInputRights(clients, meetingId, callerUser.DeviceUniqueId, userToCall);
+                }
+                else if (userToCall.ConnectionIds?.Count > 0)
+                {
+                    // The owner is the hub node the device is connected through; it asks its
+                    // device to confirm.
+                    clients.Clients(userToCall.ConnectionIds).OnAskUserHubInputRights(deviceUniqueId, callerUser, DateTimeOffset.Now);
                 }
                 return true;
             }
