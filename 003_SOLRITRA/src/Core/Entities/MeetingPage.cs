@@ -378,7 +378,8 @@ namespace SOLRITRA.Core.Entities
 
         /// <summary>
         /// All files held by the thumbnail and elements are reported for deletion in one message
-        /// before the elements are dropped; the background file id is neither reported nor cleared.
+        /// before the elements are disposed and dropped; the background file id is neither reported
+        /// nor cleared.
         /// </summary>
         public bool Clear()
         {
@@ -402,6 +403,8 @@ namespace SOLRITRA.Core.Entities
 
                 if (e.PdfFileId != Guid.Empty)
                     files.Add(e.PdfFileId);
+
+                e.Dispose();
             }
 
             if (files.Count > 0)
