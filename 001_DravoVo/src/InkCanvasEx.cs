@@ -196,7 +196,10 @@ namespace DravoVo
 					{
 						// An Up for an unknown UID does nothing.
 						if (multiTouchErasers.TryRemove(data.UID, out var eraser))
+						{
 							eraser.StrokeHit -= OnStrokeHit;
+							eraser.EndHitTesting();
+						}
 					}
 				}
 				else if (data.Mode == StrokeMode.Draw)
@@ -307,7 +310,7 @@ namespace DravoVo
 				Remove();
 				return new AddingDrawingAction()
 				{
-					ActionType = DrawingActionType.Replacement,
+					ActionType = DrawingActionType.Deleting,
 					Strokes = new List<SimpleStrokeCollection> { newStroke }
 				};
 			});
