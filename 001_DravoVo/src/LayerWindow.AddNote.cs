@@ -145,7 +145,7 @@ namespace DravoVo
 
                     CloseAllMenu();
 
-                    var inkPageElement = CreateNewPageElement(ApplicationManager.Default.BrowserDefaultUrl);
+                    var inkPageElement = CreateNewPageElement("mp_note.txt", null, 30u);
 
                     EventHandler<ListBoxItem> contentCreated = null;
                     contentCreated = (sx, listBoxItem) =>
