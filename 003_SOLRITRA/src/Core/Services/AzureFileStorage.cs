@@ -167,8 +167,9 @@ namespace SOLRITRA.Core.Services
                     {
                         if (meetingFileServerInfo != null)
                             await meetingFileServerInfo.TryDeleteAllMeetingFileInfoAsync(meetingId);
-                        // Deleting a share directory fails while it still holds files, so this
-                        // branch only succeeds on an empty folder.
+                        // Deleting a share directory fails while it still holds files, so they
+                        // are deleted first.
+                        await DeleteAllMeetingFilesAsync(meetingId, null, cancel);
                         await directory.DeleteAsync(cancel);
                     }
 
@@ -365,14 +366,16 @@ namespace SOLRITRA.Core.Services
         }
 
         /// <summary>
-        /// Always reports true. Deleting the folder throws when it does not exist or still holds
-        /// files.
+        /// Always reports true. The folder's files are deleted first, since a share directory
+        /// that still holds files can't be deleted.
         /// </summary>
         public async Task<bool> DeleteAllPollFilesAsync(Guid pollId, CancellationToken cancel = default(CancellationToken))
         {
 
 
             var pollFolder = await GetOrCreatePollFolderAsync(pollId, cancel);
+            foreach (var file in pollFolder.ListFilesAndDirectories().OfType<CloudFile>())
+                await file.DeleteAsync(cancel);
             await pollFolder.DeleteAsync(cancel);
             return true;
         }
