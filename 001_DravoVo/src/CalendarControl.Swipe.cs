@@ -178,9 +178,10 @@ namespace DravoVo
 
                     unselected = (sx, ex) =>
                     {
-                        // Each handler detaches itself so that repeated openings do not stack
-                        // handlers on the same item or window.
+                        // Whichever handler closes the overlay detaches both, so that repeated
+                        // openings do not stack handlers on the same item or window.
                         parentListBoxItem.Unselected -= unselected;
+                        window.PreviewTouchDown -= previewTouchDown;
 
                         Artefact.Animation.ArtefactAnimatorExtensions.AutoAlphaCollapsedTo(overlayGrid, 0, 0.2, Artefact.Animation.AnimationTransitions.SineEaseIn);
 
@@ -212,6 +213,7 @@ namespace DravoVo
                         }
 
                         window.PreviewTouchDown -= previewTouchDown;
+                        parentListBoxItem.Unselected -= unselected;
 
                         Artefact.Animation.ArtefactAnimatorExtensions.AutoAlphaCollapsedTo(overlayGrid, 0, 0.2, Artefact.Animation.AnimationTransitions.SineEaseIn);
 
