@@ -327,6 +327,8 @@ namespace DravoVo
             {
                 if (LauncherManager.Default.Items[i].Ico == LinkIco.Unknown || LauncherManager.Default.Items[i].Ico == LinkIco.Delete) break;
             }
+            // No such item from the page start onward: nothing to open.
+            if (i == LauncherManager.Default.Items.Count) return;
             var link = await File.Default.GetLinkAsync(LauncherManager.Default.Items[i].Cid);
             ToolsLauncher.Default.ShortCut(link);
         }
