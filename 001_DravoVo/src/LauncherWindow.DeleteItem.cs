@@ -195,11 +195,22 @@ namespace DravoVo
                 }
             };
 
-            TouchDown += (s, e) => inputDown(e);
-            MouseDown += (s, e) => inputDown(e);
+            EventHandler<TouchEventArgs> touchDown = (s, e) => inputDown(e);
+            MouseButtonEventHandler mouseDown = (s, e) => inputDown(e);
+            EventHandler<TouchEventArgs> touchUp = (s, e) => inputUp(e);
+            MouseButtonEventHandler mouseUp = (s, e) => inputUp(e);
+            Action detach = () => { TouchDown -= touchDown; MouseDown -= mouseDown; TouchUp -= touchUp; MouseUp -= mouseUp; };
 
-            TouchUp += (s, e) => inputUp(e);
-            MouseUp += (s, e) => inputUp(e);
+            TouchDown += touchDown;
+            MouseDown += mouseDown;
+
+            TouchUp += touchUp;
+            MouseUp += mouseUp;
+
+            // The window's handlers go with the tile: removed when it unloads, added again when it
+            // loads.
+            element.Unloaded += (s, e) => detach();
+            element.Loaded += (s, e) => { detach(); TouchDown += touchDown; MouseDown += mouseDown; TouchUp += touchUp; MouseUp += mouseUp; };
 
             element.Unloaded += unloaded;
         }
