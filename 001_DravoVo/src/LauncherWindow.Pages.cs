@@ -191,9 +191,10 @@ namespace DravoVo
 
                         if (!items.Any(item => item.Key == screencastGuid))
                         {
+                            // The cut keeps the applications shortcut added just before.
                             if (items.Count > 4)
                             {
-                                items = items.Take(4).ToList();
+                                items = items.Where(item => item.Key != appGuid).Take(3).Concat(items.Where(item => item.Key == appGuid)).ToList();
                             }
 
                             LauncherItem launcherItem = new LauncherItem(screencastGuid)
