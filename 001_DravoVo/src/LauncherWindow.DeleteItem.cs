@@ -199,18 +199,15 @@ namespace DravoVo
             MouseButtonEventHandler mouseDown = (s, e) => inputDown(e);
             EventHandler<TouchEventArgs> touchUp = (s, e) => inputUp(e);
             MouseButtonEventHandler mouseUp = (s, e) => inputUp(e);
+            Action attach = () => { TouchDown += touchDown; MouseDown += mouseDown; TouchUp += touchUp; MouseUp += mouseUp; };
             Action detach = () => { TouchDown -= touchDown; MouseDown -= mouseDown; TouchUp -= touchUp; MouseUp -= mouseUp; };
 
-            TouchDown += touchDown;
-            MouseDown += mouseDown;
-
-            TouchUp += touchUp;
-            MouseUp += mouseUp;
+            attach();
 
             // The window's handlers go with the tile: removed when it unloads, added again when it
             // loads.
             element.Unloaded += (s, e) => detach();
-            element.Loaded += (s, e) => { detach(); TouchDown += touchDown; MouseDown += mouseDown; TouchUp += touchUp; MouseUp += mouseUp; };
+            element.Loaded += (s, e) => { detach(); attach(); };
 
             element.Unloaded += unloaded;
         }
