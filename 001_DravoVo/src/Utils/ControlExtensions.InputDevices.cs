@@ -470,6 +470,10 @@ namespace DravoVo.Utils
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static async Task WaitContainersGeneratedAsync(this ItemsControl itemsControl, CancellationToken cancel = default(CancellationToken))
         {
+            // Containers that are already generated raise no further StatusChanged.
+            if (itemsControl.ItemContainerGenerator.Status == System.Windows.Controls.Primitives.GeneratorStatus.ContainersGenerated)
+                return;
+
             TaskCompletionSource<bool> taskContainersGenerated = new TaskCompletionSource<bool>();
 
             EventHandler statusChanged = null;
