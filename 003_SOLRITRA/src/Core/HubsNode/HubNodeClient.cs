@@ -101,12 +101,14 @@ namespace SOLRITRA.Core.HubsNode
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Disconnect()
         {
-            // This only cancels and releases the connection token source; it does not touch
-            // IsConnected or the live token source, so OnDisconnect is not raised here.
+            // Cancelling the connection token source closes the connection (its registration
+            // detaches the state handler first, so no reconnect follows); the live token source
+            // is left as it is.
             if (connectionCTS != null)
                 connectionCTS.Cancel();
             if (connectionCTS != null)
                 connectionCTS.Dispose();
+            IsConnected = false;
             // Clearing the field makes a repeated Disconnect or a later Dispose a no-op for the
             // connection token source.
             connectionCTS = null;
