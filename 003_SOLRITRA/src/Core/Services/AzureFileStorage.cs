@@ -90,8 +90,7 @@ namespace SOLRITRA.Core.Services
         }
 
         /// <summary>
-        /// Stores each extracted file and returns new info objects carrying only name and length,
-        /// not the Ids under which the files were stored.
+        /// Stores each extracted file under a new Id and returns the stored info objects.
         /// </summary>
         public async Task<List<MeetingFileServerInfo>> SetMeetingFilesAsync(Guid meetingId, string deviceUniqueId, HttpRequestMessage request, CancellationToken cancel = default(CancellationToken))
         {
@@ -99,8 +98,9 @@ namespace SOLRITRA.Core.Services
             List<MeetingFileServerInfo> files = new List<MeetingFileServerInfo>();
             foreach (var file in await FilesExtractor.ExtractFiles(request))
             {
-                await SetMeetingFileAsync(new MeetingFileServerInfo(file.fileName) { DeviceUniqueId = deviceUniqueId }, meetingId, file.bytes, cancel);
-                files.Add(new MeetingFileServerInfo(file.fileName) { Lenght = file.bytes.Length, Name = file.fileName });
+                var info = new MeetingFileServerInfo(file.fileName) { DeviceUniqueId = deviceUniqueId, FileId = Guid.NewGuid(), Lenght = file.bytes.Length };
+                await SetMeetingFileAsync(info, meetingId, file.bytes, cancel);
+                files.Add(info);
 
             }
             return files;
@@ -275,7 +275,7 @@ namespace SOLRITRA.Core.Services
         }
 
         /// <summary>
-        /// As with meetings, the returned infos carry only name and length, not the stored Ids.
+        /// As with meetings, each file is stored under a new Id and the stored infos are returned.
         /// </summary>
         public async Task<List<ChatFileServerInfo>> SetGlobalChatFilesAsync(string userId, string destinationId, bool isGroup, HttpRequestMessage request, CancellationToken cancel = default(CancellationToken))
         {
@@ -283,8 +283,9 @@ namespace SOLRITRA.Core.Services
             List<ChatFileServerInfo> files = new List<ChatFileServerInfo>();
             foreach (var file in await FilesExtractor.ExtractFiles(request))
             {
-                await SetGlobalChatFileAsync(new ChatFileServerInfo(file.fileName) { UserId = userId }, destinationId, isGroup, file.bytes, cancel);
-                files.Add(new ChatFileServerInfo(file.fileName) { Lenght = file.bytes.Length, Name = file.fileName });
+                var info = new ChatFileServerInfo(file.fileName) { UserId = userId, FileId = Guid.NewGuid(), Lenght = file.bytes.Length };
+                await SetGlobalChatFileAsync(info, destinationId, isGroup, file.bytes, cancel);
+                files.Add(info);
 
             }
             return files;
@@ -316,7 +317,7 @@ namespace SOLRITRA.Core.Services
 
 
         /// <summary>
-        /// Length is set before storing. Metadata for polls is not written anywhere in this class;
+        /// A new Id and the length are set before storing. Metadata for polls is not written anywhere in this class;
         /// only the bytes are uploaded.
         /// </summary>
         public async Task<List<PollFileServerInfo>> SetPollFilesAsync(Guid pollId, HttpRequestMessage request, CancellationToken cancel = default(CancellationToken))
@@ -327,10 +328,11 @@ namespace SOLRITRA.Core.Services
             {
                 PollFileServerInfo fileServerInfo = new PollFileServerInfo(file.fileName)
                 {
+                    FileId = Guid.NewGuid(),
                     Lenght = file.bytes.Length
                 };
                 await SetPollFileAsync(fileServerInfo, pollId, file.bytes, cancel);
-                files.Add(new PollFileServerInfo(fileServerInfo.Name) { Lenght = file.bytes.Length });
+                files.Add(fileServerInfo);
 
             }
             return files;
