@@ -122,18 +122,18 @@ namespace DravoVo.Utils
 		}
 
 		/// <summary>
-		/// Exceptions are swallowed unless throwExeption is true.
+		/// Exceptions are swallowed unless throwExeption is true; then the returned task carries them.
 		/// </summary>
-		public static async void FireWithoutWarning(this Task task, bool throwExeption)
+		public static async Task FireWithoutWarning(this Task task, bool throwExeption)
 		{
 			try
 			{
 				await task.ConfigureAwait(false);
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				if (throwExeption)
-					throw ex;
+					throw;
 			}
 		}
 
