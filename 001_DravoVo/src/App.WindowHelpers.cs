@@ -224,9 +224,14 @@ namespace DravoVo
                             CloseWindowAsync<T>();
                         }
 
-                        if (windowActive != null && (windowActive as Window).Visibility == Visibility.Hidden && menuItem != null)
+                        if (windowActive == null)
                         {
-                            throw new InvalidOperationException("Wrong!! Mega Wrong!!");
+                            InternalOpenWindow<T>(menuItem);
+                        }
+                        else if ((windowActive as Window).Visibility == Visibility.Hidden && menuItem != null)
+                        {
+                            (windowActive as Window).TryShow();
+                            menuItem.Checked = true;
                         }
                     }
                 }, priority).Task;
