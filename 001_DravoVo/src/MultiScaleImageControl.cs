@@ -529,11 +529,14 @@ namespace DravoVo
                     // a 400-pixel-wide level in an 800-pixel control gives ScaleX 2.
                     var scaleTransform = new ScaleTransform() { ScaleX = this.ActualWidth / levelSize.Width, ScaleY = this.ActualHeight / levelSize.Height };
 
-                    contentGrid.SizeChanged += (s, e) =>
+                    SizeChangedEventHandler sizeChanged = (s, e) =>
                     {
                         scaleTransform.ScaleX = contentGrid.ActualWidth / levelSize.Width;
                         scaleTransform.ScaleY = contentGrid.ActualHeight / levelSize.Height;
                     };
+                    contentGrid.SizeChanged += sizeChanged;
+                    // The next render cancels this one on the UI thread, which removes the handler.
+                    token.Register(() => contentGrid.SizeChanged -= sizeChanged);
 
                     // A snapshot of the scale is stored per level so the tile workers can apply it
                     // to the canvas on the UI thread.
