@@ -367,7 +367,7 @@ namespace SOLRITRA.Core.Hubs {
             });
         }
 
-        public MeetingPermissions GetMeetingPermissions() {
+        public List<MeetingMethodsPermissions> GetMeetingPermissions() {
             var user = (this.Context.User as MeetingUser);
             return MeetingManager.Instance.MeetingPermissions?.Roles?.Where(r => user.Roles.Contains(r.Role))
                                                                      .SelectMany(r => r.Permissions)
