@@ -317,8 +317,8 @@ namespace SOLRITRA.Core.Services
 
 
         /// <summary>
-        /// A new Id and the length are set before storing. Metadata for polls is not written anywhere in this class;
-        /// only the bytes are uploaded.
+        /// A new Id and the length are set before storing. Metadata for polls is not written
+        /// anywhere in this class; only the bytes are uploaded.
         /// </summary>
         public async Task<List<PollFileServerInfo>> SetPollFilesAsync(Guid pollId, HttpRequestMessage request, CancellationToken cancel = default(CancellationToken))
         {
